@@ -1,0 +1,24 @@
+using UnityEngine;
+
+namespace Attacks
+{
+    public class PosionProjectile : Bullet
+    {
+        [SerializeField] PosionExplosion posionExplosion;
+
+        private void Awake()
+        {
+            OnServerBulletHit += OnServerHit;
+        }
+
+        private void OnServerHit(Bullet arg1, AttackEvent arg2)
+        {
+            var explosion = NetworkPoolManager.Get(posionExplosion, transform.position, Quaternion.identity);
+            explosion.ExplodePosion(effectDuration,duration,damage);
+        }
+
+        [SerializeField] float effectDuration = 2f;
+        [SerializeField] float duration = 2f;
+        [SerializeField] float damage = 2f;
+    }
+}

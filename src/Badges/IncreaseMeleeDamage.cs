@@ -1,0 +1,73 @@
+using Data.Weapons;
+using Mirror;
+
+namespace Badges
+{
+    public class IncreaseMeleeDamage : BuffBadge
+    {
+        protected override string UpgradeId => "Badge_IncreaseMeleeDamage";
+
+        protected override void ApplyToPlayer(Player player)
+        {
+            // The handler stays subscribed after removal; DisapplyToPlayer only removes the
+            // modifier.
+            player.WeaponHandler.OnWeaponChanged += OnWeaponChanged;
+
+            if (player.WeaponHandler.CurrentWeapon != null)
+            {
+                // Runs once for the weapon already held, since the event only fires on later
+                // changes.
+                OnWeaponChanged(player.WeaponHandler.CurrentWeapon);
+            }
+        }
+
+        private void OnWeaponChanged(NetworkWeapon newWeapon)
+        {
+            Player player = newWeapon.WeaponHolder;
+
+            // A weapon with no holder is skipped.
+            if (player == null)
+            {
+                return;
+            }
+
+            float baseValue = player.Stat.AttackDamage.BaseValue;
+            float result = baseValue * Factor - baseValue;
+
+            // Non-melee weapons remove the bonus, so it follows the weapon in hand.
+            if (newWeapon.Data.Type.HasAnyFlag(WeaponType.Melee))
+            {
+                // Each change to a melee weapon adds another modifier without removing the old one
+                // first.
+                player.Stat.AttackDamage.AddStatModifier(new StatModifierAdditive(this, result, StatOrderType.Multiply));
+            }
+            else
+            {
+                player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
+            }
+        }
+
+        protected override void DisapplyToPlayer(Player player)
+        {
+            player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
+        }
+
+        protected override void RpcApplyToPlayer(Player player)
+        {
+            if (NetworkServer.active)
+            {
+                NetworkSingleton<NPCTextManager>.Instance.CreateNPCText<StatIncreaseString>(player.transform.position, new()
+                {
+                    OtherType = "MeleeDamage"
+                }, 2.0f, NPCTextType.Normal);
+            }
+        }
+
+        protected override void RpcDisapplyToPlayer(Player player)
+        {
+
+        }
+
+        public override bool Weaved() => true;
+    }
+}

@@ -1,0 +1,58 @@
+using DG.Tweening;
+using SolmeLia;
+using UnityEngine;
+
+public class ClockBackground : MonoBehaviour
+{
+    [SerializeField] private Transform nightBackground;
+    [SerializeField] private Transform dayBackground;
+
+    private void Awake()
+    {
+        PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
+    }
+    
+    /// <summary>
+    /// Subscribes only once the local player exists, so the day cycle singleton is reached after it
+    /// is available.
+    /// </summary>
+    private void OnLocalPlayerInitialized()
+    {
+        NetworkSingleton<DayCycleManager>.Instance.OnStatusChanging += OnDayStart;
+    }
+
+    /// <summary>
+    /// The outgoing background becomes the root at y 0, and the incoming one is parented under it
+    /// and drops in from 180 with a bounce. Reparenting each time keeps the incoming image drawn on
+    /// top.
+    /// </summary>
+    private void OnDayStart(DayCycleType daycycletype)
+    {
+       
+        switch (daycycletype)
+        {
+            case DayCycleType.Day:
+            {
+                nightBackground.SetParent(transform);
+                nightBackground.SetAsFirstSibling();
+                var pos = nightBackground.localPosition;
+                pos.y = 0;
+                nightBackground.localPosition = pos;
+                dayBackground.SetParent(nightBackground);
+                dayBackground.DOLocalMoveY(0, 0.8f).SetEase(Ease.OutBounce).From(180);
+                break;
+            }
+            case DayCycleType.Night:
+            {
+                dayBackground.SetParent(transform);
+                dayBackground.SetAsFirstSibling();
+                var pos = dayBackground.localPosition;
+                pos.y = 0;
+                dayBackground.localPosition = pos;
+                nightBackground.SetParent(dayBackground);
+                nightBackground.DOLocalMoveY(0, 0.8f).SetEase(Ease.OutBounce).From(180);
+                break;
+            }
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Threading;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+public class ControllableCreateMuzzle : ControllableSkillHolder
+{
+    MrFistWatch _mrFistWatch;
+    MrFistBoss _mrFistBoss;
+    protected override void SetSkillLength(float length, float attackTime, float speedMultiplier)
+    {
+        base.SetSkillLength(length, attackTime, speedMultiplier);
+        WaitOnAttack(attackTime).Forget();
+    }
+    private async UniTask WaitOnAttack(float attackTime)
+    {
+        await UniTask.Delay((int)(attackTime * 1000f), cancellationToken: SkillCancellationTokenSource.Token);
+        _mrFistBoss.RpcOnOffMuzzle(true);
+        _mrFistBoss.SetCurState(MrFistBoss.FistState.Normal);
+    }
+    
+    public override int PhaseCondition => BossBase.CurrentPhase;
+    public override bool IsAttackable => _mrFistBoss.IsNoMuzzle;
+
+
+    static readonly int CreateMuzzleHash = Animator.StringToHash("CreateMuzzle");
+    public override void Init(BossBase bossBase, BossMove bossMove, BossWatch bossWatch, CustomNetworkAnimator animator)
+    {
+        base.Init(bossBase, bossMove, bossWatch, animator);
+        _mrFistWatch = bossWatch as MrFistWatch;
+        _mrFistBoss = bossBase as MrFistBoss;
+    }
+
+    public override void StopSkill()
+    {
+        base.StopSkill();
+    }
+
+    public override void OnAttackEnd()
+    {
+        base.OnAttackEnd();
+        StopSkill();
+    }
+
+    protected override async UniTask Skill(CancellationToken cancellationToken)
+    {
+        BossAnimator.SetTrigger(CreateMuzzleHash);
+    }
+}

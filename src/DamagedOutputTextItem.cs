@@ -1,0 +1,5 @@
+using CyvaVan.GameLog;
+
+public class DamagedOutputTextItem : DamagedItemEvent
+{
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class DevilizedTombEffect : MonoBehaviour
+{
+    public Transform DevilBody;
+    public GameObject DevilActiveGameObject;
+}

@@ -1,0 +1,35 @@
+using Mirror;
+
+/// <summary>
+/// Mirror serializers that wrap the MemoryPack bytes in a length-prefixed blob.
+/// </summary>
+public static class EvolutionSessionNetworkWriter
+{
+    public static void WriteUpgradeSession(this NetworkWriter writer, EvolutionSession session)
+    {
+        var data = MemoryPack.MemoryPackSerializer.Serialize(ref session);
+        writer.WriteBytesAndSize(data);
+    }
+
+    public static EvolutionSession ReadUpgradeSession(this NetworkReader reader)
+    {
+        var data = reader.ReadBytesAndSize();
+        return MemoryPack.MemoryPackSerializer.Deserialize<EvolutionSession>(data);
+    }
+
+    /// <summary>
+    /// Only TraitId goes over the wire; other TraitInfo fields are left at default on read.
+    /// </summary>
+    public static void WriteUpgradeInfo(this NetworkWriter writer, TraitInfo info)
+    {
+        writer.WriteString(info.TraitId);
+    }
+
+    public static TraitInfo ReadUpgradeInfo(this NetworkReader reader)
+    {
+        return new TraitInfo
+        {
+            TraitId = reader.ReadString()
+        };
+    }
+}

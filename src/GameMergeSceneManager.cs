@@ -1,0 +1,63 @@
+using System;
+using KBCore.Refs;
+using Mirror;
+using Unity.Mathematics;
+
+[SingletonLifeTime(LifeTime.Scene)]
+public class GameMergeSceneManager : NetworkSingleton<GameMergeSceneManager>
+{
+    /// <summary>
+    /// Set only on the server; the hook runs on clients when the value syncs and refreshes the
+    /// presence.
+    /// </summary>
+    [SyncVar(hook = nameof(ConnectionCountChanged))] public int connectionCount;
+    public int BaseSeed { get; private set; }
+
+    protected override void Awake()
+    {
+        base.Awake();
+
+        CustomNetworkManager.OnServerClientConnectedEvent += OnServerClientConnected;
+        CustomNetworkManager.OnServerClientDisconnectingEvent += OnServerClientDisconnecting;
+        GameStatistic.Clear();
+    }
+
+    public override void OnStartClient()
+    {
+        base.OnStartClient();
+        if (NetworkServer.active)
+            connectionCount = NetworkServer.connections.Count;
+        if (isServer)
+            RpcSetBaseSeed((int)DateTime.Now.Millisecond * connectionCount);
+    }
+
+    [ClientRpc]
+    private void RpcSetBaseSeed(int seed)
+    {
+        BaseSeed = seed;
+    }
+
+    private void OnServerClientConnected(NetworkConnectionToClient connection)
+    {
+        connectionCount = NetworkServer.connections.Count;
+    }
+
+    private void OnServerClientDisconnecting(NetworkConnectionToClient connection)
+    {
+        // The disconnecting connection is still counted, hence the minus one.
+        connectionCount = NetworkServer.connections.Count - 1;
+    }
+
+    private void ConnectionCountChanged(int old, int newCount)
+    {
+        DiscordIntegration.UpdateRichPresence();
+    }
+
+    /// <summary>
+    /// Clients given the same base and additional seed get the same sequence.
+    /// </summary>
+    public System.Random GetSeededRandom(int additionalSeed)
+    {
+        return new System.Random(BaseSeed + additionalSeed);
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Called from the implementing object's gizmo pass.
+/// </summary>
+public interface IDrawGizmos
+{
+    void OnDrawGizmos();
+}

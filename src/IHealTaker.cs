@@ -1,0 +1,7 @@
+/// <summary>
+/// Receives heals typed by HealEventTypes inside HealEvent.
+/// </summary>
+public interface IHealTaker
+{ 
+    void OnTakeHeal(HealEvent healEvent);
+}

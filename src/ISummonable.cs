@@ -1,0 +1,7 @@
+/// <summary>
+/// Tags summoned entities with their SummonType.
+/// </summary>
+public interface ISummonable
+{
+    SummonType SummonType { get; set; }
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Keyboard and mouse is zero, the default input type.
+/// </summary>
+public enum InputType
+{
+    KeyboardAndMouse,
+    Gamepad
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Shout is the alternative to normal speech.
+/// </summary>
+public enum NPCTextType
+{
+    Normal,
+    Shout
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Local is zero, so default means the local player.
+/// </summary>
+public enum PlayerType
+{
+    Local,
+    Remote,
+    AI
+}

@@ -1,0 +1,21 @@
+using UnityEngine;
+
+public class RemotePlayerController : BasePlayerController
+{
+    public RemotePlayerController(PlayerController playerController) : base(playerController)
+    {
+    }
+
+    public override void Update()
+    {
+        WatchingUpdate();
+    }
+
+    void WatchingUpdate()
+    {
+        // Takes the aim point stored in PlayerWatching as it is and applies it again each frame.
+        Vector2 mousePos =  PlayerController.PlayerWatching.MousePos;
+        
+        PlayerController.PlayerWatching.SetLookPos(mousePos);
+    }
+}

@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using Helpers;
+using Helpers.WeaponHelper;
+
+namespace Traits;
+
+public class FlickShot : Trait
+{
+    private IAddableDirectionWeapon _addableDirectionWeapon;
+    private bool _isApplied;
+
+    private int AdditionalShots => (int)Data.Params[0];
+
+    private List<HologramHandController> _hologramHandControllers = new();
+
+    protected override void OnRpcApply()
+    {
+        OnWeaponChanged(Player.WeaponHandler.CurrentWeapon);
+        Player.WeaponHandler.OnWeaponChanged += OnWeaponChanged;
+    }
+
+    private void ActiveHologramHandControllers(bool active)
+    {
+        if (_isApplied == active)
+        {
+            return;
+        }
+
+        _isApplied = active;
+
+        if (active)
+        {
+            _hologramHandControllers.Add(Player.HologramHandControllerController.AddHologramHandController(180));
+            return;
+        }
+
+        if (Player.HologramHandControllerController != null)
+        {
+            foreach (var hologramHandController in _hologramHandControllers)
+            {
+                Player.HologramHandControllerController.RemoveHologramHandController(hologramHandController);
+            }
+        }
+
+        _hologramHandControllers.Clear();
+    }
+
+    private void OnWeaponChanged(NetworkWeapon weapon)
+    {
+        if (_addableDirectionWeapon != null)
+        {
+            _addableDirectionWeapon.OnAttackDirection -= OnAttackDirection;
+            _addableDirectionWeapon = null;
+            ActiveHologramHandControllers(false);
+        }
+
+        if (weapon is IAddableDirectionWeapon addableDirectionWeapon && weapon is ProjectileWeapon)
+        {
+            _addableDirectionWeapon = addableDirectionWeapon;
+            _addableDirectionWeapon.OnAttackDirection -= OnAttackDirection;
+            _addableDirectionWeapon.OnAttackDirection += OnAttackDirection;
+            ActiveHologramHandControllers(true);
+            return;
+        }
+
+        ActiveHologramHandControllers(false);
+    }
+
+    protected override void OnRpcRemove()
+    {
+        if (_addableDirectionWeapon != null)
+        {
+            _addableDirectionWeapon.OnAttackDirection -= OnAttackDirection;
+            _addableDirectionWeapon = null;
+        }
+
+        ActiveHologramHandControllers(false);
+        Player.WeaponHandler.OnWeaponChanged -= OnWeaponChanged;
+    }
+
+    private void OnAttackDirection()
+    {
+        if (_addableDirectionWeapon == null)
+        {
+            return;
+        }
+
+        this.TriggerActivateTrait();
+        _addableDirectionWeapon.AdditionalAttack(180);
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Has no members of its own; all behaviour comes from VisualObject.
+/// </summary>
+public class VisualGoldenMedal : VisualObject
+{
+    
+}

@@ -1,0 +1,28 @@
+using MemoryPack;
+using Mirror;
+
+[MemoryPackable(GenerateType.Object)]
+public partial struct WriggleInfo
+{
+    public float WriggleTimeRatio;
+    public float PlayerWriggleStrength;
+    public float CameraRatio;
+    public float OrthographicSizeValue;
+    public float TargetYOffsetValue;
+    public bool IsNoNeedHeld;
+    public bool IsSweating;
+}
+
+public static class WriggleInfoNetworkWriter
+{
+    public static void WriteUpgradeCollectSession(this NetworkWriter writer, WriggleInfo info)
+    {
+        var result = MemoryPackSerializer.Serialize(info);
+        writer.WriteBytesAndSize(result);
+    }
+
+    public static WriggleInfo ReadUpgradeCollectSession(this NetworkReader reader)
+    {
+        return MemoryPackSerializer.Deserialize<WriggleInfo>(reader.ReadBytesAndSize());
+    }
+}

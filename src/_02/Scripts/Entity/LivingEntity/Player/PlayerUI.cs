@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace _02.Scripts.Entity.LivingEntity.Player
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class PlayerUI : MonoBehaviour
+    {
+    }
+}

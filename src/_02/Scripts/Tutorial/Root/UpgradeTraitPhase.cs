@@ -1,0 +1,40 @@
+using Data;
+using Data.Traits;
+using CyvaVan.Data;
+using _02.Scripts.Tutorial;
+using _02.Scripts.Traits;
+using Trait = _02.Scripts.Traits.Trait;
+
+namespace _02.Scripts.Tutorial.Root
+{
+    /// <summary>
+    /// Ends when an Epic or King trait is added to trait group 1. Other ranks are ignored.
+    /// </summary>
+    public class UpgradeTraitPhase : StringPhase
+    {
+        private Player _player;
+        
+        protected override void OnStartPhase()
+        {
+            _player = LocalPlayer.Player;
+            // Assumes TraitGroups has at least two entries.
+            _player.TraitHolder.TraitGroups[1].OnTraitAdded += OnTraitAdded;
+        }
+
+        private void OnTraitAdded(Trait trait)
+        {
+            if (trait.Data.Rank is not (Rank.Epic or Rank.King))
+                return; 
+            
+            EndPhase();
+        }
+
+        protected override void OnEndPhase()
+        {
+            if (_player != null)
+            {
+                _player.TraitHolder.TraitGroups[1].OnTraitAdded -= OnTraitAdded;
+            }
+        }
+    }
+}

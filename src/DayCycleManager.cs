@@ -160,7 +160,7 @@ public class DayCycleManager : NetworkSingleton<DayCycleManager>
     }
     private void OnPauseStateChanged(bool a, bool newState)
     {
-        OnPlayStateChange?.Invoke(newState ? PlayState.Paused : PlayState.Playing);
+        OnPlayStateChange?.Invoke(newState ? PlayState.Pause : PlayState.Play);
     }
 
     private void CreateWholeDayCycle()

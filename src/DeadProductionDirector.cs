@@ -24,7 +24,7 @@ public class DeadProductionDirector : NetworkBehaviour, IPoolable
 
     public Vector3 Direction;
 
-    public bool IsPlaying => PlayableDirector.state == PlayState.Playing;
+    public bool IsPlaying => PlayableDirector.state == UnityEngine.Playables.PlayState.Playing;
     /// <summary>
     /// Treated as finished once time reaches the timeline's end, so a Hold-mode timeline that never
     /// raises stopped can still be ended.

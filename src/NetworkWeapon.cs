@@ -35,7 +35,7 @@ public class NetworkWeapon : NetworkBehaviour, IWithData<Weapon>, IPoolable
             // A new controller starts with no rank, so the stored rank is applied again below.
             RankController = new WeaponRankController(_data, this);
             Initialize();
-            if (_rank != WeaponRank.Normal)
+            if (_rank != WeaponRank.Common)
                 RankController.ApplyRank(_rank);
         }
     }
@@ -96,7 +96,7 @@ public class NetworkWeapon : NetworkBehaviour, IWithData<Weapon>, IPoolable
     public void OnSpawned()
     {
         RankController = new WeaponRankController(_data, this);
-        if (_rank != WeaponRank.Normal)
+        if (_rank != WeaponRank.Common)
             RankController.ApplyRank(_rank);
     }
     /// <summary>

@@ -260,14 +260,14 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
                 if(NetworkServer.active)
                 {
                     var playerType = player.PlayerController.PlayerType;
-                    if (playerType == PlayerType.Host || playerType == PlayerType.AI)
+                    if (playerType == PlayerType.Local || playerType == PlayerType.AI)
                     {
                         player.SetRealMove(player.Move._realMove);
                     }
                 }
                 else
                 {
-                    if (player.PlayerController.PlayerType == PlayerType.Host)
+                    if (player.PlayerController.PlayerType == PlayerType.Local)
                     {
                         player.SetRealMove(player.Move._realMove);
                     }

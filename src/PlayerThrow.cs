@@ -488,7 +488,7 @@ public class PlayerThrow : NetworkBehaviour, IPlayerInput
             _playerAnimation.ClientSetThrowChargeSpeed();
         item.StartThrow();
         item.StartAnimationCharge();
-        if (isLocalPlayer && InputManager.InputType.CurrentValue == InputType.Keyboard)
+        if (isLocalPlayer && InputManager.InputType.CurrentValue == InputType.KeyboardAndMouse)
             ControlGuide.AddGuide(Controls.Instance.Player.Attack, ThrowCancelGuideKey);
 
         var loop = UniTaskAsyncEnumerable.EveryUpdate(PlayerLoopTiming.Update)

@@ -49,7 +49,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
             _currentAmmo = value;
             // The second argument here is the previous count, not the maximum, and only Single
             // ammo raises it.
-            if (AmmoType == AmmoType.Single)  OnAmmoUpdated?.Invoke(_currentAmmo, previous);
+            if (AmmoType == AmmoType.Normal)  OnAmmoUpdated?.Invoke(_currentAmmo, previous);
         }
     }
 
@@ -129,7 +129,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
 
     public virtual void OnLocalReloadClick()
     {
-        if (AmmoType != AmmoType.Single) return;
+        if (AmmoType != AmmoType.Normal) return;
         if (MaxAmmo > CurrentAmmo) PlayerReload.ReloadAni();
     }
 
@@ -150,7 +150,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
 
     public virtual void OnReload()
     {
-        if (AmmoType != AmmoType.Single) return;
+        if (AmmoType != AmmoType.Normal) return;
         OnReloadEvent?.Invoke();
         // Listeners run before the refill, so they still see the old count.
         CurrentAmmo = MaxAmmo;
@@ -172,7 +172,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
     /// </summary>
     public override void OnAttackStart()
     {
-        if (AmmoType == AmmoType.Single)
+        if (AmmoType == AmmoType.Normal)
         {
             if (CurrentAmmo <= 0) return;
             CurrentAmmo--;
@@ -289,7 +289,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
     /// </summary>
     public virtual bool CheckReload()
     {
-        if (AmmoType == AmmoType.Single && CurrentAmmo <= 0)
+        if (AmmoType == AmmoType.Normal && CurrentAmmo <= 0)
         {
             PlayerReload.ReloadAni();
             return true;

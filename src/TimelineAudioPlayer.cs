@@ -106,7 +106,7 @@ public class TimelineAudioPlayer : MonoBehaviour
         {
             // Keeps waiting while paused or stopped instead of exiting, so playback resumes when
             // the director plays again.
-            if (_playableDirector == null || _playableDirector.state != PlayState.Playing)
+            if (_playableDirector == null || _playableDirector.state != UnityEngine.Playables.PlayState.Playing)
             {
                 await UniTask.Yield(PlayerLoopTiming.Update, token);
                 continue;

@@ -301,7 +301,7 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
 
         if(director.extrapolationMode == DirectorWrapMode.None)
         {
-            return director.state != PlayState.Playing;
+            return director.state != UnityEngine.Playables.PlayState.Playing;
         }
 
         // Any other wrap mode, such as Loop, never counts as finished, so the wait never completes

@@ -25,7 +25,7 @@ namespace Floor
         
         protected PlayableDirector Director;
 
-        public bool IsPlaying => Director.state == PlayState.Playing;
+        public bool IsPlaying => Director.state == UnityEngine.Playables.PlayState.Playing;
 
         protected virtual void Awake()
         {

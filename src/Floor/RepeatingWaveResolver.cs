@@ -103,7 +103,7 @@ namespace Floor
             {
                 Director.Play();
                 await UniTask.WaitUntil(() =>
-                    Director.state != PlayState.Playing, cancellationToken: cancellationToken);
+                    Director.state != UnityEngine.Playables.PlayState.Playing, cancellationToken: cancellationToken);
                 await UniTask.Delay(TimeSpan.FromSeconds(1), cancellationToken: cancellationToken);
             }
         }

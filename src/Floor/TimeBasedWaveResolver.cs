@@ -85,7 +85,7 @@ namespace Floor
             while (timer < duration && !token.IsCancellationRequested)
             {
                 _director.Play();
-                await UniTask.WaitUntil(() => _director.state != PlayState.Playing, cancellationToken: token);
+                await UniTask.WaitUntil(() => _director.state != UnityEngine.Playables.PlayState.Playing, cancellationToken: token);
                 // Only one frame's deltaTime is added per timeline run, so in practice this loop
                 // ends through the cancel in Updater.
                 timer += Time.deltaTime;

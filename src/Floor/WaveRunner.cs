@@ -39,7 +39,7 @@ namespace Floor
 
         private PlayableDirector Director;
 
-        public bool IsPlaying => Director.state == PlayState.Playing;
+        public bool IsPlaying => Director.state == UnityEngine.Playables.PlayState.Playing;
         /// <summary>
         /// A wave stays active after the timeline has stopped on the server for as long as tracked
         /// monsters remain alive.

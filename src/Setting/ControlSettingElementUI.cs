@@ -39,7 +39,7 @@ namespace Setting
 
         void OnInputUpdated(Unit _)
         {
-            var inputType = Element.Group == "PC" ? InputType.Keyboard : InputType.Gamepad;
+            var inputType = Element.Group == "PC" ? InputType.KeyboardAndMouse : InputType.Gamepad;
             var text = InputManager.FormatText($"{{key:{Element.Action.name}}}", inputType);
 
             if (UIControlGuide.IsExist)

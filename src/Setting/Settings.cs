@@ -14,8 +14,8 @@ namespace Setting
         /// <summary>
         /// On a gamepad auto-aim is always on, and the keyboard AutoAiming setting is ignored.
         /// </summary>
-        public static bool IsAutoAimingEnabled => InputManager.InputType.Value == InputType.GamePad || KeyboardControl.Auto.AutoAiming.Value.CurrentValue;
-        public static bool IsAutoAttackEnabled => InputManager.InputType.Value == InputType.GamePad ? GamePadControl.Auto.AutoAttack.Value.CurrentValue : KeyboardControl.Auto.AutoAttack.Value.CurrentValue;
+        public static bool IsAutoAimingEnabled => InputManager.InputType.Value == InputType.Gamepad || KeyboardControl.Auto.AutoAiming.Value.CurrentValue;
+        public static bool IsAutoAttackEnabled => InputManager.InputType.Value == InputType.Gamepad ? GamePadControl.Auto.AutoAttack.Value.CurrentValue : KeyboardControl.Auto.AutoAttack.Value.CurrentValue;
 
         // Settings
         // Game

@@ -117,7 +117,7 @@ namespace Traits
             var degree = Random.Next() % (int)(Degree * 2f) - Degree;
 
             // Only bullets from real players are spread.
-            if (bullet.attackEvent.attacker is not Player { PlayerController.PlayerType: PlayerType.Player })
+            if (bullet.attackEvent.attacker is not Player { PlayerController.PlayerType: PlayerType.Local })
                 return;
 
             TriggerActivateTrait(false);

@@ -108,5 +108,10 @@ namespace Data.Weapons
 		/// 무제한
 		/// </summary>
 		Infinite,
+
+		/// <summary>
+		/// Fuel: once it is spent the whole held attack stops (FlameThrower).
+		/// </summary>
+		Prime,
 	}
 }

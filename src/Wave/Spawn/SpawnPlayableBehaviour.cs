@@ -110,7 +110,7 @@ namespace Wave.Spawn
                 return false;
             }
 
-            if (_director == null || _director.state != PlayState.Playing)
+            if (_director == null || _director.state != UnityEngine.Playables.PlayState.Playing)
             {
                 return false;
             }

@@ -97,6 +97,8 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
     /// tweened down on drop.
     /// </summary>
     [FormerlySerializedAs("FixHoldingItem")] [SyncVar] public bool fixHoldingItem = true;
+
+    public bool NetworkfixHoldingItem { get => fixHoldingItem; set => fixHoldingItem = value; }
     
     private Item _holdingItem;
     private Item _visualItem;

@@ -20,6 +20,19 @@ public class PlayerLevel : NetworkBehaviour, IWithData<PlayerStatPerLevel>
     [SyncVar(hook = nameof(SyncStatChanged))] [SerializeField]
     private int exp = 0;
 
+    // The setters Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public int Networklevel
+    {
+        get => level;
+        set { if (level == value) return; var old = level; level = value; OnLevelChanged(old, value); }
+    }
+
+    public int Networkexp
+    {
+        get => exp;
+        set { if (exp == value) return; var old = exp; exp = value; SyncStatChanged(old, value); }
+    }
+
     [SerializeField] private GameObject levelUpEffect;
     [SerializeField] private float levelUpPushRange = 2.0f;
 

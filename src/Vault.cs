@@ -42,6 +42,12 @@ public class Vault : NetworkBehaviour, IPoolable
     private OreCollector _oreCollector;
     
     [SyncVar(hook = nameof(OnOwnerChanged))] private Player _owner;
+
+    private Player Network_owner
+    {
+        get => _owner;
+        set { if (_owner == value) return; var old = _owner; _owner = value; OnOwnerChanged(old, value); }
+    }
     private void Awake()
     {
         _item = GetComponent<Item>();

@@ -5,6 +5,7 @@ using cfEngine.SceneManagement;
 using Cysharp.Threading.Tasks;
 using DefaultNamespace;
 using Mirror;
+using StatSystem;
 using UnityEngine;
 
 [SingletonLifeTime(LifeTime.Scene)]

@@ -4,6 +4,7 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using DefaultNamespace;
 using Mirror;
+using StatSystem;
 
 public class NetworkUpgradableStat {
     public event Action OnValueChanged;

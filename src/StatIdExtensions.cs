@@ -1,5 +1,6 @@
 using JetBrains.Annotations;
 using Mirror;
+using StatSystem;
 
 [UsedImplicitly]
 public static class StatIdExtensions {

@@ -37,6 +37,7 @@ namespace UnityEngine
         public static void Frame()
         {
             FrameCount++;
+            Engine.Frame();
         }
 
         /// <summary>Runs frames until Application.Quit or the count; returns the frames run.</summary>

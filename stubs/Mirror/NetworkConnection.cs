@@ -1,0 +1,34 @@
+// Stand-in for Mirror's connections: in host mode the one connection is the local client's.
+using System.Collections.Generic;
+
+namespace Mirror
+{
+    public abstract class NetworkConnection
+    {
+        public readonly int connectionId;
+        public bool isReady;
+        public NetworkIdentity identity { get; internal set; }
+        public readonly HashSet<NetworkIdentity> owned = new();
+        protected NetworkConnection(int networkConnectionId) => connectionId = networkConnectionId;
+        public abstract string address { get; }
+        public abstract void Disconnect();
+    }
+
+    public class NetworkConnectionToClient : NetworkConnection
+    {
+        public NetworkConnectionToClient(int networkConnectionId) : base(networkConnectionId) { }
+        public override string address => "localhost";
+
+        // Server to this client: the local client's handler gets it at once.
+        public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
+        {
+            if (this == NetworkServer.localConnection) NetworkClient.Receive(message);
+        }
+
+        // The local connection's client stops; the host's server goes on.
+        public override void Disconnect()
+        {
+            if (this == NetworkServer.localConnection && NetworkManager.singleton) NetworkManager.singleton.StopClient();
+        }
+    }
+}

@@ -88,7 +88,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
         }
     }
 
-    public ItemType Type => Data.Type;
+    public Data.ItemType Type => Data.Type;
     public ItemEventBehaviour EventBehaviour { get; private set; }
     public SortingGroup SortingGroup { get; private set; }
     public ItemSpawnType SpawnType { get; set; }

@@ -1,6 +1,6 @@
 using System.Linq;
 using Cysharp.Threading.Tasks;
-using Data.Traits;
+using TraitData = Data.Traits.Trait;
 using DG.Tweening;
 using Mirror;
 using R3;

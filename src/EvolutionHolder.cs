@@ -1,3 +1,4 @@
+using CharacterStats.Traits;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using CharacterStats.Traits;
 using Mirror;
 
 /// <summary>

@@ -40,7 +40,7 @@ namespace Traits
 
         [ClientRpc]
         public void RpcInitialize(Player player, float initialRadius, float blackHoleForce, float duration,
-            Vector2 direction)
+            Vector2 direction = default)
         {
             _player = player;
             _initialRadius = initialRadius;

@@ -97,20 +97,21 @@ namespace CharacterStats.Traits
         sealed class TraitInfoFormatter : MemoryPackFormatter<TraitInfo>
         {
             [global::MemoryPack.Internal.Preserve]
-            public override void Serialize(ref MemoryPackWriter writer, ref TraitInfo value)
+            public override void Serialize<TBufferWriter>(ref MemoryPackWriter<TBufferWriter> writer, scoped ref TraitInfo value)
             {
                 TraitInfo.Serialize(ref writer, ref value);
             }
 
             [global::MemoryPack.Internal.Preserve]
-            public override void Deserialize(ref MemoryPackReader reader, ref TraitInfo value)
+            public override void Deserialize(ref MemoryPackReader reader, scoped ref TraitInfo value)
             {
                 TraitInfo.Deserialize(ref reader, ref value);
             }
         }
 
         [global::MemoryPack.Internal.Preserve]
-        public static void Serialize(ref MemoryPackWriter writer, ref TraitInfo value)
+        public static void Serialize<TBufferWriter>(ref MemoryPackWriter<TBufferWriter> writer, scoped ref TraitInfo value)
+            where TBufferWriter : class, IBufferWriter<byte>
         {
             // This count of 1 must match what Deserialize accepts.
             writer.WriteObjectHeader(1);
@@ -118,7 +119,7 @@ namespace CharacterStats.Traits
         }
 
         [global::MemoryPack.Internal.Preserve]
-        public static void Deserialize(ref MemoryPackReader reader, ref TraitInfo value)
+        public static void Deserialize(ref MemoryPackReader reader, scoped ref TraitInfo value)
         {
             // A null object header yields default, leaving TraitId null.
             if (!reader.TryReadObjectHeader(out var memberCount))

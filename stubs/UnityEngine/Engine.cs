@@ -62,6 +62,11 @@ namespace UnityEngine
                 if (c.m_Awoken && !c.m_Destroyed) Send(c, name);
         }
 
+        internal static void SendToAllBehaviours(string name)
+        {
+            foreach (var b in s_Behaviours.ToList()) if (!b.m_Destroyed) Send(b, name);
+        }
+
         // ---- Activation ----
         static readonly List<MonoBehaviour> s_Behaviours = new();
         static readonly List<MonoBehaviour> s_PendingStart = new();
@@ -267,10 +272,8 @@ namespace UnityEngine
                 if (b.m_Started && b.m_Active && !b.m_Destroyed && Method(b.GetType(), name, 0) is { } m) Run(m, b, null);
         }
 
-        internal static Action s_Physics2DStep;
-
         static void FixedScripts() { RunStarts(); RunMessage("FixedUpdate"); }
-        static void Physics2DStep() => s_Physics2DStep?.Invoke();
+        static void Physics2DStep() => Physics2D.FixedStep();
         static void DelayedFixed() => ResumeCoroutines(c => c.m_Wait is Wait.Fixed);
         static void UpdateScripts() { RunStarts(); RunMessage("Update"); }
         static void DelayedDynamic() => ResumeCoroutines(ReadyDynamic);

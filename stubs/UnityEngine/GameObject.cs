@@ -10,7 +10,7 @@ namespace UnityEngine
     public sealed partial class GameObject : Object
     {
         internal readonly List<Component> m_Components = new();
-        internal bool m_DontDestroyOnLoad;
+        internal bool m_DontDestroyOnLoad, m_Asset;
         bool m_ActiveSelf = true;
         Transform m_Transform;
 
@@ -36,7 +36,7 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public bool activeSelf => m_ActiveSelf;
-        public bool activeInHierarchy => m_ActiveSelf && (m_Transform.parent is null || m_Transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => m_ActiveSelf && !m_Asset && (m_Transform.parent is null || m_Transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string tag) => this.tag == tag;
 
         internal void SetActiveRaw(bool value) => m_ActiveSelf = value;
@@ -116,8 +116,9 @@ namespace UnityEngine
             if (m_Destroyed) return;
             if (activeInHierarchy) Engine.ActivationChanged(this, false);
             foreach (var child in m_Transform.m_Children.ToList()) child.gameObject.DestroyNow();
-            foreach (var c in m_Components.ToList()) if (!c.m_Destroyed) c.DestroyNow();
+            foreach (var c in m_Components.ToList()) if (!c.m_Destroyed && c is not Transform) c.DestroyNow();
             m_Transform.parent?.m_Children.Remove(m_Transform);
+            m_Transform.MarkDestroyed();
             MarkDestroyed();
         }
 

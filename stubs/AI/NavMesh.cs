@@ -1,0 +1,105 @@
+// Stand-in for UnityEngine.AI: with no baked navmesh the whole plane is walkable; an agent given a destination moves its transform toward it at its speed each frame.
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2, GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4 }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public int mask { get; set; }
+        public bool hit { get; set; }
+    }
+
+    public struct NavMeshBuildSettings
+    {
+        public int agentTypeID { get; set; }
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+
+        public static int GetAreaFromName(string areaName) => areaName == "Walkable" ? 0 : areaName == "Not Walkable" ? 1 : areaName == "Jump" ? 2 : 3;
+        public static NavMeshBuildSettings GetSettingsByIndex(int index) => new() { agentTypeID = index };
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = new NavMeshHit { position = sourcePosition, hit = true, mask = areaMask };
+            return true;
+        }
+    }
+
+    public class NavMeshObstacle : Behaviour
+    {
+        public bool carving { get; set; }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        Vector3 _destination;
+        bool _tracked;
+
+        public float speed { get; set; } = 3.5f;
+        public float acceleration { get; set; } = 8f;
+        public float angularSpeed { get; set; } = 120f;
+        public float stoppingDistance { get; set; }
+        public bool isStopped { get; set; }
+        public bool updatePosition { get; set; } = true;
+        public bool updateRotation { get; set; } = true;
+        public bool updateUpAxis { get; set; } = true;
+        public int agentTypeID { get; set; }
+        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
+        public Vector3 velocity { get; set; }
+        public bool hasPath { get; private set; }
+        public bool pathPending => false;
+        public bool isOnNavMesh => true;
+        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
+        public Vector3 nextPosition => transform.position;
+        public float remainingDistance => hasPath ? Flat(_destination - transform.position).magnitude : 0f;
+
+        public Vector3 destination
+        {
+            get => hasPath ? _destination : transform.position;
+            set => SetDestination(value);
+        }
+
+        static Vector3 Flat(Vector3 v) => new Vector3(v.x, v.y, 0f);
+
+        public bool SetDestination(Vector3 target)
+        {
+            _destination = target;
+            hasPath = true;
+            if (!_tracked) { _tracked = true; ModuleLoop.Every(Step); }
+            return true;
+        }
+
+        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
+
+        public bool Warp(Vector3 newPosition)
+        {
+            transform.position = newPosition;
+            ResetPath();
+            return true;
+        }
+
+        public void Move(Vector3 offset) => transform.position += offset;
+
+        // Run each frame by the player loop: steps toward the destination in the plane of the 2D world, keeping z.
+        bool Step(float deltaTime)
+        {
+            if (this == null) return _tracked = false;
+            if (!hasPath || !isActiveAndEnabled) return true;
+            if (isStopped) { velocity = Vector3.zero; return true; }
+            var pos = transform.position;
+            var to = Flat(_destination - pos);
+            float dist = to.magnitude;
+            if (dist <= Mathf.Max(stoppingDistance, 1e-4f)) { velocity = Vector3.zero; return true; }
+            velocity = to / dist * speed;
+            if (updatePosition) transform.position = pos + to / dist * Mathf.Min(speed * deltaTime, dist);
+            return true;
+        }
+    }
+}

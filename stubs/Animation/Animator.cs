@@ -1,0 +1,165 @@
+// Stand-in for UnityEngine's animation module: Animator keeps parameters and the played state per layer (no state machine runs).
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace UnityEngine
+{
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
+
+    public class AnimatorControllerParameter
+    {
+        public string name { get; set; }
+        internal int? hash;
+        public int nameHash => hash ?? Animator.StringToHash(name);
+        public AnimatorControllerParameterType type { get; set; }
+        public float defaultFloat { get; set; }
+        public int defaultInt { get; set; }
+        public bool defaultBool { get; set; }
+    }
+
+    public struct AnimatorStateInfo
+    {
+        public int fullPathHash { get; internal set; }
+        public int shortNameHash { get; internal set; }
+        public int tagHash { get; internal set; }
+        public float normalizedTime { get; internal set; }
+        public float length { get; internal set; }
+        public float speed { get; internal set; }
+        public float speedMultiplier { get; internal set; }
+        public bool IsName(string name) => Animator.StringToHash(name) == fullPathHash || Animator.StringToHash(name) == shortNameHash;
+    }
+
+    public struct AnimationEvent
+    {
+        public string functionName { get; set; }
+        public float time { get; set; }
+    }
+
+    public class AnimationClip : Object
+    {
+        public float length { get; set; }
+        public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        public virtual AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
+    }
+
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        readonly List<KeyValuePair<AnimationClip, AnimationClip>> _overrides = new();
+
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+
+        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            overrides.Clear();
+            overrides.AddRange(_overrides);
+        }
+
+        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            _overrides.Clear();
+            _overrides.AddRange(overrides);
+        }
+    }
+
+    public abstract class StateMachineBehaviour : ScriptableObject
+    {
+        public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
+        public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
+        public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
+    }
+
+    public class Animator : Behaviour
+    {
+        readonly List<AnimatorControllerParameter> _parameters = new();
+        readonly Dictionary<int, float> _values = new();
+        readonly Dictionary<int, AnimatorStateInfo> _states = new();
+        readonly Dictionary<int, float> _layerWeights = new();
+
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public float speed { get; set; } = 1f;
+        public AnimatorUpdateMode updateMode { get; set; }
+        public bool keepAnimatorStateOnDisable { get; set; }
+        public bool writeDefaultValuesOnDisable { get; set; }
+        public int parameterCount => _parameters.Count;
+        public AnimatorControllerParameter[] parameters => _parameters.ToArray();
+
+        // Unity hashes names with CRC-32.
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in Encoding.UTF8.GetBytes(name ?? ""))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
+            }
+            return (int)~crc;
+        }
+
+        public AnimatorControllerParameter GetParameter(int index) => _parameters[index];
+
+        void Set(int id, float value, AnimatorControllerParameterType type, string name = null)
+        {
+            if (!_values.ContainsKey(id) && !_parameters.Exists(p => p.nameHash == id))
+                _parameters.Add(new AnimatorControllerParameter { name = name ?? id.ToString(), hash = id, type = type });
+            _values[id] = value;
+        }
+
+        float Get(int id) => _values.TryGetValue(id, out var v) ? v : 0f;
+
+        public void SetFloat(string name, float value) => Set(StringToHash(name), value, AnimatorControllerParameterType.Float, name);
+        public void SetFloat(int id, float value) => Set(id, value, AnimatorControllerParameterType.Float);
+        public float GetFloat(string name) => Get(StringToHash(name));
+        public float GetFloat(int id) => Get(id);
+        public void SetInteger(string name, int value) => Set(StringToHash(name), value, AnimatorControllerParameterType.Int, name);
+        public void SetInteger(int id, int value) => Set(id, value, AnimatorControllerParameterType.Int);
+        public int GetInteger(string name) => (int)Get(StringToHash(name));
+        public int GetInteger(int id) => (int)Get(id);
+        public void SetBool(string name, bool value) => Set(StringToHash(name), value ? 1 : 0, AnimatorControllerParameterType.Bool, name);
+        public void SetBool(int id, bool value) => Set(id, value ? 1 : 0, AnimatorControllerParameterType.Bool);
+        public bool GetBool(string name) => Get(StringToHash(name)) != 0;
+        public bool GetBool(int id) => Get(id) != 0;
+        public void SetTrigger(string name) => Set(StringToHash(name), 1, AnimatorControllerParameterType.Trigger, name);
+        public void SetTrigger(int id) => Set(id, 1, AnimatorControllerParameterType.Trigger);
+        public void ResetTrigger(string name) => Set(StringToHash(name), 0, AnimatorControllerParameterType.Trigger, name);
+        public void ResetTrigger(int id) => Set(id, 0, AnimatorControllerParameterType.Trigger);
+
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
+
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        {
+            int l = layer < 0 ? 0 : layer;
+            _states[l] = new AnimatorStateInfo
+            {
+                fullPathHash = stateNameHash, shortNameHash = stateNameHash, speed = speed, speedMultiplier = 1f,
+                normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime,
+            };
+        }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => _states.TryGetValue(layerIndex, out var s) ? s : default;
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
+        public bool IsInTransition(int layerIndex) => false;
+        public void SetLayerWeight(int layerIndex, float weight) => _layerWeights[layerIndex] = weight;
+        public float GetLayerWeight(int layerIndex) => _layerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
+
+        public void Rebind()
+        {
+            foreach (var p in _parameters)
+                _values[p.nameHash] = p.type switch
+                {
+                    AnimatorControllerParameterType.Float => p.defaultFloat,
+                    AnimatorControllerParameterType.Int => p.defaultInt,
+                    AnimatorControllerParameterType.Bool => p.defaultBool ? 1 : 0,
+                    _ => 0,
+                };
+            _states.Clear();
+        }
+
+        public void Update(float deltaTime) { }
+    }
+}

@@ -1,0 +1,74 @@
+// The modules' own hook into the engine stand-in's player loop (a system at the end of Update): each frame it runs pending loads, directors, particle systems and agents.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.LowLevel;
+using UnityEngine.Playables;
+
+namespace UnityEngine
+{
+    internal static class ModuleLoop
+    {
+        struct ModuleUpdate { }
+
+        static readonly List<Func<float, bool>> s_Steps = new();
+        static List<Action> s_NextFrame = new();
+
+        // The step runs each frame with the frame's delta time until it answers false.
+        internal static void Every(Func<float, bool> step) { Hook(); s_Steps.Add(step); }
+        internal static void NextFrame(Action action) { Hook(); s_NextFrame.Add(action); }
+
+        // Inserts the modules' system at the end of the Update phase once (again if the loop was replaced since).
+        internal static void Hook()
+        {
+            var loop = LowLevel.PlayerLoop.GetCurrentPlayerLoop();
+            if (loop.subSystemList == null) return;
+            for (int i = 0; i < loop.subSystemList.Length; i++)
+            {
+                if (loop.subSystemList[i].type != typeof(UnityEngine.PlayerLoop.Update)) continue;
+                var phase = loop.subSystemList[i];
+                var subs = phase.subSystemList ?? Array.Empty<PlayerLoopSystem>();
+                if (Array.Exists(subs, s => s.type == typeof(ModuleUpdate))) return;
+                var list = new List<PlayerLoopSystem>(subs) { new PlayerLoopSystem { type = typeof(ModuleUpdate), updateDelegate = Update } };
+                phase.subSystemList = list.ToArray();
+                loop.subSystemList[i] = phase;
+                LowLevel.PlayerLoop.SetPlayerLoop(loop);
+                return;
+            }
+        }
+
+        static void Update()
+        {
+            float dt = Time.deltaTime;
+            if (s_NextFrame.Count > 0)
+            {
+                var due = s_NextFrame;
+                s_NextFrame = new List<Action>();
+                foreach (var action in due) action();
+            }
+            PlayableDirector.UpdateAll();
+            foreach (var step in s_Steps.ToArray())
+                if (!step(dt)) s_Steps.Remove(step);
+        }
+
+        // A blank placeholder for an asset key: a new GameObject named after it (with the component asked for), or a blank asset of the type.
+        internal static Object Placeholder(Type type, string key)
+        {
+            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+            {
+                var go = new GameObject(key) { m_DontDestroyOnLoad = true };
+                return type == typeof(GameObject) ? go : go.AddComponent(type);
+            }
+            Object asset = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : (Object)Activator.CreateInstance(type, true);
+            asset.name = key;
+            return asset;
+        }
+
+        // A single scene load: every root GameObject not kept by DontDestroyOnLoad goes.
+        internal static void DestroySceneObjects()
+        {
+            foreach (var go in Object.s_Live.Values.OfType<GameObject>().ToList())
+                if (!go.m_DestroyPending && !go.m_DontDestroyOnLoad && go.transform.parent == null) Object.Destroy(go);
+        }
+    }
+}

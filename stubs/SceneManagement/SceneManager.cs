@@ -1,0 +1,107 @@
+// Stand-in for UnityEngine.SceneManagement: scenes by name with no scene files (a loaded scene starts empty); loads fire sceneLoaded, sceneUnloaded and activeSceneChanged.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single = 0, Additive = 1 }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        internal int handle;
+
+        public string name => SceneManager.Info(handle)?.Name;
+        public string path => name;
+        public int buildIndex => -1;
+        public bool isLoaded => SceneManager.Info(handle)?.Loaded ?? false;
+        public bool isSubScene { get; set; }
+        public int rootCount => 0;
+        public bool IsValid() => SceneManager.Info(handle) != null;
+        public bool Equals(Scene other) => handle == other.handle;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => handle;
+        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
+        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
+    }
+
+    public static class SceneManager
+    {
+        internal sealed class SceneInfo { public string Name; public bool Loaded; }
+
+        static readonly Dictionary<int, SceneInfo> s_Scenes = new() { [1] = new SceneInfo { Name = "", Loaded = true } };
+        static readonly List<int> s_Loaded = new() { 1 };
+        static int s_Active = 1, s_Next = 2;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene> sceneUnloaded;
+        public static event UnityAction<Scene, Scene> activeSceneChanged;
+
+        internal static SceneInfo Info(int handle) => s_Scenes.TryGetValue(handle, out var info) ? info : null;
+
+        public static int sceneCount => s_Loaded.Count;
+        public static Scene GetActiveScene() => new Scene { handle = s_Active };
+        public static Scene GetSceneAt(int index) => new Scene { handle = s_Loaded[index] };
+
+        public static Scene GetSceneByName(string name)
+        {
+            foreach (var h in s_Loaded) if (s_Scenes[h].Name == name) return new Scene { handle = h };
+            return default;
+        }
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.isLoaded) return false;
+            var old = GetActiveScene();
+            s_Active = scene.handle;
+            if (old != scene) activeSceneChanged?.Invoke(old, scene);
+            return true;
+        }
+
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode);
+
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            var op = new AsyncOperation();
+            ModuleLoop.NextFrame(() => { Load(sceneName, mode); op.isDone = true; });
+            return op;
+        }
+
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
+
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
+        {
+            if (!scene.isLoaded) return null;
+            var op = new AsyncOperation();
+            ModuleLoop.NextFrame(() => { Unload(scene); op.isDone = true; });
+            return op;
+        }
+
+        static void Load(string sceneName, LoadSceneMode mode)
+        {
+            if (mode == LoadSceneMode.Single)
+            {
+                ModuleLoop.DestroySceneObjects();
+                foreach (var h in s_Loaded.ToArray()) Unload(new Scene { handle = h });
+            }
+            int handle = s_Next++;
+            s_Scenes[handle] = new SceneInfo { Name = sceneName, Loaded = true };
+            s_Loaded.Add(handle);
+            var scene = new Scene { handle = handle };
+            if (mode == LoadSceneMode.Single || s_Loaded.Count == 1)
+            {
+                var old = GetActiveScene();
+                s_Active = handle;
+                activeSceneChanged?.Invoke(old, scene);
+            }
+            sceneLoaded?.Invoke(scene, mode);
+        }
+
+        static void Unload(Scene scene)
+        {
+            if (!s_Loaded.Remove(scene.handle)) return;
+            s_Scenes[scene.handle].Loaded = false;
+            sceneUnloaded?.Invoke(scene);
+        }
+    }
+}

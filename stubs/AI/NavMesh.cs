@@ -20,8 +20,6 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         public static int GetAreaFromName(string areaName) => areaName == "Walkable" ? 0 : areaName == "Not Walkable" ? 1 : areaName == "Jump" ? 2 : 3;
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => new() { agentTypeID = index };
 
@@ -43,28 +41,11 @@ namespace UnityEngine.AI
         bool _tracked;
 
         public float speed { get; set; } = 3.5f;
-        public float acceleration { get; set; } = 8f;
-        public float angularSpeed { get; set; } = 120f;
-        public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
         public int agentTypeID { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public Vector3 velocity { get; set; }
-        public bool hasPath { get; private set; }
-        public bool pathPending => false;
-        public bool isOnNavMesh => true;
-        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
-        public Vector3 nextPosition => transform.position;
-        public float remainingDistance => hasPath ? Flat(_destination - transform.position).magnitude : 0f;
-
-        public Vector3 destination
-        {
-            get => hasPath ? _destination : transform.position;
-            set => SetDestination(value);
-        }
+        bool hasPath;
 
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, v.y, 0f);
 
@@ -76,16 +57,13 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
-
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
-            ResetPath();
+            hasPath = false;
+            velocity = Vector3.zero;
             return true;
         }
-
-        public void Move(Vector3 offset) => transform.position += offset;
 
         // Run each frame by the player loop: steps toward the destination in the plane of the 2D world, keeping z.
         bool Step(float deltaTime)
@@ -96,9 +74,9 @@ namespace UnityEngine.AI
             var pos = transform.position;
             var to = Flat(_destination - pos);
             float dist = to.magnitude;
-            if (dist <= Mathf.Max(stoppingDistance, 1e-4f)) { velocity = Vector3.zero; return true; }
+            if (dist <= 1e-4f) { velocity = Vector3.zero; return true; }
             velocity = to / dist * speed;
-            if (updatePosition) transform.position = pos + to / dist * Mathf.Min(speed * deltaTime, dist);
+            transform.position = pos + to / dist * Mathf.Min(speed * deltaTime, dist);
             return true;
         }
     }

@@ -10,27 +10,19 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 {
     public interface IResourceLocation
     {
-        string InternalId { get; }
         string PrimaryKey { get; }
-        Type ResourceType { get; }
     }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<TObject>
     {
         internal AsyncOperationHandle(TObject result) { Result = result; }
 
         public TObject Result { get; }
-        public bool IsDone => true;
-        public float PercentComplete => 1f;
-        public AsyncOperationStatus Status => AsyncOperationStatus.Succeeded;
         public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
         public TObject WaitForCompletion() => Result;
-        public bool IsValid() => true;
         public TaskAwaiter<TObject> GetAwaiter() => Task.GetAwaiter();
 
         public event Action<AsyncOperationHandle<TObject>> Completed
@@ -60,20 +52,5 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null) =>
             new(new List<IResourceLocation>());
 
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false) =>
-            new((GameObject)Object.Instantiate(LoadAssetAsync<GameObject>(key).Result, parent, instantiateInWorldSpace));
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null) =>
-            new((GameObject)Object.Instantiate(LoadAssetAsync<GameObject>(key).Result, position, rotation, parent));
-
-        public static bool ReleaseInstance(GameObject instance)
-        {
-            if (instance == null) return false;
-            Object.Destroy(instance);
-            return true;
-        }
-
-        public static void Release<TObject>(TObject obj) { }
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
     }
 }

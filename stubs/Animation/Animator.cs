@@ -22,13 +22,10 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; internal set; }
-        public int shortNameHash { get; internal set; }
         public int tagHash { get; internal set; }
         public float normalizedTime { get; internal set; }
         public float length { get; internal set; }
-        public float speed { get; internal set; }
         public float speedMultiplier { get; internal set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == fullPathHash || Animator.StringToHash(name) == shortNameHash;
     }
 
     public struct AnimationEvent
@@ -52,18 +49,10 @@ namespace UnityEngine
     {
         readonly List<KeyValuePair<AnimationClip, AnimationClip>> _overrides = new();
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
         {
             overrides.Clear();
             overrides.AddRange(_overrides);
-        }
-
-        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
-        {
-            _overrides.Clear();
-            _overrides.AddRange(overrides);
         }
     }
 
@@ -136,7 +125,7 @@ namespace UnityEngine
             int l = layer < 0 ? 0 : layer;
             _states[l] = new AnimatorStateInfo
             {
-                fullPathHash = stateNameHash, shortNameHash = stateNameHash, speed = speed, speedMultiplier = 1f,
+                fullPathHash = stateNameHash, speedMultiplier = 1f,
                 normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime,
             };
         }

@@ -2,7 +2,6 @@
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
 
     public class AudioClip : Object
     {
@@ -11,19 +10,12 @@ namespace UnityEngine
 
     public struct AudioConfiguration
     {
-        public AudioSpeakerMode speakerMode;
-        public int dspBufferSize;
-        public int sampleRate;
         public int numRealVoices;
-        public int numVirtualVoices;
     }
 
     public static class AudioSettings
     {
-        static AudioConfiguration s_Config = new() { speakerMode = AudioSpeakerMode.Stereo, dspBufferSize = 1024, sampleRate = 48000, numRealVoices = 32, numVirtualVoices = 512 };
-
-        public static AudioConfiguration GetConfiguration() => s_Config;
-        public static bool Reset(AudioConfiguration config) { s_Config = config; return true; }
+        public static AudioConfiguration GetConfiguration() => new() { numRealVoices = 32 };
     }
 
     // A clip counts as playing for its length from Play (or PlayOneShot), as long as it is not paused or stopped.
@@ -36,14 +28,12 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public int priority { get; set; } = 128;
         public float time { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isVirtual => false;
@@ -100,35 +90,22 @@ namespace UnityEngine.Audio
         public void TransitionTo(float timeToReach) { if (audioMixer != null) audioMixer.current = this; }
     }
 
-    // Exposed parameters are kept as set; groups and snapshots asked for by name are blank ones made on first use.
+    // Exposed parameters are kept as set; a group asked for by name is a blank one made on first use.
     public class AudioMixer : Object
     {
         readonly Dictionary<string, float> _params = new();
         readonly Dictionary<string, AudioMixerGroup> _groups = new();
-        readonly Dictionary<string, AudioMixerSnapshot> _snapshots = new();
 
         internal AudioMixerSnapshot current;
 
         public bool SetFloat(string name, float value) { _params[name] = value; return true; }
         public bool GetFloat(string name, out float value) => _params.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => _params.Remove(name);
 
         public AudioMixerGroup[] FindMatchingGroups(string subPath)
         {
             var key = subPath ?? "Master";
             if (!_groups.TryGetValue(key, out var g)) _groups[key] = g = new AudioMixerGroup { name = key, audioMixer = this };
             return new[] { g };
-        }
-
-        public AudioMixerSnapshot FindSnapshot(string name)
-        {
-            if (!_snapshots.TryGetValue(name, out var s)) _snapshots[name] = s = new AudioMixerSnapshot { name = name, audioMixer = this };
-            return s;
-        }
-
-        public void TransitionToSnapshots(AudioMixerSnapshot[] snapshots, float[] weights, float timeToReach)
-        {
-            if (snapshots != null && snapshots.Length > 0) current = snapshots[0];
         }
     }
 }

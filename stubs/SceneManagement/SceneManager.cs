@@ -12,11 +12,8 @@ namespace UnityEngine.SceneManagement
         internal int handle;
 
         public string name => SceneManager.Info(handle)?.Name;
-        public string path => name;
-        public int buildIndex => -1;
         public bool isLoaded => SceneManager.Info(handle)?.Loaded ?? false;
         public bool isSubScene { get; set; }
-        public int rootCount => 0;
         public bool IsValid() => SceneManager.Info(handle) != null;
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
@@ -29,7 +26,7 @@ namespace UnityEngine.SceneManagement
     {
         internal sealed class SceneInfo { public string Name; public bool Loaded; }
 
-        static readonly Dictionary<int, SceneInfo> s_Scenes = new() { [1] = new SceneInfo { Name = "", Loaded = true } };
+        static readonly Dictionary<int, SceneInfo> s_Scenes = new() { [-1] = new SceneInfo { Name = "DontDestroyOnLoad", Loaded = true }, [1] = new SceneInfo { Name = "", Loaded = true } };
         static readonly List<int> s_Loaded = new() { 1 };
         static int s_Active = 1, s_Next = 2;
 
@@ -39,23 +36,12 @@ namespace UnityEngine.SceneManagement
 
         internal static SceneInfo Info(int handle) => s_Scenes.TryGetValue(handle, out var info) ? info : null;
 
-        public static int sceneCount => s_Loaded.Count;
         public static Scene GetActiveScene() => new Scene { handle = s_Active };
-        public static Scene GetSceneAt(int index) => new Scene { handle = s_Loaded[index] };
 
         public static Scene GetSceneByName(string name)
         {
             foreach (var h in s_Loaded) if (s_Scenes[h].Name == name) return new Scene { handle = h };
             return default;
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var old = GetActiveScene();
-            s_Active = scene.handle;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
         }
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode);
@@ -64,16 +50,6 @@ namespace UnityEngine.SceneManagement
         {
             var op = new AsyncOperation();
             ModuleLoop.NextFrame(() => { Load(sceneName, mode); op.isDone = true; });
-            return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            if (!scene.isLoaded) return null;
-            var op = new AsyncOperation();
-            ModuleLoop.NextFrame(() => { Unload(scene); op.isDone = true; });
             return op;
         }
 
@@ -103,5 +79,16 @@ namespace UnityEngine.SceneManagement
             s_Scenes[scene.handle].Loaded = false;
             sceneUnloaded?.Invoke(scene);
         }
+    }
+}
+
+namespace UnityEngine
+{
+    using UnityEngine.SceneManagement;
+
+    public sealed partial class GameObject
+    {
+        // A GameObject is in the DontDestroyOnLoad scene once kept, otherwise in the active scene (objects of an unloaded scene are destroyed).
+        public Scene scene => new Scene { handle = transform.root.gameObject.m_DontDestroyOnLoad ? -1 : SceneManager.GetActiveScene().handle };
     }
 }

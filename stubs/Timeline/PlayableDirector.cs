@@ -28,16 +28,12 @@ namespace UnityEngine.Playables
         public PlayableAsset playableAsset { get; set; }
         public PlayState state { get; private set; }
         public DirectorWrapMode extrapolationMode { get; set; }
-        public double initialTime { get; set; }
         public double duration => playableAsset != null ? playableAsset.duration : 0;
         public double time { get => _time; set => _time = value; }
-        public PlayableGraph playableGraph => _graph;
 
         public event Action<PlayableDirector> played;
         public event Action<PlayableDirector> paused;
         public event Action<PlayableDirector> stopped;
-
-        public void Play(PlayableAsset asset) { playableAsset = asset; Play(); }
 
         public void Play()
         {
@@ -62,15 +58,13 @@ namespace UnityEngine.Playables
             paused?.Invoke(this);
         }
 
-        public void Resume() => Play();
-
         public void Stop()
         {
             state = PlayState.Paused;
             s_Playing.Remove(this);
             if (_runs == null) return;
             Teardown();
-            _time = initialTime;
+            _time = 0;
             stopped?.Invoke(this);
         }
 
@@ -104,7 +98,7 @@ namespace UnityEngine.Playables
         void Build()
         {
             _graph = PlayableGraph.Create();
-            _graph.SetResolver(this);
+            _graph.Data.Resolver = this;
             _runs = new List<ClipRun>();
             _markers = new List<(TrackAsset, IMarker)>();
             var timeline = playableAsset as TimelineAsset;
@@ -123,7 +117,7 @@ namespace UnityEngine.Playables
                     playable.SetDuration(clip.duration);
                     _runs.Add(new ClipRun { Track = track, Clip = clip, Playable = playable });
                 }
-                foreach (var marker in track.GetMarkers()) _markers.Add((track, marker));
+                foreach (var marker in track.markers) _markers.Add((track, marker));
             }
         }
 
@@ -137,7 +131,6 @@ namespace UnityEngine.Playables
         {
             foreach (var run in _runs) Exit(run, 0);
             foreach (var run in _runs) Behaviour(run)?.OnGraphStop(run.Playable);
-            foreach (var run in _runs) Behaviour(run)?.OnPlayableDestroy(run.Playable);
             _runs = null;
             _markers = null;
             _graph = default;
@@ -179,7 +172,6 @@ namespace UnityEngine.Playables
                     run.Active = true;
                     Behaviour(run)?.OnBehaviourPlay(run.Playable, info);
                 }
-                Behaviour(run)?.PrepareFrame(run.Playable, info);
                 Behaviour(run)?.ProcessFrame(run.Playable, info, run.Track != null ? GetGenericBinding(run.Track) : null);
             }
             if (_runs != runs) return;

@@ -7,17 +7,12 @@ namespace UnityEngine.Playables
     public enum PlayState { Paused = 0, Playing = 1 }
     public enum DirectorWrapMode { Hold = 0, Loop = 1, None = 2 }
 
-    public interface IPlayable { }
-
     public interface IPlayableBehaviour
     {
         void OnGraphStart(Playable playable);
         void OnGraphStop(Playable playable);
-        void OnPlayableCreate(Playable playable);
-        void OnPlayableDestroy(Playable playable);
         void OnBehaviourPlay(Playable playable, FrameData info);
         void OnBehaviourPause(Playable playable, FrameData info);
-        void PrepareFrame(Playable playable, FrameData info);
         void ProcessFrame(Playable playable, FrameData info, object playerData);
     }
 
@@ -36,9 +31,7 @@ namespace UnityEngine.Playables
     public struct PlayableBinding
     {
         public static readonly double DefaultDuration = double.PositiveInfinity;
-        public string streamName { get; set; }
         public Object sourceObject { get; set; }
-        public Type outputTargetType { get; internal set; }
     }
 
     // The graph's state: its resolver (the director) and the playables made in it.
@@ -61,17 +54,13 @@ namespace UnityEngine.Playables
         internal GraphData Data;
 
         public static PlayableGraph Create() => new PlayableGraph { Data = new GraphData() };
-        public static PlayableGraph Create(string name) => Create();
         public bool IsValid() => Data != null;
         public IExposedPropertyTable GetResolver() => Data?.Resolver;
-        public void SetResolver(IExposedPropertyTable resolver) => Data.Resolver = resolver;
     }
 
-    public struct Playable : IPlayable, IEquatable<Playable>
+    public struct Playable : IEquatable<Playable>
     {
         internal PlayableNode Node;
-
-        public static Playable Null => default;
 
         public static Playable Create(PlayableGraph graph, int inputCount = 0) => new Playable { Node = Make(graph, null) };
 
@@ -88,30 +77,22 @@ namespace UnityEngine.Playables
         public void SetTime(double value) { if (Node != null) Node.Time = value; }
         public double GetDuration() => Node?.Duration ?? 0;
         public void SetDuration(double value) { if (Node != null) Node.Duration = value; }
-        public Type GetPlayableType() => Node?.Behaviour?.GetType();
         public bool Equals(Playable other) => Node == other.Node;
     }
 
-    public struct ScriptPlayable<T> : IPlayable, IEquatable<ScriptPlayable<T>> where T : class, IPlayableBehaviour, new()
+    public struct ScriptPlayable<T> : IEquatable<ScriptPlayable<T>> where T : class, IPlayableBehaviour, new()
     {
         internal PlayableNode Node;
-
-        public static ScriptPlayable<T> Null => default;
-
-        public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0) => Create(graph, new T(), inputCount);
 
         // Each playable gets its own copy of the template, as the engine copies the serialized behaviour.
         public static ScriptPlayable<T> Create(PlayableGraph graph, T template, int inputCount = 0)
         {
             var behaviour = template == null ? new T() : (T)Copy.Invoke(template, null);
-            var playable = new ScriptPlayable<T> { Node = Playable.Make(graph, behaviour) };
-            behaviour.OnPlayableCreate(playable);
-            return playable;
+            return new ScriptPlayable<T> { Node = Playable.Make(graph, behaviour) };
         }
 
         static readonly System.Reflection.MethodInfo Copy = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
-        public T GetBehaviour() => Node?.Behaviour as T;
         public bool IsValid() => Node != null;
         public PlayableGraph GetGraph() => new PlayableGraph { Data = Node?.Graph };
         public double GetTime() => Node?.Time ?? 0;
@@ -127,11 +108,8 @@ namespace UnityEngine.Playables
     {
         public virtual void OnGraphStart(Playable playable) { }
         public virtual void OnGraphStop(Playable playable) { }
-        public virtual void OnPlayableCreate(Playable playable) { }
-        public virtual void OnPlayableDestroy(Playable playable) { }
         public virtual void OnBehaviourPlay(Playable playable, FrameData info) { }
         public virtual void OnBehaviourPause(Playable playable, FrameData info) { }
-        public virtual void PrepareFrame(Playable playable, FrameData info) { }
         public virtual void ProcessFrame(Playable playable, FrameData info, object playerData) { }
     }
 

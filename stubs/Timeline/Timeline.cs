@@ -23,15 +23,13 @@ namespace UnityEngine.Timeline
     [AttributeUsage(AttributeTargets.Class)]
     public class TrackColorAttribute : Attribute
     {
-        public Color color { get; }
-        public TrackColorAttribute(float r, float g, float b) { color = new Color(r, g, b); }
+        public TrackColorAttribute(float r, float g, float b) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class TrackClipTypeAttribute : Attribute
     {
-        public readonly Type inspectedType;
-        public TrackClipTypeAttribute(Type clipClass) { inspectedType = clipClass; }
+        public TrackClipTypeAttribute(Type clipClass) { }
     }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
@@ -39,14 +37,11 @@ namespace UnityEngine.Timeline
 
     public class TimelineClip
     {
-        public const double kDefaultClipDurationInSeconds = 5;
-
         public Object asset { get; set; }
         public double start { get; set; }
         public double duration { get; set; }
         public double end => start + duration;
         public string displayName { get; set; }
-        public TrackAsset parentTrack { get; internal set; }
     }
 
     public abstract class Marker : ScriptableObject, IMarker
@@ -63,12 +58,10 @@ namespace UnityEngine.Timeline
 
         public bool muted { get; set; }
         public TrackAsset parent { get; internal set; }
-        public bool isSubTrack => parent != null;
         public TimelineAsset timelineAsset { get; internal set; }
 
         public IEnumerable<TimelineClip> GetClips() => clips;
         public IEnumerable<TrackAsset> GetChildTracks() => children;
-        public IEnumerable<IMarker> GetMarkers() => markers;
 
         public TimelineClip CreateClip<T>() where T : ScriptableObject, IPlayableAsset
         {
@@ -76,9 +69,9 @@ namespace UnityEngine.Timeline
             var d = asset.duration;
             var clip = new TimelineClip
             {
-                asset = asset, parentTrack = this, displayName = typeof(T).Name,
+                asset = asset, displayName = typeof(T).Name,
                 start = clips.Count == 0 ? 0 : clips.Max(c => c.end),
-                duration = double.IsInfinity(d) || d <= 0 ? TimelineClip.kDefaultClipDurationInSeconds : d,
+                duration = double.IsInfinity(d) || d <= 0 ? 5 : d,
             };
             clips.Add(clip);
             return clip;
@@ -96,7 +89,7 @@ namespace UnityEngine.Timeline
         public override double duration => clips.Count == 0 && markers.Count == 0 ? 0
             : Math.Max(clips.Count == 0 ? 0 : clips.Max(c => c.end), markers.Count == 0 ? 0 : markers.Max(m => m.time));
 
-        public override IEnumerable<PlayableBinding> outputs { get { yield return new PlayableBinding { sourceObject = this, streamName = name, outputTargetType = typeof(Object) }; } }
+        public override IEnumerable<PlayableBinding> outputs { get { yield return new PlayableBinding { sourceObject = this }; } }
 
         public override Playable CreatePlayable(PlayableGraph graph, GameObject owner) => Playable.Create(graph);
     }
@@ -104,11 +97,6 @@ namespace UnityEngine.Timeline
     public class TimelineAsset : PlayableAsset
     {
         readonly List<TrackAsset> _tracks = new();
-
-        public int outputTrackCount => GetOutputTracks().Count();
-        public int rootTrackCount => _tracks.Count;
-
-        public IEnumerable<TrackAsset> GetRootTracks() => _tracks;
 
         public IEnumerable<TrackAsset> GetOutputTracks()
         {

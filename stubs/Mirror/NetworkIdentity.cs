@@ -7,8 +7,6 @@ namespace Mirror
 {
     public sealed class NetworkIdentity : MonoBehaviour
     {
-        NetworkBehaviour[] _behaviours;
-
         public uint netId { get; internal set; }
         public bool isServer { get; internal set; }
         public bool isClient { get; internal set; }
@@ -19,9 +17,10 @@ namespace Mirror
         // Set for an object that was already in the world when the server started (a scene object).
         internal bool isSceneObject;
 
-        public NetworkBehaviour[] NetworkBehaviours => _behaviours ??= GetComponentsInChildren<NetworkBehaviour>(true);
+        // Looked up on each use, so behaviours added at run time are always included.
+        internal NetworkBehaviour[] NetworkBehaviours => GetComponentsInChildren<NetworkBehaviour>(true);
 
-        public void InitializeNetworkBehaviours() => _behaviours = GetComponentsInChildren<NetworkBehaviour>(true);
+        public void InitializeNetworkBehaviours() { }
 
         public bool AssignClientAuthority(NetworkConnectionToClient conn)
         {

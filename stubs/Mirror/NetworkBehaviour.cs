@@ -8,27 +8,26 @@ namespace Mirror
     {
         NetworkIdentity _netIdentity;
 
-        // Found on this object or a parent; added when missing, as Mirror's required component would be.
+        // Found on this object or a parent; added here when missing, as the prefab would have held one.
         public NetworkIdentity netIdentity
         {
             get
             {
-                if (_netIdentity) return _netIdentity;
-                _netIdentity = GetComponent<NetworkIdentity>();
-                if (!_netIdentity) _netIdentity = GetComponentInParent<NetworkIdentity>(true);
+                if (_netIdentity is not null || !this) return _netIdentity;
+                _netIdentity = GetComponentInParent<NetworkIdentity>(true);
                 if (!_netIdentity) _netIdentity = gameObject.AddComponent<NetworkIdentity>();
                 return _netIdentity;
             }
         }
 
-        public bool isServer => netIdentity.isServer;
-        public bool isClient => netIdentity.isClient;
-        public bool isLocalPlayer => netIdentity.isLocalPlayer;
+        public bool isServer => netIdentity?.isServer == true;
+        public bool isClient => netIdentity?.isClient == true;
+        public bool isLocalPlayer => netIdentity?.isLocalPlayer == true;
         public bool isServerOnly => isServer && !isClient;
         public bool isClientOnly => isClient && !isServer;
-        public bool isOwned => netIdentity.isOwned;
-        public uint netId => netIdentity.netId;
-        public NetworkConnectionToClient connectionToClient => netIdentity.connectionToClient;
+        public bool isOwned => netIdentity?.isOwned == true;
+        public uint netId => netIdentity?.netId ?? 0;
+        public NetworkConnectionToClient connectionToClient => netIdentity?.connectionToClient;
 
         public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }

@@ -70,12 +70,9 @@ namespace Mirror
             if (isClient) return;
             isClient = true;
             NetworkClient.spawned[netId] = this;
+            isOwned = connectionToClient != null && connectionToClient == NetworkServer.localConnection;
+            if (isOwned) Each(b => b.OnStartAuthority());
             Each(b => b.OnStartClient());
-            if (connectionToClient != null && connectionToClient == NetworkServer.localConnection)
-            {
-                isOwned = true;
-                Each(b => b.OnStartAuthority());
-            }
             if (isLocalPlayer) Each(b => b.OnStartLocalPlayer());
         }
 

@@ -60,13 +60,19 @@ namespace Mirror
             else Debug.LogWarning($"Unknown message id: {typeof(T).Name} for connection: {conn?.connectionId}.");
         }
 
-        // Objects already in the world when the server starts count as scene objects and spawn with it.
+        // Network objects already in the world when the server starts (or the scene changes) count as
+        // scene objects and spawn with it; scene objects put to sleep by a shutdown wake up again.
         internal static void SpawnObjects()
         {
-            foreach (var identity in UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsSortMode.None))
+            var identities = UnityEngine.Object.FindObjectsByType<NetworkBehaviour>(FindObjectsSortMode.None).Select(b => b.netIdentity)
+                .Concat(UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                    .Where(i => i.isSceneObject || i.gameObject.activeInHierarchy))
+                .Distinct().ToArray();
+            foreach (var identity in identities)
             {
-                if (identity.netId != 0) continue;
+                if (!identity || identity.netId != 0) continue;
                 identity.isSceneObject = true;
+                identity.gameObject.SetActive(true);
                 Spawn(identity.gameObject);
             }
         }

@@ -1,6 +1,7 @@
 // Stand-in for Mirror's NetworkManager: starts and stops host, server or client, calling its callbacks in Mirror's order.
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Mirror
 {
@@ -36,14 +37,25 @@ namespace Mirror
         {
             if (NetworkServer.active) { Debug.LogWarning("Server already started."); return; }
             mode = NetworkManagerMode.ServerOnly;
-            SetupServer();
+            NetworkServer.Listen();
+            OnStartServer();
+            if (OnlineSceneChangeNeeded) ServerChangeScene(onlineScene);
+            else NetworkServer.SpawnObjects();
         }
 
+        // With an online scene to load, the host's client starts once the scene is loaded.
         public void StartHost()
         {
             if (NetworkServer.active || NetworkClient.active) { Debug.LogWarning("Server or Client already started."); return; }
             mode = NetworkManagerMode.Host;
-            SetupServer();
+            NetworkServer.Listen();
+            OnStartServer();
+            if (OnlineSceneChangeNeeded) ServerChangeScene(onlineScene, FinishStartHost);
+            else { NetworkServer.SpawnObjects(); FinishStartHost(); }
+        }
+
+        void FinishStartHost()
+        {
             OnStartHost();
             NetworkClient.active = true;
             OnStartClient();
@@ -52,6 +64,8 @@ namespace Mirror
             OnServerConnect(NetworkServer.localConnection);
             OnClientConnect();
         }
+
+        bool OnlineSceneChangeNeeded => !string.IsNullOrWhiteSpace(onlineScene) && onlineScene != SceneManager.GetActiveScene().name;
 
         // In one process there is no other server to reach: the client starts, fails to connect and stops.
         public void StartClient()
@@ -63,14 +77,6 @@ namespace Mirror
             Debug.Log($"Client failed to connect to {networkAddress}");
             OnClientDisconnect();
             StopClient();
-        }
-
-        void SetupServer()
-        {
-            NetworkServer.Listen();
-            OnStartServer();
-            if (!string.IsNullOrWhiteSpace(onlineScene) && onlineScene != networkSceneName) ServerChangeScene(onlineScene);
-            else NetworkServer.SpawnObjects();
         }
 
         public void StopHost()
@@ -99,17 +105,25 @@ namespace Mirror
             mode = mode == NetworkManagerMode.Host ? NetworkManagerMode.ServerOnly : NetworkManagerMode.Offline;
         }
 
-        // The host's client is made not ready, follows the scene change, and becomes ready again.
-        public virtual void ServerChangeScene(string newSceneName)
+        public virtual void ServerChangeScene(string newSceneName) => ServerChangeScene(newSceneName, null);
+
+        // Clients are made not ready, the scene loads (in the next frame), its network objects spawn,
+        // and the host's client follows the change and becomes ready again.
+        void ServerChangeScene(string newSceneName, System.Action startHost)
         {
             if (string.IsNullOrWhiteSpace(newSceneName)) { Debug.LogError("ServerChangeScene empty scene name"); return; }
             if (NetworkServer.localConnection != null) NetworkServer.localConnection.isReady = false;
             NetworkClient.ready = false;
             networkSceneName = newSceneName;
             OnServerChangeScene(newSceneName);
-            NetworkServer.SpawnObjects();
-            OnServerSceneChanged(newSceneName);
-            if (NetworkClient.isConnected) OnClientSceneChanged();
+            SceneManager.LoadSceneAsync(newSceneName).completed += _ =>
+            {
+                if (!NetworkServer.active) return;
+                NetworkServer.SpawnObjects();
+                startHost?.Invoke();
+                OnServerSceneChanged(newSceneName);
+                if (startHost == null && NetworkClient.isConnected) OnClientSceneChanged();
+            };
         }
 
         public virtual void OnStartServer() { }

@@ -2,7 +2,6 @@
 namespace ActionExtension { internal static class ImportedOnly { } }
 namespace Ami.Extension { internal static class ImportedOnly { } }
 namespace Attacks.Friends { internal static class ImportedOnly { } }
-namespace Audio { internal static class ImportedOnly { } }
 namespace Battle.Status { internal static class ImportedOnly { } }
 namespace Bosses.Base { internal static class ImportedOnly { } }
 namespace BrawlBrio.Combat { internal static class ImportedOnly { } }
@@ -46,7 +45,6 @@ namespace CyvaVan.Util.WrapperTypes { internal static class ImportedOnly { } }
 namespace DOTweenPro.Scripts.UIAnimationsPro.UGUI { internal static class ImportedOnly { } }
 namespace DamageNumbersPro { internal static class ImportedOnly { } }
 namespace Data.AI { internal static class ImportedOnly { } }
-namespace Data.Entity { internal static class ImportedOnly { } }
 namespace Data.Map { internal static class ImportedOnly { } }
 namespace Data.Merchants { internal static class ImportedOnly { } }
 namespace Data.MonsterWaves { internal static class ImportedOnly { } }
@@ -58,7 +56,6 @@ namespace Data.Stat { internal static class ImportedOnly { } }
 namespace Data.Stats { internal static class ImportedOnly { } }
 namespace Data.Stigma.StigmatoryEffect { internal static class ImportedOnly { } }
 namespace Data.Trait { internal static class ImportedOnly { } }
-namespace Data.Underworld { internal static class ImportedOnly { } }
 namespace DataCenter { internal static class ImportedOnly { } }
 namespace DataUtility { internal static class ImportedOnly { } }
 namespace DefaultNamespace { internal static class ImportedOnly { } }
@@ -72,7 +69,6 @@ namespace Entities { internal static class ImportedOnly { } }
 namespace Entities.Traits { internal static class ImportedOnly { } }
 namespace EntityComponent { internal static class ImportedOnly { } }
 namespace Enums { internal static class ImportedOnly { } }
-namespace Event { internal static class ImportedOnly { } }
 namespace External.GenericInventory.Scripts { internal static class ImportedOnly { } }
 namespace ExtraUtils { internal static class ImportedOnly { } }
 namespace Game { internal static class ImportedOnly { } }
@@ -90,6 +86,7 @@ namespace InGameEvent.NPCText { internal static class ImportedOnly { } }
 namespace Interactable { internal static class ImportedOnly { } }
 namespace ItemEvents { internal static class ImportedOnly { } }
 namespace ItemManagerUnsafe { internal static class ImportedOnly { } }
+namespace KBCore.Refs { internal static class ImportedOnly { } }
 namespace KBLegacySounds { internal static class ImportedOnly { } }
 namespace KBNetwork.Pooling { internal static class ImportedOnly { } }
 namespace KBNetwork.SingletonObject { internal static class ImportedOnly { } }
@@ -127,7 +124,6 @@ namespace Runtime.Player { internal static class ImportedOnly { } }
 namespace Script.Runtime { internal static class ImportedOnly { } }
 namespace Scripts.Core.Util { internal static class ImportedOnly { } }
 namespace Scripts.Data { internal static class ImportedOnly { } }
-namespace Scripts.Data.Stigma { internal static class ImportedOnly { } }
 namespace Scripts.Dungeon { internal static class ImportedOnly { } }
 namespace Scripts.In_game.Bosses.Skills { internal static class ImportedOnly { } }
 namespace Scripts.Managers { internal static class ImportedOnly { } }
@@ -169,7 +165,6 @@ namespace _02.Scripts.General { internal static class ImportedOnly { } }
 namespace _02.Scripts.RealTime._33._Stigma { internal static class ImportedOnly { } }
 namespace _02.Scripts.Runtime { internal static class ImportedOnly { } }
 namespace _02.Scripts.SingleGameInstance.PlayerManagers { internal static class ImportedOnly { } }
-namespace _02.Scripts.Traits { internal static class ImportedOnly { } }
 namespace _02.Scripts.Upgradable { internal static class ImportedOnly { } }
 namespace _02.Scripts.Util { internal static class ImportedOnly { } }
 namespace _02.Scripts.Utils { internal static class ImportedOnly { } }

@@ -1,5 +1,6 @@
 // Stand-in for Unity.Mathematics' float3 and bool3: a plain 3-component vector.
 using System;
+using UnityEngine;
 
 namespace Unity.Mathematics
 {
@@ -10,6 +11,9 @@ namespace Unity.Mathematics
         public static readonly float3 zero = default;
 
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+
+        public static implicit operator float3(Vector3 v) => new(v.x, v.y, v.z);
+        public static implicit operator Vector3(float3 v) => new(v.x, v.y, v.z);
 
         public static float3 operator +(float3 a, float3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -45,5 +49,7 @@ namespace Unity.Mathematics
         public float x, y, z, w;
 
         public static readonly quaternion identity = new() { w = 1f };
+
+        public static implicit operator Quaternion(quaternion q) => new(q.x, q.y, q.z, q.w);
     }
 }

@@ -19,7 +19,7 @@ namespace DG.Tweening
         }
 
         // Random offsets, vibrato per second, fading out to none at the end, back to the start value.
-        static TweenerCore<Vector3, Vector3, VectorOptions> Shake(object target, DOGetter<Vector3> get, DOSetter<Vector3> set, float duration, Vector3 strength, int vibrato, bool fadeOut)
+        internal static TweenerCore<Vector3, Vector3, VectorOptions> Shake(object target, DOGetter<Vector3> get, DOSetter<Vector3> set, float duration, Vector3 strength, int vibrato, bool fadeOut)
         {
             int n = Math.Max(2, (int)(vibrato * duration));
             var points = new Vector3[n + 1];
@@ -118,17 +118,6 @@ namespace DG.Tweening
         public static Tweener DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
             => Punch(target, () => target.localScale, x => target.localScale = x, punch, duration, vibrato, elasticity);
 
-        public static TweenerCore<Vector2, Vector2, VectorOptions> DOAnchorPos(this RectTransform target, Vector2 endValue, float duration, bool snapping = false)
-            => DOTween.To(() => target.anchoredPosition, x => target.anchoredPosition = x, endValue, duration).SetTarget(target);
-        public static TweenerCore<Vector2, Vector2, VectorOptions> DOAnchorPosX(this RectTransform target, float endValue, float duration, bool snapping = false)
-            => DOTween.To(() => target.anchoredPosition, x => target.anchoredPosition = x, new Vector2(endValue, 0f), duration).SetTarget(target).AxisX(target.anchoredPosition, true, endValue);
-        public static TweenerCore<Vector2, Vector2, VectorOptions> DOAnchorPosY(this RectTransform target, float endValue, float duration, bool snapping = false)
-            => DOTween.To(() => target.anchoredPosition, x => target.anchoredPosition = x, new Vector2(0f, endValue), duration).SetTarget(target).AxisX(target.anchoredPosition, false, endValue);
-        public static Tweener DOShakeAnchorPos(this RectTransform target, float duration, float strength = 100f, int vibrato = 10, float randomness = 90f, bool snapping = false, bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
-            => Shake(target, () => target.anchoredPosition, x => target.anchoredPosition = x, duration, new Vector3(strength, strength, 0f), vibrato, fadeOut);
-        public static Tweener DOShakeAnchorPos(this RectTransform target, float duration, Vector2 strength, int vibrato = 10, float randomness = 90f, bool snapping = false, bool fadeOut = true, ShakeRandomnessMode randomnessMode = ShakeRandomnessMode.Full)
-            => Shake(target, () => target.anchoredPosition, x => target.anchoredPosition = x, duration, strength, vibrato, fadeOut);
-
         public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
         public static int DOComplete(this Component target, bool withCallbacks = false) => DOTween.Complete(target, withCallbacks);
         public static int DORestart(this Component target, bool includeDelay = true)
@@ -152,19 +141,6 @@ namespace DG.Tweening
             {
                 var v = getter();
                 v[axis] = start[axis] + ((t.isRelative ? start[axis] + end : end) - start[axis]) * p;
-                return v;
-            };
-            return t;
-        }
-
-        static TweenerCore<Vector2, Vector2, VectorOptions> AxisX(this TweenerCore<Vector2, Vector2, VectorOptions> t, Vector2 now, bool x, float end)
-        {
-            var getter = t.getter;
-            t.shape = (start, p) =>
-            {
-                var v = getter();
-                float e = t.isRelative ? (x ? start.x : start.y) + end : end;
-                if (x) v.x = start.x + (e - start.x) * p; else v.y = start.y + (e - start.y) * p;
                 return v;
             };
             return t;

@@ -321,4 +321,4 @@ namespace DG.Tweening.Plugins.Options
     public struct NoOptions { }
 }
 
-namespace DG.Tweening.Plugins.Core.PathCore { }
+namespace DG.Tweening.Plugins.Core.PathCore { internal static class ImportedOnly { } }

@@ -181,7 +181,7 @@ namespace ObservableCollections
 
 namespace R3
 {
-    using ObservableCollections;
+    using global::ObservableCollections;
 
     public static class ObservableCollectionR3Extensions
     {
@@ -220,3 +220,4 @@ namespace R3
         }
     }
 }
+namespace ObservableCollections.R3 { internal static class ImportedOnly { } }

@@ -135,4 +135,4 @@ namespace R3
     }
 }
 
-namespace R3.Triggers { }
+namespace R3.Triggers { internal static class ImportedOnly { } }

@@ -7,7 +7,6 @@ using Data;
 using DG.Tweening;
 using CyvaVan.Util;
 using CyvaVan.Util.Preset;
-using StatisticCollector;
 using TeamType;
 using Items;
 using Traits;
@@ -1148,7 +1147,7 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
             ? weapon.Data.Rank.ToString() 
             : null;
         
-        StatisticCollector.StatisticCollector.Collect(
+        StatisticCollector.Collect(
             "itemEaten",
             new
             {

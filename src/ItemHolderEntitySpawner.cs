@@ -6,6 +6,7 @@ using JetBrains.Annotations;
 using Mirror;
 using R3;
 using Unity.Cinemachine;
+using CyvaVan.Util;
 using UnityEngine;
 
 /// <summary>

@@ -9,7 +9,6 @@ using CyvaVan.Data;
 using Lean.Pool;
 using Mirror;
 using R3;
-using SingletonLifeTime;
 using Tutorials;
 using Data.Traits;
 using NaughtyAttributes;

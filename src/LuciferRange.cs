@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using Mirror;
+using CyvaVan.Util;
 using UnityEngine;
 using UnityEngine.Pool;
 

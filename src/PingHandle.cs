@@ -21,7 +21,7 @@ public class PingHandle : MonoBehaviour
     {
         // An empty logText means nothing is written to the game log.
         if (logText != "")
-            GameLogger.LogLocal(new NetworkLanguageString { Key = logText });
+            GameLogger.LogLocal(new CyvaVan.Util.Preset.LanguageNetworkString { Key = logText });
         // Plays a positional sound at the target, heard from 0.2 up to 40 units away.
         MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData
         {

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using Mirror;
+using CyvaVan.Util;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

@@ -7,7 +7,6 @@ using CyvaVan.Data;
 using Mirror;
 using UnityEngine;
 using ZLinq;
-using StatisticCollector = CyvaVan.Util.StatisticCollector;
 
 namespace Stigma
 {

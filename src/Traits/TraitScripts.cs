@@ -9,6 +9,7 @@ using Helpers;
 using LastingEffects;
 using Mirror;
 using Players;
+using CyvaVan.Util;
 using UnityEngine;
 using Utils;
 using Utils.Observable;

@@ -125,7 +125,7 @@ namespace Stigma.Implementation
             var p = e.Item.PrevHolder?.CurrentEntity as Player;
             if (p != null)
             {
-                StatisticCollector.GameStatistic.AddScore(p, StatisticCollector.StatisticType.Mine, 1f);
+                GameStatistic.AddScore(p, StatisticType.Mine, 1f);
                 
                 // This gives 1 to 3. The loop starts at 1, so it drops 0 to 2 extra ores, each
                 // adding one more mining score.
@@ -139,7 +139,7 @@ namespace Stigma.Implementation
                         count = 1,
                         traitChance = p.TraitHolder.IsHaveTrait("Trait_Miner", true) ? i % Random.Range(1, 3) : 0
                     };
-                    StatisticCollector.GameStatistic.AddScore(p, StatisticCollector.StatisticType.Mine, 1f);
+                    GameStatistic.AddScore(p, StatisticType.Mine, 1f);
                     NetworkSingleton<ItemManager>.Instance.DropItem(item2, item.transform.position, 
                                                                     0.3f, null, ItemSpawnType.Trait);
                 }

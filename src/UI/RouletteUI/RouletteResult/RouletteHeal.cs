@@ -4,6 +4,7 @@ using Mirror;
 using System.Linq;
 using Util;
 using ZLinq;
+using CyvaVan.Util;
 using UnityEngine;
 
 namespace UI.RouletteUI.RouletteResult

@@ -9,7 +9,6 @@ using DamageNumbersPro;
 using Cysharp.Threading.Tasks;
 using Mirror;
 using Data;
-using PoolManager;
 
 
 namespace _02.Scripts.Entity.Item.Implement

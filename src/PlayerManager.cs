@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Cysharp.Threading.Tasks;
+using Mirror;
+
+/// <summary>
+/// Registry of the room's players. A PlayerObjectController registers itself through PlayerInit once
+/// its id is known, and leaves the list when it is despawned or destroyed. Daddy is the host's
+/// player (id 0, the king).
+/// </summary>
+[SingletonLifeTime(LifeTime.Network)]
+public class PlayerManager : MonoSingleton<PlayerManager>
+{
+    public static readonly List<PlayerObjectController> Players = new();
+    public static readonly Dictionary<NetworkConnectionToClient, int> ConnectionToPlayerIdPermanent = new();
+
+    public static event Action<PlayerObjectController> OnPlayerAdded;
+    /// <summary>Player id and connection id of a player that left the list.</summary>
+    public static event Action<int, int> OnPlayerRemoved;
+    /// <summary>Server only: the player of a disconnecting client, before it is removed.</summary>
+    public static event Action<PlayerObjectController> OnServerPlayerRemoving;
+    public static event Action OnLocalPlayerInitialized;
+
+    public static bool IsBotMode { get; set; }
+    public static PlayerObjectController Local { get; private set; }
+    public static Player LocalPlayer => Local ? Local.Player : null;
+    public static int LocalId => Local ? Local.PlayerId : -1;
+    public static bool IsLocalPlayerInitialized => Local && Local.IsInitialized;
+    public static Player Daddy => GetPlayer(0)?.Player;
+    public static int PlayerCount => Players.Count;
+
+    /// <summary>Players in the room, counting clients whose player has not spawned yet.</summary>
+    public static int RoomPlayerCount =>
+        Math.Max(Players.Count, NetworkServer.active ? NetworkServer.connections.Count : 0);
+
+    public static bool IsAllLoaded =>
+        Players.Count > 0 && Players.Count >= RoomPlayerCount && Players.All(x => x && x.IsInitialized);
+
+    protected override void Awake()
+    {
+        base.Awake();
+        CustomNetworkManager.OnServerClientDisconnectingEvent += OnServerClientDisconnecting;
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        CustomNetworkManager.OnServerClientDisconnectingEvent -= OnServerClientDisconnecting;
+        Players.Clear();
+        Local = null;
+    }
+
+    public void PlayerInit(PlayerObjectController player)
+    {
+        if (NetworkServer.active && player.connectionToClient != null)
+            ConnectionToPlayerIdPermanent[player.connectionToClient] = player.PlayerId;
+        if (Players.Contains(player)) return;
+
+        Players.Add(player);
+        Players.Sort((a, b) => a.PlayerId.CompareTo(b.PlayerId));
+        OnPlayerAdded?.Invoke(player);
+        if (player == Local) OnLocalPlayerInitialized?.Invoke();
+    }
+
+    public static void SetLocalPlayer(PlayerObjectController player)
+    {
+        Local = player;
+        if (player.IsInitialized && Players.Contains(player)) OnLocalPlayerInitialized?.Invoke();
+    }
+
+    /// <summary>Despawned (no longer initialized) or destroyed players leave the list.</summary>
+    private void LateUpdate()
+    {
+        for (var i = Players.Count - 1; i >= 0; i--)
+        {
+            var player = Players[i];
+            if (player && player.IsInitialized) continue;
+            Players.RemoveAt(i);
+            if (player == Local) Local = null;
+            OnPlayerRemoved?.Invoke(player.PlayerId, player.ConnectionId);
+        }
+    }
+
+    private static void OnServerClientDisconnecting(NetworkConnectionToClient connection)
+    {
+        var player = GetPlayerFromConnection(connection);
+        if (player) OnServerPlayerRemoving?.Invoke(player);
+    }
+
+    public static PlayerObjectController GetPlayer(int playerId) => Players.Find(x => x && x.PlayerId == playerId);
+
+    public static PlayerObjectController GetPlayerFromConnection(NetworkConnectionToClient connection) =>
+        Players.Find(x => x && x.ConnectionId == connection.connectionId);
+
+    /// <summary>Living players, the ones that can be targeted.</summary>
+    public static IEnumerable<Player> GetAvailablePlayers() =>
+        Players.Where(x => x && x.Player && !x.Player.IsDead).Select(x => x.Player);
+
+    public static async UniTask<Player> WaitForLocalPlayerAsync(CancellationToken cancellationToken = default)
+    {
+        await UniTask.WaitUntil(() => IsLocalPlayerInitialized, cancellationToken: cancellationToken);
+        return Local.Player;
+    }
+
+    public static UniTask WaitForAllPlayersAsync(CancellationToken cancellationToken = default) =>
+        UniTask.WaitUntil(() => IsAllLoaded, cancellationToken: cancellationToken);
+}
+

@@ -1,3 +1,4 @@
+using Cysharp.Threading.Tasks;
 using Mirror;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -31,6 +32,9 @@ public static class NetworkPoolManager
 
     public static T Get<T>(T prefab, NetworkConnectionToClient owner, Vector3 position, Quaternion rotation,
         Transform parent = null) where T : Object => Spawn(prefab, owner, position, rotation, parent);
+
+    /// <summary>Completes once the NetworkManager the pool spawns through is up, so hosting or joining can go on.</summary>
+    public static UniTask WaitUntilReady() => UniTask.WaitUntil(() => NetworkManager.singleton);
 
     public static void Release<T>(T obj) where T : Object
     {

@@ -1,3 +1,4 @@
+using TargetSearchers;
 using UnityEngine;
 
 public class ViewTargetSearcher : TargetSearcher

@@ -2,6 +2,7 @@ using Movements;
 using Mirror;
 using UnityEngine;
 using Wave;
+using SpawnPosition = Wave.SpawnPosition;
 
 namespace Attacks
 {

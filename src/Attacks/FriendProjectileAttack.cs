@@ -1,4 +1,5 @@
 using Attacks.Friends;
+using Friends;
 using Data;
 using CyvaVan.Data;
 using UnityEngine;

@@ -111,7 +111,7 @@ namespace CharacterStats.Traits
 
         [global::MemoryPack.Internal.Preserve]
         public static void Serialize<TBufferWriter>(ref MemoryPackWriter<TBufferWriter> writer, scoped ref TraitInfo value)
-            where TBufferWriter : class, IBufferWriter<byte>
+            where TBufferWriter : IBufferWriter<byte>
         {
             // This count of 1 must match what Deserialize accepts.
             writer.WriteObjectHeader(1);

@@ -1,5 +1,6 @@
 using System;
 using _02.Scripts.Data.Weapons;
+using Data.Weapons;
 using TMPro;
 using UnityEngine;
 

@@ -78,20 +78,4 @@ namespace UnityEngine
     }
 
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-
-    public struct PropertyName : IEquatable<PropertyName>
-    {
-        readonly int m_Id;
-        public PropertyName(string name) => m_Id = string.IsNullOrEmpty(name) ? 0 : Shader.PropertyToID(name);
-        public PropertyName(int id) => m_Id = id;
-        public static bool IsNullOrEmpty(PropertyName prop) => prop.m_Id == 0;
-        public static implicit operator PropertyName(string name) => new(name);
-        public static implicit operator PropertyName(int id) => new(id);
-        public static bool operator ==(PropertyName a, PropertyName b) => a.m_Id == b.m_Id;
-        public static bool operator !=(PropertyName a, PropertyName b) => a.m_Id != b.m_Id;
-        public bool Equals(PropertyName other) => m_Id == other.m_Id;
-        public override bool Equals(object o) => o is PropertyName p && Equals(p);
-        public override int GetHashCode() => m_Id;
-        public override string ToString() => $"Unknown:{m_Id}";
-    }
 }

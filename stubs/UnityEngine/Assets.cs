@@ -136,6 +136,10 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])m_Pixels.Clone();
         public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
+        public void LoadRawTextureData(byte[] data)
+        {
+            for (int i = 0; i + 3 < data.Length && i / 4 < m_Pixels.Length; i += 4) m_Pixels[i / 4] = new Color32(data[i], data[i + 1], data[i + 2], data[i + 3]);
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int width, int height) { this.width = width; this.height = height; m_Pixels = new Color[width * height]; return true; }
@@ -190,6 +194,7 @@ namespace UnityEngine
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = (int[])value.Clone(); }
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
+        public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
         public int vertexCount => m_Vertices.Count;
         public Bounds bounds { get; set; }
         public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToList();

@@ -53,7 +53,7 @@ namespace UnityEngine
             if (this is Transform && m_GameObject != null && !m_GameObject.m_Destroyed) { m_GameObject.DestroyNow(); return; }
             if (this is Behaviour b && b.m_Active) Engine.Disable(b);
             if (m_Awoken) Engine.Send(this, "OnDestroy");
-            if (this is MonoBehaviour mb) Engine.StopCoroutines(mb, null);
+            if (this is MonoBehaviour mb) { Engine.StopCoroutines(mb, null); mb.CancelDestroyToken(); }
             Engine.Removed(this);
             MarkDestroyed();
         }
@@ -83,7 +83,18 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal bool m_Started;
+        System.Threading.CancellationTokenSource m_DestroyCts;
         public bool useGUILayout { get; set; } = true;
+        public System.Threading.CancellationToken destroyCancellationToken
+        {
+            get
+            {
+                m_DestroyCts ??= new System.Threading.CancellationTokenSource();
+                if (m_Destroyed) m_DestroyCts.Cancel();
+                return m_DestroyCts.Token;
+            }
+        }
+        internal void CancelDestroyToken() => m_DestroyCts?.Cancel();
 
         public static void print(object message) => Debug.Log(message);
 

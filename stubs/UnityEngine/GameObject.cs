@@ -72,6 +72,10 @@ namespace UnityEngine
             return c;
         }
 
+        public int componentCount => Live.Count();
+        public Component GetComponentAtIndex(int index) => Live.ElementAt(index);
+        public T GetComponentAtIndex<T>(int index) where T : Component => (T)GetComponentAtIndex(index);
+        public int GetComponentIndex(Component component) => Live.ToList().IndexOf(component);
         internal IEnumerable<Component> Live => m_Components.Where(c => !c.m_Destroyed);
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));

@@ -33,8 +33,12 @@ namespace UnityEngine
         public TouchPhase phase { get; set; }
     }
 
+    public enum IMECompositionMode { Auto, On, Off }
+
     public static class Input
     {
+        public static bool multiTouchEnabled { get; set; } = true;
+        public static IMECompositionMode imeCompositionMode { get; set; }
         public static bool GetKey(KeyCode key) => false;
         public static bool GetKey(string name) => false;
         public static bool GetKeyDown(KeyCode key) => false;

@@ -37,16 +37,11 @@ namespace UnityEngine.AddressableAssets
 {
     public static class Addressables
     {
-        static readonly Dictionary<(string, Type), Object> s_Loaded = new();
-
         static string Key(object key) => key is IResourceLocation l ? l.PrimaryKey : key?.ToString();
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
-            var k = (Key(key), typeof(TObject));
-            if (!s_Loaded.TryGetValue(k, out var asset) || asset == null)
-                s_Loaded[k] = asset = ModuleLoop.Placeholder(typeof(TObject), k.Item1);
-            return new AsyncOperationHandle<TObject>((TObject)(object)asset);
+            return new AsyncOperationHandle<TObject>((TObject)(object)Resources.Placeholder(Key(key), typeof(TObject)));
         }
 
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null) =>

@@ -51,24 +51,11 @@ namespace UnityEngine
                 if (!step(dt)) s_Steps.Remove(step);
         }
 
-        // A blank placeholder for an asset key: a new GameObject named after it (with the component asked for), or a blank asset of the type.
-        internal static Object Placeholder(Type type, string key)
-        {
-            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-            {
-                var go = new GameObject(key) { m_DontDestroyOnLoad = true };
-                return type == typeof(GameObject) ? go : go.AddComponent(type);
-            }
-            Object asset = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : (Object)Activator.CreateInstance(type, true);
-            asset.name = key;
-            return asset;
-        }
-
         // A single scene load: every root GameObject not kept by DontDestroyOnLoad goes.
         internal static void DestroySceneObjects()
         {
             foreach (var go in Object.s_Live.Values.OfType<GameObject>().ToList())
-                if (!go.m_DestroyPending && !go.m_DontDestroyOnLoad && go.transform.parent == null) Object.Destroy(go);
+                if (!go.m_DestroyPending && !go.m_DontDestroyOnLoad && !go.m_Asset && go.transform.parent == null) Object.Destroy(go);
         }
     }
 }

@@ -88,7 +88,14 @@ namespace UnityEngine
 
     public sealed partial class GameObject
     {
-        // A GameObject is in the DontDestroyOnLoad scene once kept, otherwise in the active scene (objects of an unloaded scene are destroyed).
-        public Scene scene => new Scene { handle = transform.root.gameObject.m_DontDestroyOnLoad ? -1 : SceneManager.GetActiveScene().handle };
+        // An asset is in no scene; a kept GameObject is in the DontDestroyOnLoad scene; any other is in the active scene (objects of an unloaded scene are destroyed).
+        public Scene scene
+        {
+            get
+            {
+                var root = transform.root.gameObject;
+                return new Scene { handle = root.m_Asset ? 0 : root.m_DontDestroyOnLoad ? -1 : SceneManager.GetActiveScene().handle };
+            }
+        }
     }
 }

@@ -56,6 +56,7 @@ namespace UnityEngine
         public struct Particle
         {
             public Vector3 position { get; set; }
+            public float remainingLifetime { get; set; }
             public Color32 startColor { get; set; }
             public Color32 GetCurrentColor(ParticleSystem system) => startColor;
         }

@@ -25,7 +25,22 @@ namespace UnityEngine.Playables
         List<(TrackAsset track, IMarker marker)> _markers;
         double _time;
 
-        public PlayableAsset playableAsset { get; set; }
+        PlayableAsset _asset;
+
+        // A new asset drops the graph of the old one; Play starts the new one from the start.
+        public PlayableAsset playableAsset
+        {
+            get => _asset;
+            set
+            {
+                if (ReferenceEquals(value, _asset)) return;
+                if (_runs != null) Teardown();
+                state = PlayState.Paused;
+                s_Playing.Remove(this);
+                _time = 0;
+                _asset = value;
+            }
+        }
         public PlayState state { get; private set; }
         public DirectorWrapMode extrapolationMode { get; set; }
         public double duration => playableAsset != null ? playableAsset.duration : 0;

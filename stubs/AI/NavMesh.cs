@@ -37,30 +37,37 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        Vector3 _destination;
-        bool _tracked;
+        // The path is runtime state: an instance made by Instantiate starts without one.
+        sealed class Run
+        {
+            public Vector3 Destination;
+            public bool HasPath, Tracked;
+        }
+
+        Run _run;
+        int _runOwner;
+        Run R => ModuleLoop.Own(this, ref _run, ref _runOwner);
 
         public float speed { get; set; } = 3.5f;
         public bool isStopped { get; set; }
         public int agentTypeID { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public Vector3 velocity { get; set; }
-        bool hasPath;
 
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, v.y, 0f);
 
         public bool SetDestination(Vector3 target)
         {
-            _destination = target;
-            hasPath = true;
-            if (!_tracked) { _tracked = true; ModuleLoop.Every(Step); }
+            R.Destination = target;
+            R.HasPath = true;
+            if (!R.Tracked) { R.Tracked = true; ModuleLoop.Every(Step); }
             return true;
         }
 
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
-            hasPath = false;
+            R.HasPath = false;
             velocity = Vector3.zero;
             return true;
         }
@@ -68,11 +75,11 @@ namespace UnityEngine.AI
         // Run each frame by the player loop: steps toward the destination in the plane of the 2D world, keeping z.
         bool Step(float deltaTime)
         {
-            if (this == null) return _tracked = false;
-            if (!hasPath || !isActiveAndEnabled) return true;
+            if (this == null) return R.Tracked = false;
+            if (!R.HasPath || !isActiveAndEnabled) return true;
             if (isStopped) { velocity = Vector3.zero; return true; }
             var pos = transform.position;
-            var to = Flat(_destination - pos);
+            var to = Flat(R.Destination - pos);
             float dist = to.magnitude;
             if (dist <= 1e-4f) { velocity = Vector3.zero; return true; }
             velocity = to / dist * speed;

@@ -65,18 +65,25 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly List<AnimatorControllerParameter> _parameters = new();
-        readonly Dictionary<int, float> _values = new();
-        readonly Dictionary<int, AnimatorStateInfo> _states = new();
-        readonly Dictionary<int, float> _layerWeights = new();
+        // Parameters, states and weights are runtime state: an instance made by Instantiate starts without them.
+        sealed class Run
+        {
+            public readonly List<AnimatorControllerParameter> Parameters = new();
+            public readonly Dictionary<int, float> Values = new();
+            public readonly Dictionary<int, AnimatorStateInfo> States = new();
+            public readonly Dictionary<int, float> LayerWeights = new();
+        }
+
+        Run _run;
+        int _runOwner;
+        Run R => ModuleLoop.Own(this, ref _run, ref _runOwner);
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
         public AnimatorUpdateMode updateMode { get; set; }
         public bool keepAnimatorStateOnDisable { get; set; }
         public bool writeDefaultValuesOnDisable { get; set; }
-        public int parameterCount => _parameters.Count;
-        public AnimatorControllerParameter[] parameters => _parameters.ToArray();
+        public int parameterCount => R.Parameters.Count;
 
         // Unity hashes names with CRC-32.
         public static int StringToHash(string name)
@@ -90,16 +97,16 @@ namespace UnityEngine
             return (int)~crc;
         }
 
-        public AnimatorControllerParameter GetParameter(int index) => _parameters[index];
+        public AnimatorControllerParameter GetParameter(int index) => R.Parameters[index];
 
         void Set(int id, float value, AnimatorControllerParameterType type, string name = null)
         {
-            if (!_values.ContainsKey(id) && !_parameters.Exists(p => p.nameHash == id))
-                _parameters.Add(new AnimatorControllerParameter { name = name ?? id.ToString(), hash = id, type = type });
-            _values[id] = value;
+            if (!R.Values.ContainsKey(id) && !R.Parameters.Exists(p => p.nameHash == id))
+                R.Parameters.Add(new AnimatorControllerParameter { name = name ?? id.ToString(), hash = id, type = type });
+            R.Values[id] = value;
         }
 
-        float Get(int id) => _values.TryGetValue(id, out var v) ? v : 0f;
+        float Get(int id) => R.Values.TryGetValue(id, out var v) ? v : 0f;
 
         public void SetFloat(string name, float value) => Set(StringToHash(name), value, AnimatorControllerParameterType.Float, name);
         public void SetFloat(int id, float value) => Set(id, value, AnimatorControllerParameterType.Float);
@@ -123,30 +130,30 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
             int l = layer < 0 ? 0 : layer;
-            _states[l] = new AnimatorStateInfo
+            R.States[l] = new AnimatorStateInfo
             {
                 fullPathHash = stateNameHash, speedMultiplier = 1f,
                 normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime,
             };
         }
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => _states.TryGetValue(layerIndex, out var s) ? s : default;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => R.States.TryGetValue(layerIndex, out var s) ? s : default;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public bool IsInTransition(int layerIndex) => false;
-        public void SetLayerWeight(int layerIndex, float weight) => _layerWeights[layerIndex] = weight;
-        public float GetLayerWeight(int layerIndex) => _layerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
+        public void SetLayerWeight(int layerIndex, float weight) => R.LayerWeights[layerIndex] = weight;
+        public float GetLayerWeight(int layerIndex) => R.LayerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
 
         public void Rebind()
         {
-            foreach (var p in _parameters)
-                _values[p.nameHash] = p.type switch
+            foreach (var p in R.Parameters)
+                R.Values[p.nameHash] = p.type switch
                 {
                     AnimatorControllerParameterType.Float => p.defaultFloat,
                     AnimatorControllerParameterType.Int => p.defaultInt,
                     AnimatorControllerParameterType.Bool => p.defaultBool ? 1 : 0,
                     _ => 0,
                 };
-            _states.Clear();
+            R.States.Clear();
         }
 
         public void Update(float deltaTime) { }

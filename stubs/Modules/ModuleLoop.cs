@@ -51,6 +51,18 @@ namespace UnityEngine
                 if (!step(dt)) s_Steps.Remove(step);
         }
 
+        // A component's runtime state, its own per instance: a copy made by Instantiate starts fresh (or from a copy of the original's, when copy is given).
+        internal static T Own<T>(Object owner, ref T state, ref int stateOwner, Func<T, T> copy = null) where T : class, new()
+        {
+            int id = owner.GetInstanceID();
+            if (state == null || stateOwner != id)
+            {
+                state = state != null && copy != null ? copy(state) : new T();
+                stateOwner = id;
+            }
+            return state;
+        }
+
         // A single scene load: every root GameObject not kept by DontDestroyOnLoad goes.
         internal static void DestroySceneObjects()
         {

@@ -77,6 +77,23 @@ namespace UnityEngine
             public readonly List<Sprite> sprites = new();
             public readonly Dictionary<(ParticleSystemCustomData, int), MinMaxCurve> custom = new();
             public readonly Dictionary<ParticleSystemCustomData, int> customCount = new();
+
+            public Settings Copy()
+            {
+                var c = new Settings();
+                foreach (var f in typeof(Settings).GetFields()) if (!f.IsInitOnly) f.SetValue(c, f.GetValue(this));
+                c.bursts.AddRange(bursts); c.sprites.AddRange(sprites);
+                foreach (var kv in custom) c.custom[kv.Key] = kv.Value;
+                foreach (var kv in customCount) c.customCount[kv.Key] = kv.Value;
+                return c;
+            }
+        }
+
+        // Play state is runtime state: an instance made by Instantiate starts stopped, with a copy of the settings.
+        sealed class Run
+        {
+            public bool Playing, Emitting, Paused, Stepping;
+            public float Time, AliveUntil;
         }
 
         public struct MainModule
@@ -139,9 +156,11 @@ namespace UnityEngine
             public void SetVector(ParticleSystemCustomData stream, int component, MinMaxCurve curve) => s.custom[(stream, component)] = curve;
         }
 
-        readonly Settings _s = new();
-        bool _playing, _emitting, _paused, _stepping;
-        float _time, _aliveUntil;
+        Settings _settings;
+        Run _run;
+        int _settingsOwner, _runOwner;
+        Settings _s => ModuleLoop.Own(this, ref _settings, ref _settingsOwner, s => s.Copy());
+        Run R => ModuleLoop.Own(this, ref _run, ref _runOwner);
 
         public MainModule main => new() { s = _s };
         public EmissionModule emission => new() { s = _s };
@@ -151,10 +170,10 @@ namespace UnityEngine
         public CustomDataModule customData => new() { s = _s };
 
         public bool playOnAwake { get => _s.playOnAwake; set => _s.playOnAwake = value; }
-        public bool isPlaying => _playing && !_paused;
-        public bool isEmitting => _emitting && !_paused;
-        public bool isPaused => _paused;
-        public bool isStopped => !_playing && !_paused;
+        public bool isPlaying => R.Playing && !R.Paused;
+        public bool isEmitting => R.Emitting && !R.Paused;
+        public bool isPaused => R.Paused;
+        public bool isStopped => !R.Playing && !R.Paused;
         public int particleCount => 0;
 
         List<ParticleSystem> Systems(bool withChildren)
@@ -171,10 +190,10 @@ namespace UnityEngine
 
         void Start()
         {
-            if (_paused) { _paused = false; return; }
-            if (_playing && _emitting) return;
-            _playing = true; _emitting = true; _time = 0;
-            if (!_stepping) { _stepping = true; ModuleLoop.Every(Step); }
+            if (R.Paused) { R.Paused = false; return; }
+            if (R.Playing && R.Emitting) return;
+            R.Playing = true; R.Emitting = true; R.Time = 0;
+            if (!R.Stepping) { R.Stepping = true; ModuleLoop.Every(Step); }
         }
 
         public void Stop() => Stop(true);
@@ -182,29 +201,29 @@ namespace UnityEngine
         {
             foreach (var ps in Systems(withChildren))
             {
-                if (!ps._playing) continue;
-                ps._paused = false;
-                ps._emitting = false;
-                ps._aliveUntil = stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear ? ps._time : ps._time + ps._s.startLifetime.constantMax;
+                if (!ps.R.Playing) continue;
+                ps.R.Paused = false;
+                ps.R.Emitting = false;
+                ps.R.AliveUntil = stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear ? ps.R.Time : ps.R.Time + ps._s.startLifetime.constantMax;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.Finish();
             }
         }
 
         public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var ps in Systems(withChildren)) if (ps._playing) ps._paused = true; }
+        public void Pause(bool withChildren) { foreach (var ps in Systems(withChildren)) if (ps.R.Playing) ps.R.Paused = true; }
 
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { }
 
         public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) => Systems(withChildren).Exists(ps => ps._playing);
+        public bool IsAlive(bool withChildren) => Systems(withChildren).Exists(ps => ps.R.Playing);
 
         public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true)
         {
             foreach (var ps in Systems(withChildren))
             {
-                if (restart) ps._time = 0;
-                ps._playing = true; ps._emitting = true; ps._paused = true;
+                if (restart) ps.R.Time = 0;
+                ps.R.Playing = true; ps.R.Emitting = true; ps.R.Paused = true;
                 ps.Step(t);
             }
         }
@@ -215,21 +234,21 @@ namespace UnityEngine
         // Advances the system one frame; false once it is no longer playing.
         bool Step(float deltaTime)
         {
-            if (this == null || !_playing) return _stepping = false;
-            if (_paused) return true;
-            _time += _s.useUnscaledTime ? Time.unscaledDeltaTime : deltaTime;
-            if (_emitting && !_s.loop && _time >= _s.duration)
+            if (this == null || !R.Playing) return R.Stepping = false;
+            if (R.Paused) return true;
+            R.Time += _s.useUnscaledTime ? Time.unscaledDeltaTime : deltaTime;
+            if (R.Emitting && !_s.loop && R.Time >= _s.duration)
             {
-                _emitting = false;
-                _aliveUntil = _s.duration + _s.startLifetime.constantMax;
+                R.Emitting = false;
+                R.AliveUntil = _s.duration + _s.startLifetime.constantMax;
             }
-            if (!_emitting && _time >= _aliveUntil) Finish();
-            return _stepping = _playing;
+            if (!R.Emitting && R.Time >= R.AliveUntil) Finish();
+            return R.Stepping = R.Playing;
         }
 
         void Finish()
         {
-            _playing = false; _emitting = false; _paused = false;
+            R.Playing = false; R.Emitting = false; R.Paused = false;
             switch (_s.stopAction)
             {
                 case ParticleSystemStopAction.Callback: gameObject.SendMessage("OnParticleSystemStopped", SendMessageOptions.DontRequireReceiver); break;

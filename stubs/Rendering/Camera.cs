@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Camera: held settings, and the point conversions of an orthographic camera (viewport, screen, world).
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -8,17 +7,23 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        static readonly List<Camera> s_All = new();
+        static Camera s_Main;
+        static int s_MainFrame = -1;
         float? _aspect;
 
-        public Camera() { s_All.Add(this); }
-
+        // The first enabled camera tagged MainCamera, looked up once a frame.
         public static Camera main
         {
             get
             {
-                s_All.RemoveAll(c => c is null || c.m_Destroyed);
-                return s_All.Find(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
+                if (s_MainFrame != Time.frameCount || !(s_Main != null && s_Main.isActiveAndEnabled && s_Main.CompareTag("MainCamera")))
+                {
+                    s_MainFrame = Time.frameCount;
+                    s_Main = null;
+                    foreach (var o in s_Live.Values)
+                        if (o is Camera c && !c.m_DestroyPending && c.isActiveAndEnabled && c.CompareTag("MainCamera")) { s_Main = c; break; }
+                }
+                return s_Main;
             }
         }
 

@@ -107,7 +107,9 @@ namespace UnityEngine.VFX
     // Exposed properties are those set; no particles are simulated.
     public class VisualEffect : Behaviour
     {
-        readonly Dictionary<int, object> _values = new();
+        Dictionary<int, object> _set;
+        int _setOwner;
+        Dictionary<int, object> _values => ModuleLoop.Own(this, ref _set, ref _setOwner, d => new Dictionary<int, object>(d));
 
         public bool pause { get; set; }
         public int aliveParticleCount => 0;

@@ -82,7 +82,8 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { _block = null; return; }
-            (_block ??= new MaterialPropertyBlock()).CopyFrom(properties);
+            _block = new MaterialPropertyBlock();
+            _block.CopyFrom(properties);
         }
     }
 

@@ -16,16 +16,31 @@ namespace UnityEngine.Playables
             public bool Active;
         }
 
+        // Bindings and references are copied to an instance made by Instantiate; the graph and its play state are not.
+        sealed class Table
+        {
+            public Dictionary<Object, Object> Bindings = new();
+            public Dictionary<PropertyName, Object> References = new();
+        }
+
+        sealed class Run
+        {
+            public PlayState State;
+            public double Time;
+            public PlayableGraph Graph;
+            public List<ClipRun> Clips;
+            public List<(TrackAsset track, IMarker marker)> Markers;
+        }
+
         static readonly List<PlayableDirector> s_Playing = new();
 
-        readonly Dictionary<Object, Object> _bindings = new();
-        readonly Dictionary<PropertyName, Object> _references = new();
-        PlayableGraph _graph;
-        List<ClipRun> _runs;
-        List<(TrackAsset track, IMarker marker)> _markers;
-        double _time;
-
+        Table _table;
+        Run _run;
+        int _tableOwner, _runOwner;
         PlayableAsset _asset;
+
+        Table T => ModuleLoop.Own(this, ref _table, ref _tableOwner, t => new Table { Bindings = new(t.Bindings), References = new(t.References) });
+        Run R => ModuleLoop.Own(this, ref _run, ref _runOwner);
 
         // A new asset drops the graph of the old one; Play starts the new one from the start.
         public PlayableAsset playableAsset
@@ -34,17 +49,17 @@ namespace UnityEngine.Playables
             set
             {
                 if (ReferenceEquals(value, _asset)) return;
-                if (_runs != null) Teardown();
-                state = PlayState.Paused;
+                if (R.Clips != null) Teardown();
+                R.State = PlayState.Paused;
                 s_Playing.Remove(this);
-                _time = 0;
+                R.Time = 0;
                 _asset = value;
             }
         }
-        public PlayState state { get; private set; }
+        public PlayState state => R.State;
         public DirectorWrapMode extrapolationMode { get; set; }
         public double duration => playableAsset != null ? playableAsset.duration : 0;
-        public double time { get => _time; set => _time = value; }
+        public double time { get => R.Time; set => R.Time = value; }
 
         public event Action<PlayableDirector> played;
         public event Action<PlayableDirector> paused;
@@ -53,12 +68,12 @@ namespace UnityEngine.Playables
         public void Play()
         {
             if (playableAsset == null || state == PlayState.Playing) return;
-            if (_runs == null)
+            if (R.Clips == null)
             {
                 Build();
-                foreach (var run in _runs) Behaviour(run)?.OnGraphStart(run.Playable);
+                foreach (var run in R.Clips) Behaviour(run)?.OnGraphStart(run.Playable);
             }
-            state = PlayState.Playing;
+            R.State = PlayState.Playing;
             if (!s_Playing.Contains(this)) s_Playing.Add(this);
             ModuleLoop.Hook();
             played?.Invoke(this);
@@ -67,59 +82,59 @@ namespace UnityEngine.Playables
         public void Pause()
         {
             if (state != PlayState.Playing) return;
-            state = PlayState.Paused;
+            R.State = PlayState.Paused;
             s_Playing.Remove(this);
-            foreach (var run in _runs) Exit(run, 0);
+            foreach (var run in R.Clips) Exit(run, 0);
             paused?.Invoke(this);
         }
 
         public void Stop()
         {
-            state = PlayState.Paused;
+            R.State = PlayState.Paused;
             s_Playing.Remove(this);
-            if (_runs == null) return;
+            if (R.Clips == null) return;
             Teardown();
-            _time = 0;
+            R.Time = 0;
             stopped?.Invoke(this);
         }
 
         public void RebuildGraph()
         {
-            if (_runs == null) return;
+            if (R.Clips == null) return;
             Teardown();
             Build();
-            foreach (var run in _runs) Behaviour(run)?.OnGraphStart(run.Playable);
+            foreach (var run in R.Clips) Behaviour(run)?.OnGraphStart(run.Playable);
         }
 
         public void Evaluate()
         {
-            if (state == PlayState.Playing) Advance(_time, 0);
+            if (state == PlayState.Playing) Advance(R.Time, 0);
         }
 
         public void SetGenericBinding(Object key, Object value)
         {
             if (key is null) return;
-            if (value is null) _bindings.Remove(key); else _bindings[key] = value;
+            if (value is null) T.Bindings.Remove(key); else T.Bindings[key] = value;
         }
 
-        public Object GetGenericBinding(Object key) => key is not null && _bindings.TryGetValue(key, out var v) ? v : null;
+        public Object GetGenericBinding(Object key) => key is not null && T.Bindings.TryGetValue(key, out var v) ? v : null;
 
-        public void SetReferenceValue(PropertyName id, Object value) => _references[id] = value;
-        public Object GetReferenceValue(PropertyName id, out bool idValid) { idValid = _references.TryGetValue(id, out var v); return v; }
-        public void ClearReferenceValue(PropertyName id) => _references.Remove(id);
+        public void SetReferenceValue(PropertyName id, Object value) => T.References[id] = value;
+        public Object GetReferenceValue(PropertyName id, out bool idValid) { idValid = T.References.TryGetValue(id, out var v); return v; }
+        public void ClearReferenceValue(PropertyName id) => T.References.Remove(id);
 
         static IPlayableBehaviour Behaviour(ClipRun run) => run.Playable.Node?.Behaviour;
 
         void Build()
         {
-            _graph = PlayableGraph.Create();
-            _graph.Data.Resolver = this;
-            _runs = new List<ClipRun>();
-            _markers = new List<(TrackAsset, IMarker)>();
+            var graph = R.Graph = PlayableGraph.Create();
+            graph.Data.Resolver = this;
+            var clips = R.Clips = new List<ClipRun>();
+            R.Markers = new List<(TrackAsset, IMarker)>();
             var timeline = playableAsset as TimelineAsset;
             if (timeline == null)
             {
-                _runs.Add(new ClipRun { Clip = new TimelineClip { asset = playableAsset, duration = playableAsset.duration }, Playable = playableAsset.CreatePlayable(_graph, gameObject) });
+                clips.Add(new ClipRun { Clip = new TimelineClip { asset = playableAsset, duration = playableAsset.duration }, Playable = playableAsset.CreatePlayable(graph, gameObject) });
                 return;
             }
             foreach (var track in timeline.GetOutputTracks())
@@ -128,11 +143,11 @@ namespace UnityEngine.Playables
                 foreach (var clip in track.GetClips())
                 {
                     if (clip.asset is not IPlayableAsset asset) continue;
-                    var playable = asset.CreatePlayable(_graph, gameObject);
+                    var playable = asset.CreatePlayable(graph, gameObject);
                     playable.SetDuration(clip.duration);
-                    _runs.Add(new ClipRun { Track = track, Clip = clip, Playable = playable });
+                    clips.Add(new ClipRun { Track = track, Clip = clip, Playable = playable });
                 }
-                foreach (var marker in track.markers) _markers.Add((track, marker));
+                foreach (var marker in track.markers) R.Markers.Add((track, marker));
             }
         }
 
@@ -144,11 +159,12 @@ namespace UnityEngine.Playables
 
         void Teardown()
         {
-            foreach (var run in _runs) Exit(run, 0);
-            foreach (var run in _runs) Behaviour(run)?.OnGraphStop(run.Playable);
-            _runs = null;
-            _markers = null;
-            _graph = default;
+            var clips = R.Clips;
+            R.Clips = null;
+            R.Markers = null;
+            R.Graph = default;
+            foreach (var run in clips) Exit(run, 0);
+            foreach (var run in clips) Behaviour(run)?.OnGraphStop(run.Playable);
         }
 
         void Exit(ClipRun run, float deltaTime)
@@ -165,12 +181,12 @@ namespace UnityEngine.Playables
             double end = duration;
             bool atEnd = deltaTime > 0 && to >= end;
             if (atEnd) to = end;
-            _time = to;
+            R.Time = to;
             var info = new FrameData { deltaTime = deltaTime };
-            var runs = _runs;
+            var runs = R.Clips;
             foreach (var run in runs)
             {
-                if (_runs != runs) return;
+                if (R.Clips != runs) return;
                 bool inside = to >= run.Clip.start && to < run.Clip.end;
                 if (!inside)
                 {
@@ -189,14 +205,14 @@ namespace UnityEngine.Playables
                 }
                 Behaviour(run)?.ProcessFrame(run.Playable, info, run.Track != null ? GetGenericBinding(run.Track) : null);
             }
-            if (_runs != runs) return;
+            if (R.Clips != runs) return;
             if (deltaTime > 0) Notify(from, to);
             if (!atEnd || state != PlayState.Playing) return;
             switch (extrapolationMode)
             {
                 case DirectorWrapMode.Loop:
-                    _time = end > 0 ? (from + deltaTime) % end : 0;
-                    if (end > 0 && _time > 0) Advance(0, (float)_time);
+                    R.Time = end > 0 ? (from + deltaTime) % end : 0;
+                    if (R.Time > 0) Advance(0, (float)R.Time);
                     break;
                 case DirectorWrapMode.None:
                     Stop();
@@ -206,7 +222,7 @@ namespace UnityEngine.Playables
 
         void Notify(double from, double to)
         {
-            foreach (var (track, marker) in _markers)
+            foreach (var (track, marker) in R.Markers)
             {
                 if (marker is not INotification notification || marker.time <= from && !(from == 0 && marker.time == 0) || marker.time > to) continue;
                 var target = GetGenericBinding(track) switch { GameObject go => go, Component c => c.gameObject, _ => gameObject };
@@ -222,7 +238,7 @@ namespace UnityEngine.Playables
             foreach (var director in s_Playing.ToArray())
             {
                 if (director == null) { s_Playing.Remove(director); continue; }
-                if (director.state == PlayState.Playing && director.isActiveAndEnabled) director.Advance(director._time, Time.deltaTime);
+                if (director.state == PlayState.Playing && director.isActiveAndEnabled) director.Advance(director.R.Time, Time.deltaTime);
             }
         }
     }

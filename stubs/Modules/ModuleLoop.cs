@@ -51,24 +51,23 @@ namespace UnityEngine
                 if (!step(dt)) s_Steps.Remove(step);
         }
 
-        // A blank placeholder for an asset key: a new GameObject named after it (with the component asked for), or a blank asset of the type.
-        internal static Object Placeholder(Type type, string key)
+        // A component's runtime state, its own per instance: a copy made by Instantiate starts fresh (or from a copy of the original's, when copy is given).
+        internal static T Own<T>(Object owner, ref T state, ref int stateOwner, Func<T, T> copy = null) where T : class, new()
         {
-            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+            int id = owner.GetInstanceID();
+            if (state == null || stateOwner != id)
             {
-                var go = new GameObject(key) { m_DontDestroyOnLoad = true };
-                return type == typeof(GameObject) ? go : go.AddComponent(type);
+                state = state != null && copy != null ? copy(state) : new T();
+                stateOwner = id;
             }
-            Object asset = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : (Object)Activator.CreateInstance(type, true);
-            asset.name = key;
-            return asset;
+            return state;
         }
 
         // A single scene load: every root GameObject not kept by DontDestroyOnLoad goes.
         internal static void DestroySceneObjects()
         {
             foreach (var go in Object.s_Live.Values.OfType<GameObject>().ToList())
-                if (!go.m_DestroyPending && !go.m_DontDestroyOnLoad && go.transform.parent == null) Object.Destroy(go);
+                if (!go.m_DestroyPending && !go.m_DontDestroyOnLoad && !go.m_Asset && go.transform.parent == null) Object.Destroy(go);
         }
     }
 }

@@ -30,7 +30,6 @@ namespace CyvaVan.CommandInterpreter.Attributes { internal static class Imported
 namespace CyvaVan.Data.Field { internal static class ImportedOnly { } }
 namespace CyvaVan.Data.Items { internal static class ImportedOnly { } }
 namespace CyvaVan.Data.Localization { internal static class ImportedOnly { } }
-namespace CyvaVan.GameLog { internal static class ImportedOnly { } }
 namespace CyvaVan.GlobalEntry { internal static class ImportedOnly { } }
 namespace CyvaVan.Instance { internal static class ImportedOnly { } }
 namespace CyvaVan.ObjectPool { internal static class ImportedOnly { } }

@@ -128,6 +128,7 @@ namespace Scripts.In_game.Bosses.Skills { internal static class ImportedOnly { }
 namespace Scripts.Managers { internal static class ImportedOnly { } }
 namespace Shared.Interfaces.StreamingData { internal static class ImportedOnly { } }
 namespace Shared.Interfaces.StreamingData.Sub { internal static class ImportedOnly { } }
+namespace SingletonLifeTime { internal static class ImportedOnly { } }
 namespace SkillComponents.GroupFart { internal static class ImportedOnly { } }
 namespace SkillModule { internal static class ImportedOnly { } }
 namespace Skills { internal static class ImportedOnly { } }

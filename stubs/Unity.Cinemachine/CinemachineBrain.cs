@@ -28,6 +28,7 @@ namespace Unity.Cinemachine
             var state = live.UpdateState(Time.deltaTime);
             transform.position = state.RawPosition;
             transform.rotation = state.RawOrientation;
+            if (TryGetComponent<Camera>(out var cam)) cam.orthographicSize = state.Lens.OrthographicSize;
         }
     }
 }

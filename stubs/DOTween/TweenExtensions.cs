@@ -42,7 +42,7 @@ namespace DG.Tweening
         public static Sequence Join(this Sequence s, Tween t) { s.Add(s.lastInsert, t); return s; }
         public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s.Add(atPosition, t); return s; }
         public static Sequence Prepend(this Sequence s, Tween t) { s.Prepend(t.FullDuration); s.Add(0f, t); return s; }
-        public static Sequence AppendInterval(this Sequence s, float interval) { s.duration += interval; return s; }
+        public static Sequence AppendInterval(this Sequence s, float interval) { s.lastInsert = s.duration; s.duration += interval; return s; }
         public static Sequence PrependInterval(this Sequence s, float interval) { s.Prepend(interval); return s; }
         public static Sequence AppendCallback(this Sequence s, TweenCallback callback) { s.AddCallback(s.duration, callback); return s; }
         public static Sequence InsertCallback(this Sequence s, float atPosition, TweenCallback callback) { s.AddCallback(atPosition, callback); return s; }

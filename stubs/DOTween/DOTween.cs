@@ -111,6 +111,7 @@ namespace DG.Tweening
     public static class DOVirtual
     {
         public static float EasedValue(float from, float to, float lifetimePercentage, Ease easeType) => from + (to - from) * EaseManager.Evaluate(easeType, null, lifetimePercentage, 1.70158f);
+        public static float EasedValue(float from, float to, float lifetimePercentage, AnimationCurve easeCurve) => from + (to - from) * easeCurve.Evaluate(lifetimePercentage);
         public static Vector3 EasedValue(Vector3 from, Vector3 to, float lifetimePercentage, Ease easeType) => from + (to - from) * EaseManager.Evaluate(easeType, null, lifetimePercentage, 1.70158f);
 
         public static Tweener Float(float from, float to, float duration, TweenCallback<float> onVirtualUpdate)

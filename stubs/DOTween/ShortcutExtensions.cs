@@ -1,4 +1,4 @@
-// Stand-in for DOTween's shortcut extensions on Transform, RectTransform and Component (move, scale, rotate, jump, shake, punch, kill).
+// Stand-in for DOTween's shortcut extensions on Transform, Material and Component (move, scale, rotate, jump, shake, punch, fade, kill).
 using System;
 using DG.Tweening.Core;
 using DG.Tweening.Plugins.Options;
@@ -117,6 +117,31 @@ namespace DG.Tweening
             => Shake(target, () => target.localScale, x => target.localScale = x, duration, strength, vibrato, fadeOut);
         public static Tweener DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
             => Punch(target, () => target.localScale, x => target.localScale = x, punch, duration, vibrato, elasticity);
+
+        public static TweenerCore<Color, Color, ColorOptions> DOColor(this Material target, Color endValue, float duration)
+            => DOTween.To(() => target.color, x => target.color = x, endValue, duration).SetTarget(target);
+        public static TweenerCore<Color, Color, ColorOptions> DOColor(this Material target, Color endValue, string property, float duration)
+            => DOTween.To(() => target.GetColor(property), x => target.SetColor(property, x), endValue, duration).SetTarget(target);
+        public static TweenerCore<Color, Color, ColorOptions> DOFade(this Material target, float endValue, float duration)
+            => Alpha(target, () => target.color, x => target.color = x, endValue, duration);
+        public static TweenerCore<float, float, FloatOptions> DOFloat(this Material target, float endValue, string property, float duration)
+            => DOTween.To(() => target.GetFloat(property), x => target.SetFloat(property, x), endValue, duration).SetTarget(target);
+        public static TweenerCore<float, float, FloatOptions> DOFloat(this Material target, float endValue, int propertyID, float duration)
+            => DOTween.To(() => target.GetFloat(propertyID), x => target.SetFloat(propertyID, x), endValue, duration).SetTarget(target);
+        public static int DOKill(this Material target, bool complete = false) => DOTween.Kill(target, complete);
+
+        // The alpha moves to the end value; the colour channels keep their values.
+        internal static TweenerCore<Color, Color, ColorOptions> Alpha(object target, DOGetter<Color> get, DOSetter<Color> set, float endValue, float duration)
+        {
+            var t = DOTween.To(get, set, new Color(0f, 0f, 0f, endValue), duration).SetTarget(target);
+            t.shape = (start, p) =>
+            {
+                var c = get();
+                c.a = start.a + ((t.isRelative ? start.a + endValue : endValue) - start.a) * p;
+                return c;
+            };
+            return t;
+        }
 
         public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
         public static int DOComplete(this Component target, bool withCallbacks = false) => DOTween.Complete(target, withCallbacks);

@@ -49,6 +49,7 @@ namespace LitMotion
         public LoopType LoopType;
         public DelayType DelayType;
         public Ease Ease;
+        public AnimationCurve Curve;
         public Action<float, int> Apply;
         public Action OnComplete, OnCancel;
         public Action<bool> Ended;
@@ -71,7 +72,7 @@ namespace LitMotion
                 if (Loops >= 0 && loop >= Loops) { loop = Loops - 1; t = 1f; }
             }
             if ((LoopType == LoopType.Yoyo || LoopType == LoopType.Flip) && loop % 2 == 1) t = 1f - t;
-            Apply(DG.Tweening.EaseManager.Evaluate((DG.Tweening.Ease)((int)Ease + 1), null, t, 1.70158f), LoopType == LoopType.Incremental ? loop : 0);
+            Apply(Ease == Ease.CustomAnimationCurve ? Curve.Evaluate(t) : DG.Tweening.EaseManager.Evaluate((DG.Tweening.Ease)((int)Ease + 1), null, t, 1.70158f), LoopType == LoopType.Incremental ? loop : 0);
         }
 
         public bool Step(float dt)
@@ -155,6 +156,7 @@ namespace LitMotion
         public LoopType LoopType;
         public DelayType DelayType;
         public Ease Ease;
+        public AnimationCurve Curve;
         public IMotionScheduler Scheduler;
         public Action OnComplete, OnCancel;
     }
@@ -165,6 +167,7 @@ namespace LitMotion
         internal MotionBuilder(MotionSettings<TValue, TOptions> settings) => this.settings = settings;
 
         public MotionBuilder<TValue, TOptions, TAdapter> WithEase(Ease ease) { settings.Ease = ease; return this; }
+        public MotionBuilder<TValue, TOptions, TAdapter> WithEase(AnimationCurve animationCurve) { settings.Ease = Ease.CustomAnimationCurve; settings.Curve = animationCurve; return this; }
         public MotionBuilder<TValue, TOptions, TAdapter> WithDelay(float delay, DelayType delayType = DelayType.FirstLoop, bool skipValuesDuringDelay = true, bool useCachedDelayValue = false)
         { settings.Delay = delay; settings.DelayType = delayType; return this; }
         public MotionBuilder<TValue, TOptions, TAdapter> WithLoops(int loops, LoopType loopType = LoopType.Restart) { settings.Loops = loops; settings.LoopType = loopType; return this; }
@@ -186,7 +189,7 @@ namespace LitMotion
             var motion = new Motion
             {
                 Duration = s.Duration, Delay = s.Delay, Loops = s.Loops == 0 ? 1 : s.Loops, LoopType = s.LoopType, DelayType = s.DelayType,
-                Ease = s.Ease, OnComplete = s.OnComplete, OnCancel = s.OnCancel,
+                Ease = s.Ease, Curve = s.Curve, OnComplete = s.OnComplete, OnCancel = s.OnCancel,
                 Apply = (t, loop) => action?.Invoke(adapter.Evaluate(s.Start, s.End, s.Options, loop + t)),
             };
             var scheduler = (PlayerLoopMotionScheduler)(s.Scheduler ?? MotionScheduler.DefaultScheduler);

@@ -1,0 +1,13 @@
+// Stand-in for LitMotion.Extensions' bindings to Material.
+using LitMotion.Adapters;
+using UnityEngine;
+
+namespace LitMotion.Extensions
+{
+    public static class LitMotionRendererExtensions
+    {
+        public static MotionHandle BindToMaterialFloat<O, A>(this MotionBuilder<float, O, A> b, Material m, string name) where A : struct, IMotionAdapter<float, O> => b.Bind(m, (v, x) => x.SetFloat(name, v));
+        public static MotionHandle BindToMaterialFloat<O, A>(this MotionBuilder<float, O, A> b, Material m, int nameID) where A : struct, IMotionAdapter<float, O> => b.Bind(m, (v, x) => x.SetFloat(nameID, v));
+        public static MotionHandle BindToMaterialColor<O, A>(this MotionBuilder<Color, O, A> b, Material m, string name) where A : struct, IMotionAdapter<Color, O> => b.Bind(m, (v, x) => x.SetColor(name, v));
+    }
+}

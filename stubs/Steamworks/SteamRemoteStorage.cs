@@ -5,7 +5,7 @@ namespace Steamworks
 {
     public static class SteamRemoteStorage
     {
-        static string PathOf(string filename) => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SteamRemoteStorage", filename);
+        static string PathOf(string filename) => Path.Combine(UnityEngine.Application.persistentDataPath, "SteamRemoteStorage", filename);
 
         public static bool IsCloudEnabled => SteamClient.IsValid;
 

@@ -7,7 +7,6 @@ using Data;
 using DG.Tweening;
 using CyvaVan.Util;
 using CyvaVan.Util.Preset;
-using StatisticCollector;
 using TeamType;
 using Items;
 using Traits;
@@ -97,6 +96,8 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
     /// tweened down on drop.
     /// </summary>
     [FormerlySerializedAs("FixHoldingItem")] [SyncVar] public bool fixHoldingItem = true;
+
+    public bool NetworkfixHoldingItem { get => fixHoldingItem; set => fixHoldingItem = value; }
     
     private Item _holdingItem;
     private Item _visualItem;
@@ -1148,7 +1149,7 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
             ? weapon.Data.Rank.ToString() 
             : null;
         
-        StatisticCollector.StatisticCollector.Collect(
+        StatisticCollector.Collect(
             "itemEaten",
             new
             {

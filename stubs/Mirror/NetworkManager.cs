@@ -162,7 +162,7 @@ namespace Mirror
                 NetworkClient.ready = true;
                 OnServerReady(NetworkServer.localConnection);
             }
-            if (autoCreatePlayer && !NetworkClient.localPlayer) OnServerAddPlayer(NetworkServer.localConnection);
+            if (autoCreatePlayer && NetworkServer.Gone(NetworkClient.localPlayer)) OnServerAddPlayer(NetworkServer.localConnection);
         }
     }
 }

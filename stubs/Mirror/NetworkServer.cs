@@ -70,12 +70,15 @@ namespace Mirror
                 .Distinct().ToArray();
             foreach (var identity in identities)
             {
-                if (!identity || identity.netId != 0) continue;
+                if (Gone(identity) || identity.netId != 0) continue;
                 identity.isSceneObject = true;
                 identity.gameObject.SetActive(true);
                 Spawn(identity.gameObject);
             }
         }
+
+        // Destroyed, or to be destroyed at the end of this frame.
+        internal static bool Gone(Component c) => !c || c.gameObject.m_DestroyPending;
 
         public static void Spawn(GameObject obj, NetworkConnectionToClient ownerConnection = null)
         {
@@ -115,7 +118,7 @@ namespace Mirror
         {
             var identity = player.GetComponent<NetworkIdentity>();
             if (!identity) identity = player.AddComponent<NetworkIdentity>();
-            if (conn.identity) { Debug.Log("AddPlayer: player object already exists"); return false; }
+            if (!Gone(conn.identity)) { Debug.Log("AddPlayer: player object already exists"); return false; }
             conn.identity = identity;
             if (conn == localConnection) NetworkClient.localPlayer = identity;
             if (identity.netId == 0) Spawn(player, conn);

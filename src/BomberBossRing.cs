@@ -14,7 +14,7 @@ public class BomberBossRing : BossProductionSupporter
         if (bossBase is BomberBoss bomberBoss)
         {
             // Includes inactive cameras so ones enabled later also follow the boss.
-            this.GetComponentsInChildren<CinemachineCamera>(true)?.ForEach(x => x.Follow = bomberBoss.transform);
+            this.GetComponentsInChildren<Unity.Cinemachine.CinemachineCamera>(true)?.ForEach(x => x.Follow = bomberBoss.transform);
             _bomberBoss = bomberBoss;
         }
     }

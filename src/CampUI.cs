@@ -23,7 +23,7 @@ public class CampUI : MonoBehaviour, ISharedUI
     [SerializeField] private UpgradeTraitGroup[] upgradeTraitGroups;
     [SerializeField] private GameObject uiFade;
     [SerializeField] private OreCollector collector;
-    [SerializeField] private CinemachineCamera cinemachineCamera;
+    [SerializeField] private Unity.Cinemachine.CinemachineCamera cinemachineCamera;
     [SerializeField] private UpgradeCampSprites sprites;
 
     public string GoText { get => goText; }

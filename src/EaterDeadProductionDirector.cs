@@ -21,7 +21,7 @@ public class EaterDeadProductionDirector : DeadProductionDirector
     }
     private Player _holdKing;
     
-    private List<CinemachineCamera> _bindedCameras;
+    private List<Unity.Cinemachine.CinemachineCamera> _bindedCameras;
     
     private const float TargetYPosition = -4f;
     
@@ -37,7 +37,7 @@ public class EaterDeadProductionDirector : DeadProductionDirector
     protected override void Awake()
     {
         base.Awake();
-        _bindedCameras = new List<CinemachineCamera>(GetComponentsInChildren<CinemachineCamera>());
+        _bindedCameras = new List<Unity.Cinemachine.CinemachineCamera>(GetComponentsInChildren<Unity.Cinemachine.CinemachineCamera>());
     }
 
     public void FixPlayer(Player player)

@@ -26,7 +26,7 @@ public class EvolutionUI : MonoBehaviour, ISharedUI
     [SerializeField]
     private Camera playerCamera;
     [SerializeField]
-    private CinemachineCamera cineMachineCamera;
+    private Unity.Cinemachine.CinemachineCamera cineMachineCamera;
     [SerializeField]
     private RawImage playerImage;
 

@@ -12,7 +12,7 @@ public class ShakeCamera : MonoSingleton<ShakeCamera>
 
     private void Start()
     {
-        foreach (CinemachineCamera c in FindObjectsByType<CinemachineCamera>(FindObjectsSortMode.None))
+        foreach (Unity.Cinemachine.CinemachineCamera c in FindObjectsByType<Unity.Cinemachine.CinemachineCamera>(FindObjectsSortMode.None))
         {
             GetCinemachineComponents(c);
         }
@@ -31,7 +31,7 @@ public class ShakeCamera : MonoSingleton<ShakeCamera>
     /// Only a camera that already has the noise component gets registered; when it is missing, the
     /// component is added but this camera stays out of the lists.
     /// </summary>
-    private void GetCinemachineComponents(CinemachineCamera vcam, float basicStrength = 0f)
+    private void GetCinemachineComponents(Unity.Cinemachine.CinemachineCamera vcam, float basicStrength = 0f)
     {
         CinemachineBasicMultiChannelPerlin temp = vcam.GetComponent<CinemachineBasicMultiChannelPerlin>();
         if (temp == null)
@@ -77,12 +77,12 @@ public class ShakeCamera : MonoSingleton<ShakeCamera>
         }
     }
 
-    public void RegisterShakeCamera(CinemachineCamera camera, float basicStrength = 0f)
+    public void RegisterShakeCamera(Unity.Cinemachine.CinemachineCamera camera, float basicStrength = 0f)
     {
         GetCinemachineComponents(camera, basicStrength);
     }
 
-    public void UnregisterShakeCamera(CinemachineCamera cinemachineVirtualCamera)
+    public void UnregisterShakeCamera(Unity.Cinemachine.CinemachineCamera cinemachineVirtualCamera)
     {
         CinemachineBasicMultiChannelPerlin cinemachineBasicMultiChannelPerlin =
             cinemachineVirtualCamera.GetCinemachineComponent(CinemachineCore.Stage.Noise) as CinemachineBasicMultiChannelPerlin;

@@ -4,13 +4,13 @@ using UnityEngine;
 public class ShakeCameraRegister : MonoBehaviour, IPoolable
 {
     [SerializeField] private float _basicStrength;
-    private CinemachineCamera _cinemachineCamera;
+    private Unity.Cinemachine.CinemachineCamera _cinemachineCamera;
 
     /// <summary>
     /// The lookup is cached on first use, so spawn and despawn reach the same camera component.
     /// </summary>
-    private CinemachineCamera CinemachineCamera =>
-        _cinemachineCamera ?? (_cinemachineCamera = GetComponent<CinemachineCamera>());
+    private Unity.Cinemachine.CinemachineCamera CinemachineCamera =>
+        _cinemachineCamera ?? (_cinemachineCamera = GetComponent<Unity.Cinemachine.CinemachineCamera>());
 
     public void OnDespawned()
     {

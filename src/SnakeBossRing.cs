@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class SnakeBossRing : BossProductionSupporter
 {   
-    [SerializeField] private CinemachineCamera _cinemachineCamera;
+    [SerializeField] private Unity.Cinemachine.CinemachineCamera _cinemachineCamera;
     private SnakeBoss _snakeBoss;
 
     public override void SetBossBase(BossBase bossBase)

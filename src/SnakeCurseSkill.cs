@@ -16,7 +16,7 @@ using UnityEngine.Timeline;
 public class SnakeCurseSkill : BossSkillHolder
 {
     [SerializeField] private Transform _originTarget;
-    [SerializeField] private CinemachineCamera _cinemachineCamera;
+    [SerializeField] private Unity.Cinemachine.CinemachineCamera _cinemachineCamera;
 
     private SnakeBoss _snakeBoss;
 

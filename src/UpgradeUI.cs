@@ -38,7 +38,7 @@ public class UpgradeUI : NetworkSingleton<UpgradeUI>, ISharedUI
     /// 此 UI 顯示時啟用，隱藏時關閉並還原鏡頭大小。
     /// </summary>
     [SerializeField]
-    private CinemachineCamera cinemachineCamera;
+    private Unity.Cinemachine.CinemachineCamera cinemachineCamera;
 
     [SerializeField]
     private string _goText = "Go!";

@@ -11,7 +11,7 @@ public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
     private static T _instance;
     public static bool IsExist => _instance != null;
 
-    public static LifeTime LifeTime =>
+    private static LifeTime LifeTime =>
         typeof(T).GetCustomAttribute<SingletonLifeTimeAttribute>()?.LifeTime ?? LifeTime.Scene;
 
     public static T Instance

@@ -14,7 +14,7 @@ public static class NetworkPoolManager
     {
         var prefabObject = prefab as GameObject ?? ((Component)(Object)prefab).gameObject;
         var instance = PoolManager.Take(prefabObject, position, rotation, parent);
-        if (NetworkServer.active && instance.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(instance, owner);
+        if (NetworkServer.active) NetworkServer.Spawn(instance, owner);
         PoolManager.NotifySpawned(instance);
         return prefab is GameObject ? instance as T : instance.GetComponent(prefab.GetType()) as T;
     }
@@ -40,7 +40,16 @@ public static class NetworkPoolManager
     {
         var gameObject = obj as GameObject ?? (obj as Component)?.gameObject;
         if (!gameObject || PoolManager.IsPooled(gameObject)) return;
-        if (NetworkServer.active && gameObject.GetComponent<NetworkIdentity>()) NetworkServer.UnSpawn(gameObject);
-        PoolManager.Release(gameObject);
+        var identity = gameObject.GetComponent<NetworkIdentity>();
+        if (!NetworkServer.active || !identity || identity.netId == 0)
+        {
+            PoolManager.Release(gameObject);
+            return;
+        }
+
+        // A spawned object cannot be unspawned for reuse here (the network stand-in has no UnSpawn),
+        // so it is told it is despawned and then destroyed on every client.
+        PoolManager.NotifyDespawned(gameObject);
+        NetworkServer.Destroy(gameObject);
     }
 }

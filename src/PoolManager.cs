@@ -71,6 +71,11 @@ public static class PoolManager
         foreach (var spawn in instance.GetComponentsInChildren<IPoolSpawn>(true)) spawn.OnSpawned();
     }
 
+    internal static void NotifyDespawned(GameObject instance)
+    {
+        foreach (var despawn in instance.GetComponentsInChildren<IPoolDespawn>(true)) despawn.OnDespawned();
+    }
+
     internal static T Spawn<T>(T prefab, Vector3? position, Quaternion? rotation, Transform parent) where T : Object
     {
         var instance = Take(GameObjectOf(prefab), position, rotation, parent);
@@ -104,7 +109,7 @@ public static class PoolManager
         }
 
         if (pool.Inactive.Contains(gameObject)) return;
-        foreach (var despawn in gameObject.GetComponentsInChildren<IPoolDespawn>(true)) despawn.OnDespawned();
+        NotifyDespawned(gameObject);
         gameObject.SetActive(false);
         gameObject.transform.SetParent(Root, false);
         pool.Inactive.Push(gameObject);

@@ -37,8 +37,8 @@ namespace CyvaVan.Data
     /// </summary>
     public static class Database
     {
-        // Format: Data/Sheets/<row class full name>.json beside the game, a JSON array of row objects with the class's field names; a LazyResource/LazyAddressable field is its path string, a row-class field the other row's key.
-        public static readonly string DefaultDirectory = Path.Combine(AppContext.BaseDirectory, "Data", "Sheets");
+        // Format: Sheets/<row class full name>.json under Application.dataPath (src/Data/Sheets, copied beside the game), a JSON array of row objects with the class's field names; a LazyResource/LazyAddressable field is its path string, a row-class field the other row's key.
+        public static readonly string DefaultDirectory = Path.Combine(Application.dataPath, "Sheets");
 
         private static readonly Dictionary<Type, Dictionary<string, object>> Tables = new();
         private static readonly JsonSerializer Serializer = JsonSerializer.Create(new JsonSerializerSettings

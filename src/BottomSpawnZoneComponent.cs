@@ -1,7 +1,6 @@
 using _02.Scripts.Util;
 using Environment.Data;
 using UnityEngine;
-using Util;
 
 [SpawnName("Bottom", "하단에서 스폰")]
 public class BottomSpawnZoneComponent : BoxSpawnZoneComponent

@@ -6,7 +6,6 @@ using DG.Tweening;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Events;
-using Util;
 
 /// <summary>
 /// Boss rage skill: leaps toward the arena origin, slams, then makes five short random hops that

@@ -6,7 +6,6 @@ using System;
 using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
-using Util;
 
 public class FlashVignette : ART_FitToScreenSize
 {

@@ -16,7 +16,6 @@ using UnityEngine.Playables;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 using UnityEngine.Timeline;
-using Util;
 using ZLinq;
 
 [SingletonLifeTime(LifeTime.Scene)]

@@ -1,4 +1,3 @@
-using Util;
 using System.Collections.Generic;
 using System;
 using UnityEngine;

@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Mirror;
 using System.Linq;
-using Util;
 using ZLinq;
 using CyvaVan.Util;
 using UnityEngine;

@@ -5,7 +5,6 @@ using AI.PlayerControllerState;
 using Cysharp.Threading.Tasks;
 using Data;
 using EntityComponent;
-using Item;
 using Manager;
 using Mirror;
 using Traits;
@@ -1296,7 +1295,7 @@ public class AIPlayerController : BasePlayerController, IAIPlayerController
         Act
     }
 
-    private Item.Item _reactiveItem;
+    private Item _reactiveItem;
     private bool _reactiveThrowToKing;
     private float _reactivePickupTime;
     private ReactivePhase _reactivePhase;
@@ -1395,7 +1394,7 @@ public class AIPlayerController : BasePlayerController, IAIPlayerController
         _reactivePhase = ReactivePhase.Wait;
     }
 
-    public void OnBeforePickup(Item.Item item)
+    public void OnBeforePickup(Item item)
     {
         // Items whose trait preview is unsolved are marked to be thrown to the king 1 second after
         // pickup.

@@ -1,7 +1,6 @@
 using Data.Items;
 using Helpers;
 using CyvaVan.Data;
-using ItemManager.Scripts;
 using Mirror;
 
 /// <summary>

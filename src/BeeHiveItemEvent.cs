@@ -1,7 +1,6 @@
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using Helpers;
-using ItemManager.Scripts;
 
 /// <summary>
 /// While held, a bee helper is spawned for the holder every 3 seconds until the item is let go or

@@ -1,5 +1,4 @@
 using Data.Items;
-using ItemManager.Scripts;
 using CyvaVan.Data;
 using CyvaVan.Util;
 using Mirror;

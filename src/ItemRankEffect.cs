@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ItemManager.Scripts;
-using Item = ItemManager.Scripts.Item;
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using ItemManager.Scripts;
 using UnityEngine;
 
 /// <summary>

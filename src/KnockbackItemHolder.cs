@@ -1,4 +1,3 @@
-using ItemManager.Scripts;
 using UnityEngine;
 
 public class KnockbackItemHolder : ItemEventBehaviour

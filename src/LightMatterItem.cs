@@ -1,5 +1,4 @@
 using System;
-using ItemManager.Scripts;
 using Mirror;
 using Traits;
 using UnityEngine;

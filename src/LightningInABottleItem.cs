@@ -1,6 +1,5 @@
 using Data.Items;
 using CyvaVan.Data;
-using ItemManager.Scripts;
 using CyvaVan.Util;
 using Mirror;
 using UnityEngine;

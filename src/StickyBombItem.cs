@@ -4,7 +4,6 @@ using Cysharp.Threading.Tasks;
 using Data.Items;
 using Helpers;
 using CyvaVan.Data;
-using ItemManager.Scripts;
 using Mirror;
 using Traits;
 using UnityEngine;

@@ -5,7 +5,6 @@ using _02.Scripts.UI;
 using Cysharp.Threading.Tasks;
 using CyvaVan.Util.Preset;
 using UnityEngine;
-using Controls = Utils.Controls;
 
 namespace Stigma.Implementation
 {

@@ -4,7 +4,6 @@ using Cysharp.Threading.Tasks;
 using Data.Weapons;
 using CyvaVan.Util.Preset;
 using UnityEngine;
-using Controls = Utils.Controls;
 
 namespace Stigma.Implementation
 {

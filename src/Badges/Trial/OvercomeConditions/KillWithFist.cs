@@ -1,4 +1,3 @@
-using Item;
 
 namespace Badges.Trial.OvercomeConditions;
 

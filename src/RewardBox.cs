@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using CyvaVan.Data;
 using Tutorials;
 using UnityEngine;
@@ -19,6 +18,6 @@ public class RewardBox : MonoBehaviour
     {
         var chest = Database.Search<Data.Items.Item>(chestItemId).Spawn(point, Quaternion.identity);
         if (pointTo != point) chest.ThrowToPoint(pointTo, 1f, 8f);
-        chest.GetComponent<RewardChestItemEvent>().SetRewordItems(rewordItems.ToArray(), expDropData);
+        chest.GetComponent<RewardChestItemEvent>().SetRewordItems(rewordItems, expDropData);
     }
 }

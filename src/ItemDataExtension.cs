@@ -14,6 +14,8 @@ using Object = UnityEngine.Object;
 /// </summary>
 public static class ItemDataExtension
 {
+    public static Item Spawn(this Data.Items.Item item, Vector2 position) => Spawn(item, position, Quaternion.identity);
+
     public static Item Spawn(this Data.Items.Item item, Vector2 position, Quaternion rotation, float traitChance = float.NaN, ItemSpawnType spawnType = ItemSpawnType.Drop)
     {
         var traitChanceOrigin = item.TraitChance;

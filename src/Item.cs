@@ -90,6 +90,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
 
     public Data.ItemType Type => Data.Type;
     public ItemEventBehaviour EventBehaviour { get; private set; }
+    public SpriteRenderer[] Renderers { get; private set; }
     public SortingGroup SortingGroup { get; private set; }
     public ItemSpawnType SpawnType { get; set; }
     public float TraitChance { get; private set; }
@@ -176,6 +177,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
         _networkTransform = GetComponent<NetworkTransformBase>();
         if (!itemSpriteTransform) itemSpriteTransform = transform;
         if (!ItemSprite) ItemSprite = itemSpriteTransform.GetComponentInChildren<SpriteRenderer>();
+        Renderers = itemSpriteTransform.GetComponentsInChildren<SpriteRenderer>(true);
         _initGravityFactor = GravityFactor;
     }
 

@@ -98,6 +98,8 @@ namespace UnityEngine
     // ---- Colliders ----
     public partial class Collider2D : Behaviour
     {
+        internal static readonly List<Collider2D> s_All = new();
+        public Collider2D() => s_All.Add(this);
         public bool isTrigger { get; set; }
         public Vector2 offset { get; set; }
         public PhysicsMaterial2D sharedMaterial { get; set; }
@@ -215,6 +217,8 @@ namespace UnityEngine
     // ---- Bodies and joints ----
     public class Rigidbody2D : Component
     {
+        internal static readonly List<Rigidbody2D> s_All = new();
+        public Rigidbody2D() => s_All.Add(this);
         internal Vector2? m_MoveTo;
         internal float? m_RotateTo;
         public RigidbodyType2D bodyType { get; set; }
@@ -295,6 +299,8 @@ namespace UnityEngine
 
     public class Joint2D : Behaviour
     {
+        internal static readonly List<Joint2D> s_All = new();
+        public Joint2D() => s_All.Add(this);
         public Rigidbody2D connectedBody { get; set; }
         public bool enableCollision { get; set; }
         public float breakForce { get; set; } = float.PositiveInfinity;
@@ -346,7 +352,14 @@ namespace UnityEngine
         public static void SyncTransforms() { }
 
 
-        internal static IEnumerable<Collider2D> All => Object.s_Live.Values.OfType<Collider2D>().Where(c => !c.m_Destroyed && c.isActiveAndEnabled && !c.usedByComposite).ToList();
+        internal static List<Collider2D> All
+        {
+            get
+            {
+                Collider2D.s_All.RemoveAll(c => c.m_Destroyed);
+                return Collider2D.s_All.Where(c => c.isActiveAndEnabled && !c.usedByComposite).ToList();
+            }
+        }
 
         // Shapes in world space: segments with a radius, and filled polygons.
         internal sealed class Shape
@@ -636,15 +649,17 @@ namespace UnityEngine
 
         static void Step(float dt)
         {
-            var bodies = Object.s_Live.Values.OfType<Rigidbody2D>().Where(b => !b.m_Destroyed && b.gameObject.activeInHierarchy).ToList();
-            foreach (var b in bodies) b.Step(dt);
-            foreach (var j in Object.s_Live.Values.OfType<Joint2D>().Where(j => j.isActiveAndEnabled).ToList()) j.Solve();
+            Rigidbody2D.s_All.RemoveAll(b => b.m_Destroyed);
+            Joint2D.s_All.RemoveAll(j => j.m_Destroyed);
+            foreach (var b in Rigidbody2D.s_All.Where(b => b.m_GameObject != null && b.gameObject.activeInHierarchy).ToList()) b.Step(dt);
+            foreach (var j in Joint2D.s_All.Where(j => j.isActiveAndEnabled).ToList()) j.Solve();
             UpdateContacts();
         }
 
         static void UpdateContacts()
         {
-            var cols = All.ToList();
+            var cols = All;
+            if (cols.Count < 2 && s_Contacts.Count == 0) return;
             var shapes = cols.ToDictionary(c => c, ShapeOf);
             var bounds = cols.ToDictionary(c => c, c => c.bounds);
             var now = new Dictionary<(Collider2D, Collider2D), Contact>();

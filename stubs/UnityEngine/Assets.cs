@@ -39,8 +39,9 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<int, object> m_Props = new();
-        readonly HashSet<string> m_Keywords = new();
+        Dictionary<int, object> m_Props = new();
+        HashSet<string> m_Keywords = new();
+        internal override void AfterClone() { m_Props = new(m_Props); m_Keywords = new(m_Keywords); }
 
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
         public Material(Material source)
@@ -120,6 +121,7 @@ namespace UnityEngine
     {
         Color[] m_Pixels;
         public TextureFormat format { get; }
+        internal override void AfterClone() => m_Pixels = (Color[])m_Pixels.Clone();
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -188,6 +190,7 @@ namespace UnityEngine
     {
         List<Vector3> m_Vertices = new();
         List<Vector2> m_UV = new();
+        internal override void AfterClone() { m_Vertices = new(m_Vertices); m_UV = new(m_UV); }
         int[] m_Triangles = Array.Empty<int>();
         public Vector3[] vertices { get => m_Vertices.ToArray(); set => m_Vertices = value.ToList(); }
         public Vector2[] uv { get => m_UV.ToArray(); set => m_UV = value.ToList(); }

@@ -351,7 +351,7 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             if (srcGo is null)
             {
-                var copy = original.CloneObject();
+                var copy = original is ScriptableObject ? (Object)Activator.CreateInstance(original.GetType(), true) : original.CloneObject();
                 map[original] = copy;
                 CopyFields(original, copy, map);
                 copy.name = original.name + "(Clone)";
@@ -404,8 +404,8 @@ namespace UnityEngine
         static bool Serialized(FieldInfo f)
         {
             if (f.IsStatic || f.IsInitOnly || f.IsLiteral || (f.Attributes & FieldAttributes.NotSerialized) != 0) return false;
-            return f.IsPublic || f.DeclaringType.Assembly == typeof(Object).Assembly
-                || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false);
+            return f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false)
+                || f.DeclaringType.Assembly == typeof(Object).Assembly && f.Name.EndsWith(">k__BackingField");
         }
 
         static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
@@ -420,6 +420,8 @@ namespace UnityEngine
             var type = v.GetType();
             if (type.IsPrimitive || type.IsEnum || type.IsValueType && type.Assembly == typeof(Object).Assembly) return v;
             if (depth > 10) return Skip;
+            var element = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
+            if (element != null && typeof(Delegate).IsAssignableFrom(element)) return Skip;
             if (v is Array a)
             {
                 var na = Array.CreateInstance(type.GetElementType(), a.Length);

@@ -34,8 +34,10 @@ namespace UnityEngine
             c.m_InstanceID = ++s_NextId;
             c.m_Destroyed = c.m_DestroyPending = false;
             s_Live[c.m_InstanceID] = c;
+            c.AfterClone();
             return c;
         }
+        internal virtual void AfterClone() { }
 
         public virtual string name { get => m_Name; set => m_Name = value; }
         public HideFlags hideFlags { get; set; }

@@ -164,7 +164,7 @@ namespace UnityEngine
 
     public class PolygonCollider2D : Collider2D
     {
-        List<Vector2[]> m_Paths = new() { new[] { new Vector2(-0.5f, -0.5f), new Vector2(0.5f, -0.5f), new Vector2(0.5f, 0.5f), new Vector2(-0.5f, 0.5f) } };
+        [SerializeField] List<Vector2[]> m_Paths = new() { new[] { new Vector2(-0.5f, -0.5f), new Vector2(0.5f, -0.5f), new Vector2(0.5f, 0.5f), new Vector2(-0.5f, 0.5f) } };
         public Vector2[] points { get => (Vector2[])m_Paths[0].Clone(); set => SetPath(0, value); }
         public int pathCount { get => m_Paths.Count; set { while (m_Paths.Count < value) m_Paths.Add(Array.Empty<Vector2>()); if (m_Paths.Count > value) m_Paths.RemoveRange(value, m_Paths.Count - value); } }
         public Vector2[] GetPath(int index) => (Vector2[])m_Paths[index].Clone();
@@ -177,7 +177,7 @@ namespace UnityEngine
 
     public class EdgeCollider2D : Collider2D
     {
-        Vector2[] m_Points = { new(-0.5f, 0), new(0.5f, 0) };
+        [SerializeField] Vector2[] m_Points = { new(-0.5f, 0), new(0.5f, 0) };
         public float edgeRadius { get; set; }
         public Vector2[] points { get => (Vector2[])m_Points.Clone(); set => m_Points = (Vector2[])value.Clone(); }
         public int pointCount => m_Points.Length;

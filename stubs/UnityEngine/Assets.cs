@@ -174,6 +174,15 @@ namespace UnityEngine
                 return new[] { new Vector2(b.min.x, b.max.y), new Vector2(b.max.x, b.max.y), new Vector2(b.min.x, b.min.y), new Vector2(b.max.x, b.min.y) };
             }
         }
+        public int GetPhysicsShapeCount() => 1;
+        public int GetPhysicsShapePointCount(int shapeIdx) => 4;
+        public int GetPhysicsShape(int shapeIdx, List<Vector2> physicsShape)
+        {
+            var b = bounds;
+            physicsShape.Clear();
+            physicsShape.AddRange(new[] { new Vector2(b.min.x, b.min.y), new Vector2(b.max.x, b.min.y), new Vector2(b.max.x, b.max.y), new Vector2(b.min.x, b.max.y) });
+            return 4;
+        }
         public Vector2[] uv => new[] { new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 0), new Vector2(1, 0) };
         public ushort[] triangles => new ushort[] { 0, 1, 3, 3, 2, 0 };
 

@@ -96,7 +96,7 @@ namespace UnityEngine
 
         // Find
         static IEnumerable<Object> Found(Type type, bool includeInactive) =>
-            s_Live.Values.Where(o => !o.m_DestroyPending && type.IsInstanceOfType(o) && !InAsset(o) && (includeInactive || Findable(o))).ToList();
+            s_Live.Values.Where(o => !o.m_DestroyPending && type.IsInstanceOfType(o) && !(o is Component { m_GameObject: null }) && !InAsset(o) && (includeInactive || Findable(o))).ToList();
         static bool InAsset(Object o) => (o as GameObject ?? (o as Component)?.gameObject) is { } go && go.transform.root.gameObject.m_Asset;
         static bool Findable(Object o) => o switch
         {

@@ -109,19 +109,7 @@ namespace UnityEngine
         public float friction => sharedMaterial ? sharedMaterial.friction : 0.4f;
         public float bounciness => sharedMaterial ? sharedMaterial.bounciness : 0f;
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
-        public Bounds bounds
-        {
-            get
-            {
-                var s = Physics2D.ShapeOf(this);
-                if (s.Segs.Count == 0) return new Bounds(transform.position, Vector3.zero);
-                Vector2 min = s.Segs[0].a, max = min;
-                foreach (var (a, b) in s.Segs) { min = Vector2.Min(min, Vector2.Min(a, b)); max = Vector2.Max(max, Vector2.Max(a, b)); }
-                var r = new Vector2(s.Radius, s.Radius);
-                min -= r; max += r;
-                return new Bounds((Vector3)((min + max) / 2f) + new Vector3(0, 0, transform.position.z), max - min);
-            }
-        }
+        public Bounds bounds => Physics2D.ShapeOf(this).Bounds(transform.position.z);
         internal virtual Physics2D.Shape LocalShape() => new();
         public bool OverlapPoint(Vector2 point) => Physics2D.ShapeOf(this).Contains(point);
         public Vector2 ClosestPoint(Vector2 position) => Physics2D.ShapeOf(this).Closest(position);
@@ -425,6 +413,15 @@ namespace UnityEngine
                 }
                 return Radius > 0 && bd > 0 ? best + (p - best).normalized * Radius : best;
             }
+            public Bounds Bounds(float z)
+            {
+                if (Segs.Count == 0) return new Bounds(new Vector3(0, 0, z), Vector3.zero);
+                Vector2 min = Segs[0].a, max = min;
+                foreach (var (a, b) in Segs) { min = Vector2.Min(min, Vector2.Min(a, b)); max = Vector2.Max(max, Vector2.Max(a, b)); }
+                var r = new Vector2(Radius, Radius);
+                min -= r; max += r;
+                return new Bounds((Vector3)((min + max) / 2f) + new Vector3(0, 0, z), max - min);
+            }
             public Vector2 Center
             {
                 get
@@ -661,16 +658,17 @@ namespace UnityEngine
             var cols = All;
             if (cols.Count < 2 && s_Contacts.Count == 0) return;
             var shapes = cols.ToDictionary(c => c, ShapeOf);
-            var bounds = cols.ToDictionary(c => c, c => c.bounds);
+            var bounds = cols.ToDictionary(c => c, c => shapes[c].Bounds(0));
+            var bodies = cols.ToDictionary(c => c, c => c.attachedRigidbody);
             var now = new Dictionary<(Collider2D, Collider2D), Contact>();
             for (int i = 0; i < cols.Count; i++)
             {
                 var a = cols[i];
-                var ra = a.attachedRigidbody;
+                var ra = bodies[a];
                 for (int k = i + 1; k < cols.Count; k++)
                 {
                     var b = cols[k];
-                    var rb = b.attachedRigidbody;
+                    var rb = bodies[b];
                     if (!ra && !rb) continue;
                     if (ra && ra == (object)rb) continue;
                     if ((ra && !ra.simulated) || (rb && !rb.simulated)) continue;

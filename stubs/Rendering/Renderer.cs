@@ -70,10 +70,17 @@ namespace UnityEngine
             set => sharedMaterials = value;
         }
 
+        internal override void AfterClone()
+        {
+            base.AfterClone();
+            _materials = (Material[])_materials.Clone();
+        }
+
         void Instance()
         {
             if (_instanced) return;
             _instanced = true;
+            _materials = (Material[])_materials.Clone();
             for (int i = 0; i < _materials.Length; i++)
                 if (_materials[i] != null) _materials[i] = new Material(_materials[i]);
         }
@@ -119,6 +126,12 @@ namespace UnityEngine
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
         public Vector2 textureScale { get; set; } = Vector2.one;
+
+        internal override void AfterClone()
+        {
+            base.AfterClone();
+            _positions = (Vector3[])_positions.Clone();
+        }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public Vector3 GetPosition(int index) => _positions[index];

@@ -65,6 +65,12 @@ namespace UnityEngine.Playables
         public event Action<PlayableDirector> paused;
         public event Action<PlayableDirector> stopped;
 
+        internal override void AfterClone()
+        {
+            base.AfterClone();
+            played = paused = stopped = null;
+        }
+
         public void Play()
         {
             if (playableAsset == null || state == PlayState.Playing) return;

@@ -19,8 +19,6 @@ namespace UnityEngine.InputSystem
         public string overridePath { get; set; }
         public string groups { get; set; }
         public string action { get; set; }
-        public string interactions { get; set; }
-        public string processors { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
         public string effectivePath => overridePath ?? path;
@@ -42,32 +40,27 @@ namespace UnityEngine.InputSystem
             public bool started => m_Phase == InputActionPhase.Started;
             public bool performed => m_Phase == InputActionPhase.Performed;
             public bool canceled => m_Phase == InputActionPhase.Canceled;
-            public InputControl control => m_Action?.activeControl;
             public TValue ReadValue<TValue>() where TValue : struct => m_Action == null ? default : m_Action.ReadValue<TValue>();
-            public object ReadValueAsObject() => m_Action?.m_Value;
         }
 
         internal readonly List<InputBinding> m_Bindings = new();
         internal InputActionMap m_Map;
         internal object m_Value;
         float m_Magnitude;
-        int m_PressedUpdate = -1, m_ReleasedUpdate = -1, m_PerformedUpdate = -1;
+        int m_PressedUpdate = -1, m_ReleasedUpdate = -1;
 
-        public InputAction(string name = null, InputActionType type = default, string binding = null)
+        internal InputAction(string name, InputActionType type)
         {
             this.name = name;
             this.type = type;
-            if (binding != null) m_Bindings.Add(new InputBinding { path = binding, action = name, id = Guid.NewGuid().ToString() });
         }
 
         public string name { get; }
         public InputActionType type { get; }
-        public string expectedControlType { get; set; }
         public InputActionMap actionMap => m_Map;
         public bool enabled { get; private set; }
-        public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
+        InputActionPhase phase = InputActionPhase.Disabled;
         public InputControl activeControl { get; private set; }
-        public bool triggered => m_PerformedUpdate == InputSystem.s_UpdateCount;
         public ReadOnlyArray<InputBinding> bindings => new(m_Bindings);
         public ReadOnlyArray<InputControl> controls => new(m_Bindings.Where(b => !b.isComposite && !string.IsNullOrEmpty(b.effectivePath))
             .SelectMany(b => InputSystem.FindControls(b.effectivePath)).Distinct().ToList());
@@ -107,12 +100,10 @@ namespace UnityEngine.InputSystem
         public bool IsPressed() => enabled && m_Magnitude >= ButtonControl.pressPoint;
         public bool WasPressedThisFrame() => m_PressedUpdate == InputSystem.s_UpdateCount;
         public bool WasReleasedThisFrame() => m_ReleasedUpdate == InputSystem.s_UpdateCount;
-        public bool WasPerformedThisFrame() => m_PerformedUpdate == InputSystem.s_UpdateCount;
 
         void Fire(Action<CallbackContext> callbacks, InputActionPhase p)
         {
             phase = p;
-            if (p == InputActionPhase.Performed) m_PerformedUpdate = InputSystem.s_UpdateCount;
             if (callbacks == null) return;
             var ctx = new CallbackContext { m_Action = this, m_Phase = p };
             foreach (Action<CallbackContext> cb in callbacks.GetInvocationList())
@@ -196,13 +187,12 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputAction> m_Actions = new();
         public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
         public ReadOnlyArray<InputAction> actions => new(m_Actions);
         public bool enabled => m_Actions.Any(a => a.enabled);
 
-        public InputAction AddAction(string name, InputActionType type = default, string binding = null)
+        internal InputAction AddAction(string name, InputActionType type)
         {
-            var a = new InputAction(name, type, binding) { m_Map = this };
+            var a = new InputAction(name, type) { m_Map = this };
             m_Actions.Add(a);
             return a;
         }
@@ -218,26 +208,11 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputActionMap> m_Maps = new();
         public ReadOnlyArray<InputActionMap> actionMaps => new(m_Maps);
-        public bool enabled => m_Maps.Any(m => m.enabled);
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false) =>
             m_Maps.FirstOrDefault(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase))
             ?? (throwIfNotFound ? throw new ArgumentException($"No action map '{nameOrId}' in asset '{name}'") : null);
 
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            var slash = actionNameOrId.IndexOf('/');
-            var found = slash >= 0 ? FindActionMap(actionNameOrId[..slash])?.FindAction(actionNameOrId[(slash + 1)..])
-                : m_Maps.Select(m => m.FindAction(actionNameOrId)).FirstOrDefault(a => a != null);
-            return found ?? (throwIfNotFound ? throw new ArgumentException($"No action '{actionNameOrId}' in asset '{name}'") : null);
-        }
-
-        public InputActionMap AddActionMap(string name)
-        {
-            var m = new InputActionMap(name) { asset = this };
-            m_Maps.Add(m);
-            return m;
-        }
 
         public void Enable() { foreach (var m in m_Maps) m.Enable(); }
         public void Disable() { foreach (var m in m_Maps) m.Disable(); }
@@ -252,16 +227,17 @@ namespace UnityEngine.InputSystem
             asset.name = Str(doc.RootElement, "name") ?? "";
             foreach (var m in doc.RootElement.GetProperty("maps").EnumerateArray())
             {
-                var map = asset.AddActionMap(Str(m, "name"));
+                var map = new InputActionMap(Str(m, "name"));
+                asset.m_Maps.Add(map);
                 if (m.TryGetProperty("actions", out var actions))
                     foreach (var a in actions.EnumerateArray())
-                        map.AddAction(Str(a, "name"), Enum.TryParse<InputActionType>(Str(a, "type"), out var t) ? t : InputActionType.Value).expectedControlType = Str(a, "expectedControlType");
+                        map.AddAction(Str(a, "name"), Enum.TryParse<InputActionType>(Str(a, "type"), out var t) ? t : InputActionType.Value);
                 if (m.TryGetProperty("bindings", out var bindings))
                     foreach (var b in bindings.EnumerateArray())
                         map.FindAction(Str(b, "action"))?.m_Bindings.Add(new InputBinding
                         {
                             name = Str(b, "name") ?? "", id = Str(b, "id") ?? Guid.NewGuid().ToString(), path = Str(b, "path") ?? "", groups = Str(b, "groups") ?? "",
-                            action = Str(b, "action"), interactions = Str(b, "interactions") ?? "", processors = Str(b, "processors") ?? "",
+                            action = Str(b, "action"),
                             isComposite = Bool(b, "isComposite"), isPartOfComposite = Bool(b, "isPartOfComposite")
                         });
             }

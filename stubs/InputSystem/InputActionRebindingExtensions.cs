@@ -49,17 +49,15 @@ namespace UnityEngine.InputSystem
             float m_Magnitude;
             Action<RebindingOperation> m_OnComplete, m_OnCancel;
 
-            public InputAction action { get; internal set; }
+            bool m_Started, m_Completed;
+            internal InputAction action;
             public InputControl selectedControl { get; private set; }
-            public bool started { get; private set; }
-            public bool completed { get; private set; }
             public bool canceled { get; private set; }
-            public string bindingGroup { get; private set; }
 
             public RebindingOperation WithCancelingThrough(string binding) { m_Cancel.Add(binding); return this; }
             public RebindingOperation WithControlsExcluding(string path) { m_Exclude.Add(path); return this; }
             public RebindingOperation WithTargetBinding(int bindingIndex) { m_Index = bindingIndex; return this; }
-            public RebindingOperation WithBindingGroup(string group) { bindingGroup = group; return this; }
+            public RebindingOperation WithBindingGroup(string group) => this;
             public RebindingOperation WithMagnitudeHavingToBeGreaterThan(float magnitude) { m_Magnitude = magnitude; return this; }
             public RebindingOperation WithoutIgnoringNoisyControls() => this;
             public RebindingOperation WithMatchingEventsBeingSuppressed(bool value = true) => this;
@@ -69,15 +67,15 @@ namespace UnityEngine.InputSystem
 
             public RebindingOperation Start()
             {
-                if (started) return this;
-                started = true;
+                if (m_Started) return this;
+                m_Started = true;
                 InputSystem.s_OnUpdate += OnUpdate;
                 return this;
             }
 
             public void Cancel()
             {
-                if (!started || completed || canceled) return;
+                if (!m_Started || m_Completed || canceled) return;
                 canceled = true;
                 InputSystem.s_OnUpdate -= OnUpdate;
                 m_OnCancel?.Invoke(this);
@@ -95,7 +93,7 @@ namespace UnityEngine.InputSystem
                         if (m_Exclude.Any(p => InputControlPath.Matches(p, c)) || b.magnitude <= m_Magnitude) continue;
                         selectedControl = c;
                         if (m_Index >= 0) action.ApplyBindingOverride(m_Index, c.path);
-                        completed = true;
+                        m_Completed = true;
                         InputSystem.s_OnUpdate -= OnUpdate;
                         m_OnComplete?.Invoke(this);
                         return;

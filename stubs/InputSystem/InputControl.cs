@@ -17,7 +17,6 @@ namespace UnityEngine.InputSystem.Utilities
             for (int i = 0; i < Count; i++) if (predicate(m_List[i])) return i;
             return -1;
         }
-        public TValue[] ToArray() { var a = new TValue[Count]; for (int i = 0; i < a.Length; i++) a[i] = m_List[i]; return a; }
         public IEnumerator<TValue> GetEnumerator() { for (int i = 0; i < Count; i++) yield return m_List[i]; }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -34,12 +33,10 @@ namespace UnityEngine.InputSystem
         public InputControl parent { get; internal set; }
         public InputDevice device { get; internal set; }
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
-        public string layout => GetType().Name.EndsWith("Control") && GetType() != typeof(InputControl) ? GetType().Name[..^7] : GetType().Name;
-        public ReadOnlyArray<InputControl> children => new(m_Children);
-        public ReadOnlyArray<string> usages => new(m_Usages);
         public abstract float magnitude { get; }
         public abstract object ReadValueAsObject();
 
+        // A child control by its path below this one, e.g. Keyboard.current["w"]: the way start/ and tests reach a control to set its state.
         public InputControl this[string path] => InputControlPath.TryFindChild(this, path) ?? throw new KeyNotFoundException(path);
 
         // Adds a child control (and its children) under this one.
@@ -52,7 +49,7 @@ namespace UnityEngine.InputSystem
         }
         internal virtual void Setup() { }
         internal virtual void Sample() { }
-        public override string ToString() => $"{layout}:{path}";
+        public override string ToString() => path;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -76,17 +73,14 @@ namespace UnityEngine.InputSystem.Controls
     {
         public const float pressPoint = 0.5f;
         bool m_WasPressed;
-        internal int m_PressedUpdate = -1, m_ReleasedUpdate = -1;
+        int m_PressedUpdate = -1;
         public bool isPressed => ReadValue() >= pressPoint;
         public bool wasPressedThisFrame => m_PressedUpdate == InputSystem.s_UpdateCount;
-        public bool wasReleasedThisFrame => m_ReleasedUpdate == InputSystem.s_UpdateCount;
-        public void Press(bool pressed = true) => SetValue(pressed ? 1 : 0);
 
         internal override void Sample()
         {
             var now = isPressed;
             if (now && !m_WasPressed) m_PressedUpdate = InputSystem.s_UpdateCount;
-            if (!now && m_WasPressed) m_ReleasedUpdate = InputSystem.s_UpdateCount;
             m_WasPressed = now;
         }
     }

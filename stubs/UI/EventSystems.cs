@@ -27,8 +27,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        protected readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -42,7 +41,7 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
-        internal int depth;
+        internal int[] order;
     }
 
     public abstract class BaseInputModule : UIBehaviour { }
@@ -63,7 +62,11 @@ namespace UnityEngine.EventSystems
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
         {
-            if (alreadySelecting) throw new Exception("Attempting to select " + selected + " while already selecting an object.");
+            if (alreadySelecting)
+            {
+                Debug.LogError("Attempting to select " + selected + " while already selecting an object.");
+                return;
+            }
             alreadySelecting = true;
             try
             {
@@ -75,7 +78,7 @@ namespace UnityEngine.EventSystems
             finally { alreadySelecting = false; }
         }
 
-        // Hits every raycast-target Graphic under an enabled Canvas whose rect holds the point, topmost (deepest) first.
+        // Hits every raycast-target Graphic under a Canvas whose rect holds the point, the one drawn last (on top) first.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
@@ -86,16 +89,24 @@ namespace UnityEngine.EventSystems
                 if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
                 var group = g.GetComponentInParent<CanvasGroup>();
                 if (group != null && !group.blocksRaycasts) continue;
-                raycastResults.Add(new RaycastResult { gameObject = g.gameObject, depth = Depth(g.transform) });
+                raycastResults.Add(new RaycastResult { gameObject = g.gameObject, order = DrawOrder(g.transform) });
             }
-            raycastResults.Sort((a, b) => b.depth.CompareTo(a.depth));
+            raycastResults.Sort((a, b) => Compare(b.order, a.order));
         }
 
-        static int Depth(Transform t)
+        // Sibling indices from the root down: hierarchy order is draw order.
+        static int[] DrawOrder(Transform t)
         {
-            int d = 0;
-            for (; t != null; t = t.parent) d += t.GetSiblingIndex() + 1000;
-            return d;
+            var path = new List<int>();
+            for (; t != null; t = t.parent) path.Insert(0, t.GetSiblingIndex());
+            return path.ToArray();
+        }
+
+        static int Compare(int[] a, int[] b)
+        {
+            for (int i = 0; i < Math.Min(a.Length, b.Length); i++)
+                if (a[i] != b[i]) return a[i].CompareTo(b[i]);
+            return a.Length.CompareTo(b.Length);
         }
     }
 

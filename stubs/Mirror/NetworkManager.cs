@@ -1,5 +1,4 @@
 // Stand-in for Mirror's NetworkManager: starts and stops host, server or client, calling its callbacks in Mirror's order.
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -10,7 +9,6 @@ namespace Mirror
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton { get; internal set; }
-        public static string networkSceneName { get; protected set; } = "";
 
         public bool dontDestroyOnLoad = true;
         public string onlineScene = "";
@@ -19,7 +17,6 @@ namespace Mirror
         public int sendRate = 60;
         public bool autoCreatePlayer = true;
         public GameObject playerPrefab;
-        public List<GameObject> spawnPrefabs = new();
 
         public NetworkManagerMode mode { get; private set; }
         public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
@@ -32,16 +29,6 @@ namespace Mirror
         }
 
         public virtual void Start() { }
-
-        public void StartServer()
-        {
-            if (NetworkServer.active) { Debug.LogWarning("Server already started."); return; }
-            mode = NetworkManagerMode.ServerOnly;
-            NetworkServer.Listen();
-            OnStartServer();
-            if (OnlineSceneChangeNeeded) ServerChangeScene(onlineScene);
-            else NetworkServer.SpawnObjects();
-        }
 
         // With an online scene to load, the host's client starts once the scene is loaded.
         public void StartHost()
@@ -92,7 +79,6 @@ namespace Mirror
             OnStopServer();
             NetworkServer.Shutdown();
             if (mode == NetworkManagerMode.ServerOnly || mode == NetworkManagerMode.Host) mode = NetworkManagerMode.Offline;
-            networkSceneName = "";
         }
 
         public void StopClient()
@@ -114,7 +100,6 @@ namespace Mirror
             if (string.IsNullOrWhiteSpace(newSceneName)) { Debug.LogError("ServerChangeScene empty scene name"); return; }
             if (NetworkServer.localConnection != null) NetworkServer.localConnection.isReady = false;
             NetworkClient.ready = false;
-            networkSceneName = newSceneName;
             OnServerChangeScene(newSceneName);
             SceneManager.LoadSceneAsync(newSceneName).completed += _ =>
             {

@@ -10,14 +10,12 @@ namespace Mirror
         public NetworkIdentity identity { get; internal set; }
         public readonly HashSet<NetworkIdentity> owned = new();
         protected NetworkConnection(int networkConnectionId) => connectionId = networkConnectionId;
-        public abstract string address { get; }
         public abstract void Disconnect();
     }
 
     public class NetworkConnectionToClient : NetworkConnection
     {
         public NetworkConnectionToClient(int networkConnectionId) : base(networkConnectionId) { }
-        public override string address => "localhost";
 
         // Server to this client: the local client's handler gets it at once.
         public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage

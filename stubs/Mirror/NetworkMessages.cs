@@ -7,15 +7,11 @@ namespace Mirror
 
     public struct CommandMessage : NetworkMessage
     {
-        public uint netId;
-        public byte componentIndex;
         public ushort functionHash;
     }
 
     public struct RpcMessage : NetworkMessage
     {
-        public uint netId;
-        public byte componentIndex;
         public ushort functionHash;
     }
 

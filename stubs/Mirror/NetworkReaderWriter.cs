@@ -10,15 +10,10 @@ namespace Mirror
     public class NetworkWriter
     {
         internal readonly MemoryStream Stream = new();
-        public int Position => (int)Stream.Position;
-        public void Reset() => Stream.SetLength(0);
-        public byte[] ToArray() => Stream.ToArray();
+        internal byte[] ToArray() => Stream.ToArray();
     }
 
-    public class NetworkWriterPooled : NetworkWriter, IDisposable
-    {
-        public void Dispose() => NetworkWriterPool.Return(this);
-    }
+    public class NetworkWriterPooled : NetworkWriter { }
 
     public static class NetworkWriterPool
     {
@@ -27,7 +22,7 @@ namespace Mirror
         public static NetworkWriterPooled Get()
         {
             var writer = Pool.Count > 0 ? Pool.Pop() : new NetworkWriterPooled();
-            writer.Reset();
+            writer.Stream.SetLength(0);
             return writer;
         }
 
@@ -37,15 +32,14 @@ namespace Mirror
     public class NetworkReader
     {
         readonly byte[] _buffer;
-        public int Position;
-        public NetworkReader(byte[] bytes) => _buffer = bytes;
-        public int Remaining => _buffer.Length - Position;
+        int _position;
+        internal NetworkReader(byte[] bytes) => _buffer = bytes;
 
         internal ReadOnlySpan<byte> Take(int count)
         {
-            if (count > Remaining) throw new EndOfStreamException($"ReadBytes can't read {count} bytes because it would read past the end of the stream.");
-            var span = new ReadOnlySpan<byte>(_buffer, Position, count);
-            Position += count;
+            if (count > _buffer.Length - _position) throw new EndOfStreamException($"ReadBytes can't read {count} bytes because it would read past the end of the stream.");
+            var span = new ReadOnlySpan<byte>(_buffer, _position, count);
+            _position += count;
             return span;
         }
     }

@@ -1,9 +1,12 @@
 using System.Reflection;
+using Mirror;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 /// <summary>
 /// One instance per T. [SingletonLifeTime] decides how long it lives: Scene (default) dies with its
-/// scene, Network survives scene loads until the client stops, Application lives for the whole run.
+/// scene, Network survives the scene loads of the network session and dies with the first load
+/// after the network has stopped, Application lives for the whole run.
 /// Asking for Instance when none exists finds one in the scene, or creates one.
 /// </summary>
 public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
@@ -37,18 +40,17 @@ public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
         _instance = (T)this;
         if (LifeTime == LifeTime.Scene) return;
         DontDestroyOnLoad(gameObject);
-        if (LifeTime == LifeTime.Network) CustomNetworkManager.OnClientStopEvent += OnNetworkStopped;
+        if (LifeTime == LifeTime.Network) SceneManager.sceneLoaded += OnSceneLoaded;
     }
 
-    private void OnNetworkStopped()
+    private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
-        CustomNetworkManager.OnClientStopEvent -= OnNetworkStopped;
-        if (this != null) Destroy(gameObject);
+        if (!NetworkClient.active && !NetworkServer.active) Destroy(gameObject);
     }
 
     protected virtual void OnDestroy()
     {
-        CustomNetworkManager.OnClientStopEvent -= OnNetworkStopped;
+        SceneManager.sceneLoaded -= OnSceneLoaded;
         if (_instance == this) _instance = null;
     }
 }

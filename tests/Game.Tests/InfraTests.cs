@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using CyvaVan.Data;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class InfraTests
@@ -11,6 +12,28 @@ public class InfraTests
         public int Spawned, Despawned;
         public void OnSpawned() => Spawned++;
         public void OnDespawned() => Despawned++;
+    }
+
+    [SingletonLifeTime(LifeTime.Application)]
+    private class ApplicationSingleton : MonoSingleton<ApplicationSingleton>
+    {
+    }
+
+    private class SceneSingleton : MonoSingleton<SceneSingleton>
+    {
+    }
+
+    [Fact]
+    public void MonoSingletonOutlivesASceneOnlyWithApplicationLifeTime()
+    {
+        var application = ApplicationSingleton.Instance;
+        Assert.NotNull(SceneSingleton.Instance);
+
+        SceneManager.LoadScene("NewMenu");
+        EngineDriver.Frame();
+
+        Assert.False(SceneSingleton.IsExist);
+        Assert.Same(application, ApplicationSingleton.Instance);
     }
 
     [Fact]

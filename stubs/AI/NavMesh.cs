@@ -20,8 +20,6 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         public static int GetAreaFromName(string areaName) => areaName == "Walkable" ? 0 : areaName == "Not Walkable" ? 1 : areaName == "Jump" ? 2 : 3;
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => new() { agentTypeID = index };
 
@@ -39,66 +37,53 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        Vector3 _destination;
-        bool _tracked;
+        // The path is runtime state: an instance made by Instantiate starts without one.
+        sealed class Run
+        {
+            public Vector3 Destination;
+            public bool HasPath, Tracked;
+        }
+
+        Run _run;
+        int _runOwner;
+        Run R => ModuleLoop.Own(this, ref _run, ref _runOwner);
 
         public float speed { get; set; } = 3.5f;
-        public float acceleration { get; set; } = 8f;
-        public float angularSpeed { get; set; } = 120f;
-        public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
         public int agentTypeID { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public Vector3 velocity { get; set; }
-        public bool hasPath { get; private set; }
-        public bool pathPending => false;
-        public bool isOnNavMesh => true;
-        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
-        public Vector3 nextPosition => transform.position;
-        public float remainingDistance => hasPath ? Flat(_destination - transform.position).magnitude : 0f;
-
-        public Vector3 destination
-        {
-            get => hasPath ? _destination : transform.position;
-            set => SetDestination(value);
-        }
 
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, v.y, 0f);
 
         public bool SetDestination(Vector3 target)
         {
-            _destination = target;
-            hasPath = true;
-            if (!_tracked) { _tracked = true; ModuleLoop.Every(Step); }
+            R.Destination = target;
+            R.HasPath = true;
+            if (!R.Tracked) { R.Tracked = true; ModuleLoop.Every(Step); }
             return true;
         }
-
-        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
 
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
-            ResetPath();
+            R.HasPath = false;
+            velocity = Vector3.zero;
             return true;
         }
-
-        public void Move(Vector3 offset) => transform.position += offset;
 
         // Run each frame by the player loop: steps toward the destination in the plane of the 2D world, keeping z.
         bool Step(float deltaTime)
         {
-            if (this == null) return _tracked = false;
-            if (!hasPath || !isActiveAndEnabled) return true;
+            if (this == null) return R.Tracked = false;
+            if (!R.HasPath || !isActiveAndEnabled) return true;
             if (isStopped) { velocity = Vector3.zero; return true; }
             var pos = transform.position;
-            var to = Flat(_destination - pos);
+            var to = Flat(R.Destination - pos);
             float dist = to.magnitude;
-            if (dist <= Mathf.Max(stoppingDistance, 1e-4f)) { velocity = Vector3.zero; return true; }
+            if (dist <= 1e-4f) { velocity = Vector3.zero; return true; }
             velocity = to / dist * speed;
-            if (updatePosition) transform.position = pos + to / dist * Mathf.Min(speed * deltaTime, dist);
+            transform.position = pos + to / dist * Mathf.Min(speed * deltaTime, dist);
             return true;
         }
     }

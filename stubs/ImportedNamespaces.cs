@@ -30,7 +30,6 @@ namespace CyvaVan.CommandInterpreter.Attributes { internal static class Imported
 namespace CyvaVan.Data.Field { internal static class ImportedOnly { } }
 namespace CyvaVan.Data.Items { internal static class ImportedOnly { } }
 namespace CyvaVan.Data.Localization { internal static class ImportedOnly { } }
-namespace CyvaVan.GameLog { internal static class ImportedOnly { } }
 namespace CyvaVan.GlobalEntry { internal static class ImportedOnly { } }
 namespace CyvaVan.Instance { internal static class ImportedOnly { } }
 namespace CyvaVan.ObjectPool { internal static class ImportedOnly { } }
@@ -129,6 +128,7 @@ namespace Scripts.In_game.Bosses.Skills { internal static class ImportedOnly { }
 namespace Scripts.Managers { internal static class ImportedOnly { } }
 namespace Shared.Interfaces.StreamingData { internal static class ImportedOnly { } }
 namespace Shared.Interfaces.StreamingData.Sub { internal static class ImportedOnly { } }
+namespace SingletonLifeTime { internal static class ImportedOnly { } }
 namespace SkillComponents.GroupFart { internal static class ImportedOnly { } }
 namespace SkillModule { internal static class ImportedOnly { } }
 namespace Skills { internal static class ImportedOnly { } }

@@ -39,8 +39,9 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<int, object> m_Props = new();
-        readonly HashSet<string> m_Keywords = new();
+        Dictionary<int, object> m_Props = new();
+        HashSet<string> m_Keywords = new();
+        internal override void AfterClone() { m_Props = new(m_Props); m_Keywords = new(m_Keywords); }
 
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
         public Material(Material source)
@@ -120,6 +121,7 @@ namespace UnityEngine
     {
         Color[] m_Pixels;
         public TextureFormat format { get; }
+        internal override void AfterClone() => m_Pixels = (Color[])m_Pixels.Clone();
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -136,6 +138,10 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])m_Pixels.Clone();
         public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
+        public void LoadRawTextureData(byte[] data)
+        {
+            for (int i = 0; i + 3 < data.Length && i / 4 < m_Pixels.Length; i += 4) m_Pixels[i / 4] = new Color32(data[i], data[i + 1], data[i + 2], data[i + 3]);
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int width, int height) { this.width = width; this.height = height; m_Pixels = new Color[width * height]; return true; }
@@ -168,6 +174,15 @@ namespace UnityEngine
                 return new[] { new Vector2(b.min.x, b.max.y), new Vector2(b.max.x, b.max.y), new Vector2(b.min.x, b.min.y), new Vector2(b.max.x, b.min.y) };
             }
         }
+        public int GetPhysicsShapeCount() => 1;
+        public int GetPhysicsShapePointCount(int shapeIdx) => 4;
+        public int GetPhysicsShape(int shapeIdx, List<Vector2> physicsShape)
+        {
+            var b = bounds;
+            physicsShape.Clear();
+            physicsShape.AddRange(new[] { new Vector2(b.min.x, b.min.y), new Vector2(b.max.x, b.min.y), new Vector2(b.max.x, b.max.y), new Vector2(b.min.x, b.max.y) });
+            return 4;
+        }
         public Vector2[] uv => new[] { new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 0), new Vector2(1, 0) };
         public ushort[] triangles => new ushort[] { 0, 1, 3, 3, 2, 0 };
 
@@ -184,12 +199,14 @@ namespace UnityEngine
     {
         List<Vector3> m_Vertices = new();
         List<Vector2> m_UV = new();
+        internal override void AfterClone() { m_Vertices = new(m_Vertices); m_UV = new(m_UV); }
         int[] m_Triangles = Array.Empty<int>();
         public Vector3[] vertices { get => m_Vertices.ToArray(); set => m_Vertices = value.ToList(); }
         public Vector2[] uv { get => m_UV.ToArray(); set => m_UV = value.ToList(); }
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = (int[])value.Clone(); }
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
+        public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
         public int vertexCount => m_Vertices.Count;
         public Bounds bounds { get; set; }
         public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToList();

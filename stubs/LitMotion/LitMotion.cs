@@ -144,7 +144,18 @@ namespace LitMotion
             return new UniTask(p);
         }
 
-        public static UniTask.Awaiter GetAwaiter(this MotionHandle handle) => handle.ToUniTask().GetAwaiter();
+        public static MotionAwaiter GetAwaiter(this MotionHandle handle) => new MotionAwaiter(handle.ToUniTask().GetAwaiter());
+    }
+
+    public readonly struct MotionAwaiter : System.Runtime.CompilerServices.ICriticalNotifyCompletion
+    {
+        readonly UniTask.Awaiter awaiter;
+        internal MotionAwaiter(UniTask.Awaiter awaiter) => this.awaiter = awaiter;
+        public MotionAwaiter GetAwaiter() => this;
+        public bool IsCompleted => awaiter.IsCompleted;
+        public void GetResult() => awaiter.GetResult();
+        public void OnCompleted(Action continuation) => awaiter.OnCompleted(continuation);
+        public void UnsafeOnCompleted(Action continuation) => awaiter.OnCompleted(continuation);
     }
 
     public sealed class MotionSettings<TValue, TOptions>

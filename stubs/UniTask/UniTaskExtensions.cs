@@ -131,16 +131,26 @@ namespace Cysharp.Threading.Tasks.Triggers
     public sealed class AsyncDestroyTrigger : MonoBehaviour
     {
         CancellationTokenSource source;
-        bool destroyed;
+        bool awoken, destroyed;
 
+        // An object never awoken (inactive) gets no OnDestroy, so its destruction is watched for on the loop.
         public CancellationToken CancellationToken
         {
             get
             {
-                if (source == null) { source = new CancellationTokenSource(); if (destroyed) source.Cancel(); }
+                if (source != null) return source.Token;
+                source = new CancellationTokenSource();
+                if (destroyed) source.Cancel();
+                else if (!awoken) PlayerLoopHelper.AddAction(PlayerLoopTiming.Update, () =>
+                {
+                    if (this == null) { OnDestroy(); return false; }
+                    return !awoken;
+                });
                 return source.Token;
             }
         }
+
+        void Awake() => awoken = true;
 
         void OnDestroy()
         {

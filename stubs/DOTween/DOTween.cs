@@ -14,10 +14,6 @@ namespace DG.Tweening
 
     public class DOTween : IDOTweenInit
     {
-        public static float timeScale = 1f;
-        public static Ease defaultEaseType = Ease.OutQuad;
-        public static bool defaultAutoKill = true;
-
         static readonly List<Tween> tweens = new List<Tween>();
         static bool hooked;
 
@@ -27,8 +23,6 @@ namespace DG.Tweening
         internal static void Add(Tween tween)
         {
             Hook();
-            tween.ease = defaultEaseType;
-            tween.autoKill = defaultAutoKill;
             tweens.Add(tween);
         }
 
@@ -54,7 +48,7 @@ namespace DG.Tweening
                     continue;
                 }
                 float dt = type == UpdateType.Fixed ? Time.fixedDeltaTime : tween.ignoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime;
-                try { tween.Step(dt * timeScale); }
+                try { tween.Step(dt); }
                 catch (Exception e)
                 {
                     Debug.LogWarning("DOTween safe mode: a tween's target threw and the tween was killed: " + e.Message);
@@ -64,7 +58,6 @@ namespace DG.Tweening
         }
 
         public static Sequence Sequence() => new Sequence();
-        public static Sequence Sequence(object target) => new Sequence { target = target };
 
         public static TweenerCore<float, float, Plugins.Options.FloatOptions> To(DOGetter<float> getter, DOSetter<float> setter, float endValue, float duration) => new(getter, setter, endValue, duration);
         public static TweenerCore<double, double, Plugins.Options.NoOptions> To(DOGetter<double> getter, DOSetter<double> setter, double endValue, float duration) => new(getter, setter, endValue, duration);
@@ -81,13 +74,6 @@ namespace DG.Tweening
             foreach (var tween in tweens.ToArray())
                 if (Equals(tween.target, targetOrId) || Equals(tween.id, targetOrId)) { tween.KillInternal(complete); killed++; }
             return killed;
-        }
-
-        public static int KillAll(bool complete = false)
-        {
-            var all = tweens.ToArray();
-            foreach (var tween in all) tween.KillInternal(complete);
-            return all.Length;
         }
 
         public static int Complete(object targetOrId, bool withCallbacks = false)
@@ -113,16 +99,5 @@ namespace DG.Tweening
         public static float EasedValue(float from, float to, float lifetimePercentage, Ease easeType) => from + (to - from) * EaseManager.Evaluate(easeType, null, lifetimePercentage, 1.70158f);
         public static float EasedValue(float from, float to, float lifetimePercentage, AnimationCurve easeCurve) => from + (to - from) * easeCurve.Evaluate(lifetimePercentage);
         public static Vector3 EasedValue(Vector3 from, Vector3 to, float lifetimePercentage, Ease easeType) => from + (to - from) * EaseManager.Evaluate(easeType, null, lifetimePercentage, 1.70158f);
-
-        public static Tweener Float(float from, float to, float duration, TweenCallback<float> onVirtualUpdate)
-        {
-            float value = from;
-            var tween = DOTween.To(() => value, x => { value = x; onVirtualUpdate(x); }, to, duration);
-            tween.SetFrom(from, false, false);
-            return tween;
-        }
-
-        public static Tween DelayedCall(float delay, TweenCallback callback, bool ignoreTimeScale = true)
-            => DOTween.Sequence().AppendInterval(delay).OnComplete(callback).SetUpdate(UpdateType.Normal, ignoreTimeScale);
     }
 }

@@ -21,7 +21,7 @@ namespace DG.Tweening
         public float timeScale = 1f;
         public object target;
         public object id;
-        public TweenCallback onComplete, onKill, onUpdate, onStart, onPlay, onPause, onStepComplete;
+        public TweenCallback onComplete, onKill, onUpdate, onStart, onPause;
 
         internal float duration, delay, elapsed;
         internal int loops = 1, completedLoops;
@@ -65,14 +65,14 @@ namespace DG.Tweening
                 inLoop = (p - loop * duration) / duration;
                 if (loops >= 0 && loop >= loops) { loop = loops - 1; inLoop = 1f; }
             }
-            while (completedLoops < loop) { completedLoops++; onStepComplete?.Invoke(); }
+            completedLoops = Math.Max(completedLoops, loop);
             float t = loopType == LoopType.Yoyo && loop % 2 == 1 ? 1f - inLoop : inLoop;
             Apply(EaseManager.Evaluate(ease, easeCurve, t, overshoot), loopType == LoopType.Incremental ? loop : 0);
             onUpdate?.Invoke();
             if (loops >= 0 && position >= FullDuration && !complete)
             {
                 complete = true;
-                if (loops > 0 && completedLoops < loops) { completedLoops = loops; onStepComplete?.Invoke(); }
+                completedLoops = Math.Max(completedLoops, loops);
                 onComplete?.Invoke();
                 ended?.Invoke(true);
                 if (autoKill && parent == null) KillInternal();
@@ -117,7 +117,6 @@ namespace DG.Tweening
     {
         public abstract Tweener ChangeEndValue(object newEndValue, float newDuration = -1f, bool snapStartValue = false);
         public Tweener ChangeEndValue(object newEndValue, bool snapStartValue) => ChangeEndValue(newEndValue, -1f, snapStartValue);
-        public abstract Tweener ChangeStartValue(object newStartValue, float newDuration = -1f);
     }
 
     public sealed class Sequence : Tween
@@ -179,6 +178,7 @@ namespace DG.Tweening
         static void Place(Tween tween, float local)
         {
             float end = tween.loops < 0 ? tween.delay + tween.duration : tween.FullDuration;
+            if (!tween.active) return;
             local = Math.Clamp(local, 0f, end);
             if (local < end) tween.complete = false;
             if (local == tween.elapsed && tween.started) return;
@@ -282,15 +282,6 @@ namespace DG.Tweening.Core
             endValue = Plug<T2>.Convert(newEndValue);
             if (newDuration > 0f) duration = newDuration;
             if (snapStartValue || !hasStart) { startValue = (T2)(object)getter(); hasStart = true; }
-            Restart();
-            return this;
-        }
-
-        public override Tweener ChangeStartValue(object newStartValue, float newDuration = -1f)
-        {
-            startValue = Plug<T2>.Convert(newStartValue);
-            hasStart = true;
-            if (newDuration > 0f) duration = newDuration;
             Restart();
             return this;
         }

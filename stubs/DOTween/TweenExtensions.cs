@@ -9,7 +9,6 @@ namespace DG.Tweening
     public static class TweenSettingsExtensions
     {
         public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease; t.easeCurve = null; return t; }
-        public static T SetEase<T>(this T t, Ease ease, float overshoot) where T : Tween { t.ease = ease; t.overshoot = overshoot; return t; }
         public static T SetEase<T>(this T t, AnimationCurve animCurve) where T : Tween { t.ease = Ease.INTERNAL_Custom; t.easeCurve = animCurve.Evaluate; return t; }
         public static T SetLoops<T>(this T t, int loops) where T : Tween { t.loops = loops == 0 ? 1 : loops; return t; }
         public static T SetLoops<T>(this T t, int loops, LoopType loopType) where T : Tween { t.loops = loops == 0 ? 1 : loops; t.loopType = loopType; return t; }
@@ -26,9 +25,7 @@ namespace DG.Tweening
         public static T OnKill<T>(this T t, TweenCallback action) where T : Tween { t.onKill = action; return t; }
         public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween { t.onUpdate = action; return t; }
         public static T OnStart<T>(this T t, TweenCallback action) where T : Tween { t.onStart = action; return t; }
-        public static T OnPlay<T>(this T t, TweenCallback action) where T : Tween { t.onPlay = action; return t; }
         public static T OnPause<T>(this T t, TweenCallback action) where T : Tween { t.onPause = action; return t; }
-        public static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween { t.onStepComplete = action; return t; }
 
         public static TweenerCore<T1, T2, TOptions> From<T1, T2, TOptions>(this TweenerCore<T1, T2, TOptions> t, T2 fromValue, bool setImmediately = true, bool isRelative = false) where TOptions : struct
         { t.SetFrom(fromValue, setImmediately, isRelative); return t; }
@@ -44,9 +41,7 @@ namespace DG.Tweening
         public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s.Add(atPosition, t); return s; }
         public static Sequence Prepend(this Sequence s, Tween t) { s.Prepend(t.FullDuration); s.Add(0f, t); return s; }
         public static Sequence AppendInterval(this Sequence s, float interval) { s.lastInsert = s.duration; s.duration += interval; return s; }
-        public static Sequence PrependInterval(this Sequence s, float interval) { s.Prepend(interval); return s; }
         public static Sequence AppendCallback(this Sequence s, TweenCallback callback) { s.AddCallback(s.duration, callback); return s; }
-        public static Sequence InsertCallback(this Sequence s, float atPosition, TweenCallback callback) { s.AddCallback(atPosition, callback); return s; }
     }
 
     public static class TweenExtensions
@@ -54,7 +49,7 @@ namespace DG.Tweening
         public static void Kill(this Tween t, bool complete = false) => t?.KillInternal(complete);
         public static void Complete(this Tween t) => t?.CompleteInternal();
         public static void Complete(this Tween t, bool withCallbacks) => t?.CompleteInternal();
-        public static T Play<T>(this T t) where T : Tween { if (t != null && !t.playing) { t.playing = true; t.onPlay?.Invoke(); } return t; }
+        public static T Play<T>(this T t) where T : Tween { if (t != null) t.playing = true; return t; }
         public static T Pause<T>(this T t) where T : Tween { if (t != null && t.playing) { t.playing = false; t.onPause?.Invoke(); } return t; }
         public static void Restart(this Tween t, bool includeDelay = true, float changeDelayTo = -1f)
         {
@@ -65,12 +60,9 @@ namespace DG.Tweening
             t.playing = true;
         }
         public static void Rewind(this Tween t, bool includeDelay = true) { if (t == null || !t.active) return; t.RewindInternal(); t.playing = false; }
-        public static void PlayForward(this Tween t) => t?.Play();
         public static bool IsActive(this Tween t) => t != null && t.active;
         public static bool IsPlaying(this Tween t) => t != null && t.active && t.playing && !t.complete;
-        public static bool IsComplete(this Tween t) => t != null && t.complete;
         public static float Duration(this Tween t, bool includeLoops = true) => t == null ? 0f : includeLoops ? (t.loops < 0 ? float.PositiveInfinity : t.duration * t.loops) : t.duration;
-        public static float Elapsed(this Tween t, bool includeLoops = true) => t == null ? 0f : System.Math.Max(0f, t.elapsed - t.delay);
         public static float ElapsedPercentage(this Tween t, bool includeLoops = true)
         {
             if (t == null || t.duration <= 0f) return 1f;

@@ -51,7 +51,7 @@ namespace LitMotion
         public Ease Ease;
         public AnimationCurve Curve;
         public Action<float, int> Apply;
-        public Action OnComplete, OnCancel;
+        public Action OnComplete;
         public Action<bool> Ended;
         public bool Active = true;
 
@@ -102,7 +102,6 @@ namespace LitMotion
         {
             if (!Active) return;
             Active = false;
-            OnCancel?.Invoke();
             Ended?.Invoke(false);
         }
     }
@@ -116,10 +115,7 @@ namespace LitMotion
         public void Cancel() { Check(); motion.Cancel(); }
         public void Complete() { Check(); motion.Complete(); }
         public bool TryCancel() { if (!IsActive()) return false; motion.Cancel(); return true; }
-        public bool TryComplete() { if (!IsActive()) return false; motion.Complete(); return true; }
         public void Dispose() => TryCancel();
-        public float Duration => motion?.Duration ?? 0f;
-        public float Time { get => motion?.Elapsed ?? 0f; set { Check(); motion.Evaluate(value); } }
 
         void Check() { if (!IsActive()) throw new InvalidOperationException("Motion has been destroyed or no longer exists."); }
     }
@@ -169,7 +165,7 @@ namespace LitMotion
         public Ease Ease;
         public AnimationCurve Curve;
         public IMotionScheduler Scheduler;
-        public Action OnComplete, OnCancel;
+        public Action OnComplete;
     }
 
     public struct MotionBuilder<TValue, TOptions, TAdapter> where TAdapter : struct, IMotionAdapter<TValue, TOptions>
@@ -184,14 +180,10 @@ namespace LitMotion
         public MotionBuilder<TValue, TOptions, TAdapter> WithLoops(int loops, LoopType loopType = LoopType.Restart) { settings.Loops = loops; settings.LoopType = loopType; return this; }
         public MotionBuilder<TValue, TOptions, TAdapter> WithScheduler(IMotionScheduler scheduler) { settings.Scheduler = scheduler; return this; }
         public MotionBuilder<TValue, TOptions, TAdapter> WithOnComplete(Action callback) { settings.OnComplete = callback; return this; }
-        public MotionBuilder<TValue, TOptions, TAdapter> WithOnCancel(Action callback) { settings.OnCancel = callback; return this; }
-        public MotionBuilder<TValue, TOptions, TAdapter> WithCancelOnError(bool cancelOnError = true) => this;
         public MotionBuilder<TValue, TOptions, TAdapter> WithOptions(TOptions options) { settings.Options = options; return this; }
 
         public MotionHandle Bind(Action<TValue> action) => Run(action);
         public MotionHandle Bind<TState>(TState state, Action<TValue, TState> action) where TState : class => Run(v => action(v, state));
-        public MotionHandle BindWithState<TState>(TState state, Action<TValue, TState> action) where TState : class => Run(v => action(v, state));
-        public MotionHandle RunWithoutBinding() => Run(null);
 
         MotionHandle Run(Action<TValue> action)
         {
@@ -200,7 +192,7 @@ namespace LitMotion
             var motion = new Motion
             {
                 Duration = s.Duration, Delay = s.Delay, Loops = s.Loops == 0 ? 1 : s.Loops, LoopType = s.LoopType, DelayType = s.DelayType,
-                Ease = s.Ease, Curve = s.Curve, OnComplete = s.OnComplete, OnCancel = s.OnCancel,
+                Ease = s.Ease, Curve = s.Curve, OnComplete = s.OnComplete,
                 Apply = (t, loop) => action?.Invoke(adapter.Evaluate(s.Start, s.End, s.Options, loop + t)),
             };
             var scheduler = (PlayerLoopMotionScheduler)(s.Scheduler ?? MotionScheduler.DefaultScheduler);
@@ -236,8 +228,6 @@ namespace LitMotion
     {
         public static MotionBuilder<T, ShakeOptions, A> WithFrequency<T, A>(this MotionBuilder<T, ShakeOptions, A> builder, int frequency) where A : struct, IMotionAdapter<T, ShakeOptions>
         { builder.settings.Options.Frequency = frequency; return builder; }
-        public static MotionBuilder<T, ShakeOptions, A> WithDampingRatio<T, A>(this MotionBuilder<T, ShakeOptions, A> builder, float dampingRatio) where A : struct, IMotionAdapter<T, ShakeOptions>
-        { builder.settings.Options.DampingRatio = dampingRatio; return builder; }
     }
 }
 

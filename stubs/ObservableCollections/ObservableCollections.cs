@@ -32,7 +32,6 @@ namespace ObservableCollections
 
     public readonly record struct CollectionAddEvent<T>(int Index, T Value);
     public readonly record struct CollectionRemoveEvent<T>(int Index, T Value);
-    public readonly record struct CollectionReplaceEvent<T>(int Index, T OldValue, T NewValue);
     public readonly record struct CollectionChangedEvent<T>(NotifyCollectionChangedAction Action, T NewItem, T OldItem, int NewStartingIndex, int OldStartingIndex);
 
     public class ObservableList<T> : IList<T>, IReadOnlyObservableList<T>
@@ -203,12 +202,6 @@ namespace R3
 
         public static Observable<CollectionRemoveEvent<T>> ObserveRemove<T>(this IObservableCollection<T> source, CancellationToken cancellationToken = default)
             => Observe(source, cancellationToken, e => (e.Action == NotifyCollectionChangedAction.Remove, new CollectionRemoveEvent<T>(e.OldStartingIndex, e.OldItem)));
-
-        public static Observable<CollectionReplaceEvent<T>> ObserveReplace<T>(this IObservableCollection<T> source, CancellationToken cancellationToken = default)
-            => Observe(source, cancellationToken, e => (e.Action == NotifyCollectionChangedAction.Replace, new CollectionReplaceEvent<T>(e.NewStartingIndex, e.OldItem, e.NewItem)));
-
-        public static Observable<Unit> ObserveReset<T>(this IObservableCollection<T> source, CancellationToken cancellationToken = default)
-            => Observe(source, cancellationToken, e => (e.Action == NotifyCollectionChangedAction.Reset, Unit.Default));
 
         public static Observable<CollectionChangedEvent<T>> ObserveChanged<T>(this IObservableCollection<T> source, CancellationToken cancellationToken = default)
             => Observe(source, cancellationToken, e => (true, new CollectionChangedEvent<T>(e.Action, e.NewItem, e.OldItem, e.NewStartingIndex, e.OldStartingIndex)));

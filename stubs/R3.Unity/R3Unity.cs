@@ -9,14 +9,7 @@ namespace R3
 {
     public sealed class UnityFrameProvider : FrameProvider
     {
-        public static readonly UnityFrameProvider Initialization = new(PlayerLoopTiming.Initialization);
-        public static readonly UnityFrameProvider EarlyUpdate = new(PlayerLoopTiming.EarlyUpdate);
-        public static readonly UnityFrameProvider FixedUpdate = new(PlayerLoopTiming.FixedUpdate);
-        public static readonly UnityFrameProvider PreUpdate = new(PlayerLoopTiming.PreUpdate);
         public static readonly UnityFrameProvider Update = new(PlayerLoopTiming.Update);
-        public static readonly UnityFrameProvider PreLateUpdate = new(PlayerLoopTiming.PreLateUpdate);
-        public static readonly UnityFrameProvider PostLateUpdate = new(PlayerLoopTiming.PostLateUpdate);
-        public static readonly UnityFrameProvider TimeUpdate = new(PlayerLoopTiming.TimeUpdate);
 
         readonly PlayerLoopTiming timing;
         UnityFrameProvider(PlayerLoopTiming timing) => this.timing = timing;
@@ -35,15 +28,12 @@ namespace R3
     public sealed class UnityTimeProvider : TimeProvider
     {
         public static readonly UnityTimeProvider Update = new(PlayerLoopTiming.Update, false);
-        public static readonly UnityTimeProvider UpdateIgnoreTimeScale = new(PlayerLoopTiming.Update, true);
-        public static readonly UnityTimeProvider UpdateRealtime = new(PlayerLoopTiming.Update, true);
-        public static readonly UnityTimeProvider FixedUpdate = new(PlayerLoopTiming.FixedUpdate, false);
 
         readonly PlayerLoopTiming timing;
         readonly bool unscaled;
         UnityTimeProvider(PlayerLoopTiming timing, bool unscaled) { this.timing = timing; this.unscaled = unscaled; }
 
-        float DeltaTime => timing == PlayerLoopTiming.FixedUpdate ? Time.fixedDeltaTime : unscaled ? Time.unscaledDeltaTime : Time.deltaTime;
+        float DeltaTime => unscaled ? Time.unscaledDeltaTime : Time.deltaTime;
 
         public override long TimestampFrequency => TimeSpan.TicksPerSecond;
         public override long GetTimestamp() => (long)((unscaled ? Time.unscaledTimeAsDouble : Time.timeAsDouble) * TimeSpan.TicksPerSecond);

@@ -14,7 +14,6 @@ namespace Cysharp.Threading.Tasks
         public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(value);
         public static UniTask FromCanceled(CancellationToken token = default) => new UniTask(Promise<AsyncUnit>.FromException(new OperationCanceledException(token)));
         public static UniTask<T> FromCanceled<T>(CancellationToken token = default) => new UniTask<T>(Promise<T>.FromException(new OperationCanceledException(token)));
-        public static UniTask FromException(Exception e) => new UniTask(Promise<AsyncUnit>.FromException(e));
 
         // Runs step at the timing each frame until it returns true (or the token is cancelled).
         internal static UniTask Wait(PlayerLoopTiming timing, CancellationToken token, bool cancelImmediately, Func<bool> step)

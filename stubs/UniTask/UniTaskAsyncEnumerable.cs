@@ -48,13 +48,6 @@ namespace Cysharp.Threading.Tasks.Linq
             finally { await e.DisposeAsync(); }
         }
 
-        public static async UniTask ForEachAsync<T>(this IUniTaskAsyncEnumerable<T> source, Action<T> action, CancellationToken cancellationToken = default)
-        {
-            var e = source.GetAsyncEnumerator(cancellationToken);
-            try { while (await e.MoveNextAsync()) action(e.Current); }
-            finally { await e.DisposeAsync(); }
-        }
-
         sealed class Ticks : IUniTaskAsyncEnumerable<AsyncUnit>
         {
             readonly Func<CancellationToken, UniTask> wait;

@@ -100,9 +100,6 @@ namespace Cysharp.Threading.Tasks
         public static UniTask AsUniTask(this ValueTask task) => task.IsCompletedSuccessfully ? UniTask.CompletedTask : AsUniTask(task.AsTask());
         public static UniTask<T> AsUniTask<T>(this ValueTask<T> task) => task.IsCompletedSuccessfully ? UniTask.FromResult(task.Result) : AsUniTask(task.AsTask());
 
-        public static async Task AsTask(this UniTask task) => await task;
-        public static async Task<T> AsTask<T>(this UniTask<T> task) => await task;
-
         static Exception Error(Task task) => task.IsCanceled ? new OperationCanceledException() : task.Exception?.InnerException ?? task.Exception;
 
         static void Watch(Task task, Action done)

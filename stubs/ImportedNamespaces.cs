@@ -60,6 +60,7 @@ namespace DataUtility { internal static class ImportedOnly { } }
 namespace DefaultNamespace { internal static class ImportedOnly { } }
 namespace DescriptionLocalization { internal static class ImportedOnly { } }
 namespace DesignPattern.Singleton { internal static class ImportedOnly { } }
+namespace Direction { internal static class ImportedOnly { } }
 namespace DirectionType { internal static class ImportedOnly { } }
 namespace EagleShooter.Monster { internal static class ImportedOnly { } }
 namespace Effects { internal static class ImportedOnly { } }

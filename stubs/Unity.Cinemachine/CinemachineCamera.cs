@@ -65,6 +65,7 @@ namespace Unity.Cinemachine
     {
         public Vector3 TargetOffset;
         public Vector3 Damping = Vector3.one;
+        private const float CameraDistance = 10f;
 
         internal override CinemachineCore.Stage Stage => CinemachineCore.Stage.Body;
 
@@ -77,8 +78,7 @@ namespace Unity.Cinemachine
         internal override void MutateCameraState(CinemachineVirtualCameraBase vcam, ref CameraState state, float deltaTime)
         {
             if (vcam.Follow == null) return;
-            var target = vcam.Follow.position + TargetOffset;
-            state.RawPosition = new Vector3(target.x, target.y, state.RawPosition.z);
+            state.RawPosition = vcam.Follow.position + TargetOffset + new Vector3(0f, 0f, -CameraDistance);
         }
     }
 

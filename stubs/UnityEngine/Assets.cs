@@ -39,8 +39,9 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<int, object> m_Props = new();
-        readonly HashSet<string> m_Keywords = new();
+        Dictionary<int, object> m_Props = new();
+        HashSet<string> m_Keywords = new();
+        internal override void AfterClone() { m_Props = new(m_Props); m_Keywords = new(m_Keywords); }
 
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
         public Material(Material source)
@@ -120,6 +121,7 @@ namespace UnityEngine
     {
         Color[] m_Pixels;
         public TextureFormat format { get; }
+        internal override void AfterClone() => m_Pixels = (Color[])m_Pixels.Clone();
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -172,6 +174,15 @@ namespace UnityEngine
                 return new[] { new Vector2(b.min.x, b.max.y), new Vector2(b.max.x, b.max.y), new Vector2(b.min.x, b.min.y), new Vector2(b.max.x, b.min.y) };
             }
         }
+        public int GetPhysicsShapeCount() => 1;
+        public int GetPhysicsShapePointCount(int shapeIdx) => 4;
+        public int GetPhysicsShape(int shapeIdx, List<Vector2> physicsShape)
+        {
+            var b = bounds;
+            physicsShape.Clear();
+            physicsShape.AddRange(new[] { new Vector2(b.min.x, b.min.y), new Vector2(b.max.x, b.min.y), new Vector2(b.max.x, b.max.y), new Vector2(b.min.x, b.max.y) });
+            return 4;
+        }
         public Vector2[] uv => new[] { new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 0), new Vector2(1, 0) };
         public ushort[] triangles => new ushort[] { 0, 1, 3, 3, 2, 0 };
 
@@ -188,6 +199,7 @@ namespace UnityEngine
     {
         List<Vector3> m_Vertices = new();
         List<Vector2> m_UV = new();
+        internal override void AfterClone() { m_Vertices = new(m_Vertices); m_UV = new(m_UV); }
         int[] m_Triangles = Array.Empty<int>();
         public Vector3[] vertices { get => m_Vertices.ToArray(); set => m_Vertices = value.ToList(); }
         public Vector2[] uv { get => m_UV.ToArray(); set => m_UV = value.ToList(); }

@@ -100,9 +100,6 @@ namespace Cysharp.Threading.Tasks
         public static UniTask AsUniTask(this ValueTask task) => task.IsCompletedSuccessfully ? UniTask.CompletedTask : AsUniTask(task.AsTask());
         public static UniTask<T> AsUniTask<T>(this ValueTask<T> task) => task.IsCompletedSuccessfully ? UniTask.FromResult(task.Result) : AsUniTask(task.AsTask());
 
-        public static async Task AsTask(this UniTask task) => await task;
-        public static async Task<T> AsTask<T>(this UniTask<T> task) => await task;
-
         static Exception Error(Task task) => task.IsCanceled ? new OperationCanceledException() : task.Exception?.InnerException ?? task.Exception;
 
         static void Watch(Task task, Action done)
@@ -131,16 +128,26 @@ namespace Cysharp.Threading.Tasks.Triggers
     public sealed class AsyncDestroyTrigger : MonoBehaviour
     {
         CancellationTokenSource source;
-        bool destroyed;
+        bool awoken, destroyed;
 
+        // An object never awoken (inactive) gets no OnDestroy, so its destruction is watched for on the loop.
         public CancellationToken CancellationToken
         {
             get
             {
-                if (source == null) { source = new CancellationTokenSource(); if (destroyed) source.Cancel(); }
+                if (source != null) return source.Token;
+                source = new CancellationTokenSource();
+                if (destroyed) source.Cancel();
+                else if (!awoken) PlayerLoopHelper.AddAction(PlayerLoopTiming.Update, () =>
+                {
+                    if (this == null) { OnDestroy(); return false; }
+                    return !awoken;
+                });
                 return source.Token;
             }
         }
+
+        void Awake() => awoken = true;
 
         void OnDestroy()
         {

@@ -106,6 +106,8 @@ namespace MapSystem { internal static class ImportedOnly { } }
 namespace MapTool { internal static class ImportedOnly { } }
 namespace Merc.Scripts { internal static class ImportedOnly { } }
 namespace Missing.Scripts.Util { internal static class ImportedOnly { } }
+namespace NCalc.Functions { internal static class ImportedOnly { } }
+namespace NCalc.Sync { internal static class ImportedOnly { } }
 namespace NaughtyAttributes { internal static class ImportedOnly { } }
 namespace Network.Entity { internal static class ImportedOnly { } }
 namespace NetworkSystem.PoolManagement { internal static class ImportedOnly { } }

@@ -5,13 +5,13 @@ namespace InGameEvent.Player
     /// </summary>
     public struct EatEvent : IEvent
     {
-        public EatEvent(global::Player player, Item item)
+        public EatEvent(global::Player player, global::Item item)
         {
             this.Player = player;
             this.Item = item;
         }
 
         public global::Player Player { get; }
-        public Item Item { get; }
+        public global::Item Item { get; }
     }
 }

@@ -239,7 +239,10 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     {
         if (!_holder) return;
         OnDropEvent?.Invoke(this, new ItemEventArgs(this, _holder));
-        if (!_holder && isVanishable) ReStartDisappear();
+        if (_holder) return;
+        // A dropped item rests where it falls (only a throw lands with OnGroundedEvent).
+        IsGrounded = true;
+        if (isVanishable) ReStartDisappear();
     }
 
     public void ThrowTo(Vector3 targetPosition) => ThrowTo(targetPosition, default);

@@ -173,7 +173,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     protected virtual void Awake()
     {
         EventBehaviour = GetComponent<ItemEventBehaviour>();
-        SortingGroup = GetComponent<SortingGroup>();
+        SortingGroup = TryGetComponent(out SortingGroup sortingGroup) ? sortingGroup : gameObject.AddComponent<SortingGroup>();
         _networkTransform = GetComponent<NetworkTransformBase>();
         if (!itemSpriteTransform) itemSpriteTransform = transform;
         if (!ItemSprite) ItemSprite = itemSpriteTransform.GetComponentInChildren<SpriteRenderer>();

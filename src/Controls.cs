@@ -9,8 +9,6 @@ using UnityEngine.InputSystem;
 /// </summary>
 public class Controls : IDisposable
 {
-    public static Controls Instance { get; } = new();
-
     // Map name, then each action as name:type:default bindings (keyboard/mouse and gamepad; a
     // "2DVector" binding is the WASD composite).
     private static readonly string[][] Layout =
@@ -43,6 +41,9 @@ public class Controls : IDisposable
             "Ping:Button:<Mouse>/middleButton|<Gamepad>/rightStickPress",
         },
     };
+
+    // After Layout: static fields start in order, and the constructor reads Layout.
+    public static Controls Instance { get; } = new();
 
     public InputActionAsset asset { get; }
     public PlayerActions Player => new(asset.FindActionMap("Player", true));

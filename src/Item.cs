@@ -223,7 +223,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
 
     // ---- actions (server) ----
 
-    public void PickUp(ItemHolder holder) => PickUp(holder, default);
+    public void PickUp(ItemHolder holder) => PickUp(holder, NetworkUuid.Empty);
 
     public void PickUp(ItemHolder holder, NetworkUuid predictionId)
     {
@@ -233,7 +233,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
         OnPickupEvent?.Invoke(this, new ItemEventArgs(this, holder));
     }
 
-    public void ServerPickUp(ItemHolder holder) => PickUp(holder, default);
+    public void ServerPickUp(ItemHolder holder) => PickUp(holder, NetworkUuid.Empty);
 
     public void Drop()
     {
@@ -245,7 +245,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
         if (isVanishable) ReStartDisappear();
     }
 
-    public void ThrowTo(Vector3 targetPosition) => ThrowTo(targetPosition, default);
+    public void ThrowTo(Vector3 targetPosition) => ThrowTo(targetPosition, NetworkUuid.Empty);
 
     public void ThrowTo(Vector3 targetPosition, NetworkUuid predictionId)
     {

@@ -197,7 +197,8 @@ public class Bullet : MonoBehaviour, IPoolSpawn, IPoolDespawn
         enabled = false;
         if (bulletSpriteRenderer) bulletSpriteRenderer.enabled = false;
         var trail = GetComponentInChildren<TrailRenderer>();
-        await UniTask.WaitForSeconds(trail ? trail.time : 0.1f, cancellationToken: destroyCancellationToken);
+        if (await UniTask.WaitForSeconds(trail ? trail.time : 0.1f, cancellationToken: destroyCancellationToken)
+                .SuppressCancellationThrow()) return;
         enabled = true;
         Destroy();
     }

@@ -400,9 +400,9 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
                 itemSpriteTransform.DORotate(new Vector3(0, 0, 360f * rotateCount * (ThrowDirection.x < 0 ? 1 : -1)),
                     time, RotateMode.LocalAxisAdd).WithCancellation(token);
             transform.DOMove(targetPosition, time).SetEase(Ease.Linear).WithCancellation(token);
-            await itemSpriteTransform.DOLocalMoveY(itemSpriteTransformOffset.y + arcHeight, time / 2)
-                .SetEase(Ease.OutQuad).SetLoops(2, LoopType.Yoyo).WithCancellation(token);
-            if (token.IsCancellationRequested) return;
+            if (await itemSpriteTransform.DOLocalMoveY(itemSpriteTransformOffset.y + arcHeight, time / 2)
+                    .SetEase(Ease.OutQuad).SetLoops(2, LoopType.Yoyo).WithCancellation(token)
+                    .SuppressCancellationThrow()) return;
             ResetItemPosition();
             if (NetworkServer.active && !IsHeld) Grounded(PrevHolder);
         }

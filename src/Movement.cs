@@ -108,8 +108,8 @@ public class Movement : LivingEntityComponent, IPoolSpawn, IPoolDespawn
         _moveCts = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
         var token = _moveCts.Token;
         RigidBodyMove.enabled = false;
-        await transform.DOMove(target, time).SetEase(ease).WithCancellation(token);
-        if (token.IsCancellationRequested) return;
+        if (await transform.DOMove(target, time).SetEase(ease).WithCancellation(token).SuppressCancellationThrow())
+            return;
         RigidBodyMove.enabled = true;
         RigidBodyMove.SetDestination(transform.position);
     }

@@ -66,7 +66,8 @@ public class WarningRange : MonoBehaviour
     private async UniTaskVoid EndAfterDurationAsync()
     {
         var startTime = _startTime;
-        await UniTask.WaitUntil(() => !_isActive || GetProgressRatio() >= 1f, cancellationToken: destroyCancellationToken);
+        if (await UniTask.WaitUntil(() => !_isActive || GetProgressRatio() >= 1f, cancellationToken: destroyCancellationToken)
+                .SuppressCancellationThrow()) return;
         if (_isActive && startTime == _startTime) EndWarning();
     }
 

@@ -63,7 +63,7 @@ public class Movement : LivingEntityComponent, IPoolSpawn, IPoolDespawn
         RigidBodyMove.SetDestination(transform.position);
     }
 
-    private void Update()
+    protected virtual void Update()
     {
         if (!NetworkServer.active || CurrentEntity.IsDead) return;
         OnUpdate();

@@ -24,11 +24,22 @@ public class Movement : LivingEntityComponent, IPoolSpawn, IPoolDespawn
 
     public virtual bool CanMove => !CurrentEntity.IsDead && !CurrentEntity.IsFreeze && !IsStopped;
 
-    public bool IsStopped
+    /// <summary>Stopping halts the mover where it is; OnStopMoving and OnStartMoving follow the change.</summary>
+    public virtual bool IsStopped
     {
         get => RigidBodyMove.IsStopped;
-        set => RigidBodyMove.IsStopped = value;
+        set
+        {
+            RigidBodyMove.IsStopped = value;
+            if (value) OnStopMoving();
+            else OnStartMoving();
+        }
     }
+
+    protected virtual void OnStopMoving() => MovementAnimation?.OnMoveStateChanged(false);
+
+    /// <summary>Moving again: the next update hands the current speed to the animation anew.</summary>
+    protected virtual void OnStartMoving() => _lastMoveSpeed = -1f;
 
     protected override void Awake()
     {

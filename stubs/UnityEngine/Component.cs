@@ -50,11 +50,10 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            if (this is Transform && m_GameObject != null && !m_GameObject.m_Destroyed) { m_GameObject.DestroyNow(); return; }
+            if (this is Transform && m_GameObject != null && !m_GameObject.m_Destroyed && !m_GameObject.m_Destroying) { m_GameObject.DestroyNow(); return; }
             if (this is Behaviour b && b.m_Active) Engine.Disable(b);
             if (m_Awoken) Engine.Send(this, "OnDestroy");
             if (this is MonoBehaviour mb) { Engine.StopCoroutines(mb, null); mb.CancelDestroyToken(); }
-            Engine.Removed(this);
             MarkDestroyed();
         }
     }

@@ -118,8 +118,6 @@ namespace UnityEngine
                 if (child.gameObject.activeSelf && go.activeInHierarchy == active) ActivationChanged(child.gameObject, active);
         }
 
-        internal static void Removed(Component c) { }
-
         internal static IEnumerable<Component> InChildren(GameObject go, Type type, bool includeInactive)
         {
             if (!includeInactive && !go.activeInHierarchy) yield break;

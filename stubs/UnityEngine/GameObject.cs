@@ -10,7 +10,7 @@ namespace UnityEngine
     public sealed partial class GameObject : Object
     {
         internal readonly List<Component> m_Components = new();
-        internal bool m_DontDestroyOnLoad, m_Asset;
+        internal bool m_DontDestroyOnLoad, m_Asset, m_Destroying;
         bool m_ActiveSelf = true;
         Transform m_Transform;
 
@@ -36,7 +36,7 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public bool activeSelf => m_ActiveSelf;
-        public bool activeInHierarchy => m_ActiveSelf && !m_Asset && (m_Transform.parent is null || m_Transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => m_ActiveSelf && !m_Asset && !m_Destroying && (m_Transform.parent is null || m_Transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string tag) => this.tag == tag;
 
         internal void SetActiveRaw(bool value) => m_ActiveSelf = value;
@@ -117,8 +117,10 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (m_Destroyed) return;
-            if (activeInHierarchy) Engine.ActivationChanged(this, false);
+            if (m_Destroyed || m_Destroying) return;
+            bool wasActive = activeInHierarchy;
+            m_Destroying = true;
+            if (wasActive) Engine.ActivationChanged(this, false);
             foreach (var child in m_Transform.m_Children.ToList()) child.gameObject.DestroyNow();
             foreach (var c in m_Components.ToList()) if (!c.m_Destroyed && c is not Transform) c.DestroyNow();
             m_Transform.parent?.m_Children.Remove(m_Transform);

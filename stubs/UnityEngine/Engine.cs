@@ -300,9 +300,9 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = Time.FrameStep;
-            Time.unscaledTime += Time.FrameStep;
+            Time.s_UnscaledTime += Time.FrameStep;
             float dt = Time.FrameStep * Time.timeScale;
-            Time.time += dt;
+            Time.s_Time += dt;
             s_FixedAccum += Math.Min(dt, Time.maximumDeltaTime);
             foreach (var phase in LowLevel.PlayerLoop.GetCurrentPlayerLoop().subSystemList ?? Array.Empty<PlayerLoopSystem>())
             {
@@ -311,8 +311,7 @@ namespace UnityEngine
                     while (Time.fixedDeltaTime > 0 && s_FixedAccum >= Time.fixedDeltaTime - 1e-6)
                     {
                         s_FixedAccum -= Time.fixedDeltaTime;
-                        Time.fixedTime += Time.fixedDeltaTime;
-                        Time.fixedUnscaledTime += Time.fixedDeltaTime;
+                        Time.s_FixedTime += Time.fixedDeltaTime;
                         Time.deltaTime = Time.fixedDeltaTime;
                         Time.inFixedTimeStep = true;
                         RunSystem(phase);

@@ -29,7 +29,8 @@ namespace UnityEngine
             else if (type == typeof(Sprite)) o = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
             else if (type == typeof(TextAsset)) o = new TextAsset("");
             else if (type.IsAbstract) return null;
-            else o = (Object)Activator.CreateInstance(type, true);
+            else if (type.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, Type.EmptyTypes) != null) o = (Object)Activator.CreateInstance(type, true);
+            else return null;
             o.name = name;
             return s_Loaded[(path, type)] = o;
         }

@@ -42,18 +42,13 @@ namespace UnityEngine
 
     public class RuntimeAnimatorController : Object
     {
-        public virtual AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
+        public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
     }
 
+    // With no controller asset there are no clip overrides.
     public class AnimatorOverrideController : RuntimeAnimatorController
     {
-        readonly List<KeyValuePair<AnimationClip, AnimationClip>> _overrides = new();
-
-        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
-        {
-            overrides.Clear();
-            overrides.AddRange(_overrides);
-        }
+        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides) => overrides.Clear();
     }
 
     public abstract class StateMachineBehaviour : ScriptableObject

@@ -34,11 +34,10 @@ namespace UnityEngine.Playables
         public Object sourceObject { get; set; }
     }
 
-    // The graph's state: its resolver (the director) and the playables made in it.
+    // The graph's state: its resolver (the director).
     internal sealed class GraphData
     {
         public IExposedPropertyTable Resolver;
-        public readonly List<PlayableNode> Nodes = new();
     }
 
     internal sealed class PlayableNode
@@ -54,33 +53,25 @@ namespace UnityEngine.Playables
         internal GraphData Data;
 
         public static PlayableGraph Create() => new PlayableGraph { Data = new GraphData() };
-        public bool IsValid() => Data != null;
         public IExposedPropertyTable GetResolver() => Data?.Resolver;
     }
 
-    public struct Playable : IEquatable<Playable>
+    public struct Playable
     {
         internal PlayableNode Node;
 
         public static Playable Create(PlayableGraph graph, int inputCount = 0) => new Playable { Node = Make(graph, null) };
 
-        internal static PlayableNode Make(PlayableGraph graph, IPlayableBehaviour behaviour)
-        {
-            var node = new PlayableNode { Graph = graph.Data, Behaviour = behaviour };
-            graph.Data?.Nodes.Add(node);
-            return node;
-        }
+        internal static PlayableNode Make(PlayableGraph graph, IPlayableBehaviour behaviour) => new PlayableNode { Graph = graph.Data, Behaviour = behaviour };
 
-        public bool IsValid() => Node != null;
         public PlayableGraph GetGraph() => new PlayableGraph { Data = Node?.Graph };
         public double GetTime() => Node?.Time ?? 0;
         public void SetTime(double value) { if (Node != null) Node.Time = value; }
         public double GetDuration() => Node?.Duration ?? 0;
         public void SetDuration(double value) { if (Node != null) Node.Duration = value; }
-        public bool Equals(Playable other) => Node == other.Node;
     }
 
-    public struct ScriptPlayable<T> : IEquatable<ScriptPlayable<T>> where T : class, IPlayableBehaviour, new()
+    public struct ScriptPlayable<T> where T : class, IPlayableBehaviour, new()
     {
         internal PlayableNode Node;
 
@@ -93,14 +84,11 @@ namespace UnityEngine.Playables
 
         static readonly System.Reflection.MethodInfo Copy = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
-        public bool IsValid() => Node != null;
         public PlayableGraph GetGraph() => new PlayableGraph { Data = Node?.Graph };
         public double GetTime() => Node?.Time ?? 0;
         public double GetDuration() => Node?.Duration ?? 0;
-        public bool Equals(ScriptPlayable<T> other) => Node == other.Node;
 
         public static implicit operator Playable(ScriptPlayable<T> playable) => new Playable { Node = playable.Node };
-        public static explicit operator ScriptPlayable<T>(Playable playable) => new ScriptPlayable<T> { Node = playable.Node };
     }
 
     [Serializable]

@@ -17,7 +17,6 @@ namespace UnityEngine.Timeline
     public interface IMarker
     {
         double time { get; set; }
-        TrackAsset parent { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -47,7 +46,6 @@ namespace UnityEngine.Timeline
     public abstract class Marker : ScriptableObject, IMarker
     {
         public double time { get; set; }
-        public TrackAsset parent { get; internal set; }
     }
 
     public abstract class TrackAsset : PlayableAsset
@@ -58,7 +56,6 @@ namespace UnityEngine.Timeline
 
         public bool muted { get; set; }
         public TrackAsset parent { get; internal set; }
-        public TimelineAsset timelineAsset { get; internal set; }
 
         public IEnumerable<TimelineClip> GetClips() => clips;
         public IEnumerable<TrackAsset> GetChildTracks() => children;
@@ -81,7 +78,6 @@ namespace UnityEngine.Timeline
         {
             var marker = CreateInstance<T>();
             marker.time = time;
-            if (marker is Marker m) m.parent = this;
             markers.Add(marker);
             return marker;
         }
@@ -117,7 +113,6 @@ namespace UnityEngine.Timeline
         {
             var track = CreateInstance<T>();
             track.name = name ?? typeof(T).Name;
-            track.timelineAsset = this;
             track.parent = parent;
             if (parent != null) parent.children.Add(track); else _tracks.Add(track);
             return track;
@@ -136,10 +131,9 @@ namespace UnityEngine.Timeline
 
     public class ControlTrack : TrackAsset { }
 
-    public class AudioPlayableAsset : PlayableAsset, ITimelineClipAsset
+    public class AudioPlayableAsset : PlayableAsset
     {
         public AudioClip clip { get; set; }
-        public ClipCaps clipCaps => ClipCaps.ClipIn | ClipCaps.SpeedMultiplier | ClipCaps.Blending | ClipCaps.Looping;
         public override double duration => clip != null ? clip.length : base.duration;
         public override Playable CreatePlayable(PlayableGraph graph, GameObject owner) => Playable.Create(graph);
     }

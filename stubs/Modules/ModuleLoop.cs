@@ -12,11 +12,11 @@ namespace UnityEngine
         struct ModuleUpdate { }
 
         static readonly List<Func<float, bool>> s_Steps = new();
-        static List<Action> s_NextFrame = new();
+        static readonly List<(int frame, Action action)> s_Later = new();
 
         // The step runs each frame with the frame's delta time until it answers false.
         internal static void Every(Func<float, bool> step) { Hook(); s_Steps.Add(step); }
-        internal static void NextFrame(Action action) { Hook(); s_NextFrame.Add(action); }
+        internal static void NextFrame(Action action) { Hook(); s_Later.Add((Time.frameCount, action)); }
 
         // Inserts the modules' system at the end of the Update phase once (again if the loop was replaced since).
         internal static void Hook()
@@ -40,15 +40,22 @@ namespace UnityEngine
         static void Update()
         {
             float dt = Time.deltaTime;
-            if (s_NextFrame.Count > 0)
-            {
-                var due = s_NextFrame;
-                s_NextFrame = new List<Action>();
-                foreach (var action in due) action();
-            }
+            foreach (var later in s_Later.ToArray())
+                if (later.frame < Time.frameCount && s_Later.Remove(later)) Safe(later.action);
             PlayableDirector.UpdateAll();
             foreach (var step in s_Steps.ToArray())
-                if (!step(dt)) s_Steps.Remove(step);
+            {
+                bool keep = false;
+                Safe(() => keep = step(dt));
+                if (!keep) s_Steps.Remove(step);
+            }
+        }
+
+        // An exception is logged, as the engine does, and the frame goes on.
+        internal static void Safe(Action action)
+        {
+            try { action(); }
+            catch (Exception e) { Debug.LogException(e); }
         }
 
         // A component's runtime state, its own per instance: a copy made by Instantiate starts fresh (or from a copy of the original's, when copy is given).
@@ -67,7 +74,7 @@ namespace UnityEngine
         internal static void DestroySceneObjects()
         {
             foreach (var go in Object.s_Live.Values.OfType<GameObject>().ToList())
-                if (!go.m_DestroyPending && !go.m_DontDestroyOnLoad && !go.m_Asset && go.transform.parent == null) Object.Destroy(go);
+                if (!go.m_DestroyPending && !go.m_DontDestroyOnLoad && !go.m_Asset && go.transform.parent == null) Object.DestroyImmediate(go);
         }
     }
 }

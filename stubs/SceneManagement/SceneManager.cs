@@ -44,7 +44,8 @@ namespace UnityEngine.SceneManagement
             return default;
         }
 
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode);
+        // As in the engine, the load happens on the next frame.
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => ModuleLoop.NextFrame(() => Load(sceneName, mode));
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {

@@ -244,7 +244,7 @@ namespace UnityEngine.Playables
             foreach (var director in s_Playing.ToArray())
             {
                 if (director == null) { s_Playing.Remove(director); continue; }
-                if (director.state == PlayState.Playing && director.isActiveAndEnabled) director.Advance(director.R.Time, Time.deltaTime);
+                if (director.state == PlayState.Playing && director.isActiveAndEnabled) ModuleLoop.Safe(() => director.Advance(director.R.Time, Time.deltaTime));
             }
         }
     }

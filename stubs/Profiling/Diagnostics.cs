@@ -21,8 +21,8 @@ namespace UnityEngine.CrashReportHandler
     }
 }
 
-namespace UnityEngine.Assertions { internal static class ImportedOnly { } }
-namespace UnityEngine.Bindings { internal static class ImportedOnly { } }
-namespace UnityEngine.TextCore.Text { internal static class ImportedOnly { } }
-namespace UnityEngine.UIElements { internal static class ImportedOnly { } }
-namespace UnityEngine.Experimental.Rendering.Universal { internal static class ImportedOnly { } }
+namespace UnityEngine.Assertions { internal static class ImportedByModules { } }
+namespace UnityEngine.Bindings { internal static class ImportedByModules { } }
+namespace UnityEngine.TextCore.Text { internal static class ImportedByModules { } }
+namespace UnityEngine.UIElements { internal static class ImportedByModules { } }
+namespace UnityEngine.Experimental.Rendering.Universal { internal static class ImportedByModules { } }

@@ -186,13 +186,14 @@ namespace UnityEngine
         }
 
         public void Play() => Play(true);
-        public void Play(bool withChildren) { foreach (var ps in Systems(withChildren)) ps.Start(); }
+        public void Play(bool withChildren) { foreach (var ps in Systems(withChildren)) ps.Begin(); }
 
-        void Start()
+        // Resumes a paused system, or starts one that is not emitting from the beginning.
+        void Begin()
         {
-            if (R.Paused) { R.Paused = false; return; }
-            if (R.Playing && R.Emitting) return;
-            R.Playing = true; R.Emitting = true; R.Time = 0;
+            if (R.Paused) R.Paused = false;
+            else if (R.Playing && R.Emitting) return;
+            else { R.Playing = true; R.Emitting = true; R.Time = 0; }
             if (!R.Stepping) { R.Stepping = true; ModuleLoop.Every(Step); }
         }
 
@@ -217,16 +218,6 @@ namespace UnityEngine
 
         public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren) => Systems(withChildren).Exists(ps => ps.R.Playing);
-
-        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true)
-        {
-            foreach (var ps in Systems(withChildren))
-            {
-                if (restart) ps.R.Time = 0;
-                ps.R.Playing = true; ps.R.Emitting = true; ps.R.Paused = true;
-                ps.Step(t);
-            }
-        }
 
         public int GetParticles(Particle[] particles) => 0;
         public void SetParticles(Particle[] particles, int size) { }

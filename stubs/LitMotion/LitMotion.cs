@@ -53,9 +53,9 @@ namespace LitMotion
         public Action<float, int> Apply;
         public Action OnComplete;
         public Action<bool> Ended;
-        public bool Active = true;
+        public bool Active = true, Owned;
 
-        float Full => Loops < 0 ? float.PositiveInfinity : Delay + Duration * Loops;
+        public float Full => Loops < 0 ? float.PositiveInfinity : Delay + Duration * Loops;
 
         public void Evaluate(float time)
         {
@@ -77,7 +77,7 @@ namespace LitMotion
 
         public bool Step(float dt)
         {
-            if (!Active) return false;
+            if (!Active || Owned) return false;
             try { Evaluate(Elapsed + dt); }
             catch (Exception e) { Debug.LogException(e); Cancel(); return false; }
             if (Elapsed >= Full) { Finish(); return false; }
@@ -199,6 +199,50 @@ namespace LitMotion
             motion.Evaluate(0f);
             PlayerLoopHelper.AddAction(scheduler.Timing, () => motion.Step(scheduler.DeltaTime()));
             return new MotionHandle(motion);
+        }
+    }
+
+    public static class LSequence
+    {
+        public static MotionSequenceBuilder Create() => new MotionSequenceBuilder();
+    }
+
+    // The motions put in a sequence stop running on their own and are moved by the sequence's time.
+    public sealed class MotionSequenceBuilder
+    {
+        readonly System.Collections.Generic.List<(float at, Motion motion)> items = new();
+        float duration, lastAt;
+
+        public MotionSequenceBuilder Append(MotionHandle handle) => Insert(duration, handle);
+        public MotionSequenceBuilder Join(MotionHandle handle) => Insert(lastAt, handle);
+        public MotionSequenceBuilder AppendInterval(float interval) { duration += interval; return this; }
+
+        public MotionSequenceBuilder Insert(float position, MotionHandle handle)
+        {
+            var m = handle.motion;
+            m.Owned = true;
+            items.Add((position, m));
+            lastAt = position;
+            duration = Math.Max(duration, position + (m.Loops < 0 ? m.Delay + m.Duration : m.Full));
+            return this;
+        }
+
+        public MotionHandle Run()
+        {
+            var list = items.ToArray();
+            float total = duration;
+            var sequence = new Motion { Duration = total };
+            sequence.Apply = (t, loop) =>
+            {
+                foreach (var (at, m) in list)
+                    if (m.Active) m.Evaluate(Math.Clamp(t * total - at, 0f, m.Loops < 0 ? m.Delay + m.Duration : m.Full));
+            };
+            sequence.OnComplete = () => { foreach (var (_, m) in list) m.Complete(); };
+            sequence.Ended = completed => { if (!completed) foreach (var (_, m) in list) m.Cancel(); };
+            var scheduler = (PlayerLoopMotionScheduler)MotionScheduler.DefaultScheduler;
+            sequence.Evaluate(0f);
+            PlayerLoopHelper.AddAction(scheduler.Timing, () => sequence.Step(scheduler.DeltaTime()));
+            return new MotionHandle(sequence);
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for R3's Unity parts: the player-loop frame and time providers set as ObservableSystem defaults, SerializableReactiveProperty and AddTo(Component/GameObject).
+// Stand-in for R3's Unity parts: the player-loop frame and time providers set as ObservableSystem defaults, SerializableReactiveProperty, AddTo(Component/GameObject), UnityEvent.AsObservable.
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -126,3 +126,15 @@ namespace R3
 }
 
 namespace R3.Triggers { internal static class ImportedOnly { } }
+
+namespace R3
+{
+    public static class UnityEventExtensions
+    {
+        public static Observable<Unit> AsObservable(this UnityEngine.Events.UnityEvent unityEvent, CancellationToken cancellationToken = default)
+            => Observable.FromEvent<UnityEngine.Events.UnityAction>(h => new UnityEngine.Events.UnityAction(h), h => unityEvent.AddListener(h), h => unityEvent.RemoveListener(h), cancellationToken);
+
+        public static Observable<T> AsObservable<T>(this UnityEngine.Events.UnityEvent<T> unityEvent, CancellationToken cancellationToken = default)
+            => Observable.FromEvent<UnityEngine.Events.UnityAction<T>, T>(h => new UnityEngine.Events.UnityAction<T>(h), h => unityEvent.AddListener(h), h => unityEvent.RemoveListener(h), cancellationToken);
+    }
+}

@@ -106,7 +106,7 @@ namespace LitMotion
         }
     }
 
-    public struct MotionHandle : IDisposable
+    public struct MotionHandle
     {
         internal Motion motion;
         internal MotionHandle(Motion motion) => this.motion = motion;
@@ -115,7 +115,6 @@ namespace LitMotion
         public void Cancel() { Check(); motion.Cancel(); }
         public void Complete() { Check(); motion.Complete(); }
         public bool TryCancel() { if (!IsActive()) return false; motion.Cancel(); return true; }
-        public void Dispose() => TryCancel();
 
         void Check() { if (!IsActive()) throw new InvalidOperationException("Motion has been destroyed or no longer exists."); }
     }

@@ -34,8 +34,10 @@ namespace UnityEngine
             c.m_InstanceID = ++s_NextId;
             c.m_Destroyed = c.m_DestroyPending = false;
             s_Live[c.m_InstanceID] = c;
+            c.AfterClone();
             return c;
         }
+        internal virtual void AfterClone() { }
 
         public virtual string name { get => m_Name; set => m_Name = value; }
         public HideFlags hideFlags { get; set; }
@@ -94,7 +96,7 @@ namespace UnityEngine
 
         // Find
         static IEnumerable<Object> Found(Type type, bool includeInactive) =>
-            s_Live.Values.Where(o => !o.m_DestroyPending && type.IsInstanceOfType(o) && !InAsset(o) && (includeInactive || Findable(o))).ToList();
+            s_Live.Values.Where(o => !o.m_DestroyPending && type.IsInstanceOfType(o) && !(o is Component { m_GameObject: null }) && !InAsset(o) && (includeInactive || Findable(o))).ToList();
         static bool InAsset(Object o) => (o as GameObject ?? (o as Component)?.gameObject) is { } go && go.transform.root.gameObject.m_Asset;
         static bool Findable(Object o) => o switch
         {

@@ -5,7 +5,16 @@ using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
-/// Play analytics: each Collect records a named event with its data and time; the records are
+/// Where the match stands, recorded with every collected statistic (kept by the server's day cycle).
+/// </summary>
+public static class MatchContext
+{
+    public static int DayCount;
+    public static string CycleType;
+}
+
+/// <summary>
+/// Play analytics: each Collect records a named event with its data, time and MatchContext; the records are
 /// appended as JSON lines to statistics.jsonl in the persistent data folder when flushed (on quit,
 /// or before leaving a scene that would lose them).
 /// </summary>
@@ -17,7 +26,10 @@ public static class StatisticCollector
     private static void Initialize() => Application.quitting += FlushOnQuit;
 
     public static void Collect(string eventName, object data) =>
-        Pending.Add(JsonConvert.SerializeObject(new { eventName, time = DateTime.UtcNow, data }));
+        Pending.Add(JsonConvert.SerializeObject(new
+        {
+            eventName, time = DateTime.UtcNow, dayCount = MatchContext.DayCount, cycleType = MatchContext.CycleType, data,
+        }));
 
     public static void FlushOnQuit()
     {

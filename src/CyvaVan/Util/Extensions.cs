@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using Random = UnityEngine.Random;
 
 /// <summary>
@@ -48,4 +51,51 @@ public static class StringExtensions
 {
     /// <summary>string.Format with this string as the format.</summary>
     public static string Format(this string format, params object[] args) => string.Format(format, args);
+
+    /// <summary>The text of this language key in the current language.</summary>
+    public static string Text(this string key) => LanguageManager.Text(key);
+
+    /// <summary>Puts value in place of every "{name}".</summary>
+    public static string ReplaceBraceText(this string text, string name, string value) => text.Replace("{" + name + "}", value);
+}
+
+public static class FloatExtensions
+{
+    /// <summary>Maps a 0..1 value into the range min..max.</summary>
+    public static void Normalize(this ref float value, ref float min, ref float max) => value = Mathf.LerpUnclamped(min, max, value);
+}
+
+public static class TransformExtensions
+{
+    public static void SetLocalPosX(this Transform transform, float x)
+    {
+        var position = transform.localPosition;
+        position.x = x;
+        transform.localPosition = position;
+    }
+
+    public static void SetLocalPosY(this Transform transform, float y)
+    {
+        var position = transform.localPosition;
+        position.y = y;
+        transform.localPosition = position;
+    }
+
+    /// <summary>Turns the transform about z so that its right (x) axis points at the target.</summary>
+    public static void LookAt2D(this Transform transform, Vector2 target)
+    {
+        var direction = target - (Vector2)transform.position;
+        transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg);
+    }
+}
+
+public static class EventTriggerExtensions
+{
+    /// <summary>Calls the action on every event of the type the trigger receives.</summary>
+    public static void BindAction(this EventTrigger trigger, EventTriggerType type, UnityAction<BaseEventData> action)
+    {
+        var entry = new EventTrigger.Entry { eventID = type };
+        entry.callback.AddListener(action);
+        trigger.triggers.Add(entry);
+    }
 }

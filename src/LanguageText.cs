@@ -6,7 +6,6 @@ using UnityEngine;
 /// Shows the text of a language key on the TMP text beside it, formatted with the parameters given,
 /// and shows it again whenever the language changes.
 /// </summary>
-[RequireComponent(typeof(TMP_Text))]
 public class LanguageText : MonoBehaviour
 {
     [SerializeField] private string key;
@@ -49,6 +48,7 @@ public class LanguageText : MonoBehaviour
 
     private void Refresh()
     {
+        if (!Target) return;
         var text = LanguageManager.Text(key);
         Target.text = _params is { Length: > 0 } ? string.Format(text, _params) : text;
     }

@@ -60,6 +60,7 @@ public static class PoolManager
         instance.transform.SetParent(parent, false);
         instance.transform.localPosition = prefab.transform.localPosition;
         instance.transform.localRotation = prefab.transform.localRotation;
+        instance.transform.localScale = prefab.transform.localScale;
         if (position.HasValue) instance.transform.position = position.Value;
         if (rotation.HasValue) instance.transform.rotation = rotation.Value;
         instance.SetActive(true);

@@ -1,4 +1,4 @@
-// Stand-in for R3's Unity parts: the player-loop frame and time providers set as ObservableSystem defaults, SerializableReactiveProperty and AddTo(Component/GameObject).
+// Stand-in for R3's Unity parts: the player-loop frame and time providers set as ObservableSystem defaults, SerializableReactiveProperty, AddTo(Component/GameObject), UnityEvent.AsObservable.
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -9,14 +9,7 @@ namespace R3
 {
     public sealed class UnityFrameProvider : FrameProvider
     {
-        public static readonly UnityFrameProvider Initialization = new(PlayerLoopTiming.Initialization);
-        public static readonly UnityFrameProvider EarlyUpdate = new(PlayerLoopTiming.EarlyUpdate);
-        public static readonly UnityFrameProvider FixedUpdate = new(PlayerLoopTiming.FixedUpdate);
-        public static readonly UnityFrameProvider PreUpdate = new(PlayerLoopTiming.PreUpdate);
         public static readonly UnityFrameProvider Update = new(PlayerLoopTiming.Update);
-        public static readonly UnityFrameProvider PreLateUpdate = new(PlayerLoopTiming.PreLateUpdate);
-        public static readonly UnityFrameProvider PostLateUpdate = new(PlayerLoopTiming.PostLateUpdate);
-        public static readonly UnityFrameProvider TimeUpdate = new(PlayerLoopTiming.TimeUpdate);
 
         readonly PlayerLoopTiming timing;
         UnityFrameProvider(PlayerLoopTiming timing) => this.timing = timing;
@@ -35,15 +28,12 @@ namespace R3
     public sealed class UnityTimeProvider : TimeProvider
     {
         public static readonly UnityTimeProvider Update = new(PlayerLoopTiming.Update, false);
-        public static readonly UnityTimeProvider UpdateIgnoreTimeScale = new(PlayerLoopTiming.Update, true);
-        public static readonly UnityTimeProvider UpdateRealtime = new(PlayerLoopTiming.Update, true);
-        public static readonly UnityTimeProvider FixedUpdate = new(PlayerLoopTiming.FixedUpdate, false);
 
         readonly PlayerLoopTiming timing;
         readonly bool unscaled;
         UnityTimeProvider(PlayerLoopTiming timing, bool unscaled) { this.timing = timing; this.unscaled = unscaled; }
 
-        float DeltaTime => timing == PlayerLoopTiming.FixedUpdate ? Time.fixedDeltaTime : unscaled ? Time.unscaledDeltaTime : Time.deltaTime;
+        float DeltaTime => unscaled ? Time.unscaledDeltaTime : Time.deltaTime;
 
         public override long TimestampFrequency => TimeSpan.TicksPerSecond;
         public override long GetTimestamp() => (long)((unscaled ? Time.unscaledTimeAsDouble : Time.timeAsDouble) * TimeSpan.TicksPerSecond);
@@ -136,3 +126,15 @@ namespace R3
 }
 
 namespace R3.Triggers { internal static class ImportedOnly { } }
+
+namespace R3
+{
+    public static class UnityEventExtensions
+    {
+        public static Observable<Unit> AsObservable(this UnityEngine.Events.UnityEvent unityEvent, CancellationToken cancellationToken = default)
+            => Observable.FromEvent<UnityEngine.Events.UnityAction>(h => new UnityEngine.Events.UnityAction(h), h => unityEvent.AddListener(h), h => unityEvent.RemoveListener(h), cancellationToken);
+
+        public static Observable<T> AsObservable<T>(this UnityEngine.Events.UnityEvent<T> unityEvent, CancellationToken cancellationToken = default)
+            => Observable.FromEvent<UnityEngine.Events.UnityAction<T>, T>(h => new UnityEngine.Events.UnityAction<T>(h), h => unityEvent.AddListener(h), h => unityEvent.RemoveListener(h), cancellationToken);
+    }
+}

@@ -22,3 +22,37 @@ public class GameplayTests
         Assert.Equal(5f, moved[2].Position.x, 4);
     }
 }
+
+public class InputRecorder : System.Reflection.DispatchProxy
+{
+    public readonly List<string> Calls = new();
+
+    protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+    {
+        Calls.Add(method.Name + ":" + ((UnityEngine.InputSystem.InputAction.CallbackContext)args[0]).phase);
+        return null;
+    }
+}
+
+public class ControlsTests
+{
+    [Fact]
+    public void PlayerActionsReadTheirBindingsAndReachTheReceiver()
+    {
+        var receiver = System.Reflection.DispatchProxy.Create<Controls.IPlayerActions, InputRecorder>();
+        var player = Controls.Instance.Player;
+        player.SetCallbacks(receiver);
+        player.Enable();
+        var w = (UnityEngine.InputSystem.Controls.KeyControl)UnityEngine.InputSystem.Keyboard.current["w"];
+
+        w.SetValue(1f);
+        UnityEngine.InputSystem.InputSystem.Update();
+        Assert.Equal(new Vector2(0f, 1f), player.Move.ReadValue<Vector2>());
+        w.SetValue(0f);
+        UnityEngine.InputSystem.InputSystem.Update();
+        player.Disable();
+        player.SetCallbacks(null);
+
+        Assert.Equal(new[] { "OnMove:Started", "OnMove:Performed", "OnMove:Canceled" }, ((InputRecorder)(object)receiver).Calls);
+    }
+}

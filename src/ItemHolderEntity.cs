@@ -3,14 +3,13 @@ using UnityEngine;
 
 /// <summary>
 /// A pooled entity that only holds things for a spawner (a boss's mouth, a vine's grip): its
-/// ItemHolder's hand sits on the spawn data's hold point. IsConnected is true once it is spawned
-/// on the network, so clients can be told about it.
+/// ItemHolder holds in the spawn data's hold point when it has one. IsConnected is true once it is
+/// spawned on the network, so clients can be told about it.
 /// </summary>
 [RequireComponent(typeof(ItemHolderController))]
 public class ItemHolderEntity : NetworkBehaviour
 {
     private ItemHolderController _itemHolderController;
-    private Transform _holdPoint;
 
     public ItemHolderController ItemHolderController =>
         _itemHolderController ??= GetComponent<ItemHolderController>();
@@ -18,10 +17,8 @@ public class ItemHolderEntity : NetworkBehaviour
     public ItemHolder ItemHolder => ItemHolderController.ItemHolder;
     public bool IsConnected => netId != 0 && isActiveAndEnabled;
 
-    public void SetData(ItemHolderEntitySpawner.ItemHolderEntitySpawnData spawnData) => _holdPoint = spawnData.HoldParent;
-
-    private void LateUpdate()
+    public void SetData(ItemHolderEntitySpawner.ItemHolderEntitySpawnData spawnData)
     {
-        if (_holdPoint) ItemHolder.HoldParent.position = _holdPoint.position;
+        if (spawnData.HoldParent) ItemHolder.HoldParent = spawnData.HoldParent;
     }
 }

@@ -12,7 +12,7 @@ public class HPSliderCanvas : MonoBehaviour
     public void Initialize(LivingEntity owner)
     {
         Owner = owner;
-        if (!_hpSlider) _hpSlider = GetComponentInChildren<HpSlider>(true);
+        if (!_hpSlider) _hpSlider = GetComponentInChildren<HpSlider>(true) ?? gameObject.AddComponent<HpSlider>();
         _hpSlider.gameObject.SetActive(true);
         _hpSlider.Initialize(owner, false);
         gameObject.SetActive(true);

@@ -54,7 +54,7 @@ public class HpSlider : MonoBehaviour
 
     private void OnDead(AttackEvent attackEvent)
     {
-        if (_withRemove) RemoveHpBar(attackEvent);
+        if (_withRemove && !IsFixed) RemoveHpBar(attackEvent);
     }
 
     protected virtual void OnMaxHpChanged(float oldValue, float value)
@@ -85,11 +85,11 @@ public class HpSlider : MonoBehaviour
         if (healthImage) healthImage.color = color;
     }
 
-    /// <summary>A fixed bar stays shown even at full health.</summary>
+    /// <summary>A fixed bar is shown, and stays when its entity dies (it is not removed with it).</summary>
     public void SetFixed(bool isFixed)
     {
         IsFixed = isFixed;
-        gameObject.SetActive(isFixed || !TargetEntity || Health < MaxHealth || gameObject.activeSelf);
+        if (isFixed) gameObject.SetActive(true);
     }
 
     public virtual void RemoveHpBar(AttackEvent attackEvent)

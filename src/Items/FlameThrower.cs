@@ -6,6 +6,7 @@ using LastingEffects;
 using Mirror;
 using UnityEngine;
 using ZLinq;
+using Data.Weapons;
 
 namespace Items
 {

@@ -90,6 +90,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
 
     public Data.ItemType Type => Data.Type;
     public ItemEventBehaviour EventBehaviour { get; private set; }
+    public SpriteRenderer[] Renderers { get; private set; }
     public SortingGroup SortingGroup { get; private set; }
     public ItemSpawnType SpawnType { get; set; }
     public float TraitChance { get; private set; }
@@ -172,10 +173,11 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     protected virtual void Awake()
     {
         EventBehaviour = GetComponent<ItemEventBehaviour>();
-        SortingGroup = GetComponent<SortingGroup>();
+        SortingGroup = TryGetComponent(out SortingGroup sortingGroup) ? sortingGroup : gameObject.AddComponent<SortingGroup>();
         _networkTransform = GetComponent<NetworkTransformBase>();
         if (!itemSpriteTransform) itemSpriteTransform = transform;
         if (!ItemSprite) ItemSprite = itemSpriteTransform.GetComponentInChildren<SpriteRenderer>();
+        Renderers = itemSpriteTransform.GetComponentsInChildren<SpriteRenderer>(true);
         _initGravityFactor = GravityFactor;
     }
 
@@ -237,7 +239,10 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     {
         if (!_holder) return;
         OnDropEvent?.Invoke(this, new ItemEventArgs(this, _holder));
-        if (!_holder && isVanishable) ReStartDisappear();
+        if (_holder) return;
+        // A dropped item rests where it falls (only a throw lands with OnGroundedEvent).
+        IsGrounded = true;
+        if (isVanishable) ReStartDisappear();
     }
 
     public void ThrowTo(Vector3 targetPosition) => ThrowTo(targetPosition, default);

@@ -47,6 +47,7 @@ namespace UnityEngine.InputSystem
         internal InputActionMap m_Map;
         internal object m_Value;
         float m_Magnitude;
+        bool m_HeldAtEnable;
         int m_PressedUpdate = -1, m_ReleasedUpdate = -1;
 
         internal InputAction(string name, InputActionType type)
@@ -72,6 +73,13 @@ namespace UnityEngine.InputSystem
             if (enabled) return;
             enabled = true;
             phase = InputActionPhase.Waiting;
+            // Like the engine, only a Value action reacts to a control already actuated when it is enabled; a button waits for its next press.
+            if (type != InputActionType.Value)
+            {
+                Read(out var value, out m_Magnitude, out _);
+                m_Value = m_Magnitude > 0 ? value : null;
+                m_HeldAtEnable = m_Magnitude >= ButtonControl.pressPoint;
+            }
             InputSystem.s_EnabledActions.Add(this);
         }
 
@@ -154,15 +162,17 @@ namespace UnityEngine.InputSystem
             bool wasPressed = m_Magnitude >= ButtonControl.pressPoint, pressed = magnitude >= ButtonControl.pressPoint;
             if (pressed && !wasPressed) m_PressedUpdate = InputSystem.s_UpdateCount;
             if (!pressed && wasPressed) m_ReleasedUpdate = InputSystem.s_UpdateCount;
+            if (magnitude <= 0) value = null;
             bool changed = !Equals(value, m_Value);
-            m_Value = magnitude > 0 ? value : null;
+            m_Value = value;
             m_Magnitude = magnitude;
             if (magnitude > 0) activeControl = control;
 
             switch (type)
             {
                 case InputActionType.Button:
-                    if (pressed && phase == InputActionPhase.Waiting) { Fire(started, InputActionPhase.Started); Fire(performed, InputActionPhase.Performed); }
+                    if (m_HeldAtEnable) m_HeldAtEnable = pressed;
+                    else if (pressed && phase == InputActionPhase.Waiting) { Fire(started, InputActionPhase.Started); Fire(performed, InputActionPhase.Performed); }
                     else if (!pressed && phase == InputActionPhase.Performed) { Fire(canceled, InputActionPhase.Canceled); phase = InputActionPhase.Waiting; }
                     break;
                 case InputActionType.Value:

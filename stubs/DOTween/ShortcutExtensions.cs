@@ -162,6 +162,7 @@ namespace DG.Tweening
         static TweenerCore<Vector3, Vector3, VectorOptions> Axis(this TweenerCore<Vector3, Vector3, VectorOptions> t, Vector3 now, int axis, float end)
         {
             var getter = t.getter;
+            t.plugOptions.axisConstraint = axis == 0 ? AxisConstraint.X : axis == 1 ? AxisConstraint.Y : AxisConstraint.Z;
             t.shape = (start, p) =>
             {
                 var v = getter();

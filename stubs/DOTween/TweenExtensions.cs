@@ -32,7 +32,17 @@ namespace DG.Tweening
         public static TweenerCore<T1, T2, TOptions> From<T1, T2, TOptions>(this TweenerCore<T1, T2, TOptions> t) where TOptions : struct
         { t.SwapFrom(); return t; }
         public static TweenerCore<Vector3, Vector3, VectorOptions> From(this TweenerCore<Vector3, Vector3, VectorOptions> t, float fromValue, bool setImmediately = true, bool isRelative = false)
-        { t.SetFrom(new Vector3(fromValue, fromValue, fromValue), setImmediately, isRelative); return t; }
+        {
+            var from = new Vector3(fromValue, fromValue, fromValue);
+            var axis = t.plugOptions.axisConstraint;
+            if (axis != AxisConstraint.None)
+            {
+                from = t.getter();
+                from[axis == AxisConstraint.X ? 0 : axis == AxisConstraint.Y ? 1 : 2] = fromValue;
+            }
+            t.SetFrom(from, setImmediately, isRelative);
+            return t;
+        }
         public static TweenerCore<Color, Color, ColorOptions> From(this TweenerCore<Color, Color, ColorOptions> t, float fromAlphaValue, bool setImmediately = true, bool isRelative = false)
         { var c = t.getter(); c.a = fromAlphaValue; t.SetFrom(c, setImmediately, isRelative); return t; }
 

@@ -11,30 +11,26 @@ namespace DG.Tweening
     public enum RotateMode { Fast, FastBeyond360, WorldAxisAdd, LocalAxisAdd }
     public enum ShakeRandomnessMode { Full, Harmonic }
     public enum AxisConstraint { None = 0, X = 2, Y = 4, Z = 8, W = 16 }
-    public enum LinkBehaviour { PauseOnDisable, PauseOnDisablePlayOnEnable, PauseOnDisableRestartOnEnable, PlayOnEnable, RestartOnEnable, KillOnDisable, KillOnDestroy, CompleteOnDisable, CompleteAndKillOnDisable, RewindOnDisable, RewindAndKillOnDisable }
 
     public delegate void TweenCallback();
     public delegate void TweenCallback<in T>(T value);
 
     public abstract class Tween
     {
-        public float timeScale = 1f;
         public object target;
         public object id;
         public TweenCallback onComplete, onKill, onUpdate, onStart, onPause;
 
         internal float duration, delay, elapsed;
-        internal int loops = 1, completedLoops;
+        internal int loops = 1;
         internal LoopType loopType;
         internal Ease ease = Ease.OutQuad;
         internal Func<float, float> easeCurve;
-        internal float overshoot = 1.70158f;
         internal bool autoKill = true, isRelative, playing = true, active = true, started, complete;
         internal UpdateType updateType;
         internal bool ignoreTimeScale;
         internal Sequence parent;
         internal GameObject link;
-        internal LinkBehaviour linkBehaviour;
         internal Action<bool> ended;
 
         protected Tween() { DOTween.Add(this); }
@@ -65,14 +61,12 @@ namespace DG.Tweening
                 inLoop = (p - loop * duration) / duration;
                 if (loops >= 0 && loop >= loops) { loop = loops - 1; inLoop = 1f; }
             }
-            completedLoops = Math.Max(completedLoops, loop);
             float t = loopType == LoopType.Yoyo && loop % 2 == 1 ? 1f - inLoop : inLoop;
-            Apply(EaseManager.Evaluate(ease, easeCurve, t, overshoot), loopType == LoopType.Incremental ? loop : 0);
+            Apply(EaseManager.Evaluate(ease, easeCurve, t, 1.70158f), loopType == LoopType.Incremental ? loop : 0);
             onUpdate?.Invoke();
             if (loops >= 0 && position >= FullDuration && !complete)
             {
                 complete = true;
-                completedLoops = Math.Max(completedLoops, loops);
                 onComplete?.Invoke();
                 ended?.Invoke(true);
                 if (autoKill && parent == null) KillInternal();
@@ -82,15 +76,14 @@ namespace DG.Tweening
         internal void Step(float dt)
         {
             if (!active || !playing || complete || parent != null) return;
-            Goto(elapsed + dt * timeScale);
+            Goto(elapsed + dt);
         }
 
         internal void RewindInternal()
         {
             complete = false;
-            completedLoops = 0;
-            if (started) Goto(0f);
-            (this as Sequence)?.ResetLoop();
+            if (this is Sequence sequence) sequence.ResetLoop();
+            else if (started) Goto(0f);
             elapsed = 0f;
         }
 
@@ -290,7 +283,6 @@ namespace DG.Tweening.Core
         {
             bool had = started;
             complete = false;
-            completedLoops = 0;
             elapsed = 0f;
             if (had) { started = true; Goto(0f); }
             active = true;

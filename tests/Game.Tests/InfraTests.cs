@@ -24,16 +24,13 @@ public class InfraTests
     }
 
     [Fact]
-    public void MonoSingletonOutlivesASceneOnlyWithApplicationLifeTime()
+    public void MonoSingletonOutlivesTheSceneOnlyWithApplicationLifeTime()
     {
-        var application = ApplicationSingleton.Instance;
-        Assert.NotNull(SceneSingleton.Instance);
-
-        SceneManager.LoadScene("NewMenu");
-        EngineDriver.Frame();
-
-        Assert.False(SceneSingleton.IsExist);
-        Assert.Same(application, ApplicationSingleton.Instance);
+        // Compared by scene rather than by loading one, which would destroy other tests' objects.
+        var active = SceneManager.GetActiveScene();
+        Assert.Equal(active, SceneSingleton.Instance.gameObject.scene);
+        Assert.NotEqual(active, ApplicationSingleton.Instance.gameObject.scene);
+        Assert.True(ApplicationSingleton.IsExist);
     }
 
     [Fact]

@@ -309,6 +309,7 @@ namespace UnityEngine
         public float distance { get; set; } = 1f;
         public bool autoConfigureDistance { get; set; } = true;
         public bool maxDistanceOnly { get; set; }
+        bool m_Configured;
         internal override void Solve()
         {
             var rb = attachedRigidbody;
@@ -317,6 +318,7 @@ namespace UnityEngine
             Vector2 self = rb.transform.TransformPoint(anchor);
             var d = self - other;
             float len = d.magnitude;
+            if (autoConfigureDistance && !m_Configured) { distance = len; m_Configured = true; }
             if (len < 1e-6f || (maxDistanceOnly && len <= distance)) return;
             var n = d / len;
             rb.position += -n * (len - distance);

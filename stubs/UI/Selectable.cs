@@ -10,8 +10,16 @@ namespace UnityEngine.UI
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
 
         [SerializeField] bool m_Interactable = true;
+        [SerializeField] Graphic m_TargetGraphic;
         public Transition transition { get; set; } = Transition.ColorTint;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
+        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
+
+        // Its graphic is the one on its own object unless one was set.
+        protected override void Awake()
+        {
+            if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>();
+        }
 
         // Interactable while its own flag and every enabled CanvasGroup above it allow.
         public virtual bool IsInteractable()

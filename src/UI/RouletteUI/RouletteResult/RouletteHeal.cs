@@ -2,8 +2,8 @@ using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Mirror;
 using System.Linq;
-using Util;
 using ZLinq;
+using CyvaVan.Util;
 using UnityEngine;
 
 namespace UI.RouletteUI.RouletteResult

@@ -8,7 +8,6 @@ using CyvaVan.Util;
 using LitMotion;
 using LitMotion.Extensions;
 using Mirror;
-using TeamType;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Assertions;

@@ -10,7 +10,6 @@ using LitMotion.Extensions;
 using Mirror;
 using ObservableCollections;
 using R3;
-using TeamType;
 using UnityEngine;
 using ZLinq;
 using Random = UnityEngine.Random;

@@ -1,6 +1,5 @@
 using Cysharp.Threading.Tasks;
 using Mirror;
-using TeamType;
 using UnityEngine;
 
 /// <summary>

@@ -7,7 +7,6 @@ using Data;
 using DG.Tweening;
 using CyvaVan.Util;
 using CyvaVan.Util.Preset;
-using TeamType;
 using Items;
 using Traits;
 using Mirror;

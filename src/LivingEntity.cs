@@ -9,7 +9,6 @@ using CyvaVan.Util.Preset;
 using LastingEffects;
 using Mirror;
 using R3;
-using TeamType;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -5,7 +5,6 @@ using Cysharp.Threading.Tasks;
 using KBPublicPortal.AnimationContainer;
 using KBPublicPortal.Util;
 using Mirror;
-using TeamType;
 using UnityEngine;
 using ZLinq;
 

@@ -355,7 +355,7 @@ public class RollRock : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     private float _height = 0;
     private void SpawnItem()
     {
-        ItemData data = Database.Search<Item>("Item_Rock");
+        var data = Database.Search<global::Data.Items.Item>("Item_Rock");
         data.Spawn(transform.position, Quaternion.identity);
     }
     

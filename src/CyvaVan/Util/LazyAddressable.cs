@@ -23,5 +23,6 @@ namespace CyvaVan.Util
         public T Value => _value ? _value : _value = Addressables.LoadAssetAsync<T>(path).WaitForCompletion();
 
         public static implicit operator LazyAddressable<T>(string path) => new(path);
+        public static implicit operator T(LazyAddressable<T> lazy) => lazy?.Value;
     }
 }

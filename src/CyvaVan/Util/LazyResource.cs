@@ -22,5 +22,6 @@ namespace CyvaVan.Util
         public T Value => _value ? _value : _value = Resources.Load<T>(path);
 
         public static implicit operator LazyResource<T>(string path) => new(path);
+        public static implicit operator T(LazyResource<T> lazy) => lazy?.Value;
     }
 }

@@ -5,7 +5,6 @@ using Cysharp.Threading.Tasks;
 using LitMotion;
 using LitMotion.Extensions;
 using Mirror;
-using TeamType;
 using UnityEngine;
 
 #nullable enable

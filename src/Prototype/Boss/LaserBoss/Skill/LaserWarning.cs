@@ -4,7 +4,6 @@ using Cysharp.Threading.Tasks;
 using LitMotion;
 using LitMotion.Extensions;
 using Mirror;
-using TeamType;
 using UnityEngine;
 using UnityEngine.Rendering;
 

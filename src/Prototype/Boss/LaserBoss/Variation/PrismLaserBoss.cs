@@ -5,7 +5,6 @@ using Data.Items;
 using Mirror;
 using DG.Tweening;
 using Cysharp.Threading.Tasks;
-using TeamType;
 using R3;
 using System;
 

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using CyvaVan.Data;
+
+namespace Data.Badges
+{
+    /// <summary>
+    /// Weights of root badge ids.
+    /// </summary>
+    public class BadgePercent : ISheetData
+    {
+        [PrimaryKey] public string Id;
+        public Dictionary<string, float> Badge;
+    }
+}

@@ -1,0 +1,27 @@
+using CyvaVan.Data;
+using CyvaVan.Util;
+using R3;
+using UnityEngine;
+
+namespace Data.Stigma
+{
+    /// <summary>
+    /// A stigma row: kind, roulette it comes from, language keys, icon and numbers.
+    /// </summary>
+    public class Stigma : ISheetData
+    {
+        [PrimaryKey] public string Id;
+        public StigmaType Type;
+        public RouletteType RouletteType;
+        public string NameId;
+        public string DescriptionId;
+        public LazyResource<Sprite> Icon;
+        public float[] Params = { };
+        public bool IsEnabled = true;
+        public bool IsRemoveImmediately;
+        public bool IsInGame = true;
+
+        /// <summary>The name in the current language, again on each change of language.</summary>
+        public Observable<string> StigmaName => LanguageManager.ObservableLanguage.Select(NameId, (_, id) => LanguageManager.Text(id));
+    }
+}

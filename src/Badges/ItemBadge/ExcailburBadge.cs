@@ -1,4 +1,3 @@
-using Input;
 
 namespace Badges.ItemBadge
 {

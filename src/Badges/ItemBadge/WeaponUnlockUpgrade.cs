@@ -2,7 +2,6 @@ using UnityEngine;
 using Cysharp.Threading.Tasks;
 using DataUtility;
 using Data.Items;
-using Input;
 using Data.Traits;
 
 namespace Badges.ItemBadge

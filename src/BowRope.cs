@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using Unity.Profiling;
 using ZLinq;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Contents.Class;
 using ZLinq;
 using Contents.Class.Controller;

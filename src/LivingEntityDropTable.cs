@@ -7,7 +7,6 @@ using Stigma.Implementation;
 using UnityEngine;
 using Random = UnityEngine.Random;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.SceneManagement;
 using ZLinq;
 using Scripts.Util;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
 using System;
-using System.Linq;
 using ZLinq;
 using Data.Weapons;
 using Helpers;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using _02.Scripts.Entity.Item;
 using _02.Scripts.Player;

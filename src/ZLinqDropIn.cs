@@ -2,4 +2,4 @@ using ZLinq;
 
 // ZLinq's drop-in LINQ for collections, in namespace ZLinq (src/GiantHammer.cs calls
 // ZLinqDropInExtensions by name).
-[assembly: ZLinqDropIn("ZLinq", DropInGenerateTypes.Collection)]
+[assembly: ZLinqDropIn("ZLinq", DropInGenerateTypes.Enumerable)]

@@ -82,7 +82,7 @@ namespace ItemDetector
         /// Rebuilt on each access, so the filter reads the current Session of every registered
         /// collector.
         /// </summary>
-        public static ValueEnumerable<Where<FromList<ItemCollector>, ItemCollector>, ItemCollector> ActivatedItemCollectors => ItemCollectors.AsValueEnumerable().Where(x => x.Session.IsAvailable);
+        public static ValueEnumerable<ListWhere<ItemCollector>, ItemCollector> ActivatedItemCollectors => ItemCollectors.AsValueEnumerable().Where(x => x.Session.IsAvailable);
 
         /// <summary>
         /// The observables wrap the public delegate fields, so subscribers and direct delegate

@@ -31,7 +31,7 @@ namespace Traits
         public bool IsBlueFlame => IsHaveTrait("Trait_BlueFlame", false);
         public bool IsToxicPoison => IsHaveTrait("Trait_Toxic", false);
 
-        public ZLinq.ValueEnumerable<ZLinq.Linq.Where<ZLinq.Linq.FromList<Trait>, Trait>, Trait> EvolvableTraits
+        public ZLinq.ValueEnumerable<ZLinq.Linq.ListWhere<Trait>, Trait> EvolvableTraits
             => PermanentTraits.Where(x =>
             {
                 if (x is DarkTrait darkTrait) 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using ZLinq;
 using UnityEngine;
 using Database = Data.Underworld.Room;

@@ -4,7 +4,6 @@ using Items;
 using CyvaVan.Data;
 using Traits;
 using ZLinq;
-using System.Linq;
 using UnityEngine;
 using Data;
 

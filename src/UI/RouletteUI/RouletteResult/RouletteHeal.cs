@@ -1,7 +1,6 @@
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Mirror;
-using System.Linq;
 using ZLinq;
 using CyvaVan.Util;
 using UnityEngine;

@@ -8,7 +8,6 @@ using CyvaVan.Util;
 
 using Mirror;
 
-using Setting.Settings;
 
 using UnityEngine;
 

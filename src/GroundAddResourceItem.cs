@@ -4,7 +4,6 @@ using R3;
 
 using ZLinq;
 
-using Setting.Settings;
 
 using UnityEngine;
 

@@ -6,7 +6,7 @@ using DG.Tweening;
 using DG.Tweening.Plugins.Options;
 using Mirror;
 using R3;
-using Steam.Achievements;
+using static Steam.Achievements;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -5,7 +5,6 @@ using Attacks;
 using Cysharp.Threading.Tasks;
 using Data.Weapons;
 using DefaultNamespace;
-using Effect;
 using CyvaVan.Util;
 using LastingEffects;
 using Mirror;

@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using EntityManager;
 using InGameEvent.LivingEntity;
 using System;
 using Helpers;

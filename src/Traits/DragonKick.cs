@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using EntityManager;
 using Helpers;
 using InGameEvent.Player;
 using CyvaVan.Util;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using EntityManager;
 using InGameEvent.LivingEntity;
 using SkillComponents.GroupFart;
 using Mirror;

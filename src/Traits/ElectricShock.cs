@@ -1,4 +1,3 @@
-using EntityManager;
 using Helpers;
 using Manager;
 using Mirror;

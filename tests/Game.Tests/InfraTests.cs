@@ -33,24 +33,27 @@ public class InfraTests
         Assert.True(ApplicationSingleton.IsExist);
     }
 
+    private class Row : ISheetData
+    {
+        [PrimaryKey] public string Id;
+        public float Ratio;
+        public CyvaVan.Util.LazyResource<GameObject> Prefab;
+    }
+
     [Fact]
     public void DatabaseFindsARowByItsKeyInTheDataFile()
     {
         var directory = Path.Combine(Path.GetTempPath(), "infra-sheets-" + Guid.NewGuid());
         Directory.CreateDirectory(directory);
-        File.WriteAllText(Path.Combine(directory, "Data.EventRatio.json"), "[{\"Day\":\"3\",\"Event\":{\"Event_Rabbit\":2.5}}]");
-        try
-        {
-            Database.Load(directory);
-            Assert.Equal(2.5f, Database.Search<Data.EventRatio>("3").Event["Event_Rabbit"]);
-            Assert.False(Database.TrySearch<Data.EventRatio>("4", out _));
-            Assert.Single(Database.GetAll<Data.EventRatio>());
-        }
-        finally
-        {
-            Database.Load(Database.DefaultDirectory);
-            Directory.Delete(directory, true);
-        }
+        File.WriteAllText(Path.Combine(directory, typeof(Row).FullName + ".json"),
+            "[{\"Id\":\"Row_A\",\"Ratio\":2.5,\"Prefab\":\"Network/Meteor\"},{\"Id\":\"Row_B\"}]");
+        Database.Load(directory);
+        Directory.Delete(directory, true);
+
+        Assert.Equal(2.5f, Database.Search<Row>("Row_A").Ratio);
+        Assert.Equal("Network/Meteor", Database.Search<Row>("Row_A").Prefab.Path);
+        Assert.False(Database.TrySearch<Row>("Row_C", out _));
+        Assert.Equal(2, Database.GetAll<Row>().Count);
     }
 
     [Fact]

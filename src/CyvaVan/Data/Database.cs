@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,12 +41,11 @@ namespace CyvaVan.Data
         // Format: Sheets/<row class full name>.json under Application.dataPath (src/Data/Sheets, copied beside the game), a JSON array of row objects with the class's field names; a LazyResource/LazyAddressable field is its path string, a row-class field the other row's key.
         public static readonly string DefaultDirectory = Path.Combine(Application.dataPath, "Sheets");
 
-        private static readonly Dictionary<Type, Dictionary<string, object>> Tables = new();
+        private static readonly ConcurrentDictionary<Type, Dictionary<string, object>> Tables = new();
         private static readonly JsonSerializer Serializer = JsonSerializer.Create(new JsonSerializerSettings
         {
             Converters = { new PathConverter(), new RowConverter() },
         });
-        private static string _directory = DefaultDirectory;
         private static Action _onLoaded;
 
         public static bool IsLoaded { get; private set; }
@@ -62,34 +62,34 @@ namespace CyvaVan.Data
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-        private static void Initialize() => Load(DefaultDirectory);
-
-        /// <summary>Reads every data file of the directory.</summary>
-        public static void Load(string directory)
+        private static void Initialize()
         {
-            _directory = directory;
-            Tables.Clear();
-            if (Directory.Exists(directory))
-            {
-                var assembly = typeof(Database).Assembly;
-                foreach (var file in Directory.GetFiles(directory, "*.json"))
-                {
-                    var type = assembly.GetType(Path.GetFileNameWithoutExtension(file));
-                    if (type != null) Table(type);
-                }
-            }
-
+            Load(DefaultDirectory);
             IsLoaded = true;
             var onLoaded = _onLoaded;
             _onLoaded = null;
             onLoaded?.Invoke();
         }
 
-        private static Dictionary<string, object> Table(Type type)
+        /// <summary>Reads every data file of the directory, each one replacing its row class's table.</summary>
+        public static void Load(string directory)
         {
-            if (Tables.TryGetValue(type, out var table)) return table;
-            Tables[type] = table = new Dictionary<string, object>();
-            var file = Path.Combine(_directory, type.FullName + ".json");
+            if (!Directory.Exists(directory)) return;
+            foreach (var file in Directory.GetFiles(directory, "*.json"))
+            {
+                var name = Path.GetFileNameWithoutExtension(file);
+                var type = AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType(name)).FirstOrDefault(x => x != null);
+                if (type != null) Read(type, file);
+            }
+        }
+
+        /// <summary>A table not loaded yet is read from the default directory on first use.</summary>
+        private static Dictionary<string, object> Table(Type type) =>
+            Tables.TryGetValue(type, out var table) ? table : Read(type, Path.Combine(DefaultDirectory, type.FullName + ".json"));
+
+        private static Dictionary<string, object> Read(Type type, string file)
+        {
+            var table = Tables[type] = new Dictionary<string, object>();
             if (!File.Exists(file)) return table;
 
             var key = (MemberInfo)type.GetFields().FirstOrDefault(x => x.IsDefined(typeof(PrimaryKeyAttribute)))

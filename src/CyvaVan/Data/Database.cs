@@ -129,8 +129,6 @@ namespace CyvaVan.Data
         /// <summary>Reads a field that holds another row from that row's key.</summary>
         private class RowConverter : JsonConverter
         {
-            public override bool CanRead => true;
-
             public override bool CanConvert(Type type) =>
                 typeof(ISheetData).IsAssignableFrom(type) || typeof(ISearchable).IsAssignableFrom(type);
 
@@ -139,7 +137,7 @@ namespace CyvaVan.Data
                 if (reader.TokenType == JsonToken.Null) return null;
                 if (reader.TokenType == JsonToken.String)
                     return Table(type).TryGetValue((string)reader.Value, out var row) ? row : null;
-                var value = Activator.CreateInstance(type);
+                var value = Activator.CreateInstance(type, true);
                 serializer.Populate(reader, value);
                 return value;
             }

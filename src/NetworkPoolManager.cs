@@ -5,18 +5,19 @@ using Object = UnityEngine.Object;
 
 /// <summary>
 /// PoolManager for networked objects: Get takes a pooled instance and spawns it on the server
-/// (optionally owned by a client connection), Release unspawns it and returns it to its pool.
+/// (optionally owned by a client connection); Release tells it it is despawned and destroys it on
+/// every client (the network stand-in has no UnSpawn to keep it for reuse). An object that was
+/// never spawned goes back to its pool.
 /// </summary>
 public static class NetworkPoolManager
 {
     private static T Spawn<T>(T prefab, NetworkConnectionToClient owner, Vector3? position, Quaternion? rotation,
         Transform parent) where T : Object
     {
-        var prefabObject = prefab as GameObject ?? ((Component)(Object)prefab).gameObject;
-        var instance = PoolManager.Take(prefabObject, position, rotation, parent);
+        var instance = PoolManager.Take(PoolManager.GameObjectOf(prefab), position, rotation, parent);
         if (NetworkServer.active) NetworkServer.Spawn(instance, owner);
         PoolManager.NotifySpawned(instance);
-        return prefab is GameObject ? instance as T : instance.GetComponent(prefab.GetType()) as T;
+        return PoolManager.As(instance, prefab);
     }
 
     public static T Get<T>(T prefab, Transform parent = null) where T : Object => Spawn(prefab, null, null, null, parent);
@@ -38,7 +39,7 @@ public static class NetworkPoolManager
 
     public static void Release<T>(T obj) where T : Object
     {
-        var gameObject = obj as GameObject ?? (obj as Component)?.gameObject;
+        var gameObject = PoolManager.GameObjectOf(obj);
         if (!gameObject || PoolManager.IsPooled(gameObject)) return;
         var identity = gameObject.GetComponent<NetworkIdentity>();
         if (!NetworkServer.active || !identity || identity.netId == 0)
@@ -47,9 +48,7 @@ public static class NetworkPoolManager
             return;
         }
 
-        // A spawned object cannot be unspawned for reuse here (the network stand-in has no UnSpawn),
-        // so it is told it is despawned and then destroyed on every client.
-        PoolManager.NotifyDespawned(gameObject);
+        PoolManager.Discard(gameObject);
         NetworkServer.Destroy(gameObject);
     }
 }

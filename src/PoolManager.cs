@@ -33,7 +33,7 @@ public static class PoolManager
         }
     }
 
-    private static GameObject GameObjectOf(Object obj) => obj as GameObject ?? (obj as Component)?.gameObject;
+    internal static GameObject GameObjectOf(Object obj) => obj as GameObject ?? (obj as Component)?.gameObject;
 
     private static Pool PoolOf(GameObject prefab)
     {
@@ -41,7 +41,7 @@ public static class PoolManager
         return pool;
     }
 
-    private static T As<T>(GameObject instance, T prefab) where T : Object =>
+    internal static T As<T>(GameObject instance, T prefab) where T : Object =>
         prefab is GameObject ? instance as T : instance.GetComponent(prefab.GetType()) as T;
 
     /// <summary>Takes an instance without telling IPoolSpawn yet (NetworkPoolManager spawns it first).</summary>
@@ -72,9 +72,16 @@ public static class PoolManager
         foreach (var spawn in instance.GetComponentsInChildren<IPoolSpawn>(true)) spawn.OnSpawned();
     }
 
-    internal static void NotifyDespawned(GameObject instance)
+    private static void NotifyDespawned(GameObject instance)
     {
         foreach (var despawn in instance.GetComponentsInChildren<IPoolDespawn>(true)) despawn.OnDespawned();
+    }
+
+    /// <summary>Tells the instance it is despawned and lets go of it, for a caller that destroys it.</summary>
+    internal static void Discard(GameObject instance)
+    {
+        NotifyDespawned(instance);
+        Instances.Remove(instance);
     }
 
     internal static T Spawn<T>(T prefab, Vector3? position, Quaternion? rotation, Transform parent) where T : Object

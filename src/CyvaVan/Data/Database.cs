@@ -48,7 +48,7 @@ namespace CyvaVan.Data
         });
         private static Action _onLoaded;
 
-        public static bool IsLoaded { get; private set; }
+        private static bool IsLoaded { get; set; }
 
         /// <summary>Runs once the tables are loaded; a handler added later runs at once.</summary>
         public static event Action OnLoaded

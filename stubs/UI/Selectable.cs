@@ -5,6 +5,15 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [Serializable]
+    public struct Navigation
+    {
+        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+    }
+
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
@@ -14,6 +23,7 @@ namespace UnityEngine.UI
         public Transition transition { get; set; } = Transition.ColorTint;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
+        public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
 
         // Its graphic is the one on its own object unless one was set.
         protected override void Awake()

@@ -1,76 +1,41 @@
-using System.Collections.Generic;
+using System.Linq;
 using R3;
 using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// A block of UI selectables that takes input as one: the rows under it are interactable only while
-/// the group, and every group above it, is enabled.
+/// A group of selectables (a menu, a popup) that is switched on and off as one. A group inside
+/// another group is enabled only while the outer one is too.
 /// </summary>
 public class SelectableGroup : MonoBehaviour
 {
-    public ReactiveProperty<bool> IsEnabled { get; } = new(true);
-
+    public readonly ReactiveProperty<bool> IsEnabled = new(true);
     private ReadOnlyReactiveProperty<bool> _isEnabledCondition;
-    private readonly List<Selectable> _selectables = new();
 
-    /// <summary>
-    /// This group's own flag combined with the condition of the nearest group above it.
-    /// </summary>
-    public ReadOnlyReactiveProperty<bool> IsEnabledCondition
+    public ReadOnlyReactiveProperty<bool> IsEnabledCondition => _isEnabledCondition ??= CreateCondition();
+
+    private ReadOnlyReactiveProperty<bool> CreateCondition()
     {
-        get
-        {
-            if (_isEnabledCondition != null)
-            {
-                return _isEnabledCondition;
-            }
-            var parentGroup = transform.parent ? transform.parent.GetComponentInParent<SelectableGroup>(true) : null;
-            _isEnabledCondition = parentGroup != null
-                ? IsEnabled.CombineLatest(parentGroup.IsEnabledCondition, (own, parent) => own && parent)
-                    .DistinctUntilChanged().ToReadOnlyReactiveProperty()
-                : IsEnabled.ToReadOnlyReactiveProperty();
-            return _isEnabledCondition;
-        }
+        var parent = transform.parent ? transform.parent.GetComponentInParent<SelectableGroup>(true) : null;
+        return parent
+            ? IsEnabled.CombineLatest(parent.IsEnabledCondition, (self, outer) => self && outer).ToReadOnlyReactiveProperty()
+            : IsEnabled;
     }
 
-    private void Awake()
-    {
-        IsEnabledCondition.Subscribe(this, (isEnabled, state) => state.ApplyInteractable(isEnabled)).AddTo(this);
-    }
+    public void SetEnabled(bool isEnabled) => IsEnabled.Value = isEnabled;
 
-    public void SetEnabled(bool isEnabled)
-    {
-        IsEnabled.Value = isEnabled;
-    }
-
-    /// <summary>
-    /// Collects the active selectables under the group again, in hierarchy order, after rows were
-    /// added or removed, and gives them the group's current state.
-    /// </summary>
+    /// <summary>Links the active selectables, in hierarchy order, for up/down navigation.</summary>
     public void ConnectSelectableNavigation()
     {
-        _selectables.Clear();
-        foreach (var selectable in GetComponentsInChildren<Selectable>())
+        var selectables = GetComponentsInChildren<Selectable>().Where(x => x.IsInteractable()).ToArray();
+        for (var i = 0; i < selectables.Length; i++)
         {
-            // Proxies follow the group's condition themselves.
-            if (selectable is SelectableProxy)
+            selectables[i].navigation = new Navigation
             {
-                continue;
-            }
-            _selectables.Add(selectable);
-        }
-        ApplyInteractable(IsEnabledCondition.CurrentValue);
-    }
-
-    private void ApplyInteractable(bool isEnabled)
-    {
-        foreach (var selectable in _selectables)
-        {
-            if (selectable)
-            {
-                selectable.interactable = isEnabled;
-            }
+                mode = Navigation.Mode.Explicit,
+                selectOnUp = i > 0 ? selectables[i - 1] : null,
+                selectOnDown = i < selectables.Length - 1 ? selectables[i + 1] : null,
+            };
         }
     }
 }

@@ -1,3 +1,4 @@
+using FenveRel.EagleShooter.Monster;
 using System.Collections.Generic;
 using DG.Tweening;
 using KBNetwork.Pooling;

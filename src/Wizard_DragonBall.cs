@@ -1,3 +1,4 @@
+using FenveRel.EagleShooter.Monster;
 using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;

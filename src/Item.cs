@@ -173,7 +173,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     protected virtual void Awake()
     {
         EventBehaviour = GetComponent<ItemEventBehaviour>();
-        SortingGroup = GetComponent<SortingGroup>();
+        SortingGroup = TryGetComponent(out SortingGroup sortingGroup) ? sortingGroup : gameObject.AddComponent<SortingGroup>();
         _networkTransform = GetComponent<NetworkTransformBase>();
         if (!itemSpriteTransform) itemSpriteTransform = transform;
         if (!ItemSprite) ItemSprite = itemSpriteTransform.GetComponentInChildren<SpriteRenderer>();
@@ -223,7 +223,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
 
     // ---- actions (server) ----
 
-    public void PickUp(ItemHolder holder) => PickUp(holder, default);
+    public void PickUp(ItemHolder holder) => PickUp(holder, NetworkUuid.Empty);
 
     public void PickUp(ItemHolder holder, NetworkUuid predictionId)
     {
@@ -233,16 +233,19 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
         OnPickupEvent?.Invoke(this, new ItemEventArgs(this, holder));
     }
 
-    public void ServerPickUp(ItemHolder holder) => PickUp(holder, default);
+    public void ServerPickUp(ItemHolder holder) => PickUp(holder, NetworkUuid.Empty);
 
     public void Drop()
     {
         if (!_holder) return;
         OnDropEvent?.Invoke(this, new ItemEventArgs(this, _holder));
-        if (!_holder && isVanishable) ReStartDisappear();
+        if (_holder) return;
+        // A dropped item rests where it falls (only a throw lands with OnGroundedEvent).
+        IsGrounded = true;
+        if (isVanishable) ReStartDisappear();
     }
 
-    public void ThrowTo(Vector3 targetPosition) => ThrowTo(targetPosition, default);
+    public void ThrowTo(Vector3 targetPosition) => ThrowTo(targetPosition, NetworkUuid.Empty);
 
     public void ThrowTo(Vector3 targetPosition, NetworkUuid predictionId)
     {
@@ -397,9 +400,9 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
                 itemSpriteTransform.DORotate(new Vector3(0, 0, 360f * rotateCount * (ThrowDirection.x < 0 ? 1 : -1)),
                     time, RotateMode.LocalAxisAdd).WithCancellation(token);
             transform.DOMove(targetPosition, time).SetEase(Ease.Linear).WithCancellation(token);
-            await itemSpriteTransform.DOLocalMoveY(itemSpriteTransformOffset.y + arcHeight, time / 2)
-                .SetEase(Ease.OutQuad).SetLoops(2, LoopType.Yoyo).WithCancellation(token);
-            if (token.IsCancellationRequested) return;
+            if (await itemSpriteTransform.DOLocalMoveY(itemSpriteTransformOffset.y + arcHeight, time / 2)
+                    .SetEase(Ease.OutQuad).SetLoops(2, LoopType.Yoyo).WithCancellation(token)
+                    .SuppressCancellationThrow()) return;
             ResetItemPosition();
             if (NetworkServer.active && !IsHeld) Grounded(PrevHolder);
         }

@@ -16,7 +16,6 @@ namespace DG.Tweening
         public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween { t.ignoreTimeScale = isIndependentUpdate; return t; }
         public static T SetUpdate<T>(this T t, UpdateType updateType, bool isIndependentUpdate = false) where T : Tween { t.updateType = updateType; t.ignoreTimeScale = isIndependentUpdate; return t; }
         public static T SetLink<T>(this T t, GameObject gameObject) where T : Tween { t.link = gameObject; return t; }
-        public static T SetLink<T>(this T t, GameObject gameObject, LinkBehaviour behaviour) where T : Tween { t.link = gameObject; t.linkBehaviour = behaviour; return t; }
         public static T SetAutoKill<T>(this T t, bool autoKillOnCompletion = true) where T : Tween { t.autoKill = autoKillOnCompletion; return t; }
         public static T SetRelative<T>(this T t, bool isRelative = true) where T : Tween { t.isRelative = isRelative; return t; }
         public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
@@ -32,7 +31,17 @@ namespace DG.Tweening
         public static TweenerCore<T1, T2, TOptions> From<T1, T2, TOptions>(this TweenerCore<T1, T2, TOptions> t) where TOptions : struct
         { t.SwapFrom(); return t; }
         public static TweenerCore<Vector3, Vector3, VectorOptions> From(this TweenerCore<Vector3, Vector3, VectorOptions> t, float fromValue, bool setImmediately = true, bool isRelative = false)
-        { t.SetFrom(new Vector3(fromValue, fromValue, fromValue), setImmediately, isRelative); return t; }
+        {
+            var from = new Vector3(fromValue, fromValue, fromValue);
+            var axis = t.plugOptions.axisConstraint;
+            if (axis != AxisConstraint.None)
+            {
+                from = t.getter();
+                from[axis == AxisConstraint.X ? 0 : axis == AxisConstraint.Y ? 1 : 2] = fromValue;
+            }
+            t.SetFrom(from, setImmediately, isRelative);
+            return t;
+        }
         public static TweenerCore<Color, Color, ColorOptions> From(this TweenerCore<Color, Color, ColorOptions> t, float fromAlphaValue, bool setImmediately = true, bool isRelative = false)
         { var c = t.getter(); c.a = fromAlphaValue; t.SetFrom(c, setImmediately, isRelative); return t; }
 

@@ -26,7 +26,7 @@ namespace LastingEffects
         
         public AdrenalineFieldEffect(Entity attacker, float duration, float areaApplyTime = 1.1f, float areaAmount = 2f, float areaApplyRadius = 3f)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_AdrenalineField_36"), attacker, duration, new []{ 0f, duration, areaApplyTime, areaAmount, areaApplyRadius});
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_AdrenalineField_36"), attacker, duration, new []{ 0f, duration, areaApplyTime, areaAmount, areaApplyRadius});
         }
 
         public override void OnRpcApply()

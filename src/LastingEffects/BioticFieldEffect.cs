@@ -24,7 +24,7 @@ namespace LastingEffects
         {
             // Unlike the adrenaline field, index 0 is a placeholder and the three area values
             // follow it, matching the properties.
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_BioticField_35"), attacker, duration, new []{ 0f, areaApplyTime, areaAmount, areaApplyRadius});
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_BioticField_35"), attacker, duration, new []{ 0f, areaApplyTime, areaAmount, areaApplyRadius});
         }
 
         public override void OnRpcApply()

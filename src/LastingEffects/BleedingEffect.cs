@@ -18,7 +18,7 @@ namespace LastingEffects
         
         public BleedingEffect(Entity attacker, float duration, float firstDamage, float damageIncrease, int maxStack)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_BleedingEffect_04"), attacker, duration, new []{ firstDamage, damageIncrease, maxStack });
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_BleedingEffect_04"), attacker, duration, new []{ firstDamage, damageIncrease, maxStack });
         }
         
         private float FirstDamage => Parameters[0];

@@ -30,7 +30,7 @@ namespace LastingEffects
         
         public BurnEffect(Entity attacker, float duration)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Burn_03"), attacker, duration);
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Burn_03"), attacker, duration);
         }
         
         public override void OnCmdApply()

@@ -19,7 +19,7 @@ namespace LastingEffects
                 // multiplier of 1.5, a 4 s burn lasts 6 s.
                 duration *= player.PlayerStat.TickEffectDurationMultiplier.Value;
             }
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_BurnStack_27"), attacker, duration);
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_BurnStack_27"), attacker, duration);
         }
 
         public override void OnCmdApply()

@@ -18,7 +18,7 @@ namespace LastingEffects
         
         public ConfuseEffect(Entity attacker, float duration)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Confuse_08"), attacker, duration);
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Confuse_08"), attacker, duration);
         }
 
         public override void OnCmdApply()

@@ -12,7 +12,7 @@ namespace LastingEffects
         
         public CriticalEffect(Entity attacker, float duration, float criticalChanceFactor)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Critical_31"), attacker, duration, new[] { criticalChanceFactor });
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Critical_31"), attacker, duration, new[] { criticalChanceFactor });
         }
 
         public override void OnCmdApply()

@@ -20,7 +20,7 @@ namespace LastingEffects
 
         public DevilizedEffect(Entity attacker, float duration)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Devilized_32"), attacker, duration);
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Devilized_32"), attacker, duration);
         }
 
         public override void OnRpcApply()

@@ -11,7 +11,7 @@ namespace LastingEffects
         
         public FatigueEffect(Entity attacker, float duration, float fatigueFactor)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Fatigue_17"), attacker, duration, new []{ fatigueFactor });
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Fatigue_17"), attacker, duration, new []{ fatigueFactor });
         }
 
         public override void OnCmdApply()

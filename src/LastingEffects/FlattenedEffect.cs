@@ -22,7 +22,7 @@ namespace LastingEffects
 
         public FlattenedEffect(Entity attacker, float duration)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Flattened_24"), attacker, duration, null, 0, DamageType.None);
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Flattened_24"), attacker, duration, null, 0, DamageType.None);
         }
 
         public override void OnCmdApply()

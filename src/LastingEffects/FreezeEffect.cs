@@ -30,7 +30,7 @@ namespace LastingEffects
         {
             _speedReduction = new StatModifierMultiplicative(this, 0f);
             // Infinite duration, so only a finished struggle or an explicit removal ends it.
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Freeze_38"), attacker, float.PositiveInfinity,
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Freeze_38"), attacker, float.PositiveInfinity,
                 null);
         }
 

@@ -58,7 +58,7 @@ namespace LastingEffects
 
             _speedReduction = new StatModifierMultiplicative(this, 1f);
 
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Freezing_19"), attacker, float.PositiveInfinity,
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Freezing_19"), attacker, float.PositiveInfinity,
                 null);
         }
 

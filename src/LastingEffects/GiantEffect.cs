@@ -27,7 +27,7 @@ namespace LastingEffects
 
         public GiantEffect(Entity attacker, float duration, float growFactor)
         {
-            SetParameters(Database.Search<StatusEffect>(ID), attacker, duration, new[] { growFactor });
+            SetParameters(Database.Search<Data.StatusEffect>(ID), attacker, duration, new[] { growFactor });
         }
 
         private float GrowFactor => Parameters[0];

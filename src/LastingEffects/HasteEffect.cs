@@ -10,7 +10,7 @@ namespace LastingEffects
 
         public HasteEffect(Entity attacker, float duration, float hasteFactor)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Haste_11"), attacker, duration,
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Haste_11"), attacker, duration,
                 new[] { hasteFactor });
         }
 

@@ -13,7 +13,7 @@ namespace LastingEffects
 
         public HealBanEffect(Entity attacker, float duration)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_HealBan_13"), attacker, duration, null);
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_HealBan_13"), attacker, duration, null);
         }
 
 

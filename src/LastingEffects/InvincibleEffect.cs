@@ -11,7 +11,7 @@ namespace LastingEffects
 
         public InvincibleEffect(Entity attacker, float duration)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Invincible_20"), attacker, duration, null);
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Invincible_20"), attacker, duration, null);
         }
 
         public override void OnRpcApply()

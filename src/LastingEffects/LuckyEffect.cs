@@ -10,7 +10,7 @@ namespace LastingEffects
 
         public LuckyEffect(Entity attacker, float duration, float luckFactor)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Lucky_30"), attacker, duration, new[] { luckFactor });
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Lucky_30"), attacker, duration, new[] { luckFactor });
         }
 
         private float LuckFactor => Parameters[0];

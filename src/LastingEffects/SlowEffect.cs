@@ -12,7 +12,7 @@ namespace LastingEffects
 
         public SlowEffect(Entity attacker, float duration, float slowFactor)
         {
-            SetParameters(Database.Search<StatusEffect>("StatusEffect_Slow_02"), attacker, duration, new float[] { slowFactor });
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_Slow_02"), attacker, duration, new float[] { slowFactor });
         }
 
         private float SlowFactor => Parameters[0];

@@ -7,5 +7,5 @@ public enum AttackStatus
     /// Stop, Idle and Attacking are ordinals zero, one and two; inserting a member renumbers the
     /// later ones.
     /// </summary>
-    Stop, Idle, Attacking
+    Stop, Idle, Attacking, Walking, Cooldown
 }

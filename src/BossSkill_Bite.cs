@@ -1312,7 +1312,7 @@ public class BossSkill_Bite : BossSkill_Spike
         Transform followTransform = _headMovePositions[index];
         var headSoundData = new SoundData
         {
-            SoundEnum = isLast ? SoundEnum.Rafflesia_Bite_Second : SoundEnum.Rafflesia_Bite_First,
+            SoundEnum = isLast ? SoundEnum.Rafflesia_LastBite : SoundEnum.Rafflesia_Bite,
             Volume = 1f,
             MinDistance = 1f,
             MaxDistance = 20f,

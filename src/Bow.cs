@@ -4,7 +4,6 @@ using Data.Weapons;
 using CyvaVan.Util;
 using Mirror;
 using UnityEngine;
-using SoundEnum = Audio.SoundEnum;
 
 public class Bow : ProjectileChargeButtonUpWeapon
 {
@@ -229,7 +228,7 @@ public class Bow : ProjectileChargeButtonUpWeapon
         
         for (int i = 0; i < arrowCount; i++)
         {
-            CmdPlaySound(UnityEngine.Random.Range(0, 2) == 1 ? SoundEnum.Attack_Arrow1 : SoundEnum.Attack_Arrow4);
+            CmdPlaySound(UnityEngine.Random.Range(0, 2) == 1 ? SoundEnum.BowShotCok : SoundEnum.BowShotCok2);
         }
 
         if (Data.EffectPrefab.Value == null)

@@ -99,7 +99,7 @@ public class BoxerBossRing : BossProductionSupporter
     {
         SoundManager.Instance.PlaySound(new SoundData
         {
-            SoundEnum = UnityEngine.Random.value < 0.5f ? SoundEnum.Rockey_Crowds2 : SoundEnum.Rockey_Crowds3,
+            SoundEnum = SoundEnum.Rockey_Crowds,
             AudioType = AudioType.Ambient,
             Volume = 0.8f,
             MinDistance = 30f,
@@ -117,7 +117,7 @@ public class BoxerBossRing : BossProductionSupporter
     {
         SoundManager.Instance.PlaySound(new SoundData
         {
-            SoundEnum = UnityEngine.Random.value < 0.5f ? SoundEnum.Rockey_Clapping2 : SoundEnum.Rockey_Clapping3,
+            SoundEnum = SoundEnum.Rockey_Clapping,
             AudioType = AudioType.Ambient,
             Volume = 0.8f,
             MinDistance = 30f,

@@ -41,6 +41,10 @@ public enum DamageType
 
     //무적 무시하는 타입
     IgnoreInvincible = 1 << 22,
+    Debuff = 1 << 23,
+    Boss = 1 << 24,
+    God = 1 << 25,
+    Area = 1 << 26,
     /// <summary>
     /// All sets every bit, so it overlaps every group and source.
     /// </summary>

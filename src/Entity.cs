@@ -37,6 +37,7 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
     
     [SerializeField]
     public Collider2D[] AdditiveCollider2Ds;
+    public string Id => registryId;
     public string GetId() => registryId;
     public void SetId(string id) => registryId = id;
 

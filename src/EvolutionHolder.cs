@@ -134,7 +134,7 @@ public class EvolutionHolder : NetworkSingleton<EvolutionHolder>
 
       if (filtered.Count <= 0)
       {
-        if (tryRank <= Rank.SRank)
+        if (tryRank <= Rank.Legendary)
           break;
 
         tryRank--;

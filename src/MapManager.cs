@@ -4,7 +4,6 @@ using Data.RoomEvents;
 using Mirror;
 using UnityEngine;
 using ZLinq;
-using AudioType = SoundManagement.AudioType;
 
 [SingletonLifeTime(LifeTime.Scene)]
 public class MapManager : MonoSingleton<MapManager>

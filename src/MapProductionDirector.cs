@@ -9,7 +9,6 @@ using Data;
 using DesignPattern.Singleton;
 using Floor;
 using Lib.SceneLoader;
-using Managers;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Playables;
@@ -207,9 +206,9 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
             var underWorldRoom = Floor.Underworld.Instance.UnderworldRatioController.Room.Get("Door_RandomEncounter");
             underworldMapProductionDirector.CreateAndChangeMap(underWorldRoom);
         }
-        else if (NetworkServer.active && Managers.MapManager.IsExist)
+        else if (NetworkServer.active && MapManager.IsExist)
         {
-            Managers.MapManager.Instance.NextMap.Go();
+            MapManager.Instance.NextMap.Go();
         }
 
         PlayableDirector.stopped -= OnDoorPlayableDirectorStopped;

@@ -55,7 +55,7 @@ public class OreFlower : Grass, IOreDropper
                 traitChance = traitChance >= 1 ? 1 : traitChance
             };
             NetworkSingleton<ItemManager>.Instance.DropItem(reword, transform.position, spawnRadius, null,
-                count > 1 ? ItemSpawnType.Pooled : ItemSpawnType.Default);
+                ItemSpawnType.Drop);
         }
     }
 

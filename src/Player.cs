@@ -753,7 +753,7 @@ public class Player : LivingEntity, IExpTaker
         SoundManager.Instance.PlaySound(new SoundData
         {
             SoundEnum = SoundEnum.PlayerDeath,
-            AudioType = isLocalPlayer ? AudioType.FollowingSFX : AudioType.PosSFX,
+            AudioType = AudioType.SFX,
             Volume = volume,
             MinDistance = isLocalPlayer ? 100 : 2,
             MaxDistance = isLocalPlayer ? 100 : 20,

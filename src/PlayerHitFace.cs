@@ -48,7 +48,7 @@ public class PlayerHitFace : MonoBehaviour
         
         SoundManager.Instance.PlaySound(new SoundData() {
             SoundEnum = SoundEnum.PlayerHitted,
-            AudioType = isLocalPlayer ? AudioType.Local : AudioType.Spatial,
+            AudioType = AudioType.SFX,
             Volume = volume,
             MinDistance = isLocalPlayer? 100f : 1f,
             MaxDistance = isLocalPlayer? 100f : 6f,

@@ -8,7 +8,6 @@ using R3;
 using R3.Triggers;
 using Data;
 using Data.Weapons;
-using Map;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -321,7 +321,7 @@ public class PlayerKick : NetworkBehaviour, IPlayerInput
             MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData()
             {
                 SoundEnum = SoundEnum.PlayerKick,
-                AudioType = isLocalPlayer ? AudioType.Master : AudioType.SfxEffect,
+                AudioType = AudioType.SFX,
                 Volume = volume,
                 MinDistance = isLocalPlayer ? 100 : 1,
                 MaxDistance = isLocalPlayer ? 100 : 6,

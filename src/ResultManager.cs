@@ -5,7 +5,6 @@ using TMPro;
 using Cysharp.Threading.Tasks;
 using LitMotion;
 using LitMotion.Extensions;
-using Managers;
 using Mirror;
 using UI.SharedPointers;
 

@@ -73,7 +73,7 @@ public class Spike : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     [ClientRpc]
     private void RpcPlaySound(bool isBigAttack)
     {
-        SoundEnum soundEnum = isBigAttack ? SoundEnum.Monster220 : SoundEnum.Monster223;
+        SoundEnum soundEnum = isBigAttack ? SoundEnum.Rafflesia_BigSpike : SoundEnum.Rafflesia_SmallSpike;
         float maxDistance = isBigAttack ? 15f : 8f;
         float minDistance = isBigAttack ? 3f : 1f;
         float volume = isBigAttack ? 0.3f : 0.3f;

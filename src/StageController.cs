@@ -68,7 +68,7 @@ public class StageController : NetworkSingleton<StageController>
             
             // The global world bound and camera confiner are changed only while the lobby map is
             // the current map.
-            if (MonoSingleton<MapManager>.Instance.MapContainer.GetMapEnum(MonoSingleton<MapManager>.Instance.CurrentMap) == MapEnums.LobbyMap)
+            if (MonoSingleton<MapManager>.Instance.MapContainer.GetMapEnum(MonoSingleton<MapManager>.Instance.CurrentMap) == MapContainer.MapEnum.Normal)
             {
                 WorldBound.Collider2D = _currentStage.worldBound;
                 Define.CinemachineCamera.SetConfiner(_currentStage.cameraBound);

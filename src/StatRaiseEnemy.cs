@@ -8,7 +8,7 @@ using Mirror;
 /// </summary>
 public class StatRaiseEnemy : LivingEntityComponent, IPoolable, IPoolSpawn, IPoolDespawn
 {
-    [SerializeField] private StatType _raiseStat = StatType.Invalid;
+    [SerializeField] private StatType _raiseStat = StatType.None;
     [SerializeField] private float _interval = 1f;
     [SerializeField] private float _raiseValue = 1f;
     [SerializeField] private float _maxValue = 1f;

@@ -197,7 +197,7 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
 
         // General maps run their own timeline on this director; fall maps hand over to a
         // CutScene's director instead.
-        if(map.MapType is UnderworldMapType.General)
+        if(map.MapType is UnderworldMapType.Normal)
         {
             if(NetworkServer.active)
             {

@@ -91,6 +91,8 @@ public partial class UpgradableStat
         CalculateValue();
     }
 
+    public byte[] Serialize() => MemoryPackSerializer.Serialize(this);
+
     public void Deserialize(byte[] data)
     {
         var self = this;

@@ -118,7 +118,7 @@ public class VendingMachine : NetworkBehaviour, IWithData<Data.Items.Spawn>, IUn
 
         MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData()
         {
-            SoundEnum = _currentHitCount % 2 == 0 ? SoundEnum.Slime_HurtA : SoundEnum.Slime_HurtB,
+            SoundEnum = _currentHitCount % 2 == 0 ? SoundEnum.VendingMachineClack1 : SoundEnum.VendingMachineClack2,
             Position = _item.itemSpriteTransform.position,
             Volume = 0.3f,
             MinDistance = 0.2f,

@@ -312,7 +312,7 @@ public class WaveManager : NetworkSingleton<WaveManager>, ISpawner
             waveInfo.Type =
                 Database.TrySearch(GetWaveName(timeLineAsset), out Data.Waves.Wave wave)
                     ? wave.Type
-                    : WaveType.None;
+                    : WaveType.Normal;
             waveInfo.Data =
                 Database.TrySearch(GetWaveName(timeLineAsset), out Data.Waves.Wave wave2)
                     ? wave2

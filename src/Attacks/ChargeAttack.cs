@@ -96,7 +96,7 @@ namespace Attacks
         /// </summary>
         public override void Execute(Vector2 direction)
         {
-            if (Status == AttackStatus.Attacking || Status == AttackStatus.Disable)
+            if (Status == AttackStatus.Attacking || Status == AttackStatus.Stop)
             {
                 return;
             }
@@ -225,7 +225,7 @@ namespace Attacks
                 return;
             }
 
-            if (Status == AttackStatus.Disable)
+            if (Status == AttackStatus.Stop)
             {
                 _navMeshAgent.SetDestination(transform.position);
             }

@@ -41,7 +41,7 @@ namespace Attacks
         public bool IsAttacking
         {
             get => Status == AttackStatus.Attacking;
-            set => Status = value ? AttackStatus.Attacking : AttackStatus.Ready;
+            set => Status = value ? AttackStatus.Attacking : AttackStatus.Idle;
         }
 
         private void OnDrawGizmosSelected()

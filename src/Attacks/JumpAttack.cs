@@ -71,7 +71,7 @@ namespace Attacks
         {
             // Only a ready attack may start; a running or disabled one is ignored, so a second
             // call cannot restart the jump midway.
-            if (Status is AttackStatus.Attacking or AttackStatus.None) return;
+            if (Status is AttackStatus.Attacking or AttackStatus.Stop) return;
             StopCharge();
             Status = AttackStatus.Attacking;
             OnAttack();
@@ -91,7 +91,7 @@ namespace Attacks
         {
             // When the attack is disabled the monster is told to hold its current spot so it does
             // not resume an old path.
-            if (Status == AttackStatus.None)
+            if (Status == AttackStatus.Stop)
                 _rigidBodyMove.SetDestination(transform.position);
             _attackCancellationTokenSource?.Cancel();
             // Monsters without Movement never added the stop-move condition, so there is nothing
@@ -153,7 +153,7 @@ namespace Attacks
 
             // The wind-up delay can end after the monster died or the attack was reset; stopping
             // here keeps it from jumping anyway.
-            if (Status == AttackStatus.None || _attackCancellationTokenSource.IsCancellationRequested)
+            if (Status == AttackStatus.Stop || _attackCancellationTokenSource.IsCancellationRequested)
             {
                 StopCharge();
                 return;

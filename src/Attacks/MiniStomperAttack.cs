@@ -53,7 +53,7 @@ namespace Attacks
         public override bool CanAttack()
         {
             if (CurrentEntity == null) return false;
-            if (Status is AttackStatus.Attacking or AttackStatus.None) return false;
+            if (Status is AttackStatus.Attacking or AttackStatus.Stop) return false;
             // Cooldown must reach one attack period; at AttackSpeed 0.5 the monster waits 2 s
             // between stomps.
             if (CurCoolTime < 1 / CurrentEntity.Stat.AttackSpeed.Value) return false;
@@ -74,7 +74,7 @@ namespace Attacks
         public override void Execute(Vector2 direction)
         {
             // Running or disabled attacks are not restarted.
-            if (Status is AttackStatus.Attacking or AttackStatus.None) return;
+            if (Status is AttackStatus.Attacking or AttackStatus.Stop) return;
             StopCharge();
             Status = AttackStatus.Attacking;
             OnAttack();
@@ -93,7 +93,7 @@ namespace Attacks
         private void StopCharge()
         {
             // A disabled attack leaves the monster holding its current position.
-            if (Status == AttackStatus.None)
+            if (Status == AttackStatus.Stop)
                 _rigidBodyMove.SetDestination(transform.position);
             _attackCancellationTokenSource?.Cancel();
             // Monsters without Movement never added the stop-move condition, so cleanup ends here.
@@ -149,7 +149,7 @@ namespace Attacks
 
             // No delay precedes this check, so it only catches an attack already disabled or
             // cancelled when the stomp began.
-            if(Status == AttackStatus.None || _attackCancellationTokenSource.IsCancellationRequested)
+            if(Status == AttackStatus.Stop || _attackCancellationTokenSource.IsCancellationRequested)
             {
                 StopCharge();
                 return;

@@ -87,7 +87,7 @@ namespace Floor
                 return new WaveInfo
                 {
                     Name = waveName ?? "Unknown Wave",
-                    Type = wave != null ? wave.Type : WaveType.None,
+                    Type = wave != null ? wave.Type : WaveType.Normal,
                     Data = wave,
                     TotalCount = GetTotalCount(timeLineAsset),
                     TotalManagerTypeCount = GetTotalCount(timeLineAsset, SummonType.Manager),

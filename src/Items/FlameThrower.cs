@@ -303,7 +303,7 @@ namespace Items
             var attack = base.GetAttackEvent();
             // The rank's knockback power is passed as knockback time.
             attack.SetKnockBackTime(RankController.RankData.KnockbackPower.Value);
-            attack.SetDamageType(Player.TraitHolder.IsBlueFlame ? DamageType.Fire2 : DamageType.Fire);
+            attack.SetDamageType(Player.TraitHolder.IsBlueFlame ? DamageType.BlueFlame : DamageType.NormalFlame);
             return attack;
         }
 

@@ -26,14 +26,14 @@ namespace LastingEffects
             var effects = Holder.Effects.ToArray();
             foreach (var effect in effects)
             {
-                if(effect.Data.StatusEffectType == StatusEffectType.Debuff)
+                if(effect.Data.StatusEffectType == StatusEffectType.Negative)
                     Holder.Remove(effect);
             }
         }
 
         private void OnCmdLastingEffectAdded(LastingEffect lastingEffect)
         {
-            if (lastingEffect.Data.StatusEffectType == StatusEffectType.Debuff)
+            if (lastingEffect.Data.StatusEffectType == StatusEffectType.Negative)
             {
                 Holder.Remove(lastingEffect);
                 

@@ -38,7 +38,7 @@ namespace LastingEffects
             {
                 for (int i = 0; i < Effects.Count; i++)
                 {
-                    if (Effects[i].Data.StatusEffectType == StatusEffectType.Debuff)
+                    if (Effects[i].Data.StatusEffectType == Data.StatusEffectType.Negative)
                     {
                         return true;
                     }
@@ -489,7 +489,7 @@ namespace LastingEffects
 
             foreach (var effect in Effects.AsValueEnumerable())
             {
-                if (effect.Data.StatusEffectType == StatusEffectType.Debuff)
+                if (effect.Data.StatusEffectType == Data.StatusEffectType.Negative)
                 {
                     _tempEffects.Add(effect);
                 }

@@ -122,7 +122,7 @@ namespace LastingEffects
 				}
 			}
 
-			var damageType = IsToxicPoison ? DamageType.IsToxicPoison : DamageType.Status;
+			var damageType = IsToxicPoison ? DamageType.Toxic : DamageType.NormalPoison;
 			if (DamageType != DamageType.None) damageType |= DamageType;
 
 			Vector2 position = default;

@@ -32,7 +32,7 @@ namespace LastingEffects
 			var casterPlayer = Caster as Player;
 			// The holder's own DamageType flags are kept and either toxic or plain status is
 			// added.
-			var damageType = (casterPlayer is { TraitHolder: { IsToxicPoison: true } } ? DamageType.IsToxicPoison | DamageType : DamageType.Status | DamageType);
+			var damageType = (casterPlayer is { TraitHolder: { IsToxicPoison: true } } ? DamageType.Toxic | DamageType : DamageType.NormalPoison | DamageType);
 
 			Vector2 position = default;
 			if (EffectObject is SeperatedEffect seperatedEffect)

@@ -441,7 +441,7 @@ namespace AI.PlayerControllerState
                         // 계획적(Planned) 성장에서는 특성 등급이 높을수록 우선순위를 높임
                         if (isPlanned && containsValidTrait)
                         {
-                            Rank rank = item.TraitInitializers[0]?.Trait?.Data.Rank ?? Rank.Bronze;
+                            Rank rank = item.TraitInitializers[0]?.Trait?.Data.Rank ?? Rank.Common;
 
                             // 등급에 비례한 가중치 추가
                             score += ((int)rank) * 1000f;

@@ -172,7 +172,7 @@ namespace InGameEvent.Item
                     rewordItem,
                     Item.itemSpriteTransform.position,
                     spawnRadius,
-                    spawnType: count <= 1 ? ItemSpawnType.Single : ItemSpawnType.Multiple);
+                    spawnType: ItemSpawnType.Drop);
             }
         }
         

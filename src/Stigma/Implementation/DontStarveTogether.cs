@@ -214,7 +214,7 @@ namespace Stigma.Implementation
                 attacker = player,
                 target = player,
                 damage = damage,
-                damageType = Items.DamageType.Starvation
+                damageType = DamageType.Starvation
             };
 
             player.TakeDamage(attackEvent);

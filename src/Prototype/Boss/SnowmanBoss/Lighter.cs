@@ -61,7 +61,7 @@ namespace Prototype.Boss.SnowmanBoss
 			turnOnObject.SetActive(isLit);
 			turnOffObject.SetActive(!isLit);
 			rangeObject.SetActive(isLit);
-			SoundEnum soundEnum = isLit ? SoundEnum.Fire_Lighter_On : SoundEnum.Fire_Lighter_Off;
+			SoundEnum soundEnum = isLit ? SoundEnum.Snowman_LighterOpen : SoundEnum.Snowman_LighterClose;
 			MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData
 			{
 				SoundEnum	= soundEnum,

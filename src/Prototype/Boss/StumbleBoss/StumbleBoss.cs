@@ -450,7 +450,7 @@ namespace Prototype.Boss.StumbleBoss
         public void PlayLegSound(int index)
         {
             // Even and odd leg indices play different step sounds.
-            var soundEnum = index % 2 == 0 ? SoundEnum.Big_Spider_Step_02 : SoundEnum.Big_Spider_Step_01;
+            var soundEnum = index % 2 == 0 ? SoundEnum.Stumble_RightLeg : SoundEnum.Stumble_LeftLeg;
             MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData()
             {
                 SoundEnum = soundEnum,

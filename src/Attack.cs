@@ -15,6 +15,13 @@ public abstract class Attack : LivingEntityComponent, IPoolable, IPoolSpawn, IPo
 
     [SyncVar] protected Vector2 Direction;
 
+    // The setter Mirror's weaver makes for a [SyncVar] (no hook).
+    protected Vector2 NetworkDirection
+    {
+        get => Direction;
+        set => Direction = value;
+    }
+
     protected IAttackAnimation AttackAnimation;
     private EnemyAttackEffect AttackEffect;
     protected NavMeshAgent NavMeshAgent;

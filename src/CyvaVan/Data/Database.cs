@@ -48,7 +48,7 @@ namespace CyvaVan.Data
         });
         private static Action _onLoaded;
 
-        public static bool IsLoaded { get; private set; }
+        private static bool IsLoaded { get; set; }
 
         /// <summary>Runs once the tables are loaded; a handler added later runs at once.</summary>
         public static event Action OnLoaded
@@ -129,8 +129,6 @@ namespace CyvaVan.Data
         /// <summary>Reads a field that holds another row from that row's key.</summary>
         private class RowConverter : JsonConverter
         {
-            public override bool CanRead => true;
-
             public override bool CanConvert(Type type) =>
                 typeof(ISheetData).IsAssignableFrom(type) || typeof(ISearchable).IsAssignableFrom(type);
 
@@ -139,7 +137,7 @@ namespace CyvaVan.Data
                 if (reader.TokenType == JsonToken.Null) return null;
                 if (reader.TokenType == JsonToken.String)
                     return Table(type).TryGetValue((string)reader.Value, out var row) ? row : null;
-                var value = Activator.CreateInstance(type);
+                var value = Activator.CreateInstance(type, true);
                 serializer.Populate(reader, value);
                 return value;
             }

@@ -3,15 +3,13 @@ using UnityEngine;
 namespace Wave.SpawnPosition.Shape
 {
     /// <summary>
-    /// Spreads the spawns evenly round a circle of the given radius, starting at startAngle degrees
-    /// and going counter-clockwise, then shifts them by offset and baseOffset. A single spawn goes to
-    /// the centre.
+    /// Places the spawns evenly around a circle of radius, starting at startAngle degrees, so 4 spawns
+    /// land a quarter turn apart.
     /// </summary>
     public class Circle : ShapeSpawnHandler
     {
         public float radius = 5f;
         public float startAngle;
-        public Vector2 offset = Vector2.zero;
 
         public override void Spawn(SpawnData data)
         {
@@ -21,19 +19,18 @@ namespace Wave.SpawnPosition.Shape
                 return;
             }
 
-            var position = GetPosition(data);
-            data.Spawner.SpawnObject(data, position);
+            data.Spawner.SpawnObject(data, GetPosition(data));
         }
 
         public override Vector2 GetPosition(SpawnData data)
         {
-            if (data.TotalCount <= 1)
+            if (data.TotalCount <= 0)
             {
-                return offset + baseOffset;
+                return baseOffset;
             }
 
             float angle = (startAngle + 360f * data.CurrentCount / data.TotalCount) * Mathf.Deg2Rad;
-            return new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius + offset + baseOffset;
+            return new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius + baseOffset;
         }
 
         public override void OnSceneGUI(SpawnData data)

@@ -1,4 +1,6 @@
-using System.Collections.Generic;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
 using ObservableCollections;
 using R3;
@@ -7,61 +9,53 @@ using Steamworks;
 namespace Steam
 {
     /// <summary>
-    /// Reads the clear-time leaderboards (every party, and full squads) from Steam and keeps the last
-    /// read entries, plus the current player's own entry, for the leaderboard screens.
+    /// The clear-time leaderboards (every run, and runs by a full squad), cached for the leaderboard
+    /// screens: the top entries, the friends' entries and the current player's own entry. A shorter
+    /// time ranks higher. Without Steam the caches stay empty.
     /// </summary>
+    [SingletonLifeTime(LifeTime.Application)]
     public class SteamLeaderboard : MonoSingleton<SteamLeaderboard>
     {
-        private const string GlobalLeaderboardName = "ClearTime";
-        private const string FullSquadLeaderboardName = "ClearTime_FullSquad";
-        private const int TopEntryCount = 100;
+        private const string ClearTimeBoard = "ClearTime";
+        private const string FullSquadClearTimeBoard = "FullSquadClearTime";
+        private const int TopCount = 100;
+
+        private readonly ReactiveProperty<LeaderboardEntry?> _currentPlayerEntry = new();
+        private readonly ReactiveProperty<LeaderboardEntry?> _currentPlayerFullSquadEntry = new();
 
         public ObservableList<LeaderboardEntry> CachedGlobalLeaderboardEntries { get; } = new();
         public ObservableList<LeaderboardEntry> CachedFriendLeaderboardEntries { get; } = new();
         public ObservableList<LeaderboardEntry> CachedFullSquadLeaderboardEntries { get; } = new();
-        public ReactiveProperty<LeaderboardEntry?> CurrentPlayerLeaderboardEntry { get; } = new();
-        public ReactiveProperty<LeaderboardEntry?> CurrentPlayerFullSquadLeaderboardEntry { get; } = new();
+        public ReadOnlyReactiveProperty<LeaderboardEntry?> CurrentPlayerLeaderboardEntry => _currentPlayerEntry;
+        public ReadOnlyReactiveProperty<LeaderboardEntry?> CurrentPlayerFullSquadLeaderboardEntry => _currentPlayerFullSquadEntry;
 
-        public async UniTask RefreshGlobalTopEntries()
+        public UniTask RefreshGlobalTopEntries() =>
+            RefreshAsync(ClearTimeBoard, CachedGlobalLeaderboardEntries, x => x.GetScoresAsync(TopCount), _currentPlayerEntry);
+
+        public UniTask RefreshFriendEntries() =>
+            RefreshAsync(ClearTimeBoard, CachedFriendLeaderboardEntries, x => x.GetScoresFromFriendsAsync(), null);
+
+        public UniTask RefreshFullSquadTopEntries() =>
+            RefreshAsync(FullSquadClearTimeBoard, CachedFullSquadLeaderboardEntries, x => x.GetScoresAsync(TopCount),
+                _currentPlayerFullSquadEntry);
+
+        private static async UniTask RefreshAsync(string boardName, ObservableList<LeaderboardEntry> cache,
+            Func<Steamworks.Data.Leaderboard, Task<Steamworks.Data.LeaderboardEntry[]>> getEntries,
+            ReactiveProperty<LeaderboardEntry?> currentPlayer)
         {
-            var leaderboard = await FindLeaderboard(GlobalLeaderboardName);
-            if (leaderboard is not { } board) return;
-            Replace(CachedGlobalLeaderboardEntries, await board.GetScoresAsync(TopEntryCount));
-            CurrentPlayerLeaderboardEntry.Value = Own(await board.GetScoresAroundUserAsync(0, 0));
+            if (!SteamClient.IsValid) return;
+            var board = await SteamUserStats.FindOrCreateLeaderboardAsync(boardName, LeaderboardSort.Ascending,
+                LeaderboardDisplay.TimeSeconds);
+            if (board == null) return;
+
+            // Steam gives null rather than an empty array when there are no entries.
+            var entries = await getEntries(board.Value) ?? Array.Empty<Steamworks.Data.LeaderboardEntry>();
+            cache.Clear();
+            cache.AddRange(entries.Select(LeaderboardEntry.FromSteamLeaderboardEntry));
+            if (currentPlayer == null) return;
+
+            var own = await board.Value.GetScoresAroundUserAsync(0, 0);
+            currentPlayer.Value = own is { Length: > 0 } ? LeaderboardEntry.FromSteamLeaderboardEntry(own[0]) : null;
         }
-
-        public async UniTask RefreshFriendEntries()
-        {
-            var leaderboard = await FindLeaderboard(GlobalLeaderboardName);
-            if (leaderboard is not { } board) return;
-            Replace(CachedFriendLeaderboardEntries, await board.GetScoresFromFriendsAsync());
-        }
-
-        public async UniTask RefreshFullSquadTopEntries()
-        {
-            var leaderboard = await FindLeaderboard(FullSquadLeaderboardName);
-            if (leaderboard is not { } board) return;
-            Replace(CachedFullSquadLeaderboardEntries, await board.GetScoresAsync(TopEntryCount));
-            CurrentPlayerFullSquadLeaderboardEntry.Value = Own(await board.GetScoresAroundUserAsync(0, 0));
-        }
-
-        // Shorter clear times rank higher.
-        private static async UniTask<Steamworks.Data.Leaderboard?> FindLeaderboard(string name) =>
-            SteamClient.IsValid
-                ? await SteamUserStats.FindOrCreateLeaderboardAsync(name, LeaderboardSort.Ascending, LeaderboardDisplay.TimeSeconds)
-                : null;
-
-        // Steam gives null for a board with no entries.
-        private static void Replace(ObservableList<LeaderboardEntry> list, Steamworks.Data.LeaderboardEntry[] entries)
-        {
-            list.Clear();
-            if (entries == null) return;
-            var converted = new List<LeaderboardEntry>();
-            foreach (var entry in entries) converted.Add(LeaderboardEntry.FromSteamLeaderboardEntry(entry));
-            list.AddRange(converted);
-        }
-
-        private static LeaderboardEntry? Own(Steamworks.Data.LeaderboardEntry[] entries) =>
-            entries is { Length: > 0 } ? LeaderboardEntry.FromSteamLeaderboardEntry(entries[0]) : null;
     }
 }

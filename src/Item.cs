@@ -18,6 +18,9 @@ using UnityEngine.Rendering;
 /// </summary>
 public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IPoolDespawn
 {
+    /// <summary>The bare hand a player punches with when it holds nothing.</summary>
+    public static readonly CyvaVan.Util.LazyAddressable<NetworkWeapon> HandItemPrefab = "Item_Hand";
+
     public string id;
     public Transform itemSpriteTransform;
     public Vector3 itemSpriteTransformOffset;

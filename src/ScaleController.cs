@@ -1,4 +1,5 @@
 using System;
+using ZLinq;
 using System.Collections.Generic;
 using DG.Tweening;
 using Mirror;

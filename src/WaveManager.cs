@@ -5,7 +5,7 @@ using System.Threading;
 using _02.Scripts.Entity;
 using _02.Scripts.Entity.Item;
 using Cysharp.Threading.Tasks;
-using Data.Entity;
+using Data.Underworld;
 using Data.Items;
 using Data.Waves;
 using DG.Tweening;

@@ -56,7 +56,6 @@ namespace Data.Stats { internal static class ImportedOnly { } }
 namespace Data.Stigma.StigmatoryEffect { internal static class ImportedOnly { } }
 namespace Data.Trait { internal static class ImportedOnly { } }
 namespace DataCenter { internal static class ImportedOnly { } }
-namespace DataUtility { internal static class ImportedOnly { } }
 namespace DefaultNamespace { internal static class ImportedOnly { } }
 namespace DescriptionLocalization { internal static class ImportedOnly { } }
 namespace DesignPattern.Singleton { internal static class ImportedOnly { } }

@@ -602,6 +602,19 @@ namespace LastingEffects
             return false;
         }
 
+        public T GetEffect<T>() where T : LastingEffect
+        {
+            for (int i = 0; i < Effects.Count; i++)
+            {
+                if (Effects[i] is T effect)
+                {
+                    return effect;
+                }
+            }
+
+            return null;
+        }
+
         public int CountEffects<T>()
         {
             var count = 0;

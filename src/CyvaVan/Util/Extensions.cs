@@ -63,10 +63,20 @@ public static class FloatExtensions
 {
     /// <summary>Maps a 0..1 value into the range min..max.</summary>
     public static void Normalize(this ref float value, ref float min, ref float max) => value = Mathf.LerpUnclamped(min, max, value);
+
+    /// <summary>The whole part of the value as text, e.g. 12.7 gives "12".</summary>
+    public static string ToIntString(this float value) => ((int)value).ToString();
 }
 
 public static class TransformExtensions
 {
+    public static void SetPosZ(this Transform transform, float z)
+    {
+        var position = transform.position;
+        position.z = z;
+        transform.position = position;
+    }
+
     public static void SetLocalPosX(this Transform transform, float x)
     {
         var position = transform.localPosition;

@@ -24,5 +24,6 @@ namespace CyvaVan.Util
 
         public static implicit operator LazyAddressable<T>(string path) => new(path);
         public static implicit operator T(LazyAddressable<T> lazy) => lazy?.Value;
+        public static explicit operator string(LazyAddressable<T> lazy) => lazy?.Path;
     }
 }

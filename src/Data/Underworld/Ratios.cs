@@ -10,6 +10,13 @@ namespace Data.Underworld
         public Dictionary<string, float> DoorRatios = new();
     }
 
+    /// <summary>Weights of door preset ids by wave id.</summary>
+    public class DoorPercent : ISheetData
+    {
+        [PrimaryKey] public string Id;
+        public Dictionary<string, float> Percents = new();
+    }
+
     /// <summary>Door ids of a door preset.</summary>
     public class DoorPresets : ISheetData
     {
@@ -39,10 +46,11 @@ namespace Data.Underworld
         public int FloorInterval;
     }
 
-    /// <summary>A floor's multipliers for monsters and bosses.</summary>
+    /// <summary>A floor's number (as text) and its multipliers for monsters and bosses.</summary>
     public class Floor : ISheetData
     {
         [PrimaryKey] public string Id;
+        public string FloorNumber;
         public float MaxHealthMultiplier = 1;
         public float AttackDamageMultiplier = 1;
         public float BossMaxHealthMultiplier = 1;

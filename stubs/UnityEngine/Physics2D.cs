@@ -96,7 +96,7 @@ namespace UnityEngine
     }
 
     // ---- Colliders ----
-    public partial class Collider2D : Behaviour
+    public class Collider2D : Behaviour
     {
         internal static readonly List<Collider2D> s_All = new();
         public Collider2D() => s_All.Add(this);

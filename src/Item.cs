@@ -54,6 +54,8 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     public EventHandler<ItemEventArgs> OnClientHoldEvent;
     public EventHandler<ItemEventArgs> OnClientUnHoldEvent;
     public EventHandler<ItemEventArgs> OnRemoveEvent;
+    public EventHandler<ItemEventArgs> OnStartEat;
+    public EventHandler<ItemEventArgs> OnCancelEat;
     public EventHandler<ItemEventArgs> OnRemoveBeingHoldEvent;
     public EventHandler<ItemEventArgs> OnHolderChangedEvent;
     public EventHandler<HoveredStateChangedEventArgs> OnHoveredChangedEvent;
@@ -105,6 +107,8 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     public bool IsHeld => _holder != null;
     public bool IsGrounded { get; set; } = true;
     public bool IsInteractable { get; set; } = true;
+    public bool IsCanPickUp => IsInteractable && !IsHeld && !IsWillRemove;
+    public bool IsEatable => Data != null && Data.Interaction.IsEatable;
     public bool IgnorePush { get; set; }
     public bool IgnoreKick { get; set; }
     public bool IsWillRemove { get; private set; }
@@ -641,4 +645,17 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
             OnThrowHit?.Invoke(this, new ThrowItemHitEntityEventArgs(this, attacker, entity, position));
         }
     }
+
+    /// <summary>A holder starts or stops eating this item; everyone hears of it.</summary>
+    [Command(requiresAuthority = false)]
+    public void CmdStartEat(ItemHolder holder) => RpcStartEat(holder);
+
+    [Command(requiresAuthority = false)]
+    public void CmdCancelEat(ItemHolder holder) => RpcCancelEat(holder);
+
+    [ClientRpc]
+    private void RpcStartEat(ItemHolder holder) => OnStartEat?.Invoke(this, new ItemEventArgs(this, holder));
+
+    [ClientRpc]
+    private void RpcCancelEat(ItemHolder holder) => OnCancelEat?.Invoke(this, new ItemEventArgs(this, holder));
 }

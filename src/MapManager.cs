@@ -4,7 +4,7 @@ using Data.RoomEvents;
 using Mirror;
 using UnityEngine;
 using ZLinq;
-using AudioType = SoundManagement.AudioType;
+using AudioType = global::AudioType;
 
 [SingletonLifeTime(LifeTime.Scene)]
 public class MapManager : MonoSingleton<MapManager>

@@ -131,7 +131,7 @@ public class CampSelectionUI : NetworkBehaviour, ISharedUI
         }
 
         canvas.gameObject.SetActive(false);
-        DequeueUI();
+        this.DequeueUI();
         upgradeCamp.TraitUpgraded.Execute(Unit.Default);
     }
 

@@ -14,6 +14,10 @@ public class UITimeLimiter : MonoBehaviour
 {
     public event Action OnTimeIsClose;
     public event Action OnTimeOut;
+    /// <summary>
+    /// The countdown length, in seconds, that callers show this limiter with.
+    /// </summary>
+    public float limitTime = 20f;
     [SerializeField] private Image timerImage;
     [SerializeField] private TMP_Text timerText;
     private ShakeUI _shakeUI;

@@ -13,7 +13,7 @@ namespace Setting
         public bool GetDefault() => _default;
         public ReactiveProperty<bool> Value { get; }
 
-        public BoolSettingElement(string nameID, string descriptionID, bool defaultValue)
+        public BoolSettingElement(string nameID, string descriptionID, bool defaultValue = false)
         {
             NameID = nameID;
             DescriptionID = descriptionID;

@@ -1,4 +1,5 @@
 using System;
+using Setting;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI.Extensions;

@@ -1,3 +1,4 @@
+using System;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 
@@ -13,6 +14,11 @@ namespace _02.Scripts.Tutorial
         private UniTaskCompletionSource _endSource = new UniTaskCompletionSource();
 
         public bool IsRunning { get; private set; }
+
+        /// <summary>
+        /// Raised each time the phase ends, after the phases above it have heard.
+        /// </summary>
+        public event Action OnEnd;
 
         protected virtual void Awake()
         {
@@ -42,6 +48,7 @@ namespace _02.Scripts.Tutorial
             {
                 parent.ChildPhaseEnded(this);
             }
+            OnEnd?.Invoke();
             _endSource.TrySetResult();
         }
 

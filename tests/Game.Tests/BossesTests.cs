@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using _02.Scripts.Tutorial;
+using _02.Scripts.Tutorial.Root;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using Xunit;
+
+public class BossesTests
+{
+    private class StepPhase : Phase
+    {
+        public List<string> Log;
+        public void Finish() => EndPhase();
+        protected override void OnStartPhase() => Log.Add(name + " start");
+        protected override void OnEndPhase() => Log.Add(name + " end");
+    }
+
+    private class StepQueue : PhaseQueue
+    {
+        public List<string> Log;
+        public void Run(params Phase[] phases) => RunPhaseQueue(phases);
+        protected override void OnStartPhase() { }
+        protected override void OnEndPhase() => Log.Add("queue end");
+        protected override void ChildPhaseStarted(Phase phase) => Log.Add("shown " + phase.name);
+    }
+
+    [Fact]
+    public void TutorialQueueRunsItsPhasesOneAfterAnotherAndTellsTheParent()
+    {
+        var log = new List<string>();
+        var queue = new GameObject("queue").AddComponent<StepQueue>();
+        queue.Log = log;
+        StepPhase Step(string stepName)
+        {
+            var go = new GameObject(stepName);
+            go.transform.SetParent(queue.transform);
+            var step = go.AddComponent<StepPhase>();
+            step.Log = log;
+            return step;
+        }
+        var first = Step("first");
+        var second = Step("second");
+
+        queue.Run(first, second);
+        Assert.Equal(new[] { "shown first", "first start" }, log);
+        first.Finish();
+        Assert.True(second.IsRunning);
+        second.Finish();
+
+        Assert.Equal(new[] { "shown first", "first start", "first end", "shown second", "second start", "second end", "queue end" }, log);
+    }
+
+    private class SharedScreen : ISharedUI
+    {
+        public int Shown;
+        public string GoText => string.Empty;
+        public UniTask ShowUIAsync()
+        {
+            Shown++;
+            return UniTask.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public void SharedScreensShowOneAtATimeInIdOrder()
+    {
+        var (a, b, c) = (new SharedScreen(), new SharedScreen(), new SharedScreen());
+        var canvasC = new GameObject("canvasC");
+        canvasC.SetActive(false);
+
+        a.EnqueueUI(new GameObject("canvasA"), System.Ulid.Parse("01ARZ3NDEKTSV4RRFFQ69G5FA1"));
+        b.EnqueueUI(new GameObject("canvasB"), System.Ulid.Parse("01ARZ3NDEKTSV4RRFFQ69G5FA3"));
+        c.EnqueueUI(canvasC, System.Ulid.Parse("01ARZ3NDEKTSV4RRFFQ69G5FA2"));
+        a.EnqueueUI(new GameObject("again"), System.Ulid.Parse("01ARZ3NDEKTSV4RRFFQ69G5FA1"));
+        Assert.Equal((1, 0, 0), (a.Shown, b.Shown, c.Shown));
+
+        a.DequeueUI();
+        Assert.Equal((1, 0, 1), (a.Shown, b.Shown, c.Shown));
+        Assert.True(canvasC.activeSelf);
+        c.DequeueUI();
+        Assert.Equal(1, b.Shown);
+        b.DequeueUI();
+    }
+}

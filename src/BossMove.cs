@@ -37,6 +37,18 @@ public class BossMove : Movement, IMovementAnimation
     protected virtual float ChaseRange => SearchTarget.ChaseRange;
     public override bool CanMove => MonsterStateController.CanMove;
 
+    private NetworkTransformBase _networkTransformBase;
+    public NetworkTransformBase NetworkTransformBase => _networkTransformBase ? _networkTransformBase : _networkTransformBase = GetComponent<NetworkTransformBase>();
+
+    /// <summary>
+    /// Called when the boss's state may have barred movement (it stops to attack): a move in progress
+    /// is stopped.
+    /// </summary>
+    public void UpdateMove()
+    {
+        if (!CanMove) StopMove();
+    }
+
     protected override void Awake()
     {
         BossBase = GetComponent<BossBase>();

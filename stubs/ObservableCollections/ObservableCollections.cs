@@ -139,24 +139,10 @@ namespace ObservableCollections
             Raise(NotifyCollectionChangedAction.Add, new(key, value));
         }
 
-        public bool TryAdd(TKey key, TValue value)
-        {
-            if (dictionary.ContainsKey(key)) return false;
-            Add(key, value);
-            return true;
-        }
-
         public bool Remove(TKey key)
         {
             if (!dictionary.Remove(key, out var old)) return false;
             Raise(NotifyCollectionChangedAction.Remove, default, new(key, old));
-            return true;
-        }
-
-        public bool Remove(TKey key, out TValue value)
-        {
-            if (!dictionary.Remove(key, out value)) return false;
-            Raise(NotifyCollectionChangedAction.Remove, default, new(key, value));
             return true;
         }
 

@@ -199,7 +199,7 @@ namespace Cysharp.Threading.Tasks
             => AwaitOnCompleted(ref awaiter, ref stateMachine);
     }
 
-    public static class UniTaskScheduler
+    internal static class UniTaskScheduler
     {
         internal static void Publish(Exception e)
         {

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using DG.Tweening.Plugins.Options;
 using Mirror;
 using R3;
-using Steam.Achievements;
+using static Steam.Achievements;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -304,7 +304,7 @@ namespace Prototype.Boss.BomberBoss
         }
 
         [Server]
-        public virtual void ThrowBomb(Item itemData, Vector2Int position)
+        public virtual void ThrowBomb(Data.Items.Item itemData, Vector2Int position)
         {
             Map.CreateBomb(itemData, position, CurrentEntity, shootPosition.position);
             BossWatch.SetWatchDir(position - CurrentMapPosition);

@@ -140,7 +140,7 @@ public class BossMove : Movement, IMovementAnimation
     /// runs at a time. The source is linked to object destruction, so the tween also ends when the
     /// boss is destroyed.
     /// </summary>
-    public override void MoveToTarget(Vector2 pos, float time, Ease ease = Ease.Linear)
+    public override void MoveToTarget(Vector2 pos, float time = 0f, Ease ease = Ease.Linear)
     {
         MoveCancellationTokenSource?.Cancel();
         MoveCancellationTokenSource =

@@ -9,6 +9,11 @@ using ZLinq;
 
 public class BossSkill_Bite : BossSkill_Spike
 {
+    /// <summary>
+    /// One frame of the boss animations, which run at 60 frames a second.
+    /// </summary>
+    private const float FRAME_TIME = 1f / 60f;
+
     protected static readonly int AttackHash = Animator.StringToHash("Bite");
     protected static readonly int ChargeSpeedHash = Animator.StringToHash("ChargeSpeed");
     protected static readonly int BiteSpeedHash = Animator.StringToHash("BiteSpeed");

@@ -22,6 +22,11 @@ public class OresterBullet : Bullet
 
     public Action<Vector2, float> BulletExplosionEvent;
 
+    /// <summary>
+    /// The blast radius passed to BulletExplosionEvent; the firing skill sets it.
+    /// </summary>
+    public float AttackRange { get; set; } = 1f;
+
     private float _timer;
 
     private BossBase _bossBase;

@@ -566,7 +566,7 @@ public class RafflesiaWatch : BossWatch
     bool _isWatchCurrentTarget = false;
 
     [ClientRpc]
-    public void SetWatchCurrentTarget(bool isWatch)
+    public void SetWatchCurrentTarget(bool isWatch = true)
     {
         if (_isWatchCurrentTarget == isWatch) return;
 

@@ -27,7 +27,7 @@ namespace Prototype
             onTriggers[index].events.Invoke();
         }
         
-        public async UniTask WaitTriggerAsync(int index, CancellationToken cancellationToken = default)
+        public async UniTask WaitTriggerAsync(int index = 0, CancellationToken cancellationToken = default)
         {
             var tcs = new UniTaskCompletionSource();
         

@@ -24,7 +24,7 @@ namespace _02.Scripts.UI
         private readonly Dictionary<int, int> _currentTags = new();
         private readonly List<Waiter> _waiters = new();
 
-        public int GetCurrentTagHash(int layer) => _currentTags.TryGetValue(layer, out var tag) ? tag : 0;
+        public int GetCurrentTagHash(int layer = 0) => _currentTags.TryGetValue(layer, out var tag) ? tag : 0;
 
         public void HandleStateEnter(AnimatorStateInfo stateInfo, int layer)
         {

@@ -387,9 +387,9 @@ public class BossSkillHolder : NetworkBehaviour, IWithData<Data.BossSkill>
         AttackInRangeWithOffset(range, pos, true, isBottomAttack);
     }
 
-    protected void RpcAttackInRangeUpdate(float range, bool updateOn, float yRatio = 0.766f, bool isBottomAttack = false)
+    protected void RpcAttackInRangeUpdate(float range, bool inRange, float yRatio = 0.766f, bool isBottomAttack = false)
     {
-        RpcAttackInRangeUpdate2(range, updateOn, yRatio, isBottomAttack);
+        RpcAttackInRangeUpdate2(range, inRange, yRatio, isBottomAttack);
     }
 
     [ClientRpc]

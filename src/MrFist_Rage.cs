@@ -91,7 +91,7 @@ public class MrFist_Rage : BossSkill_Rage
         BossMove.MoveToTarget(pos, _moveTime, Ease.Linear);
         // The warning lasts _moveTime + _moveAndDeleyTime (1.16 + 0.35 = 1.51 s by default), so it
         // disappears exactly when RpcAttackInRange hits.
-        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.CircleMiddle, BossBase.transform.position, pos, _moveTime + _moveAndDeleyTime, attackRange, true, YRatio, false, CurrentEntity: CurrentEntity);
+        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.CircleMiddle, BossBase.transform.position, pos, _moveTime + _moveAndDeleyTime, attackRange, true, YRatio, false, owner: CurrentEntity);
 
         await UniTask.WaitForSeconds(_moveTime / 2f, cancellationToken: cancellationToken);
         // Sorting order is raised at the top of the jump and restored after the landing hit.
@@ -138,7 +138,7 @@ public class MrFist_Rage : BossSkill_Rage
     private async UniTask Smmmmaaaaaasssssshhhhh(float move, float wait, System.Threading.CancellationToken cancellationToken)
     {
         Vector2 dir = (Vector2)BossBase.transform.position + Random.insideUnitCircle;
-        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.CircleMiddle, BossBase.transform.position, dir, move + wait, attackRange, true, YRatio, false, CurrentEntity: CurrentEntity);
+        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.CircleMiddle, BossBase.transform.position, dir, move + wait, attackRange, true, YRatio, false, owner: CurrentEntity);
 
 
         BossMove.MoveToTarget(dir, move, Ease.Linear);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rect, Bounds, LayerMask, Ray and Ray2D.
+// Stand-in for UnityEngine.Rect, Bounds, LayerMask, SortingLayer, Ray and Ray2D.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -89,6 +89,22 @@ namespace UnityEngine
             foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
             return m;
         }
+    }
+
+    public struct SortingLayer
+    {
+        static readonly List<string> s_Names = new() { "Default" };
+        public static int NameToID(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return 0;
+            int i = s_Names.IndexOf(name);
+            if (i < 0) { s_Names.Add(name); i = s_Names.Count - 1; }
+            return i;
+        }
+        public static string IDToName(int id) => id >= 0 && id < s_Names.Count ? s_Names[id] : "<unknown layer>";
+        public static int GetLayerValueFromID(int id) => id;
+        public static int GetLayerValueFromName(string name) => NameToID(name);
+        public static bool IsValid(int id) => id >= 0 && id < s_Names.Count;
     }
 
     public struct Ray

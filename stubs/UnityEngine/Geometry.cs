@@ -102,9 +102,6 @@ namespace UnityEngine
             return i;
         }
         public static string IDToName(int id) => id >= 0 && id < s_Names.Count ? s_Names[id] : "<unknown layer>";
-        public static int GetLayerValueFromID(int id) => id;
-        public static int GetLayerValueFromName(string name) => NameToID(name);
-        public static bool IsValid(int id) => id >= 0 && id < s_Names.Count;
     }
 
     public struct Ray

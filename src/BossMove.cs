@@ -37,6 +37,18 @@ public class BossMove : Movement, IMovementAnimation
     protected virtual float ChaseRange => SearchTarget.ChaseRange;
     public override bool CanMove => MonsterStateController.CanMove;
 
+    private NetworkTransformBase _networkTransformBase;
+    public NetworkTransformBase NetworkTransformBase => _networkTransformBase ? _networkTransformBase : _networkTransformBase = GetComponent<NetworkTransformBase>();
+
+    /// <summary>
+    /// Called when the boss's state may have barred movement (it stops to attack): a move in progress
+    /// is stopped.
+    /// </summary>
+    public void UpdateMove()
+    {
+        if (!CanMove) StopMove();
+    }
+
     protected override void Awake()
     {
         BossBase = GetComponent<BossBase>();
@@ -128,7 +140,7 @@ public class BossMove : Movement, IMovementAnimation
     /// runs at a time. The source is linked to object destruction, so the tween also ends when the
     /// boss is destroyed.
     /// </summary>
-    public override void MoveToTarget(Vector2 pos, float time, Ease ease = Ease.Linear)
+    public override void MoveToTarget(Vector2 pos, float time = 0f, Ease ease = Ease.Linear)
     {
         MoveCancellationTokenSource?.Cancel();
         MoveCancellationTokenSource =

@@ -41,7 +41,7 @@ public class PlayerSnakeChain : NetworkBehaviour
         if (!IsChainActive) return;
         if (NetworkServer.active)
         {
-            RpcClear();
+            RpcClearChain();
         }
     }
 
@@ -55,7 +55,7 @@ public class PlayerSnakeChain : NetworkBehaviour
     }
 
     [ClientRpc]
-    private void RpcClear()
+    public void RpcClearChain()
     {
         _chain.Clear();
         OnClearChainEvent?.Invoke();

@@ -1,4 +1,4 @@
-// Stand-in for DOTween's shortcut extensions on Transform, Material and Component (move, scale, rotate, jump, shake, punch, fade, kill).
+// Stand-in for DOTween's shortcut extensions on Transform, TMP_Text, Material and Component (move, scale, rotate, jump, shake, punch, fade, kill).
 using System;
 using DG.Tweening.Core;
 using DG.Tweening.Plugins.Options;
@@ -82,6 +82,8 @@ namespace DG.Tweening
             => V3(target, () => target.localScale, x => target.localScale = x, endValue, duration);
         public static TweenerCore<Vector3, Vector3, VectorOptions> DOScale(this Transform target, float endValue, float duration)
             => V3(target, () => target.localScale, x => target.localScale = x, new Vector3(endValue, endValue, endValue), duration);
+        public static TweenerCore<Vector3, Vector3, VectorOptions> DOScale(this TMPro.TMP_Text target, float endValue, float duration)
+            => V3(target, () => target.transform.localScale, x => target.transform.localScale = x, new Vector3(endValue, endValue, endValue), duration);
         public static TweenerCore<Vector3, Vector3, VectorOptions> DOScaleX(this Transform target, float endValue, float duration)
             => V3(target, () => target.localScale, x => target.localScale = x, Vector3.zero, duration).Axis(target.localScale, 0, endValue);
         public static TweenerCore<Vector3, Vector3, VectorOptions> DOScaleY(this Transform target, float endValue, float duration)

@@ -17,6 +17,24 @@ namespace DG.Tweening
         public static T SetUpdate<T>(this T t, UpdateType updateType, bool isIndependentUpdate = false) where T : Tween { t.updateType = updateType; t.ignoreTimeScale = isIndependentUpdate; return t; }
         public static T SetLink<T>(this T t, GameObject gameObject) where T : Tween { t.link = gameObject; return t; }
         public static T SetAutoKill<T>(this T t, bool autoKillOnCompletion = true) where T : Tween { t.autoKill = autoKillOnCompletion; return t; }
+        // Constrained to one axis, the tween moves only that axis and leaves the others as they are.
+        public static TweenerCore<Vector3, Vector3, VectorOptions> SetOptions(this TweenerCore<Vector3, Vector3, VectorOptions> t, AxisConstraint axisConstraint, bool snapping = false)
+        {
+            t.plugOptions.axisConstraint = axisConstraint;
+            t.plugOptions.snapping = snapping;
+            if (axisConstraint == AxisConstraint.None) return t;
+            int axis = axisConstraint == AxisConstraint.X ? 0 : axisConstraint == AxisConstraint.Y ? 1 : 2;
+            var getter = t.getter;
+            t.shape = (start, p) =>
+            {
+                var v = getter();
+                float end = t.isRelative ? start[axis] + t.endValue[axis] : t.endValue[axis];
+                v[axis] = start[axis] + (end - start[axis]) * p;
+                if (snapping) v[axis] = Mathf.Round(v[axis]);
+                return v;
+            };
+            return t;
+        }
         public static T SetRelative<T>(this T t, bool isRelative = true) where T : Tween { t.isRelative = isRelative; return t; }
         public static T SetTarget<T>(this T t, object target) where T : Tween { t.target = target; return t; }
         public static T SetId<T>(this T t, object id) where T : Tween { t.id = id; return t; }

@@ -77,6 +77,8 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask WaitUntil(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
             => Wait(timing, cancellationToken, cancelImmediately, predicate);
+        public static UniTask WaitUntil<T>(T state, Func<T, bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
+            => Wait(timing, cancellationToken, cancelImmediately, () => predicate(state));
         public static UniTask WaitWhile(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
             => Wait(timing, cancellationToken, cancelImmediately, () => !predicate());
 

@@ -22,6 +22,12 @@ namespace Unity.Cinemachine
             if (target == Follow) transform.position += positionDelta;
         }
 
+        public virtual void ForceCameraPosition(Vector3 pos, Quaternion rot)
+        {
+            transform.position = pos;
+            transform.rotation = rot;
+        }
+
         internal abstract CameraState UpdateState(float deltaTime);
     }
 

@@ -14,6 +14,11 @@ namespace LitMotion
         InBack, OutBack, InOutBack, InBounce, OutBounce, InOutBounce, CustomAnimationCurve,
     }
 
+    public static class EaseUtility
+    {
+        public static float Evaluate(float t, Ease ease) => DG.Tweening.EaseManager.Evaluate((DG.Tweening.Ease)((int)ease + 1), null, t, 1.70158f);
+    }
+
     public enum LoopType { Restart, Flip, Incremental, Yoyo }
     public enum DelayType { FirstLoop, EveryLoop }
 

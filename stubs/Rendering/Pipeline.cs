@@ -124,6 +124,7 @@ namespace UnityEngine.VFX
 
         public bool HasFloat(string name) => Has<float>(Id(name));
         public bool HasInt(string name) => Has<int>(Id(name));
+        public bool HasInt(int nameID) => Has<int>(nameID);
         public bool HasBool(string name) => Has<bool>(Id(name));
         public bool HasVector3(string name) => Has<Vector3>(Id(name));
         public bool HasVector4(string name) => Has<Vector4>(Id(name));
@@ -134,6 +135,7 @@ namespace UnityEngine.VFX
         public void SetFloat(string name, float f) => _values[Id(name)] = f;
         public void SetFloat(int nameID, float f) => _values[nameID] = f;
         public void SetInt(string name, int i) => _values[Id(name)] = i;
+        public void SetInt(int nameID, int i) => _values[nameID] = i;
         public void SetBool(string name, bool b) => _values[Id(name)] = b;
         public void SetVector3(string name, Vector3 v) => _values[Id(name)] = v;
         public void SetVector3(int nameID, Vector3 v) => _values[nameID] = v;

@@ -55,6 +55,8 @@ namespace Cysharp.Threading.Tasks
             => DelaySeconds(delayTimeSpan.TotalSeconds, delayType, delayTiming, cancellationToken, cancelImmediately);
         public static UniTask WaitForSeconds(float duration, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
             => DelaySeconds(duration, ignoreTimeScale ? DelayType.UnscaledDeltaTime : DelayType.DeltaTime, delayTiming, cancellationToken, cancelImmediately);
+        public static UniTask WaitForSeconds(float duration, CancellationToken cancellationToken)
+            => DelaySeconds(duration, DelayType.DeltaTime, PlayerLoopTiming.Update, cancellationToken, false);
 
         public static UniTask DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
         {

@@ -22,6 +22,7 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; internal set; }
+        public int shortNameHash { get; internal set; }
         public int tagHash { get; internal set; }
         public float normalizedTime { get; internal set; }
         public float length { get; internal set; }
@@ -127,7 +128,7 @@ namespace UnityEngine
             int l = layer < 0 ? 0 : layer;
             R.States[l] = new AnimatorStateInfo
             {
-                fullPathHash = stateNameHash, speedMultiplier = 1f,
+                fullPathHash = stateNameHash, shortNameHash = stateNameHash, speedMultiplier = 1f,
                 normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime,
             };
         }

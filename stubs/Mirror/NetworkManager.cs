@@ -17,6 +17,7 @@ namespace Mirror
         public int sendRate = 60;
         public bool autoCreatePlayer = true;
         public GameObject playerPrefab;
+        public Transport transport;
 
         public NetworkManagerMode mode { get; private set; }
         public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
@@ -34,6 +35,7 @@ namespace Mirror
         public void StartHost()
         {
             if (NetworkServer.active || NetworkClient.active) { Debug.LogWarning("Server or Client already started."); return; }
+            Transport.active = transport;
             mode = NetworkManagerMode.Host;
             NetworkServer.Listen();
             OnStartServer();

@@ -968,9 +968,9 @@ public class Player : LivingEntity, IExpTaker
 
         var pData = WeaponHandler.CurrentWeapon.RankController.RankData.AttackDamage;
 
-        if (pData.Type == CalculateType.Plus)
+        if (pData.Type == ValueModifyType.Add)
             return playerDamage + Stat.AttackDamage.GetCalculateValue(pData.Value);
-        else if (pData.Type == CalculateType.Multiply)
+        else if (pData.Type == ValueModifyType.Multiply)
             return playerDamage * pData.Value;
 
         return Stat.AttackDamage.GetCalculateValue(pData.Value);

@@ -254,7 +254,7 @@ public class Tombstone : NetworkBehaviour, IPoolable
 
         
         const float pushRange = 0.7f;
-        Item[] items = ItemManager.GetItemsInRange(targetPos, pushRange);
+        var items = ItemManager.GetItemsInRange(targetPos, pushRange);
         foreach (Item item in items)
         {
             if (item == TombStoneItem)

@@ -8,6 +8,7 @@ using Cysharp.Threading.Tasks;
 using Data.Underworld;
 using Data.Items;
 using Data.Waves;
+using DataUtility;
 using DG.Tweening;
 using CyvaVan;
 using CyvaVan.Data;
@@ -258,7 +259,7 @@ public class WaveManager : NetworkSingleton<WaveManager>, ISpawner
         // ReSharper disable once ForCanBeConvertedToForeach
         for (int i = 0; i < info.Percents.Count; i++)
         {
-            var key = info.Percents.Keys.ElementAt(i);
+            var key = System.Linq.Enumerable.ElementAt(info.Percents.Keys, i);
             // Zero or negative weights are skipped so they can never be chosen, even on a roll of
             // exactly 0.
             if (info.Percents[key] <= 0)

@@ -348,7 +348,7 @@ public class MonsterPlantTrap : NetworkBehaviour
             {
                 if (GoalUI.Instance.GoalTarget != null && (_sizeTween == null || !_sizeTween.IsActive()))
                 {
-                    _sizeTween = GoalUI.Instance.GoalTarget.transform.DOScale(2f, 0.2f).SetLoops(2, LoopType.Yoyo)
+                    _sizeTween = GoalUI.Instance.GoalTarget.transform.DOScale(2f, 0.2f).SetLoops(2, DG.Tweening.LoopType.Yoyo)
                         .SetEase(DG.Tweening.Ease.InQuad);
                 }
             }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
+using Data;
 using DG.Tweening;
 using Mirror;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using CyvaVan.Data;
-using Items = Data.Items;
 using UnityEngine;
 using Mirror;
 
@@ -19,7 +18,7 @@ public class SpawnFlashbangEvent : BreakedEvent
         if (!NetworkServer.active) return;
         
         // The item id is fixed in code, not set in the inspector.
-        if (!Database.TrySearch<Items.Item>("Item_FlashBang", out var flashbangItem))
+        if (!Database.TrySearch<Data.Items.Item>("Item_FlashBang", out var flashbangItem))
         {
             Debug.LogError("[SpawnFlashbangEvent] Item_Flashbang을 찾을 수 없습니다.", this);
             return;

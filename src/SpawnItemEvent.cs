@@ -1,5 +1,4 @@
 using CyvaVan.Data;
-using Items = Data.Items;
 using UnityEngine;
 using Mirror;
 
@@ -34,7 +33,7 @@ public class SpawnItemEvent : BreakedEvent
     {
         if (!NetworkServer.active) return;
         
-        if (!Database.TrySearch<Items.Item>(itemId, out var itemData))
+        if (!Database.TrySearch<Data.Items.Item>(itemId, out var itemData))
         {
             Debug.LogError($"[SpawnItemEvent] 아이템을 찾을 수 없습니다: {itemId}", this);
             return;
@@ -56,9 +55,9 @@ public class SpawnItemEvent : BreakedEvent
     /// <summary>
     /// Returns null, with no error logged, when the id is not in the database.
     /// </summary>
-    protected Items.Item GetItemData()
+    protected Data.Items.Item GetItemData()
     {
-        if (!Database.TrySearch<Items.Item>(itemId, out var itemData))
+        if (!Database.TrySearch<Data.Items.Item>(itemId, out var itemData))
         {
             return null;
         }
@@ -69,7 +68,7 @@ public class SpawnItemEvent : BreakedEvent
     /// Spawns exactly the given amount with no server or null check, so callers must pass valid
     /// item data.
     /// </summary>
-    protected void SpawnItem(Vector3 position, Items.Item itemData, int amount)
+    protected void SpawnItem(Vector3 position, Data.Items.Item itemData, int amount)
     {
         for (var i = 0; i < amount; i++)
         {

@@ -17,6 +17,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ZLinq;
 using Random = UnityEngine.Random;
+using Trait = Data.Traits.Trait;
 
 [SingletonLifeTime(LifeTime.Scene)]
 public class TraitSelectUI : NetworkSingleton<TraitSelectUI>, ISharedUI

@@ -4,6 +4,7 @@ using Data.Traits;
 using UnityEngine;
 using Traits;
 using CyvaVan.Data;
+using Trait = Traits.Trait;
 
 /// <summary>
 /// 특성 태그 처리 클래스

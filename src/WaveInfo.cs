@@ -8,7 +8,7 @@ public struct WaveInfo
     public WaveType Type;
     public int TotalCount;
     public int TotalManagerTypeCount;
-    public Wave Data;
+    public Data.Waves.Wave Data;
     public List<RewordItem> AdditionalRewordItems;
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Data;
+using Data.Weapons;
 using Mirror;
 using UnityEngine;
 

@@ -13,6 +13,6 @@ public class PlayerFoot : MonoBehaviour
     {
         // Runs in LateUpdate so the anchor follows the player's center after movement has settled
         // for the frame.
-        transform.position = _player.CenterPos - _player.Item.itemSpriteTransformOffset;
+        transform.position = (Vector3)_player.CenterPos - _player.Item.itemSpriteTransformOffset;
     }
 }

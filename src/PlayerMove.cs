@@ -398,7 +398,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
             _player.Item.itemSpriteTransform.DOLocalRotate(new Vector3(0, 0, target), timeLeft, RotateMode.LocalAxisAdd)
                 .SetEase(Ease.Linear));
         _knockBackSequence.WithCancellation(_player.Item.TweenCts);
-        _knockBackSequence.AppendCallback(_player.Item.CancelItemTween);
+        _knockBackSequence.AppendCallback(() => _player.Item.CancelItemTween());
         _knockBackSequence.OnKill(StopKnockBack);
         _knockBackSequence.AppendCallback(StopKnockBack);
 
@@ -453,7 +453,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
         _knockBackSequence.Join(
             _player.Item.itemSpriteTransform.DOLocalMoveY(_player.Item.itemSpriteTransformOffset.y, bounceTime)
                 .SetEase(Ease.OutSine));
-        _knockBackSequence.AppendCallback(_player.Item.CancelItemTween);
+        _knockBackSequence.AppendCallback(() => _player.Item.CancelItemTween());
         _knockBackSequence.OnKill(StopKnockBack);
         _knockBackSequence.AppendCallback(StopKnockBack);
 
@@ -546,7 +546,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
         _knockBackSequence.Join(
             _player.Item.itemSpriteTransform.DOLocalRotateQuaternion(_player.Item.itemSpriteTransformRotateOffset,
                 time * knockBackResist).SetEase(Ease.Linear));
-        _knockBackSequence.AppendCallback(_player.Item.CancelItemTween);
+        _knockBackSequence.AppendCallback(() => _player.Item.CancelItemTween());
         _knockBackSequence.AppendCallback(StopKnockBack);
         _knockBackSequence.OnKill(StopKnockBack);
         _knockBackSequence.WithCancellation(_player.Item.TweenCts);

@@ -99,7 +99,7 @@ public class StructureEntity : Entity, IDamageTaker, IHealTaker
         PoolManager.Get(healParticlePrefab).transform.position = position;
         OnHealTaken?.Invoke(healEvent);
 
-        var healText = DisplayTextUtility.GetPreset(TextType.Heal).GetBuilder()
+        DisplayTextUtility.GetPreset(TextType.Heal).GetBuilder()
             .SetText("+" + healEvent.HealAmount.ToIntString())
             .SetPosition(position + (Vector3)DisplayTextUtility.GetRandomPosition(0.5f, 1f, 30f)).Build();
     }

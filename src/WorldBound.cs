@@ -775,10 +775,10 @@ public static class WorldBound
         {
             // In this overload the box gap is applied to the world AABB, so a rotated box yields
             // axis-aligned edges, unlike the float overload.
-            var min = (Vector2)box.bounds.min;
-            var max = (Vector2)box.bounds.max;
-            var fMin = min + gap;
-            var fMax = max - gap;
+            var bMin = (Vector2)box.bounds.min;
+            var bMax = (Vector2)box.bounds.max;
+            var fMin = bMin + gap;
+            var fMax = bMax - gap;
             
             var p0 = new Vector2(fMin.x, fMin.y);
             var p1 = new Vector2(fMax.x, fMin.y);

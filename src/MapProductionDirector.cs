@@ -44,7 +44,7 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
 
     private CancellationTokenSource _holdCancellationTokenSource = null;
 
-    private List<Player.Player> _bindedPlayers = new List<Player.Player>();
+    private List<Player> _bindedPlayers = new List<Player>();
 
     protected override void Awake()
     {
@@ -222,12 +222,12 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
     }
 
     [Command(requiresAuthority = false)]
-    private void CmdTurnOnItemBounded(Player.Player player)
+    private void CmdTurnOnItemBounded(Player player)
     {
         player.Item.isItemBounded = true;
     }
 
-    public void UnFixPlayer(Player.Player player, bool isDoor)
+    public void UnFixPlayer(Player player, bool isDoor)
     {
         if (!_bindedPlayers.Contains(player))
         {
@@ -271,7 +271,7 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
         _bindedPlayers.Clear();
     }
 
-    public async UniTask FixPlayer(Player.Player player, Transform targetParent, BindType bindType, bool cameraTeleport)
+    public async UniTask FixPlayer(Player player, Transform targetParent, BindType bindType, bool cameraTeleport)
     {
         player.State.AddStateCondition(PlayerState.Production);
 
@@ -378,7 +378,7 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
         var playerList = PlayerManager.Players;
         var lists = playerList.OrderBy(x => x.PlayerId).ToList();
         var timelineAsset = PlayableDirector.playableAsset as TimelineAsset;
-        var binded = new List<Player.Player>();
+        var binded = new List<Player>();
         foreach (var track in timelineAsset.GetOutputTracks())
         {
             if (track is AnimationTrack animationTrack)

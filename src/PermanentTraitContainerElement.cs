@@ -81,19 +81,19 @@ public class PermanentTraitContainerElement : TraitContainerElement
         {
             // 색상 콜백 등록 (Trail 노이즈 기반)
             traitAnimator.SetEvolutionReadyColorCallbacks(
-                high: () => 
+                toWhite: () => 
                 {
                     // 하이라이트 시: 둘 다 하얀색 (상한)
                     if (localTraitUI.outlineImage) localTraitUI.outlineImage.color = Color.white;
                     if (localTraitUI.backgroundImage) localTraitUI.backgroundImage.color = Color.white;
                 },
-                mid: () => 
+                toNextColor: () => 
                 {
                     // 혼합/중간: 둘 다 Next 색상
                     if (localTraitUI.outlineImage) localTraitUI.outlineImage.color = localTraitUI.OutlineColorNext;
                     if (localTraitUI.backgroundImage) localTraitUI.backgroundImage.color = localTraitUI.BackgroundColorNext;
                 },
-                low: () => 
+                toBaseColor: () => 
                 {
                     // 어두울 때: 둘 다 원래 색상 (하한)
                     if (localTraitUI.outlineImage) localTraitUI.outlineImage.color = localTraitUI.OutlineColor;

@@ -4,6 +4,7 @@ using CyvaVan.Data;
 using Mirror;
 using UnityEngine;
 using ZLinq;
+using ItemBadge = Badges.ItemBadge;
 
 /// <summary>
 /// 파괴되면 무기를 스폰하는 이벤트

@@ -60,7 +60,7 @@ public class TweenLocalCalculateValue
 
 
 
-    public Tweener AddCalculator(LocalCalculatedValue.Calculator calculator, float duration)
+    public Tweener AddCalculator(LocalCalculatedValue.Calculator calculator, float duration = 0)
 
     {
 
@@ -127,7 +127,7 @@ public class TweenLocalCalculateValue
 
 
 
-    public Tweener RemoveCalculatorFromSource(object source, float duration)
+    public Tweener RemoveCalculatorFromSource(object source, float duration = 0)
 
     {
 

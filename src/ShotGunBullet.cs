@@ -66,9 +66,9 @@ public class ShotGunBullet : Bullet
 
         // A player's pellet applies damage only on the owning client. Any other attacker's pellet
         // applies damage only on the server.
-        if (attackEvent.attacker is not Player || !attackEvent.attacker.isOwned)
+        if (attackEvent.attacker is not global::Player || !attackEvent.attacker.isOwned)
         {
-            if (attackEvent.attacker is Player || !NetworkServer.active)
+            if (attackEvent.attacker is global::Player || !NetworkServer.active)
             {
                 return;
             }

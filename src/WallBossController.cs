@@ -169,7 +169,7 @@ public class WallBossController : NetworkBehaviour, IPoolable, IPoolSpawn, IPool
 		_wallPushers.Clear();
 		_currentAttackEvent = attackEvent;
 		foreach (WallPusherFormation wallPusherFormation in wallInfo.GetWallPusherFormations()) {
-			WallPusher wallPusher = Database.Search<Entity>(wallPusherFormation.WallPusher.GetEntity().GetId()).Spawn().GetComponent<WallPusher>();
+			WallPusher wallPusher = Database.Search<Data.Entity>(wallPusherFormation.WallPusher.GetEntity().GetId()).Spawn().GetComponent<WallPusher>();
 			wallPusher.SetWall(_wallBossWall, wallPusherFormation.Offset);
 			_wallPushers.Add(wallPusher);
 		}

@@ -4,6 +4,7 @@ using Data.Weapons;
 using CyvaVan.Data;
 using CyvaVan.Util;
 using MemoryPack;
+using Item = Data.Items.Item;
 
 [MemoryPackable]
 public partial struct WeaponRankString : INetworkString

@@ -765,7 +765,7 @@ public static class WorldBound
         yield return new(new(bp2, bp3), BoundType.Top);
     }
 
-    public static IEnumerable<(LineSegment2D line, BoundType type)> GetEdges(Vector2 gap = default)
+    public static IEnumerable<(LineSegment2D Location, BoundType BoundType)> GetEdges(Vector2 gap = default)
     {
         var collider = Collider2D;
         var tr = collider.transform;

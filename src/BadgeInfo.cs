@@ -1,5 +1,6 @@
 using System;
 using Data.Badges;
+using Badge = Data.Badges.Badge;
 using CyvaVan.Data;
 using MemoryPack;
 

@@ -78,7 +78,7 @@ public static class DisplayTextUtility
         return _presetDict[textType];
     }
 
-    public static Vector2 GetRandomPosition(float radiusMin, float radiusMax, float angleGap = 30f)
+    public static Vector2 GetRandomPosition(float radiusMin = 0.3f, float radiusMax = 0.5f, float angleGap = 30f)
     {
         float angle = (UnityEngine.Random.Range(-angleGap, angleGap) + 90) * Mathf.Deg2Rad;
         Vector2 pos = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));

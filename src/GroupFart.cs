@@ -24,6 +24,9 @@ public class GroupFart : MonoBehaviour, IPoolSpawn, IPoolDespawn
 
     public event Action<GroupFart> OnDespawn;
 
+    /// <summary>While set (during a cut-scene), a cloud is gone as soon as it is initialized.</summary>
+    public static bool IsBanned;
+
     private void Awake()
     {
         _renderers = GetComponentsInChildren<SpriteRenderer>(true);
@@ -35,6 +38,11 @@ public class GroupFart : MonoBehaviour, IPoolSpawn, IPoolDespawn
         _target = target;
         _range = range;
         _lifeCts?.Cancel();
+        if (IsBanned)
+        {
+            FadeOut(0f);
+            return;
+        }
         _lifeCts = new CancellationTokenSource();
         LiveAsync(duration, _lifeCts.Token).Forget();
     }
@@ -75,6 +83,13 @@ public class GroupFart : MonoBehaviour, IPoolSpawn, IPoolDespawn
         foreach (var fart in Active.ToArray())
             if (fart.name.StartsWith(prefabName) && Vector2.Distance(fart.transform.position, position) <= radius)
                 fart.FadeOut(FadeTime);
+    }
+
+    /// <summary>Removes every live cloud at once.</summary>
+    public static void ClearAll()
+    {
+        foreach (var fart in Active.ToArray())
+            fart.FadeOut(0f);
     }
 
     public void OnSpawned()

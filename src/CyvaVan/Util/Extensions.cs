@@ -109,3 +109,17 @@ public static class EventTriggerExtensions
         trigger.triggers.Add(entry);
     }
 }
+
+public static class ValueExtensions
+{
+    /// <summary>+1 when value equals positive, else -1 (a facing flag as a sign).</summary>
+    public static int ToResult(this bool value, bool positive = true) => value == positive ? 1 : -1;
+
+    /// <summary>A percent number as a fraction (50 gives 0.5).</summary>
+    public static float Percent2Float(this float percent) => percent / 100f;
+
+    /// <summary>The number with one decimal place.</summary>
+    public static string ToF1(this float value) => value.ToString("F1");
+
+    public static TimeSpan AsSeconds(this float seconds) => TimeSpan.FromSeconds(seconds);
+}

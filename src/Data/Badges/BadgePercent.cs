@@ -11,4 +11,13 @@ namespace Data.Badges
         [PrimaryKey] public string Id;
         public Dictionary<string, float> Badge;
     }
+
+    /// <summary>
+    /// Weights of badge levels (level as text), per upgrader level.
+    /// </summary>
+    public class BadgeLevelPercent : ISheetData
+    {
+        [PrimaryKey] public string Id;
+        public Dictionary<string, float> BadgeLevel;
+    }
 }

@@ -92,6 +92,16 @@ namespace Data.Weapons
         HighRank = Epic | Legendary | Mystic | DarkLegend,
     }
 
+    /// <summary>
+    /// Language keys of a rank: its colour template and its display name.
+    /// </summary>
+    public static class WeaponRankExtension
+    {
+        public static string ToColorStringId(this WeaponRank rank) => $"WeaponRank_{rank}_Color";
+
+        public static string ToDisplayStringId(this WeaponRank rank) => $"WeaponRank_{rank}";
+    }
+
 
     /// <summary>
     /// 무기의 탄약 타입

@@ -52,5 +52,7 @@ public enum BulletType
     DevilThrowingStarBullet,
     DevilShotGunBullet,
     CardBullet,
-    SkrrHomingMissileBullet
+    SkrrHomingMissileBullet,
+    PlayerShot,
+    MrFistFast
 }

@@ -1,6 +1,5 @@
 using System;
 using Data.Badges;
-using Badge = Data.Badges.Badge;
 using CyvaVan.Data;
 using MemoryPack;
 
@@ -10,13 +9,13 @@ public partial struct BadgeInfo {
     /// <summary>
     /// Not serialized; rebuilt from UpgradeId on first access after deserialization.
     /// </summary>
-    [MemoryPackIgnore] Badge       _upgradeData;
-    [MemoryPackIgnore] public Badge UpgradeData {
+    [MemoryPackIgnore] Data.Badges.Badge       _upgradeData;
+    [MemoryPackIgnore] public Data.Badges.Badge UpgradeData {
         get {
             if (_upgradeData != null) return _upgradeData;
             if (string.IsNullOrEmpty(UpgradeId))
                 throw new InvalidOperationException("BadgeInfo.UpgradeData accessed on default/empty BadgeInfo (UpgradeId is null). Caller must filter empty BadgeInfo values before accessing UpgradeData.");
-            return _upgradeData = Database.Search<Badge>(UpgradeId);
+            return _upgradeData = Database.Search<Data.Badges.Badge>(UpgradeId);
         }
     }
 

@@ -12,6 +12,16 @@ namespace Data.Badges
         public Dictionary<string, float> Badge;
     }
 
+    /// <summary>Badge weights per day of a trial room.</summary>
+    public class TrialBadgePercent : BadgePercent
+    {
+    }
+
+    /// <summary>Badge weights per day of a blessing room.</summary>
+    public class BlessingBadgePercent : BadgePercent
+    {
+    }
+
     /// <summary>
     /// Weights of badge levels (level as text), per upgrader level.
     /// </summary>

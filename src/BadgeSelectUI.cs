@@ -154,7 +154,7 @@ public class BadgeSelectUI : NetworkSingleton<BadgeSelectUI>, ISharedUI
             .Where(x => x.IsEnabled)
             .Where(x => x.IsInGame)
             .Where(x => x.Category == BadgeCategory.Blessing)
-            .Where(x => NetworkSingleton<BadgeHolder>.Instance.GetBadge(x.Id).IsEnabled));
+            .Where(x => NetworkSingleton<BadgeHolder>.Instance.GetBadge(x.Id).IsEnabled).ToArray());
         // Badges with no entry in the ratio table weigh 0 and so take part in the total without
         // adding to it.
         var remainingRatio = willRemoveBadges.Sum(x => upgradeRatioData.Badge.GetValueOrDefault(x.RootUpgrade, 0));

@@ -38,12 +38,15 @@ namespace Data.Items
         public SoundEnum Sound = SoundEnum.None;
     }
 
-    /// <summary>The effect and sound an item plays when it is hit.</summary>
+    /// <summary>The effect and sound an item plays when it is hit. With IsDelay, it reacts to hits
+    /// at most once per TickDelay seconds.</summary>
     public class Hit : ISheetData
     {
         [PrimaryKey] public string Id;
         public LazyResource<GameObject> EffectPrefab;
         public Color EffectColor = Color.white;
         public SoundEnum Sound = SoundEnum.None;
+        public bool IsDelay;
+        public float TickDelay;
     }
 }

@@ -41,7 +41,7 @@ public class RequiredItemStackUI : MonoBehaviour
         icon.enabled = true;
         amountText.enabled = true;
         
-        var item = Database.Search<Item>(needStack.Id);
+        var item = Database.Search<Data.Items.Item>(needStack.Id);
         icon.sprite = item.Icon;
         amountText.text = ZString.Format("{0}/{1}", collectStack.Amount, needStack.Amount);
         UpdateCompletedState(needStack, collectStack);

@@ -4,7 +4,6 @@ using Data.Weapons;
 using CyvaVan.Data;
 using CyvaVan.Util;
 using MemoryPack;
-using Item = Data.Items.Item;
 
 [MemoryPackable]
 public partial struct WeaponRankString : INetworkString
@@ -16,7 +15,7 @@ public partial struct WeaponRankString : INetworkString
         string rankColor = LanguageManager.Text(Rank.ToColorStringId());
         string rankText = LanguageManager.Text(Rank.ToDisplayStringId());
 
-        Item weaponItem = Database.Search<Item>(WeaponId);
+        var weaponItem = Database.Search<Data.Items.Item>(WeaponId);
         // A trait of "None" or empty skips the lookup. Otherwise the trait name fills the rank
         // text before the colour wrapper is applied.
         if (weaponItem.TraitId != "None" && weaponItem.TraitId != "")

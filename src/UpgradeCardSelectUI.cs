@@ -35,15 +35,15 @@ public class UpgradeCardSelectUI : SharedSelectionUI
     [SerializeField] private Sprite debuffSprite;
 
     private MotionHandle? _selectedMotionHandle;
-    private Badge _roomEvent;
+    private Data.Badges.Badge _roomEvent;
     private Action<int> _selectCallback;
 
-    public Badge Event { get; private set; }
+    public Data.Badges.Badge Event { get; private set; }
 
     /// <summary>
     /// Looked up again by Event.Id on each access, so Event must be set before this is read.
     /// </summary>
-    private Badge UpgradeData => Database.Search<Badge>(Event.Id);
+    private Data.Badges.Badge UpgradeData => Database.Search<Data.Badges.Badge>(Event.Id);
 
 
     private void Awake()
@@ -111,7 +111,7 @@ public class UpgradeCardSelectUI : SharedSelectionUI
 
     public async UniTask ShowAsync(Action<int> callback, string eventData)
     {
-        var data = Database.Search<Badge>(eventData);
+        var data = Database.Search<Data.Badges.Badge>(eventData);
         // Data is applied before the card scales up from zero, so it never appears with the
         // previous badge's content.
         ApplyUpgradeData(data);
@@ -133,7 +133,7 @@ public class UpgradeCardSelectUI : SharedSelectionUI
     }
 
 
-    private void ApplyUpgradeData(Badge eventData)
+    private void ApplyUpgradeData(Data.Badges.Badge eventData)
     {
         Event = eventData;
 

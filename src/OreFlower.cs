@@ -45,7 +45,7 @@ public class OreFlower : Grass, IOreDropper
 
     public void DropOre(Entity expTarget, float traitChance, int count = 1)
     {
-        Tutorials.RewordItem reword = null;
+        Tutorials.RewordItem reword = default;
         for (int i = 0; i < count; i++)
         {
             reword = new Tutorials.RewordItem

@@ -6,7 +6,7 @@ namespace _02.Scripts.Tutorial
     /// </summary>
     public class AttackMonsterPhase : RepeatPhase
     {
-        private Player _player;
+        private global::Player _player;
 
         protected override void OnStartPhase()
         {

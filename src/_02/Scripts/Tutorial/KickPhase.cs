@@ -7,7 +7,7 @@ namespace _02.Scripts.Tutorial
     /// </summary>
     public class KickPhase : RepeatPhase
     {
-        private Player _player;
+        private global::Player _player;
 
         protected override void OnStartPhase()
         {

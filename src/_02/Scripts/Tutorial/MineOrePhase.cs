@@ -23,7 +23,7 @@ namespace _02.Scripts.Tutorial
             InGameEvent.Item.OreItem.DropHandleProcessor.Add(OnOreDropHandle);
         }
 
-        private void OnOreDropHandle(Entity ore, AttackEvent attackEvent, Action<Entity, AttackEvent> next)
+        private void OnOreDropHandle(global::Entity ore, AttackEvent attackEvent, Action<global::Entity, AttackEvent> next)
         {
             next.Invoke(ore, attackEvent);
             // The count goes up a frame later, after the drop that next started has finished;

@@ -9,7 +9,7 @@ namespace _02.Scripts.Tutorial
         [SerializeField] private float completeDistance;
         public Transform TargetTransform => target;
         private Vector2 _targetLastPosition;
-        private Player _player;
+        private global::Player _player;
 
         protected override void OnStartPhase()
         {

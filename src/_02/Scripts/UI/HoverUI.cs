@@ -1,7 +1,7 @@
 using System;
 using _02.Scripts.Badges;
-using _02.Scripts.Badges.Trial;
-using _02.Scripts.Traits;
+using Badges.Trial;
+using Traits;
 using R3;
 using TMPro;
 using UnityEngine;

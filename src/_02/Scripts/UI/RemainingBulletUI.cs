@@ -12,13 +12,13 @@ namespace _02.Scripts.UI
 
         private string _bulletSprite = "<sprite name=\"Bullet\">";
         private IAmmoWeapon _projectile;
-        private Player _player;
+        private global::Player _player;
 
         private void Awake()
         {
             // Starts hidden; it appears only when an ammo weapon is equipped.
             gameObject.SetActive(false);
-            this._player = GetComponentInParent<Player>();
+            this._player = GetComponentInParent<global::Player>();
 
             _player.WeaponHandler.OnWeaponChanged += OnWeaponChanged;
         }

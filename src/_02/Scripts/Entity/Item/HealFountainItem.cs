@@ -29,7 +29,7 @@ namespace _02.Scripts.Entity.Item
         }
 
         [ClientRpc]
-        private void RpcHealEffect(Player player)
+        private void RpcHealEffect(global::Player player)
         {
             NetworkSingleton<EffectManager>.Instance
                 .CreateEffect(HealAroundEffect.Value, transform.position).transform.localScale = Vector3.one * 5f;

@@ -11,7 +11,7 @@ namespace _02.Scripts.Entity.Item
         {
             base.OnHold(sender, e);
 
-            if (e.ItemHolder.CurrentEntity is not Player player) return;
+            if (e.ItemHolder.CurrentEntity is not global::Player player) return;
 
             // Both handlers must be detached on every drop path, or a later roll drops an item the
             // player no longer holds.
@@ -24,7 +24,7 @@ namespace _02.Scripts.Entity.Item
             // 들고있으면 드랍
             if (Item.Holder != null)
             {
-                if (Item.Holder.CurrentEntity is Player player)
+                if (Item.Holder.CurrentEntity is global::Player player)
                 {
                     // Unsubscribes before Drop because Holder may be cleared by the drop.
                     player.PlayerRoll.OnRpcRoll -= OnRoll;
@@ -41,7 +41,7 @@ namespace _02.Scripts.Entity.Item
             // 들고있으면 드랍
             if (Item.Holder != null)
             {
-                if (Item.Holder.CurrentEntity is Player player)
+                if (Item.Holder.CurrentEntity is global::Player player)
                 {
                     player.PlayerRoll.OnRpcRoll -= OnRoll;
                     player.State.OnPlayerStateChanged -= OnStateChanged;
@@ -55,7 +55,7 @@ namespace _02.Scripts.Entity.Item
             // 들고있으면 구독 해제
             if (Item.Holder != null)
             {
-                if (Item.Holder.CurrentEntity is Player player)
+                if (Item.Holder.CurrentEntity is global::Player player)
                 {
                     player.PlayerRoll.OnRpcRoll -= OnRoll;
                     player.State.OnPlayerStateChanged -= OnStateChanged;

@@ -33,12 +33,12 @@ namespace _02.Scripts.Entity.Item
         [FormerlySerializedAs("PlayableAsset")] public PlayableAsset playableAsset;
         [FormerlySerializedAs("VineTransform")] public Transform vineTransform; // 덩굴 트랜스폼
         [FormerlySerializedAs("PlayerSpawnPoint")] public Transform playerSpawnPoint;
-        private Player _player;
+        private global::Player _player;
         /// <summary>
         /// Caches PlayerManager.Daddy on first access; the cache refetches once the cached player
         /// is destroyed.
         /// </summary>
-        public Player Daddy => _player = _player ? _player : PlayerManager.Daddy;
+        public global::Player Daddy => _player = _player ? _player : PlayerManager.Daddy;
         [FormerlySerializedAs("IsConnected")] [HideInInspector]
         public bool isConnected;
         [FormerlySerializedAs("VineStartTransform")] public Transform vineStartTransform;
@@ -103,7 +103,7 @@ namespace _02.Scripts.Entity.Item
             // Called with false, as in OnGotCloser.
             LivingEntityManager.ReviveAll(false);
             var vineObj =
-                CyvaVan.Data.Database.Search<Data.Entity>("Entity_InvisibleChain_169")
+                CyvaVan.Data.Database.Search<global::Data.Entity>("Entity_InvisibleChain_169")
                     .Spawn(vineTransform.position, Quaternion.identity);
             _vine = vineObj.GetComponentInChildren<Vine>();
             vineObj.GetComponent<DoorVine>().SetDistance(_chainDistance);
@@ -293,7 +293,7 @@ namespace _02.Scripts.Entity.Item
             foreach (var target in EntityManager.GetAttackTargetsInRange(EntityType.Player,
                          2f, transform.position))
             {
-                if(target is not Player entity) continue;
+                if(target is not global::Player entity) continue;
                 // 날리기
                 var diff = (entity.transform.position - transform.position).normalized;
                 // Throws each player to 3 units away from the door in the same direction.

@@ -60,7 +60,7 @@ namespace _02.Scripts.Entity.Item
                 return;
             }
             
-            var vineEntity = Database.Search<Data.Entity>("Entity_InvisibleChain_169").Spawn(vineTransform.position);
+            var vineEntity = Database.Search<global::Data.Entity>("Entity_InvisibleChain_169").Spawn(vineTransform.position);
             _currentVine = vineEntity.GetComponentInChildren<Vine>();
             
             if (_currentVine != null)

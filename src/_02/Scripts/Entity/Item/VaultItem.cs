@@ -17,7 +17,7 @@ namespace _02.Scripts.Entity.Item
         private ItemDetector.ItemCollector _itemCollector;
         private Vault _vault;
         
-        private Player _currentPlayer;
+        private global::Player _currentPlayer;
 
         private void Start()
         {
@@ -35,7 +35,7 @@ namespace _02.Scripts.Entity.Item
             _vault.UpdateCollectorSession(_vault.ResourceAmount.Value);
             
             // Only players raise smash events, so other holders subscribe to nothing.
-            if (e.ItemHolder.CurrentEntity is not Player player)
+            if (e.ItemHolder.CurrentEntity is not global::Player player)
                 return;
             
             _currentPlayer = player;
@@ -56,7 +56,7 @@ namespace _02.Scripts.Entity.Item
             _itemCollector.enabled = true;
             _vault.UpdateCollectorSession(_vault.ResourceAmount.Value);
             
-            if (e.ItemHolder.CurrentEntity is not Player player)
+            if (e.ItemHolder.CurrentEntity is not global::Player player)
                 return;
             
             player.Attack.OnSmashEvent -= OnPlayerSmashEvent;
@@ -70,7 +70,7 @@ namespace _02.Scripts.Entity.Item
             _itemCollector.enabled = true;
             _vault.UpdateCollectorSession(_vault.ResourceAmount.Value);
 
-            if (e.ItemHolder.CurrentEntity is not Player player)
+            if (e.ItemHolder.CurrentEntity is not global::Player player)
                 return;
 
             player.Attack.OnSmashEvent -= OnPlayerSmashEvent;

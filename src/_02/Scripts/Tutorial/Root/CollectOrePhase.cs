@@ -27,7 +27,7 @@ namespace _02.Scripts.Tutorial.Root
         private void SpawnOre()
         {
             // Looked up by id each time, so renaming the database entry breaks this phase.
-            Data.Items.Item data = Database.Search<Data.Items.Item>("Item_Ore");
+            global::Data.Items.Item data = Database.Search<global::Data.Items.Item>("Item_Ore");
             _oreEntity = ItemDataExtension.Spawn(data, oreSpawnPoint.position, Quaternion.identity).GetComponent<LivingEntity>();
             moveToOrePhase.target = _oreEntity.transform;
             miningOrePhase.target = _oreEntity;

@@ -1,4 +1,4 @@
-using _02.Scripts.Traits;
+using Traits;
 using Badges;
 using CyvaVan.Data;
 using UnityEngine;
@@ -17,7 +17,7 @@ namespace _02.Scripts.Tutorial.Root
         [SerializeField] private EatTargetPhase eatTargetPhase;
         [SerializeField] private UpgradeTraitPhase upgradeTraitPhase;
         private Item _weapon;
-        private Player _player;
+        private global::Player _player;
 
         public string RootPhaseName => phaseName;
 
@@ -38,7 +38,7 @@ namespace _02.Scripts.Tutorial.Root
                 : "Item_HighHeel";
             
             _weapon = Database
-                .Search<Data.Items.Item>(traitItemName)
+                .Search<global::Data.Items.Item>(traitItemName)
                 .Spawn(new Vector2(2.3f, -1.7f), Quaternion.identity);
 
             _weapon.AddTrait(TraitManager.CreateTrait(Database.Search<Trait>("Trait_Charge")));

@@ -1,4 +1,4 @@
-using _02.Scripts.Traits;
+using Traits;
 using CyvaVan.Data;
 using Mirror;
 using UnityEngine;
@@ -20,12 +20,12 @@ namespace _02.Scripts.Tutorial.Root
 
         protected override void OnStartPhase()
         {
-            Data.Items.Item exitSignData = Database.Search<Data.Items.Item>("Item_ExitButton");
+            global::Data.Items.Item exitSignData = Database.Search<global::Data.Items.Item>("Item_ExitButton");
             // Both spawns pass NaN as the last argument, unlike the other phases.
             Item item = ItemDataExtension.Spawn(exitSignData, new Vector2(-1.2f, -1.8f), 
                 Quaternion.identity, float.NaN);
             
-            Data.Items.Item sandbagData = Database.Search<Data.Items.Item>("Item_Sandbag");
+            global::Data.Items.Item sandbagData = Database.Search<global::Data.Items.Item>("Item_Sandbag");
             ItemDataExtension.Spawn(sandbagData, new Vector2(-3.5f, -0.4f), Quaternion.identity, float.NaN);
             
             Trait data = Database.Search<Trait>("Trait_Exit");

@@ -1,4 +1,4 @@
-using _02.Scripts.Traits;
+using Traits;
 using Badges;
 using CyvaVan.Data;
 using UnityEngine;
@@ -26,7 +26,7 @@ namespace _02.Scripts.Tutorial.Root
             
             // Fixed world position, so moving this scene's layout needs this value changed too.
             _weapon = Database
-                .Search<Data.Items.Item>(traitItemName)
+                .Search<global::Data.Items.Item>(traitItemName)
                 .Spawn(new Vector2(3.46f, -0.72f), Quaternion.identity);
 
             _weapon.AddTrait(TraitManager.CreateTrait(Database.Search<Trait>("Trait_Charge")));

@@ -30,7 +30,7 @@ namespace _02.Scripts.Tutorial.Root
         protected override void OnStartPhase()
         {
             // 목표를 위한 "요철 자동 수급기" 생성 
-            Data.Items.Item upgraderData = Database.Search<Data.Items.Item>("Item_Upgrader");
+            global::Data.Items.Item upgraderData = Database.Search<global::Data.Items.Item>("Item_Upgrader");
             // Spawned before the queue runs, because throwPhase targets the upgrader's collector.
             _upgrader = ItemDataExtension.Spawn(upgraderData, upgraderSpawnPoint.position, upgraderSpawnPoint.rotation)
                 .GetComponent<Upgrader>();
@@ -73,7 +73,7 @@ namespace _02.Scripts.Tutorial.Root
 
         private void SpawnOre()
         {
-            Data.Items.Item oreData = Database.Search<Data.Items.Item>("Item_Ore");
+            global::Data.Items.Item oreData = Database.Search<global::Data.Items.Item>("Item_Ore");
             _oreEntity = ItemDataExtension.Spawn(oreData, oreSpawnPoint.position, oreSpawnPoint.rotation)
                 .GetComponent<LivingEntity>();
             

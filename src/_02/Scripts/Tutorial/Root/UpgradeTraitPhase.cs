@@ -2,8 +2,8 @@ using Data;
 using Data.Traits;
 using CyvaVan.Data;
 using _02.Scripts.Tutorial;
-using _02.Scripts.Traits;
-using Trait = _02.Scripts.Traits.Trait;
+using Traits;
+using Trait = Traits.Trait;
 
 namespace _02.Scripts.Tutorial.Root
 {
@@ -12,7 +12,7 @@ namespace _02.Scripts.Tutorial.Root
     /// </summary>
     public class UpgradeTraitPhase : StringPhase
     {
-        private Player _player;
+        private global::Player _player;
         
         protected override void OnStartPhase()
         {

@@ -17,7 +17,7 @@ namespace _02.Scripts.UI.TabUI
         [SerializeField] private TMPro.TMP_Text playerName;
         [SerializeField] private TMPro.TMP_Text playerLevel;
         [SerializeField] private TMPro.TMP_Text playerPing;
-        public ReactiveProperty<Player> Player { get; } = new();
+        public ReactiveProperty<global::Player> Player { get; } = new();
         [SerializeField] private TabTraitElement traitUIPrefab;
         [SerializeField] private TraitTagContainer traitTagContainerPrefab;
         [SerializeField] private Image backgroundImage;
@@ -38,7 +38,7 @@ namespace _02.Scripts.UI.TabUI
         /// The ping subscriptions from the previous player are disposed before binding the new one.
         /// Plain C# event handlers are not held in the bag.
         /// </summary>
-        private void OnPlayerChanged(Player player)
+        private void OnPlayerChanged(global::Player player)
         {
             _disposableBag.Dispose();
             _disposableBag.Clear();

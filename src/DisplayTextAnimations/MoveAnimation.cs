@@ -1,6 +1,7 @@
 using DG.Tweening;
 using LitMotion;
 using LitMotion.Extensions;
+using Ease = DG.Tweening.Ease;
 using UnityEngine;
 
 namespace DisplayTextAnimations

@@ -4,6 +4,7 @@ using LitMotion;
 using LitMotion.Extensions;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using DelayType = Cysharp.Threading.Tasks.DelayType;
 
 namespace DisplayTextPresets
 {

@@ -4,6 +4,7 @@ using LitMotion;
 using LitMotion.Extensions;
 
 using UnityEngine;
+using DelayType = Cysharp.Threading.Tasks.DelayType;
 
 namespace DisplayTextPresets
 {

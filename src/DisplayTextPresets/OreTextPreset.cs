@@ -3,6 +3,7 @@ using Cysharp.Threading.Tasks;
 using LitMotion;
 using LitMotion.Extensions;
 using UnityEngine;
+using DelayType = Cysharp.Threading.Tasks.DelayType;
 
 namespace DisplayTextPresets
 {

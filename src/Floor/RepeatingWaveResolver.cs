@@ -5,6 +5,7 @@ using System;
 using UI.Clock;
 using UnityEngine;
 using UnityEngine.Playables;
+using System.Linq;
 
 namespace Floor
 {

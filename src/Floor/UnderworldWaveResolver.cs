@@ -3,6 +3,7 @@ using LitMotion;
 using Mirror;
 using UI.Clock;
 using UnityEngine;
+using LoopType = DG.Tweening.LoopType;
 
 namespace Floor
 {

@@ -14,6 +14,7 @@ using Wave.SpawnPosition;
 using Wave.Spawn;
 using Wave.Day;
 using System.Collections.Generic;
+using LoopType = DG.Tweening.LoopType;
 
 namespace Floor
 {

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.Bindings;
 using Cysharp.Text;
 using Object = UnityEngine.Object;
+using Debug = UnityEngine.Debug;
 
 namespace Scripts
 {

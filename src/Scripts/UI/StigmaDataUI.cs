@@ -1,11 +1,11 @@
 using DG.Tweening;
 using R3;
 using R3.Triggers;
-using Scripts.Data.Stigma;
+using Data.Stigma;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using StigmaData = Scripts.Data.Stigma.Stigma;
+using StigmaData = Data.Stigma.Stigma;
 
 namespace Scripts.UI
 {

@@ -2,7 +2,7 @@ using System;
 using _02.Scripts.UI;
 using MemoryPack;
 using R3;
-using Scripts.Data.Stigma;
+using Data.Stigma;
 using TMPro;
 using UnityEngine;
 

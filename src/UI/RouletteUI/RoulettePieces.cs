@@ -1,6 +1,7 @@
 using Mirror;
 using System;
 using UnityEngine;
+using System.Linq;
 
 namespace UI.RouletteUI
 {

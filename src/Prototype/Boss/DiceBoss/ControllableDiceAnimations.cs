@@ -10,6 +10,7 @@ using Sound_Manager;
 using Unity.Mathematics;
 using UnityEngine;
 using Random = UnityEngine.Random;
+using Ease = DG.Tweening.Ease;
 
 namespace Prototype.Boss.DiceBoss
 {

@@ -2,6 +2,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using Mirror;
 using UnityEngine;
+using System.Linq;
 
 namespace Prototype.Boss.LaserBoss
 {

@@ -1,6 +1,7 @@
 using Mirror;
 using R3;
 using UnityEngine;
+using System.Linq;
 
 namespace Prototype.Boss.SnowmanBoss
 {

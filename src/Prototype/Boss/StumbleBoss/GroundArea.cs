@@ -5,6 +5,7 @@ using Mirror;
 using R3;
 using UnityEngine;
 using UnityEngine.Serialization;
+using System.Linq;
 
 namespace Prototype.Boss.StumbleBoss
 {

@@ -7,6 +7,7 @@ using Plugins.Script.Main.Audio;
 using Prototype.Boss.DiceBoss.Controller;
 using R3;
 using UnityEngine;
+using System.Linq;
 
 namespace Prototype.Boss.DiceBoss.Skill
 {

@@ -9,6 +9,7 @@ using Mirror;
 using R3;
 using UnityEngine;
 using Random = UnityEngine.Random;
+using System.Linq;
 
 namespace Prototype.Boss.MagneticBoss.Skill
 {

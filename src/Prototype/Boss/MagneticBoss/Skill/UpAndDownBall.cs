@@ -4,6 +4,7 @@ using Cysharp.Threading.Tasks;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Pool;
+using System.Linq;
 
 namespace Prototype.Boss.MagneticBoss.Skill
 {

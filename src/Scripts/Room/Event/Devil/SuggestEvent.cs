@@ -1,3 +1,4 @@
+using System;
 using Cysharp.Threading.Tasks;
 using Mirror;
 using Scripts.UI;

@@ -8,6 +8,7 @@ using R3;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using DelayType = LitMotion.DelayType;
 
 namespace _02.Scripts.Tutorial.UI
 {

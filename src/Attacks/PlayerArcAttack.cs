@@ -3,6 +3,7 @@ using Mirror;
 using UnityEngine;
 using System;
 using CyvaVan.Util;
+using Data.Weapons;
 using ZLinq;
 using Object = UnityEngine.Object;
 

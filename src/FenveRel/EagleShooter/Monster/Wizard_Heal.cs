@@ -43,7 +43,7 @@ namespace FenveRel.EagleShooter.Monster
 
       // The heal amount is the skill's AttackDamage value, not a separate heal stat.
       float healPower = Data.AttackDamage;
-      HealEvent healEvent = new(BossBase.CurrentEntity, healPower, FenveRel.EagleShooter.HealEventTypes.DefaultHeal, true, true, true);
+      HealEvent healEvent = new(BossBase.CurrentEntity, healPower, global::HealEventTypes.DefaultHeal, true, true, true);
       BossBase.CurrentEntity.TakeHeal(healEvent);
 
       SpawnSkillEffect();

@@ -397,7 +397,7 @@ namespace Prototype.Boss.StumbleBoss
 
             // Spawn the gum item
             var gumItem = Database
-                .Search<Item>("Item_GumBubble")
+                .Search<Data.Items.Item>("Item_GumBubble")
                 .Spawn(groundArea.transform.position)
                 .GetComponent<GumItem>();
             // Instantiate and set the gum bubble on the ground area

@@ -85,7 +85,7 @@ namespace Prototype.Boss.DiceBoss.Controller
         // 서버만 Dice 생성 (NetworkServer.Spawn으로 모든 클라이언트에 배포)
         if (NetworkServer.active)
         {
-          var item = Database.Search<Item>(diceItemId);
+          var item = Database.Search<Data.Items.Item>(diceItemId);
 
           var lastPos = new Vector2(-WorldBound.Collider2D.bounds.extents.x, 0f);
           var firstPos = new Vector2(WorldBound.Collider2D.bounds.extents.x, 0f);

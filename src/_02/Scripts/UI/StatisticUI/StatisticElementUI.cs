@@ -3,6 +3,7 @@ using R3;
 using TMPro;
 using UnityEngine;
 using ZLinq;
+using OrderByType = global::OrderBy;
 
 namespace _02.Scripts.UI.StatisticUI
 {

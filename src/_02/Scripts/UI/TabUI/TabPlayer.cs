@@ -4,6 +4,7 @@ using Traits;
 using UnityEngine;
 using UnityEngine.UI;
 using ZLinq;
+using TraitGroupType = Traits.TraitType;
 
 namespace _02.Scripts.UI.TabUI
 {

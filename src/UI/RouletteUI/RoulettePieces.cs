@@ -193,7 +193,7 @@ namespace UI.RouletteUI
         /// Returns a weighted pick and a wheel angle inside that slice's arc, relative to
         /// angleOffset.
         /// </summary>
-        public virtual (RoulettePieceData, float) GetRandomItem()
+        public virtual (RoulettePieceData data, float angle) GetRandomItem()
         {
             if (pieceData.Length == 0)
                 throw new InvalidOperationException("No piece data available");

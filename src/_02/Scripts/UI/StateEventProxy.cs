@@ -22,13 +22,16 @@ namespace _02.Scripts.UI
         }
 
         private readonly Dictionary<int, int> _currentTags = new();
+        private readonly Dictionary<int, int> _currentNames = new();
         private readonly List<Waiter> _waiters = new();
 
         public int GetCurrentTagHash(int layer = 0) => _currentTags.TryGetValue(layer, out var tag) ? tag : 0;
+        public int GetCurrentNameHash(int layer = 0) => _currentNames.TryGetValue(layer, out var name) ? name : 0;
 
         public void HandleStateEnter(AnimatorStateInfo stateInfo, int layer)
         {
             _currentTags[layer] = stateInfo.tagHash;
+            _currentNames[layer] = stateInfo.fullPathHash;
             Complete(Kind.Enter, stateInfo.tagHash, layer, null);
         }
 

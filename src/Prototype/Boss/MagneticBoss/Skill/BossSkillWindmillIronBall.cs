@@ -167,8 +167,8 @@ namespace Prototype.Boss.MagneticBoss.Skill
             
             await MoveIronToPosition(
                 balls.ToArray(), positions.ToArray(),
-                cancellationToken, customSpeed: spreadSpeed,
-                customCurve: spreadCurve);
+                cancellationToken, speedOverride: spreadSpeed,
+                curve: spreadCurve);
         }
         
         private async UniTask SpinBalls(

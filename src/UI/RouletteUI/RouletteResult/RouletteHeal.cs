@@ -42,7 +42,7 @@ namespace UI.RouletteUI.RouletteResult
                 // The heal amount is the target's full max health.
                 target.TakeHeal(new HealEvent(target, target.Stat.MaxHealth.Value, HealEventTypes.LevelUp, true, true, true));
             }
-            NetworkSingleton<EffectManager>.Instance.CreateEffect(HealEffect.Value, target.PlayerFootTransform.position, Quaternion.identity, parent: target.PlayerFootTransform.gameObject);
+            NetworkSingleton<EffectManager>.Instance.CreateEffect(HealEffect.Value, target.PlayerFootTransform.position, Quaternion.identity, followTarget: target.PlayerFootTransform.gameObject);
 
             await UniTask.WaitForSeconds(1f);
 

@@ -34,7 +34,7 @@ namespace _02.Scripts.Entity.Item
             NetworkSingleton<EffectManager>.Instance
                 .CreateEffect(HealAroundEffect.Value, transform.position).transform.localScale = Vector3.one * 5f;
             NetworkSingleton<EffectManager>.Instance
-                .CreateEffect(PreloadedAssets.HealEffect, player.PlayerFootTransform.position, Quaternion.identity, parent: player.PlayerFootTransform.gameObject);
+                .CreateEffect(PreloadedAssets.HealEffect, player.PlayerFootTransform.position, Quaternion.identity, followTarget: player.PlayerFootTransform.gameObject);
         }
     }
 }

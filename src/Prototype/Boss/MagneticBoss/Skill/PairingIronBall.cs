@@ -179,8 +179,8 @@ namespace Prototype.Boss.MagneticBoss.Skill
         private async UniTaskVoid SpawnSilverBall(Vector2 position, CancellationToken cancellationToken)
         {
             // Spawn Silver Ball
-            var item = Database.Search<Item>("Item_SilverBall")
-                .Spawn(position, Quaternion.identity, isDrop: ItemSpawnType.Drop);
+            var item = Database.Search<Data.Items.Item>("Item_SilverBall")
+                .Spawn(position, Quaternion.identity, spawnType: ItemSpawnType.Drop);
             if (item == null)
             {
                 Debug.LogError("PairingIronBall SpawnSilverBall : Silver Ball Item Spawn Failed");

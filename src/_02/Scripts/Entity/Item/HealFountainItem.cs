@@ -29,12 +29,12 @@ namespace _02.Scripts.Entity.Item
         }
 
         [ClientRpc]
-        private void RpcHealEffect(Player player)
+        private void RpcHealEffect(global::Player player)
         {
             NetworkSingleton<EffectManager>.Instance
                 .CreateEffect(HealAroundEffect.Value, transform.position).transform.localScale = Vector3.one * 5f;
             NetworkSingleton<EffectManager>.Instance
-                .CreateEffect(PreloadedAssets.HealEffect, player.PlayerFootTransform.position, Quaternion.identity, parent: player.PlayerFootTransform.gameObject);
+                .CreateEffect(PreloadedAssets.HealEffect, player.PlayerFootTransform.position, Quaternion.identity, followTarget: player.PlayerFootTransform.gameObject);
         }
     }
 }

@@ -1,4 +1,5 @@
 using CharacterStats.Traits;
+using CyvaVan.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,6 +11,7 @@ using Traits;
 using UnityEngine;
 using ZLinq;
 using Random = UnityEngine.Random;
+using Trait = Traits.Trait;
 
 [SingletonLifeTime(LifeTime.Scene)]
 public class EvolutionHolder : NetworkSingleton<EvolutionHolder>
@@ -295,8 +297,8 @@ public class EvolutionHolder : NetworkSingleton<EvolutionHolder>
 
         if (_currentTrait.Player.TraitHolder.OnShuffleAnimation.Count > 0)
         {
-          await UniTask.WhenAll(_currentTrait.Player.TraitHolder.OnShuffleAnimation
-            .Select(action => action(_currentTrait, Array.Empty<Data.Traits.Trait>()))
+          await UniTask.WhenAll(Enumerable.Select(_currentTrait.Player.TraitHolder.OnShuffleAnimation,
+            action => action(_currentTrait, Array.Empty<Data.Traits.Trait>()))
             .AsValueEnumerable()
             .ToArray());
         }

@@ -11,4 +11,14 @@ namespace Data.Traits
         [PrimaryKey] public string Id;
         public Dictionary<string, float> Percents;
     }
+
+    /// <summary>Chances of the second trait of a king (Daddy) player.</summary>
+    public class DaddyTraitPercent : IndependentTraitPercent
+    {
+    }
+
+    /// <summary>Chances of the second trait of any other player.</summary>
+    public class ConditionalTraitPercent : IndependentTraitPercent
+    {
+    }
 }

@@ -5,6 +5,7 @@ using _02.Scripts.SingleGameInstance.PlayerManagers;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Floor;
+using ItemType = Data.ItemType;
 using KBCore.Refs;
 using Mirror;
 using Unity.Cinemachine;

@@ -1,3 +1,5 @@
+using Cysharp.Threading.Tasks;
+
 public class DaySpawner : BaseItemSpawner
 {
     public override async void OnStartClient()

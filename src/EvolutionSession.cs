@@ -1,3 +1,4 @@
+using System;
 using CharacterStats.Traits;
 using MemoryPack;
 

@@ -12,6 +12,7 @@ using Scripts.Util;
 using UnityEngine;
 using ZLinq;
 using Random = UnityEngine.Random;
+using PlayerStats = Data.PlayerStats;
 
 /// <summary>
 /// Server-side experience rewards: hooks mining, ore delivery, eating and healing others, and turns

@@ -4,6 +4,7 @@ using _02.Scripts.UI;
 using _02.Scripts.Upgradable;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
+using Data.Weapons;
 using TMPro;
 using UnityEngine;
 

@@ -5,6 +5,7 @@ using _02.Scripts.Upgradable;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Data.Weapons;
+using Items;
 using TMPro;
 using UnityEngine;
 
@@ -237,15 +238,15 @@ public class LocalPlayerStat : MonoBehaviour
 
         var weaponStat = rankController.RankData.AttackSpeed;
         // With base 1.0 and weapon 1.5: Multiply gives 1.5, Add gives 2.5, Override gives 1.5.
-        if (weaponStat.Type == CyvaVan.Data.CalculateType.Multiply)
+        if (weaponStat.Type == ValueModifyType.Multiply)
         {
             return baseValue * weaponStat.Value;
         }
-        else if (weaponStat.Type == CyvaVan.Data.CalculateType.Add)
+        else if (weaponStat.Type == ValueModifyType.Add)
         {
             return baseValue + weaponStat.Value;
         }
-        else if (weaponStat.Type == CyvaVan.Data.CalculateType.Override)
+        else if (weaponStat.Type == ValueModifyType.Fix)
         {
             return weaponStat.Value;
         }

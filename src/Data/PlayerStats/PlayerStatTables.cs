@@ -3,11 +3,13 @@ using CyvaVan.Data;
 
 namespace Data.PlayerStats
 {
-    /// <summary>Experience given for an act ("Pay", "Mine", ...).</summary>
+    /// <summary>Experience given for an act ("Pay", "Mine", ...). For a counted act (healing), Amount is paid per
+    /// full Factor accumulated.</summary>
     public class XpAmount : ISheetData
     {
         [PrimaryKey] public string Id;
         public float Amount;
+        public float Factor;
     }
 
     /// <summary>Keyed by level: the experience to reach the next one and the stats it raises.</summary>

@@ -4,6 +4,8 @@ using _02.Scripts.Data.Weapons;
 using _02.Scripts.UI;
 using Cysharp.Threading.Tasks;
 using CyvaVan.Data;
+using Data.Traits;
+using Data.Weapons;
 using R3;
 using UnityEngine;
 using UnityEngine.UI;

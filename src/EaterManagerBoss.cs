@@ -138,7 +138,7 @@ public class EaterManagerBoss : BossBase
         _cachedDescendantHealths = new float[stageCount];
 
         // Multiplier 값 캐시 추가
-        float healthMultiplier = GetCurrentMultipliers().Health;
+        float healthMultiplier = GetCurrentMultipliers().hp;
 
         for (int i = 0; i < stageCount; i++)
         {

@@ -7,6 +7,7 @@ using UnityEngine.Serialization;
 using UnityEngine.UI;
 using LitMotion;
 using LitMotion.Extensions;
+using Ease = DG.Tweening.Ease;
 
 /// <summary>
 /// Boss health bar. Each normal hit throws off its own fading piece. Damage taken during Groggy

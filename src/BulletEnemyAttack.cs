@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Attacks;
 using Cysharp.Threading.Tasks;

@@ -279,7 +279,7 @@ public class ClockUI : NetworkBehaviour
                 _beforeEntityCount = entityCount;
                 if((_sizeTween == null || !_sizeTween.IsActive()))
                 {
-                    _sizeTween = clockCountText.DOScale(2.0f, 0.2f).SetLoops(2, LoopType.Yoyo).SetEase(DG.Tweening.Ease.InQuad);
+                    _sizeTween = clockCountText.DOScale(2.0f, 0.2f).SetLoops(2, DG.Tweening.LoopType.Yoyo).SetEase(DG.Tweening.Ease.InQuad);
                 } 
             }
         }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Data;
 using Data.Items;
 using Data.Weapons;
@@ -18,7 +19,7 @@ public class DevilWeaponSpawner : NetworkBehaviour
         // second weapon.
         if (!NetworkServer.active) return;
         var legendWeaponId = Database.GetAll<DarkLegendWeaponStat>();
-        Item target = Database.GetAll<Item>()
+        Data.Items.Item target = Database.GetAll<Data.Items.Item>()
             .Where(x => x.Type.HasFlagNonAlloc(ItemType.Weapon))
             .Where(x => legendWeaponId.Any(y => y.Id == x.Id))
             .RandomPick();

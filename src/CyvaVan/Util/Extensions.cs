@@ -36,6 +36,14 @@ public static class CollectionExtensions
         return list.Count == 0 ? default : list[Random.Range(0, list.Count)];
     }
 
+    /// <summary>A random element of a ZLinq query, or default when there is none.</summary>
+    public static T RandomPick<TEnumerator, T>(this ZLinq.ValueEnumerable<TEnumerator, T> source)
+        where TEnumerator : struct, ZLinq.IValueEnumerator<T>, allows ref struct
+    {
+        var array = ZLinq.ValueEnumerableExtensions.ToArray(source);
+        return array.Length == 0 ? default : array[Random.Range(0, array.Length)];
+    }
+
     /// <summary>Shuffles the list in place (Fisher-Yates).</summary>
     public static void Shuffle<T>(this IList<T> list)
     {

@@ -8,7 +8,7 @@ using UnityEngine;
 /// </summary>
 public static class StringFormatterUtility
 {
-    public static string FormatString(string template, string[] parameters, Color highlight,
+    public static string FormatString(this string template, string[] parameters, Color highlight,
         Dictionary<string, string> replacements = null)
     {
         if (string.IsNullOrEmpty(template)) return string.Empty;

@@ -44,6 +44,14 @@ public static class CollectionExtensions
         return array.Length == 0 ? default : array[Random.Range(0, array.Length)];
     }
 
+    /// <summary>The value under key, added as a new one first when missing.</summary>
+    public static TValue GetOrAdd<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key) where TValue : new()
+    {
+        if (!dictionary.TryGetValue(key, out var value))
+            dictionary[key] = value = new TValue();
+        return value;
+    }
+
     /// <summary>Shuffles the list in place (Fisher-Yates).</summary>
     public static void Shuffle<T>(this IList<T> list)
     {

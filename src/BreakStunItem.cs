@@ -7,6 +7,7 @@ using Data.Items;
 using CyvaVan.Util;
 
 using Mirror;
+using Setting;
 
 
 using UnityEngine;

@@ -61,7 +61,7 @@ public class LocalCursor : MonoBehaviour
     private void UpdatePosition()
     {
         // Mouse position is in screen pixels. A zero reading leaves the cursor where it was.
-        if (InputManager.InputType.Value == InputType.MouseKeyboard)
+        if (InputManager.InputType.Value == InputType.KeyboardAndMouse)
         {
             var mousePos = InputSystem.GetDevice<Mouse>().position.ReadValue();
 

@@ -91,7 +91,7 @@ public class LongAttackEnemy : Enemy,  IPoolable, IPoolSpawn, IPoolDespawn
             // state controller.
             if (Attack.Status != AttackStatus.Idle
                 || LivingEntity.IsDead
-                || LivingEntity.AttackTargets is AttackTargetType.None
+                || LivingEntity.AttackTargets is EntityType.None
                 || MonsterStateController.CanAttack == false)
                 continue;
                 

@@ -2,7 +2,7 @@ using System;
 using Cysharp.Threading.Tasks;
 using CyvaVan.Util;
 using UnityEngine;
-using Data = Data.Traits.Trait;
+using TraitData = Data.Traits.Trait;
 using Trait = Traits.Trait;
 
 public class EvolutionSelectUI : MonoBehaviour
@@ -14,7 +14,7 @@ public class EvolutionSelectUI : MonoBehaviour
 
   public UISelectable UISelectable { get; private set; }
 
-  private Data _trait;
+  private TraitData _trait;
   private CancellationSource _cancellationSource;
   private Action<int> _selectCallback;
 
@@ -58,7 +58,7 @@ public class EvolutionSelectUI : MonoBehaviour
     ResetUI();
   }
 
-  public async UniTask ShowAsync(Action<int> callback, Data upgrade, bool showPulse = false)
+  public async UniTask ShowAsync(Action<int> callback, TraitData upgrade, bool showPulse = false)
   {
     _cancellationSource.Cancel();
     ResetUI();
@@ -70,7 +70,7 @@ public class EvolutionSelectUI : MonoBehaviour
     _selectCallback = callback;
     await UISelectable.ShowAnimation(_cancellationSource);
   }
-  private void ApplyUpgradeData(Data trait)
+  private void ApplyUpgradeData(TraitData trait)
   {
     _trait = trait;
     _traitUI.Data.Value = trait;

@@ -49,7 +49,7 @@ public class DevilStigmaElementUI : MonoBehaviour
     /// Clears the selectable before re-subscribing OnSubmit, so reusing the card never stacks
     /// submit handlers.
     /// </summary>
-    public async UniTask ShowUIAsync(int index, Stigma stigma)
+    public async UniTask ShowUIAsync(int index, Data.Stigma.Stigma stigma)
     {
         _index = index;
         stigmaDataUI.Stigma = stigma;

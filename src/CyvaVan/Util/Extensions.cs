@@ -44,6 +44,13 @@ public static class CollectionExtensions
         return array.Length == 0 ? default : array[Random.Range(0, array.Length)];
     }
 
+    /// <summary>Appends every element of a ZLinq query.</summary>
+    public static void AddRange<TEnumerator, T>(this List<T> list, ZLinq.ValueEnumerable<TEnumerator, T> source)
+        where TEnumerator : struct, ZLinq.IValueEnumerator<T>, allows ref struct
+    {
+        list.AddRange(ZLinq.ValueEnumerableExtensions.ToArray(source));
+    }
+
     /// <summary>The value under key, added as a new one first when missing.</summary>
     public static TValue GetOrAdd<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key) where TValue : new()
     {

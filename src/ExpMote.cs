@@ -15,6 +15,7 @@ using Stigma;
 using Stigma.Implementation;
 using UnbalancedLicense.Content;
 using UnityEngine;
+using UnityEngine.Pool;
 using UnityEngine.Rendering;
 using ZLinq;
 

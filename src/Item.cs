@@ -495,6 +495,13 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
             });
     }
 
+    /// <summary>Starts the sprite at world height y (e.g. a drop point above the body) and lets it fall to rest.</summary>
+    public void SetHeightPosition(float y)
+    {
+        var position = itemSpriteTransform.position;
+        DropSpriteTransform(new Vector3(position.x, y, position.z), null);
+    }
+
     public void DoLocalMoveTween(Vector3 localPosition, float duration) =>
         transform.DOLocalMove(localPosition, duration).WithCancellation(TweenCts);
 

@@ -8,6 +8,7 @@ using Mirror;
 using R3;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -137,7 +138,7 @@ public class EaterManagerBoss : BossBase
         _cachedDescendantHealths = new float[stageCount];
 
         // Multiplier 값 캐시 추가
-        float healthMultiplier = GetCurrentMultipliers().Health;
+        float healthMultiplier = GetCurrentMultipliers().hp;
 
         for (int i = 0; i < stageCount; i++)
         {

@@ -41,6 +41,21 @@ public static class CollectionExtensions
         where TEnumerator : struct, ZLinq.IValueEnumerator<T>, allows ref struct
         => ZLinq.ValueEnumerableExtensions.ToArray(source).RandomPick();
 
+    /// <summary>Appends every element of a ZLinq query.</summary>
+    public static void AddRange<TEnumerator, T>(this List<T> list, ZLinq.ValueEnumerable<TEnumerator, T> source)
+        where TEnumerator : struct, ZLinq.IValueEnumerator<T>, allows ref struct
+    {
+        list.AddRange(ZLinq.ValueEnumerableExtensions.ToArray(source));
+    }
+
+    /// <summary>The value under key, added as a new one first when missing.</summary>
+    public static TValue GetOrAdd<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key) where TValue : new()
+    {
+        if (!dictionary.TryGetValue(key, out var value))
+            dictionary[key] = value = new TValue();
+        return value;
+    }
+
     /// <summary>Shuffles the list in place (Fisher-Yates).</summary>
     public static void Shuffle<T>(this IList<T> list)
     {

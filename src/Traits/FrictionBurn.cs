@@ -1,3 +1,4 @@
+using UnityEngine;
 namespace Traits;
 
 public class FrictionBurn : Trait

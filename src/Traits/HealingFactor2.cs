@@ -1,3 +1,4 @@
+using UnityEngine;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using CyvaVan.Util;

@@ -1,3 +1,4 @@
+using UnityEngine;
 using CyvaVan.Util;
 
 namespace Traits

@@ -1,3 +1,4 @@
+using UnityEngine;
 using Data.Items;
 using CyvaVan.Data;
 using CyvaVan.Util;

@@ -1,3 +1,4 @@
+using UnityEngine;
 using System.Threading;
 using CyvaVan.Util;
 using Cysharp.Threading.Tasks;

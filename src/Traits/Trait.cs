@@ -361,7 +361,7 @@ namespace Traits
             if (!traitInitializer)
                 throw new ArgumentNullException(nameof(traitInitializer));
             Data = data ?? throw new ArgumentNullException(nameof(data));
-            Icon = data.Icon;
+            if (data.Icon != null) Icon = data.Icon.Path;
             TraitInitializer = traitInitializer;
 
             LanguageManager.ObservableLanguage.Subscribe(this, (_, state) => state.GetDescription()).AddTo(this);

@@ -79,7 +79,7 @@ namespace Helpers
         /// Sorts by squared distance. The sort is lazy and only runs when the result is enumerated.
         /// </summary>
         public static ValueEnumerable<OrderBy<FromEnumerable<Entity>, Entity, float>, Entity> FindDistanceOrderedEntities(
-            Vector3 origin, EntityType targetType)
+            this Vector3 origin, EntityType targetType)
         {
             return EntityManager.Instance.GetEntitiesByType(targetType).OrderBy(x => (origin - x.transform.position)
                 .sqrMagnitude);

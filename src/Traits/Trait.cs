@@ -291,6 +291,10 @@ namespace Traits
         {
         }
 
+        /// <summary>Activation from inside the trait, routed as TraitExtension does.</summary>
+        protected void TriggerActivateTrait(bool isLasting = false) => TraitExtension.TriggerActivateTrait(this, isLasting);
+        protected void TriggerActivateTraitServer(bool isLasting = false) => TraitExtension.TriggerActivateTraitServer(this, isLasting);
+
         /// <summary>
         /// By default enabling repeats the apply path and disabling the remove path, in the same
         /// server-then-client order.

@@ -24,7 +24,7 @@ namespace LastingEffects
         
         public BlindEffect(Entity attacker, float duration)
         {
-            SetParameters(Database.Search<StatusEffect>(DataId), attacker, duration);
+            SetParameters(Database.Search<global::Data.StatusEffect>(DataId), attacker, duration);
         }
 
         public override void OnCmdApply()

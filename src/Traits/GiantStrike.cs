@@ -1,3 +1,4 @@
+using Mirror;
 using Data.Weapons;
 
 namespace Traits;

@@ -1,3 +1,4 @@
+using Mirror;
 using Helpers;
 
 namespace Traits;

@@ -8,7 +8,6 @@ using CyvaVan.Util.Singleton;
 using Mirror;
 using Utils;
 using UnityEngine;
-using InGameEvent = Event.InGameEvent;
 
 namespace Traits
 {

@@ -1,3 +1,4 @@
+using Mirror;
 using UnityEngine;
 using System.Threading;
 using CyvaVan.Util;

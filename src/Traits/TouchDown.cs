@@ -1,3 +1,5 @@
+using System.Linq;
+using Mirror;
 using UnityEngine;
 namespace Traits
 {

@@ -294,6 +294,8 @@ namespace Traits
         /// <summary>Activation from inside the trait, routed as TraitExtension does.</summary>
         protected void TriggerActivateTrait(bool isLasting = false) => TraitExtension.TriggerActivateTrait(this, isLasting);
         protected void TriggerActivateTraitServer(bool isLasting = false) => TraitExtension.TriggerActivateTraitServer(this, isLasting);
+        protected void TriggerDeactivateTrait() => TraitExtension.TriggerDeactivateTrait(this);
+        protected void TriggerDeactivateTraitServer() => TraitExtension.TriggerDeactivateTraitServer(this);
 
         /// <summary>
         /// By default enabling repeats the apply path and disabling the remove path, in the same

@@ -120,7 +120,7 @@ namespace InGameEvent.Item
                     });
 
 
-                    if (attackEvent.attacker is Player player)
+                    if (attackEvent.attacker is global::Player player)
                     {
                         GameStatistic.AddScore(player, StatisticType.Mine, 1f);
                         // Players with no client connection, such as a host-side entity, get no
@@ -141,7 +141,7 @@ namespace InGameEvent.Item
                     });
 
 
-                    if (attackEvent.attacker is Player player2)
+                    if (attackEvent.attacker is global::Player player2)
                     {
                         GameStatistic.AddScore(player2, StatisticType.Mine, 1f);
                         if (player2.connectionToClient != null)

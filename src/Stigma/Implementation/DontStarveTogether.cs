@@ -1,3 +1,4 @@
+using System.Linq;
 using Cysharp.Threading.Tasks;
 using InGameEvent.LivingEntity;
 using CyvaVan.GameLog;

@@ -36,7 +36,7 @@ namespace Stigma.Implementation
             if (item.TraitInitializers.Count > 0) return;
 
             // Instant, Limit and King ranks are never picked; null means no trait qualified.
-            Trait trait = Database.GetAll<Trait>().Where(t => t.Rank != Rank.Instant && t.Rank != Rank.Dark && t.Rank != Rank.King).RandomPick();
+            global::Data.Traits.Trait trait = Database.GetAll<global::Data.Traits.Trait>().Where(t => t.Rank != Rank.Instant && t.Rank != Rank.Dark && t.Rank != Rank.King).RandomPick();
             if (trait == null) return;
 
             item.AddTrait(TraitManager.CreateTrait(trait));

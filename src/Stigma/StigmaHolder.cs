@@ -5,7 +5,7 @@ using Data.Stigma;
 using CyvaVan.Data;
 using Mirror;
 using UnityEngine;
-using ZLinq;
+using System.Linq;
 
 namespace Stigma
 {

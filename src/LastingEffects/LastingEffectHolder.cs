@@ -615,6 +615,21 @@ namespace LastingEffects
             return null;
         }
 
+        public List<T> GetEffects<T>() where T : LastingEffect
+        {
+            var effects = new List<T>();
+
+            for (int i = 0; i < Effects.Count; i++)
+            {
+                if (Effects[i] is T effect)
+                {
+                    effects.Add(effect);
+                }
+            }
+
+            return effects;
+        }
+
         public int CountEffects<T>()
         {
             var count = 0;

@@ -1,3 +1,4 @@
+using Helpers;
 using CyvaVan.Data;
 using Mirror;
 using Mirror.Components;

@@ -1,3 +1,4 @@
+using CyvaVan.Data;
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;

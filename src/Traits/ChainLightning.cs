@@ -68,9 +68,9 @@ namespace Traits
                     {
                         livingTarget.TakeDamage(new AttackEvent
                         {
-                            Attacker = Player,
-                            FinalDamage = damage,
-                            DamageType = Owner.IsBlueLightning ? DamageType.God 
+                            attacker = Player,
+                            damage = damage,
+                            damageType = Owner.IsBlueLightning ? DamageType.God 
                                 : DamageType.Area  | DamageType.Lightning | DamageType.Trait,
                         });
                         damage *= DamageMultiplyPerChain;

@@ -37,7 +37,7 @@ namespace LastingEffects
         {
             // Starting at Delay makes the first tick fire on the first update.
             _timer = Delay;
-            UpdateEventHelper.Create(OnUpdate, updateCancelToken: RemoveCancelToken);
+            UpdateEventHelper.Create(OnUpdate, cancellationToken: RemoveCancelToken);
         }
 
         public override void OnRpcApply()

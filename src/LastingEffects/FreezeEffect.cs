@@ -61,7 +61,7 @@ namespace LastingEffects
 
             // The update loop is tied to the removal token, so ticking stops when the effect is
             // removed.
-            UpdateEventHelper.Create(OnUpdate, updateLoop: RemoveCancelToken);
+            UpdateEventHelper.Create(OnUpdate, cancellationToken: RemoveCancelToken);
         }
 
         /// <summary>

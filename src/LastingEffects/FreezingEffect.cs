@@ -155,7 +155,7 @@ namespace LastingEffects
         {
             if (Holder == null) return;
             Holder.Entity.Stat.MoveSpeed.AddStatModifier(_speedReduction);
-            UpdateEventHelper.Create(OnServerUpdate, updateLoop: RemoveCancelToken);
+            UpdateEventHelper.Create(OnServerUpdate, cancellationToken: RemoveCancelToken);
         }
 
         /// <summary>

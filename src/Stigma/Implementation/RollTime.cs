@@ -21,7 +21,7 @@ namespace Stigma.Implementation
         
         protected override void OnRpcApply()
         {
-            UpdateEventHelper.Create(OnUpdate, destroyCancellationToken: RemoveCancellationToken);
+            UpdateEventHelper.Create(OnUpdate, cancellationToken: RemoveCancellationToken);
         }
         
         private void OnUpdate()

@@ -77,7 +77,7 @@ namespace LastingEffects
 
                 // Drop weapons
                 if (player.ItemHolder.IsHoldingItem &&
-                    player.ItemHolder.HoldingItem.Data.Type.HasAnyFlag(Data.ItemType.Weapon))
+                    player.ItemHolder.HoldingItem.Data.Type.HasAnyFlag(global::Data.ItemType.Weapon))
 
                 {
                     player.ItemHolder.HoldingItem.Drop();

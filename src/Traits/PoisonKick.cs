@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using CyvaVan.Util;
 using CyvaVan.Util.Preset;
 using Mirror;
-using TraitHelpers = Traits.Helpers;
+using TraitHelpers = Helpers;
 using UnityEngine;
 
 namespace Traits

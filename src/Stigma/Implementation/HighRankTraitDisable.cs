@@ -2,6 +2,7 @@ namespace Stigma.Implementation
 {
     using System.Collections.Generic;
     using System.Linq;
+    using ZLinq;
     using Data;
     using Mirror;
     using Traits;

@@ -179,7 +179,7 @@ namespace Stigma.Implementation
                     if(traitData.Rank == Rank.Instant)
                         continue;
                     
-                    Data.Traits.Trait newTrait = TraitManager.CreateTrait(traitData);
+                    var newTrait = TraitManager.CreateTrait(traitData);
                     oreItem.AddTrait(newTrait);
                 }
             }

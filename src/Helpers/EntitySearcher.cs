@@ -64,7 +64,7 @@ namespace Helpers
             return Vector2.zero; // 타겟 없음
         }
 
-        public static Dictionary<Entity, Vector2> FindClosestLivingEntityAndPosition(EntityType targetType,
+        public static Dictionary<Entity, Vector2> FindClosestLivingEntityAndPosition(this EntityType targetType,
             float range = float.PositiveInfinity, Vector2 origin = default)
         {
             var attackTargetsAndPoint = EntityManager.GetAttackTargetsAndPointInRange(targetType, range, origin);

@@ -15,7 +15,7 @@ namespace Traits
         protected override void OnRpcApply()
         {
             if (NetworkServer.active is false) return;
-            OreItem.DropHandleProcessor.Add(OnOreDropHandle);
+            InGameEvent.Item.OreItem.DropHandleProcessor.Add(OnOreDropHandle);
             OreFlower.DropHandleProcessor.Add(OnOreDropHandle);
         }
 
@@ -31,7 +31,7 @@ namespace Traits
             if(args.attacker != Player) return;
             if (!Player) return;
             IOreDropper dropper = null;
-            if(entity.TryGetComponent(out OreItem oreItem))
+            if(entity.TryGetComponent(out InGameEvent.Item.OreItem oreItem))
             {
                 dropper = oreItem;
             }
@@ -52,7 +52,7 @@ namespace Traits
         {
             // Handlers were only added on the server, so removal is skipped on clients to match.
             if (NetworkServer.active is false) return;
-            OreItem.DropHandleProcessor.Remove(OnOreDropHandle);
+            InGameEvent.Item.OreItem.DropHandleProcessor.Remove(OnOreDropHandle);
             OreFlower.DropHandleProcessor.Remove(OnOreDropHandle);
         }
     }

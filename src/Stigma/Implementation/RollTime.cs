@@ -34,7 +34,7 @@ namespace Stigma.Implementation
             foreach (PlayerObjectController playerObjectController in PlayerManager.Players)
             {
                 playerObjectController.Player.PlayerStat.RollCoolTime.AddStatModifier(
-                    new(this, 0f, StatOrderType.Multiply));
+                    new StatModifierMultiplicative(this, 0f, StatOrderType.Multiply));
             }
         }
 

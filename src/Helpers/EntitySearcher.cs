@@ -64,7 +64,7 @@ namespace Helpers
             return Vector2.zero; // 타겟 없음
         }
 
-        public static Dictionary<Entity, Vector2> FindClosestLivingEntityAndPosition(EntityType targetType,
+        public static Dictionary<Entity, Vector2> FindClosestLivingEntityAndPosition(this EntityType targetType,
             float range = float.PositiveInfinity, Vector2 origin = default)
         {
             var attackTargetsAndPoint = EntityManager.GetAttackTargetsAndPointInRange(targetType, range, origin);
@@ -79,7 +79,7 @@ namespace Helpers
         /// Sorts by squared distance. The sort is lazy and only runs when the result is enumerated.
         /// </summary>
         public static ValueEnumerable<OrderBy<FromEnumerable<Entity>, Entity, float>, Entity> FindDistanceOrderedEntities(
-            Vector3 origin, EntityType targetType)
+            this Vector3 origin, EntityType targetType)
         {
             return EntityManager.Instance.GetEntitiesByType(targetType).OrderBy(x => (origin - x.transform.position)
                 .sqrMagnitude);

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Cysharp.Threading.Tasks;
 using Data.Stigma;
 using CyvaVan.Data;
 using Mirror;
 using UnityEngine;
-using ZLinq;
+using System.Linq;
 
 namespace Stigma
 {

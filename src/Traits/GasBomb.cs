@@ -1,3 +1,5 @@
+using Mirror;
+using UnityEngine;
 using CyvaVan.Util;
 
 namespace Traits;

@@ -1,3 +1,5 @@
+using Mirror;
+using UnityEngine;
 namespace Traits;
 
 public class GomuGomuKick : Trait

@@ -1,3 +1,5 @@
+using Mirror;
+using UnityEngine;
 using Data.Items;
 using CyvaVan.Data;
 using CyvaVan.Util;

@@ -1,3 +1,5 @@
+using Mirror;
+using UnityEngine;
 using System.Threading;
 using CyvaVan.Util;
 using Cysharp.Threading.Tasks;

@@ -1,3 +1,6 @@
+using System.Linq;
+using Mirror;
+using UnityEngine;
 namespace Traits
 {
     using System.Threading;

@@ -291,6 +291,12 @@ namespace Traits
         {
         }
 
+        /// <summary>Activation from inside the trait, routed as TraitExtension does.</summary>
+        protected void TriggerActivateTrait(bool isLasting = false) => TraitExtension.TriggerActivateTrait(this, isLasting);
+        protected void TriggerActivateTraitServer(bool isLasting = false) => TraitExtension.TriggerActivateTraitServer(this, isLasting);
+        protected void TriggerDeactivateTrait() => TraitExtension.TriggerDeactivateTrait(this);
+        protected void TriggerDeactivateTraitServer() => TraitExtension.TriggerDeactivateTraitServer(this);
+
         /// <summary>
         /// By default enabling repeats the apply path and disabling the remove path, in the same
         /// server-then-client order.
@@ -361,7 +367,7 @@ namespace Traits
             if (!traitInitializer)
                 throw new ArgumentNullException(nameof(traitInitializer));
             Data = data ?? throw new ArgumentNullException(nameof(data));
-            Icon = data.Icon;
+            if (data.Icon != null) Icon = data.Icon.Path;
             TraitInitializer = traitInitializer;
 
             LanguageManager.ObservableLanguage.Subscribe(this, (_, state) => state.GetDescription()).AddTo(this);

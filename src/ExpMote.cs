@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Audio;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Helpers;

@@ -1,7 +1,6 @@
 using System;
 using Floor;
 using Mirror;
-using Player.Intelligence;
 using R3;
 using Steam;
 using UnityEngine;

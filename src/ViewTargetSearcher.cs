@@ -1,4 +1,3 @@
-using TargetSearchers;
 using UnityEngine;
 
 public class ViewTargetSearcher : TargetSearcher

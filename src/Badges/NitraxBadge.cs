@@ -4,6 +4,7 @@ using System;
 using Cysharp.Threading.Tasks;
 using Mirror;
 using UnityEngine;
+using Badges.ItemBadge;
 using Random = UnityEngine.Random;
 namespace Badges
 {

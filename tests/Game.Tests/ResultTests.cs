@@ -2,6 +2,9 @@ using System;
 using EvraVo.ResultProcessing;
 using Xunit;
 
+// The tests share the engine stand-in's one world (scenes, objects, frame loop): run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class ResultTests
 {
     [Fact]

@@ -7,9 +7,8 @@ using UnityEngine;
 /// </summary>
 public class LocalConnection : MonoSingleton<LocalConnection>
 {
-    // Transport components on the network manager (the engine stand-in has no Transport type).
-    [SerializeField] private Behaviour onlineTransport;
-    [SerializeField] private Behaviour localTransport;
+    [SerializeField] private Transport onlineTransport;
+    [SerializeField] private Transport localTransport;
 
     private string _onlineAddress;
 
@@ -34,7 +33,7 @@ public class LocalConnection : MonoSingleton<LocalConnection>
 
     private void SetTransport(bool isLocal)
     {
-        if (onlineTransport) onlineTransport.enabled = !isLocal;
-        if (localTransport) localTransport.enabled = isLocal;
+        var transport = isLocal ? localTransport : onlineTransport;
+        if (transport) NetworkManager.singleton.transport = transport;
     }
 }

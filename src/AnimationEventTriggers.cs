@@ -5,7 +5,7 @@ public class AnimationEventTriggers : MonoBehaviour
 {
     private Action[] _onActions;
 
-    public void Init(Action[] onActions)
+    public void Init(params Action[] onActions)
     {
         _onActions = onActions;
     }

@@ -173,7 +173,7 @@ public class BossSkill_BatteryJump : BossSkillHolder
     private void SpawnSkillEffect1()
     {
         // Runs on every client, so each player sees the shake and effects locally.
-        MonoSingleton<ShakeCamera>.Instance.GoShake(duration : 2.5f, dist: 0.5f);
+        MonoSingleton<ShakeCamera>.Instance.GoShake(time: 2.5f, power: 0.5f);
         if (_skillEffectPrefab != null)
             NetworkSingleton<EffectManager>.Instance.CreateEffect(_skillEffectPrefab,
                 BossBase.transform.position);

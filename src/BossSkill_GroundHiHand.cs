@@ -123,7 +123,7 @@ public class BossSkill_GroundHiHand : BossSkillHolder
 						var y = 0.8f * Mathf.Sin(randomAngle * Mathf.Deg2Rad);
 						var vec = new Vector2(x, y);
 						// Each minion is thrown in a random direction with a vector 0.8 long.
-						var entity = EntityManager.Instance.DropEntity(data.entity, transform.position, vec, power: 4f, mass: 0.9f, summonType: SummonType.Monster);
+						var entity = EntityManager.Instance.DropEntity(data.entity, transform.position, vec, height: 4f, duration: 0.9f, summonType: SummonType.Monster);
 						BossBase.SummonedEntities.Add(entity);
 						SetEventEntity(entity);
 						break;

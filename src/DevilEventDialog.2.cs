@@ -21,6 +21,26 @@ public partial class DialogWindow : MonoBehaviour
     {
         dialog.Init();
     }
+
+    private Page _currentPage;
+
+    /// <summary>
+    /// Replaces the shown page (its OnClose runs first), opens the window and runs the new page's OnShow.
+    /// </summary>
+    public void ShowPage(Page page)
+    {
+        _currentPage?.OnClose?.Invoke();
+        _currentPage = page;
+        gameObject.SetActive(true);
+        page.OnShow?.Invoke();
+    }
+
+    public void Close()
+    {
+        _currentPage?.OnClose?.Invoke();
+        _currentPage = null;
+        gameObject.SetActive(false);
+    }
 }
 
 public class Page

@@ -375,10 +375,10 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     /// that many turns. The item is grounded on the server when it lands.
     /// </summary>
     public void ThrowToPoint(Vector3 targetPosition, float durationTime = 1f, float height = 8f,
-        bool damagable = false, float rotateCount = 0f)
+        bool damagable = false, float rotateCount = 0f, float stunRange = 0f)
     {
         if (IsHeld) return;
-        ThrowToPointAsync(targetPosition, durationTime, height, damagable, rotateCount).Forget();
+        ThrowToPointAsync(targetPosition, durationTime, height, damagable, rotateCount, stunRange).Forget();
         if (NetworkServer.active && netId != 0) RpcThrowToPoint(targetPosition, durationTime, height, rotateCount);
     }
 
@@ -390,7 +390,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     }
 
     private async UniTask ThrowToPointAsync(Vector3 targetPosition, float arcHeight, float speed, bool damagable,
-        float rotateCount)
+        float rotateCount, float stunRange = 0f)
     {
         CancelItemTween(allowedDie: false, allowedSprite: true, allowedLocal: true);
         var token = TweenCts;
@@ -412,6 +412,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
                     .SuppressCancellationThrow()) return;
             ResetItemPosition();
             if (NetworkServer.active && !IsHeld) Grounded(PrevHolder);
+            if (NetworkServer.active && stunRange > 0f) StunAround(stunRange);
         }
         finally
         {
@@ -636,6 +637,20 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     }
 
     // ---- thrown hits ----
+
+    private const float LandingStunDuration = 1f;
+
+    /// <summary>Stuns the living entities within range of where the item landed, its thrower aside.</summary>
+    private void StunAround(float range)
+    {
+        var attacker = PrevHolder ? PrevHolder.CurrentEntity : null;
+        foreach (var entity in MonoSingleton<EntityManager>.Instance.LivingEntities)
+        {
+            if (!entity || entity.IsDead || entity == attacker) continue;
+            if (((Vector2)entity.transform.position - (Vector2)transform.position).sqrMagnitude > range * range) continue;
+            entity.LastingEffectHolder.Add(new LastingEffects.StunEffect(attacker, LandingStunDuration));
+        }
+    }
 
     protected virtual void Update()
     {

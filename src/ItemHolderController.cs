@@ -45,6 +45,12 @@ public class ItemHolderController : NetworkBehaviour
         if (ItemHolder.IsHoldingItem) ItemHolder.HoldingItem.Drop();
     }
 
+    /// <summary>Throws the held item to the given offset from this holder.</summary>
+    public void Throw(Vector3 offset)
+    {
+        if (ItemHolder.IsHoldingItem) ItemHolder.HoldingItem.ThrowTo(transform.position + offset);
+    }
+
     private void OnWriggleEnd()
     {
         var player = _heldPlayer;

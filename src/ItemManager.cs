@@ -386,7 +386,7 @@ public class ItemManager : NetworkSingleton<ItemManager>
     private const float ThrowSpeed = 8f;
 
     [Command(requiresAuthority = false)]
-    public void DropItem(RewordItem rewordItem, Vector3 point, float spreadRange, Player previousHolder, ItemSpawnType itemSpawnType)
+    public void DropItem(RewordItem rewordItem, Vector3 point, float spreadRange = 1f, Player previousHolder = null, ItemSpawnType itemSpawnType = ItemSpawnType.Drop)
     {
         for (int i = 0; i < rewordItem.count; i++)
         {

@@ -500,7 +500,7 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
     }
 
     [Server]
-    public void ThrowToPoint(Vector3 targetPosition, float jumpHeight, float throwSpeed, bool isSpin = false, float padding = 0)
+    public void ThrowToPoint(Vector3 targetPosition, float jumpHeight = 0.3f, float throwSpeed = 8f, bool isSpin = false, float padding = 0)
     {
         if (!IsGroundedEntity) return;
         if (throwSpeed == 0) return;

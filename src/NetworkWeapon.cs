@@ -373,7 +373,7 @@ public class NetworkWeapon : NetworkBehaviour, IWithData<Weapon>, IPoolable
     
 
     [Command(requiresAuthority = false)]
-    protected void CmdPlaySound(SoundEnum soundEnum, float volume)
+    protected void CmdPlaySound(SoundEnum soundEnum, float volume = 1f)
     {
         RpcPlaySound(soundEnum, volume);
     }

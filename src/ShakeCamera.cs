@@ -57,7 +57,7 @@ public class ShakeCamera : MonoSingleton<ShakeCamera>
         _cinemachineBasicMultis.Add(temp);
     }
 
-    public void GoShake(float power, float time)
+    public void GoShake(float power, float time = 0.5f)
     {
         // Players who switch off screen shake in the accessibility settings get no shake at all.
         if (!Setting.Settings.Game.Accessibility.ScreenShake.Value.CurrentValue) return;

@@ -172,8 +172,8 @@ public class SpawnWeaponEvent : BreakedEvent {
             spawnedItem,
             position,
             offset,
-            duration: 1f,
-            angularSpeed: 8f
+            height: 1f,
+            speed: 8f
         );
     }
 

@@ -37,7 +37,7 @@ namespace Traits
 
                 GameStatistic.AddScore(Player, StatisticType.Mine);
                 await UniTask.Delay(TimeSpan.FromSeconds(0.2f), cancellationToken: TraitCancellationToken);
-                ItemManager.Instance.DropItem(spawnItem, Player.PlayerFootTransform.position,traitType: ItemSpawnType.Trait);
+                ItemManager.Instance.DropItem(spawnItem, Player.PlayerFootTransform.position,itemSpawnType: ItemSpawnType.Trait);
             }
         }
 

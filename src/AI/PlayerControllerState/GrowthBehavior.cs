@@ -37,6 +37,16 @@ namespace AI.PlayerControllerState
         // 한 번 거절한 아이템은 아예 줍지 않고 패스하도록 합니다.
         private readonly HashSet<Item> _rejectedItems;
 
+        public GrowthBehavior(GrowthType growthType)
+            : base(isAggressive: growthType == GrowthType.AggressiveRandom || growthType == GrowthType.AggressivePlanned)
+        {
+            _growthType = growthType;
+            _moveToEntityAction = new MoveToEntityAction();
+            _pickupItemAction = new PickupItemAction();
+            _eatAction = new EatAction();
+            _rejectedItems = new HashSet<Item>();
+        }
+
         public override void OnUpdate()
         {
             base.OnUpdate();

@@ -172,7 +172,7 @@ namespace InGameEvent.Item
                     rewordItem,
                     Item.itemSpriteTransform.position,
                     spawnRadius,
-                    spawnType: ItemSpawnType.Drop);
+                    itemSpawnType: ItemSpawnType.Drop);
             }
         }
         

@@ -25,6 +25,12 @@ public class AttackEventBuilder
         _damage = damage;
     }
 
+    /// <summary>The damage is the attacker's own attack damage (none for an entity without stats).</summary>
+    public AttackEventBuilder(Entity attacker)
+        : this(attacker, attacker is LivingEntity living ? living.Stat.AttackDamage.Value : 0f)
+    {
+    }
+
 
     public AttackEventBuilder()
     {

@@ -24,6 +24,7 @@ public class Effect : MonoBehaviour, IDisposable
 
     private CancellationTokenSource _cancellationTokenSource;
     private Vector2 _offset = Vector2.zero;
+    private bool _setRotation;
 
     private float _duration;
 
@@ -230,6 +231,7 @@ public class Effect : MonoBehaviour, IDisposable
         if (!Target) return;
 
         transform.position = Target.transform.position + (Vector3)_offset;
+        if (_setRotation) transform.rotation = Target.transform.rotation;
 
         // Checked after the position copy, so the effect moves to the target one last time before
         // it stops following a target that was destroyed or deactivated.
@@ -243,15 +245,17 @@ public class Effect : MonoBehaviour, IDisposable
     public void SetTarget(Transform target, Vector2 offset)
     {
         _offset = offset;
+        _setRotation = false;
         Target = target;
         OnTargetChanged(Target);
     }
 
-    public void SetTarget(Transform target, bool childFollow = false)
+    public void SetTarget(Transform target, bool childFollow = false, bool setRotation = false)
     {
         // The overload with a Transform and a Vector2 clears any earlier offset, so this one
         // always follows with no offset.
         SetTarget(target, Vector2.zero);
+        _setRotation = setRotation;
 
         if (childFollow) MakeChildFollow();
     }

@@ -109,7 +109,7 @@ public class PlayerSkinColorController : MonoBehaviour {
     }
 
     public TweenReference CreateSkinColorTween(Color color1, Color color2,
-        float duration, Ease ease = Ease.Linear, int order = -1) {
+        float duration = 0.6f, Ease ease = Ease.Linear, int order = -1) {
 
         // 如果没有指定顺序，使用递增的顺序
         if (order == -1) {

@@ -90,8 +90,10 @@ public class ScaleController : NetworkBehaviour, IPoolDespawn
             scaleTransform = transform;
     }
 
-    public ScaleTweenHandle ApplyScaleAsync(Vector2 targetScale, bool isResetOnDead = false)
+    /// <summary>isFlip swaps the target's axes, e.g. (0.5, 1) squashes flat as (1, 0.5).</summary>
+    public ScaleTweenHandle ApplyScaleAsync(Vector2 targetScale, bool isResetOnDead = false, bool isFlip = false)
     {
+        if (isFlip) targetScale = new Vector2(targetScale.y, targetScale.x);
         return new ScaleTweenHandle(this, targetScale, isResetOnDead);
     }
     

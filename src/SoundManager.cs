@@ -246,7 +246,7 @@ public class SoundManager : MonoSingleton<SoundManager>
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-    public void PauseAllAudioSource(AudioType audioType, bool isPause)
+    public void PauseAllAudioSource(AudioType audioType, bool isPause = true)
     {
         if (audioType == AudioType.BGM)
         {

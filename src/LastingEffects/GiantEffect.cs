@@ -61,7 +61,7 @@ namespace LastingEffects
             var healthDiff = newTotalMaxHealth - oldMaxHealth;
             Holder.Entity.Stat.MaxHealth.AddStatModifier(new StatModifierAdditive(this, healthDiff));
 
-            Holder.Entity.ScaleController.ChangeScale(Vector3.one * GrowFactor, this, bonus: 2);
+            Holder.Entity.ScaleController.ChangeScale(Vector3.one * GrowFactor, this, order: 2);
 
             if (Holder.Entity is Player player)
             {

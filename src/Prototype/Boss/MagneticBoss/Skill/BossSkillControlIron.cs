@@ -174,6 +174,16 @@ namespace Prototype.Boss.MagneticBoss.Skill
         }
 
         /// <summary>
+        /// A move up into formation (isMoveToUp) is harmless; any other move is dangerous from start to
+        /// end. delay is the wait before the move starts.
+        /// </summary>
+        protected UniTask MoveIronToPosition(IReadOnlyCollection<IronBallItem> irons, IReadOnlyCollection<Vector2> positions,
+            CancellationToken cancellationToken, bool useHover, AnimationCurve? curve, float? speedOverride,
+            bool isMoveToUp, float delay) =>
+            MoveIronToPosition(irons, positions, cancellationToken, useHover, curve, speedOverride,
+                setDangerBefore: !isMoveToUp, resetDangerAfter: !isMoveToUp, readyDelay: delay);
+
+        /// <summary>
         /// MoveSequenceTypeの指定に従って目標を変更して返す
         /// </summary>
         private List<(IronBallItem, Vector2)> GetOrderedTargets(List<(IronBallItem, Vector2)> targets)

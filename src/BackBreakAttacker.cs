@@ -18,6 +18,9 @@ public class BackBreakAttacker : MonoBehaviour
     /// damage.
     /// </summary>
     public event Action<float, BackBreakAttacker> OnAttackDaddy;
+
+    /// <summary>Takes a pooled copy of this prefab at the position.</summary>
+    public BackBreakAttacker Get(Vector3 position) => PoolManager.Get(this, position);
     
     public void Initialize(Player attacker, float damage)
     {

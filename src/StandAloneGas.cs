@@ -27,7 +27,7 @@ public class StandAloneGas : MonoBehaviour, IPoolSpawn, IPoolDespawn
     private readonly List<LivingEntity> _targets = new();
 
     public void Initialize(EntityType targetType, Entity attacker, float duration, float damage, float radius,
-        float lifeTime, bool releaseOnEnd = false)
+        float lifeTime = float.PositiveInfinity, bool releaseOnEnd = false)
     {
         _targetType = targetType;
         _attacker = attacker;

@@ -70,7 +70,7 @@ namespace Traits
         /// </summary>
         [ClientRpc]
         public void RpcInitialize(Player player, float attackSpeedMultiplier, float attackDamageMultiplier,
-            float rotationOffset)
+            float rotationOffset = 0f)
         {
             // Unhook the previous player's events so reinitializing does not double-subscribe.
             if (_player != null)

@@ -20,7 +20,7 @@ namespace Traits
         private float Radius => Data.Params[0];
         private float HealFactor => Data.Params[1];
 
-        private BioticField _healFieldInstance;
+        private global::BioticField _healFieldInstance;
 
         protected override void OnRpcApply()
         {
@@ -49,7 +49,7 @@ namespace Traits
             }
 
             _healFieldInstance = PoolManager.Get(_healField.Value, tombstone.transform.position)
-                .GetComponent<BioticField>();
+                .GetComponent<global::BioticField>();
 
             this.TriggerActivateTrait(true);
 

@@ -291,8 +291,15 @@ namespace Traits
         {
         }
 
-        /// <summary>Activation from inside the trait, routed as TraitExtension does.</summary>
-        protected void TriggerActivateTrait(bool isLasting = false) => TraitExtension.TriggerActivateTrait(this, isLasting);
+        /// <summary>
+        /// Activation from inside the trait, routed as TraitExtension does: by the owning client
+        /// (isLocal), else by the server.
+        /// </summary>
+        protected void TriggerActivateTrait(bool isLasting = false, bool isLocal = true)
+        {
+            if (isLocal) TraitExtension.TriggerActivateTrait(this, isLasting);
+            else TraitExtension.TriggerActivateTraitServer(this, isLasting);
+        }
         protected void TriggerActivateTraitServer(bool isLasting = false) => TraitExtension.TriggerActivateTraitServer(this, isLasting);
         protected void TriggerDeactivateTrait() => TraitExtension.TriggerDeactivateTrait(this);
         protected void TriggerDeactivateTraitServer() => TraitExtension.TriggerDeactivateTraitServer(this);

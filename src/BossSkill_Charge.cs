@@ -237,7 +237,7 @@ public class BossSkill_Charge : BossSkillHolder
             {
                 const float speed = 8f;
                 Vector2 force = Direction * 10f * (1f - entity.Stat.KnockBackResistance.Value);
-                entity.ThrowToPoint(CurrentEntity.transform.position + (Vector3)force, jumpHeight: 0.35f, throwSpeed: speed, isSpin: true);
+                entity.ThrowToPoint(CurrentEntity.transform.position + (Vector3)force, jumpHeight: 0.35f, throwSpeed: speed);
                 
                 // The entity can be hit again after the time the push takes to play out plus a 0.1
                 // second margin; a 5-unit push at speed 8 waits about 0.725 seconds.

@@ -231,7 +231,7 @@ public class BossSkill_MoveProjectileAttack : BossSkillHolder, ISkrrBossSkill
                         0); // 노이즈 계산
 
                     _additiveAnimatedPositions[key] =
-                        new Vector4(0, floatAmount, 0, 0) + randomShake + (Vector3)_directions[key] * _projectileOffset;
+                        new Vector3(0, floatAmount, 0) + randomShake + (Vector3)_directions[key] * _projectileOffset;
                 }
 
                 if (_floatingProjectileDict.TryGetValue(key, out GameObject obj))

@@ -1,3 +1,5 @@
+using System.Linq;
+
 using Data;
 
 using CyvaVan.Data;

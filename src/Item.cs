@@ -419,6 +419,8 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
         }
     }
 
+    public void CancelItemTween() => CancelItemTween(true, true, true);
+
     /// <summary>
     /// Stops the item's tweens and cancels TweenCts. allowedDie also stops the vanish countdown,
     /// allowedSprite the sprite's arc and spin (putting it back at rest), allowedLocal the moves of

@@ -133,7 +133,7 @@ public class LuciferRange : NetworkBehaviour, IPoolSpawn, IPoolDespawn
     {
         if (_player == null) return;
         Gizmos.color = Color.red;
-        var center = _player != null ? _player.CenterPos : transform.position;
+        var center = _player != null ? (Vector3)_player.CenterPos : transform.position;
 
         // Save the current gizmos matrix
         var originalMatrix = Gizmos.matrix;

@@ -276,7 +276,7 @@ public class MrFistWatch : BossWatch, IPoolable
     /// would select. Facing is judged from the sign of direction.x, not from the current flip
     /// state.
     /// </summary>
-    public (Vector2, Vector2) GetMinMaxAngle(Vector2 direction)
+    public (Vector2 min, Vector2 max) GetMinMaxAngle(Vector2 direction)
     {
         var rotate = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Linq;
+using ZLinq;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Mirror;

@@ -50,7 +50,7 @@ public class TraitSelectUI : NetworkSingleton<TraitSelectUI>, ISharedUI
     }
 
     private void EnableSelectableAnimation<T>(ValueEnumerable<T, RectTransform> selectableTransformList)
-        where T : struct, IValueEnumerator<RectTransform>
+        where T : struct, IValueEnumerator<RectTransform>, allows ref struct
     {
         _selectableTransformList.Clear();
         _selectableTransformList.AddRange(selectableTransformList);

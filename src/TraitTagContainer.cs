@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Linq;
+using ZLinq;
 using Data.Traits;
 using UnityEngine;
 using Traits;

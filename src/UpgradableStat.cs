@@ -122,7 +122,7 @@ public partial class UpgradableStat
         _statModifiers
             .OrderBy(x => (int)x.OrderType)
             .ThenBy(x => (int)x.CalculateOrderType)
-            .ForEach(x => final = x.CalculateStat(final));
+            .ToArray().ForEach(x => final = x.CalculateStat(final));
 
         _calclatedValue = final;
         // Tiny float differences are not treated as a change, so listeners are not notified for
@@ -165,7 +165,7 @@ public partial class UpgradableStat
             _statModifiers
                 .OrderBy(x => (int)x.OrderType)
                 .ThenBy(x => (int)x.CalculateOrderType)
-                .ForEach(x => calculatedValue = x.CalculateStat(calculatedValue));
+                .ToArray().ForEach(x => calculatedValue = x.CalculateStat(calculatedValue));
         }
 
         return calculatedValue;

@@ -93,7 +93,7 @@ namespace Floor
         
         public ValueEnumerable<ZLinq.Linq.Where<TEnumerator, System.Collections.Generic.KeyValuePair<string, int>>, System.Collections.Generic.KeyValuePair<string, int>> Process<TEnumerator>(
             ValueEnumerable<TEnumerator, System.Collections.Generic.KeyValuePair<string, int>> source)
-            where TEnumerator : struct, ZLinq.IValueEnumerator<System.Collections.Generic.KeyValuePair<string, int>>
+            where TEnumerator : struct, ZLinq.IValueEnumerator<System.Collections.Generic.KeyValuePair<string, int>>, allows ref struct
         {
             // No badge, or a badge without a condition, counts as complete; only an explicit false
             // blocks.

@@ -26,6 +26,9 @@ namespace Unity.Collections
         public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
             => Array.Copy(src, srcIndex, dst._items, dstIndex, length);
 
+        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
+            => Array.Copy(src._items, srcIndex, dst._items, dstIndex, length);
+
         public void Dispose() => _items = null;
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();

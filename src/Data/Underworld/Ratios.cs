@@ -7,7 +7,7 @@ namespace Data.Underworld
     public class DoorRatioByRoom : ISheetData
     {
         [PrimaryKey] public string Id;
-        public Dictionary<string, float> DoorRatios = new();
+        public Dictionary<string, int> DoorRatios = new();
     }
 
     /// <summary>Weights of door preset ids by wave id.</summary>

@@ -152,7 +152,7 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
         {
             // Player-held items are skipped here; those are only eaten through the collision
             // command when grounded and in range.
-            Item[] items = ItemManager.GetItemsInRange(targetPosition.Value, _attackRange * EaterBoss.BossScale * 1.5f);
+            Item[] items = ItemManager.GetItemsInRange(targetPosition.Value, _attackRange * EaterBoss.BossScale * 1.5f).ToArray();
             foreach (Item item in items)
             {
                 if (item.isPlayerItem)

@@ -41,7 +41,7 @@ public class BossSkill_JumpAndSmashSmash : BossSkill_JumpAndSmash
         }
         if (IsEatable)
         {
-            Item[] items = ItemManager.GetItemsInRange(TargetPosition, AttackRange * EaterBoss.BossScale * 1.5f);
+            Item[] items = ItemManager.GetItemsInRange(TargetPosition, AttackRange * EaterBoss.BossScale * 1.5f).ToArray();
             foreach (Item item in items)
             {
                 if (item.isPlayerItem)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System;
 using ZLinq;
 using Badges;
+using ItemBadge = Badges.ItemBadge;
 using Data.Badges;
 using Data.Items;
 using Data.Traits;

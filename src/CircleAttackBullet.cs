@@ -66,7 +66,7 @@ public class CircleAttackBullet : Bullet
         if (_effect != null)
         {
             GameObject effect = NetworkSingleton<EffectManager>.Instance.CreateEffect(_effect.gameObject,
-                transform.position, Vector2.zero);
+                transform.position, Vector2.zero).gameObject;
             effect.transform.localScale = Vector3.one * AttackScale;
         }
 

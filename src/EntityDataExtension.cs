@@ -16,5 +16,7 @@ public static class EntityDataExtension
         return instance;
     }
     
+    public static Entity Spawn(this Data.Entity entity, Vector2 position) => Spawn(entity, position, Quaternion.identity);
+
     public static Entity Spawn(this Data.Entity entity) => Spawn(entity, Vector2.zero, Quaternion.identity);
 }

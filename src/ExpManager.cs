@@ -119,7 +119,7 @@ public class ExpManager : NetworkSingleton<ExpManager>
     /// <param name="spreadRange">모트가 퍼지는 범위</param>
     [Server]
     public void SpawnExp(Vector3 position, ExpDropData dropData, Player droppedBy,
-        float spreadRange)
+        float spreadRange = 1f)
     {
         if (_isDestroyed || this == null)
             return;

@@ -28,7 +28,7 @@ public class IConsentBehaviour : IPlugConsentBehaviour
         if (!NetworkServer.active) return;
         // The end appears two units left of the wire start by default, while the wire itself stays
         // anchored at the start position.
-        Consent = Database.Search<Item>(ConsentId).Spawn(_wireStartTransform.position + (Vector3)_consentOffset).GetComponent<ConsentPlugItem>();
+        Consent = Database.Search<Data.Items.Item>(ConsentId).Spawn(_wireStartTransform.position + (Vector3)_consentOffset).GetComponent<ConsentPlugItem>();
         Consent.AddPlugBehaviour(this);
         Consent.SetStartPos(_wireStartTransform.position);
         SyncConsent(Consent);

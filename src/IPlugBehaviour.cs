@@ -28,7 +28,7 @@ public class IPlugBehaviour : IPlugConsentBehaviour
         // their own.
         if (!NetworkServer.active) return;
         // Offset defaults to two units right of the wire start, mirroring the consent side.
-        Plug = Database.Search<Item>(PlugId).Spawn(_wireStartTransform.position + (Vector3)_consentOffset).GetComponent<ConsentPlugItem>();
+        Plug = Database.Search<Data.Items.Item>(PlugId).Spawn(_wireStartTransform.position + (Vector3)_consentOffset).GetComponent<ConsentPlugItem>();
         Plug.AddPlugBehaviour(this);
         Plug.SetStartPos(_wireStartTransform.position);
         SyncConsent(Plug);

@@ -82,6 +82,8 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     private readonly HashSet<object> _networkTransformBlockers = new();
     private readonly HashSet<LivingEntity> _throwHitEntities = new();
     private float _initGravityFactor = 1f;
+    private bool _isAvailable = true;
+    private bool _isVisible = true;
 
     public Data.Items.Item Data
     {
@@ -107,12 +109,30 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     public bool IsHeld => _holder != null;
     public bool IsGrounded { get; set; } = true;
     public bool IsInteractable { get; set; } = true;
-    public bool IsCanPickUp => IsInteractable && !IsHeld && !IsWillRemove;
+    public bool IsCanPickUp => IsInteractable && _isAvailable && !IsHeld && !IsWillRemove;
     public bool IsEatable => Data != null && Data.Interaction.IsEatable;
     public bool IgnorePush { get; set; }
     public bool IgnoreKick { get; set; }
     public bool IsWillRemove { get; private set; }
-    public bool IsAvailable => !IsWillRemove && gameObject.activeInHierarchy;
+    /// <summary>Set false to take the item out of use (attached, a used ready button): it can't be picked up.</summary>
+    public bool IsAvailable
+    {
+        get => _isAvailable && !IsWillRemove && gameObject.activeInHierarchy;
+        set => _isAvailable = value;
+    }
+
+    /// <summary>Shows or hides the item's sprites.</summary>
+    public bool IsVisible
+    {
+        get => _isVisible;
+        set
+        {
+            _isVisible = value;
+            foreach (var spriteRenderer in Renderers) spriteRenderer.enabled = value;
+        }
+    }
+
+    public NetworkTransformBase NetworkTransformBase => _networkTransform;
     public bool IsHoveredCache => _isHovered;
     public float GravityFactor { get; private set; } = 1f;
     public Vector3 ThrowDirection { get; set; }
@@ -199,6 +219,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     public void OnSpawned()
     {
         IsWillRemove = false;
+        _isAvailable = true;
         IsGrounded = true;
         _holder = null;
         PrevHolder = null;

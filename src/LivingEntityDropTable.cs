@@ -194,7 +194,7 @@ public class LivingEntityDropTable : LivingEntityDrop, IWithData<EntityDropTable
     private void DropWeapon()
     {
         // Candidates are every ranked weapon at or below the table's weapon rank.
-        var dropList = Database.GetAll<Weapon>().Where(x => x.Rank <= Data.DropWeaponRank).Where(x => x.Rank != ABCRank.None).ToList();
+        var dropList = Database.GetAll<Weapon>().Where(x => x.Rank <= (WeaponRank)Data.DropWeaponRank).Where(x => x.Rank != WeaponRank.None).ToList();
 
         if (Data.DropWeaponItemCount.y == 0)
             return;

@@ -1,3 +1,5 @@
+using CyvaVan.Data;
+using Data.RoomEvents;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Playables;
@@ -18,11 +20,25 @@ public class Map : NetworkBehaviour
     public bool isBgmLoop = true;
     public PlayableAsset PlayableAsset;
     public Transform PlayerSpawnPoint;
+    /// <summary>Where a room event's items appear, one per point in order (the area's centre when points run out).</summary>
+    public Transform[] ItemSpawnPoints = { };
 
     /// <summary>Takes the players into this area with its entrance timeline.</summary>
     public void Go()
     {
         NetworkSingleton<MapProductionDirector>.Instance.Play(this);
+    }
+
+    /// <summary>Spawns (server) the items of the room event rolled for this area.</summary>
+    [Server]
+    public void SpawnItems(RoomEvent roomEvent)
+    {
+        for (int i = 0; i < roomEvent.Items.Length; i++)
+        {
+            var item = Database.Search<Data.Items.Item>(roomEvent.Items[i]);
+            if (item == null) continue;
+            item.Spawn(i < ItemSpawnPoints.Length ? ItemSpawnPoints[i].position : transform.position);
+        }
     }
 
     /// <summary>

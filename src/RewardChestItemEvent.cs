@@ -19,7 +19,7 @@ public class RewardChestItemEvent : BaseRewardChestItemEvent
         base.SpreadItems();
     
         var rewordItems = GetWeaponReward(2,3, 0).ToList();
-        NetworkSingleton<ItemManager>.Instance.SpreadItem(ItemSpawnPoint.position, rewordItems, Data.Rank.Common,
+        NetworkSingleton<ItemManager>.Instance.SpreadItem(ItemSpawnPoint.position, rewordItems, global::Data.Rank.Common,
             Range);
     }
 }

@@ -190,7 +190,7 @@ public class WaveManager : NetworkSingleton<WaveManager>, ISpawner
             }
 
             var result = doorInfo.DoorIds[i]
-                .Search<Item>()
+                .Search<Data.Items.Item>()
                 .Spawn(doorInfo.DoorPositions[i], Quaternion.identity)
                 .GetComponent<StageDoorItemEvent>();
             if (result != null)

@@ -234,6 +234,8 @@ namespace Data
 		B = 1 << 1,
 		A = 1 << 2,
 		S = 1 << 3,
+		// The rank past S that exp motes still draw; higher ones are drawn as S
+		O = 1 << 4,
 		None = 0,
 	}
 

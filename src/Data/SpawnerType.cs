@@ -12,5 +12,7 @@ namespace Data
 		Melee,
 		//원거리 스폰
 		Ranged,
+		// Plain item spawner: spawned by its own amount, not by a typed ratio
+		Item,
 	}
 }

@@ -5,7 +5,7 @@ namespace Data.RoomEvents
 {
     /// <summary>
     /// A room event: the map it belongs to, the days it may appear (y -1: from x on), how often it
-    /// may come (-1: without end) and its weight.
+    /// may come (-1: without end), its weight and the ids of the items it puts in the room.
     /// </summary>
     public class RoomEvent : ISheetData
     {
@@ -14,5 +14,6 @@ namespace Data.RoomEvents
         public Vector2Int AppearWave;
         public int MaxCount = -1;
         public int Ratio;
+        public string[] Items = { };
     }
 }

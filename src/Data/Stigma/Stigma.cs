@@ -23,5 +23,11 @@ namespace Data.Stigma
 
         /// <summary>The name in the current language, again on each change of language.</summary>
         public Observable<string> StigmaName => LanguageManager.ObservableLanguage.Select(NameId, (_, id) => LanguageManager.Text(id));
+
+        /// <summary>The description in the current language with Params filled in, again on each change of language.</summary>
+        public Observable<string> StigmaDescription => LanguageManager.ObservableLanguage.Select(this, (_, stigma) =>
+            LanguageManager.Text(stigma.DescriptionId).FormatString(
+                System.Array.ConvertAll(stigma.Params, x => x.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+                Color.yellow));
     }
 }

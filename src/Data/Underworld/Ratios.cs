@@ -17,11 +17,12 @@ namespace Data.Underworld
         public Dictionary<string, float> Percents = new();
     }
 
-    /// <summary>Door ids of a door preset.</summary>
+    /// <summary>Door ids of a door preset, and where each door stands (paired by index).</summary>
     public class DoorPresets : ISheetData
     {
         [PrimaryKey] public string Id;
         public string[] DoorIds = { };
+        public UnityEngine.Vector2[] DoorPositions = { };
     }
 
     /// <summary>Weights of room ids behind a door.</summary>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using CyvaVan.Data;
 
 namespace Data.Waves
@@ -7,5 +8,9 @@ namespace Data.Waves
     {
         [PrimaryKey] public string Id;
         public WaveType Type;
+        /// <summary>Boss health multiplier by the room's player count.</summary>
+        public Dictionary<int, float> BossMaxHealthMultiplier = new();
+        public float BossAttackDamageMultiplier = 1;
+        public float AttackDamageMultiplier = 1;
     }
 }

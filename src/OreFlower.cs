@@ -33,7 +33,7 @@ public class OreFlower : Grass, IOreDropper
         // the default ore drop.
         DropHandleProcessor.Process(LivingEntity, attackEvent, (_, evt) =>
         {
-            Item item = Database.Search<Item>("Item_OreItem");
+            Data.Items.Item item = Database.Search<Data.Items.Item>("Item_OreItem");
             DropOre(evt.attacker, item.TraitChance / 100f);
         });
 

@@ -387,7 +387,7 @@ public class BossSkillHolder : NetworkBehaviour, IWithData<Data.BossSkill>
         AttackInRangeWithOffset(range, pos, true, isBottomAttack);
     }
 
-    protected void RpcAttackInRangeUpdate(float range, bool inRange, float yRatio = 0.766f, bool isBottomAttack = false)
+    protected void RpcAttackInRangeUpdate(float range, bool inRange = true, float yRatio = 0.766f, bool isBottomAttack = false)
     {
         RpcAttackInRangeUpdate2(range, inRange, yRatio, isBottomAttack);
     }

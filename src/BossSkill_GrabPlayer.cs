@@ -218,7 +218,7 @@ public class BossSkill_GrabPlayer : BossSkillHolder
 
         BossMove.MoveToTarget(_targetPos, _warningTime);
         NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.CircleMiddle, _targetPos,
-            _targetPos, _warningTime, _handAttackScale / 2f, true, YRatio, false, centerDistance: 0, CurrentEntity);
+            _targetPos, _warningTime, _handAttackScale / 2f, true, YRatio, false, alphaRatio: 0, CurrentEntity);
         await UniTask.WaitForSeconds(_warningTime, cancellationToken: SkillCancellationTokenSource.Token);
         BossAnimator.SetTrigger(GrabHash);
         _mole.SetState(Mole.MoleState.Hand);

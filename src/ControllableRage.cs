@@ -157,7 +157,7 @@ public class ControllableRage : ControllableSkillHolder
 
         BossMove.StopMove();
         await UniTask.Delay((int)(_moveAndDeleyTime * 1000), cancellationToken: cancellationToken);
-        RpcAttackInRange(attackRange, yRatio:YRatio, effect: true);    
+        RpcAttackInRange(attackRange, yRatio:YRatio, isBottomAttack: true);    
         SpawnSkillEffect1();
         PlaySmashSound();
         BossBase.SetSortingOrder(0);
@@ -196,7 +196,7 @@ public class ControllableRage : ControllableSkillHolder
         // The hit waits for the move plus a short pause, matching the warning's lifetime.
         await UniTask.WaitForSeconds(move+wait, cancellationToken: cancellationToken);
        
-        RpcAttackInRange(attackRange, yRatio: YRatio, effect: true);    
+        RpcAttackInRange(attackRange, yRatio: YRatio, isBottomAttack: true);    
         SpawnSkillEffect1();
         PlaySmashSound();
     }

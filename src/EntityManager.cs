@@ -394,9 +394,10 @@ public class EntityManager : MonoSingleton<EntityManager>
         float yRatio = 0.64f,
         bool isBottomAttack = false,
         bool ignoreInvincible = false,
-        bool ignoreIsHide = false)
+        bool ignoreIsHide = false,
+        bool detectOnlyLandedEntities = false)
     {
-        return GetAttackTargetsAndPointInRange(entityType, detectionRange, centerPos, yRatio, isBottomAttack, ignoreInvincible, ignoreIsHide).Keys.ToList();
+        return GetAttackTargetsAndPointInRange(entityType, detectionRange, centerPos, yRatio, isBottomAttack, ignoreInvincible, ignoreIsHide, detectOnlyLandedEntities: detectOnlyLandedEntities).Keys.ToList();
     }
 
     /// <summary>
@@ -412,12 +413,18 @@ public class EntityManager : MonoSingleton<EntityManager>
         float yRatio = 0.64f,
         bool isBottomAttack = false,
         bool ignoreInvincible = false,
-        bool ignoreIsHide = false)
+        bool ignoreIsHide = false,
+        bool ignoreLayerMask = true,
+        bool detectOnlyLandedEntities = false)
     {
         var result = new List<(Entity entity, Vector2 point, float distance)>();
+        // Without ignoreLayerMask only entities on the layers named after the asked types count.
+        var layerMask = ignoreLayerMask ? ~0 : (int)Bullet.AttackTargetToLayerMask(entityType);
         foreach (var t in MonoSingleton<EntityManager>.Instance.GetEntitiesByType(entityType, true))
         {
             if(t.IsHide && !ignoreIsHide) continue;
+            if ((layerMask & 1 << t.gameObject.layer) == 0) continue;
+            if (detectOnlyLandedEntities && (t is LivingEntity { IsGroundedEntity: false } || t is Player { Item.IsGrounded: false })) continue;
             // For bottom attacks, players are measured against their root collider instead of the
             // main collider.
             if (isBottomAttack && t is Player player)

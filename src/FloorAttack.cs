@@ -78,7 +78,7 @@ public class FloorAttack : MonoBehaviour, IPoolable
     {
         // Radius comes from the world scale, e.g. a scale of 4 gives a radius of 2.
         foreach (var target in EntityManager.GetAttackTargetsInRange(_data.SkillAttackableType,
-                     transform.lossyScale.x / 2f, transform.position, targetRange: .64f))
+                     transform.lossyScale.x / 2f, transform.position, yRatio: .64f))
         {
             // Each player is handled only by the client that owns it, and other entities only on
             // the server, so each hit is applied once.

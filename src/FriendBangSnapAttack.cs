@@ -22,8 +22,8 @@ public class FriendBangSnapAttack : BangSnapAttack
             _attackFriend.Owner,
             CurrentEntity.CenterPos,
             CurrentEntity.Stat.AttackDamage.Value,
-            radius: Data.AttackScale,
-            attackTargets: CurrentEntity.AttackTargets,
+            range: Data.AttackScale,
+            targetType: CurrentEntity.AttackTargets,
             explosionType: ExplosionType.None);
         // The helper destroys itself after one blast.
         CurrentEntity.RpcOnDead();

@@ -47,7 +47,7 @@ public class HealPotionItemEvent : ItemEventBehaviour
 			position,
 			Quaternion.identity,
 			Color.white,
-			target: item.Holder.gameObject
+			followTarget: item.Holder.gameObject
 		);
 	}
 }

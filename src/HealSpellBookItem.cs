@@ -83,6 +83,6 @@ public class HealSpellBookItem : OnEatItemEvent, IWithData<BuffHandle>
 	void RpcHealEffect(Player target)
 	{
 		NetworkSingleton<EffectManager>.Instance
-			.CreateEffect(PreloadedAssets.HealEffect, target.PlayerFootTransform.position, Quaternion.identity, target: target.PlayerFootTransform.gameObject);
+			.CreateEffect(PreloadedAssets.HealEffect, target.PlayerFootTransform.position, Quaternion.identity, followTarget: target.PlayerFootTransform.gameObject);
 	}
 }

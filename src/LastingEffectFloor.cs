@@ -80,7 +80,7 @@ public class LastingEffectFloor : FloorAttack
     protected override void AttackClosetTarget()
     {
         foreach (var target in EntityManager.GetAttackTargetsInRange(_entityType,
-                     Radius, transform.position, targetRange: .64f))
+                     Radius, transform.position, yRatio: .64f))
         {
             // Immune targets are skipped before ownership is checked, so the effect is never sent
             // to them again.

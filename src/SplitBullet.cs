@@ -39,7 +39,7 @@ using UnityEngine;
                 event_.damage = (attackEvent.damage / 2f);
                 
                 NetworkSingleton<BulletManager>.Instance.CreateBullet(transform.position, transform.position + direction
-                    , _bulletType, 2, 1, event_, onlyVisual:false);
+                    , _bulletType, 2, 1, event_, isNotCreated:false);
             }
         }
     }

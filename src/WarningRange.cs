@@ -13,6 +13,7 @@ public class WarningRange : MonoBehaviour
 
     [SerializeField] private WarningType warningType;
     [SerializeField] private SpriteRenderer fillRenderer;
+    [SerializeField] private SpriteRenderer borderRenderer;
 
     public WarningRangeData WarningRangeData;
     public NetworkUuid Uuid { get; set; }
@@ -56,6 +57,7 @@ public class WarningRange : MonoBehaviour
             color.a *= data.AlphaRatio;
             fillRenderer.color = color;
         }
+        if (borderRenderer) borderRenderer.enabled = data.ShowBorder;
 
         _startTime = Time.time;
         _isActive = true;

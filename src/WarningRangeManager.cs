@@ -24,9 +24,12 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
     /// Server only; clients get null. Pass spawn true to start the warning and send it to clients
     /// at once, otherwise call SpawnWarningRange later.
     /// </summary>
-    public WarningRange GetWarningRange(WarningType warningType, Vector2 startPos, Vector2 endPos, float duration, float range1, bool spawn = false, float yRatio = 0.5f, bool isFlip = false, float alphaRatio = 0f, LivingEntity owner = null)
+    public WarningRange GetWarningRange(WarningType warningType, Vector2 startPos, Vector2 endPos, float duration, float range1, bool spawn = false, float yRatio = 0.5f, bool isFlip = false, float alphaRatio = 0f, LivingEntity owner = null, bool show_border = false, float posY_Offset = 0f)
     {
         if(!isServer) return null;
+        // posY_Offset lifts the whole warning, e.g. 0.5 draws it half a unit above the given points.
+        startPos.y += posY_Offset;
+        endPos.y += posY_Offset;
         
         WarningRange warningRange = PoolManager.Get<WarningRange>(WarningUtility.GetWarningRange(warningType), endPos);
         warningRange.WarningRangeData.StartPosition = startPos;
@@ -37,6 +40,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         warningRange.WarningRangeData.YRatio = yRatio;
         warningRange.WarningRangeData.IsFlip = isFlip;
         warningRange.WarningRangeData.AlphaRatio = alphaRatio;
+        warningRange.WarningRangeData.ShowBorder = show_border;
         // A fresh uuid per use, so a recycled pooled object never matches an older removal
         // message.
         warningRange.Uuid = NetworkUuid.Generate();

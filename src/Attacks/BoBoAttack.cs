@@ -61,8 +61,8 @@ namespace Attacks
         private void ShockWave()
         {
             // Two overlapping waves at slightly different distances are sent to clients.
-            NetworkSingleton<ShockwaveManager>.Instance.RpcShockwave(transform, waveDuration: 0.02f, waveDistance: 3, waveAmplitude: new Vector2(20, 20), glitchDisplacement: false);
-            NetworkSingleton<ShockwaveManager>.Instance.RpcShockwave(transform, waveDuration: 0.02f, waveDistance: 2.8f, waveAmplitude: new Vector2(20, 20), glitchDisplacement: false);
+            NetworkSingleton<ShockwaveManager>.Instance.RpcShockwave(transform, size: 0.02f, duration: 3, scale: new Vector2(20, 20), isFollowTarget: false);
+            NetworkSingleton<ShockwaveManager>.Instance.RpcShockwave(transform, size: 0.02f, duration: 2.8f, scale: new Vector2(20, 20), isFollowTarget: false);
         }
         
         

@@ -113,7 +113,7 @@ namespace Attacks
             int aHits = Physics2D.Linecast(_attackPosition, _attackPosition + GetInitialPos(curDir, range, arcAngle / 2), filter, Results1);
             int bHits = Physics2D.Linecast(_attackPosition, _attackPosition + GetInitialPos(curDir, range, -(arcAngle / 2)), filter, Results2);
 
-            var attackTargetsInRange = EntityManager.GetAttackTargetsInRange(CurrentEntity.AttackTargets, range, _attackPosition, careLandingState: false);
+            var attackTargetsInRange = EntityManager.GetAttackTargetsInRange(CurrentEntity.AttackTargets, range, _attackPosition, detectOnlyLandedEntities: false);
             for (int i = attackTargetsInRange.Count - 1; i >= 0; i--)
             {
                 if (!attackTargetsInRange[i] || attackTargetsInRange[i] == CurrentEntity)

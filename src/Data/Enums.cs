@@ -426,6 +426,7 @@ public struct WarningRangeData
     /// Warning Alpha Ratio 동적으로 조정
     /// </summary>
     public float AlphaRatio;
+    public bool ShowBorder;
 	//영역그릴때 사용하는 Square 시작위치
 	public Vector2 StartPosition;
 	//영역그릴때 사용하는 Square 끝위치

@@ -206,7 +206,7 @@ namespace Items
                 OnAttackDirection?.Invoke();
             }
             EffectManager.Instance.CreateEffect(_dustEffect.Value, PlayerAttack.shellTransform.position, 
-                PlayerAttack.shellTransform.rotation, attachObject: PlayerAttack.shellTransform.gameObject);
+                PlayerAttack.shellTransform.rotation, followTarget: PlayerAttack.shellTransform.gameObject);
            
             
 
@@ -227,7 +227,7 @@ namespace Items
                 return;
             }
             EffectManager.Instance.CreateEffect(_dustEffect.Value, PlayerAttack.shellTransform.position, 
-                PlayerAttack.shellTransform.rotation, attachObject: PlayerAttack.shellTransform.gameObject);
+                PlayerAttack.shellTransform.rotation, followTarget: PlayerAttack.shellTransform.gameObject);
             // The rope is parented to the attack transform and stretched from the mag to the left
             // hand, as a pull cord.
             _chainsawLineController = PoolManager.Get(_ropePrefab.Value, PlayerAttack.transform.position, Quaternion.identity,PlayerAttack.transform);

@@ -40,7 +40,7 @@ namespace LastingEffects
 				return;
 
 			if (Holder.Entity.Health < Holder.Entity.Stat.MaxHealth.Value)
-				Holder.Entity.TakeHeal(new HealEvent(Caster, HealAmount, HealEventTypes.DefaultHeal, applyOnce: true, applyLethalityRate: true, doNotScaleEffect: true));
+				Holder.Entity.TakeHeal(new HealEvent(Caster, HealAmount, HealEventTypes.DefaultHeal, isDamageText: true, isCalculatedOnStatics: true, isProcessable: true));
 		}
 	}
 }

@@ -114,7 +114,7 @@ namespace Traits
                 HealEffect.Value,
                 target.PlayerFootTransform.position,
                 Quaternion.identity,
-                attachTarget: target.PlayerFootTransform.gameObject
+                followTarget: target.PlayerFootTransform.gameObject
             );
 
             // Waits one more second so the particle can fade before it goes back to the pool.

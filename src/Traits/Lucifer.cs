@@ -78,7 +78,7 @@ namespace Traits
                     Color.black, _color, 0.6f, Ease.InQuad, 3);
                 Player.PlayerObjectController.VisualController.AddVisualState(VisualState.Lucifer, this);
                 CleanupEffect();
-                _effect = EffectManager.Instance.CreateEffect(_particleSystem.Value, Player.CenterPos, target: Player.Center.gameObject);
+                _effect = EffectManager.Instance.CreateEffect(_particleSystem.Value, Player.CenterPos, Quaternion.identity, followTarget: Player.Center.gameObject);
             }
             // Only the server spawns the pooled range object; it is released first so a refresh
             // never leaves two ranges.

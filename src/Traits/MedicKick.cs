@@ -54,7 +54,7 @@ namespace Traits
         [ClientRpc]
         private void RpcCreateEffect(Player player, GameObject followTarget)
         {
-            EffectManager.Instance.CreateEffect(PreloadedAssets.HealEffect, player.PlayerFootTransform.position, target : followTarget);
+            EffectManager.Instance.CreateEffect(PreloadedAssets.HealEffect, player.PlayerFootTransform.position, Quaternion.identity, followTarget: followTarget);
         }
 
     }

@@ -51,7 +51,7 @@ namespace Traits
 
             if (Player.Stat.IsLucky(Player, JackpotChance))
             {
-                EffectManager.Instance.CreateEffect(_jackPotEffect.Value,Player.CenterPos, Quaternion.identity, parent:Player.Center.gameObject);
+                EffectManager.Instance.CreateEffect(_jackPotEffect.Value,Player.CenterPos, Quaternion.identity, followTarget:Player.Center.gameObject);
                 this.TriggerActivateTraitServer();
                 pal().Forget();
                 return;

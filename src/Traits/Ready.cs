@@ -81,7 +81,7 @@ namespace Traits
             if(_cachedPlayer.Player == null)
                 throw new ArgumentNullException(nameof(_cachedPlayer.Player));
             
-            _effect = EffectManager.Instance.CreateEffect(ParticleSystem.Value, _cachedPlayer.Player.Center.position, Quaternion.identity, parent: _cachedPlayer.Player.Center.gameObject);
+            _effect = EffectManager.Instance.CreateEffect(ParticleSystem.Value, _cachedPlayer.Player.Center.position, Quaternion.identity, followTarget: _cachedPlayer.Player.Center.gameObject);
             // An infinite duration keeps the marker alive until OnRpcPermanentRemove disposes it.
             _effect.SetDuration(float.PositiveInfinity);
             _isReady = true;

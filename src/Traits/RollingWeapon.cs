@@ -56,11 +56,11 @@ namespace Traits
             if (Player.TraitHolder.IsHaveTrait("Trait_Charge", true))
             {
                 return EffectManager.Instance.CreateEffect(Owner.IsBlueFlame ? _particleSystem3.Value : _particleSystem2.Value, Player.Center.position, Quaternion.identity, 
-                    parent: Player.Center.gameObject);
+                    followTarget: Player.Center.gameObject);
             }
 
             return EffectManager.Instance.CreateEffect(_particleSystem.Value, Player.Center.position, Quaternion.identity, 
-                parent: Player.Center.gameObject);
+                followTarget: Player.Center.gameObject);
         }
 
         private async UniTask SpinAttackAsync(float rollDuration, Vector3 direction)

@@ -158,7 +158,7 @@ namespace Traits
             // destroy handlers.
             bullet.OnLocalBulletDestroy += DestroyCallback;
             
-            NetworkSingleton<EffectManager>.Instance.CreateEffect(KunaiBulletEffect.Value, bullet.transform.position, Quaternion.identity, attachedObj: bullet.gameObject);
+            NetworkSingleton<EffectManager>.Instance.CreateEffect(KunaiBulletEffect.Value, bullet.transform.position, Quaternion.identity, followTarget: bullet.gameObject);
             
             TriggerActivateTrait();
         }

@@ -52,7 +52,7 @@ namespace Traits
             // it again for each spawn, so changes to IsToxicPoison are picked up.
             var groupFart = Owner.IsToxicPoison ? _toxicFartGroupFart : _fartGroupFart;
             _floorEffectHelper = Helpers.FloorEffectHelper.Create(OnFartTick, Player.AttackTargets,
-                groupFart, tickInterval: 0.5f, holdingTime: 10, TraitCancellationToken);
+                groupFart, delay: 0.5f, batchSize: 10, TraitCancellationToken);
 
         }
 

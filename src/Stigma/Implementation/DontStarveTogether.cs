@@ -252,9 +252,9 @@ namespace Stigma.Implementation
             NetworkSingleton<NPCTextManager>.Instance.CreateLocalNPCText
                 (
                     pos: player.CenterPos,
-                    data: text,
-                    duration: isVeryHungry ? 0.8f : 1.0f,
-                    type: (NPCTextType)(isVeryHungry ? 1 : 0)
+                    text: text,
+                    length: isVeryHungry ? 0.8f : 1.0f,
+                    npcTextType: (NPCTextType)(isVeryHungry ? 1 : 0)
                 );
         }
 

@@ -44,18 +44,18 @@ namespace Stigma.Implementation
         {
             NetworkSingleton<NPCTextManager>.Instance.CreateNPCText(
                 pos: player.transform.position,
-                data: new StatIncreaseString { StatType = StatType.CriticalChance },
-                duration: 2,
-                type: NPCTextType.Normal);
+                text: new StatIncreaseString { StatType = StatType.CriticalChance },
+                length: 2,
+                npcTextType: NPCTextType.Normal);
 
             // A short gap keeps the two floating texts from overlapping.
             await UniTask.WaitForSeconds(0.5f);
 
             NetworkSingleton<NPCTextManager>.Instance.CreateNPCText(
                 pos: player.transform.position,
-                data: new StatIncreaseString { OtherType = "CriticalDamage" },
+                text: new StatIncreaseString { OtherType = "CriticalDamage" },
                 2,
-                type: NPCTextType.Normal);
+                npcTextType: NPCTextType.Normal);
         }
 
         protected override void OnCmdRemove()

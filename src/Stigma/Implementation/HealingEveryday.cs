@@ -39,7 +39,7 @@ namespace Stigma.Implementation {
                 Player player = playerObjectController.Player;
                 // Only players below max are healed, but the effect RPC is sent for every player.
                 if (player.Health < player.Stat.MaxHealth.Value)
-                    player.TakeHeal(new HealEvent(player, player.Stat.MaxHealth.Value, HealEventTypes.LevelUp, isShowText: true, isShowPopup: true, isShowFlash: true));
+                    player.TakeHeal(new HealEvent(player, player.Stat.MaxHealth.Value, HealEventTypes.LevelUp, isDamageText: true, isCalculatedOnStatics: true, isProcessable: true));
 
                 RpcHealPlayer(player);
             }
@@ -70,7 +70,7 @@ namespace Stigma.Implementation {
             }
 
             NetworkSingleton<EffectManager>.Instance.CreateEffect(PreloadedAssets.HealEffect,
-                player.PlayerFootTransform.position, quaternion.identity, parent:player.PlayerFootTransform.gameObject);
+                player.PlayerFootTransform.position, quaternion.identity, followTarget:player.PlayerFootTransform.gameObject);
         }
     }
 }

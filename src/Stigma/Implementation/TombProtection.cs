@@ -109,12 +109,12 @@ namespace Stigma.Implementation
                 if (player == null) return;
                 
                 player.TakeHeal(new HealEvent(
-                    doer: player, 
-                    amount: player.Stat.MaxHealth.Value * 0.05f, 
-                    healEventType: HealEventTypes.DefaultHeal,
-                    total: true,
-                    isRpc: true,
-                    focus: true
+                    healer: player, 
+                    healAmount: player.Stat.MaxHealth.Value * 0.05f, 
+                    healTypes: HealEventTypes.DefaultHeal,
+                    isDamageText: true,
+                    isCalculatedOnStatics: true,
+                    isProcessable: true
                 ));
             }
         }

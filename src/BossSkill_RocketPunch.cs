@@ -261,7 +261,7 @@ public class BossSkill_RocketPunch : BossSkill_RotatePunch
         // so it never pushes into the bound.
         while (dashStartTime + dashTime > Time.time)
         {
-            Vector2 closestPoint = this.WorldBound.FindClosestEdgePoint(this.CurrentEntity.CenterPos);
+            Vector2 closestPoint = WorldBound.FindClosestEdgePoint(this.CurrentEntity.CenterPos);
             Vector2 dir = closestPoint - (Vector2)this.BossBase.transform.position;
             float dot = Vector2.Dot(Direction, dir.normalized);
             

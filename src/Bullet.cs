@@ -17,6 +17,7 @@ public class Bullet : MonoBehaviour, IPoolSpawn, IPoolDespawn
     [SerializeField] protected float maxDistance = 10f;
     [SerializeField] private SpriteRenderer bulletSpriteRenderer;
     [SerializeField] private int defaultLife = 1;
+    [SerializeField] private GameObject penetratingEffect;
 
     public AttackEvent attackEvent;
     public float Speed { get; set; }
@@ -38,10 +39,13 @@ public class Bullet : MonoBehaviour, IPoolSpawn, IPoolDespawn
     public event Action<Bullet, Entity> OnBulletReceived;
 
     private bool _isDestroyed;
+    /// <summary>Whether this flight has shown its pierce effect; a shot shows it once, at its first pierce.</summary>
+    protected bool _isCreatePenetratingEffect;
 
     public virtual void OnSpawned()
     {
         _isDestroyed = false;
+        _isCreatePenetratingEffect = false;
         Life = defaultLife;
         DamagedTarget.Clear();
         if (bulletSpriteRenderer) bulletSpriteRenderer.enabled = true;
@@ -138,6 +142,11 @@ public class Bullet : MonoBehaviour, IPoolSpawn, IPoolDespawn
         DamagedTarget.Add(target.gameObject);
         BulletHitTrigger();
         if (--Life <= 0) DestroyBullet();
+        else if (!_isCreatePenetratingEffect && penetratingEffect)
+        {
+            _isCreatePenetratingEffect = true;
+            Instantiate(penetratingEffect, attackEvent.position, transform.rotation);
+        }
     }
 
     protected virtual void AttackThis(IDamageTaker target)

@@ -100,15 +100,6 @@ public static class CursorExtension
 
 #endregion
 
-#region Cursor Type
-
-public enum CursorType
-{
-    Aim, Sword, Attack, Checkpoint
-}
-
-#endregion
-
 #region Cursor Data
 
 [Serializable]

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using JetBrains.Annotations;
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 
@@ -139,5 +141,26 @@ public static class Define
         var enums = Enum.GetValues(typeof(T));
         if(length == null) return (T)enums.GetValue(UnityEngine.Random.Range(startPos, enums.Length));
         else return (T)enums.GetValue(UnityEngine.Random.Range(startPos, (int)length));
+    }
+
+    private static class DataTable<T> where T : UnityEngine.Object
+    {
+        public static readonly Dictionary<DataName, T> Assets = new();
+    }
+
+    /// <summary>
+    /// The data assets of type T by name, each loaded from Addressables under its DataName on the
+    /// first call and kept.
+    /// </summary>
+    public static Dictionary<DataName, T> GetDataTable<T>() where T : UnityEngine.Object
+    {
+        var assets = DataTable<T>.Assets;
+        if (assets.Count > 0) return assets;
+        foreach (DataName name in Enum.GetValues(typeof(DataName)))
+        {
+            var asset = Addressables.LoadAssetAsync<T>(name.ToString()).WaitForCompletion();
+            if (asset) assets[name] = asset;
+        }
+        return assets;
     }
 }

@@ -37,10 +37,11 @@ public static class InputManager
     {
         StatisticCollector.Collect(
             "inputDeviceChanged",
-            new bi<string, string[]>(
-                inputType.ToString(),
-                InputSystem.devices.Select(x => x.displayName).ToArray()
-            )
+            new
+            {
+                inputType = inputType.ToString(),
+                devices = InputSystem.devices.Select(x => x.displayName).ToArray()
+            }
         );
     }
 

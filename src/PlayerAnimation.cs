@@ -733,6 +733,16 @@ public class PlayerAnimation : NetworkBehaviour, ILivingEntityAnimation, IAnimat
         _attackSpeeds[count] = speed;
     }
 
+    /// <summary>
+    /// Attack counts of the clips that weapons tune by name: a charge weapon's charging swing runs
+    /// at count 1 and its charged blow at count 2 (ChargeWeapon).
+    /// </summary>
+    public static class AttackType
+    {
+        public const int GiantHammerCharge = 1;
+        public const int GiantHammer = 2;
+    }
+
     public void ResetClipAttackMultiplier()
     {
         _attackSpeeds.Clear();

@@ -125,9 +125,6 @@ public static class PoolManager
 
     public static void Release<T>(T obj, float delay) where T : Object => ReleaseAsync(obj, delay).Forget();
 
-    /// <summary>Releases the object (a pooled instance, or a component of one) to its pool.</summary>
-    public static void ReturnToPool<T>(this T obj) where T : Object => Release(obj);
-
     private static async UniTaskVoid ReleaseAsync<T>(T obj, float delay) where T : Object
     {
         await UniTask.Delay(TimeSpan.FromSeconds(delay));
@@ -166,4 +163,10 @@ public static class PoolManager
             }
         }
     }
+}
+
+public static class PoolManagerExtensions
+{
+    /// <summary>Releases the object (a pooled instance, or a component of one) to its pool.</summary>
+    public static void ReturnToPool<T>(this T obj) where T : Object => PoolManager.Release(obj);
 }

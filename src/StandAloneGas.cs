@@ -26,16 +26,20 @@ public class StandAloneGas : MonoBehaviour, IPoolSpawn, IPoolDespawn
     private Vector2 _followOffset;
     private readonly List<LivingEntity> _targets = new();
 
+    /// <summary>
+    /// traitActivateTime is how long the field acts; with canRegen it goes back to the pool when
+    /// that time is over, so it can be taken out again.
+    /// </summary>
     public void Initialize(EntityType targetType, Entity attacker, float duration, float damage, float radius,
-        float lifeTime, bool releaseOnEnd = false)
+        float traitActivateTime, bool canRegen = false)
     {
         _targetType = targetType;
         _attacker = attacker;
         _duration = duration;
         _damage = damage;
         _radius = radius;
-        _lifeTime = lifeTime;
-        _releaseOnEnd = releaseOnEnd;
+        _lifeTime = traitActivateTime;
+        _releaseOnEnd = canRegen;
         _startTime = Time.time;
         _nextTick = Time.time;
     }

@@ -19,4 +19,23 @@ public static class VectorExtension
     }
 
     public static Vector2 ToVector2(this Vector3 vector) => new(vector.x, vector.y);
+
+    /// <summary>Whether b lies within range of a (Lower), or beyond it (Higher), without a square root.</summary>
+    public static Compare SqrDistanceCheck(this Vector2 a, Vector2 b, float range) =>
+        (a - b).sqrMagnitude <= range * range ? Compare.Lower : Compare.Higher;
+
+    public static Compare SqrDistanceCheck(this Vector3 a, Vector3 b, float range) =>
+        (a - b).sqrMagnitude <= range * range ? Compare.Lower : Compare.Higher;
+}
+
+/// <summary>
+/// Where a distance falls against a range (SqrDistanceCheck): within it (Lower, read also as Same
+/// and Small), or beyond it (Higher).
+/// </summary>
+public enum Compare
+{
+    Lower,
+    Higher,
+    Same = Lower,
+    Small = Lower,
 }

@@ -1,6 +1,7 @@
 using Mirror;
 using UnityEngine;
 using CyvaVan.Util;
+using LastingEffects;
 
 namespace Traits;
 

@@ -8,9 +8,9 @@ using UnityEngine.EventSystems;
 using Random = UnityEngine.Random;
 
 /// <summary>
-/// Flag tests on any enum without boxing it (unlike Enum.HasFlag).
+/// Flag tests on any enum without boxing it (unlike Enum.HasFlag), called as extensions or statically.
 /// </summary>
-public static class EnumExtensions
+public static class FlagExtensionsGenerated
 {
     private static ulong Bits<T>(T value) where T : unmanaged, Enum => Unsafe.SizeOf<T>() switch
     {

@@ -28,6 +28,9 @@ namespace Scripts.Util
             }
         }
 
+        /// <summary>Tells the subscribers the current value again, even though it did not change.</summary>
+        public void ForceNotify() => _changed.Invoke(value);
+
         public Unobservable Subscribe(Action<T> action) => _changed.Subscribe(action);
 
         public void Unsubscribe(Action<T> action) => _changed.Unsubscribe(action);

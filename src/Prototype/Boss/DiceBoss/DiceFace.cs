@@ -10,6 +10,9 @@ namespace Prototype.Boss.DiceBoss
     {
         private readonly byte _value;
 
+        /// <summary>Face 1, the face a dice starts on; the calculator falls back to it.</summary>
+        public static readonly DiceFace Right = new(1);
+
         public DiceFace(int value)
         {
             // Checked as int before narrowing, so 262 cannot wrap to 6.

@@ -23,7 +23,7 @@ namespace UnityEngine
                 var go = new GameObject(name) { m_Asset = true };
                 o = type == typeof(Object) || type == typeof(GameObject) ? go : type == typeof(Transform) ? go.transform : go.AddComponent(type);
             }
-            else if (typeof(ScriptableObject).IsAssignableFrom(type)) o = ScriptableObject.CreateInstance(type);
+            else if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) o = ScriptableObject.CreateInstance(type);
             else if (type == typeof(Material)) o = new Material(Shader.Find("Sprites/Default"));
             else if (type == typeof(Texture2D) || type == typeof(Texture)) o = new Texture2D(4, 4);
             else if (type == typeof(Sprite)) o = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
@@ -38,7 +38,7 @@ namespace UnityEngine
         public static Object Load(string path) => Placeholder(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance) => Placeholder(path, systemTypeInstance);
         public static T Load<T>(string path) where T : Object => (T)Placeholder(path, typeof(T));
-        public static T[] LoadAll<T>(string path) where T : Object => new[] { Load<T>(path) };
+        public static T[] LoadAll<T>(string path) where T : Object => Load<T>(path) is { } asset ? new[] { asset } : Array.Empty<T>();
         public static Object[] LoadAll(string path) => new[] { Load(path) };
         public static Object[] LoadAll(string path, Type systemTypeInstance) => new[] { Load(path, systemTypeInstance) };
         public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));

@@ -20,8 +20,10 @@ namespace UnityEngine
             var name = path.Split('/').Last();
             if (type == typeof(Object) || type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
-                var go = new GameObject(name) { m_Asset = true };
-                o = type == typeof(Object) || type == typeof(GameObject) ? go : type == typeof(Transform) ? go.transform : go.AddComponent(type);
+                // One placeholder GameObject per path, as a prefab is one asset whatever type it is loaded as.
+                var go = s_Loaded.Where(x => x.Key.Item1 == path && x.Value).Select(x => x.Value as GameObject ?? (x.Value as Component)?.gameObject).FirstOrDefault(x => x)
+                         ?? new GameObject(name) { m_Asset = true };
+                o = type == typeof(Object) || type == typeof(GameObject) ? go : type == typeof(Transform) ? go.transform : go.GetComponent(type) ?? go.AddComponent(type);
             }
             else if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) o = ScriptableObject.CreateInstance(type);
             else if (type == typeof(Material)) o = new Material(Shader.Find("Sprites/Default"));

@@ -56,3 +56,98 @@ public class ControlsTests
         Assert.Equal(new[] { "OnMove:Started", "OnMove:Performed", "OnMove:Canceled" }, ((InputRecorder)(object)receiver).Calls);
     }
 }
+
+public class CoreGameplayTests
+{
+    /// <summary>The host the game runs as (server and local client in one), stopped with what it spawned.</summary>
+    private sealed class Host : System.IDisposable
+    {
+        private readonly Mirror.NetworkManager _manager;
+
+        public Host()
+        {
+            var go = new GameObject("NetworkManager");
+            go.SetActive(false);
+            _manager = go.AddComponent<Mirror.NetworkManager>();
+            _manager.autoCreatePlayer = false;
+            _manager.dontDestroyOnLoad = false;
+            go.SetActive(true);
+            _manager.StartHost();
+        }
+
+        public void Dispose()
+        {
+            _manager.StopHost();
+            Object.Destroy(_manager.gameObject);
+            EngineDriver.Frame();
+        }
+    }
+
+    /// <summary>A living entity as its prefab and data row make it, spawned on the host.</summary>
+    private static T Spawn<T>(string name, Vector3 position, EntityType type, EntityType targets,
+        params (StatType, float)[] stats) where T : LivingEntity
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        go.layer = LayerMask.NameToLayer(type.ToString());
+        go.AddComponent<CircleCollider2D>().radius = 0.5f;
+        go.AddComponent<Rigidbody2D>();
+        var entity = go.AddComponent<T>();
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        typeof(LivingEntity).GetField("spriteTransform", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .SetValue(entity, go.transform);
+        var row = new Data.LivingEntity
+        {
+            Id = name, EntityType = type, AttackTargets = targets,
+            TeamType = type == EntityType.Monster ? TeamType.Monster : TeamType.Player,
+            Stats = new Dictionary<StatType, float>(),
+        };
+        foreach (var (stat, value) in stats) row.Stats[stat] = value;
+        entity.SetId(name);
+        ((Entity)entity).Data = row;
+        entity.Data = row;
+        go.SetActive(true);
+        Mirror.NetworkServer.Spawn(go);
+        return entity;
+    }
+
+    [Fact]
+    public void StatModifiersRunByOrderTypeAddBeforeMultiplyAndFixReplaces()
+    {
+        using var host = new Host();
+        var stat = new UpgradableStat(10f);
+        var buff = new object();
+
+        stat.AddStatModifier(new StatModifierMultiplicative(buff, 2f));
+        stat.AddStatModifier(new StatModifierAdditive(buff, 5f));
+        Assert.Equal(30f, stat.Value);
+        stat.AddStatModifier(new StatModifierAdditive(this, 1f, StatOrderType.Late));
+        Assert.Equal(31f, stat.Value);
+        stat.AddStatModifier(new StatModifierFix(this, 7f, StatOrderType.Multiplicative));
+        Assert.Equal(8f, stat.Value);
+        stat.RemoveStatModifierFromSource(this);
+        Assert.Equal(30f, stat.Value);
+    }
+
+    [Fact]
+    public void PatrolMovesItsEntityToTheDestinationAndStopMoveHaltsIt()
+    {
+        using var host = new Host();
+        var monster = Spawn<LivingEntity>("Walker", Vector3.zero, EntityType.Monster, EntityType.Player, (StatType.MoveSpeed, 4f));
+        var movement = monster.gameObject.AddComponent<Movements.Patrol>();
+        EngineDriver.Frame();
+
+        movement.SetDestination(new Vector3(2f, 0f, 0f));
+        EngineDriver.Run(60);
+        Assert.Equal(2f, monster.transform.position.x, 2);
+
+        movement.SetDestination(new Vector3(-4f, 0f, 0f));
+        EngineDriver.Run(10);
+        movement.StopMove();
+        var stoppedAt = monster.transform.position.x;
+        EngineDriver.Run(30);
+        Assert.InRange(stoppedAt, -3.5f, 1.5f);
+        Assert.Equal(stoppedAt, monster.transform.position.x, 2);
+    }
+}

@@ -113,6 +113,39 @@ public class CoreGameplayTests
     }
 
     [Fact]
+    public void ABulletFliesIntoAMonsterHurtsItThroughItsPreProcessorsAndGoesBackToThePool()
+    {
+        using var host = new Host();
+        var managers = new GameObject("Managers");
+        managers.AddComponent<LivingEntityManager>();
+        var bullets = managers.AddComponent<BulletManager>();
+        Mirror.NetworkServer.Spawn(managers);
+        var prefab = new GameObject("NormalBullet");
+        prefab.SetActive(false);
+        prefab.AddComponent<Bullet>();
+        bullets.bulletPrefabs.Add(new BulletManager.BulletPrefab(BulletType.NormalBullet) { Prefab = prefab });
+        var shooter = Spawn<LivingEntity>("Shooter", Vector3.zero, EntityType.Npc, EntityType.Monster, (StatType.MaxHealth, 10f));
+        var monster = Spawn<LivingEntity>("Target", new Vector3(3f, 0f, 0f), EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f), (StatType.Armor, 50f));
+        monster.TakeDamagePreProcessor.AddPreProcessor(attack => attack.damage /= 2f);
+        var local = new GameObject("LocalPlayer");
+        local.SetActive(false);
+        var localPlayer = local.AddComponent<PlayerObjectController>();
+        typeof(PlayerObjectController).GetField("<PlayerId>k__BackingField", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(localPlayer, 0);
+        PlayerManager.SetLocalPlayer(localPlayer);
+
+        var bullet = bullets.CreateBullet(Vector3.zero, new Vector3(3f, 0f, 0f), BulletType.NormalBullet, 10f, 20f, new AttackEvent(shooter, 4f));
+        EngineDriver.Run(30);
+
+        Assert.Equal(9f, monster.Health); // 4 halved by its pre-processor, then halved by 50 armour
+        Assert.True(PoolManager.IsPooled(bullet));
+        Assert.False(bullet.gameObject.activeSelf);
+        Assert.Empty(bullets.Bullets);
+        Object.Destroy(prefab);
+        Object.Destroy(local);
+        Object.Destroy(bullet.gameObject);
+    }
+
+    [Fact]
     public void StatModifiersRunByOrderTypeAddBeforeMultiplyAndFixReplaces()
     {
         using var host = new Host();

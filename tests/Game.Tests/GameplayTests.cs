@@ -85,7 +85,10 @@ public class CoreGameplayTests
 
     /// <summary>A living entity as its prefab and data row make it, spawned on the host.</summary>
     private static T Spawn<T>(string name, Vector3 position, EntityType type, EntityType targets,
-        params (StatType, float)[] stats) where T : LivingEntity
+        params (StatType, float)[] stats) where T : LivingEntity => Spawn<T>(name, position, type, targets, null, stats);
+
+    private static T Spawn<T>(string name, Vector3 position, EntityType type, EntityType targets,
+        System.Action<GameObject> parts, params (StatType, float)[] stats) where T : LivingEntity
     {
         var go = new GameObject(name);
         go.SetActive(false);
@@ -107,6 +110,7 @@ public class CoreGameplayTests
         entity.SetId(name);
         ((Entity)entity).Data = row;
         entity.Data = row;
+        parts?.Invoke(go);
         go.SetActive(true);
         Mirror.NetworkServer.Spawn(go);
         return entity;
@@ -143,6 +147,46 @@ public class CoreGameplayTests
         Object.Destroy(prefab);
         Object.Destroy(local);
         Object.Destroy(bullet.gameObject);
+    }
+
+    [Fact]
+    public void AHolderPicksUpAnItemHoldsItThrowsItToTheGroundAndDropsIt()
+    {
+        using var host = new Host();
+        var holder = Spawn<LivingEntity>("Holder", Vector3.zero, EntityType.Npc, EntityType.None, go =>
+        {
+            var hand = new GameObject("Hand").transform;
+            hand.SetParent(go.transform, false);
+            hand.localPosition = new Vector3(0.5f, 1f, 0f);
+            go.AddComponent<ItemHolder>().HoldParent = hand;
+        }, (StatType.MaxHealth, 10f));
+        var controller = holder.gameObject.AddComponent<ItemHolderController>();
+        var bread = new GameObject("Bread");
+        bread.SetActive(false);
+        bread.transform.position = new Vector3(1f, 0f, 0f);
+        var item = bread.AddComponent<Item>();
+        item.id = "Item_Bread";
+        item.itemSpriteTransform = new GameObject("Sprite").transform;
+        item.itemSpriteTransform.SetParent(bread.transform, false);
+        bread.AddComponent<ItemEventBehaviour>();
+        bread.SetActive(true);
+        Mirror.NetworkServer.Spawn(bread);
+
+        controller.PickUpItem(item);
+        EngineDriver.Frame();
+        Assert.Equal((holder.ItemHolder, true, false), (item.Holder, item.IsHeld, item.IsGrounded));
+        Assert.Same(holder.ItemHolder.HoldParent, item.transform.parent);
+
+        controller.Throw(new Vector3(-3f, 0f, 0f));
+        Assert.Equal((null, false, holder.ItemHolder), (item.Holder, item.IsGrounded, item.PrevHolder));
+        EngineDriver.Run(60);
+        Assert.True(item.IsGrounded);
+        Assert.Equal(new Vector3(-3f, 0f, 0f), item.transform.position);
+
+        controller.PickUpItem(item);
+        controller.Drop();
+        Assert.Equal((null, true), (item.Holder, item.IsGrounded));
+        Assert.Null(item.transform.parent);
     }
 
     [Fact]

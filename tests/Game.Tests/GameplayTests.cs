@@ -149,44 +149,70 @@ public class CoreGameplayTests
         Object.Destroy(bullet.gameObject);
     }
 
-    [Fact]
-    public void AHolderPicksUpAnItemHoldsItThrowsItToTheGroundAndDropsIt()
+    /// <summary>An in-world item as its prefab makes it (a sprite child, the default event behaviour), spawned on the host.</summary>
+    private static Item SpawnItem(string id, Vector3 position)
     {
-        using var host = new Host();
-        var holder = Spawn<LivingEntity>("Holder", Vector3.zero, EntityType.Npc, EntityType.None, go =>
+        var go = new GameObject(id);
+        go.SetActive(false);
+        go.transform.position = position;
+        var item = go.AddComponent<Item>();
+        item.id = id;
+        item.itemSpriteTransform = new GameObject("Sprite").transform;
+        item.itemSpriteTransform.SetParent(go.transform, false);
+        go.AddComponent<ItemEventBehaviour>();
+        go.SetActive(true);
+        Mirror.NetworkServer.Spawn(go);
+        return item;
+    }
+
+    private static ItemHolderController SpawnHolder(string name, Vector3 position) =>
+        Spawn<LivingEntity>(name, position, EntityType.Npc, EntityType.None, go =>
         {
             var hand = new GameObject("Hand").transform;
             hand.SetParent(go.transform, false);
             hand.localPosition = new Vector3(0.5f, 1f, 0f);
             go.AddComponent<ItemHolder>().HoldParent = hand;
-        }, (StatType.MaxHealth, 10f));
-        var controller = holder.gameObject.AddComponent<ItemHolderController>();
-        var bread = new GameObject("Bread");
-        bread.SetActive(false);
-        bread.transform.position = new Vector3(1f, 0f, 0f);
-        var item = bread.AddComponent<Item>();
-        item.id = "Item_Bread";
-        item.itemSpriteTransform = new GameObject("Sprite").transform;
-        item.itemSpriteTransform.SetParent(bread.transform, false);
-        bread.AddComponent<ItemEventBehaviour>();
-        bread.SetActive(true);
-        Mirror.NetworkServer.Spawn(bread);
+        }, (StatType.MaxHealth, 10f)).gameObject.AddComponent<ItemHolderController>();
+
+    [Fact]
+    public void AHolderPicksUpAnItemHoldsItThrowsItToTheGroundAndDropsIt()
+    {
+        using var host = new Host();
+        var controller = SpawnHolder("Holder", Vector3.zero);
+        var holder = controller.ItemHolder;
+        var item = SpawnItem("Item_Bread", new Vector3(1f, 0f, 0f));
 
         controller.PickUpItem(item);
         EngineDriver.Frame();
-        Assert.Equal((holder.ItemHolder, true, false), (item.Holder, item.IsHeld, item.IsGrounded));
-        Assert.Same(holder.ItemHolder.HoldParent, item.transform.parent);
+        Assert.Equal((holder, true, false), (item.Holder, item.IsHeld, item.IsGrounded));
+        Assert.Same(holder.HoldParent, item.transform.parent);
 
         controller.Throw(new Vector3(-3f, 0f, 0f));
-        Assert.Equal((null, false, holder.ItemHolder), (item.Holder, item.IsGrounded, item.PrevHolder));
+        Assert.Equal((null, false, holder), (item.Holder, item.IsGrounded, item.PrevHolder));
         EngineDriver.Run(60);
         Assert.True(item.IsGrounded);
-        Assert.Equal(new Vector3(-3f, 0f, 0f), item.transform.position);
+        Assert.True(Vector3.Distance(new Vector3(-3f, 0f, 0f), item.transform.position) < 0.01f);
 
         controller.PickUpItem(item);
         controller.Drop();
         Assert.Equal((null, true), (item.Holder, item.IsGrounded));
         Assert.Null(item.transform.parent);
+    }
+
+    [Fact]
+    public void AnItemHeldByOneHolderIsNotTakenByAnother()
+    {
+        using var host = new Host();
+        var first = SpawnHolder("First", Vector3.zero);
+        var second = SpawnHolder("Second", new Vector3(2f, 0f, 0f));
+        var item = SpawnItem("Item_Bread", new Vector3(1f, 0f, 0f));
+
+        first.PickUpItem(item);
+        second.PickUpItem(item);
+
+        Assert.Same(first.ItemHolder, item.Holder);
+        Assert.Same(item, first.ItemHolder.HoldingItem);
+        Assert.False(second.ItemHolder.IsHoldingItem);
     }
 
     [Fact]

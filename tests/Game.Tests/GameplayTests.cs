@@ -56,3 +56,201 @@ public class ControlsTests
         Assert.Equal(new[] { "OnMove:Started", "OnMove:Performed", "OnMove:Canceled" }, ((InputRecorder)(object)receiver).Calls);
     }
 }
+
+public class CoreGameplayTests
+{
+    /// <summary>The host the game runs as (server and local client in one), stopped with what it spawned.</summary>
+    private sealed class Host : System.IDisposable
+    {
+        private readonly Mirror.NetworkManager _manager;
+
+        public Host()
+        {
+            var go = new GameObject("NetworkManager");
+            go.SetActive(false);
+            _manager = go.AddComponent<Mirror.NetworkManager>();
+            _manager.autoCreatePlayer = false;
+            _manager.dontDestroyOnLoad = false;
+            go.SetActive(true);
+            _manager.StartHost();
+        }
+
+        public void Dispose()
+        {
+            _manager.StopHost();
+            Object.Destroy(_manager.gameObject);
+            EngineDriver.Frame();
+        }
+    }
+
+    /// <summary>A living entity as its prefab and data row make it, spawned on the host.</summary>
+    private static T Spawn<T>(string name, Vector3 position, EntityType type, EntityType targets,
+        params (StatType, float)[] stats) where T : LivingEntity => Spawn<T>(name, position, type, targets, null, stats);
+
+    private static T Spawn<T>(string name, Vector3 position, EntityType type, EntityType targets,
+        System.Action<GameObject> parts, params (StatType, float)[] stats) where T : LivingEntity
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.transform.position = position;
+        go.layer = LayerMask.NameToLayer(type.ToString());
+        go.AddComponent<CircleCollider2D>().radius = 0.5f;
+        go.AddComponent<Rigidbody2D>();
+        var entity = go.AddComponent<T>();
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        typeof(LivingEntity).GetField("spriteTransform", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .SetValue(entity, go.transform);
+        var row = new Data.LivingEntity
+        {
+            Id = name, EntityType = type, AttackTargets = targets,
+            TeamType = type == EntityType.Monster ? TeamType.Monster : TeamType.Player,
+            Stats = new Dictionary<StatType, float>(),
+        };
+        foreach (var (stat, value) in stats) row.Stats[stat] = value;
+        entity.SetId(name);
+        ((Entity)entity).Data = row;
+        entity.Data = row;
+        parts?.Invoke(go);
+        go.SetActive(true);
+        Mirror.NetworkServer.Spawn(go);
+        return entity;
+    }
+
+    [Fact]
+    public void ABulletFliesIntoAMonsterHurtsItThroughItsPreProcessorsAndGoesBackToThePool()
+    {
+        using var host = new Host();
+        var managers = new GameObject("Managers");
+        managers.AddComponent<LivingEntityManager>();
+        var bullets = managers.AddComponent<BulletManager>();
+        Mirror.NetworkServer.Spawn(managers);
+        var prefab = new GameObject("NormalBullet");
+        prefab.SetActive(false);
+        prefab.AddComponent<Bullet>();
+        bullets.bulletPrefabs.Add(new BulletManager.BulletPrefab(BulletType.NormalBullet) { Prefab = prefab });
+        var shooter = Spawn<LivingEntity>("Shooter", Vector3.zero, EntityType.Npc, EntityType.Monster, (StatType.MaxHealth, 10f));
+        var monster = Spawn<LivingEntity>("Target", new Vector3(3f, 0f, 0f), EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f), (StatType.Armor, 50f));
+        monster.TakeDamagePreProcessor.AddPreProcessor(attack => attack.damage /= 2f);
+        var local = new GameObject("LocalPlayer");
+        local.SetActive(false);
+        var localPlayer = local.AddComponent<PlayerObjectController>();
+        typeof(PlayerObjectController).GetField("<PlayerId>k__BackingField", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(localPlayer, 0);
+        PlayerManager.SetLocalPlayer(localPlayer);
+
+        var bullet = bullets.CreateBullet(Vector3.zero, new Vector3(3f, 0f, 0f), BulletType.NormalBullet, 10f, 20f, new AttackEvent(shooter, 4f));
+        EngineDriver.Run(30);
+
+        Assert.Equal(9f, monster.Health); // 4 halved by its pre-processor, then halved by 50 armour
+        Assert.True(PoolManager.IsPooled(bullet));
+        Assert.False(bullet.gameObject.activeSelf);
+        Assert.Empty(bullets.Bullets);
+        Object.Destroy(prefab);
+        Object.Destroy(local);
+        Object.Destroy(bullet.gameObject);
+    }
+
+    /// <summary>An in-world item as its prefab makes it (a sprite child, the default event behaviour), spawned on the host.</summary>
+    private static Item SpawnItem(string id, Vector3 position)
+    {
+        var go = new GameObject(id);
+        go.SetActive(false);
+        go.transform.position = position;
+        var item = go.AddComponent<Item>();
+        item.id = id;
+        item.itemSpriteTransform = new GameObject("Sprite").transform;
+        item.itemSpriteTransform.SetParent(go.transform, false);
+        go.AddComponent<ItemEventBehaviour>();
+        go.SetActive(true);
+        Mirror.NetworkServer.Spawn(go);
+        return item;
+    }
+
+    private static ItemHolderController SpawnHolder(string name, Vector3 position) =>
+        Spawn<LivingEntity>(name, position, EntityType.Npc, EntityType.None, go =>
+        {
+            var hand = new GameObject("Hand").transform;
+            hand.SetParent(go.transform, false);
+            hand.localPosition = new Vector3(0.5f, 1f, 0f);
+            go.AddComponent<ItemHolder>().HoldParent = hand;
+        }, (StatType.MaxHealth, 10f)).gameObject.AddComponent<ItemHolderController>();
+
+    [Fact]
+    public void AHolderPicksUpAnItemHoldsItThrowsItToTheGroundAndDropsIt()
+    {
+        using var host = new Host();
+        var controller = SpawnHolder("Holder", Vector3.zero);
+        var holder = controller.ItemHolder;
+        var item = SpawnItem("Item_Bread", new Vector3(1f, 0f, 0f));
+
+        controller.PickUpItem(item);
+        EngineDriver.Frame();
+        Assert.Equal((holder, true, false), (item.Holder, item.IsHeld, item.IsGrounded));
+        Assert.Same(holder.HoldParent, item.transform.parent);
+
+        controller.Throw(new Vector3(-3f, 0f, 0f));
+        Assert.Equal((null, false, holder), (item.Holder, item.IsGrounded, item.PrevHolder));
+        EngineDriver.Run(60);
+        Assert.True(item.IsGrounded);
+        Assert.True(Vector3.Distance(new Vector3(-3f, 0f, 0f), item.transform.position) < 0.01f);
+
+        controller.PickUpItem(item);
+        controller.Drop();
+        Assert.Equal((null, true), (item.Holder, item.IsGrounded));
+        Assert.Null(item.transform.parent);
+    }
+
+    [Fact]
+    public void AnItemHeldByOneHolderIsNotTakenByAnother()
+    {
+        using var host = new Host();
+        var first = SpawnHolder("First", Vector3.zero);
+        var second = SpawnHolder("Second", new Vector3(2f, 0f, 0f));
+        var item = SpawnItem("Item_Bread", new Vector3(1f, 0f, 0f));
+
+        first.PickUpItem(item);
+        second.PickUpItem(item);
+
+        Assert.Same(first.ItemHolder, item.Holder);
+        Assert.Same(item, first.ItemHolder.HoldingItem);
+        Assert.False(second.ItemHolder.IsHoldingItem);
+    }
+
+    [Fact]
+    public void StatModifiersRunByOrderTypeAddBeforeMultiplyAndFixReplaces()
+    {
+        using var host = new Host();
+        var stat = new UpgradableStat(10f);
+        var buff = new object();
+
+        stat.AddStatModifier(new StatModifierMultiplicative(buff, 2f));
+        stat.AddStatModifier(new StatModifierAdditive(buff, 5f));
+        Assert.Equal(30f, stat.Value);
+        stat.AddStatModifier(new StatModifierAdditive(this, 1f, StatOrderType.Late));
+        Assert.Equal(31f, stat.Value);
+        stat.AddStatModifier(new StatModifierFix(this, 7f, StatOrderType.Multiplicative));
+        Assert.Equal(8f, stat.Value);
+        stat.RemoveStatModifierFromSource(this);
+        Assert.Equal(30f, stat.Value);
+    }
+
+    [Fact]
+    public void PatrolMovesItsEntityToTheDestinationAndStopMoveHaltsIt()
+    {
+        using var host = new Host();
+        var monster = Spawn<LivingEntity>("Walker", Vector3.zero, EntityType.Monster, EntityType.Player, (StatType.MoveSpeed, 4f));
+        var movement = monster.gameObject.AddComponent<Movements.Patrol>();
+        EngineDriver.Frame();
+
+        movement.SetDestination(new Vector3(2f, 0f, 0f));
+        EngineDriver.Run(60);
+        Assert.Equal(2f, monster.transform.position.x, 2);
+
+        movement.SetDestination(new Vector3(-4f, 0f, 0f));
+        EngineDriver.Run(10);
+        movement.StopMove();
+        var stoppedAt = monster.transform.position.x;
+        EngineDriver.Run(30);
+        Assert.InRange(stoppedAt, -3.5f, 1.5f);
+        Assert.Equal(stoppedAt, monster.transform.position.x, 2);
+    }
+}

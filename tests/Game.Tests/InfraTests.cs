@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using CyvaVan.Data;
+using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -70,5 +73,85 @@ public class InfraTests
         Assert.Same(first, second);
         Assert.Equal(2, second.Spawned);
         Assert.False(PoolManager.IsPooled(second));
+    }
+
+    // The player prefab's serialized fields, as the prefab sets them.
+    private static void SetField(object target, string name, object value)
+    {
+        var type = target.GetType();
+        while (type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null) type = type.BaseType;
+        type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+    }
+
+    private static GameObject PlayerPrefab()
+    {
+        var prefab = new GameObject("Player");
+        new GameObject("Foot").AddComponent<PlayerFoot>().transform.SetParent(prefab.transform);
+        var controller = prefab.AddComponent<PlayerObjectController>();
+        var player = prefab.AddComponent<Player>();
+        player.SetId("Entity_Player");
+        player.AdditiveCollider2Ds = new Collider2D[0];
+        SetField(player, "spriteTransform", prefab.transform);
+        SetField(controller, "playerColors", new[] { Color.white, Color.red });
+        SetField(controller, "playerMinimapIconPath", new string[0]);
+        SetField(controller, "playerNameText", prefab.AddComponent<TMPro.TextMeshProUGUI>());
+        SetField(controller, "playerLevelSprite", prefab.AddComponent<UnityEngine.UI.Image>());
+        var renderers = typeof(PlayerObjectController).GetNestedType("PlayerSpriteRenderers", BindingFlags.NonPublic);
+        SetField(controller, "_playerSpriteRenderers", Activator.CreateInstance(typeof(List<>).MakeGenericType(renderers)));
+        return prefab;
+    }
+
+    private static void LoadRows(string table, string rows)
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "infra-rows-" + Guid.NewGuid());
+        Directory.CreateDirectory(directory);
+        File.WriteAllText(Path.Combine(directory, table + ".json"), rows);
+        Database.Load(directory);
+        Directory.Delete(directory, true);
+    }
+
+    [Fact]
+    public void ASpawnedPlayerJoinsPlayerManagerAndLeavesWhenDestroyed()
+    {
+        const string row = "[{\"Id\":\"Entity_Player\",\"EntityType\":\"Player\",\"TeamType\":\"Player\",\"Stats\":{}}]";
+        LoadRows("Data.Entity", row);
+        LoadRows("Data.LivingEntity", row);
+        var added = new List<PlayerObjectController>();
+        var removed = new List<int>();
+        Action<PlayerObjectController> onAdded = added.Add;
+        Action<int, int> onRemoved = (playerId, _) => removed.Add(playerId);
+        PlayerManager.OnPlayerAdded += onAdded;
+        PlayerManager.OnPlayerRemoved += onRemoved;
+        var prefab = PlayerPrefab();
+        var network = new GameObject("Network").AddComponent<NetworkManager>();
+        network.playerPrefab = prefab;
+        try
+        {
+            network.StartHost();
+            var player = NetworkClient.localPlayer.GetComponent<PlayerObjectController>();
+            // The server gives the player its id (src/ holds no caller of Initialize yet).
+            player.Initialize(0, NetworkServer.localConnection.connectionId, "Host");
+            Assert.Equal(new[] { player }, added);
+            Assert.Same(player, PlayerManager.GetPlayer(0));
+            Assert.Same(player, PlayerManager.Local);
+            Assert.Same(player.Player, PlayerManager.Daddy);
+
+            network.StopHost(); // the host's player is destroyed with its connection
+            EngineDriver.Frame();
+            EngineDriver.Frame();
+            Assert.Empty(PlayerManager.Players);
+            Assert.Equal(new[] { 0 }, removed);
+            Assert.False(PlayerManager.Local);
+        }
+        finally
+        {
+            PlayerManager.OnPlayerAdded -= onAdded;
+            PlayerManager.OnPlayerRemoved -= onRemoved;
+            UnityEngine.Object.Destroy(network.gameObject);
+            UnityEngine.Object.Destroy(prefab);
+            EngineDriver.Frame();
+            LoadRows("Data.LivingEntity", "[]");
+            Database.Load(Database.DefaultDirectory);
+        }
     }
 }

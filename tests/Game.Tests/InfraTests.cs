@@ -154,4 +154,51 @@ public class InfraTests
             Database.Load(Database.DefaultDirectory);
         }
     }
+
+    [Fact]
+    public void LanguageTextShowsTheKeysTextInTheChosenLanguage()
+    {
+        // The text tables as the game ships them, Languages/<code>.json under the data path; any
+        // shipped table is put back afterwards.
+        var folder = Path.Combine(Application.dataPath, "Languages");
+        Directory.CreateDirectory(folder);
+        var tables = new Dictionary<string, string> { ["en_US"] = "{\"Infra_Hello\":\"Hello {0}\"}", ["ko_KR"] = "{\"Infra_Hello\":\"안녕 {0}\"}" };
+        var shipped = new Dictionary<string, string>();
+        foreach (var (code, table) in tables)
+        {
+            var file = Path.Combine(folder, code + ".json");
+            if (File.Exists(file)) shipped[file] = File.ReadAllText(file);
+            File.WriteAllText(file, table);
+        }
+        var previous = LanguageManager.Language;
+        var changes = new List<LanguageCode>();
+        Action onChanged = () => changes.Add(LanguageManager.Language);
+        LanguageManager.OnLanguageChanged += onChanged;
+        var label = new GameObject("Label");
+        var text = label.AddComponent<TMPro.TextMeshProUGUI>();
+        try
+        {
+            LanguageManager.SetLanguage("en-US");
+            var languageText = label.AddComponent<LanguageText>();
+            languageText.Key = "Infra_Hello";
+            languageText.SetParam("Daddy");
+            Assert.Equal("Hello Daddy", text.text);
+
+            LanguageManager.SetLanguage("ko-KR");
+            Assert.Equal("안녕 {0}", LanguageManager.Text("Infra_Hello"));
+            Assert.Equal("안녕 Daddy", text.text);
+            LanguageManager.SetLanguage("xx-XX");
+            Assert.Equal(LanguageCode.ko_KR, LanguageManager.ObservableLanguage.CurrentValue);
+            Assert.Equal(new[] { LanguageCode.en_US, LanguageCode.ko_KR }, changes);
+        }
+        finally
+        {
+            LanguageManager.OnLanguageChanged -= onChanged;
+            UnityEngine.Object.Destroy(label);
+            foreach (var code in tables.Keys) File.Delete(Path.Combine(folder, code + ".json"));
+            foreach (var (file, table) in shipped) File.WriteAllText(file, table);
+            LanguageManager.SetLanguage(previous.ToString());
+            EngineDriver.Frame();
+        }
+    }
 }

@@ -201,4 +201,44 @@ public class InfraTests
             EngineDriver.Frame();
         }
     }
+
+    private class NetworkCounter : NetworkBehaviour, IPoolable
+    {
+        public readonly List<string> Calls = new();
+        public override void OnStartClient() => Calls.Add("StartClient");
+        public void OnSpawned() => Calls.Add(isServer ? "Spawned on server" : "Spawned");
+        public void OnDespawned() => Calls.Add("Despawned");
+    }
+
+    [Fact]
+    public void NetworkPoolManagerSpawnsThroughTheServerAndDespawnsOnRelease()
+    {
+        var prefab = new GameObject("NetworkPrefab").AddComponent<NetworkCounter>();
+        var offline = NetworkPoolManager.Get(prefab);
+        NetworkPoolManager.Release(offline); // never spawned: back to its pool
+        Assert.True(PoolManager.IsPooled(offline));
+
+        var network = new GameObject("Network").AddComponent<NetworkManager>();
+        network.autoCreatePlayer = false;
+        try
+        {
+            network.StartHost();
+            var counter = NetworkPoolManager.Get(prefab, new Vector3(3, 0, 0), Quaternion.identity);
+            Assert.Same(offline, counter);
+            Assert.Same(counter.netIdentity, NetworkServer.spawned[counter.netId]);
+            Assert.Equal(new Vector3(3, 0, 0), counter.transform.position);
+
+            NetworkPoolManager.Release(counter);
+            EngineDriver.Frame();
+            Assert.False(NetworkServer.spawned.ContainsValue(counter.netIdentity));
+            Assert.Equal(new[] { "Spawned", "Despawned", "StartClient", "Spawned on server", "Despawned" }, counter.Calls);
+        }
+        finally
+        {
+            network.StopHost();
+            UnityEngine.Object.Destroy(network.gameObject);
+            UnityEngine.Object.Destroy(prefab.gameObject);
+            EngineDriver.Frame();
+        }
+    }
 }

@@ -171,6 +171,7 @@ public class InfraTests
             File.WriteAllText(file, table);
         }
         var previous = LanguageManager.Language;
+        var hadChoice = PlayerPrefs.HasKey("Language");
         var changes = new List<LanguageCode>();
         Action onChanged = () => changes.Add(LanguageManager.Language);
         LanguageManager.OnLanguageChanged += onChanged;
@@ -198,6 +199,7 @@ public class InfraTests
             foreach (var code in tables.Keys) File.Delete(Path.Combine(folder, code + ".json"));
             foreach (var (file, table) in shipped) File.WriteAllText(file, table);
             LanguageManager.SetLanguage(previous.ToString());
+            if (!hadChoice) PlayerPrefs.DeleteKey("Language");
             EngineDriver.Frame();
         }
     }

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using CyvaVan.Data;
+using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -70,5 +73,174 @@ public class InfraTests
         Assert.Same(first, second);
         Assert.Equal(2, second.Spawned);
         Assert.False(PoolManager.IsPooled(second));
+    }
+
+    // The player prefab's serialized fields, as the prefab sets them.
+    private static void SetField(object target, string name, object value)
+    {
+        var type = target.GetType();
+        while (type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null) type = type.BaseType;
+        type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+    }
+
+    private static GameObject PlayerPrefab()
+    {
+        var prefab = new GameObject("Player");
+        new GameObject("Foot").AddComponent<PlayerFoot>().transform.SetParent(prefab.transform);
+        var controller = prefab.AddComponent<PlayerObjectController>();
+        var player = prefab.AddComponent<Player>();
+        player.SetId("Entity_Player");
+        player.AdditiveCollider2Ds = new Collider2D[0];
+        SetField(player, "spriteTransform", prefab.transform);
+        SetField(controller, "playerColors", new[] { Color.white, Color.red });
+        SetField(controller, "playerMinimapIconPath", new string[0]);
+        SetField(controller, "playerNameText", prefab.AddComponent<TMPro.TextMeshProUGUI>());
+        SetField(controller, "playerLevelSprite", prefab.AddComponent<UnityEngine.UI.Image>());
+        var renderers = typeof(PlayerObjectController).GetNestedType("PlayerSpriteRenderers", BindingFlags.NonPublic);
+        SetField(controller, "_playerSpriteRenderers", Activator.CreateInstance(typeof(List<>).MakeGenericType(renderers)));
+        return prefab;
+    }
+
+    private static void LoadRows(string table, string rows)
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "infra-rows-" + Guid.NewGuid());
+        Directory.CreateDirectory(directory);
+        File.WriteAllText(Path.Combine(directory, table + ".json"), rows);
+        Database.Load(directory);
+        Directory.Delete(directory, true);
+    }
+
+    [Fact]
+    public void ASpawnedPlayerJoinsPlayerManagerAndLeavesWhenDestroyed()
+    {
+        const string row = "[{\"Id\":\"Entity_Player\",\"EntityType\":\"Player\",\"TeamType\":\"Player\",\"Stats\":{}}]";
+        LoadRows("Data.Entity", row);
+        LoadRows("Data.LivingEntity", row);
+        var added = new List<PlayerObjectController>();
+        var removed = new List<int>();
+        Action<PlayerObjectController> onAdded = added.Add;
+        Action<int, int> onRemoved = (playerId, _) => removed.Add(playerId);
+        PlayerManager.OnPlayerAdded += onAdded;
+        PlayerManager.OnPlayerRemoved += onRemoved;
+        var prefab = PlayerPrefab();
+        var network = new GameObject("Network").AddComponent<NetworkManager>();
+        network.playerPrefab = prefab;
+        try
+        {
+            network.StartHost();
+            var player = NetworkClient.localPlayer.GetComponent<PlayerObjectController>();
+            // The server gives the player its id (src/ holds no caller of Initialize yet).
+            player.Initialize(0, NetworkServer.localConnection.connectionId, "Host");
+            Assert.Equal(new[] { player }, added);
+            Assert.Same(player, PlayerManager.GetPlayer(0));
+            Assert.Same(player, PlayerManager.Local);
+            Assert.Same(player.Player, PlayerManager.Daddy);
+
+            network.StopHost(); // the host's player is destroyed with its connection
+            EngineDriver.Frame();
+            EngineDriver.Frame();
+            Assert.Empty(PlayerManager.Players);
+            Assert.Equal(new[] { 0 }, removed);
+            Assert.False(PlayerManager.Local);
+        }
+        finally
+        {
+            PlayerManager.OnPlayerAdded -= onAdded;
+            PlayerManager.OnPlayerRemoved -= onRemoved;
+            UnityEngine.Object.Destroy(network.gameObject);
+            UnityEngine.Object.Destroy(prefab);
+            EngineDriver.Frame();
+            LoadRows("Data.LivingEntity", "[]");
+            Database.Load(Database.DefaultDirectory);
+        }
+    }
+
+    [Fact]
+    public void LanguageTextShowsTheKeysTextInTheChosenLanguage()
+    {
+        // The text tables as the game ships them, Languages/<code>.json under the data path; any
+        // shipped table is put back afterwards.
+        var folder = Path.Combine(Application.dataPath, "Languages");
+        Directory.CreateDirectory(folder);
+        var tables = new Dictionary<string, string> { ["en_US"] = "{\"Infra_Hello\":\"Hello {0}\"}", ["ko_KR"] = "{\"Infra_Hello\":\"안녕 {0}\"}" };
+        var shipped = new Dictionary<string, string>();
+        foreach (var (code, table) in tables)
+        {
+            var file = Path.Combine(folder, code + ".json");
+            if (File.Exists(file)) shipped[file] = File.ReadAllText(file);
+            File.WriteAllText(file, table);
+        }
+        var previous = LanguageManager.Language;
+        var hadChoice = PlayerPrefs.HasKey("Language");
+        var changes = new List<LanguageCode>();
+        Action onChanged = () => changes.Add(LanguageManager.Language);
+        LanguageManager.OnLanguageChanged += onChanged;
+        var label = new GameObject("Label");
+        var text = label.AddComponent<TMPro.TextMeshProUGUI>();
+        try
+        {
+            LanguageManager.SetLanguage("en-US");
+            var languageText = label.AddComponent<LanguageText>();
+            languageText.Key = "Infra_Hello";
+            languageText.SetParam("Daddy");
+            Assert.Equal("Hello Daddy", text.text);
+
+            LanguageManager.SetLanguage("ko-KR");
+            Assert.Equal("안녕 {0}", LanguageManager.Text("Infra_Hello"));
+            Assert.Equal("안녕 Daddy", text.text);
+            LanguageManager.SetLanguage("xx-XX");
+            Assert.Equal(LanguageCode.ko_KR, LanguageManager.ObservableLanguage.CurrentValue);
+            Assert.Equal(new[] { LanguageCode.en_US, LanguageCode.ko_KR }, changes);
+        }
+        finally
+        {
+            LanguageManager.OnLanguageChanged -= onChanged;
+            UnityEngine.Object.Destroy(label);
+            foreach (var code in tables.Keys) File.Delete(Path.Combine(folder, code + ".json"));
+            foreach (var (file, table) in shipped) File.WriteAllText(file, table);
+            LanguageManager.SetLanguage(previous.ToString());
+            if (!hadChoice) PlayerPrefs.DeleteKey("Language");
+            EngineDriver.Frame();
+        }
+    }
+
+    private class NetworkCounter : NetworkBehaviour, IPoolable
+    {
+        public readonly List<string> Calls = new();
+        public override void OnStartClient() => Calls.Add("StartClient");
+        public void OnSpawned() => Calls.Add(isServer ? "Spawned on server" : "Spawned");
+        public void OnDespawned() => Calls.Add("Despawned");
+    }
+
+    [Fact]
+    public void NetworkPoolManagerSpawnsThroughTheServerAndDespawnsOnRelease()
+    {
+        var prefab = new GameObject("NetworkPrefab").AddComponent<NetworkCounter>();
+        var offline = NetworkPoolManager.Get(prefab);
+        NetworkPoolManager.Release(offline); // never spawned: back to its pool
+        Assert.True(PoolManager.IsPooled(offline));
+
+        var network = new GameObject("Network").AddComponent<NetworkManager>();
+        network.autoCreatePlayer = false;
+        try
+        {
+            network.StartHost();
+            var counter = NetworkPoolManager.Get(prefab, new Vector3(3, 0, 0), Quaternion.identity);
+            Assert.Same(offline, counter);
+            Assert.Same(counter.netIdentity, NetworkServer.spawned[counter.netId]);
+            Assert.Equal(new Vector3(3, 0, 0), counter.transform.position);
+
+            NetworkPoolManager.Release(counter);
+            EngineDriver.Frame();
+            Assert.False(NetworkServer.spawned.ContainsValue(counter.netIdentity));
+            Assert.Equal(new[] { "Spawned", "Despawned", "StartClient", "Spawned on server", "Despawned" }, counter.Calls);
+        }
+        finally
+        {
+            network.StopHost();
+            UnityEngine.Object.Destroy(network.gameObject);
+            UnityEngine.Object.Destroy(prefab.gameObject);
+            EngineDriver.Frame();
+        }
     }
 }

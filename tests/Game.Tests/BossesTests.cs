@@ -1,8 +1,14 @@
 using System.Collections.Generic;
+using System.Linq;
 using _02.Scripts.Tutorial;
 using _02.Scripts.Tutorial.Root;
 using Cysharp.Threading.Tasks;
+using Floor;
+using Mirror;
 using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+using Wave.Spawn;
 using Xunit;
 
 public class BossesTests
@@ -80,5 +86,35 @@ public class BossesTests
         c.DequeueUI();
         Assert.Equal(1, b.Shown);
         b.DequeueUI();
+    }
+
+    [Fact]
+    public void WaveTimelineSpawnsEachMonsterAtItsHandlersPosition()
+    {
+        EngineDriver.Boot(typeof(BossesTests).Assembly); // play mode: the test assembly has nothing to boot
+        var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.StartHost();
+        var monster = new GameObject("Monster");
+        monster.AddComponent<NetworkIdentity>();
+        var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
+        var clip = timeline.CreateTrack<SpawnTrack>().CreateClip<SpawnPlayableAsset>();
+        clip.duration = 1;
+        var spawn = ((SpawnPlayableAsset)clip.asset).data;
+        spawn.count = 3;
+        spawn.prefabs = new[] { monster };
+        spawn.spawnHandler = new Wave.SpawnPosition.Shape.Line { points = new[] { new Vector2(0, 0), new Vector2(4, 0) } };
+        var runner = new GameObject("wave").AddComponent<WaveRunner>();
+        runner.GetComponent<PlayableDirector>().playableAsset = timeline;
+
+        runner.StartWave();
+        EngineDriver.Run(80);
+
+        var spawned = NetworkServer.spawned.Values.Where(i => i.name.StartsWith("Monster")).Select(i => i.transform.position).ToArray();
+        Assert.Equal(new[] { new Vector3(0, 0, -2), new Vector3(2, 0, -2), new Vector3(4, 0, -2) }, spawned);
+        Object.Destroy(runner.gameObject);
+        Object.Destroy(monster);
+        network.StopHost();
+        Object.Destroy(network.gameObject);
+        EngineDriver.Frame();
     }
 }

@@ -5,6 +5,7 @@ using _02.Scripts.Tutorial.Root;
 using Cysharp.Threading.Tasks;
 using Floor;
 using Mirror;
+using Setting;
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;
@@ -116,5 +117,26 @@ public class BossesTests
         network.StopHost();
         Object.Destroy(network.gameObject);
         EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void VSyncSettingIsAppliedAtOnceAndKeptBySaving()
+    {
+        var vSync = Settings.Game.Graphic.VSync;
+        _ = _02.Scripts.SettingApplier.Instance;
+        EngineDriver.Frame(); // its Start subscribes the appliers
+
+        vSync.Value.Value = false;
+        Assert.Equal(0, QualitySettings.vSyncCount);
+        Settings.Save();
+        vSync.Value.Value = true;
+        Assert.Equal(1, QualitySettings.vSyncCount);
+        Settings.Reload();
+
+        Assert.False(vSync.Value.Value);
+        Assert.Equal(0, QualitySettings.vSyncCount);
+        Assert.Equal(0, PlayerPrefs.GetInt(vSync.NameID, 1));
+        vSync.Reset();
+        Settings.Save();
     }
 }

@@ -94,6 +94,7 @@ public class BossesTests
     {
         EngineDriver.Boot(typeof(BossesTests).Assembly); // play mode: the test assembly has nothing to boot
         var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.autoCreatePlayer = false;
         network.StartHost();
         var monster = new GameObject("Monster");
         monster.AddComponent<NetworkIdentity>();
@@ -138,5 +139,65 @@ public class BossesTests
         Assert.Equal(0, PlayerPrefs.GetInt(vSync.NameID, 1));
         vSync.Reset();
         Settings.Save();
+    }
+
+    // What a boss prefab holds in its serialized fields.
+    private static void Serialized(object target, string field, object value)
+    {
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+        var type = target.GetType();
+        while (type.GetField(field, flags) == null) type = type.BaseType;
+        type.GetField(field, flags).SetValue(target, value);
+    }
+
+    [Fact]
+    public void BossPicksItsUsableSkillRunsItOverFramesAndGoesIdleAfter()
+    {
+        var sheets = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "boss-sheets-" + System.Guid.NewGuid())).FullName;
+        const string boss = "[{\"Id\":\"Boss_Test\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":100,\"MoveSpeed\":1,\"AttackSpeed\":1}}]";
+        foreach (var row in new[] { "Data.Entity", "Data.LivingEntity", "Data.MonsterEntity" })
+            System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, row + ".json"), boss);
+        System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, "Data.BossSkill.json"),
+            "[{\"Id\":\"Skill_Wait\",\"SkillRatio\":1,\"BeforeSkill\":\"None\",\"NextSkill\":\"\"}]");
+        CyvaVan.Data.Database.Load(sheets);
+        System.IO.Directory.Delete(sheets, true);
+        EngineDriver.Boot(typeof(BossesTests).Assembly);
+        var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.autoCreatePlayer = false;
+        network.StartHost();
+
+        var prefab = new GameObject("Boss");
+        prefab.SetActive(false);
+        prefab.AddComponent<NetworkIdentity>();
+        prefab.AddComponent<UnityEngine.Rendering.SortingGroup>();
+        prefab.AddComponent<Animator>();
+        prefab.AddComponent<Rigidbody2D>();
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId("Boss_Test");
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Serialized(entity, "spriteTransform", prefab.transform);
+        prefab.AddComponent<CustomNetworkAnimator>();
+        prefab.AddComponent<BossMove>();
+        prefab.AddComponent<BossWatch>();
+        prefab.AddComponent<SearchTarget>();
+        var skill = new GameObject("Wait").AddComponent<BossSkillDoNoting>();
+        skill.transform.SetParent(prefab.transform);
+        Serialized(skill, "Id", "Skill_Wait");
+        Serialized(skill, "_isNotNeedTarget", true);
+
+        var spawned = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
+        var holder = spawned.GetComponentInChildren<BossSkillDoNoting>();
+        EngineDriver.Run(5);
+        Assert.True(holder.UsingSkill);
+        Assert.Equal(BossStatus.Attack, spawned.BossStatus);
+        EngineDriver.Run(60);
+
+        Assert.False(holder.UsingSkill);
+        Assert.Equal(BossStatus.Idle, spawned.BossStatus);
+        network.StopHost();
+        Object.Destroy(prefab);
+        Object.Destroy(network.gameObject);
+        EngineDriver.Frame();
+        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
     }
 }

@@ -92,10 +92,7 @@ public class BossesTests
     [Fact]
     public void WaveTimelineSpawnsEachMonsterAtItsHandlersPosition()
     {
-        EngineDriver.Boot(typeof(BossesTests).Assembly); // play mode: the test assembly has nothing to boot
-        var network = new GameObject("network").AddComponent<NetworkManager>();
-        network.autoCreatePlayer = false;
-        network.StartHost();
+        var network = StartHost();
         var monster = new GameObject("Monster");
         monster.AddComponent<NetworkIdentity>();
         var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
@@ -113,11 +110,7 @@ public class BossesTests
 
         var spawned = NetworkServer.spawned.Values.Where(i => i.name.StartsWith("Monster")).Select(i => i.transform.position).ToArray();
         Assert.Equal(new[] { new Vector3(0, 0, -2), new Vector3(2, 0, -2), new Vector3(4, 0, -2) }, spawned);
-        Object.Destroy(runner.gameObject);
-        Object.Destroy(monster);
-        network.StopHost();
-        Object.Destroy(network.gameObject);
-        EngineDriver.Frame();
+        StopHost(network, runner.gameObject, monster);
     }
 
     [Fact]
@@ -141,7 +134,7 @@ public class BossesTests
         Settings.Save();
     }
 
-    // What a boss prefab holds in its serialized fields.
+    // What a prefab holds in its serialized fields.
     private static void Serialized(object target, string field, object value)
     {
         const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
@@ -150,32 +143,99 @@ public class BossesTests
         type.GetField(field, flags).SetValue(target, value);
     }
 
-    [Fact]
-    public void BossPicksItsUsableSkillRunsItOverFramesAndGoesIdleAfter()
+    // Data rows of an enemy entity (under each row class it is searched by) and of the given boss skills.
+    private static void LoadRows(string entityId, params string[] skillIds)
     {
         var sheets = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "boss-sheets-" + System.Guid.NewGuid())).FullName;
-        const string boss = "[{\"Id\":\"Boss_Test\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":100,\"MoveSpeed\":1,\"AttackSpeed\":1}}]";
+        var entity = $"[{{\"Id\":\"{entityId}\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{{\"MaxHealth\":100,\"MoveSpeed\":1,\"AttackSpeed\":1}}}}]";
         foreach (var row in new[] { "Data.Entity", "Data.LivingEntity", "Data.MonsterEntity" })
-            System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, row + ".json"), boss);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, row + ".json"), entity);
         System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, "Data.BossSkill.json"),
-            "[{\"Id\":\"Skill_Wait\",\"SkillRatio\":1,\"BeforeSkill\":\"None\",\"NextSkill\":\"\"}]");
+            "[" + string.Join(",", skillIds.Select(id => $"{{\"Id\":\"{id}\",\"SkillRatio\":1,\"BeforeSkill\":\"None\",\"NextSkill\":\"\"}}")) + "]");
         CyvaVan.Data.Database.Load(sheets);
         System.IO.Directory.Delete(sheets, true);
-        EngineDriver.Boot(typeof(BossesTests).Assembly);
+    }
+
+    // An inactive prefab of a networked living entity, its data found by its id.
+    private static GameObject LivingPrefab(string entityId)
+    {
+        var prefab = new GameObject(entityId);
+        prefab.SetActive(false);
+        prefab.AddComponent<NetworkIdentity>();
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId(entityId);
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Serialized(entity, "spriteTransform", prefab.transform);
+        return prefab;
+    }
+
+    private static NetworkManager StartHost()
+    {
+        EngineDriver.Boot(typeof(BossesTests).Assembly); // play mode: the test assembly has nothing to boot
         var network = new GameObject("network").AddComponent<NetworkManager>();
         network.autoCreatePlayer = false;
         network.StartHost();
+        return network;
+    }
 
-        var prefab = new GameObject("Boss");
-        prefab.SetActive(false);
-        prefab.AddComponent<NetworkIdentity>();
+    private static void StopHost(NetworkManager network, params Object[] objects)
+    {
+        foreach (var o in objects) Object.Destroy(o);
+        network.StopHost();
+        Object.Destroy(network.gameObject);
+        EngineDriver.Frame();
+        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+    }
+
+    [Fact]
+    public void WaveIsClearedOnlyOnceItsTimelineEndedAndEverySpawnedMonsterDied()
+    {
+        LoadRows("Monster_Test");
+        var network = StartHost();
+        var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
+        var clip = timeline.CreateTrack<SpawnTrack>().CreateClip<SpawnPlayableAsset>();
+        clip.duration = 0.5;
+        var spawn = ((SpawnPlayableAsset)clip.asset).data;
+        (spawn.count, spawn.prefabs) = (2, new[] { LivingPrefab("Monster_Test") });
+        var damage = new GameObject("damage").AddComponent<LivingEntityManager>();
+        var goal = new GameObject("goal");
+        goal.SetActive(false);
+        var goalUI = goal.AddComponent<UI.Clock.GoalUI>();
+        Serialized(goalUI, "goalText", goal.AddComponent<LanguageText>());
+        Serialized(goalUI, "goalTarget", goal.AddComponent<TMPro.TextMeshProUGUI>());
+        goal.SetActive(true);
+        var runner = new GameObject("wave").AddComponent<WaveRunner>();
+        var director = runner.GetComponent<PlayableDirector>();
+        (director.playableAsset, director.extrapolationMode) = (timeline, DirectorWrapMode.None);
+        int cleared = 0;
+        void OnCleared(InGameEvent.UnderworldEvent.OnCombatEndEvent _) => cleared++;
+        GameEvent.Subscribe<InGameEvent.UnderworldEvent.OnCombatEndEvent>(OnCleared);
+
+        runner.StartWave();
+        EngineDriver.Run(20);
+        var monsters = NetworkServer.spawned.Values.Select(i => i.GetComponent<LivingEntity>()).Where(e => e != null && e.Id == "Monster_Test").ToArray();
+        monsters[0].Kill();
+        EngineDriver.Run(60);
+        Assert.False(runner.IsPlaying);
+        Assert.Equal(0, cleared);
+        monsters[1].Kill();
+        monsters[1].Kill();
+
+        GameEvent.Unsubscribe<InGameEvent.UnderworldEvent.OnCombatEndEvent>(OnCleared);
+        Assert.Equal(2, monsters.Length);
+        Assert.Equal(1, cleared);
+        StopHost(network, runner.gameObject, damage.gameObject, goal, spawn.prefabs[0]);
+    }
+
+    [Fact]
+    public void BossPicksItsUsableSkillRunsItOverFramesAndGoesIdleAfter()
+    {
+        LoadRows("Boss_Test", "Skill_Wait");
+        var network = StartHost();
+        var prefab = LivingPrefab("Boss_Test");
         prefab.AddComponent<UnityEngine.Rendering.SortingGroup>();
         prefab.AddComponent<Animator>();
         prefab.AddComponent<Rigidbody2D>();
-        var entity = prefab.AddComponent<LivingEntity>();
-        entity.SetId("Boss_Test");
-        entity.AdditiveCollider2Ds = new Collider2D[0];
-        Serialized(entity, "spriteTransform", prefab.transform);
         prefab.AddComponent<CustomNetworkAnimator>();
         prefab.AddComponent<BossMove>();
         prefab.AddComponent<BossWatch>();
@@ -185,19 +245,15 @@ public class BossesTests
         Serialized(skill, "Id", "Skill_Wait");
         Serialized(skill, "_isNotNeedTarget", true);
 
-        var spawned = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
-        var holder = spawned.GetComponentInChildren<BossSkillDoNoting>();
+        var boss = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
+        var holder = boss.GetComponentInChildren<BossSkillDoNoting>();
         EngineDriver.Run(5);
         Assert.True(holder.UsingSkill);
-        Assert.Equal(BossStatus.Attack, spawned.BossStatus);
+        Assert.Equal(BossStatus.Attack, boss.BossStatus);
         EngineDriver.Run(60);
 
         Assert.False(holder.UsingSkill);
-        Assert.Equal(BossStatus.Idle, spawned.BossStatus);
-        network.StopHost();
-        Object.Destroy(prefab);
-        Object.Destroy(network.gameObject);
-        EngineDriver.Frame();
-        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+        Assert.Equal(BossStatus.Idle, boss.BossStatus);
+        StopHost(network, prefab);
     }
 }

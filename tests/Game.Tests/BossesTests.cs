@@ -214,6 +214,7 @@ public class BossesTests
         runner.StartWave();
         EngineDriver.Run(20);
         var monsters = NetworkServer.spawned.Values.Select(i => i.GetComponent<LivingEntity>()).Where(e => e != null && e.Id == "Monster_Test").ToArray();
+        Assert.Equal(2, monsters.Length);
         monsters[0].Kill();
         EngineDriver.Run(60);
         Assert.False(runner.IsPlaying);
@@ -222,7 +223,6 @@ public class BossesTests
         monsters[1].Kill();
 
         GameEvent.Unsubscribe<InGameEvent.UnderworldEvent.OnCombatEndEvent>(OnCleared);
-        Assert.Equal(2, monsters.Length);
         Assert.Equal(1, cleared);
         StopHost(network, runner.gameObject, damage.gameObject, goal, spawn.prefabs[0]);
     }

@@ -1,8 +1,15 @@
 using System.Collections.Generic;
+using System.Linq;
 using _02.Scripts.Tutorial;
 using _02.Scripts.Tutorial.Root;
 using Cysharp.Threading.Tasks;
+using Floor;
+using Mirror;
+using Setting;
 using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+using Wave.Spawn;
 using Xunit;
 
 public class BossesTests
@@ -80,5 +87,173 @@ public class BossesTests
         c.DequeueUI();
         Assert.Equal(1, b.Shown);
         b.DequeueUI();
+    }
+
+    [Fact]
+    public void WaveTimelineSpawnsEachMonsterAtItsHandlersPosition()
+    {
+        var network = StartHost();
+        var monster = new GameObject("Monster");
+        monster.AddComponent<NetworkIdentity>();
+        var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
+        var clip = timeline.CreateTrack<SpawnTrack>().CreateClip<SpawnPlayableAsset>();
+        clip.duration = 1;
+        var spawn = ((SpawnPlayableAsset)clip.asset).data;
+        spawn.count = 3;
+        spawn.prefabs = new[] { monster };
+        spawn.spawnHandler = new Wave.SpawnPosition.Shape.Line { points = new[] { new Vector2(0, 0), new Vector2(4, 0) } };
+        var runner = new GameObject("wave").AddComponent<WaveRunner>();
+        runner.GetComponent<PlayableDirector>().playableAsset = timeline;
+
+        runner.StartWave();
+        EngineDriver.Run(80);
+
+        var spawned = NetworkServer.spawned.Values.Where(i => i.name.StartsWith("Monster")).Select(i => i.transform.position).ToArray();
+        Assert.Equal(new[] { new Vector3(0, 0, -2), new Vector3(2, 0, -2), new Vector3(4, 0, -2) }, spawned);
+        StopHost(network, runner.gameObject, monster);
+    }
+
+    [Fact]
+    public void VSyncSettingIsAppliedAtOnceAndKeptBySaving()
+    {
+        var vSync = Settings.Game.Graphic.VSync;
+        _ = _02.Scripts.SettingApplier.Instance;
+        EngineDriver.Frame(); // its Start subscribes the appliers
+
+        vSync.Value.Value = false;
+        Assert.Equal(0, QualitySettings.vSyncCount);
+        Settings.Save();
+        vSync.Value.Value = true;
+        Assert.Equal(1, QualitySettings.vSyncCount);
+        Settings.Reload();
+
+        Assert.False(vSync.Value.Value);
+        Assert.Equal(0, QualitySettings.vSyncCount);
+        Assert.Equal(0, PlayerPrefs.GetInt(vSync.NameID, 1));
+        vSync.Reset();
+        Settings.Save();
+    }
+
+    // What a prefab holds in its serialized fields.
+    private static void Serialized(object target, string field, object value)
+    {
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+        var type = target.GetType();
+        while (type.GetField(field, flags) == null) type = type.BaseType;
+        type.GetField(field, flags).SetValue(target, value);
+    }
+
+    // Data rows of an enemy entity (under each row class it is searched by) and of the given boss skills.
+    private static void LoadRows(string entityId, params string[] skillIds)
+    {
+        var sheets = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "boss-sheets-" + System.Guid.NewGuid())).FullName;
+        var entity = $"[{{\"Id\":\"{entityId}\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{{\"MaxHealth\":100,\"MoveSpeed\":1,\"AttackSpeed\":1}}}}]";
+        foreach (var row in new[] { "Data.Entity", "Data.LivingEntity", "Data.MonsterEntity" })
+            System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, row + ".json"), entity);
+        System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, "Data.BossSkill.json"),
+            "[" + string.Join(",", skillIds.Select(id => $"{{\"Id\":\"{id}\",\"SkillRatio\":1,\"BeforeSkill\":\"None\",\"NextSkill\":\"\"}}")) + "]");
+        CyvaVan.Data.Database.Load(sheets);
+        System.IO.Directory.Delete(sheets, true);
+    }
+
+    // An inactive prefab of a networked living entity, its data found by its id.
+    private static GameObject LivingPrefab(string entityId)
+    {
+        var prefab = new GameObject(entityId);
+        prefab.SetActive(false);
+        prefab.AddComponent<NetworkIdentity>();
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId(entityId);
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Serialized(entity, "spriteTransform", prefab.transform);
+        return prefab;
+    }
+
+    private static NetworkManager StartHost()
+    {
+        EngineDriver.Boot(typeof(BossesTests).Assembly); // play mode: the test assembly has nothing to boot
+        var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.autoCreatePlayer = false;
+        network.StartHost();
+        return network;
+    }
+
+    private static void StopHost(NetworkManager network, params Object[] objects)
+    {
+        foreach (var o in objects) Object.Destroy(o);
+        network.StopHost();
+        Object.Destroy(network.gameObject);
+        EngineDriver.Frame();
+        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+    }
+
+    [Fact]
+    public void WaveIsClearedOnlyOnceItsTimelineEndedAndEverySpawnedMonsterDied()
+    {
+        LoadRows("Monster_Test");
+        var network = StartHost();
+        var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
+        var clip = timeline.CreateTrack<SpawnTrack>().CreateClip<SpawnPlayableAsset>();
+        clip.duration = 0.5;
+        var spawn = ((SpawnPlayableAsset)clip.asset).data;
+        (spawn.count, spawn.prefabs) = (2, new[] { LivingPrefab("Monster_Test") });
+        var damage = new GameObject("damage").AddComponent<LivingEntityManager>();
+        var goal = new GameObject("goal");
+        goal.SetActive(false);
+        var goalUI = goal.AddComponent<UI.Clock.GoalUI>();
+        Serialized(goalUI, "goalText", goal.AddComponent<LanguageText>());
+        Serialized(goalUI, "goalTarget", goal.AddComponent<TMPro.TextMeshProUGUI>());
+        goal.SetActive(true);
+        var runner = new GameObject("wave").AddComponent<WaveRunner>();
+        var director = runner.GetComponent<PlayableDirector>();
+        (director.playableAsset, director.extrapolationMode) = (timeline, DirectorWrapMode.None);
+        int cleared = 0;
+        void OnCleared(InGameEvent.UnderworldEvent.OnCombatEndEvent _) => cleared++;
+        GameEvent.Subscribe<InGameEvent.UnderworldEvent.OnCombatEndEvent>(OnCleared);
+
+        runner.StartWave();
+        EngineDriver.Run(20);
+        var monsters = NetworkServer.spawned.Values.Select(i => i.GetComponent<LivingEntity>()).Where(e => e != null && e.Id == "Monster_Test").ToArray();
+        Assert.Equal(2, monsters.Length);
+        monsters[0].Kill();
+        EngineDriver.Run(60);
+        Assert.False(runner.IsPlaying);
+        Assert.Equal(0, cleared);
+        monsters[1].Kill();
+        monsters[1].Kill();
+
+        GameEvent.Unsubscribe<InGameEvent.UnderworldEvent.OnCombatEndEvent>(OnCleared);
+        Assert.Equal(1, cleared);
+        StopHost(network, runner.gameObject, damage.gameObject, goal, spawn.prefabs[0]);
+    }
+
+    [Fact]
+    public void BossPicksItsUsableSkillRunsItOverFramesAndGoesIdleAfter()
+    {
+        LoadRows("Boss_Test", "Skill_Wait");
+        var network = StartHost();
+        var prefab = LivingPrefab("Boss_Test");
+        prefab.AddComponent<UnityEngine.Rendering.SortingGroup>();
+        prefab.AddComponent<Animator>();
+        prefab.AddComponent<Rigidbody2D>();
+        prefab.AddComponent<CustomNetworkAnimator>();
+        prefab.AddComponent<BossMove>();
+        prefab.AddComponent<BossWatch>();
+        prefab.AddComponent<SearchTarget>();
+        var skill = new GameObject("Wait").AddComponent<BossSkillDoNoting>();
+        skill.transform.SetParent(prefab.transform);
+        Serialized(skill, "Id", "Skill_Wait");
+        Serialized(skill, "_isNotNeedTarget", true);
+
+        var boss = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
+        var holder = boss.GetComponentInChildren<BossSkillDoNoting>();
+        EngineDriver.Run(5);
+        Assert.True(holder.UsingSkill);
+        Assert.Equal(BossStatus.Attack, boss.BossStatus);
+        EngineDriver.Run(60);
+
+        Assert.False(holder.UsingSkill);
+        Assert.Equal(BossStatus.Idle, boss.BossStatus);
+        StopHost(network, prefab);
     }
 }

@@ -119,6 +119,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Engine.SerializedDefaults(so);
             so.name = "";
             Engine.Send(so, "Awake");
             Engine.Send(so, "OnEnable");

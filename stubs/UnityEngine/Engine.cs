@@ -389,6 +389,29 @@ namespace UnityEngine
             return go;
         }
 
+        // Like the engine's serializer, a new component or asset holds empty arrays, lists and strings
+        // and new instances of [Serializable] classes in its serialized fields, never null.
+        internal static void SerializedDefaults(object o, int depth = 0)
+        {
+            if (depth > 10) return;
+            for (var t = o.GetType(); t != null && t != typeof(object) && !s_EngineTypes.Contains(t) && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                foreach (var f in t.GetFields(Inst))
+                {
+                    if (!Serialized(f) || f.IsDefined(typeof(SerializeReference), false) || f.GetValue(o) != null) continue;
+                    var ft = f.FieldType;
+                    if (ft == typeof(string)) f.SetValue(o, "");
+                    else if (ft.IsArray) f.SetValue(o, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(ft));
+                    else if (ft.IsClass && !ft.IsAbstract && ft.IsSerializable && ft.Namespace?.StartsWith("System") != true && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft)
+                             && ft.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null)
+                    {
+                        var v = Activator.CreateInstance(ft, true);
+                        SerializedDefaults(v, depth + 1);
+                        f.SetValue(o, v);
+                    }
+                }
+        }
+
         static readonly object Skip = new();
 
         static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth = 0)

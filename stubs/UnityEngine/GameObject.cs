@@ -64,6 +64,7 @@ namespace UnityEngine
                 return rt;
             }
             var c = (Component)Activator.CreateInstance(componentType, true);
+            Engine.SerializedDefaults(c);
             Attach(c);
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var req in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })

@@ -1,3 +1,5 @@
+using Mirror;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -23,5 +25,35 @@ public class SessionTests
         Assert.Same(scene, SceneNetworkSingleton.Instance);
         Assert.Equal(active, scene.gameObject.scene);
         Assert.NotEqual(active, application.gameObject.scene);
+    }
+
+    [Fact]
+    public void AllPlayersReadyCountsDownAndTakesTheHostFromLobbyIntoGameMerge()
+    {
+        var manager = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
+        manager.onlineScene = "Lobby";
+        manager.autoCreatePlayer = false;
+        manager.StartHost();
+        EngineDriver.Frame();
+        Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
+        var lobby = new GameObject("LobbyManager").AddComponent<LobbyManager>();
+        var countdown = new GameObject("Countdown");
+        countdown.AddComponent<TextMeshProUGUI>();
+        countdown.AddComponent<LanguageText>();
+        countdown.AddComponent<GameStartController>();
+        EngineDriver.Frame();
+
+        lobby.ServerAddReadyPlayer(0);
+        Assert.False(LobbyAuthenticator.IsCanJoin);
+        EngineDriver.Run(4 * 60);
+        Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
+        EngineDriver.Run(60 + 5);
+
+        Assert.Equal("GameMerge", SceneManager.GetActiveScene().name);
+        Assert.True(NetworkServer.active);
+        Assert.True(NetworkClient.ready);
+        manager.StopHost();
+        Object.Destroy(manager.gameObject);
+        EngineDriver.Frame();
     }
 }

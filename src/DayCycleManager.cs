@@ -32,6 +32,12 @@ public class DayCycleManager : NetworkSingleton<DayCycleManager>
     public bool IsChangingState { get; private set; }
     [SyncVar(hook = nameof(OnPauseStateChanged))]
     private bool _isPaused;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public bool Network_isPaused
+    {
+        get => _isPaused;
+        set { if (_isPaused == value) return; var old = _isPaused; _isPaused = value; OnPauseStateChanged(old, value); }
+    }
     private float _changeStateTimer = 1f;
     private float _prevSyncTimer;
     private float _timer;
@@ -49,7 +55,7 @@ public class DayCycleManager : NetworkSingleton<DayCycleManager>
     }
     public TimeSpan RemainingTime { get; private set; } = TimeSpan.FromSeconds(30f);
     public float ChangeDuration => changeDuration;
-    public bool IsPaused { get { return _isPaused; } set { _isPaused = value; } }
+    public bool IsPaused { get { return _isPaused; } set { Network_isPaused = value; } }
 
     public int DayCount { get; private set; }
     private readonly ReactiveProperty<int> _dayCountReactive = new(0);

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using Object = UnityEngine.Object;
 using Mirror;
 using TMPro;
 using UnityEngine;
@@ -54,6 +56,23 @@ public class SessionTests
         Assert.True(NetworkClient.ready);
         manager.StopHost();
         Object.Destroy(manager.gameObject);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void PausingTheDayCycleTellsItsListenersPauseThenPlay()
+    {
+        var cycle = new GameObject("DayCycle").AddComponent<DayCycleManager>();
+        var states = new List<PlayState>();
+        cycle.OnPlayStateChange += states.Add;
+
+        cycle.IsPaused = true;
+        cycle.IsPaused = true;
+        cycle.IsPaused = false;
+        cycle.IsPaused = true;
+
+        Assert.Equal(new[] { PlayState.Pause, PlayState.Play, PlayState.Pause }, states);
+        Object.Destroy(cycle.gameObject);
         EngineDriver.Frame();
     }
 }

@@ -1,3 +1,5 @@
+using System.Reflection;
+using TitleMenu.MainMenu;
 using System.Collections.Generic;
 using Object = UnityEngine.Object;
 using Mirror;
@@ -73,6 +75,37 @@ public class SessionTests
 
         Assert.Equal(new[] { PlayState.Pause, PlayState.Play, PlayState.Pause }, states);
         Object.Destroy(cycle.gameObject);
+        EngineDriver.Frame();
+    }
+
+    private class PeerTransport : Transport
+    {
+    }
+
+    [Fact]
+    public void TutorialHostsOnTheLocalTransportAndTheMenuSwitchesBackToOnline()
+    {
+        var go = new GameObject("NetworkManager");
+        var manager = go.AddComponent<CustomNetworkManager>();
+        var (online, local) = (go.AddComponent<PeerTransport>(), go.AddComponent<PeerTransport>());
+        (manager.transport, manager.networkAddress) = (online, "lobby-owner");
+        var connection = go.AddComponent<LocalConnection>();
+        typeof(LocalConnection).GetField("onlineTransport", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, online);
+        typeof(LocalConnection).GetField("localTransport", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, local);
+
+        new GameObject("TutorialButton").AddComponent<StartTutorial>().Trigger();
+        EngineDriver.Frame();
+        Assert.Equal("Tutorial", SceneManager.GetActiveScene().name);
+        Assert.Same(local, Transport.active);
+        Assert.Equal("localhost", manager.networkAddress);
+        manager.StopHost();
+        EngineDriver.Frame();
+        var menu = new GameObject("TutorialButton").AddComponent<StartTutorial>();
+
+        Assert.Same(online, manager.transport);
+        Assert.Equal("lobby-owner", manager.networkAddress);
+        Object.Destroy(go);
+        Object.Destroy(menu.gameObject);
         EngineDriver.Frame();
     }
 }

@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using CyvaVan.Data;
+using Data.PlayerStats;
 using System.Reflection;
 using TitleMenu.MainMenu;
 using System.Collections.Generic;
@@ -106,6 +110,49 @@ public class SessionTests
         Assert.Equal("lobby-owner", manager.networkAddress);
         Object.Destroy(go);
         Object.Destroy(menu.gameObject);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void EnoughExpLevelsThePlayerUpByTheLevelTable()
+    {
+        var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "session-sheets-" + Guid.NewGuid())).FullName;
+        var file = Path.Combine(directory, typeof(PlayerStatPerLevel).FullName + ".json");
+        File.WriteAllText(file, "[{\"Id\":\"2\",\"NeedExp\":10},{\"Id\":\"3\",\"NeedExp\":20}]");
+        Database.Load(directory);
+        // The parts of the prefabs that leveling up reads.
+        UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("EXPEffect").WaitForCompletion().AddComponent<Effect>();
+        var managers = new GameObject("Managers");
+        managers.AddComponent<EffectManager>();
+        managers.AddComponent<NPCTextManager>();
+        var go = new GameObject("Player");
+        go.SetActive(false);
+        new GameObject("Foot").AddComponent<PlayerFoot>().transform.SetParent(go.transform);
+        go.AddComponent<Traits.TraitHolder>();
+        go.AddComponent<PlayerObjectController>();
+        var level = go.AddComponent<PlayerLevel>();
+        typeof(PlayerLevel).GetField("levelUpEffect", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(level, new GameObject("LevelUpEffect"));
+        var player = go.AddComponent<Player>();
+        typeof(LivingEntity).GetField("spriteTransform", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player, go.transform);
+        player.AdditiveCollider2Ds = new Collider2D[0];
+        ((Entity)player).Data = player.Data = new Data.LivingEntity { Id = "Entity_Player", EntityType = EntityType.Player };
+        go.SetActive(true);
+        EngineDriver.Frame();
+        var (exps, levels) = (new List<int>(), new List<int>());
+        level.OnExpChanged += exps.Add;
+        level.OnLevelUp += levels.Add;
+
+        player.TakeExp(5);
+        player.TakeExp(20);
+
+        Assert.Equal(new[] { 5, 25, 15 }, exps);
+        Assert.Equal(new[] { 2 }, levels);
+        Assert.Equal((2, 15), (level.Level, level.Exp));
+        File.WriteAllText(file, "[]");
+        Database.Load(directory);
+        Directory.Delete(directory, true);
+        Object.Destroy(go);
+        Object.Destroy(managers);
         EngineDriver.Frame();
     }
 }

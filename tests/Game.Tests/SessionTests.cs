@@ -1,16 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using CyvaVan.Data;
 using Data.PlayerStats;
-using System.Reflection;
-using TitleMenu.MainMenu;
-using System.Collections.Generic;
-using Object = UnityEngine.Object;
 using Mirror;
+using TitleMenu.MainMenu;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class SessionTests
 {
@@ -153,6 +153,31 @@ public class SessionTests
         Directory.Delete(directory, true);
         Object.Destroy(go);
         Object.Destroy(managers);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void TheLobbyWaitsForEveryConnectedPlayerBeforeAllReady()
+    {
+        var manager = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
+        manager.autoCreatePlayer = false;
+        manager.StartHost();
+        // A client that has joined but whose player has not spawned yet.
+        NetworkServer.connections[1] = new NetworkConnectionToClient(1);
+        var lobby = new GameObject("LobbyManager").AddComponent<LobbyManager>();
+        var allReady = 0;
+        lobby.OnAllPlayerReady += () => allReady++;
+
+        lobby.ServerAddReadyPlayer(0);
+        lobby.ServerAddReadyPlayer(0);
+        Assert.Equal(0, allReady);
+        lobby.ServerAddReadyPlayer(1);
+
+        Assert.Equal(1, allReady);
+        Assert.Equal(new[] { 0, 1 }, lobby.ReadyPlayers);
+        manager.StopHost();
+        Object.Destroy(manager.gameObject);
+        Object.Destroy(lobby.gameObject);
         EngineDriver.Frame();
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using CyvaVan.Data;
+using Data.PlayerStats;
+using Mirror;
+using TitleMenu.MainMenu;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class SessionTests
 {
@@ -23,5 +33,151 @@ public class SessionTests
         Assert.Same(scene, SceneNetworkSingleton.Instance);
         Assert.Equal(active, scene.gameObject.scene);
         Assert.NotEqual(active, application.gameObject.scene);
+    }
+
+    [Fact]
+    public void AllPlayersReadyCountsDownAndTakesTheHostFromLobbyIntoGameMerge()
+    {
+        var manager = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
+        manager.onlineScene = "Lobby";
+        manager.autoCreatePlayer = false;
+        manager.StartHost();
+        EngineDriver.Frame();
+        Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
+        var lobby = new GameObject("LobbyManager").AddComponent<LobbyManager>();
+        var countdown = new GameObject("Countdown");
+        countdown.AddComponent<TextMeshProUGUI>();
+        countdown.AddComponent<LanguageText>();
+        countdown.AddComponent<GameStartController>();
+        EngineDriver.Frame();
+
+        lobby.ServerAddReadyPlayer(0);
+        Assert.False(LobbyAuthenticator.IsCanJoin);
+        EngineDriver.Run(4 * 60);
+        Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
+        EngineDriver.Run(60 + 5);
+
+        Assert.Equal("GameMerge", SceneManager.GetActiveScene().name);
+        Assert.True(NetworkServer.active);
+        Assert.True(NetworkClient.ready);
+        manager.StopHost();
+        Object.Destroy(manager.gameObject);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void PausingTheDayCycleTellsItsListenersPauseThenPlay()
+    {
+        var cycle = new GameObject("DayCycle").AddComponent<DayCycleManager>();
+        var states = new List<PlayState>();
+        cycle.OnPlayStateChange += states.Add;
+
+        cycle.IsPaused = true;
+        cycle.IsPaused = true;
+        cycle.IsPaused = false;
+        cycle.IsPaused = true;
+
+        Assert.Equal(new[] { PlayState.Pause, PlayState.Play, PlayState.Pause }, states);
+        Object.Destroy(cycle.gameObject);
+        EngineDriver.Frame();
+    }
+
+    private class PeerTransport : Transport
+    {
+    }
+
+    [Fact]
+    public void TutorialHostsOnTheLocalTransportAndTheMenuSwitchesBackToOnline()
+    {
+        var go = new GameObject("NetworkManager");
+        var manager = go.AddComponent<CustomNetworkManager>();
+        var (online, local) = (go.AddComponent<PeerTransport>(), go.AddComponent<PeerTransport>());
+        (manager.transport, manager.networkAddress) = (online, "lobby-owner");
+        var connection = go.AddComponent<LocalConnection>();
+        typeof(LocalConnection).GetField("onlineTransport", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, online);
+        typeof(LocalConnection).GetField("localTransport", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, local);
+
+        new GameObject("TutorialButton").AddComponent<StartTutorial>().Trigger();
+        EngineDriver.Frame();
+        Assert.Equal("Tutorial", SceneManager.GetActiveScene().name);
+        Assert.Same(local, Transport.active);
+        Assert.Equal("localhost", manager.networkAddress);
+        manager.StopHost();
+        EngineDriver.Frame();
+        var menu = new GameObject("TutorialButton").AddComponent<StartTutorial>();
+
+        Assert.Same(online, manager.transport);
+        Assert.Equal("lobby-owner", manager.networkAddress);
+        Object.Destroy(go);
+        Object.Destroy(menu.gameObject);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void EnoughExpLevelsThePlayerUpByTheLevelTable()
+    {
+        var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "session-sheets-" + Guid.NewGuid())).FullName;
+        var file = Path.Combine(directory, typeof(PlayerStatPerLevel).FullName + ".json");
+        File.WriteAllText(file, "[{\"Id\":\"2\",\"NeedExp\":10},{\"Id\":\"3\",\"NeedExp\":20}]");
+        Database.Load(directory);
+        // The parts of the prefabs that leveling up reads.
+        UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("EXPEffect").WaitForCompletion().AddComponent<Effect>();
+        var managers = new GameObject("Managers");
+        managers.AddComponent<EffectManager>();
+        managers.AddComponent<NPCTextManager>();
+        var go = new GameObject("Player");
+        go.SetActive(false);
+        new GameObject("Foot").AddComponent<PlayerFoot>().transform.SetParent(go.transform);
+        go.AddComponent<Traits.TraitHolder>();
+        go.AddComponent<PlayerObjectController>();
+        var level = go.AddComponent<PlayerLevel>();
+        typeof(PlayerLevel).GetField("levelUpEffect", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(level, new GameObject("LevelUpEffect"));
+        var player = go.AddComponent<Player>();
+        typeof(LivingEntity).GetField("spriteTransform", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player, go.transform);
+        player.AdditiveCollider2Ds = new Collider2D[0];
+        ((Entity)player).Data = player.Data = new Data.LivingEntity { Id = "Entity_Player", EntityType = EntityType.Player };
+        go.SetActive(true);
+        EngineDriver.Frame();
+        var (exps, levels) = (new List<int>(), new List<int>());
+        level.OnExpChanged += exps.Add;
+        level.OnLevelUp += levels.Add;
+
+        player.TakeExp(5);
+        player.TakeExp(20);
+
+        Assert.Equal(new[] { 5, 25, 15 }, exps);
+        Assert.Equal(new[] { 2 }, levels);
+        Assert.Equal((2, 15), (level.Level, level.Exp));
+        File.WriteAllText(file, "[]");
+        Database.Load(directory);
+        Directory.Delete(directory, true);
+        Object.Destroy(go);
+        Object.Destroy(managers);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void TheLobbyWaitsForEveryConnectedPlayerBeforeAllReady()
+    {
+        var manager = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
+        manager.autoCreatePlayer = false;
+        manager.StartHost();
+        // A client that has joined but whose player has not spawned yet.
+        NetworkServer.connections[1] = new NetworkConnectionToClient(1);
+        var lobby = new GameObject("LobbyManager").AddComponent<LobbyManager>();
+        var allReady = 0;
+        lobby.OnAllPlayerReady += () => allReady++;
+
+        lobby.ServerAddReadyPlayer(0);
+        lobby.ServerAddReadyPlayer(0);
+        Assert.Equal(0, allReady);
+        lobby.ServerAddReadyPlayer(1);
+
+        Assert.Equal(1, allReady);
+        Assert.Equal(new[] { 0, 1 }, lobby.ReadyPlayers);
+        manager.StopHost();
+        Object.Destroy(manager.gameObject);
+        Object.Destroy(lobby.gameObject);
+        EngineDriver.Frame();
     }
 }

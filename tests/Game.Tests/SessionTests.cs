@@ -181,3 +181,26 @@ public class SessionTests
         EngineDriver.Frame();
     }
 }
+
+public class BroadcastTests
+{
+    [Fact]
+    public void ABroadcastRunsTheSendersHandlersOnceAndSkipsItsConnection()
+    {
+        var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.StartHost();
+        var go = new GameObject("broadcaster", typeof(NetworkIdentity));
+        var broadcaster = go.AddComponent<UIEventBroadCaster>();
+        NetworkServer.Spawn(go);
+        int calls = 0;
+        broadcaster.On("open", () => calls++);
+
+        broadcaster.BroadcastToOthers("open");
+
+        Assert.Equal(1, calls);
+        network.StopHost();
+        Object.Destroy(go);
+        Object.Destroy(network.gameObject);
+        EngineDriver.Frame();
+    }
+}

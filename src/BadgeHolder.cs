@@ -44,6 +44,11 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
 
     [SyncVar(hook = nameof(ChangeUpgradeLevel))]
     private int _internalLevel;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public int Network_internalLevel {
+        get => _internalLevel;
+        set { if (_internalLevel == value) return; var old = _internalLevel; _internalLevel = value; ChangeUpgradeLevel(old, value); }
+    }
 
     public float CostMultiplier { get; private set; } = 1f;
     public int LevelUpInterval { get; private set; } = 4;
@@ -51,7 +56,7 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
 
     public int Level {
         get => _internalLevel;
-        private set => _internalLevel = value;
+        private set => Network_internalLevel = value;
     }
 
     public int InternalLevel { get; private set; }

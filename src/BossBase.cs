@@ -206,8 +206,14 @@ public class BossBase : LivingEntityComponent, IPoolable, IPingable, ISummonable
     
     [SyncVar(hook = nameof(OnPingTypeChanged))] 
     private PingType pingType;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public PingType NetworkpingType
+    {
+        get => pingType;
+        set { if (pingType == value) return; var old = pingType; pingType = value; OnPingTypeChanged(old, value); }
+    }
     
-    public PingType PingType { get => pingType; set => pingType = value; }
+    public PingType PingType { get => pingType; set => NetworkpingType = value; }
     public SummonType SummonType { get; set; }
     
     /// <summary>

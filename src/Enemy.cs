@@ -177,7 +177,7 @@ public class Enemy :
     public PingType PingType
     {
         get { return pingType; }
-        set { pingType = value; }
+        set { NetworkpingType = value; }
     }
 
     /// <summary>
@@ -226,6 +226,12 @@ public class Enemy :
 
     [SyncVar(hook = nameof(OnPingTypeChanged))]
     private PingType pingType;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public PingType NetworkpingType
+    {
+        get => pingType;
+        set { if (pingType == value) return; var old = pingType; pingType = value; OnPingTypeChanged(old, value); }
+    }
 
     /// <summary>
     /// The hp bar may not exist yet when the ping syncs, so the colour change waits for the slider

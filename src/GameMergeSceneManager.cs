@@ -11,6 +11,12 @@ public class GameMergeSceneManager : NetworkSingleton<GameMergeSceneManager>
     /// presence.
     /// </summary>
     [SyncVar(hook = nameof(ConnectionCountChanged))] public int connectionCount;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public int NetworkconnectionCount
+    {
+        get => connectionCount;
+        set { if (connectionCount == value) return; var old = connectionCount; connectionCount = value; ConnectionCountChanged(old, value); }
+    }
     public int BaseSeed { get; private set; }
 
     protected override void Awake()
@@ -26,7 +32,7 @@ public class GameMergeSceneManager : NetworkSingleton<GameMergeSceneManager>
     {
         base.OnStartClient();
         if (NetworkServer.active)
-            connectionCount = NetworkServer.connections.Count;
+            NetworkconnectionCount = NetworkServer.connections.Count;
         if (isServer)
             RpcSetBaseSeed((int)DateTime.Now.Millisecond * connectionCount);
     }
@@ -39,13 +45,13 @@ public class GameMergeSceneManager : NetworkSingleton<GameMergeSceneManager>
 
     private void OnServerClientConnected(NetworkConnectionToClient connection)
     {
-        connectionCount = NetworkServer.connections.Count;
+        NetworkconnectionCount = NetworkServer.connections.Count;
     }
 
     private void OnServerClientDisconnecting(NetworkConnectionToClient connection)
     {
         // The disconnecting connection is still counted, hence the minus one.
-        connectionCount = NetworkServer.connections.Count - 1;
+        NetworkconnectionCount = NetworkServer.connections.Count - 1;
     }
 
     private void ConnectionCountChanged(int old, int newCount)

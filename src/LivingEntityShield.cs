@@ -8,10 +8,16 @@ public class LivingEntityShield : NetworkBehaviour
     /// Synced from the server; the hook fires only on clients when the value changes.
     /// </summary>
     [SyncVar(hook = nameof(OnShieldAmountChanged))] private float _shieldAmount;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public float Network_shieldAmount
+    {
+        get => _shieldAmount;
+        set { if (_shieldAmount == value) return; var old = _shieldAmount; _shieldAmount = value; OnShieldAmountChanged(old, value); }
+    }
     public float ShieldAmount
     {
         get => _shieldAmount;
-        set => _shieldAmount = value;
+        set => Network_shieldAmount = value;
     }
 
     public LivingEntity LivingEntity { get; private set; }

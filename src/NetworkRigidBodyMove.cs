@@ -12,9 +12,19 @@ public class NetworkRigidBodyMove : NetworkBehaviour {
 
     [SyncVar(hook = nameof(OnSpeedChanged))]
     private float _speed;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public float Network_speed {
+        get => _speed;
+        set { if (_speed == value) return; var old = _speed; _speed = value; OnSpeedChanged(old, value); }
+    }
 
     [SyncVar(hook = nameof(OnIsStoppedChanged))]
     private bool _isStopped;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public bool Network_isStopped {
+        get => _isStopped;
+        set { if (_isStopped == value) return; var old = _isStopped; _isStopped = value; OnIsStoppedChanged(old, value); }
+    }
 
     private uint _syncCounter;
 
@@ -96,7 +106,7 @@ public class NetworkRigidBodyMove : NetworkBehaviour {
         var speed = _rigidBodyMove.speed;
         // The 0.01 threshold keeps small float drift from marking the SyncVar dirty every frame.
         if (Mathf.Abs(_speed - speed) > 0.01f) {
-            _speed = speed;
+            Network_speed = speed;
         }
     }
 
@@ -105,7 +115,7 @@ public class NetworkRigidBodyMove : NetworkBehaviour {
         if (!_rigidBodyMove || !_rigidBodyMove.enabled) { return; }
         var isStopped = _rigidBodyMove.IsStopped;
         if (_isStopped != isStopped) {
-            _isStopped = isStopped;
+            Network_isStopped = isStopped;
         }
     }
 }

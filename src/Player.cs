@@ -57,6 +57,12 @@ public class Player : LivingEntity, IExpTaker
 
     [SyncVar(hook = nameof(ExecuteFreezeMoveCounterCache))]
     private int _freezeMoveCounter;
+    // The setter Mirror's weaver makes for a [SyncVar]: set the field, run the hook on a change.
+    public int Network_freezeMoveCounter
+    {
+        get => _freezeMoveCounter;
+        set { if (_freezeMoveCounter == value) return; var old = _freezeMoveCounter; _freezeMoveCounter = value; ExecuteFreezeMoveCounterCache(old, value); }
+    }
     
 
     [FormerlySerializedAs("RespawnTime")] public float respawnTime = 15f;
@@ -109,9 +115,9 @@ public class Player : LivingEntity, IExpTaker
         {
             if (!isServer) return;
             if (value)
-                _freezeMoveCounter = _freezeMoveCounter + 1;
+                Network_freezeMoveCounter = _freezeMoveCounter + 1;
             else
-                _freezeMoveCounter = _freezeMoveCounter - 1;
+                Network_freezeMoveCounter = _freezeMoveCounter - 1;
         }
     }
 

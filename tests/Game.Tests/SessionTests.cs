@@ -180,4 +180,35 @@ public class SessionTests
         Object.Destroy(lobby.gameObject);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void OverlappingMoveFreezesHoldThePlayerUntilEachIsReleased()
+    {
+        var manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        manager.autoCreatePlayer = false;
+        manager.StartHost();
+        var go = new GameObject("Player");
+        go.SetActive(false);
+        new GameObject("Foot").AddComponent<PlayerFoot>().transform.SetParent(go.transform);
+        go.AddComponent<PlayerObjectController>();
+        var player = go.AddComponent<Player>();
+        typeof(LivingEntity).GetField("spriteTransform", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player, go.transform);
+        player.AdditiveCollider2Ds = new Collider2D[0];
+        ((Entity)player).Data = player.Data = new Data.LivingEntity { Id = "Entity_Player", EntityType = EntityType.Player };
+        go.SetActive(true);
+        NetworkServer.Spawn(go);
+
+        // A second knockback lands before the first one ends.
+        player.IsFreezeMove = true;
+        player.IsFreezeMove = true;
+        player.IsFreezeMove = false;
+        Assert.True(player.IsFreezeMove);
+        player.IsFreezeMove = false;
+
+        Assert.False(player.IsFreezeMove);
+        manager.StopHost();
+        Object.Destroy(go);
+        Object.Destroy(manager.gameObject);
+        EngineDriver.Frame();
+    }
 }

@@ -192,6 +192,12 @@ public class CustomNetworkManager : NetworkManager
         OnServerClientReadyEvent?.Invoke(conn);
     }
 
+    public override void OnServerAddPlayer(NetworkConnectionToClient conn)
+    {
+        base.OnServerAddPlayer(conn);
+        PlayerManager.ServerInitializePlayer(conn);
+    }
+
     /// <summary>
     /// Listeners fire before the player is removed, so they can still read the connection's player
     /// and owned objects.

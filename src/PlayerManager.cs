@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using Mirror;
+using Steamworks;
 
 /// <summary>
 /// Registry of the room's players. A PlayerObjectController registers itself through PlayerInit once
@@ -62,6 +63,20 @@ public class PlayerManager : MonoSingleton<PlayerManager>
         Players.Sort((a, b) => a.PlayerId.CompareTo(b.PlayerId));
         OnPlayerAdded?.Invoke(player);
         if (player == Local) OnLocalPlayerInitialized?.Invoke();
+    }
+
+    /// <summary>
+    /// Server: gives the player just added for a connection its id and name. A connection keeps the
+    /// id it had before a scene change, else takes the smallest id no other connected client holds
+    /// (the host, added first, gets 0). The transport addresses a remote client by its Steam ID.
+    /// </summary>
+    public static void ServerInitializePlayer(NetworkConnectionToClient connection)
+    {
+        if (!connection.identity || !connection.identity.TryGetComponent(out PlayerObjectController player)) return;
+        if (!ConnectionToPlayerIdPermanent.TryGetValue(connection, out var id))
+            while (ConnectionToPlayerIdPermanent.Any(x => x.Value == id && NetworkServer.connections.ContainsValue(x.Key))) id++;
+        var username = connection == NetworkServer.localConnection ? SteamClient.Name : new Friend(ulong.Parse(connection.address)).Name;
+        player.Initialize(id, connection.connectionId, username);
     }
 
     public static void SetLocalPlayer(PlayerObjectController player)

@@ -15,7 +15,8 @@ namespace Mirror
 
     public class NetworkConnectionToClient : NetworkConnection
     {
-        public NetworkConnectionToClient(int networkConnectionId) : base(networkConnectionId) { }
+        public readonly string address;
+        public NetworkConnectionToClient(int networkConnectionId, string clientAddress = "localhost") : base(networkConnectionId) => address = clientAddress;
 
         // Server to this client: the local client's handler gets it at once.
         public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage

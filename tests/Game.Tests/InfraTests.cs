@@ -123,15 +123,16 @@ public class InfraTests
         PlayerManager.OnPlayerAdded += onAdded;
         PlayerManager.OnPlayerRemoved += onRemoved;
         var prefab = PlayerPrefab();
-        var network = new GameObject("Network").AddComponent<NetworkManager>();
+        var network = new GameObject("Network").AddComponent<CustomNetworkManager>();
         network.playerPrefab = prefab;
+        EngineDriver.Frame(); // Steam starts
         try
         {
-            network.StartHost();
+            network.StartHost(); // the server adds the host's player and gives it id 0 and the Steam name
             var player = NetworkClient.localPlayer.GetComponent<PlayerObjectController>();
-            // The server gives the player its id (src/ holds no caller of Initialize yet).
-            player.Initialize(0, NetworkServer.localConnection.connectionId, "Host");
             Assert.Equal(new[] { player }, added);
+            Assert.Equal(Steamworks.SteamClient.Name, player.Username);
+            Assert.True(PlayerManager.IsAllLoaded);
             Assert.Same(player, PlayerManager.GetPlayer(0));
             Assert.Same(player, PlayerManager.Local);
             Assert.Same(player.Player, PlayerManager.Daddy);

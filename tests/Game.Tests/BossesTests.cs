@@ -108,7 +108,7 @@ public class BossesTests
         runner.StartWave();
         EngineDriver.Run(80);
 
-        var spawned = NetworkServer.spawned.Values.Where(i => i.name.StartsWith("Monster")).Select(i => i.transform.position).ToArray();
+        var spawned = NetworkServer.spawned.Values.Where(i => i.name.StartsWith("Monster")).OrderBy(i => i.netId).Select(i => i.transform.position).ToArray();
         Assert.Equal(new[] { new Vector3(0, 0, -2), new Vector3(2, 0, -2), new Vector3(4, 0, -2) }, spawned);
         StopHost(network, runner.gameObject, monster);
     }

@@ -125,7 +125,7 @@ public class InfraTests
         var prefab = PlayerPrefab();
         var network = new GameObject("Network").AddComponent<CustomNetworkManager>();
         network.playerPrefab = prefab;
-        EngineDriver.Frame(); // Steam starts
+        EngineDriver.Run(2); // Steam starts
         try
         {
             network.StartHost(); // the server adds the host's player and gives it id 0 and the Steam name

@@ -49,7 +49,7 @@ public class SessionTests
         countdown.AddComponent<TextMeshProUGUI>();
         countdown.AddComponent<LanguageText>();
         countdown.AddComponent<GameStartController>();
-        EngineDriver.Frame();
+        EngineDriver.Run(2); // its Start waits into the next frame's update for the lobby before listening
 
         lobby.ServerAddReadyPlayer(0);
         Assert.False(LobbyAuthenticator.IsCanJoin);

@@ -67,14 +67,15 @@ public class PlayerManager : MonoSingleton<PlayerManager>
 
     /// <summary>
     /// Server: gives the player just added for a connection its id and name. A connection keeps the
-    /// id it had before a scene change, else takes the smallest id no other connected client holds
-    /// (the host, added first, gets 0). The transport addresses a remote client by its Steam ID.
+    /// id it had before a scene change, else takes the smallest id that no connected client and no
+    /// player left in the room (a leaver's player is kept active) holds; the host, added first,
+    /// gets 0. The transport addresses a remote client by its Steam ID.
     /// </summary>
     public static void ServerInitializePlayer(NetworkConnectionToClient connection)
     {
         if (!connection.identity || !connection.identity.TryGetComponent(out PlayerObjectController player)) return;
         if (!ConnectionToPlayerIdPermanent.TryGetValue(connection, out var id))
-            while (ConnectionToPlayerIdPermanent.Any(x => x.Value == id && NetworkServer.connections.ContainsValue(x.Key))) id++;
+            while (GetPlayer(id) || ConnectionToPlayerIdPermanent.Any(x => x.Value == id && NetworkServer.connections.ContainsValue(x.Key))) id++;
         var username = connection == NetworkServer.localConnection ? SteamClient.Name : new Friend(ulong.Parse(connection.address)).Name;
         player.Initialize(id, connection.connectionId, username);
     }

@@ -157,6 +157,51 @@ public class InfraTests
     }
 
     [Fact]
+    public void AConnectionKeepsItsPlayerIdAndANewClientTakesTheSmallestIdNoPlayerHolds()
+    {
+        const string row = "[{\"Id\":\"Entity_Player\",\"EntityType\":\"Player\",\"TeamType\":\"Player\",\"Stats\":{}}]";
+        LoadRows("Data.Entity", row);
+        LoadRows("Data.LivingEntity", row);
+        var prefab = PlayerPrefab();
+        SetField(prefab.GetComponent<PlayerObjectController>(), "playerColors", new[] { Color.white, Color.red, Color.blue });
+        var network = new GameObject("Network").AddComponent<CustomNetworkManager>();
+        network.playerPrefab = prefab;
+        EngineDriver.Run(2); // Steam starts
+        PlayerObjectController Join(int id)
+        {
+            var connection = NetworkServer.connections[id] = new NetworkConnectionToClient(id, (76561190000000000 + (ulong)id).ToString());
+            network.OnServerAddPlayer(connection);
+            return connection.identity.GetComponent<PlayerObjectController>();
+        }
+        try
+        {
+            network.StartHost();
+            var first = Join(1);
+            NetworkServer.Destroy(first.gameObject); // as a scene change does
+            EngineDriver.Frame();
+            first = Join(1);
+            Assert.Equal((1, 1), (first.PlayerId, first.ConnectionId));
+
+            network.OnServerDisconnect(NetworkServer.connections[1]); // its player is kept active
+            NetworkServer.connections.Remove(1);
+            Assert.Equal(2, Join(2).PlayerId);
+            NetworkServer.Destroy(first.gameObject);
+            EngineDriver.Run(2);
+            Assert.Equal(1, Join(3).PlayerId);
+            Assert.Equal(new[] { 0, 1, 2 }, PlayerManager.Players.ConvertAll(x => x.PlayerId));
+        }
+        finally
+        {
+            network.StopHost();
+            UnityEngine.Object.Destroy(network.gameObject);
+            UnityEngine.Object.Destroy(prefab);
+            EngineDriver.Frame();
+            LoadRows("Data.LivingEntity", "[]");
+            Database.Load(Database.DefaultDirectory);
+        }
+    }
+
+    [Fact]
     public void LanguageTextShowsTheKeysTextInTheChosenLanguage()
     {
         // The text tables as the game ships them, Languages/<code>.json under the data path; any

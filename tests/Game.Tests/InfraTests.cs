@@ -123,15 +123,16 @@ public class InfraTests
         PlayerManager.OnPlayerAdded += onAdded;
         PlayerManager.OnPlayerRemoved += onRemoved;
         var prefab = PlayerPrefab();
-        var network = new GameObject("Network").AddComponent<NetworkManager>();
+        var network = new GameObject("Network").AddComponent<CustomNetworkManager>();
         network.playerPrefab = prefab;
+        EngineDriver.Run(2); // Steam starts
         try
         {
-            network.StartHost();
+            network.StartHost(); // the server adds the host's player and gives it id 0 and the Steam name
             var player = NetworkClient.localPlayer.GetComponent<PlayerObjectController>();
-            // The server gives the player its id (src/ holds no caller of Initialize yet).
-            player.Initialize(0, NetworkServer.localConnection.connectionId, "Host");
             Assert.Equal(new[] { player }, added);
+            Assert.Equal(Steamworks.SteamClient.Name, player.Username);
+            Assert.True(PlayerManager.IsAllLoaded);
             Assert.Same(player, PlayerManager.GetPlayer(0));
             Assert.Same(player, PlayerManager.Local);
             Assert.Same(player.Player, PlayerManager.Daddy);
@@ -147,6 +148,51 @@ public class InfraTests
         {
             PlayerManager.OnPlayerAdded -= onAdded;
             PlayerManager.OnPlayerRemoved -= onRemoved;
+            UnityEngine.Object.Destroy(network.gameObject);
+            UnityEngine.Object.Destroy(prefab);
+            EngineDriver.Frame();
+            LoadRows("Data.LivingEntity", "[]");
+            Database.Load(Database.DefaultDirectory);
+        }
+    }
+
+    [Fact]
+    public void AConnectionKeepsItsPlayerIdAndANewClientTakesTheSmallestIdNoPlayerHolds()
+    {
+        const string row = "[{\"Id\":\"Entity_Player\",\"EntityType\":\"Player\",\"TeamType\":\"Player\",\"Stats\":{}}]";
+        LoadRows("Data.Entity", row);
+        LoadRows("Data.LivingEntity", row);
+        var prefab = PlayerPrefab();
+        SetField(prefab.GetComponent<PlayerObjectController>(), "playerColors", new[] { Color.white, Color.red, Color.blue });
+        var network = new GameObject("Network").AddComponent<CustomNetworkManager>();
+        network.playerPrefab = prefab;
+        EngineDriver.Run(2); // Steam starts
+        PlayerObjectController Join(int id)
+        {
+            var connection = NetworkServer.connections[id] = new NetworkConnectionToClient(id, (76561190000000000 + (ulong)id).ToString());
+            network.OnServerAddPlayer(connection);
+            return connection.identity.GetComponent<PlayerObjectController>();
+        }
+        try
+        {
+            network.StartHost();
+            var first = Join(1);
+            NetworkServer.Destroy(first.gameObject); // as a scene change does
+            EngineDriver.Frame();
+            first = Join(1);
+            Assert.Equal((1, 1), (first.PlayerId, first.ConnectionId));
+
+            network.OnServerDisconnect(NetworkServer.connections[1]); // its player is kept active
+            NetworkServer.connections.Remove(1);
+            Assert.Equal(2, Join(2).PlayerId);
+            NetworkServer.Destroy(first.gameObject);
+            EngineDriver.Run(2);
+            Assert.Equal(1, Join(3).PlayerId);
+            Assert.Equal(new[] { 0, 1, 2 }, PlayerManager.Players.ConvertAll(x => x.PlayerId));
+        }
+        finally
+        {
+            network.StopHost();
             UnityEngine.Object.Destroy(network.gameObject);
             UnityEngine.Object.Destroy(prefab);
             EngineDriver.Frame();

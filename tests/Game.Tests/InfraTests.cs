@@ -148,12 +148,17 @@ public class InfraTests
         {
             PlayerManager.OnPlayerAdded -= onAdded;
             PlayerManager.OnPlayerRemoved -= onRemoved;
-            UnityEngine.Object.Destroy(network.gameObject);
-            UnityEngine.Object.Destroy(prefab);
-            EngineDriver.Frame();
-            LoadRows("Data.LivingEntity", "[]");
-            Database.Load(Database.DefaultDirectory);
+            TearDown(network, prefab);
         }
+    }
+
+    private static void TearDown(NetworkManager network, GameObject prefab)
+    {
+        UnityEngine.Object.Destroy(network.gameObject);
+        UnityEngine.Object.Destroy(prefab);
+        EngineDriver.Frame();
+        LoadRows("Data.LivingEntity", "[]");
+        Database.Load(Database.DefaultDirectory);
     }
 
     [Fact]
@@ -193,11 +198,7 @@ public class InfraTests
         finally
         {
             network.StopHost();
-            UnityEngine.Object.Destroy(network.gameObject);
-            UnityEngine.Object.Destroy(prefab);
-            EngineDriver.Frame();
-            LoadRows("Data.LivingEntity", "[]");
-            Database.Load(Database.DefaultDirectory);
+            TearDown(network, prefab);
         }
     }
 

@@ -75,6 +75,7 @@ namespace UnityEngine
         {
             if (c.m_Awoken || c.m_Destroyed) return;
             c.m_Awoken = true;
+            UnitySynchronizationContext.Ensure();
             if (c is MonoBehaviour mb)
             {
                 s_Behaviours.Add(mb);
@@ -304,6 +305,8 @@ namespace UnityEngine
             float dt = Time.FrameStep * Time.timeScale;
             Time.s_Time += dt;
             s_FixedAccum += Math.Min(dt, Time.maximumDeltaTime);
+            UnitySynchronizationContext.Ensure();
+            UnitySynchronizationContext.ExecuteTasks();
             foreach (var phase in LowLevel.PlayerLoop.GetCurrentPlayerLoop().subSystemList ?? Array.Empty<PlayerLoopSystem>())
             {
                 if (phase.type == typeof(PL.FixedUpdate))

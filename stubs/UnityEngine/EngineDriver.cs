@@ -20,6 +20,7 @@ namespace UnityEngine
         public static void Boot(Assembly assembly)
         {
             Application.isPlaying = true;
+            UnitySynchronizationContext.Ensure();
             var methods = assembly.GetTypes()
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))

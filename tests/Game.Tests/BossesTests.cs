@@ -256,4 +256,57 @@ public class BossesTests
         Assert.Equal(BossStatus.Idle, boss.BossStatus);
         StopHost(network, prefab);
     }
+
+    [Fact]
+    public void SpikeSkillsCustomArcFiresOnlyInsideTheArcItFacesNearestStepFirst()
+    {
+        LoadRows("Boss_Test", "Skill_Spike", "Skill_Bite");
+        var network = StartHost();
+        var spikePrefab = Resources.Load<GameObject>("Network/BOSS/Spike"); // the prefab the boss loads its spikes from
+        spikePrefab.AddComponent<NetworkIdentity>();
+        var spikeAnimation = new GameObject("animation");
+        spikeAnimation.transform.SetParent(spikePrefab.transform);
+        spikeAnimation.AddComponent<Animator>();
+        spikeAnimation.AddComponent<SmartAnimationEvent>();
+        Serialized(spikePrefab.AddComponent<Spike>(), "_spikeUpEffect", spikeAnimation.AddComponent<ParticleSystem>());
+        var prefab = LivingPrefab("Boss_Test");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(SearchTarget), typeof(CircleCircleHolder), typeof(AnimationActiveControl), typeof(RafflesiaWatch) })
+            prefab.AddComponent(type);
+        T Skill<T>(string id) where T : BossSkillHolder
+        {
+            var skill = new GameObject(id).AddComponent<T>();
+            skill.transform.SetParent(prefab.transform);
+            Serialized(skill, "Id", id);
+            Serialized(skill, "_isNotNeedTarget", true);
+            return skill;
+        }
+        Serialized(Skill<BossSkill_Bite>("Skill_Bite"), "_naedanAbsorbSpriteRenderer", prefab.AddComponent<SpriteRenderer>());
+        var pivot = System.Activator.CreateInstance(typeof(RafflesiaWatch).GetNestedType("AnimationTransform", System.Reflection.BindingFlags.NonPublic));
+        var pivots = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(pivot.GetType()));
+        pivots.Add(pivot);
+        Serialized(prefab.GetComponent<RafflesiaWatch>(), "_pivots", pivots);
+        var spikeSkill = Skill<BossSkill_Spike>("Skill_Spike");
+        Serialized(spikeSkill, "_spikePatternType", BossSkill_Spike.SpikePatternType.Custom);
+        var rafflesia = prefab.AddComponent<RafflesiaBoss>();
+        Serialized(rafflesia, "_spikeSkills", new List<BossSkillHolder> { spikeSkill });
+        var head = new GameObject("head");
+        Serialized(rafflesia, "_headTransform", head.transform);
+        Serialized(rafflesia, "_bodyCollider", prefab.AddComponent<CircleCollider2D>());
+
+        var warnings = new GameObject("warnings").AddComponent<WarningRangeManager>();
+        var boss = NetworkPoolManager.Get(rafflesia, new Vector3(3, 1), Quaternion.identity);
+        Vector2[] Spikes() => NetworkServer.spawned.Values.Where(i => i.GetComponent<Spike>()).Select(i => (Vector2)(i.transform.position - boss.transform.position)).ToArray();
+        EngineDriver.Run(5);
+        var first = Spikes();
+        EngineDriver.Run(60);
+        var all = Spikes();
+
+        // With no target the skill faces right: of the 5-unit disc's 93 spots, the 21 within 30 degrees
+        // of it fall, the 3 nearer than one 1.5-unit step first.
+        Assert.Equal(3, first.Length);
+        Assert.All(first, o => Assert.True(o.magnitude < 1.5f));
+        Assert.Equal(21, all.Length);
+        Assert.All(all.Where(o => o != Vector2.zero), o => Assert.InRange(Vector2.Angle(Vector2.right, o), 0f, 30f));
+        StopHost(network, prefab, spikePrefab, warnings.gameObject, head);
+    }
 }

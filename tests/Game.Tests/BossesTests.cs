@@ -7,6 +7,7 @@ using Floor;
 using Mirror;
 using Setting;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;
 using Wave.Spawn;
@@ -308,5 +309,39 @@ public class BossesTests
         Assert.Equal(21, all.Length);
         Assert.All(all.Where(o => o != Vector2.zero), o => Assert.InRange(Vector2.Angle(Vector2.right, o), 0f, 30f));
         StopHost(network, prefab, spikePrefab, warnings.gameObject, head);
+    }
+
+    [Fact]
+    public void BoolSettingRowShowsItsSettingAndEitherArrowFlipsIt()
+    {
+        var vSync = Settings.Game.Graphic.VSync;
+        vSync.Reset(); // on
+        var row = new GameObject("row");
+        row.SetActive(false); // a template, shown once initialized
+        var ui = row.AddComponent<BoolSettingElementUI>();
+        T Child<T>(string childName) where T : Component
+        {
+            var go = new GameObject(childName);
+            go.transform.SetParent(row.transform);
+            go.AddComponent(typeof(T) == typeof(LanguageText) ? typeof(TMPro.TextMeshProUGUI) : typeof(UnityEngine.UI.Image));
+            return go.AddComponent<T>();
+        }
+        var valueText = Child<LanguageText>("value");
+        var (left, right) = (Child<BoolSettingButton>("left"), Child<BoolSettingButton>("right"));
+        (left.image, right.image) = (left.GetComponent<UnityEngine.UI.Image>(), right.GetComponent<UnityEngine.UI.Image>());
+        foreach (var (field, value) in new (string, object)[] { ("label", Child<LanguageText>("label")), ("valueText", valueText), ("leftButton", left), ("rightButton", right) })
+            Serialized(ui, field, value);
+        void Click(Component arrow) => ExecuteEvents.Execute(arrow.gameObject, new PointerEventData(null), ExecuteEvents.pointerClickHandler);
+
+        ui.Initialize(vSync);
+        row.SetActive(true);
+        Assert.Equal("Setting_On", valueText.Key);
+        Click(left);
+        Assert.Equal((false, "Setting_Off"), (vSync.Value.Value, valueText.Key));
+        Click(right);
+
+        Assert.Equal((true, "Setting_On"), (vSync.Value.Value, valueText.Key));
+        Object.Destroy(row);
+        EngineDriver.Frame();
     }
 }

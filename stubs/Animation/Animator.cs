@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's animation module: Animator keeps parameters and the played state per layer (no state machine runs).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace UnityEngine
@@ -46,10 +47,22 @@ namespace UnityEngine
         public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
     }
 
-    // With no controller asset there are no clip overrides.
+    // Holds the clip overrides set on it (none without a controller asset) and gives them back.
     public class AnimatorOverrideController : RuntimeAnimatorController
     {
-        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides) => overrides.Clear();
+        readonly List<KeyValuePair<AnimationClip, AnimationClip>> _overrides = new();
+
+        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            overrides.Clear();
+            overrides.AddRange(_overrides);
+        }
+
+        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
+        {
+            _overrides.RemoveAll(x => overrides.Any(o => o.Key == x.Key));
+            _overrides.AddRange(overrides);
+        }
     }
 
     public abstract class StateMachineBehaviour : ScriptableObject

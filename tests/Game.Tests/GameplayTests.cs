@@ -253,4 +253,68 @@ public class CoreGameplayTests
         Assert.InRange(stoppedAt, -3.5f, 1.5f);
         Assert.Equal(stoppedAt, monster.transform.position.x, 2);
     }
+
+    [Fact]
+    public void ASwordHeldByAPlayerSwingsAtAMonsterForItsRankDamage()
+    {
+        using var host = new Host();
+        var sheets = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "weapon-rows-" + System.Guid.NewGuid())).FullName;
+        void Rows(string table, string rows) => System.IO.File.WriteAllText(System.IO.Path.Combine(sheets, "Data.Weapons." + table + ".json"), rows);
+        Rows("WeaponFieldRankPercent", "[{\"Id\":\"Item_Sword\",\"Percents\":{\"Common\":1}}]");
+        Rows("CommonWeaponStat", "[{\"Id\":\"Item_Sword\",\"AttackDamage\":{\"Type\":\"Multiply\",\"Value\":2}}]");
+        CyvaVan.Data.Database.Load(sheets);
+        var managers = new GameObject("Managers");
+        managers.AddComponent<LivingEntityManager>();
+        managers.AddComponent<NetworkStatManager>();
+        Mirror.NetworkServer.Spawn(managers);
+        var swing = new AnimationClip { name = "Sword Swing", length = 0.5f };
+        UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("SwordAnimator").WaitForCompletion().animationClips = new[] { swing };
+        var player = Spawn<Player>("Hero", Vector3.zero, EntityType.Player, EntityType.Monster, go =>
+        {
+            new GameObject("Foot").AddComponent<PlayerFoot>().transform.SetParent(go.transform);
+            foreach (var part in new[] { typeof(PlayerObjectController), typeof(PlayerStatStorage), typeof(PlayerWatching),
+                         typeof(PlayerScaleController), typeof(PlayerConditionController), typeof(PlayerReload), typeof(PlayerThrow),
+                         typeof(ItemHolder), typeof(PlayerItemHolderController), typeof(PlayerEat), typeof(PlayerController), typeof(WeaponHandler) })
+                go.AddComponent(part);
+            var attack = go.GetComponent<PlayerAttack>(); // the prefab's hand parts
+            attack.shotTransform = new GameObject("Shot").transform;
+            attack.shellTransform = new GameObject("Shell").transform;
+            typeof(WeaponHandler).GetField("weaponSpriteRenderer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(go.GetComponent<WeaponHandler>(), go.AddComponent<SpriteRenderer>());
+            var animation = go.GetComponent<PlayerAnimation>();
+            animation.playerAnimator = go.AddComponent<Animator>();
+            go.AddComponent<CustomNetworkAnimator>();
+            var hand = new GameObject("Hand");
+            hand.transform.SetParent(go.transform);
+            animation.handAnimator = hand.AddComponent<Animator>();
+            hand.AddComponent<CustomNetworkAnimator>();
+            var handController = new AnimatorOverrideController { animationClips = new[] { swing } };
+            handController.ApplyOverrides(new[] { new KeyValuePair<AnimationClip, AnimationClip>(new AnimationClip { name = "Attack 1" }, swing) });
+            animation.handAnimator.runtimeAnimatorController = handController;
+        }, (StatType.MaxHealth, 10f), (StatType.AttackDamage, 3f), (StatType.AttackRange, 1f), (StatType.AttackSpeed, 1f));
+        PlayerManager.SetLocalPlayer(player.PlayerObjectController);
+        player.PlayerStat.OnSpawned(); // as a pool's spawn tells it
+        var monster = Spawn<LivingEntity>("Slime", new Vector3(1f, 0f, 0f), EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f), (StatType.Armor, 0f));
+        var weaponObject = new GameObject("Sword");
+        var sword = weaponObject.AddComponent<Items.Sword>();
+        sword.Data = new Data.Weapons.Weapon { Id = "Item_Sword", Type = Data.Weapons.WeaponType.Melee, EquipmentImage = "", AnimatorOverrideController = "SwordAnimator",
+            Stat = { AttackRange = 2f, AttackArc = 120f, Stats = { [StatType.WeaponHardness] = new StatCalculate() } } };
+        Mirror.NetworkServer.Spawn(weaponObject); // the server rolls its rank
+
+        sword.SetPlayer(player);
+        EngineDriver.Frame();
+        player.Attack.OnAttackButtonDown();
+        player.Attack.DoAttack(); // the swing's animation event
+        EngineDriver.Frame();
+
+        Assert.Equal(Data.Weapons.WeaponRank.Common, sword.RankController.RankData.Rank.Value);
+        Assert.Equal(4f, monster.Health); // 3 doubled by the Common rank
+        Rows("WeaponFieldRankPercent", "[]");
+        Rows("CommonWeaponStat", "[]");
+        CyvaVan.Data.Database.Load(sheets);
+        System.IO.Directory.Delete(sheets, true);
+        Object.Destroy(weaponObject);
+        Object.Destroy(managers);
+    }
+
 }

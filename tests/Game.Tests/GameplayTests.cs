@@ -55,6 +55,7 @@ public class ControlsTests
 
         Assert.Equal(new[] { "OnMove:Started", "OnMove:Performed", "OnMove:Canceled" }, ((InputRecorder)(object)receiver).Calls);
     }
+
 }
 
 public class CoreGameplayTests
@@ -317,4 +318,18 @@ public class CoreGameplayTests
         Object.Destroy(managers);
     }
 
+    [Fact]
+    public void SearchTargetPicksTheNearestAttackTargetAndIgnoresItsOwnTeam()
+    {
+        using var host = new Host();
+        var hunter = Spawn<LivingEntity>("Hunter", Vector3.zero, EntityType.Monster, EntityType.Player,
+            go => go.AddComponent<SearchTarget>(), (StatType.MaxHealth, 10f));
+        Spawn<LivingEntity>("Friend", new Vector3(1f, 0f, 0f), EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f));
+        var near = Spawn<LivingEntity>("Near", new Vector3(-2f, 0f, 0f), EntityType.Player, EntityType.Monster, (StatType.MaxHealth, 10f));
+        Spawn<LivingEntity>("Far", new Vector3(3f, 0f, 0f), EntityType.Player, EntityType.Monster, (StatType.MaxHealth, 10f));
+        var search = hunter.GetComponent<SearchTarget>();
+
+        Assert.Same(near, search.Search());
+        Assert.Same(near, search.TargetEntity);
+    }
 }

@@ -194,7 +194,7 @@ public class CustomNetworkManager : NetworkManager
 
     public override void OnServerAddPlayer(NetworkConnectionToClient conn)
     {
-        base.OnServerAddPlayer(conn);
+        NetworkServer.AddPlayerForConnection(conn, PoolManager.Get(playerPrefab)); // players are pooled objects
         PlayerManager.ServerInitializePlayer(conn);
     }
 

@@ -114,7 +114,7 @@ namespace Mirror
             UnityEngine.Object.Destroy(obj);
         }
 
-        internal static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
+        public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
         {
             var identity = player.GetComponent<NetworkIdentity>();
             if (!identity) identity = player.AddComponent<NetworkIdentity>();

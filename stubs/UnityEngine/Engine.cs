@@ -397,7 +397,7 @@ namespace UnityEngine
         internal static void SerializedDefaults(object o, int depth = 0)
         {
             if (depth > 10) return;
-            for (var t = o.GetType(); t != null && t != typeof(object) && !s_EngineTypes.Contains(t) && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+            for (var t = o.GetType(); t != null && t != typeof(object) && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
                 foreach (var f in t.GetFields(Inst))
                 {
                     if (!Serialized(f) || f.IsDefined(typeof(SerializeReference), false) || f.GetValue(o) != null) continue;

@@ -182,6 +182,7 @@ public class BossesTests
     private static void StopHost(NetworkManager network, params Object[] objects)
     {
         foreach (var o in objects) Object.Destroy(o);
+        EngineDriver.Frame(); // gone while the server runs, as at a scene change: a wave runner lets go of the spawn event
         network.StopHost();
         Object.Destroy(network.gameObject);
         EngineDriver.Frame();

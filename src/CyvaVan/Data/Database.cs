@@ -97,11 +97,28 @@ namespace CyvaVan.Data
             foreach (var token in JArray.Parse(File.ReadAllText(file)))
             {
                 var row = token.ToObject(type, Serializer);
+                FillBlankPaths(row);
                 var id = key is FieldInfo field ? field.GetValue(row) : ((PropertyInfo)key).GetValue(row);
                 table[id.ToString()] = row;
             }
 
             return table;
+        }
+
+        /// <summary>A blank LazyResource/LazyAddressable cell is an empty path, as the engine's serializer leaves it; also in the row's own nested classes.</summary>
+        private static void FillBlankPaths(object row)
+        {
+            foreach (var field in row.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                var value = field.GetValue(row);
+                if (PathConverter.IsPath(field.FieldType))
+                {
+                    if (value == null) field.SetValue(row, Activator.CreateInstance(field.FieldType, ""));
+                }
+                else if (value != null && field.FieldType.IsClass && field.FieldType.Assembly == row.GetType().Assembly &&
+                         !typeof(ISheetData).IsAssignableFrom(field.FieldType) && !typeof(ISearchable).IsAssignableFrom(field.FieldType))
+                    FillBlankPaths(value);
+            }
         }
 
         public static T Search<T>(string id) where T : class =>
@@ -115,12 +132,14 @@ namespace CyvaVan.Data
         /// <summary>Reads a LazyResource/LazyAddressable from its path string.</summary>
         private class PathConverter : JsonConverter
         {
-            public override bool CanConvert(Type type) => type.IsGenericType &&
+            public static bool IsPath(Type type) => type.IsGenericType &&
                 (type.GetGenericTypeDefinition() == typeof(Util.LazyResource<>) ||
                  type.GetGenericTypeDefinition() == typeof(Util.LazyAddressable<>));
 
+            public override bool CanConvert(Type type) => IsPath(type);
+
             public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer) =>
-                reader.TokenType == JsonToken.Null ? null : Activator.CreateInstance(type, (string)reader.Value);
+                Activator.CreateInstance(type, (string)reader.Value ?? "");
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) =>
                 throw new NotSupportedException();

@@ -119,12 +119,13 @@ namespace UnityEngine
                 if (child.gameObject.activeSelf && go.activeInHierarchy == active) ActivationChanged(child.gameObject, active);
         }
 
-        internal static IEnumerable<Component> InChildren(GameObject go, Type type, bool includeInactive)
+        // The object it is called on is always searched, whatever includeInactive says.
+        internal static IEnumerable<Component> InChildren(GameObject go, Type type, bool includeInactive, bool self = true)
         {
-            if (!includeInactive && !go.activeInHierarchy) yield break;
+            if (!self && !includeInactive && !go.activeInHierarchy) yield break;
             foreach (var c in go.Live.Where(type.IsInstanceOfType).ToList()) yield return c;
             foreach (var child in go.transform.m_Children.ToList())
-                foreach (var c in InChildren(child.gameObject, type, includeInactive)) yield return c;
+                foreach (var c in InChildren(child.gameObject, type, includeInactive, false)) yield return c;
         }
 
         internal static IEnumerable<Component> InParents(GameObject go, Type type, bool includeInactive)

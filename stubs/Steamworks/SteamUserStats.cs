@@ -20,7 +20,15 @@ namespace Steamworks
         public static Task<Leaderboard?> FindOrCreateLeaderboardAsync(string name, LeaderboardSort sort, LeaderboardDisplay display)
         {
             if (!Boards.ContainsKey(name)) { Boards[name] = sort; Scores[name] = new List<LeaderboardEntry>(); }
-            return Task.FromResult<Leaderboard?>(new Leaderboard(name));
+            return Later<Leaderboard?>(new Leaderboard(name));
+        }
+
+        // Steam answers a leaderboard query later, through its callback (SteamClient.RunCallbacks).
+        internal static Task<T> Later<T>(T answer)
+        {
+            var done = new TaskCompletionSource<T>();
+            SteamClient.Post(() => done.SetResult(answer));
+            return done.Task;
         }
     }
 }
@@ -107,7 +115,7 @@ namespace Steamworks.Data
         static Task<LeaderboardEntry[]> Result(IEnumerable<LeaderboardEntry> entries)
         {
             var array = entries.ToArray();
-            return Task.FromResult(array.Length == 0 ? null : array);
+            return SteamUserStats.Later(array.Length == 0 ? null : array);
         }
     }
 }

@@ -54,4 +54,53 @@ public class StandInTests
         Object.DestroyImmediate(scene); // before its Start hooks the player's start
         Object.DestroyImmediate(monster);
     }
+
+    [Fact]
+    public async System.Threading.Tasks.Task TheGlobalLeaderboardScreenShowsTheEntriesOnTheBoard()
+    {
+        _ = SteamManager.Instance;
+        EngineDriver.Run(2); // Steam starts
+        var board = Steamworks.SteamUserStats.FindOrCreateLeaderboardAsync("ClearTime", Steamworks.LeaderboardSort.Ascending, Steamworks.LeaderboardDisplay.TimeSeconds);
+        EngineDriver.Frame(); // Steam answers
+        await (await board).Value.SubmitScoreAsync(3723000);
+        var screen = new GameObject("GlobalLeaderboard", typeof(RectTransform));
+        screen.SetActive(false);
+        screen.AddComponent<Canvas>();
+        var ui = screen.AddComponent<GlobalLeaderboardUI>();
+        LeaderboardEntryUI Row(Component parent, string name)
+        {
+            var row = Child<LeaderboardEntryUI>(parent, name);
+            foreach (var field in new[] { "rankText", "userNameText", "userTimeText" }) Serialized(row, field, Child<TextMeshProUGUI>(row, field));
+            Serialized(row, "userProfileImage", Child<RawImage>(row, "avatar"));
+            var member = Child<LeaderboardMemberEntryUI>(row, "member");
+            Serialized(member, "memberProfileImage", member.gameObject.AddComponent<Image>());
+            Serialized(member, "memberNameText", Child<TextMeshProUGUI>(member, "name"));
+            Serialized(row, "originalMemberEntryUI", member);
+            return row;
+        }
+        var scroll = Child<ScrollRect>(screen.transform, "scroll");
+        var view = scroll.gameObject.AddComponent<LeaderboardVirtualScrollView>();
+        var viewport = Child<RectTransform>(scroll, "viewport");
+        viewport.sizeDelta = new Vector2(800, 450);
+        Serialized(view, "viewport", viewport);
+        Serialized(view, "content", Child<RectTransform>(viewport, "content"));
+        var template = Row(scroll, "template");
+        Serialized(view, "entryPrefab", template);
+        Serialized(ui, "virtualScrollView", view);
+        Serialized(ui, "rectTransform", (RectTransform)scroll.transform);
+        Serialized(ui, "currentPlayerEntryUI", Row(screen.transform, "you"));
+
+        screen.SetActive(true);
+        EngineDriver.Run(5);
+
+        var shown = Object.FindObjectsByType<LeaderboardEntryUI>(FindObjectsSortMode.None).Where(r => r.isActiveAndEnabled && r.LeaderboardEntry.Value != null).ToArray();
+        Assert.Equal(2, shown.Length); // the board's row and the pinned row of the player
+        var texts = shown[0].GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
+        Assert.Contains("#1", texts);
+        Assert.Contains("01:02:03", texts);
+        Object.Destroy(screen);
+        EngineDriver.Frame();
+        Steamworks.SteamUserStats.Boards.Remove("ClearTime");
+        Steamworks.SteamUserStats.Scores.Remove("ClearTime");
+    }
 }

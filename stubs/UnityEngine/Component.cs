@@ -116,11 +116,15 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static ScriptableObject CreateInstance(Type type)
+        public static ScriptableObject CreateInstance(Type type) => CreateInstance(type, null, "");
+
+        // An asset read from its file holds its serialized fields before Awake and OnEnable, as the engine loads it.
+        internal static ScriptableObject CreateInstance(Type type, string json, string name)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            if (json != null) JsonUtility.FromJsonOverwrite(json, so);
             Engine.SerializedDefaults(so);
-            so.name = "";
+            so.name = name;
             Engine.Send(so, "Awake");
             Engine.Send(so, "OnEnable");
             return so;

@@ -16,6 +16,12 @@ using Xunit;
 
 public class StandInTests
 {
+    // The engine runs these [RuntimeInitializeOnLoadMethod]s at boot; the test assembly boots nothing of the game.
+    static StandInTests()
+    {
+        typeof(DisplayTextUtility).GetMethod("Initialize", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+    }
+
     // What a prefab or scene holds in its serialized fields.
     private static void Serialized(object target, string field, object value)
     {
@@ -102,5 +108,89 @@ public class StandInTests
         EngineDriver.Frame();
         Steamworks.SteamUserStats.Boards.Remove("ClearTime");
         Steamworks.SteamUserStats.Scores.Remove("ClearTime");
+    }
+
+    [Fact]
+    public void TheIntroShowsTheLogoSheetAndLoadsTheMenu()
+    {
+        var scene = SceneManager.GetActiveScene().name;
+        var canvas = new GameObject("Intro", typeof(RectTransform));
+        canvas.SetActive(false);
+        var intro = canvas.AddComponent<IntroController>();
+        Serialized(intro, "gridLayout", Child<GridLayoutGroup>(canvas.transform, "grid"));
+        Serialized(intro, "text", Child<TextMeshProUGUI>(canvas.transform, "text"));
+        Serialized(intro, "fade", Child<Image>(canvas.transform, "fade"));
+        Serialized(intro, "audioSource", canvas.AddComponent<AudioSource>());
+        Serialized(intro, "flashWarning", Child<TextMeshProUGUI>(canvas.transform, "warning"));
+
+        canvas.SetActive(true);
+        EngineDriver.Run(600);
+
+        Assert.Equal("NewMenu", SceneManager.GetActiveScene().name);
+        SceneManager.LoadScene(scene);
+        EngineDriver.Frame();
+    }
+
+    // A data sheet's rows, until the sheets ship.
+    private static void LoadRows(string table, string rows)
+    {
+        var directory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-rows-" + System.Guid.NewGuid())).FullName;
+        System.IO.File.WriteAllText(System.IO.Path.Combine(directory, table + ".json"), rows);
+        CyvaVan.Data.Database.Load(directory);
+        System.IO.Directory.Delete(directory, true);
+    }
+
+    // The host as the game starts it (CustomNetworkManager with the player prefab), and its local player.
+    private static Player Host(out NetworkManager network, params System.Type[] parts)
+    {
+        const string row = "[{\"Id\":\"Entity_Player\",\"EntityType\":\"Player\",\"AttackTargets\":\"Monster\",\"TeamType\":\"Player\",\"Stats\":{\"MaxHealth\":10}},"
+            + "{\"Id\":\"Monster_Slime\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":10,\"Armor\":0}}]";
+        LoadRows("Data.Entity", row); // until the sheets ship
+        LoadRows("Data.LivingEntity", row);
+        var prefab = (GameObject)typeof(InfraTests).GetMethod("PlayerPrefab", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+        foreach (var part in parts) prefab.AddComponent(part);
+        network = new GameObject("Network").AddComponent<CustomNetworkManager>();
+        network.playerPrefab = prefab;
+        EngineDriver.Run(2); // Steam starts
+        network.StartHost();
+        return NetworkClient.localPlayer.GetComponent<Player>();
+    }
+
+    private static void StopHost(NetworkManager network, params Object[] objects)
+    {
+        network.StopHost();
+        foreach (var o in objects.Append(network.gameObject).Append(network.playerPrefab)) Object.Destroy(o);
+        EngineDriver.Frame();
+        LoadRows("Data.LivingEntity", "[]");
+        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+    }
+
+    [Fact]
+    public void AMonsterHitByThePlayerShowsItsDamageTextAndAHealedPlayerItsHealText()
+    {
+        var player = Host(out var network);
+        var managers = new GameObject("Managers");
+        managers.AddComponent<LivingEntityManager>();
+        var canvas = managers.AddComponent<DisplayTextCanvas>();
+        NetworkServer.Spawn(managers);
+        var text = DisplayTextUtility.DisplayTextPrefab.gameObject.AddComponent<TextMeshPro>(); // the prefab's text
+        var monster = new GameObject("Slime");
+        monster.SetActive(false);
+        var entity = monster.AddComponent<LivingEntity>();
+        entity.SetId("Monster_Slime");
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Serialized(entity, "spriteTransform", monster.transform);
+        monster.AddComponent<NpcDamageFeedback>();
+        monster.SetActive(true);
+        NetworkServer.Spawn(monster);
+        EngineDriver.Run(5); // the player starts
+
+        entity.TakeDamage(new AttackEvent(player, 4f));
+        player.OnTakeHeal(new HealEvent(player, 3f));
+        EngineDriver.Run(6);
+
+        Assert.Equal(new[] { "+3", "4" }, canvas.GetComponentsInChildren<DisplayText>().Select(t => t.Text.text).OrderBy(t => t));
+        Object.Destroy(text);
+        StopHost(network, managers, monster);
     }
 }

@@ -37,7 +37,7 @@ namespace UnityEngine.Playables
         Table _table;
         Run _run;
         int _tableOwner, _runOwner;
-        PlayableAsset _asset;
+        [SerializeField] PlayableAsset _asset;
 
         Table T => ModuleLoop.Own(this, ref _table, ref _tableOwner, t => new Table { Bindings = new(t.Bindings), References = new(t.References) });
         Run R => ModuleLoop.Own(this, ref _run, ref _runOwner);

@@ -19,6 +19,7 @@ public class StandInTests
     // The engine runs these [RuntimeInitializeOnLoadMethod]s at boot; the test assembly boots nothing of the game.
     static StandInTests()
     {
+        GameStatistic.Init();
         typeof(DisplayTextUtility).GetMethod("Initialize", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
     }
 
@@ -192,5 +193,57 @@ public class StandInTests
         Assert.Equal(new[] { "+3", "4" }, canvas.GetComponentsInChildren<DisplayText>().Select(t => t.Text.text).OrderBy(t => t));
         Object.Destroy(text);
         StopHost(network, managers, monster);
+    }
+
+    [Fact]
+    public void ABossRingSpawnedFromItsPrefabPlaysItsIntroAndReleasesTheBoss()
+    {
+        const string row = "[{\"Id\":\"Boss_Test\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Prefab\":\"Boss_Test\",\"Stats\":{\"MaxHealth\":100}}]";
+        foreach (var table in new[] { "Data.Entity", "Data.LivingEntity", "Data.MonsterEntity" }) LoadRows(table, row); // until the sheets ship
+        var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.autoCreatePlayer = false;
+        network.StartHost();
+        var scene = SceneManager.GetActiveScene().name;
+        SceneManager.LoadScene("GameMerge"); // bosses spawn only in the game's scene
+        EngineDriver.Frame();
+        var boss = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("Boss_Test").WaitForCompletion(); // the prefab its row names
+        boss.AddComponent<NetworkIdentity>();
+        var bossEntity = boss.AddComponent<LivingEntity>();
+        bossEntity.SetId("Boss_Test");
+        bossEntity.AdditiveCollider2Ds = new Collider2D[0];
+        Serialized(bossEntity, "spriteTransform", boss.transform);
+        foreach (var type in new[] { typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(BossBase) })
+            boss.AddComponent(type);
+        var intro = ScriptableObject.CreateInstance<TimelineAsset>();
+        intro.CreateTrack<AudioTrack>().CreateClip<AudioPlayableAsset>().duration = 1;
+        var prefab = new GameObject("BossRing");
+        prefab.SetActive(false);
+        prefab.AddComponent<NetworkIdentity>();
+        var director = prefab.AddComponent<PlayableDirector>();
+        (director.playableAsset, director.extrapolationMode) = (intro, DirectorWrapMode.None);
+        var controller = new GameObject("BossController").transform;
+        controller.SetParent(prefab.transform);
+        var ringPrefab = prefab.AddComponent<BossRing>();
+        Serialized(ringPrefab, "bossPrefab", bossEntity);
+        Serialized(ringPrefab, "bossController", controller);
+        var ring = NetworkPoolManager.Get(ringPrefab, Vector3.zero, Quaternion.identity);
+
+        ring.OnFloorReady(); // a floor's boss comes at once
+        EngineDriver.Run(10);
+        var spawned = NetworkServer.spawned.Values.Select(i => i.GetComponent<BossBase>()).Single(b => b != null);
+        Assert.Equal((true, true), (ring.isPlaying, spawned.PauseBoss));
+        Assert.Same(ring.transform, spawned.transform.parent.parent);
+        EngineDriver.Run(60);
+
+        Assert.Equal((false, false), (ring.isPlaying, spawned.PauseBoss));
+        Assert.Null(spawned.transform.parent);
+        // The ring and its container leave their handlers on these static events.
+        PlayerManager.OnPlayerRemoved -= (System.Action<int, int>)System.Delegate.CreateDelegate(typeof(System.Action<int, int>), ring, "OnPlayerRemoved");
+        PlayerManager.OnLocalPlayerInitialized -= (System.Action)System.Delegate.CreateDelegate(typeof(System.Action), BossRingContaner.Instance, "OnLocalPlayerInitialized");
+        network.StopHost();
+        foreach (var o in new Object[] { network.gameObject, prefab, boss, ring.gameObject, spawned.gameObject }) Object.Destroy(o);
+        SceneManager.LoadScene(scene);
+        EngineDriver.Frame();
+        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
     }
 }

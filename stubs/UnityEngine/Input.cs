@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's old Input class, KeyCode, Screen and Cursor: a headless machine with no keys pressed and a fixed screen.
+// Stand-in for UnityEngine's old Input class, KeyCode, Screen and Cursor: a headless machine with no keys pressed, the pointer at the Input System mouse's position, and a fixed screen.
 using System;
 
 namespace UnityEngine
@@ -55,7 +55,8 @@ namespace UnityEngine
         public static float GetAxisRaw(string axisName) => 0f;
         public static bool anyKey => false;
         public static bool anyKeyDown => false;
-        public static Vector3 mousePosition => new(Screen.width / 2f, Screen.height / 2f, 0);
+        // With both input systems active, the pointer is where the Input System's mouse device is.
+        public static Vector3 mousePosition => InputSystem.Mouse.current.position.ReadValue();
         public static Vector2 mouseScrollDelta => Vector2.zero;
         public static bool mousePresent => false;
         public static int touchCount => 0;

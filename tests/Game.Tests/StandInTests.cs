@@ -246,4 +246,23 @@ public class StandInTests
         EngineDriver.Frame();
         CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
     }
+
+    [Fact]
+    public void TheLocalPlayerAimsWhereTheMouseDeviceIs()
+    {
+        var player = Host(out var network, typeof(PlayerInput), typeof(PlayerConditionController), typeof(PlayerWatching), typeof(PlayerThrow), typeof(VisualController), typeof(PlayerController));
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        camera.orthographic = true;
+        camera.transform.position = new Vector3(0, 0, -10);
+        EngineDriver.Run(5); // the player starts
+        player.PlayerController.PlayerType = PlayerType.Local; // what the game does not do yet for the host's player
+        var mouse = Mouse.current.position;
+
+        mouse.SetValue(camera.WorldToScreenPoint(player.CenterPos + new Vector2(3, 0)));
+        EngineDriver.Frame();
+
+        Assert.Equal(player.CenterPos + new Vector2(3, 0), Define.MousePos);
+        mouse.SetValue(Vector2.zero);
+        StopHost(network, camera.gameObject);
+    }
 }

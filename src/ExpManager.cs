@@ -125,20 +125,22 @@ public class ExpManager : NetworkSingleton<ExpManager>
             return;
         var (rank2, rank1, exp) = dropData;
 
-        var remainingRank1 = GetFlagPosition(rank2);
-        var remainingRank2 = GetFlagPosition(rank1);
+        var remainingRank1 = Mathf.Max(0, GetFlagPosition(rank2));
+        var remainingRank2 = Mathf.Max(0, GetFlagPosition(rank1));
 
         while (exp > 0)
         {
             var maxExpPerRank = _expPerRank[remainingRank2];
             var count = Mathf.Min(exp, maxExpPerRank);
-            exp -= count;
 
             if (remainingRank2 > remainingRank1 && exp < maxExpPerRank)
+            {
                 remainingRank2--;
+                continue;
+            }
 
             exp -= count;
-            SpawnExp(position, rank1, droppedBy, spreadRange, false);
+            SpawnExp(position, remainingRank2.GetRank(), droppedBy, spreadRange, false);
         }
     }
 

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Data;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class SlipsTests
+{
+    private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    private static object Field(object target, string name) => target.GetType().GetField(name, Fields).GetValue(target);
+
+    private static void Field(object target, string name, object value)
+    {
+        var type = target.GetType();
+        while (type.GetField(name, Fields) == null) type = type.BaseType;
+        type.GetField(name, Fields).SetValue(target, value);
+    }
+
+    /// <summary>Loads data rows (table full name, JSON rows) until disposed, then empties them and reloads the shipped sheets.</summary>
+    private sealed class Rows : IDisposable
+    {
+        private readonly string _directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slips-" + Guid.NewGuid())).FullName;
+        private readonly string[] _tables;
+
+        public Rows(params (string table, string rows)[] tables)
+        {
+            _tables = tables.Select(t => t.table).ToArray();
+            foreach (var (table, rows) in tables) File.WriteAllText(Path.Combine(_directory, table + ".json"), rows);
+            CyvaVan.Data.Database.Load(_directory);
+        }
+
+        public void Dispose()
+        {
+            foreach (var table in _tables) File.WriteAllText(Path.Combine(_directory, table + ".json"), "[]");
+            CyvaVan.Data.Database.Load(_directory);
+            CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+            Directory.Delete(_directory, true);
+        }
+    }
+
+    private sealed class Host : IDisposable
+    {
+        private readonly NetworkManager _manager;
+        private readonly Object[] _objects;
+
+        public Host(params Object[] objects)
+        {
+            _objects = objects;
+            _manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            _manager.autoCreatePlayer = false;
+            _manager.StartHost();
+        }
+
+        public void Dispose()
+        {
+            foreach (var o in _objects) Object.Destroy(o);
+            _manager.StopHost();
+
+            Object.Destroy(_manager.gameObject);
+            EngineDriver.Frame();
+        }
+    }
+
+    [Fact]
+    public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmount()
+    {
+        var prefab = Resources.Load<ExpMote>("Network/ExpMote"); // its rank sprites, each worth what ExpManager splits by
+        prefab.gameObject.AddComponent<SpriteRenderer>();
+        Field(prefab, "_expSprites", new[] { ABCRank.C, ABCRank.B, ABCRank.A, ABCRank.S, ABCRank.O }
+            .Select((rank, i) => new ExpSprite { Rank = rank, ExpAmount = 2 << i, Sprites = new Sprite[5] }).ToArray());
+        var managers = new GameObject("Managers");
+        using var host = new Host(managers, prefab.gameObject);
+        var exp = managers.AddComponent<ExpManager>();
+        NetworkServer.Spawn(managers);
+
+        exp.SpawnExp(Vector3.zero, new ExpDropData(ABCRank.C, ABCRank.A, 20), null);
+        var motes = NetworkServer.spawned.Values.Select(i => i.GetComponent<ExpMote>()).Where(m => m).ToArray();
+        foreach (var mote in motes) mote.IsConnected = true; // as its start on the host's client reports, after the pool's OnSpawned
+        EngineDriver.Run(60); // till they land
+
+        Assert.Equal(new[] { 8, 8, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
+    }
+}

@@ -31,7 +31,7 @@ namespace Floor
 
         private RoomLogicBase[] AllLogics =>
             _combatLogics.Concat(_eventLogics).Concat(_angelLogics)
-                .Concat(_devilLogics).ToArray();
+                .Concat(_devilLogics).Concat(_endingLogics).ToArray();
 
         private RoomLogicBase GetRandomLogic(RoomLogicBase[] logics)
         {
@@ -73,8 +73,6 @@ namespace Floor
             _devilLogics = DevilLogic.GetAll();
             _endingLogics = EndingLogic.GetAll();
 
-            // Ending logics are left out of AllLogics, so they are never initialized here, never
-            // mapped by room and their counters never tick.
             foreach (var logic in AllLogics)
             {
                 logic.Initialize();

@@ -86,4 +86,20 @@ public class SlipsTests
 
         Assert.Equal(new[] { 8, 8, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
     }
+
+    [Fact]
+    public void TheEndingDoorLeadsToTheEndingRoom()
+    {
+        var logics = Floor.CombatRoomLogic.GetAllCombatRoomLogic.GetAll().Concat(Floor.EventRoomLogic.GetAllEventRoomLogic.GetAll())
+            .Concat(Floor.AngelRoomLogic.GetAllAngelRoomLogic.GetAll()).Concat(Floor.DevilRoomLogic.GetAllDevilRoomLogic.GetAll())
+            .Concat(Floor.EndingRoomLogic.GetAllEndingRoomLogic.GetAll());
+        // until the sheets ship
+        using var rows = new Rows(("Data.Underworld.RoomGroup", "[" + string.Join(",", logics.Select(l => $"{{\"Id\":\"{l.LogicId}\",\"Weight\":1}}")) + "]"),
+            ("Data.Underworld.Room", "[{\"Id\":\"Room_Ending\"}]"));
+        var rooms = new Floor.RoomRatioController();
+
+        rooms.Initialize();
+
+        Assert.Equal("Room_Ending", rooms.Get("Door_Ending").Id);
+    }
 }

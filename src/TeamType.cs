@@ -1,8 +1,8 @@
 using System;
 
 /// <summary>
-/// The side an entity fights on. Entities of one team do not attack each other; Hero, Enemy and AI
-/// are the other names the code reads for Player, Monster and Bot, and Both is Player and Monster.
+/// The side an entity fights on. Entities of one team do not attack each other; Hero is the other
+/// name the code reads for Player, Enemy and AI for Monster, and Both is Player and Monster.
 /// </summary>
 [Flags]
 public enum TeamType
@@ -17,7 +17,7 @@ public enum TeamType
 
     Hero = Player,
     Enemy = Monster,
-    AI = Bot,
+    AI = Monster,
     Both = Player | Monster,
 }
 

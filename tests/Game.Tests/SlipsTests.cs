@@ -102,4 +102,31 @@ public class SlipsTests
 
         Assert.Equal("Room_Ending", rooms.Get("Door_Ending").Id);
     }
+
+    [Fact]
+    public void AnEnemyBossIsScaledByItsWaveRow()
+    {
+        const string boss = "{\"Id\":\"Boss_Slip\",\"EntityType\":\"Boss\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":100,\"AttackDamage\":10,\"MoveSpeed\":1,\"AttackSpeed\":1}}";
+        // until the sheets ship
+        using var rows = new Rows(("Data.Entity", $"[{boss}]"), ("Data.LivingEntity", $"[{boss}]"), ("Data.MonsterEntity", $"[{boss}]"));
+        var day = new GameObject("DayCycle").AddComponent<DayCycleManager>();
+        var waves = new GameObject("Waves").AddComponent<WaveManager>();
+        waves.enabled = false; // no local player to start its days
+        Field(waves, "_waveInfos", new[] { new WaveInfo { Data = new Data.Waves.Wave { BossMaxHealthMultiplier = { [1] = 2f }, BossAttackDamageMultiplier = 1.5f } } });
+        var prefab = new GameObject("Boss_Slip");
+        prefab.SetActive(false);
+        using var host = new Host(day.gameObject, waves.gameObject, prefab);
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId("Boss_Slip");
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Field(entity, "spriteTransform", prefab.transform);
+        foreach (var part in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
+            prefab.AddComponent(part);
+
+        var spawned = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
+        EngineDriver.Frame();
+
+        Assert.Equal((200f, 15f), (spawned.CurrentEntity.Stat.MaxHealth.Value, spawned.CurrentEntity.Stat.AttackDamage.Value));
+        Object.Destroy(spawned.gameObject);
+    }
 }

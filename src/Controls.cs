@@ -9,21 +9,22 @@ using UnityEngine.InputSystem;
 /// </summary>
 public class Controls : IDisposable
 {
-    // Map name, then each action as name:type:default bindings (keyboard/mouse and gamepad; a
-    // "2DVector" binding is the WASD composite).
+    // Map name, then each action as name:type:default bindings (keyboard/mouse in the "PC" group,
+    // gamepad in "Gamepad"; a trailing * adds "Rebindable", the ones the settings let the player
+    // rebind; a "2DVector" binding is the WASD composite).
     private static readonly string[][] Layout =
     {
         new[]
         {
-            "Player", "Move:Value:2DVector|<Gamepad>/leftStick", "Attack:Button:<Mouse>/leftButton|<Gamepad>/rightTrigger",
-            "Pickup:Button:<Keyboard>/e", "Drop:Button:<Keyboard>/q", "ThrowCharge:Button:<Mouse>/rightButton",
-            "Kick:Button:<Keyboard>/f|<Gamepad>/buttonWest", "Reload:Button:<Keyboard>/r|<Gamepad>/buttonNorth",
-            "Roll:Button:<Keyboard>/space|<Gamepad>/buttonEast", "Eat:Button:<Keyboard>/c|<Gamepad>/leftShoulder",
-            "GamepadThrow:Value:<Gamepad>/rightStick", "ThrowCancel:Button:<Keyboard>/escape|<Gamepad>/buttonEast",
-            "Throw:Button:<Gamepad>/leftTrigger", "Look:Value:<Gamepad>/rightStick", "LookRight:Value:<Gamepad>/rightStick",
-            "Dance1:Button:<Keyboard>/1", "Dance2:Button:<Keyboard>/2", "Dance3:Button:<Keyboard>/3",
+            "Player", "Move:Value:2DVector|<Gamepad>/leftStick", "Attack:Button:<Mouse>/leftButton*|<Gamepad>/rightTrigger*",
+            "Pickup:Button:<Keyboard>/e*", "Drop:Button:<Keyboard>/q*", "ThrowCharge:Button:<Mouse>/rightButton*",
+            "Kick:Button:<Keyboard>/f*|<Gamepad>/buttonWest*", "Reload:Button:<Keyboard>/r*|<Gamepad>/buttonNorth*",
+            "Roll:Button:<Keyboard>/space*|<Gamepad>/buttonEast*", "Eat:Button:<Keyboard>/c*|<Gamepad>/leftShoulder*",
+            "GamepadThrow:Value:<Gamepad>/rightStick", "ThrowCancel:Button:<Keyboard>/escape*|<Gamepad>/buttonEast",
+            "Throw:Button:<Gamepad>/leftTrigger*", "Look:Value:<Gamepad>/rightStick", "LookRight:Value:<Gamepad>/rightStick",
+            "Dance1:Button:<Keyboard>/1*", "Dance2:Button:<Keyboard>/2*", "Dance3:Button:<Keyboard>/3*",
             "GamePadDance:Button:<Gamepad>/dpad/down", "Flinch:Button:<Keyboard>/space|<Gamepad>/buttonSouth",
-            "Wriggle:Button:<Keyboard>/space|<Gamepad>/buttonSouth", "PickAndDrop:Button:<Gamepad>/buttonSouth",
+            "Wriggle:Button:<Keyboard>/space|<Gamepad>/buttonSouth", "PickAndDrop:Button:<Gamepad>/buttonSouth*",
         },
         new[]
         {
@@ -32,13 +33,13 @@ public class Controls : IDisposable
             "Cancel:Button:<Keyboard>/escape|<Gamepad>/buttonEast", "Back:Button:<Keyboard>/escape|<Gamepad>/buttonEast",
             "Menu:Button:<Keyboard>/escape|<Gamepad>/start", "MoveLeft:Button:<Keyboard>/q|<Gamepad>/leftShoulder",
             "MoveRight:Button:<Keyboard>/e|<Gamepad>/rightShoulder", "Refresh:Button:<Keyboard>/f5|<Gamepad>/buttonNorth",
-            "Reset:Button:<Keyboard>/backspace|<Gamepad>/buttonWest", "Vote:Button:<Keyboard>/v|<Gamepad>/select",
+            "Reset:Button:<Keyboard>/backspace|<Gamepad>/buttonWest", "Vote:Button:<Keyboard>/v*|<Gamepad>/select",
             "CopyLobbyCode:Button:<Keyboard>/c",
         },
         new[]
         {
-            "Etc", "Inventory:Button:<Keyboard>/tab|<Gamepad>/select", "LocalTraitCheck:Button:<Keyboard>/leftAlt",
-            "Ping:Button:<Mouse>/middleButton|<Gamepad>/rightStickPress",
+            "Etc", "Inventory:Button:<Keyboard>/tab*|<Gamepad>/select", "LocalTraitCheck:Button:<Keyboard>/leftAlt*",
+            "Ping:Button:<Mouse>/middleButton*|<Gamepad>/rightStickPress",
         },
     };
 
@@ -63,14 +64,15 @@ public class Controls : IDisposable
 
     private static object[] Bindings(string action, string paths) =>
         paths.Split('|').SelectMany(path => path != "2DVector"
-            ? new object[] { new { action, path } }
+            ? new object[] { new { action, id = $"{action}:{path.TrimEnd('*')}", path = path.TrimEnd('*'),
+                groups = (path.StartsWith("<Gamepad>") ? "Gamepad" : "PC") + (path.EndsWith('*') ? ";Rebindable" : "") } }
             : new object[]
             {
                 new { action, path = "2DVector", name = "WASD", isComposite = true },
-                new { action, path = "<Keyboard>/w", name = "up", isPartOfComposite = true },
-                new { action, path = "<Keyboard>/s", name = "down", isPartOfComposite = true },
-                new { action, path = "<Keyboard>/a", name = "left", isPartOfComposite = true },
-                new { action, path = "<Keyboard>/d", name = "right", isPartOfComposite = true },
+                new { action, path = "<Keyboard>/w", name = "up", isPartOfComposite = true, groups = "PC" },
+                new { action, path = "<Keyboard>/s", name = "down", isPartOfComposite = true, groups = "PC" },
+                new { action, path = "<Keyboard>/a", name = "left", isPartOfComposite = true, groups = "PC" },
+                new { action, path = "<Keyboard>/d", name = "right", isPartOfComposite = true, groups = "PC" },
             }).ToArray();
 
     public void Enable() => asset.Enable();

@@ -129,4 +129,45 @@ public class SlipsTests
         Assert.Equal((200f, 15f), (spawned.CurrentEntity.Stat.MaxHealth.Value, spawned.CurrentEntity.Stat.AttackDamage.Value));
         Object.Destroy(spawned.gameObject);
     }
+
+    [Fact]
+    public void AKeyboardAttackRebindToJAttacksAndSurvivesSaveAndReload()
+    {
+        var element = Setting.Settings.KeyboardControl.KeyBinding.Combat.Attack;
+        var row = new GameObject("row");
+        row.SetActive(false);
+        var ui = row.AddComponent<Setting.ControlSettingElementUI>();
+        var label = new GameObject("label");
+        label.transform.SetParent(row.transform);
+        label.AddComponent<TMPro.TextMeshProUGUI>();
+        Field(ui, "label", label.AddComponent<LanguageText>());
+        Field(ui, "valueText", row.AddComponent<TMPro.TextMeshProUGUI>());
+        ui.Initialize(element);
+        row.SetActive(true);
+        var j = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["j"];
+
+        UnityEngine.EventSystems.ExecuteEvents.Execute(row, new UnityEngine.EventSystems.PointerEventData(null), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+        j.SetValue(1f);
+        EngineDriver.Frame();
+        j.SetValue(0f);
+        EngineDriver.Run(20); // its wait for the press to end, then it saves
+        Controls.Instance.Player.Enable();
+        j.SetValue(1f);
+        InputSystem.Update();
+        Assert.True(Controls.Instance.Player.Attack.WasPressedThisFrame());
+        j.SetValue(0f);
+        Setting.Settings.Save();
+        element.Reset();
+        Setting.Settings.Reload();
+        using var nextRun = new Controls();
+        nextRun.Player.Attack.LoadBindingOverridesFromJson(PlayerPrefs.GetString(element.NameID));
+
+        Assert.Equal("/Keyboard/j", Controls.Instance.Player.Attack.bindings[0].effectivePath);
+        Assert.Equal("/Keyboard/j", nextRun.Player.Attack.bindings[0].effectivePath);
+        Controls.Instance.Disable();
+        element.Reset();
+        Setting.Settings.Save();
+        Object.Destroy(row);
+        EngineDriver.Frame();
+    }
 }

@@ -41,6 +41,8 @@ public class CustomNetworkManager : NetworkManager
     
     private void OnSteamLobbyCreated(SteamLobby lobby)
     {
+        lobby.MakePublic();
+        lobby.SetJoinable(true);
         StartHost();
     }
 

@@ -170,4 +170,35 @@ public class SlipsTests
         Object.Destroy(row);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void AHostedPublicRoomIsListed()
+    {
+        if (Steam.SteamManager.IsExist) // an earlier test's, its lobby service still calling that test's network managers
+        {
+            Steam.SteamManager.Instance.LobbyService.Dispose();
+            Object.Destroy(Steam.SteamManager.Instance.gameObject);
+            EngineDriver.Frame();
+        }
+        var steam = Steam.SteamManager.Instance;
+        EngineDriver.Frame(); // its Start signs in and makes the lobby service
+        var manager = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
+        manager.autoCreatePlayer = false;
+        EngineDriver.Frame(); // its Start listens to the lobby service
+        var service = steam.LobbyService;
+
+        _ = service.HostLobby(new Steam.LobbyHostOptions { IsPublic = true });
+        EngineDriver.Run(5);
+        Steam.SteamLobby[] listed = null;
+        Cysharp.Threading.Tasks.UniTask.Void(async () => listed = await Steam.LobbyService.GetLobbiesAsync());
+        EngineDriver.Run(5);
+
+        Assert.True(NetworkServer.active);
+        Assert.Equal(new[] { service.CurrentLobby.Id }, listed.Select(l => l.Id));
+        manager.StopHost();
+        service.Dispose();
+        Object.Destroy(manager.gameObject);
+        Object.Destroy(steam.gameObject);
+        EngineDriver.Frame();
+    }
 }

@@ -392,7 +392,7 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
                 var upgrade = badgeInfo.UpgradeData;
 
                 count1 += upgradeRatioData.Badge.GetValueOrDefault(upgrade.RootUpgrade);
-                if (count1 >= random) {
+                if (count1 > random) {
                     result[i] = badgeInfo;
                     available.Remove(badgeInfo);
                     break;

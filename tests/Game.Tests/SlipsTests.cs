@@ -201,4 +201,24 @@ public class SlipsTests
         Object.Destroy(steam.gameObject);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void LeftoverBadgeSlotsWithNoWeightLeftAreFilledUniformly()
+    {
+        var ids = new[] { "Badge_IncreaseAttackDamage", "Badge_IncreaseMaxHealth", "Badge_IncreaseMeleeDamage" };
+        // until the sheets ship
+        using var rows = new Rows(("Data.Badges.Badge", "[" + string.Join(",", ids.Select(id => $"{{\"Id\":\"{id}\",\"Level\":1,\"RootUpgrade\":\"{id}\"}}")) + "]"),
+            ("Data.Badges.BadgePercent", $"[{{\"Id\":\"0\",\"Badge\":{{\"{ids[0]}\":1}}}}]"),
+            ("Data.Badges.BadgeLevelPercent", "[{\"Id\":\"0\",\"BadgeLevel\":{\"1\":1}}]"));
+        var go = new GameObject("Badges");
+        var holder = go.AddComponent<BadgeHolder>();
+        foreach (var badge in new Badge[] { go.AddComponent<Badges.IncreaseAttackDamage>(), go.AddComponent<Badges.IncreaseMaxHealth>(), go.AddComponent<Badges.IncreaseMeleeDamage>() })
+            holder.AddBadge(badge);
+
+        var second = Enumerable.Range(0, 50).Select(_ => holder.GetRandomBadges(2)[1].UpgradeId).Distinct().OrderBy(id => id);
+
+        Assert.Equal(ids.Skip(1), second);
+        Object.Destroy(go);
+        EngineDriver.Frame();
+    }
 }

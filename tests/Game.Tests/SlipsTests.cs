@@ -221,4 +221,25 @@ public class SlipsTests
         Object.Destroy(go);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void AnOreCollectorSpawnedFromItsPrefabStartsASessionOnItsDetectorsCopy()
+    {
+        var prefab = new GameObject("VendingMachine"); // the ore slot of a vending machine or a merchant
+        prefab.SetActive(false);
+        var detector = new GameObject("Detector").AddComponent<CircleDetector>();
+        detector.transform.SetParent(prefab.transform);
+        Field(prefab.AddComponent<ItemDetector.OreCollector>(), "circleDetector", detector);
+        using var host = new Host(prefab);
+        var machine = NetworkPoolManager.Get(prefab.GetComponent<ItemDetector.OreCollector>(), Vector3.zero, Quaternion.identity);
+        var filterUpdates = 0;
+        machine.Detector.OnFilterUpdated.AddListener(() => filterUpdates++);
+
+        machine.StartSession(3);
+
+        Assert.Equal(3, machine.NeededAmount);
+        Assert.Equal(new[] { "Item_OreItem" }, machine.Detector.Id.Value);
+        Assert.Equal(1, filterUpdates);
+        Object.Destroy(machine.gameObject);
+    }
 }

@@ -12,6 +12,9 @@ namespace Scripts.Util
         [SerializeField] private T value;
         private readonly Event<T> _changed = new();
 
+        // The engine's serializer makes a prefab's copy through this, so the copy has its change event.
+        private Observable() { }
+
         public Observable(T value)
         {
             this.value = value;

@@ -209,7 +209,7 @@ public class LivingEntityDropTable : LivingEntityDrop, IWithData<EntityDropTable
             var spawnItem = Database.Search<global::Data.Items.Item>(dropList.RandomPick().Id);
 
             // Boss drops spawn with a height offset.
-            float zRotateZOffset = Database.Search<Entity>(CurrentEntity.Data.Id).EntityType.HasFlagNonAlloc(EntityType.Boss) ? 0.8f : 0f;
+            float zRotateZOffset = Database.Search<global::Data.Entity>(CurrentEntity.Data.Id).EntityType.HasFlagNonAlloc(EntityType.Boss) ? 0.8f : 0f;
 
             var item = spawnItem.Spawn(transform.position.ToVector2(), Quaternion.identity, zRotateZOffset, ItemSpawnType.Drop);
             NetworkSingleton<ItemManager>.Instance.RpcDrop(
@@ -258,7 +258,7 @@ public class LivingEntityDropTable : LivingEntityDrop, IWithData<EntityDropTable
                 // null 검사
                 if (Database.TrySearch<global::Data.Items.Item>(spawnItem.itemId, out var item))
                 {
-                    var entity = Database.Search<Entity>(CurrentEntity.Data.Id);
+                    var entity = Database.Search<global::Data.Entity>(CurrentEntity.Data.Id);
 
                     var pos = transform.position;
                     if (_dropTransform != null)

@@ -242,4 +242,39 @@ public class SlipsTests
         Assert.Equal(1, filterUpdates);
         Object.Destroy(machine.gameObject);
     }
+
+    [Fact]
+    public void AMonsterWithAWeaponDropTableDiesAndDropsItsWeapon()
+    {
+        const string monster = "{\"Id\":\"Monster_Slip\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":1}}";
+        // until the sheets ship
+        using var rows = new Rows(("Data.Entity", $"[{monster}]"), ("Data.LivingEntity", $"[{monster}]"), ("Data.MonsterEntity", $"[{monster}]"),
+            ("Data.EntityDropTable", "[{\"Id\":\"Monster_Slip\",\"DropItems\":[],\"DropItemTraits\":[],\"DropRatios\":[],\"DropWeaponItemCount\":{\"x\":1,\"y\":1},\"DropWeaponRank\":\"C\",\"WeaponDropRate\":1}]"),
+            ("Data.Weapons.Weapon", "[{\"Id\":\"Item_Slip\",\"Rank\":\"Common\"}]"), ("Data.Items.Item", "[{\"Id\":\"Item_Slip\",\"Prefab\":\"Item_Slip\"}]"));
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Field"); // a fresh scene drops the spawn listeners an earlier one left
+        EngineDriver.Frame();
+        var weapon = Resources.Load<GameObject>("Item_Slip").AddComponent<Item>(); // the weapon's prefab
+        weapon.itemSpriteTransform = weapon.transform;
+        var managers = new GameObject("Managers");
+        var prefab = new GameObject("Monster_Slip");
+        prefab.SetActive(false);
+        using var host = new Host(managers, prefab, weapon.gameObject);
+        managers.AddComponent<LivingEntityManager>();
+        managers.AddComponent<ItemManager>();
+        NetworkServer.Spawn(managers);
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId("Monster_Slip");
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Field(entity, "spriteTransform", prefab.transform);
+        prefab.AddComponent<LivingEntityDropTable>();
+        var (slain, slayer) = (NetworkPoolManager.Get(entity, Vector3.zero, Quaternion.identity), NetworkPoolManager.Get(entity, Vector3.one, Quaternion.identity));
+        EngineDriver.Frame();
+        var died = 0;
+        slain.OnLivingEntityDead += _ => died++;
+
+        slain.TakeDamage(new AttackEvent(slayer, 10f));
+
+        Assert.Equal(1, died);
+        Assert.Contains(NetworkServer.spawned.Values, i => i.GetComponent<Item>() is { } item && item.id == "Item_Slip");
+    }
 }

@@ -130,6 +130,7 @@ public class GameOverHandler : NetworkSingleton<GameOverHandler>
         // Victory is decided by the text key alone; any other key counts as defeat and gets the
         // slow-motion delay.
         IsClear = text == "Script_GameEndLastWave";
+        SetClearTime(Time.time - StartTime);
         AsyncGameOver(IsClear == false).Forget();
         // Day count when a day cycle exists, otherwise the underworld floor, otherwise 0.
         WaveCount = NetworkSingleton<DayCycleManager>.IsExist

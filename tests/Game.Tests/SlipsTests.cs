@@ -251,8 +251,8 @@ public class SlipsTests
         using var rows = new Rows(("Data.Entity", $"[{monster}]"), ("Data.LivingEntity", $"[{monster}]"), ("Data.MonsterEntity", $"[{monster}]"),
             ("Data.EntityDropTable", "[{\"Id\":\"Monster_Slip\",\"DropItems\":[],\"DropItemTraits\":[],\"DropRatios\":[],\"DropWeaponItemCount\":{\"x\":1,\"y\":1},\"DropWeaponRank\":\"C\",\"WeaponDropRate\":1}]"),
             ("Data.Weapons.Weapon", "[{\"Id\":\"Item_Slip\",\"Rank\":\"Common\"}]"), ("Data.Items.Item", "[{\"Id\":\"Item_Slip\",\"Prefab\":\"Item_Slip\"}]"));
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Field"); // a fresh scene drops the spawn listeners an earlier one left
-        EngineDriver.Frame();
+        // As a new scene does (GlobalEvent drops its listeners): an earlier test's wave runner may still count spawned monsters.
+        typeof(GlobalEvent).GetField("OnSpawnedLivingEntityEvent", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         var weapon = Resources.Load<GameObject>("Item_Slip").AddComponent<Item>(); // the weapon's prefab
         weapon.itemSpriteTransform = weapon.transform;
         var managers = new GameObject("Managers");

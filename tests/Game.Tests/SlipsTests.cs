@@ -1,0 +1,280 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Data;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class SlipsTests
+{
+    private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    private static object Field(object target, string name) => target.GetType().GetField(name, Fields).GetValue(target);
+
+    private static void Field(object target, string name, object value)
+    {
+        var type = target.GetType();
+        while (type.GetField(name, Fields) == null) type = type.BaseType;
+        type.GetField(name, Fields).SetValue(target, value);
+    }
+
+    /// <summary>Loads data rows (table full name, JSON rows) until disposed, then empties them and reloads the shipped sheets.</summary>
+    private sealed class Rows : IDisposable
+    {
+        private readonly string _directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slips-" + Guid.NewGuid())).FullName;
+        private readonly string[] _tables;
+
+        public Rows(params (string table, string rows)[] tables)
+        {
+            _tables = tables.Select(t => t.table).ToArray();
+            foreach (var (table, rows) in tables) File.WriteAllText(Path.Combine(_directory, table + ".json"), rows);
+            CyvaVan.Data.Database.Load(_directory);
+        }
+
+        public void Dispose()
+        {
+            foreach (var table in _tables) File.WriteAllText(Path.Combine(_directory, table + ".json"), "[]");
+            CyvaVan.Data.Database.Load(_directory);
+            CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+            Directory.Delete(_directory, true);
+        }
+    }
+
+    private sealed class Host : IDisposable
+    {
+        private readonly NetworkManager _manager;
+        private readonly Object[] _objects;
+
+        public Host(params Object[] objects)
+        {
+            _objects = objects;
+            _manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            _manager.autoCreatePlayer = false;
+            _manager.StartHost();
+        }
+
+        public void Dispose()
+        {
+            foreach (var o in _objects) Object.Destroy(o);
+            _manager.StopHost();
+
+            Object.Destroy(_manager.gameObject);
+            EngineDriver.Frame();
+        }
+    }
+
+    [Fact]
+    public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmount()
+    {
+        var prefab = Resources.Load<ExpMote>("Network/ExpMote"); // its rank sprites, each worth what ExpManager splits by
+        prefab.gameObject.AddComponent<SpriteRenderer>();
+        Field(prefab, "_expSprites", new[] { ABCRank.C, ABCRank.B, ABCRank.A, ABCRank.S, ABCRank.O }
+            .Select((rank, i) => new ExpSprite { Rank = rank, ExpAmount = 2 << i, Sprites = new Sprite[5] }).ToArray());
+        var managers = new GameObject("Managers");
+        using var host = new Host(managers, prefab.gameObject);
+        var exp = managers.AddComponent<ExpManager>();
+        NetworkServer.Spawn(managers);
+
+        exp.SpawnExp(Vector3.zero, new ExpDropData(ABCRank.C, ABCRank.A, 20), null);
+        var motes = NetworkServer.spawned.Values.Select(i => i.GetComponent<ExpMote>()).Where(m => m).ToArray();
+        foreach (var mote in motes) mote.IsConnected = true; // as its start on the host's client reports, after the pool's OnSpawned
+        EngineDriver.Run(60); // till they land
+
+        Assert.Equal(new[] { 8, 8, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
+    }
+
+    [Fact]
+    public void TheEndingDoorLeadsToTheEndingRoom()
+    {
+        var logics = Floor.CombatRoomLogic.GetAllCombatRoomLogic.GetAll().Concat(Floor.EventRoomLogic.GetAllEventRoomLogic.GetAll())
+            .Concat(Floor.AngelRoomLogic.GetAllAngelRoomLogic.GetAll()).Concat(Floor.DevilRoomLogic.GetAllDevilRoomLogic.GetAll())
+            .Concat(Floor.EndingRoomLogic.GetAllEndingRoomLogic.GetAll());
+        // until the sheets ship
+        using var rows = new Rows(("Data.Underworld.RoomGroup", "[" + string.Join(",", logics.Select(l => $"{{\"Id\":\"{l.LogicId}\",\"Weight\":1}}")) + "]"),
+            ("Data.Underworld.Room", "[{\"Id\":\"Room_Ending\"}]"));
+        var rooms = new Floor.RoomRatioController();
+
+        rooms.Initialize();
+
+        Assert.Equal("Room_Ending", rooms.Get("Door_Ending").Id);
+    }
+
+    [Fact]
+    public void AnEnemyBossIsScaledByItsWaveRow()
+    {
+        const string boss = "{\"Id\":\"Boss_Slip\",\"EntityType\":\"Boss\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":100,\"AttackDamage\":10,\"MoveSpeed\":1,\"AttackSpeed\":1}}";
+        // until the sheets ship
+        using var rows = new Rows(("Data.Entity", $"[{boss}]"), ("Data.LivingEntity", $"[{boss}]"), ("Data.MonsterEntity", $"[{boss}]"));
+        var day = new GameObject("DayCycle").AddComponent<DayCycleManager>();
+        var waves = new GameObject("Waves").AddComponent<WaveManager>();
+        waves.enabled = false; // no local player to start its days
+        Field(waves, "_waveInfos", new[] { new WaveInfo { Data = new Data.Waves.Wave { BossMaxHealthMultiplier = { [1] = 2f }, BossAttackDamageMultiplier = 1.5f } } });
+        var prefab = new GameObject("Boss_Slip");
+        prefab.SetActive(false);
+        using var host = new Host(day.gameObject, waves.gameObject, prefab);
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId("Boss_Slip");
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Field(entity, "spriteTransform", prefab.transform);
+        foreach (var part in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
+            prefab.AddComponent(part);
+
+        var spawned = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
+        EngineDriver.Frame();
+
+        Assert.Equal((200f, 15f), (spawned.CurrentEntity.Stat.MaxHealth.Value, spawned.CurrentEntity.Stat.AttackDamage.Value));
+        Object.Destroy(spawned.gameObject);
+    }
+
+    [Fact]
+    public void AKeyboardAttackRebindToJAttacksAndSurvivesSaveAndReload()
+    {
+        var element = Setting.Settings.KeyboardControl.KeyBinding.Combat.Attack;
+        var row = new GameObject("row");
+        row.SetActive(false);
+        var ui = row.AddComponent<Setting.ControlSettingElementUI>();
+        var label = new GameObject("label");
+        label.transform.SetParent(row.transform);
+        label.AddComponent<TMPro.TextMeshProUGUI>();
+        Field(ui, "label", label.AddComponent<LanguageText>());
+        Field(ui, "valueText", row.AddComponent<TMPro.TextMeshProUGUI>());
+        ui.Initialize(element);
+        row.SetActive(true);
+        var j = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["j"];
+
+        UnityEngine.EventSystems.ExecuteEvents.Execute(row, new UnityEngine.EventSystems.PointerEventData(null), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+        j.SetValue(1f);
+        EngineDriver.Frame();
+        j.SetValue(0f);
+        EngineDriver.Run(20); // its wait for the press to end, then it saves
+        Controls.Instance.Player.Enable();
+        j.SetValue(1f);
+        InputSystem.Update();
+        Assert.True(Controls.Instance.Player.Attack.WasPressedThisFrame());
+        j.SetValue(0f);
+        Setting.Settings.Save();
+        element.Reset();
+        Setting.Settings.Reload();
+        using var nextRun = new Controls();
+        nextRun.Player.Attack.LoadBindingOverridesFromJson(PlayerPrefs.GetString(element.NameID));
+
+        Assert.Equal("/Keyboard/j", Controls.Instance.Player.Attack.bindings[0].effectivePath);
+        Assert.Equal("/Keyboard/j", nextRun.Player.Attack.bindings[0].effectivePath);
+        Controls.Instance.Disable();
+        element.Reset();
+        Setting.Settings.Save();
+        Object.Destroy(row);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void AHostedPublicRoomIsListed()
+    {
+        if (Steam.SteamManager.IsExist) // an earlier test's, its lobby service still calling that test's network managers
+        {
+            Steam.SteamManager.Instance.LobbyService.Dispose();
+            Object.Destroy(Steam.SteamManager.Instance.gameObject);
+            EngineDriver.Frame();
+        }
+        var steam = Steam.SteamManager.Instance;
+        EngineDriver.Frame(); // its Start signs in and makes the lobby service
+        var manager = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
+        manager.autoCreatePlayer = false;
+        EngineDriver.Frame(); // its Start listens to the lobby service
+        var service = steam.LobbyService;
+
+        _ = service.HostLobby(new Steam.LobbyHostOptions { IsPublic = true });
+        EngineDriver.Run(5);
+        Steam.SteamLobby[] listed = null;
+        Cysharp.Threading.Tasks.UniTask.Void(async () => listed = await Steam.LobbyService.GetLobbiesAsync());
+        EngineDriver.Run(5);
+
+        Assert.True(NetworkServer.active);
+        Assert.Equal(new[] { service.CurrentLobby.Id }, listed.Select(l => l.Id));
+        manager.StopHost();
+        service.Dispose();
+        Object.Destroy(manager.gameObject);
+        Object.Destroy(steam.gameObject);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void LeftoverBadgeSlotsWithNoWeightLeftAreFilledUniformly()
+    {
+        var ids = new[] { "Badge_IncreaseAttackDamage", "Badge_IncreaseMaxHealth", "Badge_IncreaseMeleeDamage" };
+        // until the sheets ship
+        using var rows = new Rows(("Data.Badges.Badge", "[" + string.Join(",", ids.Select(id => $"{{\"Id\":\"{id}\",\"Level\":1,\"RootUpgrade\":\"{id}\"}}")) + "]"),
+            ("Data.Badges.BadgePercent", $"[{{\"Id\":\"0\",\"Badge\":{{\"{ids[0]}\":1}}}}]"),
+            ("Data.Badges.BadgeLevelPercent", "[{\"Id\":\"0\",\"BadgeLevel\":{\"1\":1}}]"));
+        var go = new GameObject("Badges");
+        var holder = go.AddComponent<BadgeHolder>();
+        foreach (var badge in new Badge[] { go.AddComponent<Badges.IncreaseAttackDamage>(), go.AddComponent<Badges.IncreaseMaxHealth>(), go.AddComponent<Badges.IncreaseMeleeDamage>() })
+            holder.AddBadge(badge);
+
+        var second = Enumerable.Range(0, 50).Select(_ => holder.GetRandomBadges(2)[1].UpgradeId).Distinct().OrderBy(id => id);
+
+        Assert.Equal(ids.Skip(1), second);
+        Object.Destroy(go);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void AnOreCollectorSpawnedFromItsPrefabStartsASessionOnItsDetectorsCopy()
+    {
+        var prefab = new GameObject("VendingMachine"); // the ore slot of a vending machine or a merchant
+        prefab.SetActive(false);
+        var detector = new GameObject("Detector").AddComponent<CircleDetector>();
+        detector.transform.SetParent(prefab.transform);
+        Field(prefab.AddComponent<ItemDetector.OreCollector>(), "circleDetector", detector);
+        using var host = new Host(prefab);
+        var machine = NetworkPoolManager.Get(prefab.GetComponent<ItemDetector.OreCollector>(), Vector3.zero, Quaternion.identity);
+        var filterUpdates = 0;
+        machine.Detector.OnFilterUpdated.AddListener(() => filterUpdates++);
+
+        machine.StartSession(3);
+
+        Assert.Equal(3, machine.NeededAmount);
+        Assert.Equal(new[] { "Item_OreItem" }, machine.Detector.Id.Value);
+        Assert.Equal(1, filterUpdates);
+        Object.Destroy(machine.gameObject);
+    }
+
+    [Fact]
+    public void AMonsterWithAWeaponDropTableDiesAndDropsItsWeapon()
+    {
+        const string monster = "{\"Id\":\"Monster_Slip\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":1}}";
+        // until the sheets ship
+        using var rows = new Rows(("Data.Entity", $"[{monster}]"), ("Data.LivingEntity", $"[{monster}]"), ("Data.MonsterEntity", $"[{monster}]"),
+            ("Data.EntityDropTable", "[{\"Id\":\"Monster_Slip\",\"DropItems\":[],\"DropItemTraits\":[],\"DropRatios\":[],\"DropWeaponItemCount\":{\"x\":1,\"y\":1},\"DropWeaponRank\":\"C\",\"WeaponDropRate\":1}]"),
+            ("Data.Weapons.Weapon", "[{\"Id\":\"Item_Slip\",\"Rank\":\"Common\"}]"), ("Data.Items.Item", "[{\"Id\":\"Item_Slip\",\"Prefab\":\"Item_Slip\"}]"));
+        // As a new scene does (GlobalEvent drops its listeners): an earlier test's wave runner may still count spawned monsters.
+        typeof(GlobalEvent).GetField("OnSpawnedLivingEntityEvent", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        var weapon = Resources.Load<GameObject>("Item_Slip").AddComponent<Item>(); // the weapon's prefab
+        weapon.itemSpriteTransform = weapon.transform;
+        var managers = new GameObject("Managers");
+        var prefab = new GameObject("Monster_Slip");
+        prefab.SetActive(false);
+        using var host = new Host(managers, prefab, weapon.gameObject);
+        managers.AddComponent<LivingEntityManager>();
+        managers.AddComponent<ItemManager>();
+        NetworkServer.Spawn(managers);
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId("Monster_Slip");
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Field(entity, "spriteTransform", prefab.transform);
+        prefab.AddComponent<LivingEntityDropTable>();
+        var (slain, slayer) = (NetworkPoolManager.Get(entity, Vector3.zero, Quaternion.identity), NetworkPoolManager.Get(entity, Vector3.one, Quaternion.identity));
+        EngineDriver.Frame();
+        var died = 0;
+        slain.OnLivingEntityDead += _ => died++;
+
+        slain.TakeDamage(new AttackEvent(slayer, 10f));
+
+        Assert.Equal(1, died);
+        Assert.Contains(NetworkServer.spawned.Values, i => i.GetComponent<Item>() is { } item && item.id == "Item_Slip");
+    }
+}

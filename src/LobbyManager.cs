@@ -18,6 +18,7 @@ public class LobbyManager : NetworkSingleton<LobbyManager>
     public void ServerAddReadyPlayer(int playerId)
     {
         if (ReadyPlayers.Contains(playerId)) return;
+        ReadyPlayers.Add(playerId); // the server's own list: the clients' copies change only when the RPC reaches them
         RpcAddReadyPlayer(playerId);
         // Clients whose player has not spawned yet count as not ready.
         if (ReadyPlayers.Count >= PlayerManager.RoomPlayerCount)
@@ -28,6 +29,7 @@ public class LobbyManager : NetworkSingleton<LobbyManager>
     public void ServerRemoveReadyPlayer(PlayerObjectController player)
     {
         if (!player || !ReadyPlayers.Contains(player.PlayerId)) return;
+        ReadyPlayers.Remove(player.PlayerId);
         RpcRemoveReadyPlayer(player.PlayerId);
     }
 

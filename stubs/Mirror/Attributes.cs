@@ -1,4 +1,4 @@
-// Stand-in for Mirror's attributes and enums: markers only; a marked method simply runs where it is called.
+// Stand-in for Mirror's attributes and enums: markers; the weaver stand-in makes a [ClientRpc] / [TargetRpc] send itself, other marked methods run where called.
 using System;
 
 namespace Mirror

@@ -1,6 +1,7 @@
 // Stand-in for Mirror's NetworkClient: the host's local client, connected to the server in the same process.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Mirror
@@ -8,6 +9,8 @@ namespace Mirror
     public static class NetworkClient
     {
         static readonly Dictionary<Type, Action<object>> Handlers = new();
+        // The local connection's queue: what the server sends to the host's client waits here until the client's network update.
+        static readonly Queue<Action> Incoming = new();
 
         public static bool active { get; internal set; }
         public static bool isConnected { get; internal set; }
@@ -25,6 +28,19 @@ namespace Mirror
             else Debug.LogWarning($"Unknown message id: {typeof(T).Name}.");
         }
 
+        // Server to the host's client: handled in order in the client's network update (NetworkLoop), later in the frame.
+        internal static void Enqueue(Action message) => Incoming.Enqueue(message);
+
+        internal static void NetworkLateUpdate()
+        {
+            while (Incoming.Count > 0)
+            {
+                var message = Incoming.Dequeue();
+                try { message(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
         // Client to server: the server's handler gets it at once, from the local connection.
         public static void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
         {
@@ -32,10 +48,12 @@ namespace Mirror
             NetworkServer.Receive(NetworkServer.localConnection, message);
         }
 
+        // Objects the server spawned whose spawn message is still queued stop being client objects too.
         internal static void Shutdown()
         {
-            foreach (var identity in new List<NetworkIdentity>(spawned.Values)) if (identity) identity.StopClient();
+            foreach (var identity in spawned.Values.Concat(NetworkServer.spawned.Values).Distinct().ToList()) if (identity) identity.StopClient();
             spawned.Clear();
+            Incoming.Clear();
             Handlers.Clear();
             localPlayer = null;
             active = isConnected = ready = false;

@@ -18,10 +18,10 @@ namespace Mirror
         public readonly string address;
         public NetworkConnectionToClient(int networkConnectionId, string clientAddress = "localhost") : base(networkConnectionId) => address = clientAddress;
 
-        // Server to this client: the local client's handler gets it at once.
+        // Server to this client: the local client's handler gets it in the client's network update.
         public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
         {
-            if (this == NetworkServer.localConnection) NetworkClient.Receive(message);
+            if (this == NetworkServer.localConnection) NetworkClient.Enqueue(() => NetworkClient.Receive(message));
         }
 
         // The local connection's client stops; the host's server goes on.

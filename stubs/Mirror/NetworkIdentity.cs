@@ -7,15 +7,19 @@ namespace Mirror
 {
     public sealed class NetworkIdentity : MonoBehaviour
     {
-        public uint netId { get; internal set; }
-        public bool isServer { get; internal set; }
-        public bool isClient { get; internal set; }
-        public bool isOwned { get; internal set; }
+        // Run-time state, not serialized: an instantiated copy of a spawned object starts unspawned.
+        [field: NonSerialized] public uint netId { get; internal set; }
+        [field: NonSerialized] public bool isServer { get; internal set; }
+        [field: NonSerialized] public bool isClient { get; internal set; }
+        [field: NonSerialized] public bool isOwned { get; internal set; }
         public bool isLocalPlayer => NetworkClient.localPlayer == this;
-        public NetworkConnectionToClient connectionToClient { get; internal set; }
+        [field: NonSerialized] public NetworkConnectionToClient connectionToClient { get; internal set; }
         public readonly Dictionary<int, NetworkConnectionToClient> observers = new();
         // Set for an object that was already in the world when the server started (a scene object).
         internal bool isSceneObject;
+        // What the host's client has been told: started, started as local player, owned.
+        bool clientStarted, hadAuthority;
+        internal bool localPlayerStarted;
 
         // Looked up on each use, so behaviours added at run time are always included.
         internal NetworkBehaviour[] NetworkBehaviours => GetComponentsInChildren<NetworkBehaviour>(true);
@@ -38,15 +42,30 @@ namespace Mirror
             SetOwner(null);
         }
 
+        // The server's owner. The host's client hears of a change that concerns it (Mirror's ChangeOwnerMessage) in its network update.
         internal void SetOwner(NetworkConnectionToClient conn)
         {
-            connectionToClient?.owned.Remove(this);
+            var previous = connectionToClient;
+            previous?.owned.Remove(this);
             connectionToClient = conn;
             conn?.owned.Add(this);
-            bool owned = isClient && conn != null && conn == NetworkServer.localConnection;
-            if (owned == isOwned) return;
-            isOwned = owned;
-            Each(owned ? b => b.OnStartAuthority() : b => b.OnStopAuthority());
+            var local = NetworkServer.localConnection;
+            if (local == null || !local.isReady || !observers.ContainsKey(local.connectionId) || (previous != local && conn != local)) return;
+            uint id = netId;
+            bool owner = conn == local;
+            NetworkClient.Enqueue(() =>
+            {
+                if (!NetworkClient.spawned.TryGetValue(id, out var identity) || identity != this) return;
+                isOwned = owner;
+                NotifyAuthority();
+            });
+        }
+
+        void NotifyAuthority()
+        {
+            if (hadAuthority == isOwned) return;
+            hadAuthority = isOwned;
+            Each(isOwned ? b => b.OnStartAuthority() : b => b.OnStopAuthority());
         }
 
         internal void Each(Action<NetworkBehaviour> call)
@@ -65,23 +84,23 @@ namespace Mirror
             Each(b => b.OnStartServer());
         }
 
-        internal void StartClient()
+        // The host's client handles the spawn message (Mirror's OnHostClientSpawn); a repeated one only updates ownership.
+        internal void StartClient(bool owner)
         {
-            if (isClient) return;
-            isClient = true;
             NetworkClient.spawned[netId] = this;
-            isOwned = connectionToClient != null && connectionToClient == NetworkServer.localConnection;
-            if (isOwned) Each(b => b.OnStartAuthority());
-            Each(b => b.OnStartClient());
-            if (isLocalPlayer) Each(b => b.OnStartLocalPlayer());
+            isClient = true;
+            isOwned = owner;
+            NotifyAuthority();
+            if (!clientStarted) { clientStarted = true; Each(b => b.OnStartClient()); }
+            if (isLocalPlayer && !localPlayerStarted) { localPlayerStarted = true; Each(b => b.OnStartLocalPlayer()); }
         }
 
         internal void StopClient()
         {
-            if (!isClient) return;
-            if (isOwned) { isOwned = false; Each(b => b.OnStopAuthority()); }
-            Each(b => b.OnStopClient());
-            isClient = false;
+            isOwned = false;
+            NotifyAuthority();
+            if (clientStarted) Each(b => b.OnStopClient());
+            isClient = clientStarted = localPlayerStarted = false;
             NetworkClient.spawned.Remove(netId);
             if (isLocalPlayer) NetworkClient.localPlayer = null;
         }

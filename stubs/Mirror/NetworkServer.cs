@@ -24,6 +24,7 @@ namespace Mirror
         {
             localConnection = new NetworkConnectionToClient(0);
             connections[0] = localConnection;
+            NetworkLoop.Install();
         }
 
         internal static void RemoveLocalConnection()
@@ -88,7 +89,10 @@ namespace Mirror
             if (identity.netId != 0) { Debug.LogWarning($"{obj} is already spawned."); return; }
             identity.netId = _nextNetId++;
             spawned[identity.netId] = identity;
+            // In host mode these flags are set at once; the client's callbacks come with the spawn message.
+            identity.isClient = NetworkClient.active;
             identity.SetOwner(ownerConnection);
+            if (ownerConnection != null && ownerConnection == localConnection) identity.isOwned = true;
             identity.StartServer();
             foreach (var conn in connections.Values.Where(c => c.isReady)) ShowTo(identity, conn);
         }
@@ -96,7 +100,19 @@ namespace Mirror
         static void ShowTo(NetworkIdentity identity, NetworkConnectionToClient conn)
         {
             identity.observers[conn.connectionId] = conn;
-            if (conn == localConnection && NetworkClient.active) identity.StartClient();
+            SendSpawnMessage(identity, conn);
+        }
+
+        // The host's client starts the object when it handles the message, if the object is still spawned then.
+        static void SendSpawnMessage(NetworkIdentity identity, NetworkConnectionToClient conn)
+        {
+            if (conn != localConnection) return;
+            uint netId = identity.netId;
+            bool owner = identity.connectionToClient == conn;
+            NetworkClient.Enqueue(() =>
+            {
+                if (spawned.TryGetValue(netId, out var current) && current == identity && identity) identity.StartClient(owner);
+            });
         }
 
         // Spawns for a newly ready client every object the server has.
@@ -122,7 +138,12 @@ namespace Mirror
             conn.identity = identity;
             if (conn == localConnection) NetworkClient.localPlayer = identity;
             if (identity.netId == 0) Spawn(player, conn);
-            else { identity.SetOwner(conn); if (identity.isClient) identity.Each(b => b.OnStartLocalPlayer()); }
+            else
+            {
+                identity.SetOwner(conn);
+                if (conn == localConnection) identity.isOwned = true;
+                SendSpawnMessage(identity, conn);
+            }
             return true;
         }
 
@@ -131,7 +152,7 @@ namespace Mirror
             var identity = conn.identity;
             if (!identity) return;
             conn.identity = null;
-            if (NetworkClient.localPlayer == identity) NetworkClient.localPlayer = null;
+            if (NetworkClient.localPlayer == identity) { NetworkClient.localPlayer = null; identity.localPlayerStarted = false; }
             if (removeOptions == RemovePlayerOptions.Unspawn) identity.Unspawn();
             else if (removeOptions == RemovePlayerOptions.Destroy) Destroy(identity.gameObject);
         }

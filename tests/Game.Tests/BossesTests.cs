@@ -104,6 +104,7 @@ public class BossesTests
         spawn.prefabs = new[] { monster };
         spawn.spawnHandler = new Wave.SpawnPosition.Shape.Line { points = new[] { new Vector2(0, 0), new Vector2(4, 0) } };
         var runner = new GameObject("wave").AddComponent<WaveRunner>();
+        NetworkServer.Spawn(runner.gameObject); // the scene's network object, spawned with the server
         runner.GetComponent<PlayableDirector>().playableAsset = timeline;
 
         runner.StartWave();
@@ -199,6 +200,7 @@ public class BossesTests
         var spawn = ((SpawnPlayableAsset)clip.asset).data;
         (spawn.count, spawn.prefabs) = (2, new[] { LivingPrefab("Monster_Test") });
         var damage = new GameObject("damage").AddComponent<LivingEntityManager>();
+        NetworkServer.Spawn(damage.gameObject); // the scene's network object, spawned with the server
         var goal = new GameObject("goal");
         goal.SetActive(false);
         var goalUI = goal.AddComponent<UI.Clock.GoalUI>();
@@ -206,6 +208,7 @@ public class BossesTests
         Serialized(goalUI, "goalTarget", goal.AddComponent<TMPro.TextMeshProUGUI>());
         goal.SetActive(true);
         var runner = new GameObject("wave").AddComponent<WaveRunner>();
+        NetworkServer.Spawn(runner.gameObject); // the scene's network object, spawned with the server
         var director = runner.GetComponent<PlayableDirector>();
         (director.playableAsset, director.extrapolationMode) = (timeline, DirectorWrapMode.None);
         int cleared = 0;
@@ -222,6 +225,7 @@ public class BossesTests
         Assert.Equal(0, cleared);
         monsters[1].Kill();
         monsters[1].Kill();
+        EngineDriver.Frame(); // the host's client hears the wave cleared
 
         GameEvent.Unsubscribe<InGameEvent.UnderworldEvent.OnCombatEndEvent>(OnCleared);
         Assert.Equal(1, cleared);

@@ -35,6 +35,7 @@ public class DataTests
         prefab.AddComponent<LivingEntity>().SetId(row.Id); // a prefab carries its own id
 
         var monster = (LivingEntity)row.Spawn(new Vector2(1, 1));
+        EngineDriver.Frame(); // the host's client starts it
 
         var stats = Database.Search<Data.LivingEntity>(row.Id).Stats;
         Assert.Equal(stats[StatType.MaxHealth], monster.Stat.MaxHealth.Value);

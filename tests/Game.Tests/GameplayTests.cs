@@ -303,7 +303,7 @@ public class CoreGameplayTests
         Mirror.NetworkServer.Spawn(weaponObject); // the server rolls its rank
 
         sword.SetPlayer(player);
-        EngineDriver.Frame();
+        EngineDriver.Run(2); // the host's client starts the player late in the first frame; its stats take effect in the next
         player.Attack.OnAttackButtonDown();
         player.Attack.DoAttack(); // the swing's animation event
         EngineDriver.Frame();
@@ -328,6 +328,7 @@ public class CoreGameplayTests
         var near = Spawn<LivingEntity>("Near", new Vector3(-2f, 0f, 0f), EntityType.Player, EntityType.Monster, (StatType.MaxHealth, 10f));
         Spawn<LivingEntity>("Far", new Vector3(3f, 0f, 0f), EntityType.Player, EntityType.Monster, (StatType.MaxHealth, 10f));
         var search = hunter.GetComponent<SearchTarget>();
+        EngineDriver.Frame(); // the host's client starts the spawned entities
 
         Assert.Same(near, search.Search());
         Assert.Same(near, search.TargetEntity);

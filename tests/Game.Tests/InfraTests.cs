@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using CyvaVan.Data;
+using Cysharp.Threading.Tasks;
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -129,6 +130,7 @@ public class InfraTests
         try
         {
             network.StartHost(); // the server adds the host's player and gives it id 0 and the Steam name
+            EngineDriver.Frame(); // the host's client starts it
             var player = NetworkClient.localPlayer.GetComponent<PlayerObjectController>();
             Assert.Equal(new[] { player }, added);
             Assert.Equal(Steamworks.SteamClient.Name, player.Username);
@@ -137,7 +139,9 @@ public class InfraTests
             Assert.Same(player, PlayerManager.Local);
             Assert.Same(player.Player, PlayerManager.Daddy);
 
-            network.StopHost(); // the host's player is destroyed with its connection
+            // The host's player is destroyed with its connection. Stopped inside a frame as the game's quit button does:
+            // the player goes at that frame's end, the menu loads in the next.
+            UniTask.Void(async () => { await UniTask.Yield(); network.StopHost(); });
             EngineDriver.Frame();
             EngineDriver.Frame();
             Assert.Empty(PlayerManager.Players);
@@ -176,11 +180,13 @@ public class InfraTests
         {
             var connection = NetworkServer.connections[id] = new NetworkConnectionToClient(id, (76561190000000000 + (ulong)id).ToString());
             network.OnServerAddPlayer(connection);
+            EngineDriver.Frame(); // the host's client sees the player joined
             return connection.identity.GetComponent<PlayerObjectController>();
         }
         try
         {
             network.StartHost();
+            EngineDriver.Frame(); // the host's client takes its player, id 0
             var first = Join(1);
             NetworkServer.Destroy(first.gameObject); // as a scene change does
             EngineDriver.Frame();
@@ -273,6 +279,7 @@ public class InfraTests
         {
             network.StartHost();
             var counter = NetworkPoolManager.Get(prefab, new Vector3(3, 0, 0), Quaternion.identity);
+            EngineDriver.Frame(); // the host's client starts it
             Assert.Same(offline, counter);
             Assert.Same(counter.netIdentity, NetworkServer.spawned[counter.netId]);
             Assert.Equal(new Vector3(3, 0, 0), counter.transform.position);
@@ -280,7 +287,7 @@ public class InfraTests
             NetworkPoolManager.Release(counter);
             EngineDriver.Frame();
             Assert.False(NetworkServer.spawned.ContainsValue(counter.netIdentity));
-            Assert.Equal(new[] { "Spawned", "Despawned", "StartClient", "Spawned on server", "Despawned" }, counter.Calls);
+            Assert.Equal(new[] { "Spawned", "Despawned", "Spawned on server", "StartClient", "Despawned" }, counter.Calls);
         }
         finally
         {

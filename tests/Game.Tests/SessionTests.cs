@@ -45,6 +45,7 @@ public class SessionTests
         EngineDriver.Frame();
         Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
         var lobby = new GameObject("LobbyManager").AddComponent<LobbyManager>();
+        NetworkServer.Spawn(lobby.gameObject); // the scene's network object, spawned with it
         var countdown = new GameObject("Countdown");
         countdown.AddComponent<TextMeshProUGUI>();
         countdown.AddComponent<LanguageText>();
@@ -52,6 +53,7 @@ public class SessionTests
         EngineDriver.Run(2); // its Start waits into the next frame's update for the lobby before listening
 
         lobby.ServerAddReadyPlayer(0);
+        EngineDriver.Frame(); // the host's client hears all are ready
         Assert.False(LobbyAuthenticator.IsCanJoin);
         EngineDriver.Run(4 * 60);
         Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
@@ -165,13 +167,16 @@ public class SessionTests
         // A client that has joined but whose player has not spawned yet.
         NetworkServer.connections[1] = new NetworkConnectionToClient(1);
         var lobby = new GameObject("LobbyManager").AddComponent<LobbyManager>();
+        NetworkServer.Spawn(lobby.gameObject); // the scene's network object
         var allReady = 0;
         lobby.OnAllPlayerReady += () => allReady++;
 
         lobby.ServerAddReadyPlayer(0);
         lobby.ServerAddReadyPlayer(0);
+        EngineDriver.Frame(); // what the server sent reaches the host's client
         Assert.Equal(0, allReady);
         lobby.ServerAddReadyPlayer(1);
+        EngineDriver.Frame();
 
         Assert.Equal(1, allReady);
         Assert.Equal(new[] { 0, 1 }, lobby.ReadyPlayers);

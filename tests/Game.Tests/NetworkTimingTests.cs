@@ -1,0 +1,117 @@
+using LastingEffects;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+/// <summary>What the server sends to the host's own client is handled later in the frame, in its network update.</summary>
+public class NetworkTimingTests
+{
+    private static NetworkManager StartHost(string onlineScene = "")
+    {
+        var network = new GameObject("Network").AddComponent<NetworkManager>();
+        (network.autoCreatePlayer, network.onlineScene) = (false, onlineScene);
+        network.StartHost();
+        EngineDriver.Frame(); // the online scene loads
+        return network;
+    }
+
+    // The scene's network managers, spawned with the server.
+    private static GameObject Managers(params System.Type[] managers)
+    {
+        var go = new GameObject("Managers", managers);
+        NetworkServer.Spawn(go);
+        return go;
+    }
+
+    private static void StopHost(NetworkManager network, params Object[] objects)
+    {
+        network.StopHost();
+        foreach (var o in objects) Object.Destroy(o);
+        Object.Destroy(network.gameObject);
+        EngineDriver.Frame();
+    }
+
+    // Rows read from a folder of data files, each replacing its table until the shipped ones are loaded again.
+    private static void LoadRows(string table, string rows)
+    {
+        var directory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "timing-rows-" + System.Guid.NewGuid())).FullName;
+        System.IO.File.WriteAllText(System.IO.Path.Combine(directory, table + ".json"), rows);
+        CyvaVan.Data.Database.Load(directory);
+        System.IO.Directory.Delete(directory, true);
+    }
+
+    private static LivingEntity SpawnMonster(float maxHealth)
+    {
+        var go = new GameObject("Monster");
+        go.SetActive(false);
+        var monster = go.AddComponent<LivingEntity>();
+        monster.AdditiveCollider2Ds = new Collider2D[0];
+        monster.SetId("Monster");
+        typeof(LivingEntity).GetField("spriteTransform", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(monster, go.transform);
+        ((Entity)monster).Data = monster.Data = new Data.LivingEntity { Id = "Monster", EntityType = EntityType.Monster, TeamType = TeamType.Monster,
+            Stats = new System.Collections.Generic.Dictionary<StatType, float> { [StatType.MaxHealth] = maxHealth } };
+        go.SetActive(true);
+        NetworkServer.Spawn(go);
+        return monster;
+    }
+
+    [Fact]
+    public void ABurnOnAMonsterDealsEightEachSecondUntilItEnds()
+    {
+        // until the sheets ship: the burn rows with their effect prefabs
+        LoadRows("Data.StatusEffect", "[{\"Id\":\"StatusEffect_Burn_03\",\"EnglishName\":\"Burn\",\"StatusEffectEnum\":\"Burn\",\"StatusEffectType\":\"Negative\",\"EffectPrefab\":\"BurnEffect\"},"
+            + "{\"Id\":\"StatusEffect_BurnStack_27\",\"EnglishName\":\"BurnStack\",\"StatusEffectEnum\":\"BurnStack\",\"StatusEffectType\":\"Negative\",\"EffectPrefab\":\"BurnStackEffect\"}]");
+        var network = StartHost();
+        var managers = Managers(typeof(LivingEntityManager), typeof(LastingEffectManager), typeof(EffectManager));
+        var monster = SpawnMonster(100f);
+        EngineDriver.Run(2); // the host's client starts it late in the first frame; its stats take effect in the next
+
+        // The manager's server Add comes first; its RPC reaches the host's client at the end of the frame.
+        LastingEffectManager.Instance.AddBurnLastingEffect(monster, null, 2.5f, 0f);
+        EngineDriver.Frame();
+        Assert.Equal(100f - 0.01f - 8f, monster.Health, 3); // the stack's mark, then the burn's first tick
+        EngineDriver.Run(150);
+
+        Assert.Equal(100f - 0.01f - 3 * 8f, monster.Health, 3); // a tick each second of its 2.5
+        Assert.Empty(monster.LastingEffectHolder.Effects);
+        StopHost(network, managers, monster.gameObject);
+        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+    }
+
+    [Fact]
+    public void AnItemRollsItsTraitWithTheChanceItsRowGives()
+    {
+        // until the sheets ship: an enabled trait and the field's trait weights
+        LoadRows("Data.Traits.Trait", "[{\"Id\":\"Trait_Ready\",\"Name\":\"Ready\",\"NameId\":\"Trait_Ready\",\"IsEnabled\":true}]");
+        LoadRows("Data.Traits.FieldTraitPercent", "[{\"Id\":\"1\",\"Percents\":{\"Trait_Ready\":1}}]");
+        LoadRows("Data.Items.Item", "[{\"Id\":\"Item_Always\",\"Prefab\":\"Item_Always\",\"TraitChance\":100},{\"Id\":\"Item_Never\",\"Prefab\":\"Item_Never\",\"TraitChance\":0}]");
+        typeof(Traits.TraitManager).GetMethod("Initialize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+            .Invoke(null, null); // the game's boot registers the trait types of the rows
+        var network = StartHost("GameMerge"); // traits roll in the game scene only
+        var traitPrefab = new GameObject("TraitInitializer");
+        traitPrefab.SetActive(false);
+        var managers = Managers(typeof(Traits.TraitManager));
+        typeof(Traits.TraitManager).GetField("traitPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .SetValue(managers.GetComponent<Traits.TraitManager>(), traitPrefab.AddComponent<Traits.TraitInitializer>());
+        Item Spawn(string id)
+        {
+            var row = CyvaVan.Data.Database.Search<Data.Items.Item>(id);
+            var prefab = Resources.Load<GameObject>(row.Prefab.Path);
+            prefab.SetActive(false);
+            prefab.AddComponent<Traits.TraitSelector>(); // with the Item it requires
+            var item = row.Spawn(Vector2.zero);
+            Object.Destroy(prefab);
+            return item;
+        }
+
+        // The spawner sets the chance after the spawn; the host's client starts the item later in the frame.
+        var always = Spawn("Item_Always");
+        var never = Spawn("Item_Never");
+        EngineDriver.Frame();
+
+        Assert.True(always.IsHaveTrait);
+        Assert.False(never.IsHaveTrait);
+        StopHost(network, managers, traitPrefab, always.gameObject, never.gameObject);
+        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
+    }
+}

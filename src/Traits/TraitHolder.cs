@@ -17,7 +17,7 @@ namespace Traits
     {
         public const int UpgradeCount = 2;
 
-        public readonly TraitGroup[] TraitGroups = new TraitGroup[Enum.GetValues(typeof(TraitType)).Length];
+        public readonly TraitGroup[] TraitGroups = new TraitGroup[(int)TraitType.Cursed + 1]; // the three groups Awake makes
 
         public readonly HashSet<Func<Trait, Data.Traits.Trait[], UniTask>> OnShuffleAnimation = new();
         public readonly HashSet<string> UpgradingTraitIds = new();

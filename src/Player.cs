@@ -274,6 +274,7 @@ public class Player : LivingEntity, IExpTaker
     {
         base.OnStartLocalPlayer();
         PlayerManager.SetLocalPlayer(PlayerObjectController);
+        PlayerController.PlayerType = PlayerType.Local;
         OnStartLocalPlayerEvent?.Invoke();
     }
 

@@ -163,7 +163,7 @@ public abstract class Attack : LivingEntityComponent, IPoolable, IPoolSpawn, IPo
             return false;
         return Status switch
         {
-            AttackStatus.Attacking or AttackStatus.Idle => false,
+            AttackStatus.Attacking or AttackStatus.Stop => false,
             _ => _curCoolTime >= 1 / CurrentEntity.Stat.AttackSpeed.Value
         };
     }

@@ -84,6 +84,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     private float _initGravityFactor = 1f;
     private bool _isAvailable = true;
     private bool _isVisible = true;
+    private bool _isEating, _isRemovedWhileEating;
 
     public Data.Items.Item Data
     {
@@ -293,7 +294,18 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     public void StartAnimationCharge() => OnStartAnimationChargeEvent?.Invoke(this, new ItemEventArgs(this, _holder));
     public void StopAnimationCharge() => OnStopAnimationChargeEvent?.Invoke(this, new ItemEventArgs(this, _holder));
     public void Smash() => OnSmash?.Invoke(this, new ItemEventArgs(this, _holder));
-    public void Eat(ItemHolder holder) => OnEatEvent?.Invoke(this, new ItemEventArgs(this, holder));
+
+    /// <summary>The eat handlers read the holder, so a removal asked for while they run waits until they are done.</summary>
+    public void Eat(ItemHolder holder)
+    {
+        _isEating = true;
+        try { OnEatEvent?.Invoke(this, new ItemEventArgs(this, holder)); }
+        finally
+        {
+            _isEating = false;
+            if (_isRemovedWhileEating) { _isRemovedWhileEating = false; Remove(); }
+        }
+    }
 
     /// <summary>The item lands: it rests on the ground, can be pushed, and starts to vanish if it does.</summary>
     public void Grounded(ItemHolder holder)
@@ -318,6 +330,7 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     /// <summary>Removes the item: a holder lets go first, then it is destroyed.</summary>
     public void Remove()
     {
+        if (_isEating) { _isRemovedWhileEating = true; return; }
         if (IsWillRemove) return;
         IsWillRemove = true;
         if (OnRemoveEvent == null)

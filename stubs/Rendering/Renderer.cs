@@ -34,7 +34,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        Material[] _materials = Array.Empty<Material>();
+        [SerializeField] Material[] _materials = Array.Empty<Material>(); // carried by Instantiate, as a prefab's renderer keeps its materials
         bool _instanced;
         MaterialPropertyBlock _block;
 

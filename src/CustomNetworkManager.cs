@@ -192,10 +192,15 @@ public class CustomNetworkManager : NetworkManager
         OnServerClientReadyEvent?.Invoke(conn);
     }
 
+    /// <summary>
+    /// Once the host's player is in the game scene, bots (in bot mode) take the free seats beside it.
+    /// </summary>
     public override void OnServerAddPlayer(NetworkConnectionToClient conn)
     {
         NetworkServer.AddPlayerForConnection(conn, PoolManager.Get(playerPrefab)); // players are pooled objects
         PlayerManager.ServerInitializePlayer(conn);
+        if (conn == NetworkServer.localConnection && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "GameMerge")
+            PlayerManager.ServerAddBots(playerPrefab);
     }
 
     /// <summary>

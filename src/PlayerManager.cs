@@ -5,6 +5,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using Mirror;
 using Steamworks;
+using UnityEngine;
 
 /// <summary>
 /// Registry of the room's players. A PlayerObjectController registers itself through PlayerInit once
@@ -32,9 +33,15 @@ public class PlayerManager : MonoSingleton<PlayerManager>
     public static Player Daddy => GetPlayer(0)?.Player;
     public static int PlayerCount => Players.Count;
 
-    /// <summary>Players in the room, counting clients whose player has not spawned yet.</summary>
+    /// <summary>Seats in a room, bots included.</summary>
+    private const int MaxPlayers = 5;
+
+    /// <summary>
+    /// Human players in the room, counting clients whose player has not spawned yet; bots (no
+    /// connection) do not count.
+    /// </summary>
     public static int RoomPlayerCount =>
-        Math.Max(Players.Count, NetworkServer.active ? NetworkServer.connections.Count : 0);
+        Math.Max(Players.Count(x => x && x.ConnectionId >= 0), NetworkServer.active ? NetworkServer.connections.Count : 0);
 
     public static bool IsAllLoaded =>
         Players.Count > 0 && Players.Count >= RoomPlayerCount && Players.All(x => x && x.IsInitialized);
@@ -55,7 +62,7 @@ public class PlayerManager : MonoSingleton<PlayerManager>
 
     public void PlayerInit(PlayerObjectController player)
     {
-        if (NetworkServer.active && player.connectionToClient != null)
+        if (NetworkServer.active && player.connectionToClient != null && player.ConnectionId >= 0) // bots hold no connection's id
             ConnectionToPlayerIdPermanent[player.connectionToClient] = player.PlayerId;
         if (Players.Contains(player)) return;
 
@@ -75,9 +82,38 @@ public class PlayerManager : MonoSingleton<PlayerManager>
     {
         if (!connection.identity || !connection.identity.TryGetComponent(out PlayerObjectController player)) return;
         if (!ConnectionToPlayerIdPermanent.TryGetValue(connection, out var id))
-            while (GetPlayer(id) || ConnectionToPlayerIdPermanent.Any(x => x.Value == id && NetworkServer.connections.ContainsValue(x.Key))) id++;
+            while (IsIdHeld(id)) id++;
         var username = connection == NetworkServer.localConnection ? SteamClient.Name : new Friend(ulong.Parse(connection.address)).Name;
         player.Initialize(id, connection.connectionId, username);
+    }
+
+    private static bool IsIdHeld(int id) =>
+        GetPlayer(id) || ConnectionToPlayerIdPermanent.Any(x => x.Value == id && NetworkServer.connections.ContainsValue(x.Key));
+
+    /// <summary>
+    /// Server, bot mode: fills the room's free seats with bots, players from the player prefab with
+    /// no client of their own (no connection id; owned by the host's connection, whose client moves
+    /// them), named Bot 1, Bot 2... in the smallest free ids. A bot turns AI once its entity stats
+    /// are set (which drops all stat modifiers) and before its player starts (whose stats read the
+    /// type).
+    /// </summary>
+    public static void ServerAddBots(GameObject playerPrefab)
+    {
+        if (!IsBotMode) return;
+        var id = 0;
+        for (var bot = 1; NetworkServer.connections.Count + bot <= MaxPlayers; bot++, id++)
+        {
+            while (IsIdHeld(id)) id++;
+            var player = PoolManager.Get(playerPrefab).GetComponent<PlayerObjectController>();
+            void MakeAI()
+            {
+                player.Player.OnLivingEntityInitialized -= MakeAI;
+                player.Player.PlayerController.PlayerType = PlayerType.AI;
+            }
+            player.Player.OnLivingEntityInitialized += MakeAI;
+            NetworkServer.Spawn(player.gameObject, NetworkServer.localConnection);
+            player.Initialize(id, -1, $"Bot {bot}");
+        }
     }
 
     public static void SetLocalPlayer(PlayerObjectController player)

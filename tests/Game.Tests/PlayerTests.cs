@@ -18,8 +18,13 @@ public static class PlayerHost
 {
     private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
     private static readonly List<GameObject> Scene = new();
-    private static readonly Dictionary<string, List<string>> LoadedRows = new();
-    private static readonly HashSet<TextType> AddedPresets = new();
+
+    // The engine runs these [RuntimeInitializeOnLoadMethod]s of the game at boot; the tests boot none of the game.
+    static PlayerHost()
+    {
+        GameStatistic.Init();
+        typeof(DisplayTextUtility).GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); // its shipped text presets
+    }
 
     /// <summary>Sets a serialized field as the prefab holds it.</summary>
     public static void Serialized(object target, string field, object value)
@@ -65,7 +70,7 @@ public static class PlayerHost
         Serialized(player, "rootCollider", collider);
         Serialized(player, "tombstonePrefab", TombstonePrefab());
         var item = go.AddComponent<Item>(); // a player is held and thrown like an item
-        (item.id, item.isPlayerItem, item.itemSpriteTransform) = ("Entity_Player", true, sprite);
+        (item.id, item.isPlayerItem, item.itemSpriteTransform) = ("Item_Player", true, sprite);
         go.AddComponent<ItemEventBehaviour>();
 
         var controller = go.AddComponent<PlayerObjectController>();
@@ -135,7 +140,7 @@ public static class PlayerHost
         go.AddComponent<CircleCollider2D>().radius = 0.3f;
         var sprite = Child(go.transform, "Sprite");
         var item = go.AddComponent<Item>();
-        (item.id, item.itemSpriteTransform, item.ItemSprite) = ("Item_Tombstone", sprite, sprite.gameObject.AddComponent<SpriteRenderer>());
+        (item.id, item.itemSpriteTransform, item.ItemSprite) = ("Item_Tomb", sprite, sprite.gameObject.AddComponent<SpriteRenderer>());
         sprite.gameObject.AddComponent<Animator>();
         sprite.gameObject.AddComponent<CustomNetworkAnimator>();
         go.AddComponent<InstantTraitSelector>();
@@ -148,41 +153,10 @@ public static class PlayerHost
         return tombstone;
     }
 
-    /// <summary>
-    /// Adds rows (JSON objects) to a data table, which then holds the rows added since Stop instead of the
-    /// shipped ones.
-    /// </summary>
-    public static void Rows(string table, params string[] rows)
-    {
-        if (!LoadedRows.TryGetValue(table, out var all)) LoadedRows[table] = all = new List<string>();
-        all.AddRange(rows);
-        var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "player-rows-" + Guid.NewGuid())).FullName;
-        File.WriteAllText(Path.Combine(directory, table + ".json"), "[" + string.Join(",", all) + "]");
-        Database.Load(directory);
-        Directory.Delete(directory, true);
-    }
-
-    // The rows of the player and its bare hand, until the sheets ship.
-    private static void PlayerRows()
-    {
-        const string player = "{\"Id\":\"Entity_Player\",\"EntityType\":\"Player\",\"TeamType\":\"Player\",\"AttackTargets\":\"Monster\",\"Stats\":" +
-                              "{\"MaxHealth\":100,\"MoveSpeed\":4,\"AttackDamage\":10,\"AttackSpeed\":1,\"AttackRange\":1,\"Armor\":20,\"KnockbackResistance\":0}}";
-        Rows("Data.Entity", player);
-        Rows("Data.LivingEntity", player);
-        Rows("Data.PlayerStats.PlayerStat", "{\"Id\":\"Default\",\"RollDistance\":1,\"MaxRollDistance\":2,\"RollDuration\":0.3,\"RollCoolTime\":0.5," +
-                                            "\"MinThrowRange\":1,\"MaxThrowRange\":10,\"ThrowCoolTime\":0.2,\"KickCoolTime\":0.5,\"KickPower\":3,\"KickDamage\":5," +
-                                            "\"MaxKickAttackableCount\":3,\"MinCriticalDamage\":1.5,\"MaxCriticalDamage\":2,\"HealRatioOnRevive\":0.5}");
-        Rows("Data.Items.Item", "{\"Id\":\"Entity_Player\",\"Type\":\"Player\",\"Icon\":\"\"}", "{\"Id\":\"Item_Hand\",\"Type\":\"Weapon\",\"Icon\":\"\"}",
-            "{\"Id\":\"Item_Tombstone\",\"Type\":\"Normal\",\"Icon\":\"\",\"Interaction\":{\"IsEatable\":true}}");
-        Rows("Data.Weapons.Weapon", "{\"Id\":\"Item_Hand\",\"Type\":\"Fist\",\"EquipmentImage\":\"\",\"AnimatorOverrideController\":\"HandAnimator\"," +
-                                    "\"Stat\":{\"AttackRange\":1.5,\"AttackArc\":120,\"Stats\":{\"WeaponHardness\":{}}}}");
-    }
-
     /// <summary>Starts a host whose own player is made from the prefab, in a scene with what the player reaches.</summary>
     public static CustomNetworkManager Start(GameObject prefab)
     {
         EngineDriver.Boot(typeof(PlayerHost).Assembly); // play mode: the test assembly has nothing to boot
-        PlayerRows();
         var managers = new GameObject("Managers"); // network singletons, spawned as scene objects with the host
         foreach (var manager in new[] { typeof(LivingEntityManager), typeof(NetworkStatManager), typeof(BulletManager), typeof(EffectManager), typeof(LastingEffects.LastingEffectManager) })
             managers.AddComponent(manager);
@@ -205,21 +179,14 @@ public static class PlayerHost
         }
         var spot = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("ThrowPreviewCircle_Prefab").WaitForCompletion();
         if (!spot.GetComponent<SpriteRenderer>()) spot.AddComponent<SpriteRenderer>();
-        // The display text presets, which the engine stand-in's Resources.LoadAll does not give yet (a hit shows its damage).
-        foreach (TextType type in Enum.GetValues(typeof(TextType)))
-            if (!Presets.ContainsKey(type) && AddedPresets.Add(type))
-                Presets[type] = ScriptableObject.CreateInstance<DisplayTextPresets.UpFadeTextPreset>();
 
         var network = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
         network.playerPrefab = prefab;
         EngineDriver.Run(2); // Steam starts
         network.StartHost();
-        EngineDriver.Frame(); // the host's client has its player
+        EngineDriver.Run(2); // the host's client starts its player late in the first frame; its stats take effect in the next
         return network;
     }
-
-    private static Dictionary<TextType, DisplayTextPresets.DisplayTextPreset> Presets =>
-        (Dictionary<TextType, DisplayTextPresets.DisplayTextPreset>)typeof(DisplayTextUtility).GetField("_presetDict", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
     /// <summary>Adds the player of another connection, as the server does for a client that joined.</summary>
     public static Player Join(CustomNetworkManager network, int connectionId)
@@ -229,7 +196,7 @@ public static class PlayerHost
         return connection.identity.GetComponent<Player>();
     }
 
-    /// <summary>Stops the host and clears the scene, the rows and the presets Start added.</summary>
+    /// <summary>Stops the host and clears the scene Start made.</summary>
     public static void Stop(CustomNetworkManager network, GameObject prefab)
     {
         network.StopHost();
@@ -237,10 +204,6 @@ public static class PlayerHost
         Object.Destroy(prefab);
         foreach (var go in Scene) Object.Destroy(go);
         Scene.Clear();
-        foreach (var type in AddedPresets) Presets.Remove(type);
-        AddedPresets.Clear();
-        LoadedRows.Clear();
-        Database.Load(Database.DefaultDirectory);
         EngineDriver.Run(2); // what waited on the player ends with it
     }
 }
@@ -270,14 +233,15 @@ public class PlayerTests
             EngineDriver.Frame();
             Assert.Equal((PlayerType.Local, PlayerType.Remote), (player.PlayerController.PlayerType, mate.PlayerController.PlayerType));
 
+            var (speed, stat) = (player.Stat.MoveSpeed.Value, player.PlayerStat);
             var d = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["d"];
             d.SetValue(1);
-            EngineDriver.Run(30); // half a second at MoveSpeed 4
+            EngineDriver.Run(30); // half a second
             d.SetValue(0);
             EngineDriver.Frame();
-            Assert.Equal((2f, 0f), (MathF.Round(player.transform.position.x, 3), MathF.Round(player.transform.position.y, 3)));
-            Press("space", 30); // RollDistance 1 × min(MoveSpeed / 2, MaxRollDistance 2)
-            Assert.Equal(2f, Mathf.Abs(player.transform.position.x - 2), 2);
+            Assert.Equal((MathF.Round(speed / 2, 3), 0f), (MathF.Round(player.transform.position.x, 3), MathF.Round(player.transform.position.y, 3)));
+            Press("space", 30);
+            Assert.Equal(stat.RollDistance.Value * Mathf.Min(speed / 2, stat.MaxRollDistance), Mathf.Abs(player.transform.position.x - speed / 2), 2);
         }
         finally
         {
@@ -312,10 +276,7 @@ public class PlayerTests
     {
         var prefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(prefab);
-        const string slime = "{\"Id\":\"Entity_Slime\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"AttackTargets\":\"Player\",\"AttackScale\":1," +
-                             "\"AttackValue\":120,\"Stats\":{\"MaxHealth\":100,\"MoveSpeed\":2,\"AttackDamage\":5,\"AttackSpeed\":1,\"KnockbackPower\":0}}";
-        foreach (var table in new[] { "Data.Entity", "Data.LivingEntity", "Data.MonsterEntity" }) PlayerHost.Rows(table, slime); // until the sheets ship
-        var monsterPrefab = MonsterPrefab("Entity_Slime");
+        var monsterPrefab = MonsterPrefab("Entity_MeleeMonster_03");
         var goal = new GameObject("Goal"); // the wave's goal text
         goal.SetActive(false);
         var goalUI = goal.AddComponent<UI.Clock.GoalUI>();
@@ -331,11 +292,14 @@ public class PlayerTests
             var spawn = ((Wave.Spawn.SpawnPlayableAsset)clip.asset).data;
             (clip.duration, spawn.count, spawn.prefabs) = (0.5, 1, new[] { monsterPrefab });
             spawn.spawnHandler = new Wave.SpawnPosition.Shape.Line { points = new[] { new Vector2(4, 0), new Vector2(4, 0) } };
+            NetworkServer.Spawn(wave.gameObject); // the scene's network object, spawned with the server
             wave.GetComponent<UnityEngine.Playables.PlayableDirector>().playableAsset = timeline;
             wave.StartWave();
-            EngineDriver.Frame();
+            EngineDriver.Run(2); // the wave starts on the host's client, its spawn clip spawns in the next frame
             var monster = Object.FindFirstObjectByType<Enemy>();
             var attack = monster.GetComponent<Attack>();
+            player.Stat.Armor.AddStatModifier(new StatModifierFix(player, 20, StatOrderType.Plus)); // armour it wears
+            var hit = monster.GetComponent<LivingEntity>().Stat.AttackDamage.Value * (1 - 0.2f);
 
             var health = new List<float>();
             for (var frame = 0; frame < 900 && health.Count < 2; frame++)
@@ -344,11 +308,12 @@ public class PlayerTests
                 if (attack.Status != AttackStatus.Attacking) continue;
                 monster.GetComponentInChildren<EnemyAnimationTrigger>().Attack(); // the attack clip's hit
                 ((Attacks.IMonsterAttack)attack).EndAttackAniAction(); // and its end
+                EngineDriver.Frame(); // the hit's RPC reaches the host's client
                 health.Add(player.Health);
             }
 
             Assert.True(Vector2.Distance(monster.transform.position, player.transform.position) <= monster.SearchTarget.ChaseRange);
-            Assert.Equal(new[] { 96f, 92f }, health); // 5 less 20% armour a hit
+            Assert.Equal(new[] { player.Stat.MaxHealth.Value - hit, player.Stat.MaxHealth.Value - 2 * hit }, health); // its damage less 20% armour a hit
         }
         finally
         {
@@ -365,8 +330,6 @@ public class PlayerTests
     {
         var prefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(prefab);
-        PlayerHost.Rows("Data.Items.Item", "{\"Id\":\"Item_HealPotion\",\"Type\":\"Potion\",\"Icon\":\"\",\"Interaction\":{\"IsEatable\":true}}"); // until the sheets ship
-        PlayerHost.Rows("Data.BuffHandle", "{\"Id\":\"Item_HealPotion\",\"ApplyHealAmount\":30}");
         Controls.Instance.Player.Enable();
         try
         {
@@ -393,7 +356,7 @@ public class PlayerTests
             c.SetValue(0);
             EngineDriver.Run(2);
 
-            Assert.Equal(70f, player.Health);
+            Assert.Equal(40 + Database.Search<Data.BuffHandle>("Item_HealPotion").ApplyHealAmount, player.Health);
             Assert.False(player.ItemHolder.IsHoldingItem);
             Assert.True(potion.IsWillRemove);
         }

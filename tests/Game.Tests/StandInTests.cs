@@ -16,22 +16,6 @@ using Xunit;
 
 public class StandInTests
 {
-    // The engine runs these [RuntimeInitializeOnLoadMethod]s at boot; the test assembly boots nothing of the game.
-    static StandInTests()
-    {
-        GameStatistic.Init();
-        typeof(DisplayTextUtility).GetMethod("Initialize", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
-    }
-
-    // What a prefab or scene holds in its serialized fields.
-    private static void Serialized(object target, string field, object value)
-    {
-        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
-        var type = target.GetType();
-        while (type.GetField(field, flags) == null) type = type.BaseType;
-        type.GetField(field, flags).SetValue(target, value);
-    }
-
     private static T Child<T>(Component parent, string name) where T : Component
     {
         var go = new GameObject(name, typeof(RectTransform));
@@ -53,7 +37,7 @@ public class StandInTests
         scene.SetActive(false);
         scene.AddComponent<PlayableDirector>();
         var waves = scene.AddComponent<WaveManager>();
-        Serialized(waves, "waveData", new[] { timeline });
+        PlayerHost.Serialized(waves, "waveData", new[] { timeline });
 
         scene.SetActive(true);
 
@@ -77,25 +61,25 @@ public class StandInTests
         LeaderboardEntryUI Row(Component parent, string name)
         {
             var row = Child<LeaderboardEntryUI>(parent, name);
-            foreach (var field in new[] { "rankText", "userNameText", "userTimeText" }) Serialized(row, field, Child<TextMeshProUGUI>(row, field));
-            Serialized(row, "userProfileImage", Child<RawImage>(row, "avatar"));
+            foreach (var field in new[] { "rankText", "userNameText", "userTimeText" }) PlayerHost.Serialized(row, field, Child<TextMeshProUGUI>(row, field));
+            PlayerHost.Serialized(row, "userProfileImage", Child<RawImage>(row, "avatar"));
             var member = Child<LeaderboardMemberEntryUI>(row, "member");
-            Serialized(member, "memberProfileImage", member.gameObject.AddComponent<Image>());
-            Serialized(member, "memberNameText", Child<TextMeshProUGUI>(member, "name"));
-            Serialized(row, "originalMemberEntryUI", member);
+            PlayerHost.Serialized(member, "memberProfileImage", member.gameObject.AddComponent<Image>());
+            PlayerHost.Serialized(member, "memberNameText", Child<TextMeshProUGUI>(member, "name"));
+            PlayerHost.Serialized(row, "originalMemberEntryUI", member);
             return row;
         }
         var scroll = Child<ScrollRect>(screen.transform, "scroll");
         var view = scroll.gameObject.AddComponent<LeaderboardVirtualScrollView>();
         var viewport = Child<RectTransform>(scroll, "viewport");
         viewport.sizeDelta = new Vector2(800, 450);
-        Serialized(view, "viewport", viewport);
-        Serialized(view, "content", Child<RectTransform>(viewport, "content"));
+        PlayerHost.Serialized(view, "viewport", viewport);
+        PlayerHost.Serialized(view, "content", Child<RectTransform>(viewport, "content"));
         var template = Row(scroll, "template");
-        Serialized(view, "entryPrefab", template);
-        Serialized(ui, "virtualScrollView", view);
-        Serialized(ui, "rectTransform", (RectTransform)scroll.transform);
-        Serialized(ui, "currentPlayerEntryUI", Row(screen.transform, "you"));
+        PlayerHost.Serialized(view, "entryPrefab", template);
+        PlayerHost.Serialized(ui, "virtualScrollView", view);
+        PlayerHost.Serialized(ui, "rectTransform", (RectTransform)scroll.transform);
+        PlayerHost.Serialized(ui, "currentPlayerEntryUI", Row(screen.transform, "you"));
 
         screen.SetActive(true);
         EngineDriver.Run(5);
@@ -118,11 +102,11 @@ public class StandInTests
         var canvas = new GameObject("Intro", typeof(RectTransform));
         canvas.SetActive(false);
         var intro = canvas.AddComponent<IntroController>();
-        Serialized(intro, "gridLayout", Child<GridLayoutGroup>(canvas.transform, "grid"));
-        Serialized(intro, "text", Child<TextMeshProUGUI>(canvas.transform, "text"));
-        Serialized(intro, "fade", Child<Image>(canvas.transform, "fade"));
-        Serialized(intro, "audioSource", canvas.AddComponent<AudioSource>());
-        Serialized(intro, "flashWarning", Child<TextMeshProUGUI>(canvas.transform, "warning"));
+        PlayerHost.Serialized(intro, "gridLayout", Child<GridLayoutGroup>(canvas.transform, "grid"));
+        PlayerHost.Serialized(intro, "text", Child<TextMeshProUGUI>(canvas.transform, "text"));
+        PlayerHost.Serialized(intro, "fade", Child<Image>(canvas.transform, "fade"));
+        PlayerHost.Serialized(intro, "audioSource", canvas.AddComponent<AudioSource>());
+        PlayerHost.Serialized(intro, "flashWarning", Child<TextMeshProUGUI>(canvas.transform, "warning"));
 
         canvas.SetActive(true);
         EngineDriver.Run(600);
@@ -132,86 +116,51 @@ public class StandInTests
         EngineDriver.Frame();
     }
 
-    // A data sheet's rows, until the sheets ship.
-    private static void LoadRows(string table, string rows)
-    {
-        var directory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-rows-" + System.Guid.NewGuid())).FullName;
-        System.IO.File.WriteAllText(System.IO.Path.Combine(directory, table + ".json"), rows);
-        CyvaVan.Data.Database.Load(directory);
-        System.IO.Directory.Delete(directory, true);
-    }
-
-    // The host as the game starts it (CustomNetworkManager with the player prefab), and its local player.
-    private static Player Host(out NetworkManager network, params System.Type[] parts)
-    {
-        const string row = "[{\"Id\":\"Entity_Player\",\"EntityType\":\"Player\",\"AttackTargets\":\"Monster\",\"TeamType\":\"Player\",\"Stats\":{\"MaxHealth\":10}},"
-            + "{\"Id\":\"Monster_Slime\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":10,\"Armor\":0}}]";
-        LoadRows("Data.Entity", row); // until the sheets ship
-        LoadRows("Data.LivingEntity", row);
-        var prefab = (GameObject)typeof(InfraTests).GetMethod("PlayerPrefab", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
-        foreach (var part in parts) prefab.AddComponent(part);
-        network = new GameObject("Network").AddComponent<CustomNetworkManager>();
-        network.playerPrefab = prefab;
-        EngineDriver.Run(2); // Steam starts
-        network.StartHost();
-        return NetworkClient.localPlayer.GetComponent<Player>();
-    }
-
-    private static void StopHost(NetworkManager network, params Object[] objects)
-    {
-        network.StopHost();
-        foreach (var o in objects.Append(network.gameObject).Append(network.playerPrefab)) Object.Destroy(o);
-        EngineDriver.Frame();
-        LoadRows("Data.LivingEntity", "[]");
-        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
-    }
-
     [Fact]
     public void AMonsterHitByThePlayerShowsItsDamageTextAndAHealedPlayerItsHealText()
     {
-        var player = Host(out var network);
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
         var managers = new GameObject("Managers");
-        managers.AddComponent<LivingEntityManager>();
         var canvas = managers.AddComponent<DisplayTextCanvas>();
         NetworkServer.Spawn(managers);
         var text = DisplayTextUtility.DisplayTextPrefab.gameObject.AddComponent<TextMeshPro>(); // the prefab's text
-        var monster = new GameObject("Slime");
+        var monster = new GameObject("Monster");
         monster.SetActive(false);
         var entity = monster.AddComponent<LivingEntity>();
-        entity.SetId("Monster_Slime");
+        entity.SetId("Entity_MeleeMonster_03"); // no armour
         entity.AdditiveCollider2Ds = new Collider2D[0];
-        Serialized(entity, "spriteTransform", monster.transform);
+        PlayerHost.Serialized(entity, "spriteTransform", monster.transform);
         monster.AddComponent<NpcDamageFeedback>();
         monster.SetActive(true);
         NetworkServer.Spawn(monster);
-        EngineDriver.Run(5); // the player starts
+        EngineDriver.Run(2); // the monster starts
 
         entity.TakeDamage(new AttackEvent(player, 4f));
         player.OnTakeHeal(new HealEvent(player, 3f));
         EngineDriver.Run(6);
 
         Assert.Equal(new[] { "+3", "4" }, canvas.GetComponentsInChildren<DisplayText>().Select(t => t.Text.text).OrderBy(t => t));
-        Object.Destroy(text);
-        StopHost(network, managers, monster);
+        foreach (var o in new Object[] { text, managers, monster }) Object.Destroy(o);
+        PlayerHost.Stop(network, prefab);
     }
 
     [Fact]
     public void ABossRingSpawnedFromItsPrefabPlaysItsIntroAndReleasesTheBoss()
     {
-        const string row = "[{\"Id\":\"Boss_Test\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Prefab\":\"Boss_Test\",\"Stats\":{\"MaxHealth\":100}}]";
-        foreach (var table in new[] { "Data.Entity", "Data.LivingEntity", "Data.MonsterEntity" }) LoadRows(table, row); // until the sheets ship
         var network = new GameObject("network").AddComponent<NetworkManager>();
         network.autoCreatePlayer = false;
         network.StartHost();
         var scene = SceneManager.GetActiveScene().name;
         SceneManager.LoadScene("GameMerge"); // bosses spawn only in the game's scene
         EngineDriver.Frame();
-        var boss = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("Boss_Test").WaitForCompletion(); // the prefab its row names
+        var boss = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("Entity_SnakeBoss_198").WaitForCompletion(); // the prefab its row names
         boss.AddComponent<NetworkIdentity>();
         var bossEntity = boss.AddComponent<LivingEntity>();
-        bossEntity.SetId("Boss_Test");
+        bossEntity.SetId("Entity_SnakeBoss_198");
         bossEntity.AdditiveCollider2Ds = new Collider2D[0];
-        Serialized(bossEntity, "spriteTransform", boss.transform);
+        PlayerHost.Serialized(bossEntity, "spriteTransform", boss.transform);
         foreach (var type in new[] { typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(BossBase) })
             boss.AddComponent(type);
         var intro = ScriptableObject.CreateInstance<TimelineAsset>();
@@ -224,8 +173,8 @@ public class StandInTests
         var controller = new GameObject("BossController").transform;
         controller.SetParent(prefab.transform);
         var ringPrefab = prefab.AddComponent<BossRing>();
-        Serialized(ringPrefab, "bossPrefab", bossEntity);
-        Serialized(ringPrefab, "bossController", controller);
+        PlayerHost.Serialized(ringPrefab, "bossPrefab", bossEntity);
+        PlayerHost.Serialized(ringPrefab, "bossController", controller);
         var ring = NetworkPoolManager.Get(ringPrefab, Vector3.zero, Quaternion.identity);
 
         ring.OnFloorReady(); // a floor's boss comes at once
@@ -244,25 +193,43 @@ public class StandInTests
         foreach (var o in new Object[] { network.gameObject, prefab, boss, ring.gameObject, spawned.gameObject }) Object.Destroy(o);
         SceneManager.LoadScene(scene);
         EngineDriver.Frame();
-        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
     }
 
     [Fact]
-    public void TheLocalPlayerAimsWhereTheMouseDeviceIs()
+    public void ARockChargedAndThrownAtTheMouseDeviceLandsWhereItPoints()
     {
-        var player = Host(out var network, typeof(PlayerInput), typeof(PlayerConditionController), typeof(PlayerWatching), typeof(PlayerThrow), typeof(VisualController), typeof(PlayerController));
-        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        camera.orthographic = true;
-        camera.transform.position = new Vector3(0, 0, -10);
-        EngineDriver.Run(5); // the player starts
-        player.PlayerController.PlayerType = PlayerType.Local; // what the game does not do yet for the host's player
-        var mouse = Mouse.current.position;
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable(); // as the game does on entering a player scene
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var rock = new GameObject("Item_Rock"); // as its prefab holds it, beside the player
+        rock.SetActive(false);
+        rock.transform.position = new Vector3(0.3f, 0, 0);
+        var item = rock.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = ("Item_Rock", new GameObject("Sprite").transform);
+        item.itemSpriteTransform.SetParent(rock.transform, false);
+        rock.AddComponent<ItemEventBehaviour>();
+        rock.SetActive(true);
+        NetworkServer.Spawn(rock);
+        EngineDriver.Frame(); // the host's client starts it
+        var (pickup, mouse) = ((UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["e"], Mouse.current);
+        pickup.SetValue(1);
+        EngineDriver.Run(2);
+        pickup.SetValue(0);
+        var target = player.CenterPos + new Vector2(3, 0);
 
-        mouse.SetValue(camera.WorldToScreenPoint(player.CenterPos + new Vector2(3, 0)));
-        EngineDriver.Frame();
+        mouse.position.SetValue(Camera.main.WorldToScreenPoint(target));
+        mouse.rightButton.SetValue(1); // charges
+        EngineDriver.Run(30);
+        Assert.Equal(target, Define.MousePos);
+        mouse.rightButton.SetValue(0); // and throws
+        EngineDriver.Run(60);
 
-        Assert.Equal(player.CenterPos + new Vector2(3, 0), Define.MousePos);
-        mouse.SetValue(Vector2.zero);
-        StopHost(network, camera.gameObject);
+        Assert.True(item.IsGrounded);
+        Assert.Equal(0f, Vector2.Distance(target, rock.transform.position), 3);
+        mouse.position.SetValue(Vector2.zero);
+        Controls.Instance.Player.Disable();
+        Object.Destroy(rock);
+        PlayerHost.Stop(network, prefab);
     }
 }

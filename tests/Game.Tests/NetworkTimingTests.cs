@@ -31,15 +31,6 @@ public class NetworkTimingTests
         EngineDriver.Frame();
     }
 
-    // Rows read from a folder of data files, each replacing its table until the shipped ones are loaded again.
-    private static void LoadRows(string table, string rows)
-    {
-        var directory = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "timing-rows-" + System.Guid.NewGuid())).FullName;
-        System.IO.File.WriteAllText(System.IO.Path.Combine(directory, table + ".json"), rows);
-        CyvaVan.Data.Database.Load(directory);
-        System.IO.Directory.Delete(directory, true);
-    }
-
     private static LivingEntity SpawnMonster(float maxHealth)
     {
         var go = new GameObject("Monster");
@@ -58,9 +49,6 @@ public class NetworkTimingTests
     [Fact]
     public void ABurnOnAMonsterDealsEightEachSecondUntilItEnds()
     {
-        // until the sheets ship: the burn rows with their effect prefabs
-        LoadRows("Data.StatusEffect", "[{\"Id\":\"StatusEffect_Burn_03\",\"EnglishName\":\"Burn\",\"StatusEffectEnum\":\"Burn\",\"StatusEffectType\":\"Negative\",\"EffectPrefab\":\"BurnEffect\"},"
-            + "{\"Id\":\"StatusEffect_BurnStack_27\",\"EnglishName\":\"BurnStack\",\"StatusEffectEnum\":\"BurnStack\",\"StatusEffectType\":\"Negative\",\"EffectPrefab\":\"BurnStackEffect\"}]");
         var network = StartHost();
         var managers = Managers(typeof(LivingEntityManager), typeof(LastingEffectManager), typeof(EffectManager));
         var monster = SpawnMonster(100f);
@@ -75,16 +63,11 @@ public class NetworkTimingTests
         Assert.Equal(100f - 0.01f - 3 * 8f, monster.Health, 3); // a tick each second of its 2.5
         Assert.Empty(monster.LastingEffectHolder.Effects);
         StopHost(network, managers, monster.gameObject);
-        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
     }
 
     [Fact]
     public void AnItemRollsItsTraitWithTheChanceItsRowGives()
     {
-        // until the sheets ship: an enabled trait and the field's trait weights
-        LoadRows("Data.Traits.Trait", "[{\"Id\":\"Trait_Ready\",\"Name\":\"Ready\",\"NameId\":\"Trait_Ready\",\"IsEnabled\":true}]");
-        LoadRows("Data.Traits.FieldTraitPercent", "[{\"Id\":\"1\",\"Percents\":{\"Trait_Ready\":1}}]");
-        LoadRows("Data.Items.Item", "[{\"Id\":\"Item_Always\",\"Prefab\":\"Item_Always\",\"TraitChance\":100},{\"Id\":\"Item_Never\",\"Prefab\":\"Item_Never\",\"TraitChance\":0}]");
         typeof(Traits.TraitManager).GetMethod("Initialize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
             .Invoke(null, null); // the game's boot registers the trait types of the rows
         var network = StartHost("GameMerge"); // traits roll in the game scene only
@@ -105,13 +88,12 @@ public class NetworkTimingTests
         }
 
         // The spawner sets the chance after the spawn; the host's client starts the item later in the frame.
-        var always = Spawn("Item_Always");
-        var never = Spawn("Item_Never");
+        var always = Spawn("Item_MP5K"); // its row's TraitChance 100
+        var never = Spawn("Item_Rock"); // and 0
         EngineDriver.Frame();
 
         Assert.True(always.IsHaveTrait);
         Assert.False(never.IsHaveTrait);
         StopHost(network, managers, traitPrefab, always.gameObject, never.gameObject);
-        CyvaVan.Data.Database.Load(CyvaVan.Data.Database.DefaultDirectory);
     }
 }

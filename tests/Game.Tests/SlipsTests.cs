@@ -68,34 +68,35 @@ public class SlipsTests
     }
 
     [Fact]
-    public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmount()
+    public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmountThatFlyToThePlayer()
     {
         var prefab = Resources.Load<ExpMote>("Network/ExpMote"); // its rank sprites, each worth what ExpManager splits by
         prefab.gameObject.AddComponent<SpriteRenderer>();
         Field(prefab, "_expSprites", new[] { ABCRank.C, ABCRank.B, ABCRank.A, ABCRank.S, ABCRank.O }
             .Select((rank, i) => new ExpSprite { Rank = rank, ExpAmount = 2 << i, Sprites = new Sprite[5] }).ToArray());
+        var playerPrefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(playerPrefab);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var (level, exp) = (player.PlayerLevel.Level, player.PlayerLevel.Exp);
         var managers = new GameObject("Managers");
-        using var host = new Host(managers, prefab.gameObject);
-        var exp = managers.AddComponent<ExpManager>();
+        var expManager = managers.AddComponent<ExpManager>();
         NetworkServer.Spawn(managers);
 
-        exp.SpawnExp(Vector3.zero, new ExpDropData(ABCRank.C, ABCRank.A, 20), null);
+        expManager.SpawnExp(player.CenterPos, new ExpDropData(ABCRank.C, ABCRank.A, 20), player, 0.5f); // within its earn range
         var motes = NetworkServer.spawned.Values.Select(i => i.GetComponent<ExpMote>()).Where(m => m).ToArray();
-        foreach (var mote in motes) mote.IsConnected = true; // as its start on the host's client reports, after the pool's OnSpawned
-        EngineDriver.Run(60); // till they land
+        EngineDriver.Run(120); // till they land and fly to it
 
         Assert.Equal(new[] { 8, 8, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
+        var levelsExp = Enumerable.Range(level + 1, player.PlayerLevel.Level - level).Sum(l => CyvaVan.Data.Database.Search<Data.PlayerStats.PlayerStatPerLevel>($"{l}").NeedExp);
+        Assert.Equal(20, levelsExp + player.PlayerLevel.Exp - exp);
+        Object.Destroy(managers);
+        Object.Destroy(prefab.gameObject);
+        PlayerHost.Stop(network, playerPrefab);
     }
 
     [Fact]
     public void TheEndingDoorLeadsToTheEndingRoom()
     {
-        var logics = Floor.CombatRoomLogic.GetAllCombatRoomLogic.GetAll().Concat(Floor.EventRoomLogic.GetAllEventRoomLogic.GetAll())
-            .Concat(Floor.AngelRoomLogic.GetAllAngelRoomLogic.GetAll()).Concat(Floor.DevilRoomLogic.GetAllDevilRoomLogic.GetAll())
-            .Concat(Floor.EndingRoomLogic.GetAllEndingRoomLogic.GetAll());
-        // until the sheets ship
-        using var rows = new Rows(("Data.Underworld.RoomGroup", "[" + string.Join(",", logics.Select(l => $"{{\"Id\":\"{l.LogicId}\",\"Weight\":1}}")) + "]"),
-            ("Data.Underworld.Room", "[{\"Id\":\"Room_Ending\"}]"));
         var rooms = new Floor.RoomRatioController();
 
         rooms.Initialize();
@@ -106,18 +107,16 @@ public class SlipsTests
     [Fact]
     public void AnEnemyBossIsScaledByItsWaveRow()
     {
-        const string boss = "{\"Id\":\"Boss_Slip\",\"EntityType\":\"Boss\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":100,\"AttackDamage\":10,\"MoveSpeed\":1,\"AttackSpeed\":1}}";
-        // until the sheets ship
-        using var rows = new Rows(("Data.Entity", $"[{boss}]"), ("Data.LivingEntity", $"[{boss}]"), ("Data.MonsterEntity", $"[{boss}]"));
+        var stats = CyvaVan.Data.Database.Search<Data.LivingEntity>("Entity_SnakeBoss_198").Stats;
         var day = new GameObject("DayCycle").AddComponent<DayCycleManager>();
         var waves = new GameObject("Waves").AddComponent<WaveManager>();
         waves.enabled = false; // no local player to start its days
         Field(waves, "_waveInfos", new[] { new WaveInfo { Data = new Data.Waves.Wave { BossMaxHealthMultiplier = { [1] = 2f }, BossAttackDamageMultiplier = 1.5f } } });
-        var prefab = new GameObject("Boss_Slip");
+        var prefab = new GameObject("Entity_SnakeBoss_198");
         prefab.SetActive(false);
         using var host = new Host(day.gameObject, waves.gameObject, prefab);
         var entity = prefab.AddComponent<LivingEntity>();
-        entity.SetId("Boss_Slip");
+        entity.SetId("Entity_SnakeBoss_198");
         entity.AdditiveCollider2Ds = new Collider2D[0];
         Field(entity, "spriteTransform", prefab.transform);
         foreach (var part in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
@@ -126,7 +125,7 @@ public class SlipsTests
         var spawned = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
         EngineDriver.Frame();
 
-        Assert.Equal((200f, 15f), (spawned.CurrentEntity.Stat.MaxHealth.Value, spawned.CurrentEntity.Stat.AttackDamage.Value));
+        Assert.Equal((stats[StatType.MaxHealth] * 2, stats[StatType.AttackDamage] * 1.5f), (spawned.CurrentEntity.Stat.MaxHealth.Value, spawned.CurrentEntity.Stat.AttackDamage.Value));
         Object.Destroy(spawned.gameObject);
     }
 
@@ -206,9 +205,8 @@ public class SlipsTests
     public void LeftoverBadgeSlotsWithNoWeightLeftAreFilledUniformly()
     {
         var ids = new[] { "Badge_IncreaseAttackDamage", "Badge_IncreaseMaxHealth", "Badge_IncreaseMeleeDamage" };
-        // until the sheets ship
-        using var rows = new Rows(("Data.Badges.Badge", "[" + string.Join(",", ids.Select(id => $"{{\"Id\":\"{id}\",\"Level\":1,\"RootUpgrade\":\"{id}\"}}")) + "]"),
-            ("Data.Badges.BadgePercent", $"[{{\"Id\":\"0\",\"Badge\":{{\"{ids[0]}\":1}}}}]"),
+        // weights that leave the other two badges none
+        using var rows = new Rows(("Data.Badges.BadgePercent", $"[{{\"Id\":\"0\",\"Badge\":{{\"{ids[0]}\":1}}}}]"),
             ("Data.Badges.BadgeLevelPercent", "[{\"Id\":\"0\",\"BadgeLevel\":{\"1\":1}}]"));
         var go = new GameObject("Badges");
         var holder = go.AddComponent<BadgeHolder>();
@@ -247,7 +245,7 @@ public class SlipsTests
     public void AMonsterWithAWeaponDropTableDiesAndDropsItsWeapon()
     {
         const string monster = "{\"Id\":\"Monster_Slip\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"Stats\":{\"MaxHealth\":1}}";
-        // until the sheets ship
+        // a test-only monster whose table surely drops its one weapon (the shipped tables drop one at random)
         using var rows = new Rows(("Data.Entity", $"[{monster}]"), ("Data.LivingEntity", $"[{monster}]"), ("Data.MonsterEntity", $"[{monster}]"),
             ("Data.EntityDropTable", "[{\"Id\":\"Monster_Slip\",\"DropItems\":[],\"DropItemTraits\":[],\"DropRatios\":[],\"DropWeaponItemCount\":{\"x\":1,\"y\":1},\"DropWeaponRank\":\"C\",\"WeaponDropRate\":1}]"),
             ("Data.Weapons.Weapon", "[{\"Id\":\"Item_Slip\",\"Rank\":\"Common\"}]"), ("Data.Items.Item", "[{\"Id\":\"Item_Slip\",\"Prefab\":\"Item_Slip\"}]"));

@@ -24,6 +24,7 @@ public static class PlayerHost
     {
         GameStatistic.Init();
         typeof(DisplayTextUtility).GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); // its shipped text presets
+        typeof(_02.Scripts.CustomGameLoop).GetMethod("Init", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); // where a player looks where it aims
     }
 
     /// <summary>Sets a serialized field as the prefab holds it.</summary>
@@ -122,8 +123,8 @@ public static class PlayerHost
         return go;
     }
 
-    /// <summary>A hand animator whose "Attack 1" clip is overridden, as PlayerAnimation reads it.</summary>
-    private static AnimatorOverrideController AttackAnimator(AnimatorOverrideController controller)
+    /// <summary>A hand or weapon animator whose "Attack 1" clip is overridden, as PlayerAnimation reads it.</summary>
+    public static AnimatorOverrideController AttackAnimator(AnimatorOverrideController controller)
     {
         var clip = new AnimationClip { name = "Punch", length = 0.5f };
         controller.animationClips = new[] { clip };
@@ -158,7 +159,7 @@ public static class PlayerHost
     {
         EngineDriver.Boot(typeof(PlayerHost).Assembly); // play mode: the test assembly has nothing to boot
         var managers = new GameObject("Managers"); // network singletons, spawned as scene objects with the host
-        foreach (var manager in new[] { typeof(LivingEntityManager), typeof(NetworkStatManager), typeof(BulletManager), typeof(EffectManager), typeof(LastingEffects.LastingEffectManager) })
+        foreach (var manager in new[] { typeof(LivingEntityManager), typeof(NetworkStatManager), typeof(BulletManager), typeof(EffectManager), typeof(LastingEffects.LastingEffectManager), typeof(ExpManager) })
             managers.AddComponent(manager);
         var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         (camera.orthographic, camera.transform.position) = (true, new Vector3(0, 0, -10));
@@ -232,6 +233,8 @@ public class PlayerTests
             mate.transform.position = new Vector3(0, -5, 0);
             EngineDriver.Frame();
             Assert.Equal((PlayerType.Local, PlayerType.Remote), (player.PlayerController.PlayerType, mate.PlayerController.PlayerType));
+            var maxHealth = Database.Search<Data.LivingEntity>("Entity_Player").Stats[StatType.MaxHealth];
+            Assert.Equal((maxHealth * 1.3f, maxHealth), (player.Stat.MaxHealth.Value, mate.Stat.MaxHealth.Value)); // the host's player, id 0, is king
 
             var (speed, stat) = (player.Stat.MoveSpeed.Value, player.PlayerStat);
             var d = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["d"];
@@ -326,7 +329,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void EatingAHealPotionHealsItsHolderByThePotionsAmountBeforeTheHolderLetsGo()
+    public void EatingAHealPotionHealsItsHolderByItsAmountAndEatingATeamMatesTombstoneRevivesIt()
     {
         var prefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(prefab);
@@ -345,24 +348,97 @@ public class PlayerTests
             NetworkServer.Spawn(go);
             EngineDriver.Frame();
 
+            void Eat()
+            {
+                var c = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["c"];
+                c.SetValue(1);
+                EngineDriver.Run(5);
+                player.Attack.playerAnimation.OnEatAnim(); // the eat clip's bite
+                EngineDriver.Run(2);
+                player.Attack.playerAnimation.OnEatEndEvent(); // and its end
+                c.SetValue(0);
+                EngineDriver.Run(2);
+            }
+
             Press("e", 5);
             Assert.Same(potion, player.ItemHolder.HoldingItem);
-            var c = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["c"];
-            c.SetValue(1);
-            EngineDriver.Run(5);
-            player.Attack.playerAnimation.OnEatAnim(); // the eat clip's bite
-            EngineDriver.Run(2);
-            player.Attack.playerAnimation.OnEatEndEvent(); // and its end
-            c.SetValue(0);
-            EngineDriver.Run(2);
+            Eat();
 
             Assert.Equal(40 + Database.Search<Data.BuffHandle>("Item_HealPotion").ApplyHealAmount, player.Health);
             Assert.False(player.ItemHolder.IsHoldingItem);
             Assert.True(potion.IsWillRemove);
+
+            var mate = PlayerHost.Join(network, 1);
+            mate.transform.position = new Vector3(-0.4f, 0, 0);
+            EngineDriver.Run(2);
+            mate.TakeDamage(new AttackEvent(player, 1000f));
+            EngineDriver.Run(5); // it leaves its tombstone
+            Press("e", 5);
+            Assert.Same(mate.Tombstone.GetComponent<Item>(), player.ItemHolder.HoldingItem);
+            Eat();
+
+            Assert.False(mate.IsDead);
+            Assert.Equal(mate.Stat.MaxHealth.Value * mate.PlayerStat.HealRatioOnRevive.Value, mate.Health);
         }
         finally
         {
             Controls.Instance.Player.Disable();
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
+    public void TheLocalPlayersGunShootsAMonsterWhereTheMouseIsForItsDamageAndReloads()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable();
+        var bullet = new GameObject("NormalBullet"); // the scene bullet manager's prefab
+        bullet.SetActive(false);
+        bullet.AddComponent<Bullet>();
+        BulletManager.Instance.bulletPrefabs.Add(new BulletManager.BulletPrefab(BulletType.NormalBullet) { Prefab = bullet });
+        PlayerHost.AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("Item_MP5K").WaitForCompletion());
+        var gun = new GameObject("Item_MP5K").AddComponent<Items.Gun>();
+        gun.Data = Database.Search<Data.Weapons.Weapon>("Item_MP5K");
+        NetworkServer.Spawn(gun.gameObject); // the server rolls its rank
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var monster = new GameObject("Monster");
+        monster.SetActive(false);
+        monster.transform.position = player.CenterPos + new Vector2(3, 0);
+        monster.layer = LayerMask.NameToLayer("Monster");
+        monster.AddComponent<CircleCollider2D>().radius = 0.4f;
+        var entity = monster.AddComponent<LivingEntity>();
+        entity.SetId("Entity_MeleeMonster_03");
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        PlayerHost.Serialized(entity, "spriteTransform", monster.transform);
+        monster.SetActive(true);
+        NetworkServer.Spawn(monster);
+        try
+        {
+            EngineDriver.Frame(); // the host's client starts them
+            gun.SetPlayer(player);
+            var (hand, health) = (player.Attack.playerAnimation.handAnimator, entity.Health);
+            Mouse.current.position.SetValue(Camera.main.WorldToScreenPoint(monster.transform.position));
+            Mouse.current.leftButton.SetValue(1);
+            EngineDriver.Run(2);
+            Mouse.current.leftButton.SetValue(0);
+            Assert.True(hand.GetBool("Attack"));
+            player.Attack.DoAttack(); // the shot clip's event
+            EngineDriver.Run(60); // the bullet flies, the gun cools
+
+            Assert.Equal(health - player.GetWeaponDamage(), entity.Health);
+            Assert.Equal(gun.MaxAmmo - 1, gun.CurrentAmmo);
+            Press("r", 5);
+            Assert.True(hand.GetBool("Reload"));
+            player.GetComponent<PlayerReload>().Reload(); // the reload clip's event
+            Assert.Equal(gun.MaxAmmo, gun.CurrentAmmo);
+        }
+        finally
+        {
+            Mouse.current.position.SetValue(Vector2.zero);
+            Controls.Instance.Player.Disable();
+            BulletManager.Instance.bulletPrefabs.Clear();
+            foreach (var o in new Object[] { bullet, gun.gameObject, monster }) Object.Destroy(o);
             PlayerHost.Stop(network, prefab);
         }
     }

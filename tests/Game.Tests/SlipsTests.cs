@@ -78,18 +78,14 @@ public class SlipsTests
         var network = PlayerHost.Start(playerPrefab);
         var player = NetworkClient.localPlayer.GetComponent<Player>();
         var (level, exp) = (player.PlayerLevel.Level, player.PlayerLevel.Exp);
-        var managers = new GameObject("Managers");
-        var expManager = managers.AddComponent<ExpManager>();
-        NetworkServer.Spawn(managers);
 
-        expManager.SpawnExp(player.CenterPos, new ExpDropData(ABCRank.C, ABCRank.A, 20), player, 0.5f); // within its earn range
+        ExpManager.Instance.SpawnExp(player.CenterPos, new ExpDropData(ABCRank.C, ABCRank.A, 20), player, 0.5f); // within its earn range
         var motes = NetworkServer.spawned.Values.Select(i => i.GetComponent<ExpMote>()).Where(m => m).ToArray();
         EngineDriver.Run(120); // till they land and fly to it
 
         Assert.Equal(new[] { 8, 8, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
         var levelsExp = Enumerable.Range(level + 1, player.PlayerLevel.Level - level).Sum(l => CyvaVan.Data.Database.Search<Data.PlayerStats.PlayerStatPerLevel>($"{l}").NeedExp);
         Assert.Equal(20, levelsExp + player.PlayerLevel.Exp - exp);
-        Object.Destroy(managers);
         Object.Destroy(prefab.gameObject);
         PlayerHost.Stop(network, playerPrefab);
     }

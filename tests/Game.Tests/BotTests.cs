@@ -55,14 +55,6 @@ public class BotTests
         };
         SceneManager.sceneLoaded += gameMerge;
         var network = PlayerHost.Start(prefab);
-        const string monsterRow = "{\"Id\":\"Entity_MeleeMonster_03\",\"EntityType\":\"Monster\",\"TeamType\":\"Monster\",\"AttackTargets\":\"Player\",\"Stats\":{\"MaxHealth\":10,\"MoveSpeed\":1}}";
-        const string switchRow = "{\"Id\":\"Entity_BotSwitch\",\"EntityType\":\"Structure\",\"Stats\":{\"MaxHealth\":10}}";
-        PlayerHost.Rows("Data.Entity", monsterRow, switchRow);
-        PlayerHost.Rows("Data.LivingEntity", monsterRow, switchRow);
-        PlayerHost.Rows("Data.Items.Item", "{\"Id\":\"Item_BotSwitch\",\"Type\":\"Interactive\"}",
-            "{\"Id\":\"Item_Wrench\",\"Type\":\"Weapon\",\"Icon\":\"\",\"Interaction\":{\"Range\":1,\"CollisionRange\":0.5,\"IsPushable\":true}}");
-        PlayerHost.Rows("Data.Weapons.Weapon", "{\"Id\":\"Item_Wrench\",\"Type\":\"Melee\",\"EquipmentImage\":\"\",\"AnimatorOverrideController\":\"HandAnimator\"," +
-                                               "\"Stat\":{\"AttackRange\":1.5,\"AttackArc\":90,\"Stats\":{\"WeaponHardness\":{}}}}");
         try
         {
             network.ServerChangeScene("Lobby");

@@ -23,7 +23,14 @@ public class PlayerManager : MonoSingleton<PlayerManager>
     public static event Action<int, int> OnPlayerRemoved;
     /// <summary>Server only: the player of a disconnecting client, before it is removed.</summary>
     public static event Action<PlayerObjectController> OnServerPlayerRemoving;
-    public static event Action OnLocalPlayerInitialized;
+    private static Action _onLocalPlayerInitialized;
+
+    /// <summary>The local player is initialized; a handler added while it is runs at once.</summary>
+    public static event Action OnLocalPlayerInitialized
+    {
+        add { _onLocalPlayerInitialized += value; if (IsLocalPlayerInitialized) value(); }
+        remove => _onLocalPlayerInitialized -= value;
+    }
 
     public static bool IsBotMode { get; set; }
     public static PlayerObjectController Local { get; private set; }
@@ -69,7 +76,7 @@ public class PlayerManager : MonoSingleton<PlayerManager>
         Players.Add(player);
         Players.Sort((a, b) => a.PlayerId.CompareTo(b.PlayerId));
         OnPlayerAdded?.Invoke(player);
-        if (player == Local) OnLocalPlayerInitialized?.Invoke();
+        if (player == Local) _onLocalPlayerInitialized?.Invoke();
     }
 
     /// <summary>
@@ -119,7 +126,7 @@ public class PlayerManager : MonoSingleton<PlayerManager>
     public static void SetLocalPlayer(PlayerObjectController player)
     {
         Local = player;
-        if (player.IsInitialized && Players.Contains(player)) OnLocalPlayerInitialized?.Invoke();
+        if (player.IsInitialized && Players.Contains(player)) _onLocalPlayerInitialized?.Invoke();
     }
 
     /// <summary>Despawned (no longer initialized) or destroyed players leave the list.</summary>

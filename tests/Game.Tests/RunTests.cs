@@ -91,4 +91,64 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void EachDoorAnUnderworldRoomDrawsLeadsToARoomThoughTheRoomsOwnGroupRests()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var spawner = new GameObject("ItemSpawner", typeof(NetworkIdentity), typeof(Floor.UnderworldItemSpawner));
+        spawner.SetActive(false);
+        var scene = new GameObject("Underworld", typeof(NetworkIdentity));
+        scene.SetActive(false);
+        PlayerHost.Serialized(scene.AddComponent<Floor.Underworld>(), "underworldItemSpawnerPrefab", spawner.GetComponent<Floor.UnderworldItemSpawner>());
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        var underworld = Floor.Underworld.Instance;
+        underworld.Initialize(Array.Empty<BaseItemSpawner.SpawnData>());
+        foreach (var door in CyvaVan.Data.Database.GetAll<Data.Underworld.Door>()) // each door's prefab
+        {
+            var go = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(door.Prefab.Path).WaitForCompletion();
+            go.SetActive(false);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<UnderworldDoor>().doorId = door.Id;
+        }
+        var drawn = new System.Collections.Generic.List<string>();
+        try
+        {
+            foreach (var room in new[] { "Room_Haven", "Room_Haven_Boxes", "Room_Haven_VendingMachine", "Room_Hell", "Room_Hell_Bomb", "Room_Hell_Cloud", "Room_Hell_Grass" })
+            for (var i = 0; i < 6; i++)
+            {
+                var map = new GameObject(room, typeof(BoxCollider2D)); // the room's map prefab, entered
+                map.SetActive(false);
+                var slots = map.AddComponent<Floor.UnderworldDoorSlot>();
+                slots.doorSlots = new[] { new Floor.UnderworldDoorSlots { slots = new[] { map.transform } } }; // one door a preset
+                var underworldMap = map.AddComponent<Floor.UnderworldMap>();
+                (underworldMap.mapId, underworldMap.worldBound, underworldMap.cameraBound) = (room, map.GetComponent<BoxCollider2D>(), map.GetComponent<BoxCollider2D>());
+                PlayerHost.Serialized(underworldMap, "doorSlots", slots);
+                map.SetActive(true);
+                underworld.ChangeMap(underworldMap);
+                underworld.SetFloor(1);
+
+                underworldMap.Resolve(); // its doors come
+                foreach (var door in underworld.DoorItemEvents.ToArray())
+                {
+                    drawn.Add($"{room} {door.doorId} {door.NextMap?.Id}");
+                    Object.Destroy(door.gameObject);
+                }
+                Object.Destroy(map);
+                EngineDriver.Frame();
+            }
+
+            Assert.Equal(7 * 6, drawn.Count);
+            Assert.All(drawn, d => Assert.Matches(@"^\S+ \S+ Room_\S+$", d)); // a room past each door
+        }
+        finally
+        {
+            foreach (var door in CyvaVan.Data.Database.GetAll<Data.Underworld.Door>())
+                Object.Destroy(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(door.Prefab.Path).WaitForCompletion());
+            foreach (var o in new Object[] { scene, spawner, Object.FindFirstObjectByType<Floor.UnderworldItemSpawner>() }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

@@ -176,7 +176,7 @@ public static class PlayerHost
         if (!hand.GetComponent<Items.Punch>())
         {
             hand.AddComponent<Items.Punch>();
-            AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("HandAnimator").WaitForCompletion());
+            AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("Item_Hand").WaitForCompletion());
         }
         var spot = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("ThrowPreviewCircle_Prefab").WaitForCompletion();
         if (!spot.GetComponent<SpriteRenderer>()) spot.AddComponent<SpriteRenderer>();

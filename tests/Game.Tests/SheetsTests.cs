@@ -26,6 +26,9 @@ public class SheetsTests
         var (read, strings) = (new HashSet<Type>(), new HashSet<string>());
         const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly;
         foreach (var type in typeof(Database).Assembly.GetTypes())
+        foreach (var face in type.GetInterfaces().Where(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IWithData<>)))
+            if (!face.GetGenericArguments()[0].IsGenericParameter) read.Add(face.GetGenericArguments()[0]); // DataManager searches the row of a spawned object's id
+        foreach (var type in typeof(Database).Assembly.GetTypes())
         foreach (var method in type.GetMethods(all).Cast<MethodBase>().Concat(type.GetConstructors(all)))
         {
             var il = method.GetMethodBody()?.GetILAsByteArray() ?? Array.Empty<byte>();

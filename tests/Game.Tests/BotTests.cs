@@ -1,85 +1,87 @@
 using System.Linq;
+using CyvaVan.Data;
 using Mirror;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
 public class BotTests
 {
-    /// <summary>An object as its prefab or scene holds it: inactive while its parts are set, then woken.</summary>
-    private static T Make<T>(string name, Vector3 position, System.Action<GameObject> parts) where T : Component
+    /// <summary>The prefab of an item row (inactive, as a prefab asset is), with the parts it holds.</summary>
+    private static Data.Items.Item ItemRow(string id, System.Action<GameObject> parts)
     {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        go.transform.position = position;
-        parts(go);
-        go.SetActive(true);
-        return go.GetComponent<T>();
-    }
-
-    private static void Entity(GameObject go, string id)
-    {
-        var entity = go.AddComponent<LivingEntity>();
-        entity.SetId(id);
-        entity.AdditiveCollider2Ds = new Collider2D[0];
-        PlayerHost.Serialized(entity, "spriteTransform", go.transform);
+        var row = Database.Search<Data.Items.Item>(id);
+        var prefab = Resources.Load<GameObject>(row.Prefab.Path);
+        prefab.AddComponent<NetworkIdentity>();
+        var item = prefab.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = (id, prefab.transform);
+        parts(prefab);
+        return row;
     }
 
     [Fact]
     public void TheLobbyBotSwitchFillsTheRunWithAIBotsThatFetchAWeaponAndFightAMonster()
     {
         var prefab = PlayerHost.Prefab();
-        Object.DontDestroyOnLoad(prefab); // a prefab asset is in no scene
-        prefab.AddComponent<UnityEngine.AI.NavMeshObstacle>();
-        PlayerHost.Serialized(prefab.GetComponent<PlayerObjectController>(), "playerColors", new Color[5]); // a colour per seat
-        UnityEngine.Events.UnityAction<Scene, LoadSceneMode> gameMerge = (scene, _) =>
+        UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneObjects = (scene, _) =>
         {
-            new GameObject("Main Camera", typeof(Camera)).tag = "MainCamera"; // each scene's camera
-            if (scene.name != "GameMerge") return; // and the game's managers, follow camera and arena
-            Make<Transform>("Managers", Vector3.zero, go =>
-            {
-                go.AddComponent<WarningRangeManager>();
-                go.AddComponent<GameStateManager>();
-                go.AddComponent<DayCycleManager>().IsPaused = true; // the day holds still
-            });
-            Make<Unity.Cinemachine.CinemachineCamera>("CinemachineCamera", Vector3.zero, go =>
-            {
-                go.AddComponent<Unity.Cinemachine.CinemachineCamera>();
-                go.AddComponent<Unity.Cinemachine.CinemachinePositionComposer>();
-                go.AddComponent<global::CinemachineCamera>();
-            });
-            var bound = Make<BoxCollider2D>("WorldBound", Vector3.zero, go => go.AddComponent<BoxCollider2D>().tag = "WorldBound");
-            (bound.size, bound.isTrigger) = (new Vector2(16, 16), true);
+            PlayerHost.SceneObjects(new Vector2(16, 16));
+            if (scene.name != "GameMerge") return; // and the game's managers
+            var managers = new GameObject("Managers");
+            managers.AddComponent<WarningRangeManager>();
+            managers.AddComponent<GameStateManager>();
+            managers.AddComponent<DayCycleManager>().IsPaused = true; // the day holds still
         };
-        SceneManager.sceneLoaded += gameMerge;
+        SceneManager.sceneLoaded += sceneObjects;
         var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable();
+        var botSwitch = ItemRow("Item_BotSwitch", go =>
+        {
+            go.AddComponent<CircleCollider2D>();
+            var entity = go.AddComponent<LivingEntity>();
+            entity.SetId("Entity_BotSwitch");
+            entity.AdditiveCollider2Ds = new Collider2D[0];
+            PlayerHost.Serialized(entity, "spriteTransform", go.transform);
+            var trigger = go.AddComponent<DamagedTriggerAIItem>();
+            var text = new GameObject("Text", typeof(TextMeshProUGUI), typeof(UpdatableText));
+            text.transform.SetParent(go.transform);
+            PlayerHost.Serialized(trigger, "_text", text.GetComponent<UpdatableText>());
+            foreach (var part in new[] { "_electricty", "_eye" })
+            {
+                var child = new GameObject(part);
+                child.transform.SetParent(go.transform);
+                PlayerHost.Serialized(trigger, part, child);
+            }
+        });
+        var wrench = ItemRow("Item_Wrench", go =>
+        {
+            go.AddComponent<WeaponItemEvent>();
+            go.AddComponent<Items.Sword>();
+        });
+        PlayerHost.AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("Item_Wrench").WaitForCompletion());
+        GameObject monsterPrefab = null;
         try
         {
             network.ServerChangeScene("Lobby");
             EngineDriver.Run(2);
-            var lobby = Make<LobbyManager>("LobbyManager", Vector3.zero, go => go.AddComponent<LobbyManager>());
-            Make<GameStartController>("Countdown", Vector3.zero, go => { go.AddComponent<TextMeshProUGUI>(); go.AddComponent<LanguageText>(); go.AddComponent<GameStartController>(); });
-            var botSwitch = Make<LivingEntity>("BotSwitch", new Vector3(0, 3, 0), go =>
-            {
-                go.AddComponent<CircleCollider2D>();
-                var item = go.AddComponent<Item>();
-                (item.id, item.itemSpriteTransform) = ("Item_BotSwitch", go.transform);
-                Entity(go, "Entity_BotSwitch");
-                var trigger = go.AddComponent<DamagedTriggerAIItem>();
-                trigger.Data = new Data.Items.Hit { Id = "Item_BotSwitch" };
-                var text = new GameObject("Text", typeof(TextMeshProUGUI));
-                text.transform.SetParent(go.transform);
-                PlayerHost.Serialized(trigger, "_text", text.AddComponent<UpdatableText>());
-                PlayerHost.Serialized(trigger, "_electricty", new GameObject("Electricity"));
-                PlayerHost.Serialized(trigger, "_eye", new GameObject("Eye"));
-            });
+            var lobby = new GameObject("LobbyManager").AddComponent<LobbyManager>();
+            var countdown = new GameObject("Countdown", typeof(TextMeshProUGUI), typeof(LanguageText));
+            countdown.AddComponent<GameStartController>();
             NetworkServer.Spawn(lobby.gameObject);
-            NetworkServer.Spawn(botSwitch.gameObject);
+            var switchItem = botSwitch.Spawn(new Vector2(-1, 0));
             EngineDriver.Run(2);
 
-            LivingEntityManager.Instance.TakeDamage(new AttackEvent { attacker = PlayerManager.LocalPlayer, target = botSwitch, damage = 1 });
+            var human = NetworkClient.localPlayer.GetComponent<Player>();
+            Mouse.current.position.SetValue(Camera.main.WorldToScreenPoint(switchItem.transform.position));
+            Mouse.current.leftButton.SetValue(1);
+            EngineDriver.Run(2);
+            Mouse.current.leftButton.SetValue(0);
+            human.Attack.DoAttack(); // the punch clip's hit
+            EngineDriver.Run(2);
+            Assert.True(PlayerManager.IsBotMode);
             lobby.ServerAddReadyPlayer(0);
             EngineDriver.Run(5 * 60 + 5); // the countdown, then the scene change
 
@@ -90,40 +92,31 @@ public class BotTests
             Assert.All(bots, x => Assert.NotNull(x.PlayerController.AIPlayerController));
             Assert.All(bots, x => Assert.Equal(80f, x.Stat.Armor.Value)); // fixed beside one human
             var starts = bots.Select(x => x.transform.position).ToArray();
-            var monster = Make<LivingEntity>("Monster", new Vector3(3, 0, 0), go => // a wave's monster
-            {
-                go.layer = LayerMask.NameToLayer("Monster");
-                go.AddComponent<CircleCollider2D>().radius = 0.4f;
-                go.AddComponent<Rigidbody2D>().gravityScale = 0;
-                Entity(go, "Entity_MeleeMonster_03");
-            });
-            var wrench = Make<Item>("Item_Wrench", new Vector3(-2, 0, 0), go =>
-            {
-                var item = go.AddComponent<Item>();
-                (item.id, item.itemSpriteTransform) = ("Item_Wrench", go.transform);
-                go.AddComponent<WeaponItemEvent>();
-                go.AddComponent<Items.Sword>();
-            });
-            NetworkServer.Spawn(monster.gameObject);
-            NetworkServer.Spawn(wrench.gameObject);
-            var picked = false;
-            for (var i = 0; i < 300 && !(picked && monster.Health < 10); i++)
+            monsterPrefab = PlayerTests.MonsterPrefab("Entity_MeleeMonster_03"); // a wave's monster
+            var monster = NetworkPoolManager.Get(monsterPrefab, new Vector3(3, 0, 0)).GetComponent<LivingEntity>();
+            var weapon = wrench.Spawn(new Vector2(-2, 0));
+            EngineDriver.Frame(); // the host's client starts them
+            var (picked, health) = (false, monster.Health);
+            for (var i = 0; i < 300 && !(picked && monster.Health < health); i++)
             {
                 EngineDriver.Run(10);
                 foreach (var bot in bots.Where(x => x.Attack.IsAttack)) bot.Attack.DoAttack(); // the swing clip's hit event
-                picked |= bots.Any(x => x.ItemHolder.HoldingItem == wrench);
+                picked |= bots.Any(x => x.ItemHolder.HoldingItem == weapon);
             }
 
             Assert.All(bots.Zip(starts), x => Assert.NotEqual(x.Second, x.First.transform.position));
             Assert.True(picked);
-            Assert.True(monster.Health < 10);
+            Assert.True(monster.Health < health);
             foreach (var bot in bots) bot.Stat.Armor.RemoveStatModifierFromSource(bot); // the fix goes when the human dies
             Assert.All(bots, x => Assert.Equal(x.Stat.Armor.BaseValue + 20, x.Stat.Armor.Value));
         }
         finally
         {
+            Mouse.current.position.SetValue(Vector2.zero);
+            Controls.Instance.Player.Disable();
             PlayerManager.IsBotMode = false;
-            SceneManager.sceneLoaded -= gameMerge;
+            SceneManager.sceneLoaded -= sceneObjects;
+            foreach (var o in new Object[] { monsterPrefab, Resources.Load<GameObject>("Item_BotSwitch"), Resources.Load<GameObject>("Item_Wrench") }) Object.Destroy(o);
             PlayerHost.Stop(network, prefab);
         }
     }

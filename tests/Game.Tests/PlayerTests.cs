@@ -52,8 +52,10 @@ public static class PlayerHost
     {
         var go = new GameObject(name);
         go.SetActive(false);
+        Object.DontDestroyOnLoad(go); // a prefab asset is in no scene
         go.layer = LayerMask.NameToLayer("Player");
         go.AddComponent<NetworkIdentity>();
+        go.AddComponent<UnityEngine.AI.NavMeshObstacle>(); // a bot's AI controller turns it off
         go.AddComponent<Rigidbody2D>().gravityScale = 0;
         var collider = go.AddComponent<CircleCollider2D>();
         collider.radius = 0.3f;
@@ -75,8 +77,8 @@ public static class PlayerHost
         go.AddComponent<ItemEventBehaviour>();
 
         var controller = go.AddComponent<PlayerObjectController>();
-        Serialized(controller, "playerColors", new[] { Color.white, Color.red, Color.blue, Color.green });
-        Serialized(controller, "playerMinimapIconPath", new[] { "Icon0", "Icon1", "Icon2", "Icon3" });
+        Serialized(controller, "playerColors", new[] { Color.white, Color.red, Color.blue, Color.green, Color.yellow }); // one per seat
+        Serialized(controller, "playerMinimapIconPath", new[] { "Icon0", "Icon1", "Icon2", "Icon3", "Icon4" });
         Serialized(controller, "playerNameText", Child(go.transform, "Name").gameObject.AddComponent<TMPro.TextMeshProUGUI>());
         Serialized(controller, "playerLevelSprite", Child(go.transform, "Level").gameObject.AddComponent<UnityEngine.UI.Image>());
         Serialized(controller, "_watchingDirectionUI", Child(go.transform, "WatchingDirection").gameObject.AddComponent<WatchingDirectionUI>());
@@ -161,22 +163,13 @@ public static class PlayerHost
         var managers = new GameObject("Managers"); // network singletons, spawned as scene objects with the host
         foreach (var manager in new[] { typeof(LivingEntityManager), typeof(NetworkStatManager), typeof(BulletManager), typeof(EffectManager), typeof(LastingEffects.LastingEffectManager), typeof(ExpManager) })
             managers.AddComponent(manager);
-        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        (camera.orthographic, camera.transform.position) = (true, new Vector3(0, 0, -10));
-        var follow = new GameObject("CinemachineCamera");
-        follow.SetActive(false);
-        follow.AddComponent<Unity.Cinemachine.CinemachineCamera>();
-        follow.AddComponent<Unity.Cinemachine.CinemachinePositionComposer>();
-        follow.AddComponent<global::CinemachineCamera>();
-        follow.SetActive(true);
-        var bound = new GameObject("WorldBound") { tag = "WorldBound" }.AddComponent<BoxCollider2D>(); // the arena
-        (bound.size, bound.isTrigger) = (new Vector2(80, 80), true);
-        Scene.AddRange(new[] { managers, camera.gameObject, follow, bound.gameObject, new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem)) });
+        Scene.Add(managers);
+        Scene.AddRange(SceneObjects(new Vector2(80, 80)));
         var hand = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("Item_Hand").WaitForCompletion(); // the bare hand's prefab
         if (!hand.GetComponent<Items.Punch>())
         {
             hand.AddComponent<Items.Punch>();
-            AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("HandAnimator").WaitForCompletion());
+            AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("Item_Hand").WaitForCompletion());
         }
         var spot = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("ThrowPreviewCircle_Prefab").WaitForCompletion();
         if (!spot.GetComponent<SpriteRenderer>()) spot.AddComponent<SpriteRenderer>();
@@ -187,6 +180,22 @@ public static class PlayerHost
         network.StartHost();
         EngineDriver.Run(2); // the host's client starts its player late in the first frame; its stats take effect in the next
         return network;
+    }
+
+    /// <summary>What a player scene holds beside its managers: the main and follow cameras, the arena and the event system.</summary>
+    public static GameObject[] SceneObjects(Vector2 arena)
+    {
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        (camera.orthographic, camera.transform.position) = (true, new Vector3(0, 0, -10));
+        var follow = new GameObject("CinemachineCamera");
+        follow.SetActive(false);
+        follow.AddComponent<Unity.Cinemachine.CinemachineCamera>();
+        follow.AddComponent<Unity.Cinemachine.CinemachinePositionComposer>();
+        follow.AddComponent<global::CinemachineCamera>();
+        follow.SetActive(true);
+        var bound = new GameObject("WorldBound") { tag = "WorldBound" }.AddComponent<BoxCollider2D>();
+        (bound.size, bound.isTrigger) = (arena, true);
+        return new[] { camera.gameObject, follow, bound.gameObject, new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem)) };
     }
 
     /// <summary>Adds the player of another connection, as the server does for a client that joined.</summary>
@@ -254,7 +263,7 @@ public class PlayerTests
     }
 
     /// <summary>A melee wave monster's prefab (inactive): it chases its target and swings an arc at it.</summary>
-    private static GameObject MonsterPrefab(string id)
+    internal static GameObject MonsterPrefab(string id)
     {
         var go = new GameObject(id);
         go.SetActive(false);

@@ -1,0 +1,154 @@
+using System;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>Jobs of a run as the game runs them on a host.</summary>
+public class RunTests
+{
+    [Fact]
+    public void TheWaveManagerStartsTheDaysWaveThoughTheHostsPlayerWasReadyBeforeItStarted()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab); // as on entering the game scene, the player is ready before the scene's objects start
+        var scene = new GameObject("Waves", typeof(NetworkIdentity), typeof(PlayableDirector));
+        scene.SetActive(false);
+        scene.AddComponent<DayCycleManager>().IsPaused = true; // the day holds still
+        var day = ScriptableObject.CreateInstance<TimelineAsset>();
+        day.CreateTrack<Wave.Day.DayTrack>(); // the wave "None"
+        var waves = scene.AddComponent<WaveManager>();
+        PlayerHost.Serialized(waves, "waveData", new[] { day });
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        EngineDriver.Run(2); // it starts
+        try
+        {
+            Assert.Same(day, waves.PlayableDirector.playableAsset);
+            Assert.Equal("None", waves.CurrentWaveInfo.Data.Id);
+        }
+        finally
+        {
+            PlayerManager.OnLocalPlayerInitialized -= (Action)Delegate.CreateDelegate(typeof(Action), waves, "InitializeEvents");
+            Object.Destroy(scene);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
+    public void AnOreThePlayerPicksUpAndThrowsIntoAnOreSlotPaysItsSessionAndEndsIt()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable();
+        var canvas = new GameObject("DisplayText", typeof(DisplayTextCanvas)); // the scene's text canvas shows the ore paid
+        NetworkServer.Spawn(canvas);
+        var ore = Resources.Load<GameObject>("Item_OreItem"); // the prefab its row names
+        ore.SetActive(false);
+        var item = ore.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = ("Item_OreItem", new GameObject("Sprite").transform);
+        item.itemSpriteTransform.SetParent(ore.transform, false);
+        ore.AddComponent<NetworkIdentity>();
+        ore.AddComponent<GroundAddResourceItem>();
+        var slot = new GameObject("OreSlot"); // a vending machine's or a merchant's
+        slot.SetActive(false);
+        slot.AddComponent<NetworkIdentity>();
+        var detector = slot.AddComponent<CircleDetector>();
+        detector.FilterById.Value = true;
+        var slotPrefab = slot.AddComponent<ItemDetector.OreCollector>();
+        PlayerHost.Serialized(slotPrefab, "circleDetector", detector);
+        PlayerHost.Serialized(slotPrefab, "ignoreWithoutPreviousHolder", true);
+        var collector = NetworkPoolManager.Get(slotPrefab, new Vector3(3, 0, 0), Quaternion.identity);
+        var ended = 0;
+        collector.OnSessionEnded += _ => ended++;
+        collector.StartSession(1); // the price
+        var player = PlayerManager.LocalPlayer;
+        CyvaVan.Data.Database.Search<Data.Items.Item>("Item_OreItem").Spawn(player.CenterPos + new Vector2(0.3f, 0));
+        var (pickup, mouse) = ((UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["e"], Mouse.current);
+        try
+        {
+            EngineDriver.Frame();
+            pickup.SetValue(1);
+            EngineDriver.Run(2);
+            pickup.SetValue(0);
+            mouse.position.SetValue(Camera.main.WorldToScreenPoint(collector.transform.position));
+            mouse.rightButton.SetValue(1); // charges
+            EngineDriver.Run(30);
+            mouse.rightButton.SetValue(0); // and throws
+            EngineDriver.Run(60);
+
+            Assert.Equal(1, ended);
+            Assert.Same(player, collector.LastCollectedPlayer);
+        }
+        finally
+        {
+            mouse.position.SetValue(Vector2.zero);
+            Controls.Instance.Player.Disable();
+            foreach (var o in new Object[] { canvas, ore, slot, collector.gameObject }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
+    public void EachDoorAnUnderworldRoomDrawsLeadsToARoomThoughTheRoomsOwnGroupRests()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var spawner = new GameObject("ItemSpawner", typeof(NetworkIdentity), typeof(Floor.UnderworldItemSpawner));
+        spawner.SetActive(false);
+        var scene = new GameObject("Underworld", typeof(NetworkIdentity));
+        scene.SetActive(false);
+        PlayerHost.Serialized(scene.AddComponent<Floor.Underworld>(), "underworldItemSpawnerPrefab", spawner.GetComponent<Floor.UnderworldItemSpawner>());
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        var underworld = Floor.Underworld.Instance;
+        underworld.Initialize(Array.Empty<BaseItemSpawner.SpawnData>());
+        foreach (var door in CyvaVan.Data.Database.GetAll<Data.Underworld.Door>()) // each door's prefab
+        {
+            var go = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(door.Prefab.Path).WaitForCompletion();
+            go.SetActive(false);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<UnderworldDoor>().doorId = door.Id;
+        }
+        var drawn = new System.Collections.Generic.List<string>();
+        try
+        {
+            foreach (var room in new[] { "Room_Haven", "Room_Haven_Boxes", "Room_Haven_VendingMachine", "Room_Hell", "Room_Hell_Bomb", "Room_Hell_Cloud", "Room_Hell_Grass" })
+            for (var i = 0; i < 6; i++)
+            {
+                var map = new GameObject(room, typeof(BoxCollider2D)); // the room's map prefab, entered
+                map.SetActive(false);
+                var slots = map.AddComponent<Floor.UnderworldDoorSlot>();
+                slots.doorSlots = new[] { new Floor.UnderworldDoorSlots { slots = new[] { map.transform } } }; // one door a preset
+                var underworldMap = map.AddComponent<Floor.UnderworldMap>();
+                (underworldMap.mapId, underworldMap.worldBound, underworldMap.cameraBound) = (room, map.GetComponent<BoxCollider2D>(), map.GetComponent<BoxCollider2D>());
+                PlayerHost.Serialized(underworldMap, "doorSlots", slots);
+                map.SetActive(true);
+                underworld.ChangeMap(underworldMap);
+                underworld.SetFloor(1);
+
+                underworldMap.Resolve(); // its doors come
+                foreach (var door in underworld.DoorItemEvents.ToArray())
+                {
+                    drawn.Add($"{room} {door.doorId} {door.NextMap?.Id}");
+                    Object.Destroy(door.gameObject);
+                }
+                Object.Destroy(map);
+                EngineDriver.Frame();
+            }
+
+            Assert.Equal(7 * 6, drawn.Count);
+            Assert.All(drawn, d => Assert.Matches(@"^\S+ \S+ Room_\S+$", d)); // a room past each door
+        }
+        finally
+        {
+            foreach (var door in CyvaVan.Data.Database.GetAll<Data.Underworld.Door>())
+                Object.Destroy(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(door.Prefab.Path).WaitForCompletion());
+            foreach (var o in new Object[] { scene, spawner, Object.FindFirstObjectByType<Floor.UnderworldItemSpawner>() }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+}

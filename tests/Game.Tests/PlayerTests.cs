@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using CyvaVan.Data;
 using Mirror;
@@ -59,11 +60,19 @@ public static class PlayerHost
         go.AddComponent<Rigidbody2D>().gravityScale = 0;
         var collider = go.AddComponent<CircleCollider2D>();
         collider.radius = 0.3f;
+        go.AddComponent<NetworkTransformUnreliable>();
         var sprite = Child(go.transform, "Sprite");
+        var body = Renderer(sprite);
         var center = Child(sprite, "Center", new Vector3(0, 0.3f, 0));
         Child(go.transform, "Foot").gameObject.AddComponent<PlayerFoot>();
-        Child(go.transform, "Visual").gameObject.AddComponent<VisualController>();
+        var visual = Child(go.transform, "Visual").gameObject.AddComponent<VisualController>();
+        Child(visual.transform, "Thorn").gameObject.AddComponent<PlayerThorn>().gameObject.AddComponent<Animator>();
         Child(go.transform, "ThrowPreview").gameObject.AddComponent<ThrowPreview>();
+        Serialized(Child(center, "Holograms").gameObject.AddComponent<HologramHandControllerController>(), "hologramHandControllerPrefab", HologramPrefab());
+        var hpBar = Child(go.transform, "HpBar").gameObject.AddComponent<HPSliderCanvas>(); // the health bar it carries
+        hpBar._hpSlider = Child(hpBar.transform, "Slider").gameObject.AddComponent<PlayerHpSlider>();
+        Serialized(hpBar._hpSlider, "healthImage", hpBar._hpSlider.gameObject.AddComponent<UnityEngine.UI.Image>());
+        Child(go.transform, "KeyGuide").gameObject.AddComponent<PlayerKeyStateMachine>();
 
         Serialized(go.AddComponent<PlayerScaleController>(), "scaleTransform", sprite); // before Player, which requires a scale controller
         var player = go.AddComponent<Player>();
@@ -72,6 +81,8 @@ public static class PlayerHost
         Serialized(player, "spriteTransform", sprite);
         Serialized(player, "rootCollider", collider);
         Serialized(player, "tombstonePrefab", TombstonePrefab());
+        Serialized(player, "<NormalizedScaleTransform>k__BackingField", Child(go.transform, "NormalizedScale"));
+        player.productionAnimator = Child(go.transform, "Production").gameObject.AddComponent<Animator>(); // what cut scenes play on
         var item = go.AddComponent<Item>(); // a player is held and thrown like an item
         (item.id, item.isPlayerItem, item.itemSpriteTransform) = ("Item_Player", true, sprite);
         go.AddComponent<ItemEventBehaviour>();
@@ -82,30 +93,45 @@ public static class PlayerHost
         Serialized(controller, "playerNameText", Child(go.transform, "Name").gameObject.AddComponent<TMPro.TextMeshProUGUI>());
         Serialized(controller, "playerLevelSprite", Child(go.transform, "Level").gameObject.AddComponent<UnityEngine.UI.Image>());
         Serialized(controller, "_watchingDirectionUI", Child(go.transform, "WatchingDirection").gameObject.AddComponent<WatchingDirectionUI>());
+        var looks = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(typeof(PlayerObjectController).GetNestedType("PlayerSpriteRenderers", BindingFlags.NonPublic)));
+        for (var seat = 0; seat < 5; seat++) // the face and hair each seat shows
+        {
+            var look = Activator.CreateInstance(looks.GetType().GetGenericArguments()[0]);
+            Serialized(look, "Face", Renderer(Child(sprite, $"Face{seat}")));
+            Serialized(look, "Hair", Renderer(Child(sprite, $"Hair{seat}")));
+            looks.Add(look);
+        }
+        Serialized(controller, "_playerSpriteRenderers", looks);
+        Serialized(controller, "_crownSpriteRenderer", Renderer(Child(sprite, "Crown"))); // the king's
+        var skin = sprite.gameObject.AddComponent<PlayerSkinColorController>();
+        Serialized(skin, "_skinColorSpriteRenderers", new[] { body });
+        Serialized(controller, "playerSkinColorController", skin);
         foreach (var part in new[]
                  {
                      typeof(PlayerStatStorage), typeof(Traits.TraitHolder), typeof(PlayerLevel), typeof(PlayerConditionController),
                      typeof(PlayerWatching), typeof(PastPositionCollector), typeof(ItemHolder), typeof(PlayerItemHolderController),
                      typeof(PlayerReload), typeof(PlayerThrow), typeof(PlayerEat), typeof(WeaponHandler), typeof(WeaponEffectHandler),
                      typeof(PlayerWeaponScaleController), typeof(PlayerMove), typeof(PlayerKick), typeof(PlayerRoll), typeof(PlayerWriggle),
-                     typeof(PlayerDance), typeof(PlayerInput), typeof(PlayerController),
+                     typeof(PlayerDance), typeof(PlayerInput), typeof(PlayerController), typeof(PlayerStatByLevel), typeof(PlayerHitFace),
+                     typeof(Traits.TraitSlotAdder), typeof(ItemTraitSelection), typeof(InGameEvent.Player.PlayerKnockbackInvincible),
                  })
             go.AddComponent(part); // PlayerAttack comes with WeaponHandler, PlayerAnimation and PlayerArcAttack with it
+        var hitFace = Child(sprite, "HitFace");
+        hitFace.gameObject.SetActive(false);
+        Serialized(go.GetComponent<PlayerHitFace>(), "hitFaceTransform", hitFace);
+        Serialized(go.GetComponent<PlayerMove>(), "_wallEffect", Effect("WallEffect"));
         Serialized(go.GetComponent<PlayerLevel>(), "levelUpEffect", Child(go.transform, "LevelUpEffect").gameObject);
         Serialized(go.GetComponent<PlayerItemHolderController>(), "targetSpriteAura", Child(go.transform, "Aura").gameObject.AddComponent<TargetSpriteAura>());
-        Serialized(go.GetComponent<PlayerEat>(), "eatHandSpriteRenderer", Child(center, "EatHand").gameObject.AddComponent<SpriteRenderer>());
+        Serialized(go.GetComponent<PlayerEat>(), "eatHandSpriteRenderer", Renderer(Child(center, "EatHand")));
         Serialized(go.GetComponent<PlayerRoll>(), "rootCollider2D", collider);
         Serialized(go.GetComponent<PlayerWatching>(), "mousePosTransform", Child(go.transform, "MousePos").gameObject.AddComponent<NetworkTransformUnreliable>());
         Serialized(go.GetComponent<PlayerWatching>(), "playerTransform", sprite);
         go.GetComponent<ItemHolder>().HoldParent = Child(center, "Hold", new Vector3(-0.3f, 0.1f, 0));
-        SpriteRenderer Renderer(Transform at)
-        {
-            var renderer = at.gameObject.AddComponent<SpriteRenderer>();
-            renderer.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
-            return renderer;
-        }
         var weapons = go.GetComponent<WeaponHandler>();
-        Serialized(weapons, "weaponSpriteRenderer", Renderer(Child(center, "Weapon", new Vector3(-0.2f, 0, 0))));
+        var weapon = Renderer(Child(center, "Weapon", new Vector3(-0.2f, 0, 0)));
+        weapon.gameObject.AddComponent<SpriteAura>(); // the weapon's glow
+        Serialized(weapons, "weaponSpriteRenderer", weapon);
+        Serialized(go.GetComponent<WeaponEffectHandler>(), "weaponSpriteRenderer", weapon);
         Serialized(weapons, "weapon2SpriteRenderer", Renderer(Child(center, "Weapon2", new Vector3(0.2f, 0, 0))));
 
         var attack = go.GetComponent<PlayerAttack>();
@@ -114,15 +140,122 @@ public static class PlayerHost
         (attack.shellTransform, attack.magTransform) = (Child(center, "Shell"), Child(center, "Mag"));
         (attack.handTransform, attack.leftHandTransform) = (Child(center, "RightHand"), Child(center, "LeftHand"));
         Serialized(weapons, "handLeft", attack.leftHandTransform);
+        var bullets = Child(go.transform, "RemainingBullet").gameObject.AddComponent<_02.Scripts.UI.RemainingBulletUI>();
+        Serialized(bullets, "bulletCount", bullets.gameObject.AddComponent<TMPro.TextMeshProUGUI>());
+        Serialized(attack, "remainingBulletUI", bullets);
         var animation = go.GetComponent<PlayerAnimation>();
-        animation.playerAnimator = go.AddComponent<Animator>();
+        animation.playerAnimator = go.AddComponent<Animator>(); // the body's, with the receivers of its clips' events
         go.AddComponent<CustomNetworkAnimator>();
+        go.AddComponent<KickEventHolder>();
+        Serialized(go.AddComponent<PlayerBodyAnimationTrigger>(), "biteEffectTransform", Child(center, "Bite"));
         var hand = Child(center, "HandAnimator").gameObject;
         animation.handAnimator = hand.AddComponent<Animator>();
         hand.AddComponent<CustomNetworkAnimator>();
+        hand.AddComponent<PlayerItemAnimationTrigger>();
         animation.handAnimator.runtimeAnimatorController = AttackAnimator(new AnimatorOverrideController());
         Serialized(animation, "dustEffect", Child(go.transform, "Dust").gameObject.AddComponent<ParticleSystem>());
+        Serialized(animation, "playerTransform", sprite);
+        StatReel(player, go.transform);
+        Visuals(visual, controller);
         return go;
+    }
+
+    private static SpriteRenderer Renderer(Transform at)
+    {
+        var renderer = at.gameObject.AddComponent<SpriteRenderer>();
+        renderer.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+        return renderer;
+    }
+
+    /// <summary>An effect's prefab (inactive, in no scene).</summary>
+    private static GameObject Effect(string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        Object.DontDestroyOnLoad(go);
+        return go;
+    }
+
+    private static T UI<T>(Transform parent, string name) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.GetComponent<T>() ?? go.AddComponent<T>();
+    }
+
+    /// <summary>The hand a trait adds beside the player's own: a weapon sprite with its shell and magazine points.</summary>
+    private static HologramHandController HologramPrefab()
+    {
+        var go = Effect("HologramHand");
+        var hologram = go.AddComponent<HologramHandController>();
+        var weapon = Renderer(Child(go.transform, "Weapon"));
+        Serialized(hologram, "_activeCheckRenderer", weapon);
+        Serialized(hologram, "weaponSpriteRenderer", weapon);
+        Serialized(hologram, "sellTransform", Child(weapon.transform, "Shell"));
+        Serialized(hologram, "magTransform", Child(weapon.transform, "Mag"));
+        Serialized(hologram, "_animator", go.AddComponent<Animator>());
+        return hologram;
+    }
+
+    /// <summary>The reel over the player that rolls a stat at each level-up: two slots cycling, a rank image for each rank step.</summary>
+    private static void StatReel(Player player, Transform parent)
+    {
+        var reel = UI<RectTransform>(parent, "StatSlotMachine");
+        var slots = reel.gameObject.AddComponent<SlotMachine>();
+        Serialized(slots, "rectTransforms", new[] { UI<UnityEngine.UI.Image>(reel, "Slot0").rectTransform, UI<UnityEngine.UI.Image>(reel, "Slot1").rectTransform });
+        var machine = reel.gameObject.AddComponent<StatSlotMachine>();
+        Serialized(machine, "player", player);
+        Serialized(machine, "sprites", new Sprite[5]); // one per stat it rolls
+        Serialized(machine, "colors", new[] { Color.white, Color.blue, Color.yellow }); // one per rank
+        foreach (var image in new[] { "effectImage", "rankImage", "rankImage2", "rankImage3", "backdropImage" })
+            Serialized(machine, image, UI<UnityEngine.UI.Image>(reel, image));
+        Serialized(machine, "particleSystem", Child(reel, "Particles").gameObject.AddComponent<ParticleSystem>());
+        Serialized(machine, "canvasGroup", reel.gameObject.AddComponent<CanvasGroup>());
+        Serialized(machine, "amountText", UI<TMPro.TextMeshProUGUI>(reel, "Amount"));
+        Serialized(machine, "slotMachineTransform", reel);
+        Serialized(machine, "backdropAnimation", UI<DG.Tweening.DOTweenAnimation>(reel, "Backdrop"));
+    }
+
+    /// <summary>What each visual state shows on the player (off till its state is on), each beside the others.</summary>
+    private static void Visuals(VisualController visuals, PlayerObjectController controller)
+    {
+        Transform Show(VisualState state, Type type, params Type[] parts)
+        {
+            var go = new GameObject(type?.Name ?? state.ToString(), parts);
+            go.SetActive(false);
+            go.transform.SetParent(visuals.transform, false);
+            var visual = type == null ? null : (VisualObject)go.AddComponent(type);
+            visuals._visualObjects.Add(new VisualController.VisualData { VisualObjects = new[] { go }, VisualState = state, VisualObject = visual, IsCanDuplicate = true });
+            return go.transform;
+        }
+        void Particles(Transform at, params string[] fields)
+        {
+            foreach (var field in fields) Serialized(at.GetComponent<VisualObject>(), field, Child(at, field).gameObject.AddComponent<ParticleSystem>());
+        }
+        Serialized(controller, "_devilWings", Show(VisualState.Devil, null, typeof(SpriteRenderer)).gameObject);
+        Show(VisualState.Lucifer, typeof(VisualLuciferFace), typeof(SpriteRenderer));
+        Show(VisualState.Chained, typeof(VisualChained), typeof(SpriteRenderer));
+        var spicy = Show(VisualState.SpicyWimp, typeof(SpicyWimpVisualObject)).GetComponent<SpicyWimpVisualObject>();
+        spicy.ShotPosition = Child(spicy.transform, "Shot");
+        Serialized(spicy, "_flameObject", Child(spicy.transform, "Flame").gameObject);
+        Serialized(spicy, "_blueFlameObject", Child(spicy.transform, "BlueFlame").gameObject);
+        Particles(Show(VisualState.Sweat, typeof(SweatVisualObject)), "_sweatEffect", "_sweatEffect2", "_sweatEffect3", "_sweatEffect4", "_sweatEffect5");
+        var oilCan = Show(VisualState.OilCan, typeof(OilCanBag));
+        Serialized(oilCan.GetComponent<OilCanBag>(), "_canStartPos", Child(oilCan, "CanStart"));
+        Show(VisualState.Vine, typeof(VisualVine));
+        Show(VisualState.MindControlled, typeof(VisualMindControlled));
+        Show(VisualState.Shocked, typeof(VisualShocked));
+        var freezing = Show(VisualState.Freezing, typeof(VisualFreezing));
+        Serialized(freezing.GetComponent<VisualFreezing>(), "freezeEffectPrefabs", new List<GameObject>(Enumerable.Range(0, 5).Select(i => Child(freezing, $"Freeze{i}").gameObject))); // one per stack step
+        Particles(Show(VisualState.Freeze, typeof(VisualFreeze)), "_snowEffect", "_snowEffect2", "_snowEffect3");
+        Show(VisualState.Cape, typeof(VisualCape), typeof(Animator));
+        Show(VisualState.Vomit, typeof(VisualVomit));
+        Show(VisualState.Prayer, typeof(PrayVisualObject));
+        var antenna = Show(VisualState.AI, typeof(VisualAntenna), typeof(SpriteRenderer));
+        Serialized(antenna.GetComponent<VisualAntenna>(), "spriteRenderers", new[] { antenna.GetComponent<SpriteRenderer>() });
+        Show(VisualState.Love, typeof(VisualLove));
+        Show(VisualState.SilverMedal, typeof(VisualSilverMedal));
+        Show(VisualState.GoldenMedal, typeof(VisualGoldenMedal));
     }
 
     /// <summary>A hand or weapon animator whose "Attack 1" clip is overridden, as PlayerAnimation reads it.</summary>
@@ -160,19 +293,19 @@ public static class PlayerHost
     public static CustomNetworkManager Start(GameObject prefab)
     {
         EngineDriver.Boot(typeof(PlayerHost).Assembly); // play mode: the test assembly has nothing to boot
+        if (Addressable<Items.Punch>("Item_Hand")) // the bare hand's prefab
+            AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("Item_Hand").WaitForCompletion());
+        Addressable<SpriteRenderer>("ThrowPreviewCircle_Prefab");
+        Addressable<Effect>("EXPEffect"); // what the player's exp gain shows
+        Addressable<ParticleSystem>("LuckyEffect"); // what a stat roll's lucky steps burst
+        Addressable<ParticleSystem>("LuckyGoldEffect");
+        foreach (var text in new[] { "NPCText_Prefab", "NPCTextShout_Prefab" }) // the text a level-up floats over the player
+            Addressable<NPCText>(text, typeof(Animator), typeof(TMPro.TextMeshPro));
         var managers = new GameObject("Managers"); // network singletons, spawned as scene objects with the host
-        foreach (var manager in new[] { typeof(LivingEntityManager), typeof(NetworkStatManager), typeof(BulletManager), typeof(EffectManager), typeof(LastingEffects.LastingEffectManager), typeof(ExpManager) })
+        foreach (var manager in new[] { typeof(LivingEntityManager), typeof(NetworkStatManager), typeof(BulletManager), typeof(EffectManager), typeof(LastingEffects.LastingEffectManager), typeof(ExpManager), typeof(NPCTextManager) })
             managers.AddComponent(manager);
         Scene.Add(managers);
         Scene.AddRange(SceneObjects(new Vector2(80, 80)));
-        var hand = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("Item_Hand").WaitForCompletion(); // the bare hand's prefab
-        if (!hand.GetComponent<Items.Punch>())
-        {
-            hand.AddComponent<Items.Punch>();
-            AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("Item_Hand").WaitForCompletion());
-        }
-        var spot = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("ThrowPreviewCircle_Prefab").WaitForCompletion();
-        if (!spot.GetComponent<SpriteRenderer>()) spot.AddComponent<SpriteRenderer>();
 
         var network = new GameObject("NetworkManager").AddComponent<CustomNetworkManager>();
         network.playerPrefab = prefab;
@@ -180,6 +313,17 @@ public static class PlayerHost
         network.StartHost();
         EngineDriver.Run(2); // the host's client starts its player late in the first frame; its stats take effect in the next
         return network;
+    }
+
+    /// <summary>Gives an addressable prefab (a blank placeholder) the component its loaders take from it, and the parts that component
+    /// takes, once; says whether it did.</summary>
+    private static bool Addressable<T>(string key, params Type[] parts) where T : Component
+    {
+        var go = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(key).WaitForCompletion();
+        if (go.GetComponent<T>()) return false;
+        foreach (var part in parts) go.AddComponent(part);
+        go.AddComponent<T>();
+        return true;
     }
 
     /// <summary>What a player scene holds beside its managers: the main and follow cameras, the arena and the event system.</summary>

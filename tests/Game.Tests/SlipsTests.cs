@@ -68,7 +68,7 @@ public class SlipsTests
     }
 
     [Fact]
-    public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmountThatFlyToThePlayer()
+    public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmountThatFlyToThePlayerAndLevelItUpWithItsStats()
     {
         var prefab = Resources.Load<ExpMote>("Network/ExpMote"); // its rank sprites, each worth what ExpManager splits by
         prefab.gameObject.AddComponent<SpriteRenderer>();
@@ -77,15 +77,21 @@ public class SlipsTests
         var playerPrefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(playerPrefab);
         var player = NetworkClient.localPlayer.GetComponent<Player>();
-        var (level, exp) = (player.PlayerLevel.Level, player.PlayerLevel.Exp);
+        var (level, exp, stats) = (player.PlayerLevel.Level, player.PlayerLevel.Exp, player.Stat);
+        var before = (health: stats.MaxHealth.BaseValue, damage: stats.AttackDamage.BaseValue);
+        var leveled = before;
+        player.PlayerLevel.OnLevelUp += _ => leveled = (stats.MaxHealth.BaseValue, stats.AttackDamage.BaseValue); // before the level's stat roll lands
 
         ExpManager.Instance.SpawnExp(player.CenterPos, new ExpDropData(ABCRank.C, ABCRank.A, 20), player, 0.5f); // within its earn range
         var motes = NetworkServer.spawned.Values.Select(i => i.GetComponent<ExpMote>()).Where(m => m).ToArray();
         EngineDriver.Run(120); // till they land and fly to it
 
         Assert.Equal(new[] { 8, 8, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
-        var levelsExp = Enumerable.Range(level + 1, player.PlayerLevel.Level - level).Sum(l => CyvaVan.Data.Database.Search<Data.PlayerStats.PlayerStatPerLevel>($"{l}").NeedExp);
-        Assert.Equal(20, levelsExp + player.PlayerLevel.Exp - exp);
+        var levels = Enumerable.Range(level + 1, player.PlayerLevel.Level - level).Select(l => CyvaVan.Data.Database.Search<Data.PlayerStats.PlayerStatPerLevel>($"{l}")).ToArray();
+        Assert.Equal(20, levels.Sum(l => l.NeedExp) + player.PlayerLevel.Exp - exp);
+        var count = CyvaVan.Data.Database.Search<Data.PlayerStats.PlayerCountStat>("1"); // out of the run's scene, the one-player row
+        Assert.Equal((before.health + levels.Sum(l => l.StatIncreasers[StatType.MaxHealth]) * count.HealthMultiplier,
+            before.damage + levels.Sum(l => l.StatIncreasers[StatType.AttackDamage]) * count.AttackDamageMultiplier), leveled);
         Object.Destroy(prefab.gameObject);
         PlayerHost.Stop(network, playerPrefab);
     }

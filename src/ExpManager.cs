@@ -128,7 +128,7 @@ public class ExpManager : NetworkSingleton<ExpManager>
         var remainingRank1 = Mathf.Max(0, GetFlagPosition(rank2));
         var remainingRank2 = Mathf.Max(0, GetFlagPosition(rank1));
 
-        while (exp > 0)
+        while (exp >= _expPerRank[remainingRank1])
         {
             var maxExpPerRank = _expPerRank[remainingRank2];
             var count = Mathf.Min(exp, maxExpPerRank);

@@ -342,10 +342,6 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
             _player.IsFreezeMove = true;
         }
 
-        var knockBackResist = 1 - _player.Stat.KnockBackResistance.Value;
-        // Resistance is applied a second time here on top of the scaling done by the caller.
-        force *= knockBackResist;
-
         var ray = new Ray2D(_player.CenterPos, force);
         var filter = new ContactFilter2D()
         {
@@ -510,8 +506,6 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
             _player.IsFreezeMove = true;
         }
 
-        var knockBackResist = 1 - _player.Stat.KnockBackResistance.Value;
-        force *= knockBackResist;
 
 
         var ray = new Ray2D(transform.position, force);
@@ -541,11 +535,11 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
         _player.Item.OnTweenCancel += StopKnockBack;
         
         _knockBackSequence.Append(
-            transform.DOMove((Vector2)transform.position + force, time * knockBackResist));
-        _knockBackSequence.Join(_player.Item.itemSpriteTransform.DOLocalMoveY(_player.Item.itemSpriteTransformOffset.y, time * knockBackResist).SetEase(Ease.InQuad));
+            transform.DOMove((Vector2)transform.position + force, time));
+        _knockBackSequence.Join(_player.Item.itemSpriteTransform.DOLocalMoveY(_player.Item.itemSpriteTransformOffset.y, time).SetEase(Ease.InQuad));
         _knockBackSequence.Join(
             _player.Item.itemSpriteTransform.DOLocalRotateQuaternion(_player.Item.itemSpriteTransformRotateOffset,
-                time * knockBackResist).SetEase(Ease.Linear));
+                time).SetEase(Ease.Linear));
         _knockBackSequence.AppendCallback(() => _player.Item.CancelItemTween());
         _knockBackSequence.AppendCallback(StopKnockBack);
         _knockBackSequence.OnKill(StopKnockBack);

@@ -83,17 +83,40 @@ public class SlipsTests
         player.PlayerLevel.OnLevelUp += _ => leveled = (stats.MaxHealth.BaseValue, stats.AttackDamage.BaseValue); // before the level's stat roll lands
 
         ExpManager.Instance.SpawnExp(player.CenterPos, new ExpDropData(ABCRank.C, ABCRank.A, 20), player, 0.5f); // within its earn range
+        ExpManager.Instance.SpawnExp(player.CenterPos, new ExpDropData(ABCRank.C, ABCRank.A, 5), player, 0.5f); // a rest of 1 pays no mote
         var motes = NetworkServer.spawned.Values.Select(i => i.GetComponent<ExpMote>()).Where(m => m).ToArray();
         EngineDriver.Run(120); // till they land and fly to it
 
-        Assert.Equal(new[] { 8, 8, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
+        Assert.Equal(new[] { 8, 8, 4, 4 }, motes.Select(m => (int)Field(m, "_expAmount")).OrderDescending());
         var levels = Enumerable.Range(level + 1, player.PlayerLevel.Level - level).Select(l => CyvaVan.Data.Database.Search<Data.PlayerStats.PlayerStatPerLevel>($"{l}")).ToArray();
-        Assert.Equal(20, levels.Sum(l => l.NeedExp) + player.PlayerLevel.Exp - exp);
+        Assert.Equal(24, levels.Sum(l => l.NeedExp) + player.PlayerLevel.Exp - exp);
         var count = CyvaVan.Data.Database.Search<Data.PlayerStats.PlayerCountStat>("1"); // out of the run's scene, the one-player row
         Assert.Equal((before.health + levels.Sum(l => l.StatIncreasers[StatType.MaxHealth]) * count.HealthMultiplier,
             before.damage + levels.Sum(l => l.StatIncreasers[StatType.AttackDamage]) * count.AttackDamageMultiplier), leveled);
         Object.Destroy(prefab.gameObject);
         PlayerHost.Stop(network, playerPrefab);
+    }
+
+    [Fact]
+    public void KnockbackResistanceScalesAHitsPushOnce()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var mate = PlayerHost.Join(network, 1);
+        player.Stat.KnockBackResistance.AddStatModifier(new StatModifierFix(player, 0.25f, StatOrderType.Plus));
+        EngineDriver.Run(2);
+        var start = player.transform.position;
+
+        player.TakeDamage(new AttackEvent(mate, 1f, DamageType.Melee, Vector2.right, strength: 2f));
+        EngineDriver.Run(60);
+
+        Assert.Equal(1.5f, player.transform.position.x - start.x, 3);
+        start = player.transform.position;
+        player.TakeDamage(new AttackEvent(mate, 1f, DamageType.Melee, Vector2.right, strength: 10f)); // a super knockback
+        EngineDriver.Run(120);
+        Assert.Equal(7.5f, player.transform.position.x - start.x, 3);
+        PlayerHost.Stop(network, prefab);
     }
 
     [Fact]

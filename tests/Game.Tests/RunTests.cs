@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -93,7 +94,7 @@ public class RunTests
     }
 
     [Fact]
-    public void EachDoorAnUnderworldRoomDrawsLeadsToARoomThoughTheRoomsOwnGroupRests()
+    public void EachDoorAnUnderworldRoomDrawsLeadsToARoomTheHellDoorOnlyOnceItsGateOpensAndTheEndingFromABossRoom()
     {
         var prefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(prefab);
@@ -101,11 +102,15 @@ public class RunTests
         spawner.SetActive(false);
         var scene = new GameObject("Underworld", typeof(NetworkIdentity));
         scene.SetActive(false);
+        var badge = new GameObject("Badge", typeof(NetworkIdentity), typeof(Traits.BadgeInitializer)); // the scene's badge holder, no badge taken
+        badge.SetActive(false);
+        PlayerHost.Serialized(scene.AddComponent<BadgeHolder>(), "badgePrefab", badge.GetComponent<Traits.BadgeInitializer>());
         PlayerHost.Serialized(scene.AddComponent<Floor.Underworld>(), "underworldItemSpawnerPrefab", spawner.GetComponent<Floor.UnderworldItemSpawner>());
         scene.SetActive(true);
         NetworkServer.Spawn(scene);
         var underworld = Floor.Underworld.Instance;
         underworld.Initialize(Array.Empty<BaseItemSpawner.SpawnData>());
+        EngineDriver.Frame(); // the Hell gate's countdown (2 to 4 floors) starts
         foreach (var door in CyvaVan.Data.Database.GetAll<Data.Underworld.Door>()) // each door's prefab
         {
             var go = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(door.Prefab.Path).WaitForCompletion();
@@ -116,38 +121,42 @@ public class RunTests
         var drawn = new System.Collections.Generic.List<string>();
         try
         {
-            foreach (var room in new[] { "Room_Haven", "Room_Haven_Boxes", "Room_Haven_VendingMachine", "Room_Hell", "Room_Hell_Bomb", "Room_Hell_Cloud", "Room_Hell_Grass" })
-            for (var i = 0; i < 6; i++)
+            foreach (var room in new[] { "Room_Camp", "Room_Haven", "Room_Haven_Boxes", "Room_Haven_VendingMachine", "Room_Hell", "Room_Hell_Bomb", "Room_Hell_Cloud", "Room_Camp", "Room_Bomber" })
             {
                 var map = new GameObject(room, typeof(BoxCollider2D)); // the room's map prefab, entered
                 map.SetActive(false);
                 var slots = map.AddComponent<Floor.UnderworldDoorSlot>();
-                slots.doorSlots = new[] { new Floor.UnderworldDoorSlots { slots = new[] { map.transform } } }; // one door a preset
+                slots.doorSlots = new[] { new Floor.UnderworldDoorSlots { slots = new[] { map.transform } }, new Floor.UnderworldDoorSlots { slots = new[] { map.transform, map.transform } } }; // up to two doors a preset
                 var underworldMap = map.AddComponent<Floor.UnderworldMap>();
                 (underworldMap.mapId, underworldMap.worldBound, underworldMap.cameraBound) = (room, map.GetComponent<BoxCollider2D>(), map.GetComponent<BoxCollider2D>());
                 PlayerHost.Serialized(underworldMap, "doorSlots", slots);
                 map.SetActive(true);
-                underworld.ChangeMap(underworldMap);
-                underworld.SetFloor(1);
-
-                underworldMap.Resolve(); // its doors come
-                foreach (var door in underworld.DoorItemEvents.ToArray())
+                underworld.ChangeMap(underworldMap); // a floor down, a floor off the countdown
+                for (var i = 0; i < 20; i++)
                 {
-                    drawn.Add($"{room} {door.doorId} {door.NextMap?.Id}");
-                    Object.Destroy(door.gameObject);
+                    underworldMap.Resolve(); // its doors come
+                    foreach (var door in underworld.DoorItemEvents.ToArray())
+                    {
+                        drawn.Add($"{underworld.CurrentFloor.CurrentValue} {room} {door.doorId} {door.NextMap?.Id}");
+                        Object.Destroy(door.gameObject);
+                    }
                 }
                 Object.Destroy(map);
                 EngineDriver.Frame();
             }
 
-            Assert.Equal(7 * 6, drawn.Count);
-            Assert.All(drawn, d => Assert.Matches(@"^\S+ \S+ Room_\S+$", d)); // a room past each door
+            Assert.Equal(9 * 20 * 2, drawn.Count);
+            Assert.All(drawn, d => Assert.Matches(@"^\d+ \S+ \S+ Room_\S+$", d)); // a room past each door
+            Assert.DoesNotContain(drawn, d => d.StartsWith("1 ") && d.Contains("Door_Hell")); // floors still to count down
+            Assert.Contains(drawn, d => d.StartsWith("8 ") && d.Contains("Door_Hell")); // none left, and no trial to finish
+            Assert.Contains("9 Room_Bomber Door_Ending Room_Ending", drawn);
+            Assert.All(drawn.Where(d => d.Contains("Door_Ending")), d => Assert.StartsWith("9 Room_Bomber", d)); // only the boss room's
         }
         finally
         {
             foreach (var door in CyvaVan.Data.Database.GetAll<Data.Underworld.Door>())
                 Object.Destroy(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(door.Prefab.Path).WaitForCompletion());
-            foreach (var o in new Object[] { scene, spawner, Object.FindFirstObjectByType<Floor.UnderworldItemSpawner>() }) Object.Destroy(o);
+            foreach (var o in new Object[] { scene, spawner, badge, Object.FindFirstObjectByType<Floor.UnderworldItemSpawner>() }) Object.Destroy(o);
             PlayerHost.Stop(network, prefab);
         }
     }

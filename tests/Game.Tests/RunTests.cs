@@ -119,6 +119,7 @@ public class RunTests
             go.AddComponent<UnderworldDoor>().doorId = door.Id;
         }
         var drawn = new System.Collections.Generic.List<string>();
+        UnityEngine.Random.InitState(26); // the same draws each run
         try
         {
             foreach (var room in new[] { "Room_Camp", "Room_Haven", "Room_Haven_Boxes", "Room_Haven_VendingMachine", "Room_Hell", "Room_Hell_Bomb", "Room_Hell_Cloud", "Room_Camp", "Room_Bomber" })

@@ -26,6 +26,8 @@ public static class PlayerHost
         GameStatistic.Init();
         typeof(DisplayTextUtility).GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); // its shipped text presets
         typeof(_02.Scripts.CustomGameLoop).GetMethod("Init", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); // where a player looks where it aims
+        typeof(Traits.TraitManager).GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); // the trait types of the rows
+        typeof(DiscordIntegration).GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); // the presence client a scene updates
     }
 
     /// <summary>Sets a serialized field as the prefab holds it.</summary>

@@ -151,4 +151,55 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void TheCampOpensCollectionAtItsPriceWhenAMatesTraitIsRaisedToItsEvolvableLevel()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var mate = PlayerHost.Join(network, 1); // the camp upgrades the traits of the players besides the king
+        var traitPrefab = new GameObject("TraitInitializer");
+        traitPrefab.SetActive(false);
+        var scene = new GameObject("Camp", typeof(NetworkIdentity), typeof(PlayableDirector)); // the overworld's, with the camp off the players
+        scene.SetActive(false);
+        scene.transform.position = new Vector3(5, 0, 0);
+        PlayerHost.Serialized(scene.AddComponent<Traits.TraitManager>(), "traitPrefab", traitPrefab.AddComponent<Traits.TraitInitializer>());
+        scene.AddComponent<DayCycleManager>().IsPaused = true;
+        scene.AddComponent<Floor.Underworld>(); // not entered
+        var day = ScriptableObject.CreateInstance<TimelineAsset>();
+        day.CreateTrack<Wave.Day.DayTrack>();
+        var waves = scene.AddComponent<WaveManager>();
+        PlayerHost.Serialized(waves, "waveData", new[] { day });
+        var detector = scene.AddComponent<CircleDetector>();
+        detector.FilterById.Value = true;
+        var collector = scene.AddComponent<ItemDetector.OreCollector>();
+        PlayerHost.Serialized(collector, "circleDetector", detector);
+        PlayerHost.Serialized(scene.AddComponent<UpgradeCamp>(), "collector", collector);
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        EngineDriver.Run(2);
+        Traits.Trait Pick() // the mate picks the trait, as the trait selection gives it
+        {
+            var trait = Traits.TraitManager.CreateTrait(CyvaVan.Data.Database.Search<Data.Traits.Trait>("Trait_Acceleration"));
+            trait.TraitType = Traits.TraitType.Permanent;
+            mate.TraitHolder.AddTrait(trait);
+            EngineDriver.Frame();
+            return trait;
+        }
+        try
+        {
+            var trait = Pick();
+            Assert.False(collector.IsAvailable);
+            Pick(); // again: it rises to level 1, where it evolves
+            Assert.Equal(1, trait.Level.Value);
+            Assert.True(collector.IsAvailable);
+            Assert.Equal(3, collector.NeededAmount); // the overworld's base price
+        }
+        finally
+        {
+            PlayerManager.OnLocalPlayerInitialized -= (Action)Delegate.CreateDelegate(typeof(Action), waves, "InitializeEvents");
+            foreach (var o in new Object[] { scene, traitPrefab }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

@@ -117,7 +117,10 @@ public class PlayerManager : MonoSingleton<PlayerManager>
                 player.Player.OnLivingEntityInitialized -= MakeAI;
                 player.Player.PlayerController.PlayerType = PlayerType.AI;
             }
+            // The condition controller clears every state on each initialization (a revive too): the bot takes AI back after it.
+            void KeepAI(Player bot, bool _) => bot.State.AddStateCondition(PlayerState.AI);
             player.Player.OnLivingEntityInitialized += MakeAI;
+            player.Player.OnPlayerInitialized += KeepAI;
             NetworkServer.Spawn(player.gameObject, NetworkServer.localConnection);
             player.Initialize(id, -1, $"Bot {bot}");
         }

@@ -23,7 +23,7 @@ public class BotTests
     }
 
     [Fact]
-    public void TheLobbyBotSwitchFillsTheRunWithAIBotsThatFetchAWeaponAndFightAMonster()
+    public void TheLobbyBotSwitchFillsTheRunWithAIBotsThatFetchAWeaponFightAMonsterAndReviveTheDead()
     {
         var prefab = PlayerHost.Prefab();
         UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneObjects = (scene, _) =>
@@ -90,6 +90,7 @@ public class BotTests
             var bots = PlayerManager.Players.Skip(1).Select(x => x.Player).ToArray();
             Assert.Equal(new[] { "Bot 1", "Bot 2", "Bot 3", "Bot 4" }, bots.Select(x => x.PlayerObjectController.Username));
             Assert.All(bots, x => Assert.NotNull(x.PlayerController.AIPlayerController));
+            Assert.All(bots, x => Assert.True(x.State.HasState(PlayerState.AI)));
             Assert.All(bots, x => Assert.Equal(80f, x.Stat.Armor.Value)); // fixed beside one human
             var starts = bots.Select(x => x.transform.position).ToArray();
             monsterPrefab = PlayerTests.MonsterPrefab("Entity_MeleeMonster_03"); // a wave's monster
@@ -109,6 +110,18 @@ public class BotTests
             Assert.True(monster.Health < health);
             foreach (var bot in bots) bot.Stat.Armor.RemoveStatModifierFromSource(bot); // the fix goes when the human dies
             Assert.All(bots, x => Assert.Equal(x.Stat.Armor.BaseValue + 20, x.Stat.Armor.Value));
+
+            human = PlayerManager.Players[0].Player; // the run's own, made anew with the scene
+            foreach (var dead in new[] { human, bots[0] }) dead.TakeDamage(new AttackEvent(monster, 1000f)); // each leaves its tombstone
+            for (var i = 0; i < 300 && (human.IsDead || bots[0].IsDead); i++)
+            {
+                EngineDriver.Run(10);
+                foreach (var bot in bots.Where(x => x.PlayerController.PlayerEat.IsEating)) bot.Attack.playerAnimation.OnEatAnim(); // the eat clip's bite
+            }
+
+            Assert.False(human.IsDead); // a bot ate each tombstone
+            Assert.False(bots[0].IsDead);
+            Assert.All(bots, x => Assert.True(x.State.HasState(PlayerState.AI)));
         }
         finally
         {

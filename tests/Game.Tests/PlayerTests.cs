@@ -270,8 +270,7 @@ public static class PlayerHost
     /// <summary>The tombstone a dead player leaves: an item a team mate eats to revive it.</summary>
     private static Tombstone TombstonePrefab()
     {
-        var go = new GameObject("Tombstone");
-        go.SetActive(false);
+        var go = Effect("Tombstone"); // in no scene, so a scene change keeps it
         go.AddComponent<NetworkIdentity>();
         go.AddComponent<CircleCollider2D>().radius = 0.3f;
         var sprite = Child(go.transform, "Sprite");

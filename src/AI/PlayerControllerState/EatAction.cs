@@ -8,7 +8,7 @@ namespace AI.PlayerControllerState
     /// <summary>
     /// Executes an eat item attempt
     /// </summary>
-    public class EatAction : IAIState
+    public class EatAction : IAIState, IEnter
     {
         private IAIPlayerController _controller = null!;
         private Item? _targetItem;

@@ -7,7 +7,7 @@ namespace AI.PlayerControllerState
     /// <summary>
     /// Executes a pickup item attempt
     /// </summary>
-    public class PickupItemAction : IAIState
+    public class PickupItemAction : IAIState, IEnter
     {
         /// <summary>
         /// Public so callers can use the same reach when choosing items.

@@ -7,7 +7,7 @@ namespace AI.PlayerControllerState
     /// <summary>
     /// Executes a put resource attempt
     /// </summary>
-    public class PutResourceAction : IAIState
+    public class PutResourceAction : IAIState, IEnter
     {
         private IAIPlayerController _controller = null!;
         private ItemDetector.ItemCollector _collector = null!;

@@ -19,7 +19,7 @@ namespace AI.PlayerControllerState
     /// Bot state that fights one target: it orbits enemies, walks up to non-enemies, aims (with arc
     /// compensation for gravity weapons) and clicks attack at a capped rate.
     /// </summary>
-    public class AttackOrbitAction : IAIState, IEnter
+    public class AttackOrbitAction : IAIState, IEnter, IExit
     {
         private IAIPlayerController _controller = null!;
         private LivingEntity? _target;

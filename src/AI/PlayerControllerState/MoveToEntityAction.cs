@@ -11,7 +11,7 @@ namespace AI.PlayerControllerState
     /// <summary>
     /// Executes a move to target
     /// </summary>
-    public class MoveToEntityAction : IAIState, IEnter
+    public class MoveToEntityAction : IAIState, IEnter, IExit
     {
         private IAIPlayerController _controller = null!;
         private Transform? _target;

@@ -5,7 +5,7 @@ namespace AI.PlayerControllerState
     /// <summary>
     /// Executes a move to position attempt
     /// </summary>
-    public class MoveToPositionAction : IAIState, IEnter
+    public class MoveToPositionAction : IAIState, IEnter, IExit
     {
         private IAIPlayerController _controller = null!;
         private Vector3 _targetPosition;

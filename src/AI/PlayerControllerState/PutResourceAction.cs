@@ -7,7 +7,7 @@ namespace AI.PlayerControllerState
     /// <summary>
     /// Executes a put resource attempt
     /// </summary>
-    public class PutResourceAction : IAIState, IEnter
+    public class PutResourceAction : IAIState, IEnter, IExit
     {
         private IAIPlayerController _controller = null!;
         private ItemDetector.ItemCollector _collector = null!;

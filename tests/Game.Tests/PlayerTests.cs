@@ -364,13 +364,26 @@ public static class PlayerHost
 
 public class PlayerTests
 {
-    private static void Press(string key, int frames)
+    internal static void Press(string key, int frames)
     {
         var control = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current[key];
         control.SetValue(1);
         EngineDriver.Run(2);
         control.SetValue(0);
         EngineDriver.Run(frames);
+    }
+
+    /// <summary>Eats what the player holds: C held through the eat clip's bite and its end.</summary>
+    internal static void Eat(Player player)
+    {
+        var c = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["c"];
+        c.SetValue(1);
+        EngineDriver.Run(5);
+        player.Attack.playerAnimation.OnEatAnim(); // the eat clip's bite
+        EngineDriver.Run(2);
+        player.Attack.playerAnimation.OnEatEndEvent(); // and its end
+        c.SetValue(0);
+        EngineDriver.Run(2);
     }
 
     [Fact]
@@ -501,21 +514,9 @@ public class PlayerTests
             NetworkServer.Spawn(go);
             EngineDriver.Frame();
 
-            void Eat()
-            {
-                var c = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["c"];
-                c.SetValue(1);
-                EngineDriver.Run(5);
-                player.Attack.playerAnimation.OnEatAnim(); // the eat clip's bite
-                EngineDriver.Run(2);
-                player.Attack.playerAnimation.OnEatEndEvent(); // and its end
-                c.SetValue(0);
-                EngineDriver.Run(2);
-            }
-
             Press("e", 5);
             Assert.Same(potion, player.ItemHolder.HoldingItem);
-            Eat();
+            Eat(player);
 
             Assert.Equal(40 + Database.Search<Data.BuffHandle>("Item_HealPotion").ApplyHealAmount, player.Health);
             Assert.False(player.ItemHolder.IsHoldingItem);
@@ -528,7 +529,7 @@ public class PlayerTests
             EngineDriver.Run(5); // it leaves its tombstone
             Press("e", 5);
             Assert.Same(mate.Tombstone.GetComponent<Item>(), player.ItemHolder.HoldingItem);
-            Eat();
+            Eat(player);
 
             Assert.False(mate.IsDead);
             Assert.Equal(mate.Stat.MaxHealth.Value * mate.PlayerStat.HealRatioOnRevive.Value, mate.Health);

@@ -68,6 +68,42 @@ public class SessionTests
     }
 
     [Fact]
+    public void ThePlayerTakesItsReadyButtonWithEAndEatsItWithCAndTheLobbyCountsDown()
+    {
+        typeof(Traits.TraitManager).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); // the game's boot registers the trait types
+        var button = Resources.Load<GameObject>("Item_ReadyButton"); // the prefab its row names
+        button.SetActive(false);
+        button.AddComponent<NetworkIdentity>();
+        var item = button.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = ("Item_ReadyButton", button.transform);
+        button.AddComponent<ItemEventBehaviour>();
+        var traitPrefab = new GameObject("TraitInitializer");
+        traitPrefab.SetActive(false);
+        var lobby = new GameObject("Lobby", typeof(NetworkIdentity), typeof(LobbyManager), typeof(ReadyButtonSpawner)); // the lobby scene's network objects, spawned with the host
+        PlayerHost.Serialized(lobby.AddComponent<Traits.TraitManager>(), "traitPrefab", traitPrefab.AddComponent<Traits.TraitInitializer>());
+        var countdown = new GameObject("Countdown", typeof(TextMeshProUGUI), typeof(LanguageText), typeof(GameStartController));
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab); // its player's button jumps out within its reach
+        Controls.Instance.Player.Enable();
+        try
+        {
+            EngineDriver.Run(40);
+            PlayerTests.Press("e", 0);
+            PlayerTests.Eat(PlayerManager.LocalPlayer);
+
+            Assert.Equal(new[] { 0 }, LobbyManager.Instance.ReadyPlayers);
+            Assert.False(LobbyAuthenticator.IsCanJoin);
+            Assert.True(countdown.GetComponent<TextMeshProUGUI>().enabled);
+        }
+        finally
+        {
+            Controls.Instance.Player.Disable();
+            foreach (var o in new Object[] { button, traitPrefab, lobby, countdown }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
     public void PausingTheDayCycleTellsItsListenersPauseThenPlay()
     {
         var cycle = new GameObject("DayCycle").AddComponent<DayCycleManager>();

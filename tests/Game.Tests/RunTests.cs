@@ -39,8 +39,20 @@ public class RunTests
     }
 
     [Fact]
-    public void AnOreThePlayerPicksUpAndThrowsIntoAnOreSlotPaysItsSessionAndEndsIt()
+    public void AnOreThePlayerPicksUpAndThrowsIntoTheAltarPaysItsCostAndGainsABadgeLevel()
     {
+        var badge = new GameObject("Badge", typeof(NetworkIdentity)); // the badge holder's prefab of a badge
+        badge.SetActive(false);
+        var badges = new GameObject("Badges", typeof(NetworkIdentity), typeof(CanvasGroup)); // the scene's badge holder and its choice panel
+        badges.SetActive(false);
+        PlayerHost.Serialized(badges.AddComponent<BadgeHolder>(), "badgePrefab", badge.AddComponent<Traits.BadgeInitializer>());
+        var choices = badges.AddComponent<UpgradeUI>();
+        var panel = new GameObject("Canvas", typeof(Canvas));
+        panel.transform.SetParent(badges.transform);
+        PlayerHost.Serialized(choices, "canvas", panel.GetComponent<Canvas>());
+        PlayerHost.Serialized(choices, "canvasGroup", badges.GetComponent<CanvasGroup>());
+        PlayerHost.Serialized(choices, "selectables", new UpgradeElementUI[0]);
+        badges.SetActive(true);
         var prefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(prefab);
         Controls.Instance.Player.Enable();
@@ -53,18 +65,25 @@ public class RunTests
         item.itemSpriteTransform.SetParent(ore.transform, false);
         ore.AddComponent<NetworkIdentity>();
         ore.AddComponent<GroundAddResourceItem>();
-        var slot = new GameObject("OreSlot"); // a vending machine's or a merchant's
-        slot.SetActive(false);
-        slot.AddComponent<NetworkIdentity>();
-        var detector = slot.AddComponent<CircleDetector>();
+        var altar = Resources.Load<GameObject>("Item_Upgrader"); // and the altar's, with its ore collector and camp
+        altar.SetActive(false);
+        altar.AddComponent<NetworkIdentity>();
+        var altarItem = altar.AddComponent<Item>();
+        (altarItem.id, altarItem.itemSpriteTransform) = ("Item_Upgrader", altar.transform);
+        var detector = altar.AddComponent<CircleDetector>();
         detector.FilterById.Value = true;
-        var slotPrefab = slot.AddComponent<ItemDetector.OreCollector>();
-        PlayerHost.Serialized(slotPrefab, "circleDetector", detector);
-        PlayerHost.Serialized(slotPrefab, "ignoreWithoutPreviousHolder", true);
-        var collector = NetworkPoolManager.Get(slotPrefab, new Vector3(3, 0, 0), Quaternion.identity);
-        var ended = 0;
-        collector.OnSessionEnded += _ => ended++;
-        collector.StartSession(1); // the price
+        var collector = altar.AddComponent<ItemDetector.OreCollector>();
+        PlayerHost.Serialized(collector, "circleDetector", detector);
+        PlayerHost.Serialized(collector, "ignoreWithoutPreviousHolder", true);
+        var upgrader = altar.AddComponent<Upgrader>();
+        PlayerHost.Serialized(upgrader, "itemCollector", collector);
+        PlayerHost.Serialized(upgrader, "renderTransform", altar.transform);
+        var (camp, cost) = (new GameObject("Camp"), new GameObject("Cost", typeof(RectTransform)));
+        foreach (var part in new[] { camp, cost }) part.transform.SetParent(altar.transform);
+        PlayerHost.Serialized(upgrader, "campObjects", new[] { camp });
+        PlayerHost.Serialized(upgrader, "requireMaterialUI", cost.GetComponent<RectTransform>());
+        PlayerHost.Serialized(upgrader, "requireMaterialUIPoses", new Vector2[1]);
+        var spawned = CyvaVan.Data.Database.Search<Data.Items.Item>("Item_Upgrader").Spawn(new Vector2(3, 0)).GetComponent<Upgrader>(); // it asks its first level's cost
         var player = PlayerManager.LocalPlayer;
         CyvaVan.Data.Database.Search<Data.Items.Item>("Item_OreItem").Spawn(player.CenterPos + new Vector2(0.3f, 0));
         var (pickup, mouse) = ((UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["e"], Mouse.current);
@@ -74,20 +93,20 @@ public class RunTests
             pickup.SetValue(1);
             EngineDriver.Run(2);
             pickup.SetValue(0);
-            mouse.position.SetValue(Camera.main.WorldToScreenPoint(collector.transform.position));
+            mouse.position.SetValue(Camera.main.WorldToScreenPoint(spawned.transform.position));
             mouse.rightButton.SetValue(1); // charges
             EngineDriver.Run(30);
             mouse.rightButton.SetValue(0); // and throws
             EngineDriver.Run(60);
 
-            Assert.Equal(1, ended);
-            Assert.Same(player, collector.LastCollectedPlayer);
+            Assert.Same(player, spawned.ItemCollector.LastCollectedPlayer);
+            Assert.Equal((1, 1), (BadgeHolder.Instance.Level, BadgeHolder.Instance.InternalLevel));
         }
         finally
         {
             mouse.position.SetValue(Vector2.zero);
             Controls.Instance.Player.Disable();
-            foreach (var o in new Object[] { canvas, ore, slot, collector.gameObject }) Object.Destroy(o);
+            foreach (var o in new Object[] { canvas, ore, altar, spawned.gameObject, badges, badge }) Object.Destroy(o);
             PlayerHost.Stop(network, prefab);
         }
     }

@@ -542,6 +542,55 @@ public class PlayerTests
     }
 
     [Fact]
+    public void ABombThePlayerThrowsExplodesWhereItLandsAndGoes()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable();
+        var explosions = new GameObject("Explosions", typeof(ExplosionManager)); // the scene's, with its blast's particles
+        var blast = new GameObject("Explosion").AddComponent<ParticleSystem>();
+        blast.gameObject.SetActive(false);
+        PlayerHost.Serialized(explosions.GetComponent<ExplosionManager>(), "explosionPrefab", blast);
+        NetworkServer.Spawn(explosions);
+        var bomb = Resources.Load<GameObject>("Item_Bomb"); // the prefab its row names: a bomb entity that explodes as it lands
+        bomb.SetActive(false);
+        bomb.AddComponent<NetworkIdentity>();
+        var item = bomb.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = ("Item_Bomb", new GameObject("Sprite").transform);
+        item.itemSpriteTransform.SetParent(bomb.transform, false);
+        bomb.AddComponent<Entity>().SetId("Entity_Bomb_20");
+        bomb.AddComponent<BreakHandle>();
+        var explosion = bomb.AddComponent<ExplosionHandle>();
+        PlayerHost.Serialized(explosion, "explosionStartPos", bomb.transform);
+        PlayerHost.Serialized(bomb.AddComponent<ThrowExplosionItem>(), "explosionHandle", explosion);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var thrown = Database.Search<Data.Items.Item>("Item_Bomb").Spawn(player.CenterPos + new Vector2(0.3f, 0));
+        try
+        {
+            EngineDriver.Frame();
+            var health = player.Health;
+            Press("e", 2);
+            Mouse.current.position.SetValue(Camera.main.WorldToScreenPoint(new Vector3(3, 0, 0)));
+            Mouse.current.rightButton.SetValue(1); // charges
+            EngineDriver.Run(30);
+            Mouse.current.rightButton.SetValue(0); // and throws
+            EngineDriver.Run(60);
+
+            // The bomb entity's row attacks players: the thrower, in its blast's range, takes its attack times the bomb's damage.
+            Assert.Equal(health - player.Stat.AttackDamage.BaseValue * Database.Search<Data.Items.Explosive>("Item_Bomb").Damage, player.Health);
+            Assert.True(thrown.IsWillRemove);
+            Assert.DoesNotContain(thrown, ItemManager.Items);
+        }
+        finally
+        {
+            Mouse.current.position.SetValue(Vector2.zero);
+            Controls.Instance.Player.Disable();
+            foreach (var o in new Object[] { explosions, blast.gameObject, bomb }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
     public void TheLocalPlayersGunShootsAMonsterWhereTheMouseIsForItsDamageAndReloads()
     {
         var prefab = PlayerHost.Prefab();

@@ -31,36 +31,36 @@ public class NetworkTimingTests
         EngineDriver.Frame();
     }
 
-    private static LivingEntity SpawnMonster(float maxHealth)
+    private static LivingEntity SpawnMonster(string id)
     {
-        var go = new GameObject("Monster");
+        var go = new GameObject(id);
         go.SetActive(false);
         var monster = go.AddComponent<LivingEntity>();
         monster.AdditiveCollider2Ds = new Collider2D[0];
-        monster.SetId("Monster");
+        monster.SetId(id);
         typeof(LivingEntity).GetField("spriteTransform", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(monster, go.transform);
-        ((Entity)monster).Data = monster.Data = new Data.LivingEntity { Id = "Monster", EntityType = EntityType.Monster, TeamType = TeamType.Monster,
-            Stats = new System.Collections.Generic.Dictionary<StatType, float> { [StatType.MaxHealth] = maxHealth } };
         go.SetActive(true);
         NetworkServer.Spawn(go);
         return monster;
     }
 
     [Fact]
-    public void ABurnOnAMonsterDealsEightEachSecondUntilItEnds()
+    public void ABurnOnAMonsterDealsEightEachSecondUntilItEndsAndASecondBurnAddsEightMore()
     {
         var network = StartHost();
         var managers = Managers(typeof(LivingEntityManager), typeof(LastingEffectManager), typeof(EffectManager));
-        var monster = SpawnMonster(100f);
+        var monster = SpawnMonster("Entity_SnakeBoss_198"); // a boss monster, whose row's health outlasts the burns
         EngineDriver.Run(2); // the host's client starts it late in the first frame; its stats take effect in the next
+        var health = monster.Health;
 
         // The manager's server Add comes first; its RPC reaches the host's client at the end of the frame.
         LastingEffectManager.Instance.AddBurnLastingEffect(monster, null, 2.5f, 0f);
         EngineDriver.Frame();
-        Assert.Equal(100f - 0.01f - 8f, monster.Health, 3); // the stack's mark, then the burn's first tick
-        EngineDriver.Run(150);
+        Assert.Equal(health - 0.01f - 8f, monster.Health, 3); // the stack's mark, then the burn's first tick
+        LastingEffectManager.Instance.AddBurnLastingEffect(monster, null, 2.5f, 0f); // a second stack's mark; the burn lasts 2.5 from now
+        EngineDriver.Run(155);
 
-        Assert.Equal(100f - 0.01f - 3 * 8f, monster.Health, 3); // a tick each second of its 2.5
+        Assert.Equal(health - 2 * 0.01f - 8f - 2 * (2 * 8f), monster.Health, 3); // a tick each second, 8 a stack
         Assert.Empty(monster.LastingEffectHolder.Effects);
         StopHost(network, managers, monster.gameObject);
     }

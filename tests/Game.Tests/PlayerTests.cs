@@ -365,13 +365,26 @@ public static class PlayerHost
 
 public class PlayerTests
 {
-    private static void Press(string key, int frames)
+    internal static void Press(string key, int frames)
     {
         var control = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current[key];
         control.SetValue(1);
         EngineDriver.Run(2);
         control.SetValue(0);
         EngineDriver.Run(frames);
+    }
+
+    /// <summary>Eats what the player holds: C held through the eat clip's bite and its end.</summary>
+    internal static void Eat(Player player)
+    {
+        var c = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["c"];
+        c.SetValue(1);
+        EngineDriver.Run(5);
+        player.Attack.playerAnimation.OnEatAnim(); // the eat clip's bite
+        EngineDriver.Run(2);
+        player.Attack.playerAnimation.OnEatEndEvent(); // and its end
+        c.SetValue(0);
+        EngineDriver.Run(2);
     }
 
     [Fact]
@@ -502,21 +515,9 @@ public class PlayerTests
             NetworkServer.Spawn(go);
             EngineDriver.Frame();
 
-            void Eat()
-            {
-                var c = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["c"];
-                c.SetValue(1);
-                EngineDriver.Run(5);
-                player.Attack.playerAnimation.OnEatAnim(); // the eat clip's bite
-                EngineDriver.Run(2);
-                player.Attack.playerAnimation.OnEatEndEvent(); // and its end
-                c.SetValue(0);
-                EngineDriver.Run(2);
-            }
-
             Press("e", 5);
             Assert.Same(potion, player.ItemHolder.HoldingItem);
-            Eat();
+            Eat(player);
 
             Assert.Equal(40 + Database.Search<Data.BuffHandle>("Item_HealPotion").ApplyHealAmount, player.Health);
             Assert.False(player.ItemHolder.IsHoldingItem);
@@ -529,7 +530,7 @@ public class PlayerTests
             EngineDriver.Run(5); // it leaves its tombstone
             Press("e", 5);
             Assert.Same(mate.Tombstone.GetComponent<Item>(), player.ItemHolder.HoldingItem);
-            Eat();
+            Eat(player);
 
             Assert.False(mate.IsDead);
             Assert.Equal(mate.Stat.MaxHealth.Value * mate.PlayerStat.HealRatioOnRevive.Value, mate.Health);
@@ -537,6 +538,55 @@ public class PlayerTests
         finally
         {
             Controls.Instance.Player.Disable();
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
+    public void ABombThePlayerThrowsExplodesWhereItLandsAndGoes()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable();
+        var explosions = new GameObject("Explosions", typeof(ExplosionManager)); // the scene's, with its blast's particles
+        var blast = new GameObject("Explosion").AddComponent<ParticleSystem>();
+        blast.gameObject.SetActive(false);
+        PlayerHost.Serialized(explosions.GetComponent<ExplosionManager>(), "explosionPrefab", blast);
+        NetworkServer.Spawn(explosions);
+        var bomb = Resources.Load<GameObject>("Item_Bomb"); // the prefab its row names: a bomb entity that explodes as it lands
+        bomb.SetActive(false);
+        bomb.AddComponent<NetworkIdentity>();
+        var item = bomb.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = ("Item_Bomb", new GameObject("Sprite").transform);
+        item.itemSpriteTransform.SetParent(bomb.transform, false);
+        bomb.AddComponent<Entity>().SetId("Entity_Bomb_20");
+        bomb.AddComponent<BreakHandle>();
+        var explosion = bomb.AddComponent<ExplosionHandle>();
+        PlayerHost.Serialized(explosion, "explosionStartPos", bomb.transform);
+        PlayerHost.Serialized(bomb.AddComponent<ThrowExplosionItem>(), "explosionHandle", explosion);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var thrown = Database.Search<Data.Items.Item>("Item_Bomb").Spawn(player.CenterPos + new Vector2(0.3f, 0));
+        try
+        {
+            EngineDriver.Frame();
+            var health = player.Health;
+            Press("e", 2);
+            Mouse.current.position.SetValue(Camera.main.WorldToScreenPoint(new Vector3(3, 0, 0)));
+            Mouse.current.rightButton.SetValue(1); // charges
+            EngineDriver.Run(30);
+            Mouse.current.rightButton.SetValue(0); // and throws
+            EngineDriver.Run(60);
+
+            // The bomb entity's row attacks players: the thrower, in its blast's range, takes its attack times the bomb's damage.
+            Assert.Equal(health - player.Stat.AttackDamage.BaseValue * Database.Search<Data.Items.Explosive>("Item_Bomb").Damage, player.Health);
+            Assert.True(thrown.IsWillRemove);
+            Assert.DoesNotContain(thrown, ItemManager.Items);
+        }
+        finally
+        {
+            Mouse.current.position.SetValue(Vector2.zero);
+            Controls.Instance.Player.Disable();
+            foreach (var o in new Object[] { explosions, blast.gameObject, bomb }) Object.Destroy(o);
             PlayerHost.Stop(network, prefab);
         }
     }

@@ -292,7 +292,7 @@ public class CoreGameplayTests
             var handController = new AnimatorOverrideController { animationClips = new[] { swing } };
             handController.ApplyOverrides(new[] { new KeyValuePair<AnimationClip, AnimationClip>(new AnimationClip { name = "Attack 1" }, swing) });
             animation.handAnimator.runtimeAnimatorController = handController;
-        }, (StatType.MaxHealth, 10f), (StatType.AttackDamage, 3f), (StatType.AttackRange, 1f), (StatType.AttackSpeed, 1f));
+        }, (StatType.MaxHealth, 10f), (StatType.AttackDamage, 3f), (StatType.AttackRange, 1f), (StatType.AttackSpeed, 1f), (StatType.CriticalChance, 0f)); // no critical roll
         PlayerManager.SetLocalPlayer(player.PlayerObjectController);
         player.PlayerStat.OnSpawned(); // as a pool's spawn tells it
         var monster = Spawn<LivingEntity>("Slime", new Vector3(1f, 0f, 0f), EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f), (StatType.Armor, 0f));

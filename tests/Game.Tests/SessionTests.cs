@@ -70,7 +70,6 @@ public class SessionTests
     [Fact]
     public void ThePlayerTakesItsReadyButtonWithEAndEatsItWithCAndTheLobbyCountsDown()
     {
-        typeof(Traits.TraitManager).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); // the game's boot registers the trait types
         var button = Resources.Load<GameObject>("Item_ReadyButton"); // the prefab its row names
         button.SetActive(false);
         button.AddComponent<NetworkIdentity>();

@@ -507,7 +507,6 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
         }
 
 
-
         var ray = new Ray2D(transform.position, force);
         var filter = new ContactFilter2D()
         {

@@ -374,6 +374,17 @@ public class PlayerTests
         EngineDriver.Run(frames);
     }
 
+    /// <summary>Takes up the item in reach with E and throws it at a point: the right button held to charge, then let go.</summary>
+    internal static void PickUpAndThrow(Vector2 target)
+    {
+        Press("e", 2);
+        Mouse.current.position.SetValue(Camera.main.WorldToScreenPoint(target));
+        Mouse.current.rightButton.SetValue(1); // charges
+        EngineDriver.Run(30);
+        Mouse.current.rightButton.SetValue(0); // and throws
+        EngineDriver.Run(60);
+    }
+
     /// <summary>Eats what the player holds: C held through the eat clip's bite and its end.</summary>
     internal static void Eat(Player player)
     {
@@ -570,12 +581,7 @@ public class PlayerTests
         {
             EngineDriver.Frame();
             var health = player.Health;
-            Press("e", 2);
-            Mouse.current.position.SetValue(Camera.main.WorldToScreenPoint(new Vector3(3, 0, 0)));
-            Mouse.current.rightButton.SetValue(1); // charges
-            EngineDriver.Run(30);
-            Mouse.current.rightButton.SetValue(0); // and throws
-            EngineDriver.Run(60);
+            PickUpAndThrow(new Vector2(3, 0));
 
             // The bomb entity's row attacks players: the thrower, in its blast's range, takes its attack times the bomb's damage.
             Assert.Equal(health - player.Stat.AttackDamage.BaseValue * Database.Search<Data.Items.Explosive>("Item_Bomb").Damage, player.Health);

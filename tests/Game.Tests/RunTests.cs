@@ -87,25 +87,17 @@ public class RunTests
         var spawned = CyvaVan.Data.Database.Search<Data.Items.Item>("Item_Upgrader").Spawn(new Vector2(3, 0)).GetComponent<Upgrader>(); // it asks its first level's cost
         var player = PlayerManager.LocalPlayer;
         CyvaVan.Data.Database.Search<Data.Items.Item>("Item_OreItem").Spawn(player.CenterPos + new Vector2(0.3f, 0));
-        var (pickup, mouse) = ((UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["e"], Mouse.current);
         try
         {
             EngineDriver.Frame();
-            pickup.SetValue(1);
-            EngineDriver.Run(2);
-            pickup.SetValue(0);
-            mouse.position.SetValue(Camera.main.WorldToScreenPoint(spawned.transform.position));
-            mouse.rightButton.SetValue(1); // charges
-            EngineDriver.Run(30);
-            mouse.rightButton.SetValue(0); // and throws
-            EngineDriver.Run(60);
+            PlayerTests.PickUpAndThrow(spawned.transform.position);
 
             Assert.Same(player, spawned.ItemCollector.LastCollectedPlayer);
             Assert.Equal((1, 1), (BadgeHolder.Instance.Level, BadgeHolder.Instance.InternalLevel));
         }
         finally
         {
-            mouse.position.SetValue(Vector2.zero);
+            Mouse.current.position.SetValue(Vector2.zero);
             Controls.Instance.Player.Disable();
             foreach (var o in new Object[] { canvas, ore, altar, spawned.gameObject, badges, badge }) Object.Destroy(o);
             PlayerHost.Stop(network, prefab);

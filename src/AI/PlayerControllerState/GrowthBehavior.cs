@@ -383,7 +383,7 @@ namespace AI.PlayerControllerState
                 bool isExplosive = item.Type.HasFlagNonAlloc(ItemType.Explosive);
 
                 // 즉시 발동형(Instant) 특성은 유효한 특성으로 치지 않음
-                bool containsValidTrait = item.TraitInitializers.Count(x => x.Trait != null && (x.Trait.Data.Rank & Data.Rank.Instant) == 0) > 0;
+                bool containsValidTrait = item.TraitInitializers.Count(x => x && x.Trait != null && (x.Trait.Data.Rank & Data.Rank.Instant) == 0) > 0;
                 bool isOreItem = item.Data.Id == "Item_OreItem";
 
                 if (!containsValidTrait && isOreItem) continue; // 광석이지만 유효한 특성이 없다면 스킵

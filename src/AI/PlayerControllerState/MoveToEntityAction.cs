@@ -111,6 +111,7 @@ namespace AI.PlayerControllerState
 
                 if (distToTargetSqr <= currentAttackRangeSqr)
                 {
+                    playerController.PlayerWatching.SetLookPos((Vector2)_combatTarget.transform.position - (Vector2)player.transform.position);
                     if (Time.time - _lastAttackTime >= 1f / MaxClickPerSecond)
                     {
                         _lastAttackTime = Time.time;

@@ -152,7 +152,11 @@ namespace AI.PlayerControllerState
                     if (item != null && item.Id == "Item_Tomb")
                     {
                         // 쿨다운 중이면 먹는 액션 생략 (묘비를 든 상태로 대기)
-                        if (Time.time < _eatFailedUntil) return;
+                        if (Time.time < _eatFailedUntil)
+                        {
+                            ChangeAction(null);
+                            return;
+                        }
 
                         ChangeAction(_eatAction);
                         return;

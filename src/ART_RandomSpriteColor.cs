@@ -87,7 +87,9 @@ public class ART_RandomSpriteColor : MonoBehaviour {
         Color.RGBToHSV(spriteRenderer.color, out h, out v, out s);
         // Hue is re-read from the color every frame, so it exceeds 1 by at most one step.
         h += Time.deltaTime * hueShiftSpeed;
-        spriteRenderer.color = Color.HSVToRGB(h, v, s);
+        Color shifted = Color.HSVToRGB(h, v, s);
+        shifted.a = spriteRenderer.color.a;
+        spriteRenderer.color = shifted;
     }
 
     /// <summary>

@@ -36,6 +36,7 @@ public class AngelBadgeSelectUI : NetworkSingleton<AngelBadgeSelectUI>, ISharedU
     public         string  GoText => goText;
 
     private DisposableBag _disposables = new DisposableBag(3);
+    private int _cardCount;
 
     protected override void Awake()
     {
@@ -101,7 +102,7 @@ public class AngelBadgeSelectUI : NetworkSingleton<AngelBadgeSelectUI>, ISharedU
         {
             // The random pick runs only on the server. Clients just lock their cards and wait for
             // RpcSelected.
-            int randomIndex = UnityEngine.Random.Range(0, stigmaUIList.Count);
+            int randomIndex = UnityEngine.Random.Range(0, _cardCount);
             OnSelected((randomIndex, stigmaUIList[randomIndex]));
         }
     }
@@ -148,11 +149,12 @@ public class AngelBadgeSelectUI : NetworkSingleton<AngelBadgeSelectUI>, ISharedU
         // Replaced on every showing because the previous bag was disposed when the last selection
         // was made.
         _disposables = new DisposableBag(3);
-        for (int i = 0; i < stigmaUIList.Count; i++)
+        _cardCount = Math.Min(stigmaUIList.Count, stigmaDataArray.Length);
+        for (int i = 0; i < _cardCount; i++)
         {
             var stigmaUI = stigmaUIList[i];
-            // Assumes stigmaDataArray has at least stigmaUIList.Count entries. A shorter array
-            // throws here.
+            // Only as many cards as stigmaDataArray has entries are filled. Extra cards get no
+            // data.
             stigmaUI.ShowUIAsync(i, stigmaDataArray[i]).Forget();
             if (stigmaDataArray[i].RouletteType == RouletteType.GreatAngel)
             {

@@ -96,8 +96,8 @@ namespace Attacks
             _attackCancellationTokenSource?.Cancel();
             // Monsters without Movement never added the stop-move condition, so there is nothing
             // to undo for them.
-            if (_movement == null) return;
-            _monsterStateController.RemoveStateCondition(MonsterState.StopMoveDuringAttack);
+            if (_movement != null)
+                _monsterStateController.RemoveStateCondition(MonsterState.StopMoveDuringAttack);
             _rigidBodyMove.enabled = true;
             OnAttackEnd();
         }
@@ -137,6 +137,11 @@ namespace Attacks
 
         private async UniTask ChargeCorutine()
         {
+            if (SearchTarget.TargetEntity == null)
+            {
+                StopCharge();
+                return;
+            }
             ReadTargetBrain();
             // Clears the pending path so pathing does not drag the monster while it winds up.
             _rigidBodyMove.SetDestination(transform.position);

@@ -96,9 +96,9 @@ namespace Attacks
             if (Status == AttackStatus.Stop)
                 _rigidBodyMove.SetDestination(transform.position);
             _attackCancellationTokenSource?.Cancel();
-            // Monsters without Movement never added the stop-move condition, so cleanup ends here.
-            if (_movement == null) return;
-            _monsterStateController.RemoveStateCondition(MonsterState.StopMoveDuringAttack);
+            // Monsters without Movement never added the stop-move condition, so only others remove it.
+            if (_movement != null)
+                _monsterStateController.RemoveStateCondition(MonsterState.StopMoveDuringAttack);
             _rigidBodyMove.enabled = true;
             OnAttackEnd();
         }
@@ -135,6 +135,11 @@ namespace Attacks
 
         private async UniTask ChargeCorutine()
         {
+            if (SearchTarget.TargetEntity == null)
+            {
+                StopCharge();
+                return;
+            }
             ReadTargetBrain();
             // Stops pathing before the monster leaves the ground.
             _rigidBodyMove.SetDestination(transform.position);

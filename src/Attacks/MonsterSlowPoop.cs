@@ -96,8 +96,8 @@ namespace Attacks
         public void EndAttackAniAction()
         {
             // Monsters without Movement never added the stop-move condition.
-            if (Movement == null) return;
-            _monsterStateController.RemoveStateCondition(MonsterState.StopMoveDuringAttack);
+            if (Movement != null)
+                _monsterStateController.RemoveStateCondition(MonsterState.StopMoveDuringAttack);
             OnAttackEnd();
         }
 

@@ -16,7 +16,7 @@ namespace Attacks
         {
             // Throwing is decided only on the server.
             if (isServer == false) return false;
-            if (EntityType.Player.HasFlagNonAlloc(SearchTarget.TargetEntity.EntityType))
+            if (SearchTarget.TargetEntity != null && EntityType.Player.HasFlagNonAlloc(SearchTarget.TargetEntity.EntityType))
                 return base.AttackTarget(target);
             
             if (target is LivingEntity tempLTarget)

@@ -86,7 +86,7 @@ namespace Attacks
             curDir = direction.normalized;
             if (_attackPosition == default) _attackPosition = CurrentEntity.CenterPos;
 
-            var filter = new ContactFilter2D { layerMask = ~(1 << 18) };
+            var filter = new ContactFilter2D { layerMask = ~(1 << 18), useLayerMask = true };
 
             var targets = CollectTargetsInArc(filter);
 

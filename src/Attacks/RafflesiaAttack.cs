@@ -83,6 +83,9 @@ namespace Attacks
             OnStartAttack();
             // Skips the aim and shot when the vine already has something to pull.
             CurrentAttackIndex = _vine.NeedPull ? 2 : 0;
+            _attackSpeed = 1f;
+            if (NetworkServer.active)
+                SetAttackSpeed(_attackSpeed);
             GoAttackAnimation(1f);
             if (NetworkServer.active)
                 RpcAttackTask(CurrentAttackIndex);

@@ -149,9 +149,9 @@ namespace Attacks
             {
                 var dicrection = UnityEngine.Random.insideUnitCircle.normalized;
 
-                // The destination is an offset of AttackRange from the world origin, not from the
-                // monster's current position.
-                var destionation = (Vector3)dicrection * CurrentEntity.Stat.AttackRange.Value;
+                // The destination is an offset of AttackRange from the monster's current position.
+                var destionation = CurrentEntity.transform.position +
+                                   (Vector3)dicrection * CurrentEntity.Stat.AttackRange.Value;
 
                 PoolManager.Get(_teleportEffect.gameObject, CurrentEntity.transform.position,
                     Quaternion.identity);

@@ -43,11 +43,12 @@ public class BackBreakAttacker : MonoBehaviour
 
     private void Update()
     {
-        // Returned to the pool once the target is dead, but the frame's movement and hit check
-        // still run.
+        // Returned to the pool once the target is dead, skipping the frame's movement and hit
+        // check.
         if (PlayerManager.Daddy.IsDead)
         {
             PoolManager.Release(this);
+            return;
         }
         
         // Moves 8 units per second toward the target's centre, re-aimed every frame.

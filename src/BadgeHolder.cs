@@ -321,7 +321,9 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
         }
 
         var badge = badges[Random.Range(0, badges.Length)];
-        ServerApplyBadge(badge.UpgradeId);
+        if (!string.IsNullOrEmpty(badge.UpgradeId)) {
+            ServerApplyBadge(badge.UpgradeId);
+        }
         RpcSetLevel(InternalLevel);
     }
 

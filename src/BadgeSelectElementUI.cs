@@ -65,7 +65,7 @@ public class BadgeSelectElementUI : SharedSelectionUI
     /// </summary>
     private async UniTask ShowAsync(Action<int> callback)
     {
-        await LMotion.Create(Vector3.one, Vector3.zero, 0.2f)
+        await LMotion.Create(Vector3.zero, Vector3.one, 0.2f)
             .WithEase(Ease.InQuad)
             .WithScheduler(MotionScheduler.UpdateIgnoreTimeScale)
             .BindToLocalScale(transform);

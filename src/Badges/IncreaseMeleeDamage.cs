@@ -9,7 +9,7 @@ namespace Badges
 
         protected override void ApplyToPlayer(Player player)
         {
-            // The handler stays subscribed after removal; DisapplyToPlayer only removes the
+            // DisapplyToPlayer unsubscribes the handler and removes the
             // modifier.
             player.WeaponHandler.OnWeaponChanged += OnWeaponChanged;
 
@@ -37,8 +37,8 @@ namespace Badges
             // Non-melee weapons remove the bonus, so it follows the weapon in hand.
             if (newWeapon.Data.Type.HasAnyFlag(WeaponType.Melee))
             {
-                // Each change to a melee weapon adds another modifier without removing the old one
-                // first.
+                // Each change to a melee weapon replaces the old modifier with a new one.
+                player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
                 player.Stat.AttackDamage.AddStatModifier(new StatModifierAdditive(this, result, StatOrderType.Multiply));
             }
             else
@@ -49,6 +49,7 @@ namespace Badges
 
         protected override void DisapplyToPlayer(Player player)
         {
+            player.WeaponHandler.OnWeaponChanged -= OnWeaponChanged;
             player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
         }
 

@@ -9,7 +9,7 @@ namespace Badges
 
         protected override void ApplyToPlayer(Player player)
         {
-            // The subscription is never undone by DisapplyToPlayer, which only removes the
+            // The subscription is undone by DisapplyToPlayer, which also removes the
             // modifier.
             player.WeaponHandler.OnWeaponChanged += OnWeaponChanged;
 
@@ -37,8 +37,9 @@ namespace Badges
             // Non-ranged weapons remove the bonus so it follows the held weapon.
             if (newWeapon.Data.Type.HasAnyFlag(WeaponType.Ranged))
             {
-                // Switching between ranged weapons adds a further modifier without clearing the
-                // previous one.
+                // Switching between ranged weapons clears the previous modifier before adding
+                // a new one.
+                player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
                 player.Stat.AttackDamage.AddStatModifier(new StatModifierAdditive(this, result, StatOrderType.Multiply));
             }
             else
@@ -49,6 +50,7 @@ namespace Badges
 
         protected override void DisapplyToPlayer(Player player)
         {
+            player.WeaponHandler.OnWeaponChanged -= OnWeaponChanged;
             player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
         }
 

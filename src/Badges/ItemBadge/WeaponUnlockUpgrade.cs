@@ -33,7 +33,8 @@ namespace Badges.ItemBadge
                 float minRange = ratio.x;
                 float maxRange = ratio.y;
 
-            for (int i = 0; i < UnityEngine.Random.Range(minRange, maxRange); i++)
+            float spawnCount = UnityEngine.Random.Range(minRange, maxRange);
+            for (int i = 0; i < spawnCount; i++)
             {
                 // Stops early if the spawner goes away during the 0.1-second waits between spawns.
                 if (!NetworkSingleton<BaseItemSpawner>.IsExist) return;

@@ -14,8 +14,6 @@ namespace Badges
     {
         protected override string UpgradeId => "Badge_Revival";
 
-        private CancellationTokenSource _cancellationTokenSource;
-
         private float RespawnChance => Data.Params[0];
 
         protected override void OnCmdApply()
@@ -41,13 +39,12 @@ namespace Badges
 
         private async UniTask RespawnAsync(Player target)
         {
-            // A newer death cancels any pending respawn, so only the most recent death within 0.8
-            // seconds is respawned.
-            _cancellationTokenSource?.Cancel();
+            // Each death waits on its own token, so a newer death leaves other pending respawns
+            // untouched.
             // Linked to the object's destroy token so the wait ends if the badge is destroyed.
-            _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
+            using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
 
-            await UniTask.Delay(TimeSpan.FromSeconds(0.8f), cancellationToken: _cancellationTokenSource.Token);
+            await UniTask.Delay(TimeSpan.FromSeconds(0.8f), cancellationToken: cancellationTokenSource.Token);
             // Checked after the delay so nobody respawns once the game has ended during the wait.
             if (NetworkSingleton<GameOverHandler>.Instance.IsGameOver)
             {

@@ -18,7 +18,7 @@ namespace Badges.Trial.OvercomeConditions
 
         public MoveFloor(TrialBadge trialBadge, float[] conditionParams) : base(trialBadge, 0, conditionParams)
         {
-            _subscription = NetworkSingleton<Floor.Underworld>.Instance.CurrentFloor.Subscribe(OnFloorChanged);
+            _subscription = NetworkSingleton<Floor.Underworld>.Instance.CurrentFloor.Skip(1).Subscribe(OnFloorChanged);
         }
 
         void OnFloorChanged(uint floor)

@@ -25,6 +25,7 @@ namespace Badges.Trial.OvercomeConditions
 			{
 				// Pairwise gives old and new weapons, so the reload handler moves to whichever
 				// weapon is held.
+				OnWeaponChanged((null, playerObjectController.WeaponHandler.ReactiveCurrentWeapon.Value));
 				playerObjectController.WeaponHandler.ReactiveCurrentWeapon.Pairwise().Subscribe(OnWeaponChanged).AddTo(ref DisposableBag);
 			}
 		}

@@ -17,6 +17,16 @@ public class TeamDeath : OvercomeConditionBase<int>
         }
     }
 
+    public override void Dispose()
+    {
+        foreach (var player in PlayerManager.Players.Select(x => x.Player))
+        {
+            player.OnClientDeadEvent -= OnPlayerDead;
+        }
+
+        base.Dispose();
+    }
+
     void OnPlayerDead(AttackEvent attackEvent)
     {
         MissionState++;

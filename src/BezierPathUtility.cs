@@ -125,9 +125,10 @@ public static class BezierPathUtility
         {
             if (arcLengthTable[i] <= uniformT && uniformT <= arcLengthTable[i + 1])
             {
-                // Equal neighbours give 0/0 here, but that happens only if uniformT equals them;
+                // Equal neighbours would give 0/0 here, so they map to the start of the bracket;
                 // the first bracket that matches wins.
-                float t = (uniformT - arcLengthTable[i]) / (arcLengthTable[i + 1] - arcLengthTable[i]);
+                float span = arcLengthTable[i + 1] - arcLengthTable[i];
+                float t = span > 0 ? (uniformT - arcLengthTable[i]) / span : 0;
                 return (i + t) / (arcLengthTable.Length - 1);
             }
         }

@@ -26,6 +26,7 @@ public class Bomber : BossBase
         {
             // The hit is marked as not processable while invincibility is on.
             attackEvent.isProcessable = false;
+            return;
         }
         // Explosion hits deal triple damage, count as critical, cancel running skills and play the
         // shock animation. For example, 20 explosion damage becomes 60.

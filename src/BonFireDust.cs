@@ -11,6 +11,8 @@ public class BonFireDust : MonoBehaviour
 
     private float _timer;
 
+    private Coroutine _returnColorRoutine;
+
     private System.Collections.IEnumerator Start()
     {
         GameObject localGamePlayer = null;
@@ -35,6 +37,13 @@ public class BonFireDust : MonoBehaviour
         yield break;
     }
 
+    private void OnTriggerEnter2D(Collider2D other)
+    {
+        if (!other.CompareTag("Player") || _returnColorRoutine == null) return;
+        StopCoroutine(_returnColorRoutine);
+        _returnColorRoutine = null;
+    }
+
     private void OnTriggerStay2D(Collider2D other)
     {
         Debug.Log("OnTriggerStay");
@@ -57,7 +66,8 @@ public class BonFireDust : MonoBehaviour
         Debug.Log("OnTriggerExit");
         if (!other.CompareTag("Player")) return;
 
-        StartCoroutine(ReturnColor());
+        if (_returnColorRoutine != null) StopCoroutine(_returnColorRoutine);
+        _returnColorRoutine = StartCoroutine(ReturnColor());
     }
 
     private System.Collections.IEnumerator ReturnColor()

@@ -806,6 +806,8 @@ public class BossBase : LivingEntityComponent, IPoolable, IPingable, ISummonable
             BossMove.NetworkTransformBase.enabled = true;
         
         ClientRemoveGroggyEffect();
+        Phase = 1;
+        ReactivePhase.Value = 1;
 
         // The code above also runs on clients. The skill and timer state below is owned by the
         // server.

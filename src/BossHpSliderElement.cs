@@ -203,6 +203,9 @@ public class BossHpSliderElement : HpSlider
             if (_accumulatedGroggyDamageEffect == null)
             {
                 _accumulatedGroggyDamageEffect = PoolManager.Get(groggyDamageEffectImage, groggyDamageEffectImage.transform.parent);
+                _accumulatedGroggyDamageEffect.color = groggyDamageEffectImage.color;
+                _accumulatedGroggyDamageEffect.rectTransform.localScale = Vector3.one;
+                _accumulatedGroggyDamageEffect.rectTransform.localRotation = Quaternion.identity;
                 _accumulatedGroggyDamageEffect.rectTransform.anchoredPosition = new Vector2(currentWidth, 0);
                 _accumulatedGroggyDamageEffect.rectTransform.sizeDelta = new Vector2(effectWidth, size.y);
                 _accumulatedGroggyDamageEffect.gameObject.SetActive(true);

@@ -17,6 +17,18 @@ public class BossMadController: MonoBehaviour
 
     private Dictionary<SpriteRenderer, Material> _highlightRenderers = new Dictionary<SpriteRenderer, Material>();
 
+    private readonly Dictionary<Material, Color> _originMadColors = new Dictionary<Material, Color>();
+
+    private Color GetOriginMadColor(Material material)
+    {
+        if (!_originMadColors.TryGetValue(material, out var color))
+        {
+            color = material.GetColor(BossMadColorHash);
+            _originMadColors[material] = color;
+        }
+        return color;
+    }
+
     public static readonly int BossMadColorHash = Shader.PropertyToID("_MadColor");
 
     public enum BossMadState
@@ -170,9 +182,9 @@ public class BossMadController: MonoBehaviour
 
         if (TryGetNewMaterial(_materialMatches, bossMadState, out var targetNewMaterial))
         {
-            // The colour is stored, then alpha is set to 0 and tweened back up to it. A second
-            // call during a fade reads the already faded colour, so the target alpha is lower.
-            var originColor = targetNewMaterial.GetColor(BossMadColorHash);
+            // The colour first read from each material is kept, then alpha is set to 0 and
+            // tweened back up to it, so later calls always fade to that colour.
+            var originColor = GetOriginMadColor(targetNewMaterial);
             targetNewMaterial.SetColor(BossMadColorHash, new Color(originColor.r, originColor.g, originColor.b, 0));
             DOTween.To(() => targetNewMaterial.GetColor(BossMadColorHash), x => targetNewMaterial.SetColor(BossMadColorHash, x), originColor,0.5f)
                 .SetEase(Ease.Linear)
@@ -182,7 +194,7 @@ public class BossMadController: MonoBehaviour
 
         if (TryGetNewMaterial(_materialMatches2, bossMadState, out var targetNewMaterial2))
         {
-            var originColor = targetNewMaterial2.GetColor(BossMadColorHash);
+            var originColor = GetOriginMadColor(targetNewMaterial2);
             targetNewMaterial2.SetColor(BossMadColorHash, new Color(originColor.r, originColor.g, originColor.b, 0));
             DOTween.To(() => targetNewMaterial2.GetColor(BossMadColorHash), x => targetNewMaterial2.SetColor(BossMadColorHash, x), originColor,0.5f)
                 .SetEase(Ease.Linear)
@@ -259,7 +271,7 @@ public class BossMadController: MonoBehaviour
 
         if (TryGetNewMaterial(_materialMatches, _currentBossMadState, out var targetNewMaterial))
         {
-            var originColor = targetNewMaterial.GetColor(BossMadColorHash);
+            var originColor = GetOriginMadColor(targetNewMaterial);
             var newColor = new Color(originColor.r, originColor.g, originColor.b, 0);
             DOTween.To(() => targetNewMaterial.GetColor(BossMadColorHash), x => targetNewMaterial.SetColor(BossMadColorHash, x), newColor,0.5f)
                 .SetEase(Ease.Linear)
@@ -269,7 +281,7 @@ public class BossMadController: MonoBehaviour
 
         if (TryGetNewMaterial(_materialMatches2, _currentBossMadState, out var targetNewMaterial2))
         {
-            var originColor = targetNewMaterial2.GetColor(BossMadColorHash);
+            var originColor = GetOriginMadColor(targetNewMaterial2);
             var newColor = new Color(originColor.r, originColor.g, originColor.b, 0);
             DOTween.To(() => targetNewMaterial2.GetColor(BossMadColorHash), x => targetNewMaterial2.SetColor(BossMadColorHash, x), newColor,0.5f)
                 .SetEase(Ease.Linear)

@@ -53,7 +53,7 @@ public class BossPathChase : BossMove
                 var prevMoveSpeed = _isProtectMode ? ProtectPresetMoveSpeed : PresetMoveSpeed;
                 _isProtectMode = value;
                 // A _startTime of zero or below means the boss is still walking to the path's
-                // entry point, so there is no path time to rebase yet.
+                // entry point, so only the entry point's progress time is rescaled to the new speed.
                 if(_currentRunPath != null && _startTime > 0)
                 {
                     var nowTs = Time.time - _startTime;
@@ -72,6 +72,8 @@ public class BossPathChase : BossMove
                     // carries everything travelled before it.
                     _startTime = Time.time;
                 }
+                else if (_currentRunPath != null)
+                    _closestProgressTime = _closestProgressTime * prevMoveSpeed / MoveSpeed;
             }
         }
         
@@ -337,10 +339,10 @@ public class BossPathChase : BossMove
                 HandleDirectionalMovement(target.transform.position);
                 MovementAnimation?.OnMoveStateChanged(true);
             }
-            else if(paused)
+            else
             {
                 // Stop only on the transition from moving, so a destination reset is not issued
-                // every paused frame.
+                // every stopped frame.
                 if (!_prevIsMove)
                     return;
 

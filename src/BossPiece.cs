@@ -256,9 +256,9 @@ public class BossPiece : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
             }
         }
 
-        // The escape fires when the spread of hit positions reaches the threshold; a smaller
+        // The escape fires when the spread of hit positions stays below the threshold; a larger
         // spread returns false and keeps the window.
-        if (maxDistance < _cornerEscapeDistanceThreshold)
+        if (maxDistance >= _cornerEscapeDistanceThreshold)
         {
             return false;
         }
@@ -686,9 +686,8 @@ public class BossPiece : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
                 {
                     Vector2 reflectedVel = Vector2.Reflect(currentVel, collisionNormal);
 
-                    // The Vector3-to-Vector2 conversion drops z, so the new velocity is
-                    // (reflected.x, old y) * elasticity.
-                    _currentVelocity = new Vector3(reflectedVel.x, _currentVelocity.y, reflectedVel.y) * _elasticity;
+                    // The new velocity is the reflected velocity scaled by elasticity.
+                    _currentVelocity = reflectedVel * _elasticity;
 
                     if (IsGrounded)
                     {
@@ -761,9 +760,9 @@ public class BossPiece : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
 
         Vector2 reflectedVel = Vector2.Reflect(currentVel, normal);
 
-        // Same conversion as the player bounce: y keeps its old value instead of reflected.y. The
-        // 0.01 nudge then pushes the piece out of the surface.
-        _currentVelocity = new Vector3(reflectedVel.x, _currentVelocity.y, reflectedVel.y) * _elasticity;
+        // Same reflection as the player bounce. The 0.01 nudge then pushes the piece out of the
+        // surface.
+        _currentVelocity = reflectedVel * _elasticity;
 
         transform.position += (Vector3)(normal * 0.01f);
 

@@ -4,7 +4,7 @@ using UnityEngine.SceneManagement;
 using Debug = UnityEngine.Debug;
 
 [SingletonLifeTime(LifeTime.Network)]
-public class BossPieceManager : NetworkSingleton<ItemManager>
+public class BossPieceManager : NetworkSingleton<BossPieceManager>
 {
     public static List<BossPiece> Pieces { get; } = new();
     private static readonly HashSet<BossPiece> ManagedPiece = new();

@@ -608,6 +608,11 @@ public class BossRing : NetworkBehaviour, IPoolable, IFloorReady
     
     public virtual void OnSpawned()
     {
+        if (NetworkSingleton<DayCycleManager>.IsExist)
+        {
+            NetworkSingleton<DayCycleManager>.Instance.OnStatusChanged -= OnStatusChanged;
+            NetworkSingleton<DayCycleManager>.Instance.OnStatusChanged += OnStatusChanged;
+        }
         PlayableDirector.time = 0;
         foreach (var preLoadData in preLoadPrefabs)
         {

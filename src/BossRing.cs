@@ -83,9 +83,10 @@ public class BossRingContaner : MonoSingleton<BossRingContaner>
             }
             else
             {
-                // The ring has outlived its range; it is released but the field is only replaced
-                // if a matching entry is found below.
+                // The ring has outlived its range; it is released and the field is cleared until
+                // a matching entry is found below.
                 NetworkPoolManager.Release(_currentBossRing);
+                _currentBossRing = null;
             }
         }
 

@@ -273,7 +273,7 @@ public class BossSkillHolder : NetworkBehaviour, IWithData<Data.BossSkill>
     
     public virtual bool IsAttackable => true;
 
-    protected float GetDamage => BossBase.CurrentEntity.Stat.AttackDamage.Value * Data.AttackDamage * SkillAttackDamageRatioField;
+    protected float GetDamage => BossBase.CurrentEntity.Stat.AttackDamage.Value * Data.AttackDamage * SkillAttackDamageRatio;
     
     // 타겟에게 실제로 데미지를 입힘 (타겟이랑 연결되면 true)
     public virtual bool AttackTarget(Entity target, Vector2 pos = default)

@@ -137,8 +137,11 @@ public class BossSkillSpawnBomb : BossSkillHolder
         // cancelled.
         while (_isAttack == false && !SkillCancellationTokenSource.Token.IsCancellationRequested)
         {
-            Vector2 dir = Target.CenterPos - (Vector2)BossBase.transform.position;
-            BossWatch.SetWatchDir(dir);
+            if (Target != null)
+            {
+                Vector2 dir = Target.CenterPos - (Vector2)BossBase.transform.position;
+                BossWatch.SetWatchDir(dir);
+            }
             await UniTask.DelayFrame(1, cancellationToken: SkillCancellationTokenSource.Token);
         }
     }

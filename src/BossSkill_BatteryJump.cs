@@ -89,7 +89,8 @@ public class BossSkill_BatteryJump : BossSkillHolder
 
             if (Target == null)
             {
-                // This return skips the StopSkill call at the end of the method.
+                // StopSkill runs here before returning, as it does at the end of the method.
+                StopSkill();
                 return;
             }
 

@@ -643,7 +643,16 @@ public class BossSkill_Bite : BossSkill_Spike
                 Vector3.Lerp(endPosition, naedanItem.itemSpriteTransform.position, t)
             );
 
-            await UniTask.Yield(cancellationToken: SkillCancellationTokenSource.Token);
+            try
+            {
+                await UniTask.Yield(cancellationToken: SkillCancellationTokenSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                _naedanAbsorbLineRenderer.positionCount = 0;
+                _naedanAbsorbLineRenderer.enabled = false;
+                throw;
+            }
         }
     }
 
@@ -680,7 +689,21 @@ public class BossSkill_Bite : BossSkill_Spike
             _naedanAbsorbLineRenderer.SetPosition(0, newPosition);
             _naedanAbsorbSpriteRenderer.transform.position = newPosition;
 
-            await UniTask.Yield(cancellationToken: SkillCancellationTokenSource.Token);
+            try
+            {
+                await UniTask.Yield(cancellationToken: SkillCancellationTokenSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                if (NetworkServer.active)
+                {
+                    this.RafflesiaBoss.WaitForReleaseNaedanItem = false;
+                }
+                _naedanAbsorbLineRenderer.positionCount = 0;
+                _naedanAbsorbLineRenderer.enabled = false;
+                _naedanAbsorbSpriteRenderer.enabled = false;
+                throw;
+            }
         }
 
         if (NetworkServer.active)

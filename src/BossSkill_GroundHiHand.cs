@@ -106,13 +106,13 @@ public class BossSkill_GroundHiHand : BossSkillHolder
 			RpcSpawnEffect(_targetPos);
 			RpcAttackInRangePosition(_handScale / 2f, _targetPos, YRatio);
 			
-			// One weighted draw per hand; it is not redrawn in the inner loop, so later spawns
-			// only happen if the remaining value is still at or below a later weight.
-			var random = Random.Range(0f, _totalWeight);
+			// One weighted draw per spawned minion, redrawn at the start of each inner iteration.
+			float random;
 			// Random.Range with int bounds excludes the maximum, and it is reevaluated each
 			// iteration, so the count varies between 2 and 4.
 			for (var count = 0; count < Random.Range(2, 5); count++)
 			{
+				random = Random.Range(0f, _totalWeight);
 				foreach (var data in _splitDatas)
 				{
 					random -= data.weight;

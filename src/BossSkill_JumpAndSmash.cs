@@ -99,6 +99,8 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
             return;
         }
         EaterBoss.IsGrounded = true;
+        RpcActiveRootCollider(true);
+        BossBase.SetSortingOrder(0);
     }
 
     protected override async UniTask Skill(System.Threading.CancellationToken cancellationToken)
@@ -122,7 +124,7 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
         BossAnimator.SetTrigger(JumpTrigger);
         
         await UniTask.WaitForSeconds(_startWaitTime / AttackSpeed, cancellationToken: cancellationToken);
-        // The root collider stays off while airborne and is turned back on only in OnAttackEnd.
+        // The root collider stays off while airborne and is turned back on in StopSkill.
         RpcActiveRootCollider(false);
         
         Vector3? targetPosition = GetTargetPos();
@@ -182,7 +184,7 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
         
         await UniTask.WaitForSeconds(_endWaitTime/ AttackSpeed, cancellationToken: cancellationToken);
         
-        // A cancelled wait reaches StopSkill without re-enabling the root collider.
+        // A cancelled wait reaches StopSkill, which re-enables the root collider.
         if (cancellationToken.IsCancellationRequested)
         {
             StopSkill();
@@ -257,7 +259,7 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
         if (target is Player player)
         { 
             // Players whose item is not grounded are not hit.
-            if (!player.Item.IsGrounded)
+            if (player.Item != null && !player.Item.IsGrounded)
                 return false;
             return base.AttackTarget(target, pos);
           

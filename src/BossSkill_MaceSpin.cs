@@ -121,7 +121,7 @@ public class BossSkill_MaceSpin : BossSkillHolder
                 // An entity becomes hittable again once the blade has moved more than 90 degrees
                 // past where it was hit. This lets the 1.65-turn throw spin hit a player more than
                 // once.
-                if (Mathf.DeltaAngle(entityRotate.Rotate, angle) > 90)
+                if (Mathf.Abs(Mathf.DeltaAngle(entityRotate.Rotate, angle)) > 90)
                 {
                     removeList.Add(entityRotate);
                 }

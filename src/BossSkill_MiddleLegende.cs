@@ -280,21 +280,21 @@ public class BossSkill_MiddleLegende : BossSkillHolder, ISkrrBossSkill
             float elapsedTime = Time.time - startTime;
             // This spawns at most three projectiles in one frame, so a long frame does not spawn
             // the whole backlog at once.
-            while (currentIndex * unitTime < elapsedTime && count++ <= 2)
+            while (currentIndex < _bulletCount && currentIndex * unitTime < elapsedTime && count++ <= 2)
             {
-                // The index is raised before each spawn, and the loop returns when it reaches
-                // _bulletCount - 1.
-                if (++currentIndex >= _bulletCount - 1)
-                {
-                    return;
-                }
-
-                var animateIndex = AnimateCountToIndex(currentIndex);
+                // The index is raised after each spawn, and spawning stops once every index from 0
+                // to _bulletCount - 1 has appeared.
+                var animateIndex = AnimateCountToIndex(currentIndex++);
                 Vector2 spawnPosition = (Vector2)_shotTransform.position + GetDirection(animateIndex) * _projectileOffset;
                 GameObject projectile = PoolManager.Get(_projectilePrefab, spawnPosition, Quaternion.identity);
                 _floatingProjectileDict.Add(animateIndex, projectile);
                 _additiveAnimatedPositions.Add(animateIndex, Vector2.zero);
                 _projectileStartTimes.Add(animateIndex, Time.time);
+            }
+
+            if (currentIndex >= _bulletCount && elapsedTime >= _chargeTime)
+            {
+                return;
             }
             
             await UniTask.Yield(_animationCancellationTokenSource.Token);

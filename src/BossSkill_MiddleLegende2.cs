@@ -227,10 +227,9 @@ public class BossSkill_MiddleLegende2 : BossSkillHolder, ISkrrBossSkill
             BossAnimator.SetTrigger(ChargeHash);
 
         // A single token source is shared by both charge loops, the screw rounds and the Update
-        // position logic. Cancelling it after the last wave stops every loop, including the screw
-        // rounds if they are still running.
+        // position logic. It is cancelled once the last wave and the screw rounds have both ended.
         _animationCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
-        ChargeAndScrewShotAttack().Forget();
+        var screwTask = ChargeAndScrewShotAttack();
         await StartChargingAnimation();
         
         if (NetworkServer.active)
@@ -257,8 +256,8 @@ public class BossSkill_MiddleLegende2 : BossSkillHolder, ISkrrBossSkill
             await UniTask.Delay(System.TimeSpan.FromSeconds(_divideShotTime), cancellationToken: _animationCancellationTokenSource?.Token ?? default);
         }
         
-        // Cancelling here also stops ChargeAndScrewShotAttack and its spawns, so the screw rounds
-        // only finish if they are done within this attack's time.
+        // The screw rounds are awaited first, so they all fire before the shared token is cancelled.
+        await screwTask;
         _animationCancellationTokenSource?.Cancel();
     }
 

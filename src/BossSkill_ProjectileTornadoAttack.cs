@@ -232,10 +232,14 @@ public class BossSkill_ProjectileTornadoAttack : BossSkillHolder, ISkrrBossSkill
             _additiveRotateAnimatedPositions.Add(Vector2.zero);
             _projectileStartTimes.Add(Time.time);
             // With _rotateTimeRatio 0.5, 2s and 6 bullets, the gap is 2/7 × 0.5 ≈ 0.14s, so all
-            // spawn in the first half of the charge. Completing this loop is what ends the charge,
-            // so it does not wait the full _chargeTime.
+            // spawn in the first half of the charge. The rest of _chargeTime is waited out after
+            // this loop.
             await UniTask.Delay(TimeSpan.FromSeconds(ChargeTime / (_bulletCount + 1) * _rotateTimeRatio), cancellationToken: _animationCancellationTokenSource?.Token ?? default);
         }
+
+        var remaining = _startCommonTime + ChargeTime - Time.time;
+        if (remaining > 0f)
+            await UniTask.Delay(TimeSpan.FromSeconds(remaining), cancellationToken: _animationCancellationTokenSource?.Token ?? default);
     }
 
     private void ShotBullet(Vector2 direction)

@@ -131,13 +131,14 @@ public class BossSkill_Psychic : BossSkillHolder
         }
         else
         {
+            Target = null;
             var randomPos = CurrentEntity.CenterPos + (Random.insideUnitCircle * 5);
             Direction = (randomPos - CurrentEntity.CenterPos).normalized;
         }
 
-        // This line replaces the Direction set in either branch above and reads Target even when
-        // the else branch left it unchanged.
-        Direction = (Target.CenterPos - CurrentEntity.CenterPos).normalized;
+        // This line recomputes the Direction toward Target only when the branch above chose one.
+        if (Target != null)
+            Direction = (Target.CenterPos - CurrentEntity.CenterPos).normalized;
 
         BossWatch.SetWatchDir(Direction, 0f);
 

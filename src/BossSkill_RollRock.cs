@@ -96,6 +96,7 @@ public class BossSkill_RollRock : BossSkill_MoleDigUp
         if (_rollRock != null)
         {
             NetworkPoolManager.Release(_rollRock);
+            _rollRock = null;
         }
         Debug.Log("BossSkill_RollRock: Skill stopped and RollRock released.");
     }

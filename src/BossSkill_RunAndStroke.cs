@@ -193,10 +193,10 @@ public class BossSkill_RunAndStroke : BossSkillHolder
             float segmentLength = Vector3.Distance(start, end);
 
             // lastEffectDistance is cumulative along the whole trail, so spacing carries across
-            // segment boundaries. A zero-length segment makes t NaN, which Clamp01 turns into 0.
+            // segment boundaries. A zero-length segment uses t = 0.
             while (lastEffectDistance <= totalDistance + segmentLength)
             {
-                float t = (lastEffectDistance - totalDistance) / segmentLength;
+                float t = segmentLength > 0f ? (lastEffectDistance - totalDistance) / segmentLength : 0f;
                 t = Mathf.Clamp01(t);
 
                 Vector3 effectPosition = Vector3.Lerp(start, end, t);
@@ -236,7 +236,11 @@ public class BossSkill_RunAndStroke : BossSkillHolder
     [ClientRpc]
     private void RpcAddPoint(Vector3 point)
     {
-        _capturedPoints.Add(point);
+        // On a host the server has already stored this point.
+        if (!isServer)
+        {
+            _capturedPoints.Add(point);
+        }
         // While trailing, drawing is left to the trail-position updates, which add the live tail
         // vertex.
         if (!_isTrailing)

@@ -102,7 +102,7 @@ public class BossSkill_SlashUp : BossSkill_MoleDigUp
                 (Mathf.Pow(Random.Range(0f, 1f), 0.5f) * _secondRockDistance);
             // Squashes the vertical offset to match the ground's perspective ratio used by the
             // warning and hit ranges.
-            newPos.y *= YRatio;
+            newPos.y = pos.y + (newPos.y - pos.y) * YRatio;
             ShotSecondBulletToTarget(pos, newPos);
         }
     }

@@ -138,6 +138,7 @@ public class BossSkill_Spike : BossSkillHolder, IScatterSkill
         if (allAvailablePositions == null || allAvailablePositions.Count == 0)
         {
             Debug.LogWarning("No positions available for spike pattern.");
+            OnAttackEnd();
             return;
         }
 

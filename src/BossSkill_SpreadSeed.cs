@@ -55,31 +55,39 @@ public class BossSkill_SpreadSeed : BossSkillHolder
 
     protected override async UniTask Skill(System.Threading.CancellationToken cancellationToken)
     {
-        // Hide is turned off during the spit and back on only after every seed is planted.
-        // Cancellation skips the restore.
+        // Hide is turned off during the spit and back on after every seed is planted.
+        // If the skill is cancelled mid-spit, hide is still turned back on, unless a stun cancelled
+        // it: the stun exposes the boss and hides it again at its end.
         RafflesiaBoss?.IsHideActive(false);
 
-        for (int i = 0; i < _seedCount; i++)
+        try
         {
-            var seedPosition = GetRandomWorldPositionAroundBoss();
-            Direction = (seedPosition - BossBase.transform.position).normalized;
+            for (int i = 0; i < _seedCount; i++)
+            {
+                var seedPosition = GetRandomWorldPositionAroundBoss();
+                Direction = (seedPosition - BossBase.transform.position).normalized;
 
-            float delay = _seedSpawnInterval;
+                float delay = _seedSpawnInterval;
 
-            BossWatch.SetWatchDir(Direction, delay * _rotateRatio, Ease.Linear);
-            // The spit trigger fires 0.06 s before planting. With interval 0.2 and ratio 0.5 the
-            // waits are 0.04, 0.06 and 0.1 s per seed. A rotate part shorter than 0.06 s gives a
-            // negative wait.
-            await UniTask.WaitForSeconds(delay * _rotateRatio - 0.06f, false, PlayerLoopTiming.Update, cancellationToken);
+                BossWatch.SetWatchDir(Direction, delay * _rotateRatio, Ease.Linear);
+                // The spit trigger fires 0.06 s before planting. With interval 0.2 and ratio 0.5 the
+                // waits are 0.04, 0.06 and 0.1 s per seed. A rotate part shorter than 0.06 s gives a
+                // negative wait.
+                await UniTask.WaitForSeconds(delay * _rotateRatio - 0.06f, false, PlayerLoopTiming.Update, cancellationToken);
 
-            BossAnimator.SetTrigger(SpitHash);
-            await UniTask.WaitForSeconds(0.06f, false, PlayerLoopTiming.Update, cancellationToken);
+                BossAnimator.SetTrigger(SpitHash);
+                await UniTask.WaitForSeconds(0.06f, false, PlayerLoopTiming.Update, cancellationToken);
 
-            PlantSeedToPosition(seedPosition);
-            await UniTask.WaitForSeconds(delay * (1 - _rotateRatio), false, PlayerLoopTiming.Update, cancellationToken);
+                PlantSeedToPosition(seedPosition);
+                await UniTask.WaitForSeconds(delay * (1 - _rotateRatio), false, PlayerLoopTiming.Update, cancellationToken);
+            }
+        }
+        finally
+        {
+            if (!MonsterStateController.HasState(MonsterState.Groggy))
+                RafflesiaBoss?.IsHideActive(true);
         }
 
-        RafflesiaBoss?.IsHideActive(true);
         await UniTask.WaitForSeconds(_endDelay, false, PlayerLoopTiming.Update, cancellationToken);
 
         StopSkill();

@@ -46,6 +46,10 @@ public class Bow : ProjectileChargeButtonUpWeapon
         Player.Stat.RemoveStatModifiersFromSource(this);
         PlayerAttack.StopAttack();
 
+        foreach (GameObject arrow in _arrows)
+        {
+            PoolManager.Release(arrow);
+        }
         _arrows.Clear();
     }
 

@@ -247,7 +247,7 @@ public class BulletEnemyAttack : Attack, IWithData<Data.MonsterEntity>, IMonster
         var attackTarget = CurrentEntity.AttackTargets;
         explosionManager.CreateExplosion(attackEvent, pos, range, default, attackTarget);
 
-        WaitAndRelease();
+        NetworkPoolManager.Release(gameObject);
     }
 
     [Command(requiresAuthority = false)]

@@ -87,7 +87,7 @@ public class BulletManager : NetworkSingleton<BulletManager>
             }
         }
 
-        if (attackEvent.attacker.isOwned)
+        if (attackEvent != null && attackEvent.attacker.isOwned)
         {
             CmdCreateShotGunBullet(start, targets, bulletType, maxDistance, speed, attackEvent, bulletIDs, randomDist);
         }

@@ -64,9 +64,14 @@ public class CampSelectionUI : NetworkBehaviour, ISharedUI
     }
 
     [Command(requiresAuthority = false)]
-    private void CmdTraitSelected(int index)
+    private void CmdTraitSelected(int index, NetworkConnectionToClient sender = null)
     {
         if (_options == null || index < 0 || index >= _options.Length || index >= campUpgradeTraitUIs.Length)
+        {
+            return;
+        }
+
+        if (sender != NetworkServer.localConnection && sender != _target.Player.PlayerObjectController.connectionToClient)
         {
             return;
         }

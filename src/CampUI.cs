@@ -99,7 +99,15 @@ public class CampUI : MonoBehaviour, ISharedUI
 
         // With no evolvable traits anywhere, the camera, timer and groups are never shown, so Hide
         // is not reached from a selection.
-        if (!available) return;
+        if (!available)
+        {
+            sprites.SetSortingOrder(0);
+            sprites.SetSortingLayer(_defaultSortingLayer);
+            sprites.SetLayer(LayerMask.NameToLayer("Default"));
+            uiFade.SetActive(false);
+            this.DequeueUI();
+            return;
+        }
         
         cinemachineCamera.gameObject.SetActive(true);
         // Past three entries the camera moves up and zooms out per extra entry: a count of 5 gives

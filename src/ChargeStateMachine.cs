@@ -46,7 +46,7 @@ public class ChargeStateMachine : StateMachineBehaviour
     {
         base.OnStateExit(animator, stateInfo, layerIndex);
 
-        if (_isHologram)
+        if (_isHologram || _conditionController == null)
             return;
 
         // Enter and exit are paired, so the condition added on enter is removed here.

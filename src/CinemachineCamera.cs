@@ -52,7 +52,7 @@ public class CinemachineCamera : MonoBehaviour
         EatSizeValue = new TweenLocalCalculateValue(0);
         EatSizeValue.OnValueChanged += OnOrthographicSizeValueChanged;
         
-        TargetYOffsetValue = new TweenLocalCalculateValue(_composer.TargetOffset.y);
+        TargetYOffsetValue = new TweenLocalCalculateValue(0);
         TargetYOffsetValue.OnValueChanged += OnTargetYOffsetValueChanged;
     }
 

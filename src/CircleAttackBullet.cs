@@ -51,10 +51,12 @@ public class CircleAttackBullet : Bullet
             return;
         }
         Enemy enemy = attackEvent.attacker.GetComponent<Enemy>();
-        // enemy is taken with GetComponent and used without a null check, so End expects the
-        // attacker to carry an Enemy component.
+        // enemy is taken with GetComponent and may be missing, in which case only the attacker's
+        // own targets are used.
         List<Entity> entities =
-            EntityManager.GetAttackTargetsInRange(attackEvent.attacker.AttackTargets | enemy.Data.FirstTargetType, 
+            EntityManager.GetAttackTargetsInRange(enemy != null
+                    ? attackEvent.attacker.AttackTargets | enemy.Data.FirstTargetType
+                    : attackEvent.attacker.AttackTargets, 
                 AttackScale / 2, transform.position, 0.64f, true, false, false);
         entities.ForEach(value =>
         {

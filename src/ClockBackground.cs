@@ -7,9 +7,20 @@ public class ClockBackground : MonoBehaviour
     [SerializeField] private Transform nightBackground;
     [SerializeField] private Transform dayBackground;
 
+    private DayCycleManager dayCycleManager;
+
     private void Awake()
     {
         PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
+    }
+
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+        if (dayCycleManager != null)
+        {
+            dayCycleManager.OnStatusChanging -= OnDayStart;
+        }
     }
     
     /// <summary>
@@ -18,7 +29,12 @@ public class ClockBackground : MonoBehaviour
     /// </summary>
     private void OnLocalPlayerInitialized()
     {
-        NetworkSingleton<DayCycleManager>.Instance.OnStatusChanging += OnDayStart;
+        if (dayCycleManager != null)
+        {
+            dayCycleManager.OnStatusChanging -= OnDayStart;
+        }
+        dayCycleManager = NetworkSingleton<DayCycleManager>.Instance;
+        dayCycleManager.OnStatusChanging += OnDayStart;
     }
 
     /// <summary>

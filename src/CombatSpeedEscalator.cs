@@ -198,6 +198,10 @@ public class CombatSpeedEscalator : MonoSingleton<CombatSpeedEscalator>
     protected override void OnDestroy()
     {
         Reset();
+        GameEvent.Unsubscribe<OnCombatStartEvent>(OnCombatStart);
+        GameEvent.Unsubscribe<OnCombatEndEvent>(OnCombatEnd);
+        if (NetworkSingleton<DayCycleManager>.IsExist)
+            NetworkSingleton<DayCycleManager>.Instance.OnPlayStateChange -= OnPlayStateChange;
         _disposables.Dispose();
         base.OnDestroy();
     }

@@ -158,9 +158,9 @@ public class ConsentPlugItem : ItemEventBehaviour, IPoolable, IPoolSpawn, IPoolD
                 float distance = Vector3.Distance(_centerTransform.position, consent._detectionPoint.position);
                 if (!consent.IsPluggedIn && distance < _detectionRange)
                 {
-                    // The loop continues after a match, but TargetConsentPlugItem is already set,
-                    // so later sockets are not free anyway.
+                    // The loop stops after a match, so a plug connects to one socket only.
                     PlugIn(this, consent);
+                    break;
                 }
             }
         }

@@ -107,7 +107,7 @@ public class ControllableQuickLaser : ControllableSkillHolder
         }
 
         RpcLaser();
-        using var laser = new LaserHandle(PoolManager.Get(laserOriginPrefab, transform), _mrFistBoss.CurrentEntity, width);
+        var laser = new LaserHandle(PoolManager.Get(laserOriginPrefab, transform), _mrFistBoss.CurrentEntity, width);
         _activeLasers.Add(laser);
         var followTokenSource = new CancellationTokenSource();
         try

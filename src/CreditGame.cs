@@ -37,6 +37,13 @@ public class CreditGame : NetworkBehaviour
         
         StartGameAsync().Forget();
     }
+
+    private void OnDestroy()
+    {
+        Controls.Instance.Player.Move.started -= OnMovePerformed;
+        Controls.Instance.Player.Move.performed -= OnMovePerformed;
+        Controls.Instance.Player.Move.canceled -= OnMovePerformed;
+    }
     
     private void OnMovePerformed(InputAction.CallbackContext context)
     {

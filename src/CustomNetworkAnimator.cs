@@ -94,8 +94,8 @@ public class CustomNetworkAnimator : NetworkBehaviour, IPoolable, IPoolSpawn, IP
         while (_changeValueQueue.Count > 0)
         {
             ChangeValueInfo info = _changeValueQueue.Dequeue();
-            SetParameterValue(info.Id, info.Value);
             ChangeValue(info.Id, info.Value);
+            SetParameterValue(info.Id, info.Value);
         }
     }
 
@@ -129,6 +129,7 @@ public class CustomNetworkAnimator : NetworkBehaviour, IPoolable, IPoolSpawn, IP
         }
 
         _syncParameters = parameters;
+        _parameterDictionary.Clear();
 
         if (!Animator)
         {
@@ -270,7 +271,7 @@ public class CustomNetworkAnimator : NetworkBehaviour, IPoolable, IPoolSpawn, IP
         {
             RpcSetParameterValue(_changeValueRuntimeQueue, PlayerManager.Local.PlayerId);
         }
-        else if (isClient && NetworkClient.active)
+        else if (isClient && NetworkClient.active && changeSyncDirection != SyncDirection.ServerToClient)
         {
             CmdChangeValue(_changeValueRuntimeQueue);
         }

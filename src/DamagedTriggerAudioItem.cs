@@ -35,7 +35,7 @@ public class DamagedTriggerAudioItem : DamagedItemEvent
 
         _isMusic = !_isMusic;
         _timer = 0;
-        _canDamage = false;
+        _canDamage = !Data.IsDelay;
     }
 
     private async UniTask UpdateAsync()

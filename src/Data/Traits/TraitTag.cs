@@ -41,10 +41,10 @@ namespace Data.Traits
 		Potion = 1L << 29,
 		Bomb = 1L << 30,
 		/// <summary>
-		/// 1 &lt;&lt; 31 is an int shift, so this value is negative and is sign-extended to long.
-		/// It sets bits 31 to 63, not only bit 31.
+		/// 1L &lt;&lt; 31 is a long shift, so this value is positive and is not sign-extended.
+		/// It sets only bit 31.
 		/// </summary>
-		Groggy = 1 << 31,
+		Groggy = 1L << 31,
 		/// <summary>
 		/// Bits from 32 upward exist only because the enum is long, so storing a tag in an int
 		/// drops them.

@@ -15,7 +15,7 @@ public struct DayCycle
     [field: HideInInspector][SerializeField]
     private string name;
 
-    public DayCycleType DayCycleType { get; init; }
+    [field: SerializeField] public DayCycleType DayCycleType { get; init; }
     [field: SerializeField] public float Duration { get; set; }
     [field: SerializeField] public AnimationCurve Intensity { get; private set; }
     [field: SerializeField] public Gradient Color { get; private set; }

@@ -36,6 +36,7 @@ public class DaySkipVote : NetworkBehaviour
         {
             OnVoteEnded?.Invoke();
             _isVoting = false;
+            _votedPlayers.Clear();
         }
     }
 

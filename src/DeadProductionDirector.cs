@@ -51,6 +51,9 @@ public class DeadProductionDirector : NetworkBehaviour, IPoolable
 
     protected virtual void OnPlayableDirectorStopped(PlayableDirector director)
     {
+        if (_productionEnded) return;
+        _productionEnded = true;
+        
         // Stops the polling loop so a Hold-mode end cannot run this handler a second time.
         _followPlayableCancellationTokenSource?.Cancel();
         
@@ -107,6 +110,7 @@ public class DeadProductionDirector : NetworkBehaviour, IPoolable
         
         // Cancels any earlier loop so only one poller watches this director.
         _followPlayableCancellationTokenSource?.Cancel();
+        _productionEnded = false;
         _followPlayableCancellationTokenSource = new CancellationTokenSource();
         FollowPlayableAsync().Forget();
         
@@ -115,6 +119,7 @@ public class DeadProductionDirector : NetworkBehaviour, IPoolable
     }
 
     CancellationTokenSource _followPlayableCancellationTokenSource;
+    private bool _productionEnded;
     
     private async UniTask FollowPlayableAsync()
     {

@@ -14,7 +14,7 @@ public class DeadSlowEffecter : NetworkSingleton<DeadSlowEffecter>
     /// Overwritten by every GoSlow call, so it holds the factor of the latest request.
     /// </summary>
     private float _timeMultiplier = 0.2f;
-    private float OriginMultiplier => Mathf.Max(1f / _timeMultiplier, 30f);
+    private float OriginMultiplier => Mathf.Min(1f / _timeMultiplier, 30f);
     
     CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
     private void ApplySlowEffect(float duration = 1f)
@@ -32,6 +32,9 @@ public class DeadSlowEffecter : NetworkSingleton<DeadSlowEffecter>
         // fixedDeltaTime is scaled with timeScale so physics steps keep the same count per scaled
         // second.
         DOTween.To(() => Time.fixedDeltaTime, x => Time.fixedDeltaTime = x, 0.02f * _timeMultiplier, duration)
+            .SetUpdate(true)
+            .WithCancellation(_cancellationTokenSource.Token);
+        DOTween.To(() => TimeManager.Instance.InverseTimeScale, x => TimeManager.Instance.InverseTimeScale = x, OriginMultiplier, duration)
             .SetUpdate(true)
             .WithCancellation(_cancellationTokenSource.Token);
     }

@@ -8,17 +8,18 @@ using UnityEngine;
 /// </summary>
 public abstract class EventDialog : ScriptableObject
 {
-    protected DialogWindow DialogWindow;
+    protected internal DialogWindow DialogWindow;
     public abstract void Init();
 }
 
 public partial class DialogWindow : MonoBehaviour
 {
     /// <summary>
-    /// Only calls Init; the dialog is responsible for showing its own pages.
+    /// Gives the dialog this window, then calls Init; the dialog is responsible for showing its own pages.
     /// </summary>
     public void EventStart(EventDialog dialog)
     {
+        dialog.DialogWindow = this;
         dialog.Init();
     }
 

@@ -93,7 +93,7 @@ public class DevilOutEffect : MonoBehaviour, IPoolable
             _directionQueue.Clear();
             
             // The callback is cleared before release so it runs at most once per trip.
-            _onComplete?.Invoke(direction);
+            _onComplete?.Invoke(direction2);
             _onComplete = null;
             PoolManager.Release(gameObject);   
         }

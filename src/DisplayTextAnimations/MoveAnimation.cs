@@ -28,8 +28,6 @@ namespace DisplayTextAnimations
 
         protected override Tween Tween(DisplayText target)
         {
-            LMotion.Create(target.transform.localPosition, target.transform.localPosition + EndValue, Duration)
-                .BindToLocalPosition(target.transform);
             return target.transform.DOLocalMove(EndValue, Duration).SetRelative();
         }
     }

@@ -51,7 +51,7 @@ namespace DisplayTextAnimations.TransformAnimation
         protected override Tween Tween(DisplayText target)
         {
             // Same as the random jump, but the side is fixed by IsLeft.
-            var rad = Random.Range(AngleMin, AngleMax) * (IsLeft ? -1 : 1) + 90;
+            var rad = Random.Range(AngleMin, AngleMax) * (IsLeft ? 1 : -1) + 90;
             
             var randomPos = new Vector2(Mathf.Cos(rad * Mathf.Deg2Rad), Mathf.Sin(rad * Mathf.Deg2Rad));
             

@@ -97,7 +97,8 @@ namespace DisplayTextPresets {
 
             // The fade starts after a fixed 0.4 seconds, so with the default 0.25 the jump is
             // already over and the fade ends at 0.65 seconds.
-            await WaitForSeconds(0.4f);
+            if (await WaitForSeconds(0.4f, ignoreTimeScale: true, cancellationToken: target.GetCancellationTokenOnDestroy())
+                    .SuppressCancellationThrow()) return;
             await LMotion.Create(
                     target.Text.color.a,
                     0,

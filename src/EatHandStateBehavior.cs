@@ -45,8 +45,11 @@ public class EatHandStateBehavior : StateMachineBehaviour
     {
         base.OnStateUpdate(animator, stateInfo, layerIndex);
 
-        // Unlike enter, this does not check for a hologram, so any animator instance can enable
+        // Like enter, this skips hologram instances, so only the center animator can enable
         // the hand.
+        if (_isHologram)
+            return;
+
         if (_playerEat == null)
             Initialize(animator);
 

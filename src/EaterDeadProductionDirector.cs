@@ -63,9 +63,7 @@ public class EaterDeadProductionDirector : DeadProductionDirector
         // The holder counts as _holdKing only while holding TargetPlayer's item; otherwise it is
         // cleared to null.
         Player target = PlayerManager.Daddy;
-        if (target == null) return;
-        
-        if (target.ItemHolder.HoldingItem != TargetPlayer.Item)
+        if (target != null && target.ItemHolder.HoldingItem != TargetPlayer.Item)
         {
             target = null;
         }
@@ -123,7 +121,7 @@ public class EaterDeadProductionDirector : DeadProductionDirector
                 {
                     // Muting the Player and King tracks hands their animators back while they walk
                     // to the spot.
-                    track.muted = !isMove;
+                    track.muted = isMove;
                 }
             }
         }

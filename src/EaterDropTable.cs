@@ -22,7 +22,7 @@ public class EaterDropTable : LivingEntityDropTable
 
             // Catches up on every drop owed by the elapsed fraction, so a long frame releases
             // several at once.
-            while (dropCount < expDropCount * ratio)
+            while (dropCount < expDropCount && dropCount < expDropCount * ratio)
             {
                 DropExp(attackEvent, range);
                 dropCount++;

@@ -433,7 +433,7 @@ public class EaterManagerBoss : BossBase
 
     private bool CheckIsLastJelly()
     {
-        return _spawnedEaterBosses.Count == 0;
+        return _spawnedEaterBosses.Count == 0 && _pendingSpawnCount == 0;
     }
 
     private void HandleStageProgression(int currentStageIndex, Vector3 position)

@@ -16,10 +16,10 @@ public class EaterOutlineSizeControl : MonoBehaviour
     void Awake()
     {
         _spriteRenderer = GetComponent<SpriteRenderer>();
-        if (_spriteRenderer != null && _spriteRenderer.material != null)
+        if (_spriteRenderer != null && _spriteRenderer.sharedMaterial != null)
         {
             // 머티리얼 인스턴스 복제 (원본 손상 방지)
-            _materialCopy = new Material(_spriteRenderer.material);
+            _materialCopy = new Material(_spriteRenderer.sharedMaterial);
             _spriteRenderer.material = _materialCopy;
         }
     }

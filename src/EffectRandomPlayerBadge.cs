@@ -31,7 +31,10 @@ public abstract class EffectRandomPlayerBadge : Badge
         {
             var player = FindRandomPlayer();
             if(player == null)
+            {
+                await UniTask.Delay((int)(Duration * 1000), cancellationToken: cancellationTokenSource.Token);
                 continue;
+            }
 
             AddEffect(player);
             PreviousPlayer = player;
@@ -44,6 +47,10 @@ public abstract class EffectRandomPlayerBadge : Badge
     protected virtual Player FindRandomPlayer()
     {
         var players = PlayerManager.Players.AsValueEnumerable().Where(PlayerCondtion).ToArray();
+        if (players.Length == 0)
+            players = PlayerManager.Players.AsValueEnumerable().Where(p => !p.Player.IsDead).ToArray();
+        if (players.Length == 0)
+            return null;
         var index = UnityEngine.Random.Range(0, players.Length);
         return players[index].Player;
     }

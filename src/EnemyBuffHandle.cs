@@ -63,7 +63,7 @@ public class EnemyBuffHandle : LivingEntityComponent, IWithData<Data.BuffHandle>
             _statHandle.AddStat(Data, target as LivingEntity);
 
         }
-        if (Data.AreaApplyBuffType.HasFlagNonAlloc(BuffType.Status))
+        if (_statusHandle != null && Data.AreaApplyBuffType.HasFlagNonAlloc(BuffType.Status))
         {
             // Goes through every single status flag. None and All are skipped because they are not
             // individual effects.

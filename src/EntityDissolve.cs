@@ -17,6 +17,7 @@ public class EntityDissolve
     private LivingEntity _parent;
 
     private Material _dissolveMat;
+    private readonly List<Material> _dissolveMats = new();
     private Shader _dissolveShader;
     private Dictionary<Renderer, Material> _highlightRenderers = new();
 
@@ -77,14 +78,13 @@ public class EntityDissolve
             return;
         }
 
-        // One material is shared by all renderers and rewritten in each loop, so every renderer
-        // ends up with the last renderer's texture and colors.
-        _dissolveMat = new Material(_dissolveShader);
-
+        // Each renderer gets its own material, so it keeps its own texture and colors.
         foreach (var renderer in _highlightRenderers.ToList())
         {
             var targetMat = renderer.Key.sharedMaterial;
 
+            _dissolveMat = new Material(_dissolveShader);
+            _dissolveMats.Add(_dissolveMat);
             _dissolveMat.shader = _dissolveShader;
             
             // Material Set Option
@@ -106,6 +106,13 @@ public class EntityDissolve
     /// </summary>
     public void Dispose()
     {
+        foreach (var mat in _dissolveMats)
+        {
+            if (mat && mat != _dissolveMat)
+                UnityEngine.Object.Destroy(mat);
+        }
+        _dissolveMats.Clear();
+
         if (_dissolveMat)
         {
             UnityEngine.Object.Destroy(_dissolveMat);

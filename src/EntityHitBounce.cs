@@ -57,6 +57,8 @@ public class EntityHitBounce
             return;
         }
 
+        Kill();
+
         var bounce = _hitBounceParameter.scale;
 
         // With a gap set, the bounce grows by scalePerRatio per gap unit and is rescaled from

@@ -319,10 +319,10 @@ public class EvolutionHolder : NetworkSingleton<EvolutionHolder>
 
     if (NetworkServer.active)
     {
-      if (_traitQueue.Count > 0)
+      while (_traitQueue.Count > 0 && CurrentSession.Id == Ulid.Empty)
       {
         var trait = _traitQueue.Dequeue();
-        if (!trait || !trait.Player) return;
+        if (!trait || !trait.Player) continue;
         Select(trait);
       }
     }

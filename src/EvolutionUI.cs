@@ -135,6 +135,11 @@ public class EvolutionUI : MonoBehaviour, ISharedUI
         if (session.Id == Ulid.Empty)
         {
             Debug.LogError("Session is empty");
+            _isHiding = true;
+            fadeUI.SetActive(false);
+            canvasGroup.alpha = 0f;
+            canvas.gameObject.SetActive(false);
+            this.DequeueUI();
             return;
         }
 

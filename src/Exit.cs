@@ -292,8 +292,10 @@ public class Exit : LocalDirect
     }
 
     [Command(requiresAuthority = false)]
-    private void CmdThrow(Player player)
+    private void CmdThrow(Player player, NetworkConnectionToClient sender = null)
     {
+        if (player.connectionToClient != sender)
+            return;
         var toCenter = player.transform.position - transform.position;
         toCenter.Normalize();
         player.Item.IsGrounded = false;
@@ -306,8 +308,10 @@ public class Exit : LocalDirect
     }
 
     [Command(requiresAuthority = false)]
-    private void CmdPlay(Player player)
+    private void CmdPlay(Player player, NetworkConnectionToClient sender = null)
     {
+        if (player.connectionToClient != sender)
+            return;
         Play(player, () =>
         {
             RealExitRoom(player.connectionToClient);

@@ -51,9 +51,9 @@ public class ExpMote : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
         }
 
         ExpSprite expSprite = _expSprites.AsValueEnumerable().First(x => x.Rank == rank);
-        // The index range comes from the number of rank entries, not from this rank's sprite
-        // count. The int overload of Random.Range excludes its upper bound.
-        Sprite sprite = expSprite.Sprites[UnityEngine.Random.Range(0, _expSprites.Length - 1)];
+        // The index range comes from this rank's sprite count. The int overload of Random.Range
+        // excludes its upper bound.
+        Sprite sprite = expSprite.Sprites[UnityEngine.Random.Range(0, expSprite.Sprites.Length)];
         if (SpriteRenderer)
         {
              SpriteRenderer.sprite = sprite;

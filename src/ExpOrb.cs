@@ -37,7 +37,6 @@ public class ExpOrb : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn {
 			// The orb snaps to collection once this frame's step would reach or pass the player.
 			if (_speed * Time.deltaTime > Vector2.Distance(transform.position, player.transform.position)) {
 				this.GiveExp(player.Player);
-				if (NetworkServer.active) NetworkPoolManager.Release(this.gameObject);
 				return;
 			}
 

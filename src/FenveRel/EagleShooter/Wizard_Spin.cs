@@ -332,7 +332,7 @@ namespace FenveRel.EagleShooter
           
           // Despite the name, this is a plain radius that gets squared below: 1.5 + 1.4 = 2.9.
           float scaleSqr = _attackScale + _barrelScale * 2;
-          if (rotationSqr < scaleSqr * scaleSqr)
+          if (rotationSqr > scaleSqr * scaleSqr)
             continue;
 
           item.Destroy();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using LastingEffects;
 using Mirror;
 using UnityEngine;
@@ -16,6 +17,7 @@ public class FireSpreadItem : MonoBehaviour
     private Item _item;
     private float _timer;
     private BurnStackEffect _burnEffect;
+    private readonly Dictionary<LivingEntity, BurnStackEffect> _burnEffects = new Dictionary<LivingEntity, BurnStackEffect>();
 
     protected void Awake()
     {
@@ -48,14 +50,15 @@ public class FireSpreadItem : MonoBehaviour
         {
             if (entity is LivingEntity livingEntity)
             {
-                // Only the most recently created effect is checked, so an entity holding an
-                // earlier effect from this item can still get another one.
-                if (livingEntity.LastingEffectHolder.Contains(_burnEffect))
+                // The effect this item last gave to this entity is checked, so an entity holding
+                // an effect from this item does not get another one.
+                if (_burnEffects.TryGetValue(livingEntity, out var existingEffect) && livingEntity.LastingEffectHolder.Contains(existingEffect))
                 {
                     continue;
                 }
 
                 _burnEffect = new BurnStackEffect(livingEntity, fireTimeLeft);
+                _burnEffects[livingEntity] = _burnEffect;
                 livingEntity.LastingEffectHolder.Add(_burnEffect);
             }
         }

@@ -99,8 +99,8 @@ namespace Floor
                 var it = NetworkPoolManager.Get(prefab, transform.position, transform.rotation);
                 if (isUnderworldMode)
                 {
-                    // The flag is set on the prefab's component, not on the pooled instance.
-                    livingEntity.EnableUnderworldMode();
+                    // The flag is set on the pooled instance's component.
+                    it.gameObject.GetComponent<LivingEntity>().EnableUnderworldMode();
                 }
 
                 return it.gameObject;

@@ -365,8 +365,7 @@ namespace Floor
 
             // Monsters spawned by the wave are tracked without an RPC, because their count is
             // already in the initial total.
-            if (showMonsterCountUI &&
-                NetworkServer.active &&
+            if (NetworkServer.active &&
                 spawnObject.TryGetComponent<LivingEntity>(out var entity))
             {
                 _trackedMonsters.Add(entity);

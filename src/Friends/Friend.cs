@@ -64,6 +64,7 @@ namespace Friends
         {
             // Subscribed only on the server, so OnOwnerDead runs only there; OnDestroy
             // unsubscribes to avoid a dangling handler.
+            Owner = owner;
             owner.OnServerDeadEvent += OnOwnerDead;
             RpcSetOwner(owner);
         }

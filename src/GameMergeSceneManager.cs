@@ -34,7 +34,23 @@ public class GameMergeSceneManager : NetworkSingleton<GameMergeSceneManager>
         if (NetworkServer.active)
             NetworkconnectionCount = NetworkServer.connections.Count;
         if (isServer)
-            RpcSetBaseSeed((int)DateTime.Now.Millisecond * connectionCount);
+        {
+            BaseSeed = (int)DateTime.Now.Millisecond * connectionCount;
+            RpcSetBaseSeed(BaseSeed);
+            // Clients that get ready later missed the RPC above, so it is sent again for them.
+            CustomNetworkManager.OnServerClientReadyEvent += OnServerClientReady;
+        }
+    }
+
+    public override void OnStopClient()
+    {
+        base.OnStopClient();
+        CustomNetworkManager.OnServerClientReadyEvent -= OnServerClientReady;
+    }
+
+    private void OnServerClientReady(NetworkConnectionToClient connection)
+    {
+        RpcSetBaseSeed(BaseSeed);
     }
 
     [ClientRpc]

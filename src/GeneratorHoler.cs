@@ -121,6 +121,7 @@ public class GeneratorHoler : MonoBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     public void OnSpawned()
     {
         _startConnected = false;
+        _currentMapIndex = -1;
     }
     
     public void OnDespawned()

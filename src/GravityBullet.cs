@@ -75,7 +75,7 @@ public class GravityBullet : Bullet
             _yVelocity = _currentYBound;
             // With the skimming trait each bounce keeps 1/1.2 of its speed, otherwise 1/3, so the
             // shot skips many more times before the bounce speed drops under 0.1 and it ends.
-            if (Player.TraitHolder.IsHaveTrait("Trait_Skimming"))
+            if (Player != null && Player.TraitHolder.IsHaveTrait("Trait_Skimming"))
             {
                 _currentYBound /= 1.2f;
                 Speed /= 1.2f;

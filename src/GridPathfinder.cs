@@ -35,6 +35,7 @@ public class GridPathfinder : MonoBehaviour
     private readonly Dictionary<Vector2Int, float> _gScores = new Dictionary<Vector2Int, float>();
     private readonly List<Vector2> _pathCache = new List<Vector2>();
     private readonly Queue<GridNode> _openQueue = new Queue<GridNode>();
+    private bool _isSearching;
 
     /// <summary>
     /// 世界边界大小（只读）
@@ -189,6 +190,13 @@ public class GridPathfinder : MonoBehaviour
             return new List<Vector2>(_pathCache);
         }
 
+        // One search runs at a time, because the buffers and node costs below are shared.
+        while (_isSearching)
+        {
+            await Cysharp.Threading.Tasks.UniTask.Yield();
+        }
+        _isSearching = true;
+
         // 初始化算法所需的数据结构
         _closedSet.Clear();
         _gScores.Clear();
@@ -229,6 +237,7 @@ public class GridPathfinder : MonoBehaviour
             // 如果到达目标，构建路径
             if (currentNode.GridPosition == targetGrid)
             {
+                _isSearching = false;
                 return ConstructPathOptimized(currentNode);
             }
 
@@ -261,6 +270,7 @@ public class GridPathfinder : MonoBehaviour
         }
 
         // 没有找到路径，直接返回目标位置
+        _isSearching = false;
         _pathCache.Clear();
         _pathCache.Add(targetPos);
         return new List<Vector2>(_pathCache);

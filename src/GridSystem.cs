@@ -96,7 +96,7 @@ public class GridSystem : MonoSingleton<GridSystem>
     [SerializeField, HideInInspector] private Vector2 offset;
 
     /// <summary>
-    /// Editor changes that keep the cell count only refresh padded sizes and exclusions, so Locked
+    /// Editor changes that keep the cell count only refresh positions, padded sizes and exclusions, so Locked
     /// states survive; a count change rebuilds the whole array.
     /// </summary>
     private void OnValidate()
@@ -117,13 +117,14 @@ public class GridSystem : MonoSingleton<GridSystem>
                 for (int i = 0; i < gridArray.Length; i++)
                 {
                     var grid = gridArray[i];
+                    grid.position = new Vector2(i % (int)gridSize.x * cellSize.x, i / (int)gridSize.x * cellSize.y) + offset;
                     grid.actualSize = cellSize - padding;
                     gridArray[i] = grid;
                 }
                 UpdateExclusions();
             }
         }
-        catch { }
+        catch (System.Exception e) { Debug.LogException(e, this); }
     }
 
     private void ValidateGridSize()
@@ -155,9 +156,9 @@ public class GridSystem : MonoSingleton<GridSystem>
         // Indices are row-major, x + y * width, and each cell's id equals its index.
         gridArray = new Grid[(int)gridSize.x * (int)gridSize.y];
 
-        for (int y = 0; y < gridSize.y; y++)
+        for (int y = 0; y < (int)gridSize.y; y++)
         {
-            for (int x = 0; x < gridSize.x; x++)
+            for (int x = 0; x < (int)gridSize.x; x++)
             {
                 int index = GetIndex(x, y);
                 Vector2 position = new Vector2(x * cellSize.x, y * cellSize.y) + offset;
@@ -232,11 +233,10 @@ public class GridSystem : MonoSingleton<GridSystem>
     public bool TryGetGridAtPosition(Vector2 worldPosition, out Grid grid)
     {
         grid = default;
-        Vector2 localPos = worldPosition - offset;
+        Vector2 localPos = worldPosition - offset + cellSize * 0.5f;
 
-        // Shifting by offset puts cell centers on whole numbers, so flooring picks the
-        // neighbouring cell once past the center: with 1 cells on a 10 map, 0.2 maps to x 4 and
-        // 0.6 to x 5.
+        // Shifting by offset less half a cell puts cell edges on whole multiples, so flooring picks
+        // the containing cell: with 1 cells on a 10 map, 0.2 and 0.6 both map to x 5.
         int x = Mathf.FloorToInt(localPos.x / cellSize.x);
         int y = Mathf.FloorToInt(localPos.y / cellSize.y);
 

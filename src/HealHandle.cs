@@ -13,7 +13,7 @@ public class HealHandle : NetworkBehaviour
             return;
         targetLivingEntity.TakeHeal(new HealEvent
         {
-            HealAmount = potionItem.AreaHealAmount,
+            HealAmount = targetLivingEntity.Stat.MaxHealth.Value * potionItem.AreaHealAmount / 100f,
             Healer = healer
         });
         healEffectPrefab = potionItem.AreaApplyEffectPrefab;

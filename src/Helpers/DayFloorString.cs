@@ -16,13 +16,13 @@ namespace Helpers
                     return new ReactiveProperty<string>(LanguageManager.Text("StigmaScript_Day").Format("0"))
                         .ToReadOnlyReactiveProperty();
                 if (!Floor.Underworld.IsExist)
-                    return LanguageManager.ObservableLanguage.ZipLatest(
+                    return LanguageManager.ObservableLanguage.CombineLatest(
                             DayCycleManager.Instance.DayCountReactive,
                             (_, day) => LanguageManager.Text("StigmaScript_Day").Format(day.ToString()))
                         .ToReadOnlyReactiveProperty();
-                // Underworld mode shows the floor number and otherwise the day number. The zipped
-                // values are only used as triggers.
-                return Floor.Underworld.Instance.IsUnderworld.ZipLatest(LanguageManager.ObservableLanguage,
+                // Underworld mode shows the floor number and otherwise the day number. The combined
+                // language value is only used as a trigger.
+                return Floor.Underworld.Instance.IsUnderworld.CombineLatest(LanguageManager.ObservableLanguage,
                         Floor.Underworld.Instance.CurrentFloor, DayCycleManager.Instance.DayCountReactive,
                         (isUnderworld, _, floor, day) =>
                             LanguageManager.Text(isUnderworld ? "StigmaScript_Floor" : "StigmaScript_Day")
@@ -37,7 +37,7 @@ namespace Helpers
             if (!Floor.Underworld.IsExist)
                 return new ReactiveProperty<string>(LanguageManager.Text("StigmaScript_Day").Format(floor.ToString()))
                     .ToReadOnlyReactiveProperty();
-            return Floor.Underworld.Instance.IsUnderworld.ZipLatest(
+            return Floor.Underworld.Instance.IsUnderworld.CombineLatest(
                     LanguageManager.ObservableLanguage,
                     (isUnderworld, _) => LanguageManager.Text(isUnderworld ? "StigmaScript_Floor" : "StigmaScript_Day")
                         .Format(floor.ToString()))

@@ -18,6 +18,8 @@ namespace Helpers
 
         private readonly Traits.Trait _trait;
 
+        private bool _isEffectApplied;
+
         private FistTraitHelper(Traits.Trait trait, Player player, Action applyEvent = null, Action removeEvent = null)
         {
             _player = player;
@@ -69,6 +71,8 @@ namespace Helpers
         private void ApplyEffect()
         {
             // On clients only the callback fires. The stat change happens only on the server.
+            if (_isEffectApplied) return;
+            _isEffectApplied = true;
             if (NetworkServer.active)
                 _player.PlayerStat.MaxHitMultiplier.AddStatModifier(new StatModifierAdditive(_trait,
                     MaxHitMultiplierFactor, StatOrderType.BonusBase));
@@ -77,6 +81,7 @@ namespace Helpers
 
         private void RemoveEffect()
         {
+            _isEffectApplied = false;
             if (NetworkServer.active)
                 _player.PlayerStat.MaxHitMultiplier.RemoveStatModifierFromSource(_trait);
             _removeEvent?.Invoke();

@@ -143,10 +143,10 @@ namespace Helpers
         {
             // The area is taken out of the list as it despawns, so the next tick stops hitting
             // from it.
-            _farts.Remove(fart);
+            var removed = _farts.Remove(fart);
 
             // Owner별 불 이펙트 종료 추적
-            if (_owner != null && _activeFlamesByOwner.TryGetValue(_owner, out var count))
+            if (removed && _owner != null && _activeFlamesByOwner.TryGetValue(_owner, out var count))
             {
                 // The entry is removed at zero so HasActiveFlames is false and the dictionary does
                 // not keep dead owners.
@@ -162,14 +162,16 @@ namespace Helpers
             // 남은 farts 개수만큼 감소
             if (_owner != null && _farts != null && _activeFlamesByOwner.TryGetValue(_owner, out var count))
             {
-                // Areas still alive at dispose have their count taken off here, since their
-                // despawn handlers were never unsubscribed.
+                // Areas still alive at dispose have their count taken off here; the list is then
+                // cleared so their despawn handlers do not take it off again.
                 count -= _farts.Count;
                 if (count <= 0)
                     _activeFlamesByOwner.Remove(_owner);
                 else
                     _activeFlamesByOwner[_owner] = count;
             }
+
+            _farts?.Clear();
 
             _cancellationTokenSource?.Cancel();
             _cancellationTokenSource?.Dispose();

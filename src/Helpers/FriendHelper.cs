@@ -119,8 +119,9 @@ namespace Helpers
                 // does not remove the same entry twice.
                 void OnDead(AttackEvent _)
                 {
-                    SpawnedFriends[owner].Remove(friend);
                     friend.CurrentEntity.OnClientDeadEvent -= OnDead;
+                    if (SpawnedFriends.TryGetValue(owner, out var ownerFriends))
+                        ownerFriends.Remove(friend);
                 }
 
                 friend.CurrentEntity.OnClientDeadEvent += OnDead;

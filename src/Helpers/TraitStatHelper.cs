@@ -7,7 +7,7 @@ namespace Helpers
     /// Adds the modifier on creation and removes it either on Dispose or as soon as the trait
     /// reports it was disabled.
     /// </summary>
-    public readonly struct TraitStatHelper : IDisposable
+    public sealed class TraitStatHelper : IDisposable
     {
         private Trait Trait { get; }
         private StatType Stat { get; }

@@ -33,7 +33,7 @@ public class HomingMissile : Bullet
                 float triangleAngle = dif.magnitude / Speed * _homingRotateSpeed;
                 // An entity is picked only if that turn budget covers the angle to it; among those
                 // the closest in turn budget wins.
-                if (triangleAngle >= Mathf.DeltaAngle(currentAngle, Mathf.Abs(Mathf.Atan2(dif.y, dif.x) * Mathf.Rad2Deg)) 
+                if (triangleAngle >= Mathf.Abs(Mathf.DeltaAngle(currentAngle, Mathf.Atan2(dif.y, dif.x) * Mathf.Rad2Deg)) 
                     && minTriangleAngle > triangleAngle)
                 {
                     minTriangleAngle = triangleAngle;

@@ -47,6 +47,7 @@ public class IConsentBehaviour : IPlugConsentBehaviour
         // Removing the spawned end with its owner keeps a detached consent item from lingering
         // after this behaviour is pooled.
         Consent?.Item.Remove();
+        base.OnDespawned();
     }
 
     public override void RemoveConsentPlug()

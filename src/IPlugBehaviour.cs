@@ -46,6 +46,7 @@ public class IPlugBehaviour : IPlugConsentBehaviour
     {
         // The spawned plug end goes away with its owner so no orphaned item remains.
         Plug?.Item.Remove();
+        base.OnDespawned();
     }
 
     public override void RemoveConsentPlug()

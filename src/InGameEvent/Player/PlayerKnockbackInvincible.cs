@@ -10,6 +10,7 @@ namespace InGameEvent.Player
     {
         private global::Player _player;
         System.Threading.CancellationTokenSource _cancellationTokenSource;
+        private int _invincibleVersion;
 
         private void Start()
         {
@@ -32,6 +33,7 @@ namespace InGameEvent.Player
 
         private async UniTask MakeInvincibleAsync(AttackEvent attackEvent, System.Threading.CancellationToken token)
         {
+            int version = ++_invincibleVersion;
             _player.IsInvincible = true;
             try
             {
@@ -41,9 +43,12 @@ namespace InGameEvent.Player
             }
             finally
             {
-                // Cleared in finally so a cancelled timer from an earlier hit also resets the
-                // flag, before the new timer sets it again.
-                _player.IsInvincible = false;
+                // Cleared in finally only by the latest timer, so a timer cancelled by a later hit
+                // leaves the flag to the newer timer.
+                if (version == _invincibleVersion)
+                {
+                    _player.IsInvincible = false;
+                }
             }
         }
     }

@@ -18,6 +18,7 @@ public class InGameUIAlphaFollower : MonoBehaviour
 
     private float[] _imageBaseAlphas = Array.Empty<float>();
     private MotionHandle _motionHandle;
+    private float _alphaRatio = 1f;
 
     private void Awake()
     {
@@ -56,9 +57,9 @@ public class InGameUIAlphaFollower : MonoBehaviour
             _motionHandle.Cancel();
         }
 
-        // Base alphas are captured only when hiding, so showing later restores those values; e.g.
-        // a base of 0.6 fades 0.6 to 0 then back to 0.6.
-        if (!isVisible)
+        // Base alphas are captured only when hiding from a fully shown state, so showing later restores
+        // those values; e.g. a base of 0.6 fades 0.6 to 0 then back to 0.6.
+        if (!isVisible && _alphaRatio >= 1f)
         {
             for (var i = 0; i < spriteRenderers.Length; i++)
             {
@@ -88,6 +89,7 @@ public class InGameUIAlphaFollower : MonoBehaviour
 
     private void ApplyAlphaRatio(float ratio)
     {
+        _alphaRatio = ratio;
         for (var i = 0; i < spriteRenderers.Length; i++)
         {
             if (spriteRenderers[i])

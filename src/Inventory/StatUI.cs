@@ -11,6 +11,7 @@ namespace Inventory
         [SerializeField] private StatType statType;
 
         private UpdatableText _updatableText;
+        private System.Action _unsubscribe;
 
         private void Awake()
         {
@@ -25,10 +26,17 @@ namespace Inventory
             {
                 var playerStat = LocalPlayer.Player.Stat.GetStat(statType);
                 playerStat.OnValueChanged += OnStatChanged;
+                _unsubscribe = () => playerStat.OnValueChanged -= OnStatChanged;
 
                 // Draws the current value at once instead of waiting for the first change.
                 OnStatChanged(0, playerStat.Value);
             }, destroyCancellationToken);
+        }
+
+        private void OnDestroy()
+        {
+            _unsubscribe?.Invoke();
+            _unsubscribe = null;
         }
 
         private void OnStatChanged(float _, float newValue)

@@ -73,14 +73,12 @@ namespace ItemDetector
             // LastCollectedPlayer.
             LastCollectedPlayer = item.PrevHolder?.CurrentEntity as Player;
 
-            if (isDestroyItem)
-            {
-                item.RemoveImmediately();
-            }
-
             // The tutorial is marked on the depositing player's own client as soon as the item is
             // taken, whether or not the session counts it.
-            GroundAddResourceItem.OnGroundAddResourceItem?.Invoke(item, item.PrevHolder.CurrentEntity);
+            if (item.PrevHolder != null)
+            {
+                GroundAddResourceItem.OnGroundAddResourceItem?.Invoke(item, item.PrevHolder.CurrentEntity);
+            }
             // 튜토리얼 기록: player가 땅의 광석을 기계에 넣었음 (튜토리얼 STEP 2 소재)
             if (item.PrevHolder?.CurrentEntity is Player collectingPlayer && collectingPlayer.connectionToClient != null)
             {
@@ -90,6 +88,11 @@ namespace ItemDetector
             if (!Session.TryCollectItem(item))
             {
                 return;
+            }
+
+            if (isDestroyItem)
+            {
+                item.RemoveImmediately();
             }
 
             OnItemCollect?.Invoke(item);

@@ -68,14 +68,12 @@ namespace ItemDetector
                 return;
             }
 
-            // The item is removed before the session decides whether it matches, so a non-matching
-            // item is still consumed.
-            if (isDestroyItem)
+            // The item is removed only after the session accepts it, so a non-matching item is
+            // left in place.
+            if (item.PrevHolder != null)
             {
-                item.RemoveImmediately();
+                GroundAddResourceItem.OnGroundAddResourceItem?.Invoke(item, item.PrevHolder.CurrentEntity);
             }
-
-            GroundAddResourceItem.OnGroundAddResourceItem?.Invoke(item, item.PrevHolder.CurrentEntity);
 
             if (!Session.TryCollectItem(item))
             {
@@ -90,7 +88,7 @@ namespace ItemDetector
             }
 
             RpcOnCollectItemCollected(Session, item.Data.Id);
-            
+            item.RemoveImmediately();
         }
 
         [Server]

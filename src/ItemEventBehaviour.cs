@@ -580,7 +580,7 @@ public class ItemEventBehaviour : NetworkBehaviour
 
         // Stat modifiers and traits added in OnHold are undone here before the holder releases the
         // item.
-        e.ItemHolder.CurrentEntity.Stat.RemoveStatModifiersFromSource(this);
+        e.ItemHolder.CurrentEntity?.Stat.RemoveStatModifiersFromSource(this);
         e.ItemHolder.UnHold(item);
     }
 

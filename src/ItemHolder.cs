@@ -309,11 +309,11 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
                 break;
                 
             case ActionType.Drop:
-                // Shows the item again only when no item is confirmed as held.
-                if (action.Item && _holdingItem == null)
+                // Shows the item again when no item is confirmed as held or it is the confirmed item.
+                if (action.Item && (_holdingItem == null || _holdingItem == action.Item))
                 {
                     ApplyPickupVisuals(action.Item);
-                    if (action.Item.EventBehaviour is WeaponItemEvent weaponEvent)
+                    if (_holdingItem == null && action.Item.EventBehaviour is WeaponItemEvent weaponEvent)
                     {
                         weaponEvent.PredictWeaponHold(action.Item, this);
                     }
@@ -321,7 +321,7 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
                 break;
                 
             case ActionType.Throw:
-                if (action.Item && _holdingItem == null)
+                if (action.Item && (_holdingItem == null || _holdingItem == action.Item))
                 {
                     ApplyPickupVisuals(action.Item);
                     if (CurrentEntity is Player p)

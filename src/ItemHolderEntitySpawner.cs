@@ -189,8 +189,16 @@ public class ItemHolderEntitySpawner : NetworkBehaviour, IPoolable, IPoolSpawn, 
         if (_cancellationTokenSource == null)
             return;
 
-        await UniTask.WaitUntil(() => { return itemHolderEntity.IsConnected; },
-            timing: PlayerLoopTiming.Update, cancellationToken: _cancellationTokenSource.Token);
+        try
+        {
+            await UniTask.WaitUntil(() => { return itemHolderEntity.IsConnected; },
+                timing: PlayerLoopTiming.Update, cancellationToken: _cancellationTokenSource.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            CmdRelease(itemHolderEntity);
+            throw;
+        }
 
         RpcInitEntity(itemHolderEntity, index);
     }
@@ -260,7 +268,7 @@ public class ItemHolderEntitySpawner : NetworkBehaviour, IPoolable, IPoolSpawn, 
         foreach (var itemHolderEntity in ItemHolderEntities)
         {
             if (!itemHolderEntity.IsConnected)
-                return;
+                continue;
 
             // itemHolderEntity와 부모 연결 끊음 
             itemHolderEntity.transform.SetParent(null);
@@ -280,6 +288,7 @@ public class ItemHolderEntitySpawner : NetworkBehaviour, IPoolable, IPoolSpawn, 
         // 소유권을 제거 
         ItemHolderEntities.Clear();
         _spawnDataDictionary.Clear();
+        UsingItemHolderEntities.Clear();
     }
 
     [Server]

@@ -91,6 +91,8 @@ public class ItemManager : NetworkSingleton<ItemManager>
     {
         Items.Clear();
         ItemInfos.Clear();
+        ManagedItems.Clear();
+        ItemDictionary.Clear();
     }
 
     public static IEnumerable<Item> BoxCastAll(Vector2 center, Vector2 size)

@@ -67,6 +67,14 @@ public class ItemRankEffect : MonoBehaviour, IPoolDespawn
         // Clearing the caches matters because pooled instances are reused for other items whose
         // particle positions may differ.
         _weaponEffectHandler = null;
+        foreach (KeyValuePair<ParticleSystem, float> pair in _baseEmissionRates)
+        {
+            if (pair.Key != null)
+            {
+                ParticleSystem.EmissionModule emission = pair.Key.emission;
+                emission.rateOverTime = pair.Value;
+            }
+        }
         _baseEmissionRates.Clear();
         _baseLocalPositions.Clear();
 

@@ -63,7 +63,7 @@ public class JellyItemController : NetworkBehaviour
             RpcClearRopes();
         }
 
-        foreach (Item jelly in _jellies)
+        foreach (Item jelly in new List<Item>(_jellies))
         {
             if (jelly != null && jelly.IsAvailable)
             {
@@ -122,7 +122,7 @@ public class JellyItemController : NetworkBehaviour
             RpcClearRopes();
         }
 
-        foreach (Item jelly in _jellies)
+        foreach (Item jelly in new List<Item>(_jellies))
         {
             if (jelly != null && jelly.IsAvailable)
             {

@@ -11,11 +11,11 @@ namespace LastingEffects
     {
         /// <summary>
         /// Parameters[0] is a placeholder; the constructor stores duration at index 1, so these
-        /// read duration, apply time and amount rather than apply time, amount and radius.
+        /// read apply time, amount and radius from indices 2 to 4.
         /// </summary>
-        private float AreaApplyTime => Parameters[1];
-        private float AreaAmount => Parameters[2];
-        private float AreaApplyRadius => Parameters[3];
+        private float AreaApplyTime => Parameters[2];
+        private float AreaAmount => Parameters[3];
+        private float AreaApplyRadius => Parameters[4];
         
         private float _previousTime;
         private StandAloneGas _field;
@@ -70,8 +70,9 @@ namespace LastingEffects
         public override void OnRpcRemove()
         {
             base.OnRpcRemove();
-            // Assumes OnRpcApply created a field; on a non-player holder _field stays null here.
-            PoolManager.Release(_field.gameObject);
+            // On a non-player holder OnRpcApply created no field, so _field stays null here.
+            if (_field != null)
+                PoolManager.Release(_field.gameObject);
             _field = null;
         }
     }

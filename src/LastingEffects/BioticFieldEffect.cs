@@ -68,7 +68,8 @@ namespace LastingEffects
         {
             base.OnRpcRemove();
             // A non-player holder never gets a field, so _field can be null at this point.
-            PoolManager.Release(_field.gameObject);
+            if (_field != null)
+                PoolManager.Release(_field.gameObject);
             _field = null;
         }
     }

@@ -56,6 +56,7 @@ namespace LastingEffects
 
         private bool _isEnabled = true;
         private Dictionary<LastingEffect, int> _dayBasedEffects = new();
+        private readonly Dictionary<LastingEffect, int> _combatBasedEffects = new();
         private readonly List<LastingEffect> _dayEffectsToRemove = new();
         private bool _isDayEndHandlerSubscribed = false;
         private bool _isCombatEndHandlerSubscribed = false;
@@ -175,8 +176,8 @@ namespace LastingEffects
         }
 
         /// <summary>
-        /// Shares _dayBasedEffects with AddForDay, so a combat-end event also counts down day-based
-        /// effects, and a day end counts down combat-based ones while its handler is subscribed.
+        /// Tracks counts in _combatBasedEffects, apart from the day-based ones, so each count goes
+        /// down only on its own event.
         /// </summary>
         [ServerCallback]
         public void AddForCombat(LastingEffect effect, int floors)
@@ -195,13 +196,13 @@ namespace LastingEffects
             {
                 NetworkSingleton<LastingEffectManager>.Instance.AddToHolder(this, effect);
 
-                if (_dayBasedEffects.ContainsKey(effect))
+                if (_combatBasedEffects.ContainsKey(effect))
                 {
-                    _dayBasedEffects[effect] = floors;
+                    _combatBasedEffects[effect] = floors;
                 }
                 else
                 {
-                    _dayBasedEffects.Add(effect, floors);
+                    _combatBasedEffects.Add(effect, floors);
 
                     if (!_isCombatEndHandlerSubscribed)
                     {
@@ -278,7 +279,7 @@ namespace LastingEffects
 
             _dayEffectsToRemove.Clear();
 
-            foreach (var kvp in new List<KeyValuePair<LastingEffect, int>>(_dayBasedEffects))
+            foreach (var kvp in new List<KeyValuePair<LastingEffect, int>>(_combatBasedEffects))
             {
                 var remainingDays = kvp.Value - 1;
 
@@ -288,19 +289,19 @@ namespace LastingEffects
                 }
                 else
                 {
-                    _dayBasedEffects[kvp.Key] = remainingDays;
+                    _combatBasedEffects[kvp.Key] = remainingDays;
                 }
             }
 
             foreach (var effect in _dayEffectsToRemove)
             {
-                _dayBasedEffects.Remove(effect);
+                _combatBasedEffects.Remove(effect);
                 Remove(effect);
             }
 
             // Unlike Remove, this only drops the combat subscription; the day subscription is left
             // to its own handler.
-            if (_dayBasedEffects.Count == 0)
+            if (_combatBasedEffects.Count == 0)
             {
                 GameEvent.Unsubscribe<OnCombatEndEvent>(OnCombatEndHandler);
                 _isCombatEndHandlerSubscribed = false;
@@ -432,6 +433,8 @@ namespace LastingEffects
                 return;
             }
 
+            _combatBasedEffects.Remove(effect);
+
             // Dropping the last tracked entry unsubscribes from day end, but not from combat end.
             if (_dayBasedEffects.Remove(effect))
             {
@@ -546,6 +549,7 @@ namespace LastingEffects
         public void Clear()
         {
             _dayBasedEffects.Clear();
+            _combatBasedEffects.Clear();
             if (NetworkSingleton<DayCycleManager>.IsExist)
             {
                 NetworkSingleton<DayCycleManager>.Instance.OnDayEnd -= OnDayEndHandler;
@@ -571,6 +575,7 @@ namespace LastingEffects
         public void ClearLocal()
         {
             _dayBasedEffects.Clear();
+            _combatBasedEffects.Clear();
             if (NetworkSingleton<DayCycleManager>.IsExist)
             {
                 NetworkSingleton<DayCycleManager>.Instance.OnDayEnd -= OnDayEndHandler;

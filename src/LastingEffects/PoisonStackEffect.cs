@@ -73,9 +73,9 @@ namespace LastingEffects
 
 			var poison = Holder?.GetEffect<PoisonEffect>();
 			if (poison == null) return;
-			// Poison with more time left than this stack's Duration is left alone; otherwise it is
+			// Poison with at least this stack's time left is left alone; otherwise it is
 			// synced to this stack's time left.
-			if (poison.TimeLeft >= Duration) return;
+			if (poison.TimeLeft >= TimeLeft) return;
 			// Duration 갱신
 			poison.Duration = TimeLeft;
 			poison.TimeLeft = TimeLeft;

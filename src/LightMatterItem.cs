@@ -20,10 +20,19 @@ public class LightMatterItem : NetworkBehaviour, IPoolDespawn
     private void Awake()
     {
         _item = GetComponent<Item>();
-        // Subscribed once in Awake; OnDespawned removes only the pickup handler, so the trait
-        // handler stays subscribed across pool reuse.
+        // Subscribed in Awake; OnDespawned removes only the pickup handler, which OnEnable adds
+        // back, so the trait handler stays subscribed across pool reuse.
         _item.OnTraitChanged += OnTraitChanged;
         _item.OnPickupEvent += OnHold;
+    }
+
+    private void OnEnable()
+    {
+        if (_item != null)
+        {
+            _item.OnPickupEvent -= OnHold;
+            _item.OnPickupEvent += OnHold;
+        }
     }
 
     private void OnHold(object sender, ItemEventArgs e)

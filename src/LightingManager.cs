@@ -54,6 +54,14 @@ public class LightingManager : MonoSingleton<LightingManager>
     {
         _normalizedTime = normalizedTime;
         float curveValue = intensityCurve.Evaluate(_normalizedTime);
+        for (int i = _lights.Count - 1; i >= 0; i--)
+        {
+            if (_lights[i] == null)
+            {
+                _intensityDict.Remove(_lights[i]);
+                _lights.RemoveAt(i);
+            }
+        }
         foreach (var light in _lights)
         {
             // Multiplies the stored base value, so repeated updates do not build on each other.

@@ -37,7 +37,7 @@ public struct LineSegment2D
         if (obj is LineSegment2D)
         {
             LineSegment2D other = (LineSegment2D)obj;
-            return Start == other.Start && End == other.End;
+            return Start.Equals(other.Start) && End.Equals(other.End);
         }
         return false;
     }

@@ -126,19 +126,21 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
         if (NetworkServer.active) return;
 
         _health = curHp;
+        _healthReactive.Value = curHp;
         OnClientHealthChangedWithoutEffect?.Invoke(curHp);
         TrackingHelper.UpdateContext();
     }
 
     public void InternalSetHealth(float value)
     {
+        var old = _health;
         _health = value;
         _healthReactive.Value = value;
         OnClientHealthChanged?.Invoke(_health);
         if (isServer)
         {
-            OnServerHealthChangedWithOldValue?.Invoke(_lastHealth, _health);
-            RpcHealthChanged(_lastHealth, _health);
+            OnServerHealthChangedWithOldValue?.Invoke(old, _health);
+            RpcHealthChanged(old, _health);
         }
     }
     
@@ -948,6 +950,7 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
         if (NetworkServer.active) return;
 
         _health = curHp;
+        _healthReactive.Value = curHp;
         OnClientHealthChanged?.Invoke(curHp);
         OnClientHealthChangedWithOldValue?.Invoke(old, curHp);
         OnClientHealthChangedWithLivingEntity?.Invoke(this, curHp);

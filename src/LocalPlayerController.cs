@@ -359,9 +359,6 @@ public class LocalPlayerController : BasePlayerController, Controls.IPlayerActio
         {
             DayCycleManager.Instance.OnStatusChanged -= OnStatusChanged;
         }
-        
-        // Unhooks the static scene handler for the whole class, not just for this instance.
-        SceneManager.sceneLoaded -= OnSceneLoaded;
     }
 
     public void OnGamePadDance(InputAction.CallbackContext context)

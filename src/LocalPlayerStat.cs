@@ -65,6 +65,10 @@ public class LocalPlayerStat : MonoBehaviour
 
         _player = player;
         await UniTask.NextFrame();
+        if (this == null)
+        {
+            return;
+        }
 
         _stat = _player.Stat.GetStat(statType);
         _stat.OnValueChanged += UpdateStatText;

@@ -32,6 +32,10 @@ public class LocalPlayerWeapon : MonoBehaviour
         _player = player;
         
         await UniTask.NextFrame();
+        if (this == null)
+        {
+            return;
+        }
         
         // Both hold-item events are handled the same way, so either one updates the name.
         _player.ItemHolder.OnRealHoldItemChangedEvent += OnHoldItemChanged;
@@ -42,6 +46,20 @@ public class LocalPlayerWeapon : MonoBehaviour
             .Subscribe(_ => OnLanguageChanged())
             .AddTo(this);
         UpdateNameText(_player.ItemHolder.HoldingItem);
+    }
+
+    private void OnDestroy()
+    {
+        if (_player == null) return;
+        if (_player.ItemHolder != null)
+        {
+            _player.ItemHolder.OnRealHoldItemChangedEvent -= OnHoldItemChanged;
+            _player.ItemHolder.OnHoldItemChangedEvent -= OnHoldItemChanged;
+        }
+        if (_player.WeaponHandler != null)
+        {
+            _player.WeaponHandler.OnWeaponChanged -= OnWeaponChanged;
+        }
     }
 
     private void OnDrop(object sender, ItemEventArgs e)

@@ -358,7 +358,19 @@ public class LocalTraitAnimator : MonoBehaviour
         {
             // On cancellation the normal speed of 1 is restored instead of the shuffle speed.
             if (this != null && animator != null)
+            {
                 AnimatorPlaybackSpeed = 1;
+                animator.SetBool(Hash.Shuffle, false);
+            }
+
+            if (this != null && localTraitUI != null)
+            {
+                if (localTraitUI.descriptionText != null)
+                    localTraitUI.descriptionText.gameObject.SetActive(wasDescriptionActive);
+
+                if (localTraitUI.traitTagContainer != null)
+                    localTraitUI.traitTagContainer.gameObject.SetActive(wasTagActive);
+            }
         }
         finally
         {

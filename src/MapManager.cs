@@ -139,7 +139,7 @@ public class MapManager : MonoSingleton<MapManager>
     public RoomEvent CalculateRoomEvent(Map map)
     {
         var query = CyvaVan.Data.Database.GetAll<RoomEvent>().Where(x => x.MapEnum == map.MapEnum)
-            .Where(x => x.AppearWave.x >= DayCycleManager.Instance.DayCount && x.AppearWave.y <= DayCycleManager.Instance.DayCount || x.AppearWave.y == -1)
+            .Where(x => x.AppearWave.x <= DayCycleManager.Instance.DayCount && x.AppearWave.y >= DayCycleManager.Instance.DayCount || x.AppearWave.y == -1)
             .Where(x => x.MaxCount > _mapCount[x.Id] || x.MaxCount == -1);
         var defaultRoomEvent = CyvaVan.Data.Database.Search<RoomEvent>("RoomEvent_Default");
 

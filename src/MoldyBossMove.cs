@@ -30,6 +30,7 @@ public class MoldyBossMove : BossChase
         // destroy so the loop ends with the object.
         MoveCancellationTokenSource?.Cancel();
         MoveCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
+        var moveToken = MoveCancellationTokenSource.Token;
         // The start delay is not tied to the move token, so a StopMove during this wait still lets
         // the loop check run once.
         await UniTask.WaitForSeconds(0.5f);
@@ -39,7 +40,7 @@ public class MoldyBossMove : BossChase
         // The rigidbody mover is switched off so its own steering does not override the velocity
         // written every frame below.
         RigidBodyMove.enabled = false;
-        while (!MoveCancellationTokenSource.Token.IsCancellationRequested)
+        while (!moveToken.IsCancellationRequested)
         {
             var pos = BossBase.CurrentEntity.CenterPos;
             var edgePoint = WorldBound.FindClosestEdgePoint(pos);
@@ -76,7 +77,7 @@ public class MoldyBossMove : BossChase
             // 按当前方向设置速度
             RigidBodyMove.Rigidbody2D.linearVelocity = direction * (_chaseMoveSpeed + _spinMoveSpeed);
             //直接继续移动
-            await UniTask.Yield(PlayerLoopTiming.Update, MoveCancellationTokenSource.Token);
+            await UniTask.Yield(PlayerLoopTiming.Update, moveToken);
         }
         // Runs only when the loop exits on its own check. A cancel during the Yield throws
         // instead, so there StopMove restores the mover.

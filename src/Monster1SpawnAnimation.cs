@@ -14,6 +14,7 @@ public class Monster1SpawnAnimation : MonsterSpawnAnimationBase
     private Material _material;
     private GameObject _shakeParticle;
     private SpriteRenderer _spriteRenderer;
+    private bool _spawnStarted;
 
     /// <summary>
     /// Each instance gets its own material copy so tweening _Progress on one spawn animation does
@@ -41,6 +42,8 @@ public class Monster1SpawnAnimation : MonsterSpawnAnimationBase
     [Command(requiresAuthority = false)]
     private void CmdSpawnMonster()
     {
+        if (_spawnStarted) return;
+        _spawnStarted = true;
         RpcSpawnMonster();
     }
 
@@ -135,6 +138,7 @@ public class Monster1SpawnAnimation : MonsterSpawnAnimationBase
         NetworkPoolManager.Release(_shakeParticle);
         // This object goes back to the pool last, after the particles it holds references to have
         // been released.
+        _spawnStarted = false;
         NetworkPoolManager.Release(gameObject);
     }
 }

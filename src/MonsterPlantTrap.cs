@@ -41,6 +41,10 @@ public class MonsterPlantTrap : NetworkBehaviour
     private int _pendingSpawnCount = 0;
     private bool _spawnCompleted = false;
     /// <summary>
+    /// Raised on each trigger so spawn work started by an earlier trigger no longer touches the counts.
+    /// </summary>
+    private int _triggerGeneration = 0;
+    /// <summary>
     /// Set membership stops one monster being counted twice if several plants return it.
     /// </summary>
     private readonly HashSet<LivingEntity> _spawnedMonsters = new();
@@ -92,7 +96,17 @@ public class MonsterPlantTrap : NetworkBehaviour
         _doorLocker.SetLockState(true);
         _doorLocker.StopTimer();
 
-        // Reset before spawning so a retrigger starts counting from zero.
+        // Reset before spawning so a retrigger starts counting from zero; monsters and spawns from an
+        // earlier trigger stop being tracked.
+        _triggerGeneration++;
+        foreach (var entity in _spawnedMonsters)
+        {
+            if (entity != null)
+            {
+                entity.OnServerDeadEvent -= OnMonsterDead;
+            }
+        }
+        _spawnedMonsters.Clear();
         _remainingMonsterCount = 0;
         _pendingSpawnCount = 0;
         _spawnCompleted = false;
@@ -134,6 +148,7 @@ public class MonsterPlantTrap : NetworkBehaviour
     {
         // Plants destroyed after registering are dropped. With no plants the loop is skipped and
         // the door unlocks at once.
+        var generation = _triggerGeneration;
         var validPlants = _registeredSpawnMonsterPlants.Where(plant => plant != null).ToList();
         validPlants.Shuffle();
 
@@ -146,6 +161,7 @@ public class MonsterPlantTrap : NetworkBehaviour
             {
                 var delay = Random.Range(_randomDelayRange.x, _randomDelayRange.y);
                 await UniTask.WaitForSeconds(delay);
+                if (generation != _triggerGeneration) return;
             }
 
             int spawnCount = Random.Range(_spawnCountRange.x, _spawnCountRange.y + 1);
@@ -171,7 +187,9 @@ public class MonsterPlantTrap : NetworkBehaviour
 
     private async UniTask TriggerSpawnMonsterPlants(SpawnMonsterPlant spawnMonsterPlant)
     {
+        var generation = _triggerGeneration;
         var monsters = await spawnMonsterPlant.CreateMonster();
+        if (generation != _triggerGeneration) return;
         _pendingSpawnCount--;
 
         if (!NetworkServer.active) return;

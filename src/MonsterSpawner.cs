@@ -89,7 +89,7 @@ public class MonsterSpawner : Attack, IMonsterAttack
         {
             var spawn =
                 NetworkPoolManager.Get<MonsterSpawnAnimationBase>(
-                    _spawnDatas[UnityEngine.Random.Range(0, _spawnDatas.Count)].Entity,
+                    PickSpawnEntity(),
                     GetPosition(0.1f, angle, anchor));
             spawn.OnMonsterSpawned += TrackSpawnedMonster;
             spawn.SpawnMonster(1f, CurrentEntity);
@@ -97,6 +97,27 @@ public class MonsterSpawner : Attack, IMonsterAttack
             // degrees.
             angle += 360f / spawnCount;
         }
+    }
+
+    private MonsterSpawnAnimationBase PickSpawnEntity()
+    {
+        float total = 0f;
+        foreach (var data in _spawnDatas)
+            total += Mathf.Max(0f, data.Weight);
+        if (total <= 0f)
+            return _spawnDatas[UnityEngine.Random.Range(0, _spawnDatas.Count)].Entity;
+
+        float roll = UnityEngine.Random.Range(0f, total);
+        MonsterSpawnAnimationBase picked = null;
+        foreach (var data in _spawnDatas)
+        {
+            float weight = Mathf.Max(0f, data.Weight);
+            if (weight <= 0f) continue;
+            picked = data.Entity;
+            roll -= weight;
+            if (roll < 0f) break;
+        }
+        return picked;
     }
 
     protected UnityEngine.Vector2 GetPosition(float distance, float angleInDegrees, UnityEngine.Vector2 anchor)

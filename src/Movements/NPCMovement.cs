@@ -37,6 +37,8 @@ namespace Movements
             _onPooledCancellationTokenSource = new CancellationTokenSource();
 
             base.OnSpawned();
+            CurMoveState = MoveState.None;
+            RigidBodyMove.IsStopped = false;
             // Paired with the unsubscribe in OnDespawned and OnClientDead, so a pooled NPC never
             // keeps a handler from a previous life.
             NetworkSingleton<DayCycleManager>.Instance.OnStatusChanging += OnStatusChange;
@@ -173,22 +175,21 @@ namespace Movements
             var entities = CurrentEntity.GetHostileTargetsInRange(CurrentEntity.AttackTargets, fleeRange).AsValueEnumerable();
 
 
-            // While asking for help, any hostile in range clears the state instead of fleeing, so
-            // the next FixedUpdate decides afresh.
+            // While asking for help, the state is cleared instead of fleeing, so the next
+            // FixedUpdate decides afresh, and the NPC moves again once no hostile is in range.
             if (CurMoveState == MoveState.HelpMe)
             {
                 // 도움청하는 중 엔티티 감지시 플래그 초기화
-                if (entities.Any())
-                {
-                    CurMoveState = MoveState.None;
-                    _helpMeCancellationTokenSource.Cancel();
-                }
-
+                CurMoveState = MoveState.None;
+                _helpMeCancellationTokenSource.Cancel();
+                RigidBodyMove.IsStopped = false;
                 return;
             }
 
             if (entities.Any())
                 Flee(entities);
+            else if (CurMoveState == MoveState.Flee)
+                CurMoveState = MoveState.None;
         }
 
         /// <summary>

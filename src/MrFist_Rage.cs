@@ -76,7 +76,11 @@ public class MrFist_Rage : BossSkill_Rage
 
 
         if (Target == null)
+        {
+            RpcActiveRootCollider(true);
+            OnGroundedChange?.Invoke(true);
             return;
+        }
         // The leap aims at the world origin. The landing point starts there and is clamped below.
         Direction = (Vector2)(Vector3.zero - transform.position).normalized;
         Vector3 pos = Vector3.zero;
@@ -115,6 +119,8 @@ public class MrFist_Rage : BossSkill_Rage
         await Smmmmaaaaaasssssshhhhh(0.283f, 0.083f, cancellationToken);
         await Smmmmaaaaaasssssshhhhh(0.316f, 0.083f, cancellationToken);
         await Smmmmaaaaaasssssshhhhh(0.35f, 0.083f, cancellationToken);
+
+        RpcActiveRootCollider(true);
 
         OnGroundedChange?.Invoke(true);
 

@@ -115,6 +115,19 @@ public class NeedPlayersUI : MonoBehaviour
                 if (!player || !player.TraitHolder.IsCanEvolution(trait.Data))
                 {
                     playerList.RemoveAt(i);
+                    if (_playerElementUI.TryGetValue(player, out var data))
+                    {
+                        if (data.count <= 1)
+                        {
+                            PoolManager.Release(data.element.gameObject);
+                            _playerElementUI.Remove(player);
+                            UpdateTitleVisibility();
+                        }
+                        else
+                        {
+                            _playerElementUI[player] = (data.element, data.count - 1);
+                        }
+                    }
                 }
             }
         }

@@ -45,7 +45,7 @@ public class NetworkStatManager : NetworkSingleton<NetworkStatManager> {
 
     [Server]
     private void OnStatValueChanged(List<StatSyncData> data) {
-        if (!NetworkClient.active)
+        if (!NetworkServer.active)
             return;
 
         // just in case the scene is changed and the stat manager is no longer valid

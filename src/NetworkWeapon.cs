@@ -231,12 +231,12 @@ public class NetworkWeapon : NetworkBehaviour, IWithData<Weapon>, IPoolable
 
         if (NetworkServer.active)
         {
+            ApplyRankStat();
+
             foreach (var kvp in Data.Stat.Stats)
             {
                 Player.Stat[kvp.Key].AddStatModifier(kvp.Value.GetModifier(this));
             }
-
-            ApplyRankStat();
         }
 
         if (!PlayerAttack) return;
@@ -340,11 +340,11 @@ public class NetworkWeapon : NetworkBehaviour, IWithData<Weapon>, IPoolable
         // None means the weapon's own sound effect is used.
         if (soundEnum == SoundEnum.None)
             soundEnum = Data.SoundEffect;
-        // On the server, the sound goes through the command to a ClientRpc so every client plays
+        // On the server, the sound goes out through a ClientRpc so every client plays
         // it. Elsewhere it plays only locally.
         if (NetworkServer.active)
         {
-            CmdPlaySound(soundEnum, volume);
+            RpcPlaySound(soundEnum, volume);
             return;
         }
         PlaySound(soundEnum, volume);

@@ -32,6 +32,11 @@ public class NexusUpgradeSelectionUI : SharedSelectionUI
         LanguageManager.OnLanguageChanged += OnLanguageUpdate;
     }
 
+    private void OnDestroy()
+    {
+        LanguageManager.OnLanguageChanged -= OnLanguageUpdate;
+    }
+
     /// <summary>
     /// Rebuilds name and description in the new language; skipped while the card is not available,
     /// so hidden cards keep old text until the next ShowAsync.

@@ -111,6 +111,11 @@ public class NumberTextController : CinematicUI
         _numberTextHolders[currentStr.Length].SetNumberText('F');
         _numberTextHolders[currentStr.Length].gameObject.SetActive(true);
 
+        for (int i = requiredCount; i < _numberTextHolders.Count; i++)
+        {
+            _numberTextHolders[i].gameObject.SetActive(false);
+        }
+
         // '자리수가 증가했는지' 여부 판단
         bool digitCountIncreased = currentStr.Length > previousStr.Length;
 

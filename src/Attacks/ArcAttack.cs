@@ -67,7 +67,7 @@ namespace Attacks
         {
             curDir = direction.normalized;
             // Layer mask is all layers except two fixed bits.
-            var filter2D = new ContactFilter2D { layerMask = -0x40001 };
+            var filter2D = new ContactFilter2D { layerMask = -0x40001, useLayerMask = true };
             // The two edge linecasts catch colliders on the arc boundary that the centre-angle
             // test alone would miss.
             var count1 = Physics2D.Linecast(startPos, startPos + (Vector2)GetInitialPos(curDir, range, arcAngle / 2f),

@@ -23,8 +23,9 @@ public abstract class SpawnerUpgrade : Badge
 
         var min = currentRatio.x;
         var max = currentRatio.y;
-        // The random bound is drawn again on each pass, so the count is not fixed at the start.
-        for (var i = 0; i < Random.Range(min, max); i++)
+        // The count is drawn once between min and max.
+        var spawnCount = Random.Range(min, max);
+        for (var i = 0; i < spawnCount; i++)
         {
             if (!BaseItemSpawner.IsExist)
                 break;

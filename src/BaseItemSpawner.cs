@@ -157,9 +157,9 @@ public class BaseItemSpawner : NetworkSingleton<BaseItemSpawner>
             }
             else
             {
-                // The bound is re-rolled on every iteration, so the final count is not one draw
-                // between min and max.
-                for (int i = currentCount; i < UnityEngine.Random.Range(min, max); i++)
+                // The target count is one draw between min and max.
+                float targetCount = UnityEngine.Random.Range(min, max);
+                for (int i = currentCount; i < targetCount; i++)
                 {
                     Spawn(data, prefab);
                     await UniTask.WaitForSeconds(.1f);
@@ -230,7 +230,8 @@ public class BaseItemSpawner : NetworkSingleton<BaseItemSpawner>
         else
         {
             // Unlike the item loop above, max + 1 lets the count reach max.
-            for (int i = currentCount; i < UnityEngine.Random.Range(min, max + 1); i++)
+            float targetCount = UnityEngine.Random.Range(min, max + 1);
+            for (int i = currentCount; i < targetCount; i++)
             {
                 Spawn(data, prefab);
                 await UniTask.WaitForSeconds(.1f);

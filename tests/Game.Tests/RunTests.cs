@@ -105,6 +105,25 @@ public class RunTests
     }
 
     [Fact]
+    public void AMoveFloorTrialCountsOnlyTheFloorsMovedAfterItIsTaken()
+    {
+        var underworld = new GameObject("Underworld", typeof(NetworkIdentity)).AddComponent<Floor.Underworld>();
+        var trial = new Badges.Trial.OvercomeConditions.MoveFloor(null, new[] { 3f }); // three floors to move
+        try
+        {
+            underworld.SetFloor(1); // one floor moved
+
+            Assert.Equal(1f / 3f, trial.MissionProgress.Value, 3);
+        }
+        finally
+        {
+            trial.Dispose();
+            Object.Destroy(underworld.gameObject);
+            EngineDriver.Frame();
+        }
+    }
+
+    [Fact]
     public void EachDoorAnUnderworldRoomDrawsLeadsToARoomTheHellDoorOnlyOnceItsGateOpensAndTheEndingFromABossRoom()
     {
         var prefab = PlayerHost.Prefab();

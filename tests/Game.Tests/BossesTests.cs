@@ -317,6 +317,27 @@ public class BossesTests
     }
 
     [Fact]
+    public void BossPieceKnockedStraightIntoAPlayerBouncesBackOffIt()
+    {
+        var player = PlayerHost.Prefab();
+        var network = PlayerHost.Start(player);
+        var prefab = LivingPrefab("Entity_Fragment_215");
+        var piece = prefab.AddComponent<BossPiece>();
+        Serialized(piece, "_randomOffsetRange", 0f);
+        var at = (Vector2)NetworkClient.localPlayer.transform.position;
+        piece = NetworkPoolManager.Get(piece, at + Vector2.down * 1.5f, Quaternion.identity);
+        EngineDriver.Frame();
+
+        piece.GetComponent<LivingEntity>().TakeDamage(new AttackEvent(NetworkClient.localPlayer.GetComponent<Player>(), 1f, DamageType.Melee, Vector2.up));
+        EngineDriver.Run(60);
+
+        Assert.True(piece.transform.position.y < at.y, $"the piece went on to {piece.transform.position.y}, past the player at {at.y}");
+        Object.Destroy(piece.gameObject);
+        Object.Destroy(prefab);
+        PlayerHost.Stop(network, player);
+    }
+
+    [Fact]
     public void BoolSettingRowShowsItsSettingAndEitherArrowFlipsIt()
     {
         var vSync = Settings.Game.Graphic.VSync;

@@ -17,6 +17,12 @@ namespace _02.Scripts.UI.PlayerInfo
             // before this event.
             PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
         }
+
+        private void OnDestroy()
+        {
+            PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+            if (PlayerManager.LocalPlayer) PlayerManager.LocalPlayer.PlayerLevel.OnLevelUp -= OnLevelUp;
+        }
         
         private void OnLocalPlayerInitialized()
         {

@@ -53,6 +53,11 @@ public class PlayerWriggle : NetworkBehaviour
         Controls.Instance.Player.Move.performed += OnMovePerformed;
     }
 
+    private void OnDestroy()
+    {
+        Controls.Instance.Player.Move.performed -= OnMovePerformed;
+    }
+
     bool _isPreviousDirectionIsLeft;
     
     void OnMovePerformed(InputAction.CallbackContext context)

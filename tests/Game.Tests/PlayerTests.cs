@@ -652,4 +652,44 @@ public class PlayerTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void AWriggleRaisesTheCameraByItsOffsetAndPutsItBackWhenItEnds()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable();
+        Object.Destroy(Object.FindAnyObjectByType<CinemachineCamera>().gameObject); // the scene's follow camera, for one aimed above its target
+        var follow = new GameObject("CinemachineCamera");
+        follow.SetActive(false);
+        follow.AddComponent<Unity.Cinemachine.CinemachineCamera>();
+        var composer = follow.AddComponent<Unity.Cinemachine.CinemachinePositionComposer>();
+        composer.TargetOffset = new Vector3(0, 1, 0);
+        follow.AddComponent<CinemachineCamera>();
+        follow.SetActive(true);
+        var wiggle = new GameObject("WiggleUI", typeof(RectTransform));
+        new GameObject("Content").transform.SetParent(wiggle.transform);
+        var wiggleUI = wiggle.AddComponent<WiggleUI>();
+        PlayerHost.Serialized(wiggleUI, "wriggleGaugeSlider", wiggle.AddComponent<UnityEngine.UI.Slider>());
+        foreach (var images in new[] { "keyboardWiggleImages", "gamepadWiggleImages" })
+            PlayerHost.Serialized(wiggleUI, images, Enumerable.Range(0, 3).Select(i => new GameObject("Image").AddComponent<UnityEngine.UI.Image>()).ToArray());
+        try
+        {
+            EngineDriver.Run(2);
+            var player = NetworkClient.localPlayer.GetComponent<Player>();
+            player.GetComponent<PlayerWriggle>().StartWriggle(new WriggleInfo { PlayerWriggleStrength = 1, TargetYOffsetValue = 2, OrthographicSizeValue = 5, IsNoNeedHeld = true }, null);
+            EngineDriver.Run(30);
+            Assert.Equal(3f, composer.TargetOffset.y, 3);
+
+            Press("a", 60); // one wriggle fills the gauge
+            Assert.False(player.GetComponent<PlayerWriggle>().IsWriggling);
+            Assert.Equal(1f, composer.TargetOffset.y, 3);
+        }
+        finally
+        {
+            Controls.Instance.Player.Disable();
+            foreach (var o in new Object[] { follow, wiggle }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

@@ -87,12 +87,12 @@ public class RollingSnowBullet : Bullet
         _prefabScale = transform.localScale;
 
         if (_outlineSprite != null &&
-            _outlineSprite.material != null)
+            _outlineSprite.sharedMaterial != null)
         {
-            _originalMaterial = _outlineSprite.material;
+            _originalMaterial = _outlineSprite.sharedMaterial;
             // Outline progress is written to a per-bullet copy so other snowballs sharing the
             // material are unaffected. _originalMaterial is kept to restore on despawn.
-            _materialCopy = new Material(_outlineSprite.material);
+            _materialCopy = new Material(_originalMaterial);
             _outlineSprite.material = _materialCopy;
         }
     }

@@ -234,6 +234,26 @@ public class BossesTests
     }
 
     [Fact]
+    public void AMonsterPlacedInTheUnderworldStaysOutOfPlayTillItsFloorIsReady()
+    {
+        LoadRows("Monster_Test");
+        var network = StartHost();
+        var prefab = LivingPrefab("Monster_Test");
+        var marker = new GameObject("marker");
+        marker.SetActive(false);
+        var element = marker.AddComponent<MapNetworkElement>();
+        element.prefab = prefab.GetComponent<NetworkIdentity>();
+        marker.SetActive(true); // underworld mode is on by default
+        EngineDriver.Run(5);
+
+        var monster = NetworkServer.spawned.Values.Select(i => i.GetComponent<LivingEntity>()).Single(e => e != null && e.Id == "Monster_Test");
+        Assert.DoesNotContain(monster, MonoSingleton<EntityManager>.Instance.Entities);
+        element.OnFloorReady();
+        Assert.Contains(monster, MonoSingleton<EntityManager>.Instance.Entities);
+        StopHost(network, marker, monster.gameObject, prefab);
+    }
+
+    [Fact]
     public void BossPicksItsUsableSkillRunsItOverFramesAndGoesIdleAfter()
     {
         LoadRows("Boss_Test", "Skill_Wait");

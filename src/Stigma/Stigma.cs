@@ -42,7 +42,7 @@ namespace Stigma
         /// the day and floor strings change.
         /// </summary>
         public virtual ReadOnlyReactiveProperty<string> StigmaDescription => LanguageManager.ObservableLanguage
-            .ZipLatest(Helpers.DayFloorString.Value, (_, _) => Unit.Default)
+            .CombineLatest(Helpers.DayFloorString.Value, (_, _) => Unit.Default)
             .Select(this, (_, stigma) => GetDescription(stigma))
             .ToReadOnlyReactiveProperty(GetDescription(this));
 

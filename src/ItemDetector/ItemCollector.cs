@@ -242,7 +242,7 @@ namespace ItemDetector
 
         /// <summary>
         /// Checks run in this order so an ungrounded or already-removing item is never destroyed;
-        /// an item that passes them is destroyed before the session decides whether it matches.
+        /// an item that passes them is destroyed only once the session accepts it.
         /// </summary>
         protected virtual void TryCollectItem(Item item)
         {
@@ -261,14 +261,14 @@ namespace ItemDetector
                 return;
             }
 
-            if (isDestroyItem)
-            {
-                item.RemoveImmediately();
-            }
-
             if (!Session.TryCollectItem(item))
             {
                 return;
+            }
+
+            if (isDestroyItem)
+            {
+                item.RemoveImmediately();
             }
 
             OnItemCollect?.Invoke(item);

@@ -217,6 +217,23 @@ public class CoreGameplayTests
     }
 
     [Fact]
+    public void AJellyControllerRemovesAllItsJelliesAtOnce()
+    {
+        using var host = new Host();
+        var eater = new GameObject("Eater");
+        var controller = eater.AddComponent<JellyItemController>();
+        Mirror.NetworkServer.Spawn(eater);
+        var jellies = new[] { SpawnItem("Item_Bread", Vector3.zero), SpawnItem("Item_Bread", Vector3.one) };
+        foreach (var jelly in jellies) controller.AddJelly(jelly);
+
+        controller.RemoveAllJellies(); // as the eater boss does when it is done with them
+
+        Assert.Equal(0, controller.JellyCount);
+        Assert.All(jellies, jelly => Assert.True(jelly.IsWillRemove));
+        Object.Destroy(eater);
+    }
+
+    [Fact]
     public void StatModifiersRunByOrderTypeAddBeforeMultiplyAndFixReplaces()
     {
         using var host = new Host();

@@ -134,7 +134,11 @@ public class ControllableRage : ControllableSkillHolder
         await UniTask.Delay((int)(_startDelay * 1000), cancellationToken: cancellationToken);
         RpcActiveRootCollider(false);
         if (Target == null)
+        {
+            RpcActiveRootCollider(true);
+            OnGroundedChange?.Invoke(true);
             return;
+        }
         Vector3 center = Vector3.zero;
         // Direction is set before the clamp so a far boss still leaps straight at the origin.
         // Example: 8 units away with the 5 unit cap, it lands 5 units along that line.
@@ -169,6 +173,7 @@ public class ControllableRage : ControllableSkillHolder
         await Smmmmaaaaaasssssshhhhh(0.316f, 0.083f, cancellationToken);
         await Smmmmaaaaaasssssshhhhh(0.35f, 0.083f, cancellationToken);
         
+        RpcActiveRootCollider(true);
         OnGroundedChange?.Invoke(true);
     }
     

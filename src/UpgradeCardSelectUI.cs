@@ -55,6 +55,11 @@ public class UpgradeCardSelectUI : SharedSelectionUI
         LanguageManager.OnLanguageChanged += OnLanguageUpdate;
     }
 
+    private void OnDestroy()
+    {
+        LanguageManager.OnLanguageChanged -= OnLanguageUpdate;
+    }
+
     private void OnLanguageUpdate()
     {
         // Skipped while unavailable, so a hidden or already selected card keeps its text until

@@ -62,8 +62,12 @@ public class TraitSelectElementUI : SharedSelectionUI, IHandleUIPositionAnimatio
     {
         ResetUI();
         SelectCallback += OnSelected;
-        // This subscription is never removed in the shown code.
         LanguageManager.OnLanguageChanged += OnLanguageUpdate;
+    }
+
+    private void OnDestroy()
+    {
+        LanguageManager.OnLanguageChanged -= OnLanguageUpdate;
     }
 
     private void OnLanguageUpdate()

@@ -350,4 +350,25 @@ public class CoreGameplayTests
         Assert.Same(near, search.Search());
         Assert.Same(near, search.TargetEntity);
     }
+
+    [Fact]
+    public void AnAdrenalineFieldOnAMonsterIsRemovedLikeAnyEffect()
+    {
+        using var host = new Host();
+        var managers = new GameObject("Managers");
+        managers.AddComponent<LivingEntityManager>();
+        managers.AddComponent<LastingEffects.LastingEffectManager>();
+        Mirror.NetworkServer.Spawn(managers);
+        var monster = Spawn<LivingEntity>("Slime", Vector3.zero, EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f));
+        EngineDriver.Run(2); // the host's client starts the monster
+        var effect = new LastingEffects.AdrenalineFieldEffect(monster, 5f);
+        monster.LastingEffectHolder.Add(effect);
+        Assert.True(monster.LastingEffectHolder.Contains(effect));
+
+        monster.LastingEffectHolder.Remove(effect); // as a cleanse does
+
+        Assert.False(monster.LastingEffectHolder.Contains(effect));
+        Assert.Null(effect.Holder);
+        Object.Destroy(managers);
+    }
 }

@@ -598,6 +598,32 @@ public class PlayerTests
     }
 
     [Fact]
+    public void AGunThePlayerTakesAddsItsOwnStatBesideItsRanks()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        PlayerHost.AttackAnimator(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<AnimatorOverrideController>("Item_MP5K").WaitForCompletion());
+        var gun = new GameObject("Item_MP5K").AddComponent<Items.Gun>();
+        gun.Data = Database.Search<Data.Weapons.Weapon>("Item_MP5K");
+        NetworkServer.Spawn(gun.gameObject); // the server rolls its rank
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        try
+        {
+            EngineDriver.Frame(); // the host's client starts it
+            gun.SetPlayer(player);
+            EngineDriver.Frame();
+
+            var hardness = player.Stat[StatType.WeaponHardness];
+            Assert.Equal(hardness.BaseValue + 1, hardness.Value); // the MP5K's own +1
+        }
+        finally
+        {
+            Object.Destroy(gun.gameObject);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
     public void TheLocalPlayersGunShootsAMonsterWhereTheMouseIsForItsDamageAndReloads()
     {
         var prefab = PlayerHost.Prefab();

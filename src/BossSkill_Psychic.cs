@@ -136,10 +136,6 @@ public class BossSkill_Psychic : BossSkillHolder
             Direction = (randomPos - CurrentEntity.CenterPos).normalized;
         }
 
-        // This line recomputes the Direction toward Target only when the branch above chose one.
-        if (Target != null)
-            Direction = (Target.CenterPos - CurrentEntity.CenterPos).normalized;
-
         BossWatch.SetWatchDir(Direction, 0f);
 
 

@@ -16,7 +16,6 @@ public class FireSpreadItem : MonoBehaviour
 
     private Item _item;
     private float _timer;
-    private BurnStackEffect _burnEffect;
     private readonly Dictionary<LivingEntity, BurnStackEffect> _burnEffects = new Dictionary<LivingEntity, BurnStackEffect>();
 
     protected void Awake()
@@ -57,9 +56,9 @@ public class FireSpreadItem : MonoBehaviour
                     continue;
                 }
 
-                _burnEffect = new BurnStackEffect(livingEntity, fireTimeLeft);
-                _burnEffects[livingEntity] = _burnEffect;
-                livingEntity.LastingEffectHolder.Add(_burnEffect);
+                var burnEffect = new BurnStackEffect(livingEntity, fireTimeLeft);
+                _burnEffects[livingEntity] = burnEffect;
+                livingEntity.LastingEffectHolder.Add(burnEffect);
             }
         }
     }

@@ -7,7 +7,7 @@ public class ClockBackground : MonoBehaviour
     [SerializeField] private Transform nightBackground;
     [SerializeField] private Transform dayBackground;
 
-    private DayCycleManager dayCycleManager;
+    private DayCycleManager _dayCycleManager;
 
     private void Awake()
     {
@@ -17,9 +17,9 @@ public class ClockBackground : MonoBehaviour
     private void OnDestroy()
     {
         PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
-        if (dayCycleManager != null)
+        if (_dayCycleManager != null)
         {
-            dayCycleManager.OnStatusChanging -= OnDayStart;
+            _dayCycleManager.OnStatusChanging -= OnDayStart;
         }
     }
     
@@ -29,12 +29,12 @@ public class ClockBackground : MonoBehaviour
     /// </summary>
     private void OnLocalPlayerInitialized()
     {
-        if (dayCycleManager != null)
+        if (_dayCycleManager != null)
         {
-            dayCycleManager.OnStatusChanging -= OnDayStart;
+            _dayCycleManager.OnStatusChanging -= OnDayStart;
         }
-        dayCycleManager = NetworkSingleton<DayCycleManager>.Instance;
-        dayCycleManager.OnStatusChanging += OnDayStart;
+        _dayCycleManager = NetworkSingleton<DayCycleManager>.Instance;
+        _dayCycleManager.OnStatusChanging += OnDayStart;
     }
 
     /// <summary>

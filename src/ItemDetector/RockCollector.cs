@@ -68,13 +68,13 @@ namespace ItemDetector
                 return;
             }
 
-            // The item is removed only after the session accepts it, so a non-matching item is
-            // left in place.
             if (item.PrevHolder != null)
             {
                 GroundAddResourceItem.OnGroundAddResourceItem?.Invoke(item, item.PrevHolder.CurrentEntity);
             }
 
+            // The item is removed only after the session accepts it, so a non-matching item is
+            // left in place.
             if (!Session.TryCollectItem(item))
             {
                 return;

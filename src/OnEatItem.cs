@@ -79,6 +79,7 @@ public class OnEatItem : OnEatItemEvent
         }
         catch (OperationCanceledException)
         {
+            if (this != null) return;
         }
         _isActive = false;
 

@@ -142,6 +142,13 @@ public class OresterBoss_JumpUpAndDig : BossSkillHolder
             BossWatch.SetWatchDir(Direction);
 
             await UniTask.Delay((int)(_startDaley * 1000), cancellationToken: cancellationToken);
+
+            if (secondPlayer == null)
+            {
+                _oresterBoss.SetState(OresterBoss.OresterState.InTheGround);
+                StopSkill();
+                return;
+            }
         
             targetPosition = secondPlayer.transform.position;
             Direction = (targetPosition - firstPos).normalized;

@@ -112,7 +112,7 @@ public class OresterSkill_Spin : BossSkillHolder
         if (_oresterBoss == null) return null;
         var bulletEnemies = _oresterBoss.GetBulletEnemies();
         if (bulletEnemies.Count() == 0) return null;
-        closetTarget = bulletEnemies.OrderByDescending(x => Vector2.Distance(x.CenterPos, transform.position))
+        closetTarget = bulletEnemies.OrderBy(x => Vector2.Distance(x.CenterPos, transform.position))
             .FirstOrDefault()?.GetComponent<BulletEnemy>();
         return closetTarget;
     }

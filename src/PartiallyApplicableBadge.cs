@@ -19,9 +19,9 @@ public abstract class PartiallyApplicableBadge : Badge
 
     public void AddPlayer(Player player)
     {
-        AppliedPlayers.Add(player);
+        bool added = AppliedPlayers.Add(player);
 
-        if (_isApplied)
+        if (added && _isApplied)
         {
             ApplyToPlayer(player);
         }

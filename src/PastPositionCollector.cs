@@ -45,7 +45,7 @@ public class PastPositionCollector : MonoBehaviour, IPoolable
 
     private async UniTask PastPositionAsync()
     {
-        _pastPositionCts = new CancellationTokenSource();
+        var cts = _pastPositionCts = new CancellationTokenSource();
 
         try
         {
@@ -73,8 +73,11 @@ public class PastPositionCollector : MonoBehaviour, IPoolable
         }
         finally
         {
-            _pastPositionCts?.Dispose();
-            _pastPositionCts = null;
+            cts.Dispose();
+            if (_pastPositionCts == cts)
+            {
+                _pastPositionCts = null;
+            }
         }
     }
 

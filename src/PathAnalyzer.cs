@@ -48,12 +48,13 @@ public class PathAnalyzer
             if (i > 0) _totalLength += Vector3.Distance(lastPos, pos);
 
             // 곡률 계산
-            if (i < path.SegmentCount)
+            if (path.SegmentCount > 0)
             {
-                var segment = path.Segments[i];
-                // Offset from segment i's start in global t; the curvature slot is filled only for
-                // sample indices below SegmentCount, and the rest stay 0.
-                float segmentT = t - ((float)i / path.SegmentCount);
+                int segmentIndex = Mathf.Min(Mathf.FloorToInt(t * path.SegmentCount), path.SegmentCount - 1);
+                var segment = path.Segments[segmentIndex];
+                // Local parameter in [0,1] within the segment that contains global t; every sample
+                // slot is filled.
+                float segmentT = t * path.SegmentCount - segmentIndex;
                 _curvatureTable[i] = BezierPathUtility.GetCurvature(
                     segment.StartPoint,
                     segment.StartTangent,

@@ -138,11 +138,12 @@ public class Ping : MonoBehaviour, IPoolable
     public void OnDespawned()
     {
         IsInitialized = false;
+        _targetPosition = null;
     }
 
     public void SetIcon(string iconPath)
     {
-        ping.sprite = Addressables.LoadAssetAsync<Sprite>(iconPath).Result;
+        ping.sprite = Addressables.LoadAssetAsync<Sprite>(iconPath).WaitForCompletion();
         ping.color = Color.white;
     }
 }

@@ -840,6 +840,7 @@ public class Player : LivingEntity, IExpTaker
     [Command]
     public void CmdRespawn(Vector3 respawnPos)
     {
+        if (!IsDead) return;
         OnPlayerRespawn(respawnPos);
     }
 

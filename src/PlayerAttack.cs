@@ -368,7 +368,8 @@ public class PlayerAttack : NetworkBehaviour, IPlayerInput
     /// </summary>
     public void OnAttackButtonDown()
     {
-        _player.ItemHolderController.Use();
+        if (!_isAttackButtonDownBuffer && _player.Item?.Holder != null)
+            _player.ItemHolderController.Use();
         
         if (!NetworkClient.active) return;
         // Buffered before the guards so a blocked press is retried from LateUpdate.

@@ -19,10 +19,11 @@ public class PlayerController : MonoBehaviour
     }
 
     /// <summary>
-    /// Builds a new controller on every type change without disposing the previous one.
+    /// Disposes the previous controller and builds a new one on every type change.
     /// </summary>
     void UpdateControllerType()
     {
+        _playerController?.Dispose();
         switch (_playerType)
         {
             case PlayerType.Local:

@@ -34,8 +34,17 @@ public class PlayerHealVignette : ART_FitToScreenSize
 
     private void OnLocalPlayerInitialized()
     {
+        if (_player != null)
+            _player.OnClientHealTaken -= PlayHealTween;
         _player = LocalPlayer.Player;
         _player.OnClientHealTaken += PlayHealTween;
+    }
+
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+        if (_player != null)
+            _player.OnClientHealTaken -= PlayHealTween;
     }
 
     /// <summary>

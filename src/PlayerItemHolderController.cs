@@ -336,7 +336,7 @@ public class PlayerItemHolderController : NetworkBehaviour,
         _playerAnimation.HoldAnimation(false);
     }
 
-    [Command(requiresAuthority = false)]
+    [Command]
     void Pickup(Item item)
     {
         if (_player.IsDead) return;
@@ -344,6 +344,7 @@ public class PlayerItemHolderController : NetworkBehaviour,
         if (_player.Item.IsHeld) return;
         if (item == null) return;
         if (item.Holder != null && item.Holder is not PickupAbleItemHolder) return;
+        if (!IsInPickupRange(item)) return;
         if (!item.isOnlyTrigger)
         {
             if (_itemHolder.HoldingItem != null)
@@ -355,7 +356,14 @@ public class PlayerItemHolderController : NetworkBehaviour,
         item.ServerPickUp(_itemHolder);
     }
 
-    [Command(requiresAuthority = false)]
+    private bool IsInPickupRange(Item item)
+    {
+        float dist = ((Vector2)item.itemSpriteTransform.position - _player.CenterPos).sqrMagnitude;
+        var range = pickupRange * PickUpRangeMultiplier + item.Data.Interaction.Range;
+        return dist < range * range;
+    }
+
+    [Command]
     private void Pickup(Item item, NetworkUuid predictionId)
     {
         void TargetRejectPickup(NetworkUuid id)
@@ -384,6 +392,11 @@ public class PlayerItemHolderController : NetworkBehaviour,
             return;
         }
         if (item.Holder != null && item.Holder is not PickupAbleItemHolder)
+        {
+            TargetRejectPickup(predictionId);
+            return;
+        }
+        if (!IsInPickupRange(item))
         {
             TargetRejectPickup(predictionId);
             return;
@@ -555,7 +568,7 @@ public class PlayerItemHolderController : NetworkBehaviour,
         CmdDropServer(dropId);
     }
 
-    [Command(requiresAuthority = false)]
+    [Command]
     private void CmdDropServer(NetworkUuid predictionId)
     {
         if (_itemHolder.HoldingItem)

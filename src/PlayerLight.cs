@@ -15,6 +15,15 @@ public class PlayerLight : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= Initialize;
+        if (NetworkSingleton<DayCycleManager>.IsExist)
+        {
+            NetworkSingleton<DayCycleManager>.Instance.OnStatusChanging -= LightOn;
+        }
+    }
+
     void Initialize()
     {
         if (SceneManager.GetActiveScene() == SceneManager.GetSceneByName("Lobby")) return;

@@ -361,7 +361,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
         if (results[0])
         {
             var hitNormal = results[0].normal;
-            var retForce = results[0].point - (Vector2)transform.position;
+            var retForce = results[0].point - _player.CenterPos;
             Debug.DrawLine(transform.position, results[0].point, Color.red, 1f);
             Debug.DrawLine(results[0].point, results[0].point + results[0].normal, Color.blue, 1f);
             // Flight time shrinks in proportion to the distance to the wall: a wall halfway gives
@@ -431,11 +431,11 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
             ShakeCamera.Instance.GoShake(2.0f, 0.5f);
 
         _player.Item.OnTweenCancel += StopKnockBack;
-        // The raycast started at CenterPos, so the offset from transform position is added back to
+        // The raycast started at CenterPos, so the offset from transform position is subtracted to
         // land the pivot correctly.
         Vector2 adj = _player.CenterPos - (Vector2)_player.transform.position;
         _knockBackSequence.Append(
-            transform.DOMove(targetPos + adj, timeLeft).SetEase(Ease.Linear));
+            transform.DOMove(targetPos - adj, timeLeft).SetEase(Ease.Linear));
         _knockBackSequence.Join(
             _player.Item.itemSpriteTransform.DOLocalRotate(new Vector3(0, 0, target), timeLeft, RotateMode.LocalAxisAdd)
                 .SetEase(Ease.Linear));
@@ -445,7 +445,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
         // 0.1 seconds.
         var wallBounce = Vector2.Reflect(force, normal);
         _knockBackSequence.Append(
-            transform.DOMove(targetPos + wallBounce.normalized + adj, bounceTime));
+            transform.DOMove(targetPos + wallBounce.normalized - adj, bounceTime));
         _knockBackSequence.Join(
             _player.Item.itemSpriteTransform.DOLocalMoveY(_player.Item.itemSpriteTransformOffset.y, bounceTime)
                 .SetEase(Ease.OutSine));

@@ -97,7 +97,7 @@ public class PlayerSkinColorController : MonoBehaviour {
                 spriteRenderer.color = originalColor;
             }
             else {
-                spriteRenderer.DOColor(originalColor, duration).SetEase(ease);
+                _currentTransitions[spriteRenderer] = spriteRenderer.DOColor(originalColor, duration).SetEase(ease);
             }
         }
     }

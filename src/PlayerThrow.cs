@@ -625,9 +625,9 @@ public class PlayerThrow : NetworkBehaviour, IPlayerInput
     public void CmdThrow(Vector2 targetPos, Item item, NetworkUuid predictionId)
     {
         OnThrow(targetPos, item, predictionId);
-        if (!isLocalPlayer || !_itemHolder.ComputedItem) return;
-        RpcUpdateThrowGuide();
         RpcThrow();
+        if (!_itemHolder.ComputedItem) return;
+        RpcUpdateThrowGuide();
     }
 
     [ClientRpc]

@@ -41,6 +41,11 @@ public class PlayerVignette : ART_FitToScreenSize
         MonoSingleton<VignetteController>.Instance.RegisterVignetteObject(this);
     }
 
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+    }
+
     protected override void LateUpdate()
     {
     }
@@ -87,7 +92,7 @@ public class PlayerVignette : ART_FitToScreenSize
 
         // The tween is rebuilt on each low-health change so its depth and speed follow the current
         // health.
-        if (GetHealthRatio() <= 1f / 3 && !_player.IsDead)
+        if (_isEnable && GetHealthRatio() <= 1f / 3 && !_player.IsDead)
         {
             _yoyoTweener?.Kill();
             

@@ -55,7 +55,7 @@ public class PotionItemBreakHandle : BreakHandle, IWithData<Data.BuffHandle>
 
             if (Data.AreaApplyBuffType.HasFlagNonAlloc(BuffType.Status))
             {
-                if(Data.ApplyTime > 0)
+                if(Data.AreaApplyTime > 0)
                     _statusHandle.AddPotionStatusInRange(Data, Item.itemSpriteTransform, _recentHolder == null ? attackEvent.attacker as LivingEntity : _recentHolder);
                 else
                 {

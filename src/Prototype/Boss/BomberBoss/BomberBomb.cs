@@ -455,16 +455,15 @@ namespace Prototype.Boss.BomberBoss
                 }
                 catch (System.OperationCanceledException)
                 { 
-                    // On cancel the finally still runs, so the warning is taken out of the list
-                    // and released. ClearWarnings may already have released it, since the cancel
+                    // On cancel the finally still runs, and it releases the warning only if it is
+                    // still in the list. ClearWarnings may already have released it, since the cancel
                     // comes from there.
                     return; 
                 }
                 finally
                 {
-                    if (warn != null)
+                    if (warn != null && _spawnedWarnings.Remove(warn))
                     {
-                        _spawnedWarnings.Remove(warn);
                         warn.color = Color.white;
                         PoolManager.Release(warn);
                     }

@@ -147,20 +147,20 @@ namespace Prototype.Boss.BomberBoss
             }
         }
 
-        [ServerCallback]
         public override void OnStopClient()
         {
+            if (_hudInstance != null)
+            {
+                PoolManager.Release(_hudInstance.gameObject);
+                _hudInstance = null;
+            }
+
             if (!NetworkServer.active) return;
 
             base.OnStopClient();
 
             OnUseSkillEvent -= OnUseSkill;
             if (Map != null) NetworkPoolManager.Release(Map);
-            if (_hudInstance != null)
-            {
-                PoolManager.Release(_hudInstance.gameObject);
-                _hudInstance = null;
-            }
         }
 
         [ServerCallback]

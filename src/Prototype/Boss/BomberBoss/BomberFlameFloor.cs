@@ -45,6 +45,7 @@ namespace Prototype.Boss.BomberBoss
         public void Hide()
         {
             if (animator != null) animator.SetTrigger("Hide");
+            var hideToken = _lifeCts?.Token ?? Map.destroyCancellationToken;
             // Damage stops at once, while the cell is freed and the tile returned to the pool only
             // after the 0.5 s hide animation; it is also freed if the map is destroyed.
             UniTask.Void(async () =>
@@ -52,9 +53,12 @@ namespace Prototype.Boss.BomberBoss
                 try
                 {
                     _isCanDamage = false;
-                    await UniTask.Delay(TimeSpan.FromSeconds(0.5f), cancellationToken: Map.destroyCancellationToken);
+                    await UniTask.Delay(TimeSpan.FromSeconds(0.5f), cancellationToken: hideToken);
                 }
-                catch (OperationCanceledException) { }
+                catch (OperationCanceledException)
+                {
+                    if (!Map.destroyCancellationToken.IsCancellationRequested) return;
+                }
 
                 Map.RemoveElementAtPosition(CurrentMapPosition);
                 OnHideEnd();

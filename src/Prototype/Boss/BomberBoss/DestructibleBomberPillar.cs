@@ -5,14 +5,17 @@ namespace Prototype.Boss.BomberBoss
 {
     public class DestructibleBomberPillar : BomberPillar
     {
+        private System.IDisposable _groggySubscription;
+        private System.IDisposable _groggyEndSubscription;
+
         public override void Break()
         {
             Map.SpawnDestructiblePillarEffect(transform.position);
             
             // Take(1) makes each subscription fire once and end, so a broken pillar reacts only to
             // the next groggy start and the next groggy end.
-            Map.OnBossGroggy.AsObservable().Take(1).Subscribe(_ => OnBossGroggy());
-            Map.OnBossGroggyEnd.AsObservable().Take(1).Subscribe(_ => OnBossGroggyEnd());
+            _groggySubscription = Map.OnBossGroggy.AsObservable().Take(1).Subscribe(_ => OnBossGroggy());
+            _groggyEndSubscription = Map.OnBossGroggyEnd.AsObservable().Take(1).Subscribe(_ => OnBossGroggyEnd());
             
             MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData
             {
@@ -43,6 +46,10 @@ namespace Prototype.Boss.BomberBoss
 
         public override void OnHideEnd()
         {
+            _groggySubscription?.Dispose();
+            _groggySubscription = null;
+            _groggyEndSubscription?.Dispose();
+            _groggyEndSubscription = null;
             base.OnHideEnd();
         }
     }

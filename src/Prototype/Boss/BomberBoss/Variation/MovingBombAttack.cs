@@ -81,7 +81,7 @@ namespace Prototype.Boss.BomberBoss.Variation
 
                 Vector2Int targetMapPos = _map.GetMapPosition(CurrentEntity.SpriteTransform.position);
                 Vector2 centerWorldPos = _map.GetWorldPosition(targetMapPos);
-                Vector3 targetPosition = (Vector3)centerWorldPos + offset;
+                Vector3 targetPosition = new Vector3(centerWorldPos.x - offset.x, centerWorldPos.y - offset.y, transform.position.z);
                 Vector3 startPosition = transform.position;
 
                 float elapsed = 0f;

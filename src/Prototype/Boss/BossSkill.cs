@@ -19,9 +19,9 @@ namespace Prototype.Boss
 
             var distance = Vector2.Distance(transform.position, position);
             // Speed multiplier shortens the trip: at multiplier 2, distance 10 and move speed 5,
-            // time is 10 / (5 * 0.5) = 1 second.
+            // time is 10 * 0.5 / 5 = 1 second.
             var durationMultiplier = 1f / speedMultiplier;
-            var time = distance / (CurrentEntity.Stat.MoveSpeed.Value * durationMultiplier);
+            var time = distance * durationMultiplier / CurrentEntity.Stat.MoveSpeed.Value;
             BossMove.MoveToTarget(position, time, Ease.Linear);
             BossWatch.SetWatchDir(position - (Vector2)BossBase.transform.position, time, Ease.Linear);
 

@@ -342,7 +342,8 @@ namespace Prototype.Boss.DiceBoss
                 CancelAnimations();
             
             IsAnimating = true;
-            _animCts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            _animCts = cts;
             
             // Either an explicit CancelAnimations or destroying the object ends the roll.
             var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(
@@ -391,11 +392,14 @@ namespace Prototype.Boss.DiceBoss
             catch (OperationCanceledException) {}
             finally
             {
-                // Clears state even on cancel. After a cancel, CancelAnimations has already
-                // disposed and nulled _animCts, so the null-conditional calls skip it.
-                IsAnimating = false;
-                _animCts?.Dispose();
-                _animCts = null;
+                // Clears state only while this roll still owns _animCts. After a cancel or a newer
+                // roll, the field no longer holds this roll's source, so it is left alone.
+                if (_animCts == cts)
+                {
+                    IsAnimating = false;
+                    _animCts?.Dispose();
+                    _animCts = null;
+                }
             }
         }
 

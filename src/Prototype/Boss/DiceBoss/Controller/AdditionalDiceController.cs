@@ -72,9 +72,9 @@ namespace Prototype.Boss.DiceBoss.Controller
                 var leftPos = new Vector2(-WorldBound.Collider2D.bounds.extents.x, 0);
                 var rightPos = new Vector2(WorldBound.Collider2D.bounds.extents.x, 0);
 
-                // The lerp factor continues past 1 here, so sub dice land beyond the right bound;
-                // with diceCount 2, i = 2 and 3 give 1.0 and 1.33.
-                var pos = Vector2.Lerp(leftPos, rightPos, (i + 1) / (float)(diceCount + 1));
+                // Sub dice sit half a step left of each main die, inside the bounds;
+                // with diceCount 2, i = 2 and 3 give 1/6 and 1/2.
+                var pos = Vector2.Lerp(leftPos, rightPos, (i - (int)diceCount + 0.5f) / (float)(diceCount + 1));
 
                 // Spawn dice item
                 var spawnedDice = ItemDataExtension.Spawn(diceItem, pos, Quaternion.identity).GetComponent<DiceItemEvent>();

@@ -108,7 +108,7 @@ namespace Prototype.Boss.DiceBoss
             var layoutGroup = GetComponent<LayoutGroup>();
             if (layoutGroup != null)
             {
-                layoutGroup.enabled = false;
+                layoutGroup.enabled = enabled;
             }
         }
 

@@ -309,14 +309,18 @@ namespace Prototype.Boss.DiceBoss
                     Vector2 otherPos = otherDicePositions[i];
                     float distance = Vector2.Distance(resolvedPosition, otherPos);
                     
-                    // Exactly overlapping centres are skipped because no push direction can be
-                    // normalized from them.
-                    if (distance < minDistance && distance > 0.01f)
+                    // Exactly overlapping centres have no push direction of their own, so they are
+                    // pushed toward the centre of the world bound instead.
+                    if (distance < minDistance)
                     {
                         hasOverlap = true;
                         
                         // 겹치는 방향의 반대쪽으로 밀어냄
-                        Vector2 pushDirection = (resolvedPosition - otherPos).normalized;
+                        Vector2 pushDirection = distance > 0.01f
+                            ? (resolvedPosition - otherPos).normalized
+                            : ((Vector2)WorldBound.Collider2D.bounds.center - otherPos).normalized;
+                        if (pushDirection == Vector2.zero)
+                            pushDirection = Vector2.up;
                         
                         // 충분히 떨어진 위치로 조정
                         resolvedPosition = otherPos + pushDirection * minDistance;

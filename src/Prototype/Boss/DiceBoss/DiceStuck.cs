@@ -302,12 +302,13 @@ namespace Prototype.Boss.DiceBoss
                 
                 if (_stuckCount <= 0)
                 {
+                    var attacker = _lastAttacker;
                     ServerRelease();
                     
-                    if (isServer && _lastAttacker != null)
+                    if (isServer && attacker != null)
                     {
                         diceItemEvent.IsLocked = false;
-                        diceItemEvent.RollTheDiceRandom(_lastAttacker);
+                        diceItemEvent.RollTheDiceRandom(attacker);
                     }
                 }
             }

@@ -191,7 +191,8 @@ namespace Prototype.Boss.DiceBoss.Skill
                 if (cancellationToken.IsCancellationRequested) break;
 
                 Boss.BossAnimator.SetTrigger(AnimatorHash.TriggerAttack);
-                await UniTask.WaitForSeconds(attackInterval, cancellationToken: cancellationToken);
+                if (await UniTask.WaitForSeconds(attackInterval, cancellationToken: cancellationToken)
+                        .SuppressCancellationThrow()) break;
             }
             // Cleared even after cancellation breaks the loop, so the animator does not stay in
             // the attacking state.

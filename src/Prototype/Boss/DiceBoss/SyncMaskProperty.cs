@@ -78,7 +78,7 @@ namespace Prototype.Boss.DiceBoss
 
         private void OnEnable()
         {
-            SetBoolToMaterials(ShaderHash._MaskEnabled, true);
+            SetBoolToMaterials(ShaderHash._MaskEnabled, IsEnabled);
         }
 
         private void OnDisable()

@@ -128,6 +128,7 @@ namespace Prototype.Boss.LaserBoss
             {
                 _laserPathPoints.Add(transform.position);
                 foreach (var effect in _activeEffects) ReleaseEffectAfterDelayAsync(effect.Value, 1).Forget();
+                _activeEffects.Clear();
                 return;
             }
 
@@ -179,10 +180,8 @@ namespace Prototype.Boss.LaserBoss
                     var entity = MonoSingleton<EntityManager>.Instance.GetEntityByCollider(currentHit.collider) as
                                      LivingEntity;
 
-                    // Colliders that do not resolve to a LivingEntity never stop the beam,
-                    // reflectors included, because this test rejects them before any hit is
-                    // accepted.
-                    if (entity == null) continue; // 유효하지 않은 충돌체는 건너뜀
+                    // Colliders that do not resolve to a LivingEntity, such as walls and
+                    // reflectors, stop the beam.
 
                     if (entity is LivingEntity && penetrateLivingEntities)
                         continue; // LivingEntity는 관통 설정이 되어있으면 건너뜀

@@ -173,8 +173,8 @@ namespace Prototype.Boss.LaserBoss.Skill
                 }
             });
             // Fades the first alpha stretch over timeSec - 1 seconds, then the last second follows
-            // the curve. With timeSec 0.5 this first duration is negative.
-            await LMotion.Create(0f, 0.25f, timeSec - 1f).WithEase(Ease.Linear)
+            // the curve. With timeSec of 1 or less this first stretch takes no time.
+            await LMotion.Create(0f, 0.25f, Mathf.Max(timeSec - 1f, 0f)).WithEase(Ease.Linear)
                 .Bind(spriteRenderer, (v, r) => r.color = new Color(1f, 0f, 0f, v)).ToUniTask(token);
             await LMotion.Create(0.25f, 0.5f, 1f).WithEase(curve)
                 .Bind(spriteRenderer, (v, r) => r.color = new Color(1f, 0f, 0f, v)).ToUniTask(token);

@@ -45,11 +45,12 @@ namespace Prototype.Boss.LaserBoss.Skill.New
             // Spawn Lasers
             if (NetworkServer.active)
             {
-                // Target choice is server-only; a null result ends the skill at once and sends no
-                // RPC.
+                // Target choice is server-only; a null result clears the clients' target and ends
+                // the skill at once.
                 var target = Boss.SearchTarget.Search(true);
                 if (target == null)
                 {
+                    RpcSetState(null);
                     StopSkill();
                     return;
                 }
@@ -75,7 +76,7 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                 var vertices = new Vector2[vertexCount];
 
                 // A plain GameObject acts as the rotating pivot and is destroyed in ShrinkPrison's
-                // finally block.
+                // finally block, or below if cancelled before it shrinks.
                 var dummyTransform = new GameObject($"PrisonCenter_{iteration}").transform;
                 dummyTransform.position = pos;
 
@@ -91,22 +92,36 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                 // final layout.
                 UpdatePrison(initialRadius, 0, dummyTransform, handles, vertices);
 
-                // 1️⃣ 다각형이 완전히 생길 때까지 기다림
-                var tasks = new UniTask[vertexCount];
-                for (var i = 0; i < vertexCount; i++)
+                try
                 {
-                    tasks[i] = handles[i].WarningAsync(cancellationToken);
+                    // 1️⃣ 다각형이 완전히 생길 때까지 기다림
+                    var tasks = new UniTask[vertexCount];
+                    for (var i = 0; i < vertexCount; i++)
+                    {
+                        tasks[i] = handles[i].WarningAsync(cancellationToken);
+                    }
+
+                    await UniTask.WhenAll(tasks);
+
+                    var onTasks = new UniTask[vertexCount];
+                    for (var i = 0; i < vertexCount; i++)
+                    {
+                        onTasks[i] = handles[i].TurnOnAsync(cancellationToken);
+                    }
+
+                    await UniTask.WhenAll(onTasks);
                 }
-
-                await UniTask.WhenAll(tasks);
-
-                var onTasks = new UniTask[vertexCount];
-                for (var i = 0; i < vertexCount; i++)
+                catch
                 {
-                    onTasks[i] = handles[i].TurnOnAsync(cancellationToken);
-                }
+                    for (var i = 0; i < vertexCount; i++)
+                    {
+                        handles[i].Dispose();
+                    }
 
-                await UniTask.WhenAll(onTasks);
+                    if (dummyTransform != null)
+                        UnityEngine.Object.Destroy(dummyTransform.gameObject);
+                    throw;
+                }
 
                 var prison = new PrisonData
                 {

@@ -358,7 +358,7 @@ namespace Prototype.Boss.MagneticBoss
         {
             var item = Database.Search<Data.Items.Item>("Item_IronBall").Spawn(position, Quaternion.identity, 0,
                 ItemSpawnType.Drop);
-            item.itemSpriteTransform.position = spriteOffset;
+            item.itemSpriteTransform.position = item.transform.position + (Vector3)spriteOffset;
 
             var ironBallItem = item.GetComponent<IronBallItem>();
             ironBallItem.Initialize(this);

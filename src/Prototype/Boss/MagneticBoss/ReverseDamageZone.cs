@@ -27,7 +27,7 @@ namespace Prototype.Boss.MagneticBoss
         private void Update()
         {
             var players = PlayerManager.Players.Select(x => x.Player)
-                .Where(x => x.ItemHolder.HoldingItem != null && (x.ItemHolder.HoldingItem.Data.Type &
+                .Where(x => x != null && x.ItemHolder.HoldingItem != null && (x.ItemHolder.HoldingItem.Data.Type &
                                                                  Data.ItemType.Weapon) != 0);
 
             foreach (var player in players)

@@ -8,8 +8,8 @@ using ZLinq;
 namespace Prototype.Boss.MagneticBoss.Skill
 {
     /// <summary>
-    /// Windmill attack: balls spread into two arms on either side of the origin and spin together
-    /// for spinCount turns.
+    /// Windmill attack: balls spread into two arms on either side of centerTransform and spin
+    /// together for spinCount turns.
     /// </summary>
     public class BossSkillWindmillIronBall : BossSkillControlIron
     {
@@ -160,7 +160,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
                     Mathf.Sin(angleInRadians)
                 ) * data.Radius;
                 
-                var center = Vector2.zero;
+                var center = (Vector2)centerTransform.position;
                 var targetPosition = center + offset;
                 positions.Add(targetPosition);
             }
@@ -195,7 +195,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
                         0
                     ) * data.Radius;
                     
-                    var center = Vector3.zero;
+                    var center = centerTransform.position;
                     data.Ball.transform.position = center + offset;
                 }
                 

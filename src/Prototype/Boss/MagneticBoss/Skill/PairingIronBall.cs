@@ -53,7 +53,14 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 var irons = new HashSet<IronBallItem>(Boss.IronBalls);
                 // An odd ball left after pairing is never used; with fewer than two there is
                 // nothing to pair.
-                if (irons.Count < 2) return;
+                if (irons.Count < 2)
+                {
+                    Boss.SkillIndex = 0;
+                    Boss.SetAttackState(false);
+                    if (NetworkServer.active)
+                        StopSkill();
+                    return;
+                }
 
                 System.Random random = new System.Random(_seed);
                 var players = new HashSet<PlayerObjectController>(PlayerManager.Players);

@@ -30,6 +30,8 @@ namespace Prototype.Boss.MagneticBoss.Variation
 
         private void FixedUpdate()
         {
+            if (_parent == null) return;
+
             var targetCharacters = MonoSingleton<EntityManager>.Instance.GetEntitiesByType(_parent.CurrentEntity.AttackTargets).OfType<LivingEntity>();
             
             var line = new LineSegment2D(lineStartPoint.position, _parent.CurrentEntity.CenterPos);

@@ -220,7 +220,8 @@ namespace Prototype.Boss.SnowmanBoss.Skill
 
                             // Inside the bounds but within boundDistance of an edge, it bounces
                             // early so the body does not visibly sink into the wall.
-                            if (Vector2.Distance(hitCenter, closestPoint) <= boundDistance)
+                            if (Vector2.Distance(hitCenter, closestPoint) <= boundDistance &&
+                                Vector2.Dot(startDir, hitCenter - closestPoint) < 0f)
                             {
                                 Vector2 normal = (hitCenter - closestPoint).normalized;
                                 Vector2 reflectedDir = Vector2.Reflect(startDir, normal).normalized;

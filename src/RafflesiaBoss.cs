@@ -115,7 +115,7 @@ public class RafflesiaBoss : BossBase
         var isMadSkill = _madSkills.Contains(skillHolder);
 
         if (IsAwakened)
-            return skillHolder.isAwakenOnlySkill;
+            return skillHolder.isAwakenOnlySkill && base.CheckSkillCondition(skillHolder, target, ignoreTargetRange);
 
         if (_spikeSkills.Contains(skillHolder))
             return _canSpikeAttack && base.CheckSkillCondition(skillHolder, target, ignoreTargetRange);

@@ -237,6 +237,7 @@ public class RafflesiaGroundLine : MonoBehaviour, IPoolable, IPoolSpawn, IPoolDe
 
 	public void OnDespawned()
 	{
+		_isActive = false;
 		SpriteShapeController.enabled = false;
 		SpriteShapeRenderer.enabled = false;
 	}

@@ -140,6 +140,13 @@ public class RafflesiaWatch : BossWatch
     private void OnActiveIndexChanged(GameObject activeObject)
     {
         _isLeft = GetIsLeft(_animationAngle);
+        if (activeObject != null)
+        {
+            // Searches at most 6 levels up from the active piece for a registered pivot; it
+            // returns null if none is found within that depth.
+            _currentPivot = FindParentPivots(activeObject.transform, 6);
+        }
+
         // Only an actual side change re-applies the mirrored transforms, so this is not repeated
         // on every active index change within the same side.
         if (isWatchingLeft == _isLeft) return;
@@ -153,13 +160,6 @@ public class RafflesiaWatch : BossWatch
             var animationTransformControl = _animationTransformControls[i];
             animationTransformControl.CurrentTransformIndex = index;
             animationTransformControl.ApplyTransform();
-        }
-
-        if (activeObject != null)
-        {
-            // Searches at most 6 levels up from the active piece for a registered pivot; it
-            // returns null if none is found within that depth.
-            _currentPivot = FindParentPivots(activeObject.transform, 6);
         }
     }
 
@@ -676,12 +676,12 @@ public class RotateByRatio : MonoBehaviour
             currentRotation.y,  // Keep current Y
             _targetRotationZ    // Apply target Z
         );
-        // The whole euler vector is lerped, and z is not wrapped, so passing through 0/360 can
-        // take the long way round, unlike the LerpAngle used for the target.
-        transform.localEulerAngles = Vector3.Lerp(
-            currentRotation,
-            targetRotation,
-            _lerpFactor
+        // z is lerped with LerpAngle, so passing through 0/360 takes the short way round, like
+        // the target.
+        transform.localEulerAngles = new Vector3(
+            currentRotation.x,
+            currentRotation.y,
+            Mathf.LerpAngle(currentRotation.z, targetRotation.z, _lerpFactor)
         );
 
         // Apply scale

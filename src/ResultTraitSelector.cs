@@ -23,9 +23,9 @@ public class ResultTraitSelector : NetworkBehaviour
     {
         base.OnStartClient();
         if (!NetworkServer.active) return;
-        // Skips the trait when the roll is at or below TraitChance, so a TraitChance of 30 adds an
-        // Epic trait about 70% of the time.
-        if (Random.Range(0f, 100f) <= _item.TraitChance) return;
+        // Skips the trait when the roll is at or above TraitChance, so a TraitChance of 30 adds an
+        // Epic trait about 30% of the time.
+        if (Random.Range(0f, 100f) >= _item.TraitChance) return;
         var results = GetRewardTraitData(Rank.Epic);
         _trait = TraitManager.CreateTrait(results);
         _item.AddTrait(_trait);

@@ -138,6 +138,7 @@ public class RollRock : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     {
         var dmgTaker  = target.GetComponent<IDamageTaker>() ?? target.GetComponentInParent<IDamageTaker>();
         AttackEvent attackEvent = new AttackEvent(_attackEvent);
+        attackEvent.damage = damage;
 
         if (dmgTaker == null || !attackEvent.attacker.CanDamage(target) ||
             !attackEvent.attacker.CanAttack(target)) return false;
@@ -281,6 +282,7 @@ public class RollRock : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
 
             offset.y *= YRatio;
             Vector3 spawnPos = offset + _groundTransform.position;
+            ShotBulletToTarget(spawnPos);
         }
 
         WarningToNextBound();

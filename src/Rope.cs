@@ -111,9 +111,8 @@ public class Rope : MonoBehaviour, IPoolable
         // The spread below divides by SegmentCount - 1. With one segment that is a division by
         // zero, and the Lerp clamps the resulting NaN or infinity.
         RopeSegments = new RopeSegment[SegmentCount];
-        // Reads firstTransform before the null check below, so firstTransform must already be
-        // assigned.
-        var startPos = firstTransform.position;
+        // Starts at firstTransform when it is assigned, otherwise at this object's own position.
+        var startPos = firstTransform != null ? firstTransform.position : transform.position;
 
         for (var i = 0; i < SegmentCount; i++)
         {

@@ -33,6 +33,11 @@ namespace Scripts.Effect
             }
         }
 
+        private void OnDestroy()
+        {
+            if (_material != null) Destroy(_material);
+        }
+
         private void InitializeMaterial()
         {
             // Checks reference identity, so a destroyed material is not fetched again and the

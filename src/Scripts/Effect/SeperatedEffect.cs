@@ -210,13 +210,16 @@ namespace Scripts.Effect
         {
             // Declared outside try so finally can dispose it even if cancellation happens early.
             CancellationTokenSource linkedCts = null;
+            CancellationTokenSource ownCts = null;
+            List<ParticleSystem> validSystems = null;
             try
             {
                 // Cancel any existing fade out first
                 CancelFadeOut();
 
                 // Create a new token source for this fade operation
-                _fadeOutCancellationTokenSource = new CancellationTokenSource();
+                ownCts = new CancellationTokenSource();
+                _fadeOutCancellationTokenSource = ownCts;
                 // The fade ends either when this component is destroyed or when CancelFadeOut is
                 // called from a retarget, disable or new fade.
                 linkedCts =
@@ -225,7 +228,7 @@ namespace Scripts.Effect
                 var combinedToken = linkedCts.Token;
 
                 // Store to local variable to avoid race conditions
-                var validSystems = new List<ParticleSystem>(_activeParticleSystems.Count);
+                validSystems = new List<ParticleSystem>(_activeParticleSystems.Count);
                 for (var i = 0; i < _activeParticleSystems.Count; i++)
                 {
                     var system = _activeParticleSystems[i];
@@ -282,8 +285,21 @@ namespace Scripts.Effect
             }
             catch (OperationCanceledException)
             {
-                // Ensure particles are released even if operation is cancelled
-                ReleaseAllParticles();
+                // Ensure this fade's particles are released even if operation is cancelled, unless a
+                // newer fade has taken them over
+                if (validSystems != null && (_fadeOutCancellationTokenSource == null ||
+                                             _fadeOutCancellationTokenSource == ownCts))
+                {
+                    foreach (var system in validSystems)
+                    {
+                        _activeParticleSystems.Remove(system);
+                        if (system)
+                        {
+                            system.gameObject.SetActive(false);
+                            Destroy(system.gameObject);
+                        }
+                    }
+                }
             }
             catch (Exception e)
             {
@@ -295,10 +311,13 @@ namespace Scripts.Effect
             finally
             {
                 linkedCts?.Dispose();
-                // If CancelFadeOut already ran, the field is null here; otherwise this also clears
-                // a source created by a newer fade.
-                _fadeOutCancellationTokenSource?.Dispose();
-                _fadeOutCancellationTokenSource = null;
+                // If CancelFadeOut already ran, the field is null here; a source created by a newer
+                // fade is left for that fade.
+                if (_fadeOutCancellationTokenSource == ownCts)
+                {
+                    _fadeOutCancellationTokenSource?.Dispose();
+                    _fadeOutCancellationTokenSource = null;
+                }
             }
         }
 

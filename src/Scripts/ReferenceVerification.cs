@@ -52,7 +52,7 @@ namespace Scripts
             /// A tuple of booleans taken from the nullable annotation flags:
             /// - IsNullable: true if the field is nullable (so it can be null without error).
             /// - AreValuesNullable: the second flag; true if a collection’s elements are nullable.
-            /// - AreKeysNullable: the third flag; for a dictionary it governs the values.
+            /// - AreKeysNullable: the flag after the key's; for a dictionary it governs the values.
             /// </summary>
             public readonly (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable) Nullability;
 
@@ -233,7 +233,7 @@ namespace Scripts
             (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable) nullability)
         {
             // Tuple names differ from the declared ones: the second flag is treated as element
-            // nullability and the third as dictionary value nullability.
+            // nullability and the one after the key's flags as dictionary value nullability.
             var (isFieldNullable, areElementsNullable, areDictionaryValuesNullable) = nullability;
 
             switch (value)
@@ -298,9 +298,9 @@ namespace Scripts
             var index = 0;
             foreach (var element in collection)
             {
-                // Destroyed Unity objects inside collections are not detected here, since object
-                // equality does not use Unity's overload.
-                if (element == null)
+                // Destroyed Unity objects need Unity's overloaded equality, which object equality
+                // does not use.
+                if (element == null || (element is Object unityElement && unityElement == null))
                 {
                     LogReferenceError(obj,
                         $"{obj.GetType().Name}.{field.Name}[{index}] is null.");
@@ -321,7 +321,7 @@ namespace Scripts
         /// Returns a tuple with:
         /// - IsNullable: whether the field is annotated as nullable.
         /// - AreValuesNullable: whether the second annotation flag is nullable.
-        /// - AreKeysNullable: whether the third annotation flag is nullable.
+        /// - AreKeysNullable: whether the flag after the key's flags is nullable.
         /// </summary>
         private static (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable)
             GetNullability(MemberInfo member)
@@ -364,14 +364,37 @@ namespace Scripts
 
             // Conventionally, the array’s first element is the whole-type flag,
             // the second element governs a collection’s elements,
-            // and a third element governs a dictionary’s values.
+            // and the element after the key's flags governs a dictionary’s values.
             var typeNullable = flagsArray.Count > 0 && flagsArray[0].Value is byte b0 && b0 == (byte)2;
             // Array flags follow the type's generic arguments in order, so the meaning of indices
             // 1 and 2 depends on the field's type.
             var valuesNullable = flagsArray.Count > 1 && flagsArray[1].Value is byte b1 && b1 == (byte)2;
-            var keysNullable = flagsArray.Count > 2 && flagsArray[2].Value is byte b2 && b2 == (byte)2;
+            var valueFlagIndex = member is FieldInfo { FieldType: { IsGenericType: true } fieldType }
+                && fieldType.GetGenericArguments() is { Length: 2 } typeArgs
+                ? 1 + CountNullableFlags(typeArgs[0])
+                : 2;
+            var keysNullable = flagsArray.Count > valueFlagIndex
+                && flagsArray[valueFlagIndex].Value is byte b2 && b2 == (byte)2;
 
             return (typeNullable, valuesNullable, keysNullable);
+        }
+
+        /// <summary>
+        /// Counts the nullable flag bytes the compiler emits for a type: one per reference type,
+        /// none for a value type, plus those of its element or generic arguments.
+        /// </summary>
+        private static int CountNullableFlags(Type type)
+        {
+            var count = type.IsValueType ? 0 : 1;
+            if (type.IsArray)
+                return count + CountNullableFlags(type.GetElementType()!);
+            if (type.IsGenericType)
+            {
+                foreach (var arg in type.GetGenericArguments())
+                    count += CountNullableFlags(arg);
+            }
+
+            return count;
         }
 
 

@@ -58,6 +58,7 @@ namespace Scripts.UI
         void OnDestroy()
         {
             LanguageManager.OnLanguageChanged -= OnLanguageUpdate;
+            _disposableBag.Dispose();
         }
 
         void OnEnable()

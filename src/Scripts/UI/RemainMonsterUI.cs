@@ -69,6 +69,7 @@ using System;
          {
              if(attackEvent.target == null) return;
              if(attackEvent.target.Team != TeamType.Enemy) return;
+             if(attackEvent.target is LivingEntity { Summonable: { SummonType: SummonType.Manager } }) return;
              
              _entityCount = _entityCount - 1;
              UpdateText(_entityCount);

@@ -26,6 +26,7 @@ public class SelectableProxy : Selectable
     public ReadOnlyReactiveProperty<bool> IsInteractable { get; private set; }
     public ReadOnlyReactiveProperty<bool> IsCanSubmit { get; private set; }
     private ISelectableProxy[] _selectableProxies = Array.Empty<ISelectableProxy>();
+    private bool _isSubmitSubscribed;
 
     public UnityEngine.Events.UnityEvent OnSubmit = new();
 
@@ -80,6 +81,7 @@ public class SelectableProxy : Selectable
     {
         IsDown.Value = false;
         OnSubmitEvent.Execute(Unit.Default);
+        if (_isSubmitSubscribed) return;
         OnSubmit.Invoke();
         foreach (var selectableProxy in _selectableProxies)
         {
@@ -173,7 +175,7 @@ public class SelectableProxy : Selectable
             .Subscribe(IsDown, (_, isDown) =>
             {
                 isDown.Value = true;
-            });
+            }).AddTo(this);
 
 
         // Submit fires on button release, and only if the button is still hovered and
@@ -185,7 +187,7 @@ public class SelectableProxy : Selectable
             {
                 state.IsDown.Value = false;
                 state.OnSubmitEvent.Execute(unit);
-            });
+            }).AddTo(this);
 
 
 
@@ -252,6 +254,7 @@ public class SelectableProxy : Selectable
 
             state.OnSubmit.Invoke();
         });
+        _isSubmitSubscribed = true;
 
         InputManager.InputType.DistinctUntilChanged().Subscribe(OnInputTypeChanged).AddTo(this);
 

@@ -48,7 +48,8 @@ namespace Setting
                     // strings. With no match the index is -1.
                     var index = state.options.FindIndex(x => x.text == LanguageManager.Text(value));
                     state.value = index;
-                });
+                })
+                .AddTo(this);
 
             // The index lines up with element.Options because the list is rebuilt from it in the
             // same order.

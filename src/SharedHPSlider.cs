@@ -10,6 +10,11 @@ public class SharedHpSlider : NetworkBehaviour
         GlobalEvent.OnSpawnedLivingEntityEvent += OnSpawnedLivingEntity;
     }
 
+    private void OnDestroy()
+    {
+        GlobalEvent.OnSpawnedLivingEntityEvent -= OnSpawnedLivingEntity;
+    }
+
     private void OnSpawnedLivingEntity(LivingEntity livingEntity)
     {
         // Only the shared player entity gets a slider; every other spawned entity is ignored.

@@ -250,6 +250,7 @@ public class SimulationConnecter : MonoBehaviour, IPoolable
     public void OnDespawned()
     {
         UnSimulate();
+        _magnetCancellationTokenSource?.Cancel();
         _lastHeight = 0f;
     }
 

@@ -34,9 +34,9 @@ public class SkrrBoss : BossBase
     {
         var dir = direction.normalized;
         // Scales the vector so that |x| becomes 2. For example, (0.6, 0.8) becomes (2, 2.67), and
-        // the next line clamps y to 1. A purely vertical direction gives x = 0 and divides by
-        // zero.
-        dir *= 2 / Mathf.Abs(dir.x);
+        // the next line clamps y to 1. A purely vertical direction has x = 0 and is left
+        // unscaled.
+        if (dir.x != 0f) dir *= 2 / Mathf.Abs(dir.x);
         dir.y = Mathf.Clamp(dir.y, -1, 1);
         // Does nothing until CheckDeadMove has found the component in ResetBoss.
         _boxerDeadMoveProgress?.StartDeadMove(dir);

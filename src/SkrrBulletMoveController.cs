@@ -153,6 +153,7 @@ public class SkrrBulletMoveController : NetworkBehaviour
 
         // Entries whose bullet id did not resolve on this client are dropped, so client lists can
         // be shorter than the server's.
+        _bullets.Clear();
         foreach (var bulletTimeData in bulletTimeDatas)
         {
             if (bulletTimeData.Bullet == null)

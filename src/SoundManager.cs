@@ -27,6 +27,7 @@ public class SoundManager : MonoSingleton<SoundManager>
     private SoundListSO _soundSo;
     private SoundObject _bgmAudioSource;
     private CancellationTokenSource _bgmCts;
+    private bool _isBgmPending;
     private int _maxSoundCount;
     private Transform _transform;
     private bool _isBlurred;
@@ -391,8 +392,9 @@ public class SoundManager : MonoSingleton<SoundManager>
 
     private async UniTaskVoid DelayPlayBGM(AudioClip audioClip, SoundData soundData, AudioMixerGroup audioMixerGroup)
     {
-        // Asking for the clip that is already playing does nothing, so the track does not restart.
-        if (_bgmAudioSource.AudioSource.clip == audioClip && _bgmAudioSource.IsPlaying)
+        // Asking for the clip that is already playing does nothing, so the track does not restart,
+        // unless another track is still waiting to start.
+        if (_bgmAudioSource.AudioSource.clip == audioClip && _bgmAudioSource.IsPlaying && !_isBgmPending)
         {
             return;
         }
@@ -402,6 +404,7 @@ public class SoundManager : MonoSingleton<SoundManager>
         _bgmCts = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
 
         _bgmAudioSource.StopSound();
+        _isBgmPending = true;
 
         try
         {
@@ -409,6 +412,7 @@ public class SoundManager : MonoSingleton<SoundManager>
             await UniTask.WaitUntil(() => !_bgmAudioSource.IsPlaying, cancellationToken: _bgmCts.Token);
 
             _bgmAudioSource.PlaySound(audioClip, soundData, audioMixerGroup);
+            _isBgmPending = false;
         }
         catch (OperationCanceledException)
         {

@@ -110,7 +110,10 @@ public class SoundObject : MonoBehaviour
         {
             if (isPaused)
             {
-                audioSource.UnPause();
+                if (!isForcePaused)
+                {
+                    audioSource.UnPause();
+                }
                 isPaused = false;
             }
         }
@@ -126,16 +129,16 @@ public class SoundObject : MonoBehaviour
                 // again without guarding itself; a null clip subtracts 0.
                 remainingTime -= audioSource.clip == null ? 0 : audioSource.time;
                 audioSource.Pause();
-                isForcePaused = true;
             }
+            isForcePaused = true;
         }
         else
         {
             if (!isPaused)
             {
                 audioSource.UnPause();
-                isForcePaused = false;
             }
+            isForcePaused = false;
         }
     }
 

@@ -18,8 +18,12 @@ public class SpawnSameTraitItemEvent : SpawnItemEvent
             return;
         }
         
-        // An amount of zero leaves the array empty, and reading the first item would throw.
+        // An amount of zero spawns nothing.
         int amount = Random.Range(MinAmount, MaxAmount + 1);
+        if (amount <= 0)
+        {
+            return;
+        }
         
         Item[] spawnedItems = new Item[amount];
         

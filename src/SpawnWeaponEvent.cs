@@ -44,8 +44,8 @@ public class SpawnWeaponEvent : BreakedEvent {
         // 보유한 무기 뱃지에서 무작위 선택
         if (randomRankFromBadges) {
             // 디버프 뱃지 체크
-            bool disableCommon = NetworkSingleton<BadgeHolder>.Instance.IsApplied<DisableCommonWeapon>();
-            bool disableUncommon = NetworkSingleton<BadgeHolder>.Instance.IsApplied<DisableUncommonWeapon>();
+            bool disableCommon = NetworkSingleton<BadgeHolder>.IsExist && NetworkSingleton<BadgeHolder>.Instance.IsApplied<DisableCommonWeapon>();
+            bool disableUncommon = NetworkSingleton<BadgeHolder>.IsExist && NetworkSingleton<BadgeHolder>.Instance.IsApplied<DisableUncommonWeapon>();
             
             // 스폰 가능한 무기 뱃지 필터링 (디버프 제외)
             List<ItemBadge.WeaponUnlockUpgrade> validWeaponBadges = new();

@@ -148,9 +148,8 @@ public class SpikeTargetLurkerPattern : ScatterPatternBase
                 }
             }
             
-            // Stops repeating when no player is left for a line, even if some got big strikes;
-            // those big strikes are then never fired.
-            if (regularAttackTargets.Count == 0) break;
+            // Stops repeating when no player is left for a line or a big strike.
+            if (regularAttackTargets.Count == 0 && bigAttackTargets.Count == 0) break;
             
             var lineTasks = new List<UniTask>();
             foreach (var targetPos in regularAttackTargets)

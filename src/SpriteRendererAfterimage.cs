@@ -30,12 +30,12 @@ public class SpriteRendererAfterimage : MonoBehaviour, IPoolable
 
     private void Update()
     {
-        // _time advances by whole intervals, so after a stall several frames can each create an
-        // afterimage until it catches up.
+        // _time advances by whole intervals but never lags more than one frame behind, so a
+        // stall does not create a burst of afterimages.
         if (Time.time - _time > AfterimageInterval && IsOn)
         {
             CreateAfterimage();
-            _time += AfterimageInterval;
+            _time = Mathf.Max(_time + AfterimageInterval, Time.time - Time.deltaTime);
         }
     }
 

@@ -34,7 +34,7 @@ public class StageController : NetworkSingleton<StageController>
     private void OnWaveSet(int dayValue)
     {
         // Switches stage only once the day count reaches the next stage's wave.
-        if(this._nextStage.stageWave <= dayValue)
+        if(this._nextStage.stagePrefab != null && this._nextStage.stageWave <= dayValue)
         {
             SetNextStage(dayValue);
         }
@@ -54,10 +54,11 @@ public class StageController : NetworkSingleton<StageController>
         {
             // Picks the stage with the highest stageWave that is <= stageIndex. If none qualifies
             // it returns null, and the property access that follows throws.
-            _nextStage = _stageDatas.Where(x => x.stageWave <= stageIndex).OrderByDescending(x => x.stageWave).FirstOrDefault();
+            var stage = _stageDatas.Where(x => x.stageWave <= stageIndex).OrderByDescending(x => x.stageWave).FirstOrDefault();
             
             _previousStage = _currentStage;
-            _currentStage = _nextStage;
+            _currentStage = stage;
+            _nextStage = _stageDatas.FirstOrDefault(x => x.stageWave > stageIndex);
             
             if (_previousStage.stagePrefab != null)
                 _previousStage.stagePrefab.SetActive(false);

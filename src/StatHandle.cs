@@ -22,6 +22,8 @@ public class StatHandle : NetworkBehaviour
 
     private GameObject _buffEffectPrefab;
 
+    private static int _clearGeneration;
+
     public void AddStat(BuffHandle potionItem, LivingEntity livingEntity)
     {
         AddBuff(potionItem.AreaApplyStats, potionItem.AreaApplyTime, livingEntity);
@@ -102,14 +104,15 @@ public class StatHandle : NetworkBehaviour
     {
         // Counts down by frame time once per frame; a zero or negative buffTime exits on the first
         // check and the modifiers are removed at once.
-        while (BuffTimerDict[livingEntity][statDictionary] > 0f)
+        var generation = _clearGeneration;
+        while (generation == _clearGeneration && BuffTimerDict[livingEntity][statDictionary] > 0f)
         {
             BuffTimerDict[livingEntity][statDictionary] -= Time.deltaTime;
             await UniTask.Yield();
         }
 
-        // If Clear has already emptied the dictionary, the lookup here and in the loop above
-        // throws, because indexers do not tolerate missing keys.
+        // If Clear has run since this task started, its entries and modifiers are already gone.
+        if (generation != _clearGeneration) return;
         BuffTimerDict[livingEntity].Remove(statDictionary);
         RemoveStat(livingEntity, statDictionary);
     }
@@ -131,11 +134,12 @@ public class StatHandle : NetworkBehaviour
     [Server]
     public void Clear()
     {
-        // Removes every modifier still applied, then drops all timers so the running countdown
-        // tasks cannot find their entries.
+        // Removes every modifier still applied, then drops all timers and ends the running
+        // countdown tasks.
         foreach (var (livingEntity, statModifierDictionary) in BuffTimerDict)
         foreach (var (statModifier, time) in BuffTimerDict[livingEntity])
             RemoveStat(livingEntity, statModifier);
         BuffTimerDict.Clear();
+        _clearGeneration++;
     }
 }

@@ -216,23 +216,7 @@ namespace Steam
 
         private void OnLobbyInviteHandler(Friend friend, Lobby lobby)
         {
-            var steamLobby = SteamLobby.FromLobby(lobby);
-
-            if (steamLobby.IsGameStarted)
-            {
-                ModalManager.ShowModal("Error_LobbyGameAlreadyStarted");
-                return;
-            }
-
-            // Password lobbies are routed through the metadata wait rather than joined directly.
-            if (steamLobby.IsHavePassword)
-            {
-                WaitForMetadataAsync(lobby).Forget();
-            }
-            else if (steamLobby.IsAvailable)
-            {
-                steamLobby.JoinLobby();
-            }
+            // Receiving an invite joins nothing; accepting it raises OnGameLobbyJoinRequested.
         }
 
         private void OnLobbyDataChangedHandler(Lobby lobby)
@@ -367,7 +351,6 @@ namespace Steam
                 var steamLobby = SteamLobby.FromLobby(validLobby);
                 InitializeLobby(steamLobby);
 
-                LobbyState.Value = Steam.LobbyState.Joining;
                 await SteamNetworkingUtils.WaitForPingDataAsync(300);
 
                 steamLobby.GameType = "eddy";

@@ -31,6 +31,7 @@ namespace Steam.UI
         private bool _isVisible;
         private bool _profileImageLoaded;
         private Friend? _currentPlayer;
+        private int _entryVersion;
         
         public readonly ReactiveProperty<LeaderboardEntry?> LeaderboardEntry = new(null);
         
@@ -139,6 +140,7 @@ namespace Steam.UI
 
         private void OnLeaderboardEntryChanged(LeaderboardEntry? entry)
         {
+            _entryVersion++;
             if (!entry.HasValue)
             {
                 rankText.text = "#N/A";
@@ -166,7 +168,9 @@ namespace Steam.UI
         {
             // Player info is requested first so the name shown below is filled in; the token is
             // renewed only after the await so an earlier avatar load is dropped.
+            var version = _entryVersion;
             await leaderboardEntry.Player.RequestInfoAsync();
+            if (version != _entryVersion) return;
             
             _cancellationSource.Cancel();
             _cancellationSource = new CancellationSource();

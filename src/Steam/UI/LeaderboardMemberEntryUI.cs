@@ -158,12 +158,18 @@ namespace Steam.UI
 		}
 
 		/// <summary>
-		/// Not cancellable: after RequestInfoAsync the name and colour are always written, even if
-		/// the member changed meanwhile.
+		/// Not cancellable: after RequestInfoAsync the name and colour are written only if this
+		/// member is still the current team member.
 		/// </summary>
 		private async UniTask UpdateMemberDisplayAsync(Friend member)
 		{
 			await member.RequestInfoAsync();
+			
+			var current = TeamMember.Value;
+			if (current == null || current.Value.Id != member.Id)
+			{
+				return;
+			}
 			
 			// Token is already cancelled in OnTeamMemberChanged before calling this
 			// No need to check HasBeenCanceled here since we want to complete updates
@@ -187,9 +193,10 @@ namespace Steam.UI
 		{
 			if (_profileImageLoaded) return;
 			
-			// The old source is cancelled before its token is taken, so a load started here checks
-			// a token that is already cancelled.
+			// The old source is cancelled and replaced before its token is taken, so a load started
+			// here checks a fresh token.
 			_cancellationSource.Cancel();
+			_cancellationSource = new ();
 			await SetProfileImageAsync(friend, _cancellationSource.Token);
 			// Set even when the load returned early, so a failed or skipped avatar is not retried
 			// until the entry is reset or re-enabled.

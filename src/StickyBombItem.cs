@@ -105,6 +105,7 @@ public class StickyBombItem : ItemEventBehaviour, IWithData<Explosive>, IPoolabl
         // Only the server triggers the early explosion, so each client does not explode it again.
         if (NetworkServer.active)
         {
+            _removeCancelToken?.Cancel();
             Detach();
             Explode();
         }

@@ -10,6 +10,11 @@ namespace Stigma.Implementation
         /// </summary>
         private LastingEffects.LastingEffect[] _lastingEffects = Array.Empty<LastingEffects.LastingEffect>();
 
+        /// <summary>
+        /// The player each stored effect was applied to, at the same index as in _lastingEffects.
+        /// </summary>
+        private object[] _effectOwners = Array.Empty<object>();
+
         protected override string UpgradeId => "Stigma_AttackOnPebble";
 
         protected override int DurationInDays => (int)Data.Params[0];
@@ -19,6 +24,7 @@ namespace Stigma.Implementation
         protected override void OnCmdApply()
         {
             _lastingEffects = new LastingEffects.LastingEffect[PlayerManager.Players.Count];
+            _effectOwners = new object[PlayerManager.Players.Count];
             var index = 0;
 
             foreach (var player in PlayerManager.Players)
@@ -30,25 +36,24 @@ namespace Stigma.Implementation
 
                 playerObjectController.LastingEffectHolder.Add(effect);
                 _lastingEffects[index] = effect;
+                _effectOwners[index] = playerObjectController;
                 ++index;
             }
         }
 
         protected override void OnCmdRemove()
         {
-            var index = 0;
-
             foreach (var player in PlayerManager.Players)
             {
                 var playerObjectController = player.Player;
 
+                var index = Array.IndexOf(_effectOwners, playerObjectController);
+
                 // Players who joined after applying have no stored effect and are skipped.
-                if (index < _lastingEffects.Length)
+                if (index >= 0)
                 {
                     playerObjectController.LastingEffectHolder.Remove(_lastingEffects[index]);
                 }
-
-                ++index;
             }
         }
     }

@@ -29,17 +29,16 @@ namespace Stigma.Implementation
         }
 
         /// <summary>
-        /// Removal looks up the current king; if the crown moved, the slowed player keeps the
-        /// modifier.
+        /// Removal clears this stigma's modifier from every player, so it is removed even if the
+        /// crown moved.
         /// </summary>
         protected override void OnCmdRemove()
         {
             foreach (var player in PlayerManager.Players)
             {
-                if (player != null && player.Player.IsKing)
+                if (player != null)
                 {
                     player.Player.Stat.MoveSpeed.RemoveStatModifierFromSource(this);
-                    return;
                 }
             }
         }

@@ -70,7 +70,7 @@ namespace Stigma.Implementation
             _moveDirection = Vector2.zero;
             // Registers OnUpdate every frame on each client, which both advances the timer and
             // keeps the tomb effect in place.
-            UpdateEventHelper.Create(OnUpdate, PlayerLoopTiming.Update, default);
+            UpdateEventHelper.Create(OnUpdate, PlayerLoopTiming.Update, RemoveCancellationToken);
         }
 
         private void AddEffectTask()
@@ -81,11 +81,15 @@ namespace Stigma.Implementation
                 return;
             }
 
-            AddEffect(devilPlayer).Forget();
-
             // Stored effects are rebuilt on every pick, so a new devil never keeps entries meant
             // for the previous round.
+            foreach (var kv in _lastingEffects)
+            {
+                kv.Key.Remove(kv.Value);
+            }
             _lastingEffects.Clear();
+
+            AddEffect(devilPlayer).Forget();
 
             foreach (var player in PlayerManager.Players.Where(p => p.Player != devilPlayer))
             {
@@ -140,6 +144,7 @@ namespace Stigma.Implementation
                 _previousPlayer.OnTombstoneInitialized -= OnTombstoneSpawned;
                 _previousPlayer.OnPlayerInitialized -= OnPlayerInitialized;
             }
+            _previousPlayer = player;
 
             if (player.IsDead)
             {

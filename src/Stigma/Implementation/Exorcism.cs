@@ -63,10 +63,11 @@ namespace Stigma.Implementation
 
                 NetworkPoolManager.Get(SpawnObjectPrefab.Value, boss.transform.position, Quaternion.identity);
 
+                var wasInvincible = boss.IsInvincible;
                 boss.IsInvincible = false;
                 await UniTask.Delay(2000, cancellationToken: cancellationTokenSource.Token);
                 
-                boss.IsInvincible = false;
+                boss.IsInvincible = wasInvincible;
                 await UniTask.Delay(200, cancellationToken: cancellationTokenSource.Token);
 
                 // Runs only if no delay was cancelled, which makes the objective met.

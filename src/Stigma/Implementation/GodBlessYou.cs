@@ -54,15 +54,16 @@ namespace Stigma.Implementation
             // Spawned at the old item's position before the old one is removed, since that
             // position is read from it.
             var newItem = Database.Search<Data.Items.Item>("Item_DevilBomb").Spawn(item.transform.position, Quaternion.identity, 0f, ItemSpawnType.Trait);
-            item.Remove();
 
             // A held item is dropped and the bomb is handed to the same holder, so the player
             // keeps carrying something.
             if (item.Holder != null)
             {
+                var holder = item.Holder;
                 item.Drop();
-                newItem.PickUp(item.Holder);
+                newItem.PickUp(holder);
             }
+            item.Remove();
         }
 
         protected override void OnCmdRemove()

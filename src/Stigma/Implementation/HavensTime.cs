@@ -61,9 +61,9 @@ namespace Stigma.Implementation {
 
             _timer = MaxTime;
 
-            // _timer was just set to MaxTime, so this branch only runs when MaxTime is zero or
-            // negative.
-            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer <= 0f) {
+            // _timer was just set to MaxTime, so this branch runs when one player is alive and the
+            // budget is positive.
+            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
                 _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
 
                 if (NetworkServer.active)
@@ -77,14 +77,16 @@ namespace Stigma.Implementation {
         /// Each new day first ends any running slow time, then refills the budget for the day.
         /// </summary>
         private void OnDayStart(int day) {
-            if (NetworkServer.active)
+            if (NetworkServer.active) {
                 ReverseTimeScale();
-            else
                 RpcReverseTimeScale();
+            }
+            else
+                ResetVisuals();
 
             _timer = MaxTime;
 
-            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer <= 0f) {
+            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
                 _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
 
                 if (NetworkServer.active)
@@ -98,14 +100,16 @@ namespace Stigma.Implementation {
         /// Combat start follows the same order as a new day: end the effect, then refill the timer.
         /// </summary>
         private void OnCombatStart(InGameEvent.UnderworldEvent.OnCombatStartEvent e) {
-            if (NetworkServer.active)
+            if (NetworkServer.active) {
                 ReverseTimeScale();
-            else
                 RpcReverseTimeScale();
+            }
+            else
+                ResetVisuals();
 
             _timer = MaxTime;
 
-            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer <= 0f) {
+            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
                 _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
 
                 if (NetworkServer.active)
@@ -120,10 +124,12 @@ namespace Stigma.Implementation {
         /// ends.
         /// </summary>
         private void OnPlayerInitialized(Player player, bool isRevive) {
-            if (NetworkServer.active)
+            if (NetworkServer.active) {
                 ReverseTimeScale();
-            else
                 RpcReverseTimeScale();
+            }
+            else
+                ResetVisuals();
         }
 
         private void OnClientKill(AttackEvent attackEvent, int survivorCount) {
@@ -293,20 +299,18 @@ namespace Stigma.Implementation {
         }
 
         /// <summary>
-        /// Server-side end of the effect: visuals, stat modifiers, then the objective counter.
+        /// Server-side end of the effect: stat modifiers, visuals, then the objective counter.
         /// </summary>
         private void ReverseTimeScale() {
             if (!_isApplied) return;
 
-            ResetVisuals();
-
-            // The stat removal must run before ResetVisuals nulls _targetPlayer, so it is ordered
-            // after ResetVisuals only because that check comes first; ResetVisuals itself leaves
-            // the target in place until it returns.
+            // The stat removal must run before ResetVisuals nulls _targetPlayer.
             if (_targetPlayer != null) {
                 _targetPlayer.Stat.AttackSpeed.RemoveStatModifierFromSource(this);
                 _targetPlayer.Stat.MoveSpeed.RemoveStatModifierFromSource(this);
             }
+
+            ResetVisuals();
 
             ConditionState--;
         }

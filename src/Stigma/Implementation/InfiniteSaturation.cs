@@ -62,13 +62,17 @@ namespace Stigma.Implementation
             var itemSo = Database.Search<Data.Items.Item>("Item_Bread");
 
             var spawnItem = itemSo.Spawn(item.transform.position, Quaternion.identity, spawnType: ItemSpawnType.Trait);
-            item.Remove();
             // A held item is swapped into the same holder's hands, so the player ends up carrying
             // the bread.
-            if (item.Holder != null)
+            var holder = item.Holder;
+            if (holder != null)
             {
                 item.Drop();
-                spawnItem.PickUp(item.Holder);
+            }
+            item.Remove();
+            if (holder != null)
+            {
+                spawnItem.PickUp(holder);
             }
         }
         

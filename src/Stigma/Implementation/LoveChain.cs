@@ -127,14 +127,21 @@ namespace Stigma.Implementation
 
             var effectManager = NetworkSingleton<EffectManager>.Instance;
 
-            // Both effects read the rope transforms, so a slot whose player was not found on this
-            // client depends on whatever the pooled rope already holds.
-            _effectInstance1 = effectManager.CreateEffect(_loveEffect, _rope.FirstTransform.position,
-                Quaternion.identity, default, -1, _rope.FirstTransform.gameObject,
-                default, Items.ValueModifyType.Fix, -1, Items.ValueModifyType.Fix, 0);
-            _effectInstance2 = effectManager.CreateEffect(_loveEffect, _rope.SecondTransform.position,
-                Quaternion.identity, default, -1, _rope.SecondTransform.gameObject, default,
-                Items.ValueModifyType.Fix, -1, Items.ValueModifyType.Fix, 0);
+            // Both effects read the rope transforms, so each is created only when its slot's
+            // player was found on this client.
+            if (_randomPlayer1 != null)
+            {
+                _effectInstance1 = effectManager.CreateEffect(_loveEffect, _rope.FirstTransform.position,
+                    Quaternion.identity, default, -1, _rope.FirstTransform.gameObject,
+                    default, Items.ValueModifyType.Fix, -1, Items.ValueModifyType.Fix, 0);
+            }
+
+            if (_randomPlayer2 != null)
+            {
+                _effectInstance2 = effectManager.CreateEffect(_loveEffect, _rope.SecondTransform.position,
+                    Quaternion.identity, default, -1, _rope.SecondTransform.gameObject, default,
+                    Items.ValueModifyType.Fix, -1, Items.ValueModifyType.Fix, 0);
+            }
 
             if (_randomPlayer1 != null)
             {

@@ -109,6 +109,8 @@ public class StoreNPCMovement : Movement, IMovementAnimation
     // Cleared so a pooled instance can leave again after its next spawn.
     _returnToForest = false;
     base.OnDespawned();
+    if (NetworkSingleton<DayCycleManager>.IsExist)
+      NetworkSingleton<DayCycleManager>.Instance.OnStatusChanging -= OnStatusChange;
     _cancellationTokenSource?.Cancel();
     _onPooledCancellationTokenSource?.Cancel();
   }

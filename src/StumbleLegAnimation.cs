@@ -5,8 +5,8 @@ using System.Threading;
 using UnityEngine;
 
 /// <summary>
-/// Procedural step for one leg. A leg with _pairedLeg set acts as the follower and only moves when
-/// its leader calls Walk.
+/// Procedural step for one leg. A leg with _pairedLeg set acts as the leader; the leg it references
+/// acts as the follower and only moves when its leader calls Walk.
 /// </summary>
 public class StumbleLegAnimation : MonoBehaviour, IPoolable
 {
@@ -68,7 +68,7 @@ public class StumbleLegAnimation : MonoBehaviour, IPoolable
     }
     private void Update()
     {
-        if (_pairedLeg != null)
+        if (_pairedLeg == null)
             return;
 
         if (_isMoving || !_canMove)

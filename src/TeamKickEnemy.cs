@@ -53,7 +53,7 @@ public class TeamKickEnemy : Enemy
         while (!cancellationToken.IsCancellationRequested && !LivingEntity.IsDead)
         {
             await UniTask.Yield();
-            if (Attack.Status == AttackStatus.Idle) continue;
+            if (Attack.Status != AttackStatus.Idle) continue;
             if (SearchTarget.TargetEntity == null) continue;
 
             var player = SearchTarget.Search(EntityType.Player);

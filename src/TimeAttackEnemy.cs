@@ -12,7 +12,7 @@ public class TimeAttackEnemy : Enemy
         while (!cancellationToken.IsCancellationRequested && !LivingEntity.IsDead)
         {
             await UniTask.Yield();
-            if (Attack.Status == AttackStatus.Idle) continue;
+            if (Attack.Status != AttackStatus.Idle) continue;
             if (SearchTarget.TargetEntity == null) continue;
             var direction = (SearchTarget.TargetEntity.transform.position - transform.position).normalized;
             if (Attack.CanAttack())

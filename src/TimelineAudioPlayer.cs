@@ -48,6 +48,20 @@ public class TimelineAudioPlayer : MonoBehaviour
     private void OnPlayableDirectorStopped(PlayableDirector director)
     {
         StopAudioPlayback();
+        // Refill the clip list so the next play of the timeline hears every clip again.
+        _savedAudioClip.Clear();
+        if (_playableDirector.playableAsset is TimelineAsset timeline)
+        {
+            foreach (var track in timeline.GetOutputTracks())
+            {
+                if (!(track is AudioTrack)) continue;
+                foreach (var clip in track.GetClips())
+                {
+                    if (clip.asset is AudioPlayableAsset)
+                        _savedAudioClip.Add(clip);
+                }
+            }
+        }
     }
     
 
@@ -127,8 +141,8 @@ public class TimelineAudioPlayer : MonoBehaviour
                 {
                     PlaySoundIndependent(audioAsset.clip);
                     // Fired clips leave the list, so replaying the timeline plays them again only
-                    // after OnEnable rebuilds the list; the index is stepped back to stay on the
-                    // shifted entry.
+                    // after OnEnable or a director stop rebuilds the list; the index is stepped back
+                    // to stay on the shifted entry.
                     _savedAudioClip.RemoveAt(i);
                     i--;
                 }

@@ -44,11 +44,11 @@ namespace TitleMenu.MainMenu
         }
 
         /// <summary>
-        /// activeSelf reads only this object's own flag, not its parents'.
+        /// activeInHierarchy also accounts for the parents' active flags.
         /// </summary>
         private void OnSubmit()
         {
-            if (gameObject.activeSelf)
+            if (gameObject.activeInHierarchy)
             {
                 onSubmitEvent.Invoke();
             }

@@ -34,6 +34,12 @@ public class TraitContainer : MonoBehaviour
 
         // Builds the initial empty slots, since no count-change event has fired yet.
         OnMaxTraitCountChanged(player.TraitHolder.MaxTraitCount);
+
+        // Fills slots for traits the player already holds.
+        foreach (var trait in player.TraitHolder.TraitGroups[1].Traits)
+        {
+            OnTraitAdded(trait);
+        }
     }
 
     private void OnMaxTraitCountChanged(int count)

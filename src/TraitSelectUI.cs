@@ -446,6 +446,7 @@ public class TraitSelectUI : NetworkSingleton<TraitSelectUI>, ISharedUI
         if (_canSelectPlayerList.Count == 0)
         {
             RpcHideUI();
+            return;
         }
         await UniTask.Delay(TimeSpan.FromSeconds(1), true);
         // The same random pick over the visible player entries. ShowPlayersAsync hides every entry

@@ -19,23 +19,34 @@ public class TraitSelectionUI : MonoBehaviour
         _rectTransform.anchoredPosition = new Vector2(_rectTransform.rect.width, 0);
 
         // Runs once the local player exists; throws if that player lacks ItemTraitSelection.
-        PlayerManager.OnLocalPlayerInitialized += () =>
+        PlayerManager.OnLocalPlayerInitialized += HandleLocalPlayerInitialized;
+    }
+
+    private void HandleLocalPlayerInitialized()
+    {
+        _itemTraitSelection = LocalPlayer.Player.GetComponent<ItemTraitSelection>();
+
+        if (_itemTraitSelection == null)
         {
-            _itemTraitSelection = LocalPlayer.Player.GetComponent<ItemTraitSelection>();
+            throw new MissingComponentException("ItemTraitSelection");
+        }
 
-            if (_itemTraitSelection == null)
-            {
-                throw new MissingComponentException("ItemTraitSelection");
-            }
+        var traitSelectionElements = traitSelectionElementContainer.GetComponentsInChildren<TraitSelectionElement>(true);
+        foreach (var traitSelectionElement in traitSelectionElements)
+        {
+            traitSelectionElement.Initialize(_itemTraitSelection);
+        }
 
-            var traitSelectionElements = traitSelectionElementContainer.GetComponentsInChildren<TraitSelectionElement>(true);
-            foreach (var traitSelectionElement in traitSelectionElements)
-            {
-                traitSelectionElement.Initialize(_itemTraitSelection);
-            }
+        _itemTraitSelection.OnTraitSelected += OnItemTraitSelected;
+    }
 
-            _itemTraitSelection.OnTraitSelected += OnItemTraitSelected;
-        };
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= HandleLocalPlayerInitialized;
+        if (_itemTraitSelection != null)
+        {
+            _itemTraitSelection.OnTraitSelected -= OnItemTraitSelected;
+        }
     }
 
     private void OnItemTraitSelected(Traits.Trait trait)

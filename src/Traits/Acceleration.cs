@@ -106,6 +106,7 @@ public class Acceleration : Trait
         if (NetworkServer.active)
         {
             _statModifierAdditive.Value = Amount * _count;
+            Player.Stat.AttackSpeed.Refresh();
         }
     }
 

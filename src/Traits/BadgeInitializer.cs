@@ -25,8 +25,9 @@ namespace Traits
                 CustomNetworkManager.OnServerClientReadyEvent += OnServerClientReadyEvent;
 
             // 이미 접속중인 클라이언트들을 위해 내 타입을 전송
-            foreach (var connection in NetworkServer.connections)
-                TargetInitialize(connection.Value, _type?.FullName);
+            if (_type != null)
+                foreach (var connection in NetworkServer.connections)
+                    TargetInitialize(connection.Value, _type.FullName);
         }
 
         public override void OnStopClient()

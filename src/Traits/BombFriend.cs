@@ -40,7 +40,10 @@ namespace Traits
 
                 // No friend is spawned during the Production state; the loop goes back to waiting.
                 if (Player != null && Player.State.HasState(global::PlayerState.Production))
+                {
+                    await UniTask.Yield(PlayerLoopTiming.Update, token);
                     continue;
+                }
 
                 FriendHelper.SpawnFriend(Player, "Entity_BombFriend_139");
                 TriggerActivateTraitServer(false);

@@ -229,8 +229,11 @@ namespace Traits
             
             if (_leader != null)
             {
-                // Followers copy the leader's angle and never wrap or clear hits themselves.
-                _currentRotation = _leader._currentRotation + 180f;
+                // Followers copy the leader's angle and clear hits when the leader wraps.
+                var followRotation = _leader._currentRotation + 180f;
+                if (followRotation < _currentRotation)
+                    _hitEntities.Clear();
+                _currentRotation = followRotation;
             }
             else
             {

@@ -71,7 +71,10 @@ namespace Traits
             UpdateEventHelper.Create(OnUpdate, PlayerLoopTiming.FixedUpdate, TraitCancellationToken);
 
             if (Player.WeaponHandler.CurrentWeapon is ProjectileWeapon weapon)
+            {
+                _projectileWeapon = weapon;
                 SetupProjectileWeapon(weapon);
+            }
 
             LivingEntityManager.OnClientDamageTaken += OnClientProcessed;
         }

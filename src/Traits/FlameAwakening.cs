@@ -207,6 +207,7 @@ namespace Traits
             Player.Attack.OnSmashEvent -= OnClientSmashPreProcess;
             this.TriggerDeactivateTrait();
             PoolManager.Release(_flameAwakeningEffectInstance);
+            _flameAwakeningEffectInstance = null;
         }
         #endregion
 

@@ -89,5 +89,8 @@ public class HealingFactor2 : Trait
     protected override void OnRpcRemove()
     {
         Player.OnClientHealthChanged -= OnClientHealthChanged;
+        _effect?.StopAndRelease();
+        _effect = null;
+        _isHealing = false;
     }
 }

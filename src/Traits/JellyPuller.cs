@@ -154,10 +154,10 @@ namespace Traits
                     if (_isSuperDraining && _superDrainedJellies.ContainsKey(item) && elapsedTime > _superDrainDuration)
                     {
                         _superDrainedJellies.Remove(item);
+                        item.isItemBounded = true;
                         if (_superDrainedJellies.Count == 0)
                         {
                             _isSuperDraining = false;
-                            item.isItemBounded = true;
                             _onSuperDrainComplete?.Invoke();
                         }
                     }
@@ -191,6 +191,12 @@ namespace Traits
                             neededChanged.Add(item);
                         }
                     }
+                }
+
+                if (_isSuperDraining && _superDrainedJellies.Count == 0 && elapsedTime > _superDrainDuration)
+                {
+                    _isSuperDraining = false;
+                    _onSuperDrainComplete?.Invoke();
                 }
 
                 BatchSend(neededChanged);

@@ -99,7 +99,8 @@ namespace Traits
         {
             // Both respawn paths are cleared here, whichever one fired, so one ready map spawns
             // one vault.
-            Underworld.Instance.FloorReadyEvent -= RespawnVault;
+            if (Underworld.Instance != null)
+                Underworld.Instance.FloorReadyEvent -= RespawnVault;
             MapProductionDirector.OnMapReady -= RespawnVault;
             SpawnPiggyAsync().Forget();
         }

@@ -178,7 +178,7 @@ namespace Traits
                             if (i == LineCount)
                             {
                                 // 마지막 대사 이후 2초 지연
-                                await UniTask.WaitForSeconds(2f, cancellationToken: loopToken);
+                                await WaitForStillAsync(2f, _prayCts);
                                 
                                 // 기도 성공: 트레이트 비활성화 + 무기 드롭
                                 this.TriggerActivateTraitServer(false);

@@ -26,9 +26,9 @@ namespace Traits
         private void OnRpcRoll(Vector3 direction)
         {
             var duration = Player.PlayerStat.RollDuration.Value;
-            RollAsync(duration, direction).Forget();
+            RollAsync(duration).Forget();
         }
-        private async UniTask RollAsync(float duration, Vector3 direction)
+        private async UniTask RollAsync(float duration)
         {
             var elapsed = 0f;
             // Runs once per frame until the roll duration has passed, the player is gone, or the
@@ -57,17 +57,16 @@ namespace Traits
                     if (livingEntity.EntityType.HasFlagNonAlloc(EntityType.Friend)) continue;
                     
                     var dir = (livingEntity.Center.position - Player.Center.position).normalized;
-                    var force = direction.normalized * Strength;
+                    var force = dir * Strength;
                     
                     if (livingEntity.TryGetComponent(out Enemy enemy))
                     {
                         if (enemy.LivingEntity.IsGroundedEntity == false)
                             continue;
 
-                        // This return ends the whole roll early, skipping the _targets.Clear()
-                        // after the loop.
+                        // Such a target is skipped for this frame; the roll goes on.
                         if (enemy.LivingEntity is Player target && target.Item.IsGrounded == false)
-                            return;
+                            continue;
 
                         if (enemy.LivingEntity.Stat.KnockBackResistance.Value >= 1f)
                             continue;
@@ -76,8 +75,8 @@ namespace Traits
                         // or more means no push.
                         force *= 1f - enemy.LivingEntity.Stat.KnockBackResistance.Value;
                         this.TriggerActivateTraitServer();
-                        // The push goes against the roll direction, from the entity's centre.
-                        enemy.LivingEntity.ThrowToPoint(enemy.LivingEntity.Center.position - force,
+                        // The push goes away from the roller, from the entity's centre.
+                        enemy.LivingEntity.ThrowToPoint(enemy.LivingEntity.Center.position + force,
                             0.5f, 6f);
 
                         // Stuns are added on the server only; knockback runs wherever the roll

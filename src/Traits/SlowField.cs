@@ -136,7 +136,7 @@ namespace Traits
 
                 if (_bulletTrails.TryGetValue(bullet, out var bulletInfo))
                 {
-                    bullet.Speed = Mathf.Lerp(bullet.OriginalSpeed, bullet.OriginalSpeed * slowFactor, isActive ? t : 1f - bulletInfo.CurrentSpeedFactor);
+                    bullet.Speed = Mathf.Lerp(bullet.OriginalSpeed, bullet.OriginalSpeed * slowFactor, isActive ? t : Mathf.InverseLerp(1f, slowFactor, bulletInfo.CurrentSpeedFactor));
                 }
                 else
                 {

@@ -63,6 +63,7 @@ namespace Traits
             // 현재 무기가 ProjectileWeapon인 경우 이벤트 구독
             if (Player.WeaponHandler.CurrentWeapon is ProjectileWeapon projectileWeapon)
             {
+                _projectileWeapon = projectileWeapon;
                 SetupProjectileWeapon(projectileWeapon);
             }
         }

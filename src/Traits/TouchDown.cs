@@ -225,7 +225,8 @@ namespace Traits
                 // Higher jumps hit harder, 5 damage per unit of height.
                 var damage = (player.Stat.AttackDamage.Value * attackDamageRatio) + (jumpHeight * 5);
                 // Damage falls off linearly to zero at the range edge; at half range, half damage.
-                damage *= 1 - (Vector2.Distance(player.CenterPos, targetLivingEntity.CenterPos) / attackRange);
+                damage *= 1 - (Vector2.Distance(player.CenterPos, targetLivingEntity.CenterPos) /
+                               (attackRange * player.PlayerScaleController.PlayerScaleRatio));
 
                 var attackEvent = new AttackEventBuilder()
                     .SetAttacker(player)

@@ -144,10 +144,10 @@ namespace Traits
         {
             Ulid = Ulid.NewUlid();
 
-            // Data is read lazily here, so this stays valid only once SetParameters has set Data
-            // before Level emits; a 3-star perk can evolve from level 2.
+            // Data is read lazily here and reads as false until SetParameters has set Data; a
+            // 3-star perk can evolve from level 2.
             _isCanEvolve = Level
-                .Select(this, (x, state) => x >= state.Data.StarCount - 1)
+                .Select(this, (x, state) => state.Data != null && x >= state.Data.StarCount - 1)
                 .ToReadOnlyReactiveProperty();
             _isCanRoll = Level.Select(this, (x, _) => x > 1).ToReadOnlyReactiveProperty();
 

@@ -124,7 +124,10 @@ namespace Traits
             }
 
             Traits.Remove(trait);
-            TraitHashSet.Remove(trait.Data.Id);
+            if (!Traits.AsValueEnumerable().Any(x => x.Data.Id == trait.Data.Id))
+            {
+                TraitHashSet.Remove(trait.Data.Id);
+            }
             trait.TraitInitializer.RemoveUsedFor(_holder);
             
             OnTraitRemoved?.Invoke(trait);

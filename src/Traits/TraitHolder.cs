@@ -21,7 +21,7 @@ namespace Traits
 
         public readonly HashSet<Func<Trait, Data.Traits.Trait[], UniTask>> OnShuffleAnimation = new();
         public readonly HashSet<string> UpgradingTraitIds = new();
-        private CancellationTokenSource _cancelTokenSource;
+        private readonly Dictionary<Trait, CancellationTokenSource> _deactivateTokenSources = new();
 
         public int GetTraitCount(TraitType type) => TraitGroups[(int) type].Traits.Count;
         public int MaxTraitCount { get; private set; } = 1;
@@ -719,17 +719,27 @@ namespace Traits
 
         public async UniTaskVoid TriggerActivateTrait(Trait trait, float deactivateDelay)
         {
-            _cancelTokenSource?.Cancel();
-            _cancelTokenSource?.Dispose();
-            _cancelTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
+            if (_deactivateTokenSources.TryGetValue(trait, out var previous))
+            {
+                previous.Cancel();
+                previous.Dispose();
+            }
+            var cancelTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
+            _deactivateTokenSources[trait] = cancelTokenSource;
             
             TriggerActivateTrait(trait, true);
 
-            await UniTask.Delay(TimeSpan.FromSeconds(deactivateDelay), cancellationToken: _cancelTokenSource.Token);
+            await UniTask.Delay(TimeSpan.FromSeconds(deactivateDelay), cancellationToken: cancelTokenSource.Token);
 
-            if (_cancelTokenSource.IsCancellationRequested)
+            if (cancelTokenSource.IsCancellationRequested)
             {
                 return;
+            }
+
+            if (_deactivateTokenSources.TryGetValue(trait, out var current) && current == cancelTokenSource)
+            {
+                _deactivateTokenSources.Remove(trait);
+                cancelTokenSource.Dispose();
             }
 
             if (!trait)

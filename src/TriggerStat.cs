@@ -53,8 +53,8 @@ public class TriggerStat : MonoBehaviour
             while (_i < 375)
             {
                 _i += 5;
-                // Expanded padding ends one below the loop value, e.g. 375 leaves padding 374.
-                statUI.padding.top = _i-1;
+                // Expanded padding ends at the loop value, e.g. 375 leaves padding 375.
+                statUI.padding.top = _i;
                 LayoutRebuilder.ForceRebuildLayoutImmediate(rectTransform);
                 yield return new WaitForSeconds(0.00001f);
             }

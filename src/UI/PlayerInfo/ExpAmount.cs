@@ -21,6 +21,11 @@ namespace UI.PlayerInfo
             PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
         }
 
+        private void OnDestroy()
+        {
+            PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+        }
+
         private void OnLocalPlayerInitialized()
         {
             Player player = LocalPlayer.Player;

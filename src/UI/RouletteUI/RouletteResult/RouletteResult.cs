@@ -17,9 +17,9 @@ namespace UI.RouletteUI.RouletteResult
 
         public void Apply()
         {
-            // CmdApply runs only when the client is active, so a server with no client does not
-            // run it.
-            if (NetworkClient.active)
+            // CmdApply runs only on the server, so the authoritative effect happens once, even
+            // with no client.
+            if (NetworkServer.active)
                 CmdApply();
             RpcApply();
         }

@@ -60,14 +60,14 @@ namespace UI.SharedPointers
                                     // Convert rect position -> viewport point -> world point
                                     // Use the canvas's assigned camera.
                                     var canvas = rect.GetComponentInParent<Canvas>();
-                                    // Returning here skips the click checks below for this frame
-                                    // as well, not just the move.
+                                    // Leaving the switch here skips only the move; the click
+                                    // checks below still run.
                                     if (canvas == null)
-                                        return;
+                                        break;
 
                                     var uiCamera = canvas.worldCamera; // may be null for Overlay canvases
                                     if (uiCamera == null)
-                                        return;
+                                        break;
 
                                     // The selected element may sit on a canvas with another
                                     // camera, so its position goes through viewport space to land
@@ -75,7 +75,7 @@ namespace UI.SharedPointers
                                     var viewportPosition = uiCamera.WorldToViewportPoint(rect.position);
                             
                                     if(Define.UICam == null)
-                                        return;
+                                        break;
                                     
                                     var worldPos = Define.UICam.ViewportToWorldPoint(viewportPosition);
                                     worldPos.z = 1f; // keep consistent with UICam basis

@@ -14,7 +14,7 @@ public class UIPositionAnimation : MonoBehaviour
     public RectTransform target;
 
     /// <summary>
-    /// The first frame after enabling animates from the origin, since this starts at zero.
+    /// Set to the current position on enable, so the first frame does not animate from the origin.
     /// </summary>
     private Vector3 _previousPosition;
     private MotionHandle _motionHandle;
@@ -27,6 +27,11 @@ public class UIPositionAnimation : MonoBehaviour
         }
     }
 
+    private void OnEnable()
+    {
+        _previousPosition = transform.position;
+    }
+
     private void Update()
     {
         // This object's own position is the goal; the target lags behind it by a tween each time
@@ -37,14 +42,16 @@ public class UIPositionAnimation : MonoBehaviour
             return;
         }
 
+        var from = _previousPosition;
         if (_motionHandle.IsActive())
         {
+            from = target.position;
             // Cancelling first keeps two motions from writing the target's position at once.
             _motionHandle.Cancel();
         }
 
         _motionHandle = LMotion
-            .Create(_previousPosition, position, duration)
+            .Create(from, position, duration)
             .WithEase(ease)
             .WithScheduler(MotionScheduler.UpdateIgnoreTimeScale)
             .BindToPosition(target);

@@ -343,13 +343,13 @@ public class UISelectable : Selectable, ISubmitHandler, ISelectHandler, IPoolDes
             transitionTarget.localScale = Vector3.zero;
             // This X tween is not awaited and runs at the same time as the Y sequence: 0.225s on X
             // and 0.1125s plus 0.1125s on Y.
-            transitionTarget.DOScaleX(0.4f, 0.225f).From(0.95f)
+            transitionTarget.DOScaleX(1f, 0.225f).From(0.4f)
                 .SetEase(Ease.InQuad).SetUpdate(true)
                 .WithCancellation(cancellationToken);
             await transitionTarget.DOScaleY(1.2f, 0.1125f).From(0.95f)
                 .SetEase(Ease.OutQuad).SetUpdate(true)
                 .WithCancellation(cancellationToken);
-            await transitionTarget.DOScaleY(0, 0.1125f).From(1.1f)
+            await transitionTarget.DOScaleY(1f, 0.1125f).From(1.2f)
                 .SetEase(Ease.InQuad).SetUpdate(true)
                 .WithCancellation(cancellationToken);
         }

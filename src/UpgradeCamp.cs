@@ -200,7 +200,7 @@ public class UpgradeCamp : NetworkBehaviour
                 state._underworldUpgradePrice = UnderworldUpgradePriceBase;
 
                 // Reset to base price on floor change
-                if (!state.RestartSessionWithCarryOver(state._underworldUpgradePrice))
+                if (!state.IsCollectActive.CurrentValue || !state.RestartSessionWithCarryOver(state._underworldUpgradePrice))
                 {
                     state.UpgradeAvailableTraitsUpdated.Execute(Unit.Default);
                 }

@@ -277,6 +277,11 @@ public class UpgradeUI : NetworkSingleton<UpgradeUI>, ISharedUI
                 await UniTask.Delay(300, true);
             }
 
+            if (i >= _currentChoices.Length)
+            {
+                continue;
+            }
+
             selectables[i].gameObject.SetActive(true);
             // _currentChoices is indexed by slot, so every slot that opens needs a matching
             // choice.
@@ -329,7 +334,7 @@ public class UpgradeUI : NetworkSingleton<UpgradeUI>, ISharedUI
 
         // 3. 計算可選數量 (使用 Linq 避免繁瑣的 Null 檢查)
         int availableCount = selectables.Where(selectable => selectable != null && selectable.gameObject.activeSelf)
-                                        .Count() - 1;
+                                        .Count();
 
         if (availableCount <= 0)
         {
@@ -346,13 +351,10 @@ public class UpgradeUI : NetworkSingleton<UpgradeUI>, ISharedUI
             UnityEngine.Debug.LogError($"Badge data not found for index {index}. Cannot auto-select.");
             return;
         }
-        // AutoSelect applies the badge itself before calling OnUpgradeSelected, and WaitForPack,
-        // which runs from there, applies it again.
-        NetworkSingleton<BadgeHolder>.Instance.ServerApplyBadge(badge.Data.Id);
+        // WaitForPack, which runs from OnUpgradeSelected, applies the badge.
 
         // 6. 後續處理
         OnUpgradeSelected((index, selectables[index]));
-        HideAsync().Forget();
     }
 
     private async UniTask HideAsync()

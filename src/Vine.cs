@@ -286,7 +286,7 @@ public class Vine : NetworkBehaviour, IPoolable
                 break;
             }
         
-            await UniTask.Yield(cancellationTokenSource.Token);
+            await UniTask.Yield();
         }
 
         // Releasing and end notifications happen only on the server, after the pull loop ends or

@@ -109,13 +109,17 @@ public class VisualController : NetworkBehaviour
 
         // 어떤 source가 이 상태를 추가했는지 찾아서 제거
         List<object> sourcesToRemove = new List<object>();
-        // This strips the state from every source's list, yet the count still drops by only one
-        // per call.
+        // This strips the state from one source's list only, matching the single decrement per
+        // call.
         foreach (var kvp in _sourceToStates)
         {
-            if (kvp.Value.Remove(visualState) && kvp.Value.Count == 0)
+            if (kvp.Value.Remove(visualState))
             {
-                sourcesToRemove.Add(kvp.Key);
+                if (kvp.Value.Count == 0)
+                {
+                    sourcesToRemove.Add(kvp.Key);
+                }
+                break;
             }
         }
 
@@ -150,15 +154,22 @@ public class VisualController : NetworkBehaviour
 
         if (_sourceToStates.ContainsKey(source))
         {
-            // Copied to an array because RemoveVisualState edits this list and may drop the source
-            // entry while it is being iterated.
+            // Copied to an array so the loop reads a snapshot of this source's states.
             var statesToRemove = _sourceToStates[source].ToArray();
             foreach (var state in statesToRemove)
             {
-                RemoveVisualState(state);
+                if (_visualStateCounts.ContainsKey(state))
+                {
+                    _visualStateCounts[state]--;
+                    if (_visualStateCounts[state] <= 0)
+                    {
+                        _visualStateCounts[state] = 0;
+                        _currentVisualState &= ~state;
+                        RpcUpdateState((int)_currentVisualState);
+                    }
+                }
             }
-            // RemoveVisualState may already have removed the key, and Dictionary.Remove on a
-            // missing key just returns false.
+            // The source entry is dropped once each of its states has been counted down.
             _sourceToStates.Remove(source);
         }
     }

@@ -100,7 +100,7 @@ public class WallBoss : BossBase
         {
             RealMoveDirection = direction.normalized;
         }
-        _animationMoveDirection = RealMoveDirection;
+        _animationMoveDirection = direction.normalized;
     }
 
     private void FixedUpdate()

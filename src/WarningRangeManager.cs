@@ -41,6 +41,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         warningRange.WarningRangeData.IsFlip = isFlip;
         warningRange.WarningRangeData.AlphaRatio = alphaRatio;
         warningRange.WarningRangeData.ShowBorder = show_border;
+        RemoveWarningRange(warningRange);
         // A fresh uuid per use, so a recycled pooled object never matches an older removal
         // message.
         warningRange.Uuid = NetworkUuid.Generate();
@@ -84,6 +85,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         warningRange.WarningRangeData.YRatio = yRatio;
         warningRange.WarningRangeData.IsFlip = isFlip;
         warningRange.WarningRangeData.AlphaRatio = alphaRatio;
+        RemoveWarningRange(warningRange);
         warningRange.Uuid = NetworkUuid.Generate();
         
         if (!_activeWarningRangeHashSet.Contains(warningRange))
@@ -118,6 +120,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         
         WarningRange warningRange = PoolManager.Get<WarningRange>(WarningUtility.GetWarningRange(warningRangeData.WarningType), warningRangeData.EndPosition);
         warningRange.WarningRangeData = warningRangeData;
+        RemoveWarningRange(warningRange);
         warningRange.Uuid = uuid;
         
         if (!_activeWarningRangeHashSet.Contains(warningRange))

@@ -92,6 +92,14 @@ public class WaveManager : NetworkSingleton<WaveManager>, ISpawner
     protected override void OnDestroy()
     {
         base.OnDestroy();
+        PlayerManager.OnLocalPlayerInitialized -= InitializeEvents;
+        if (_dayCycleManager != null)
+        {
+            _dayCycleManager.OnDayStart -= StartWaveOfDay;
+            _dayCycleManager.OnDayEnd -= OnDayEnd;
+            _dayCycleManager.OnPlayStateChange -= OnPlayStateChange;
+        }
+
         _cancellationTokenSource?.Cancel();
     }
 

@@ -59,12 +59,21 @@ public class WeaponEffect : Effect
         }
         
         // Example: entries (Dist 2, Size 1) and (Dist 4, Size 2) give offsets (0,0) and (2,1), so
-        // Size slope = 1/2 = 0.5. With a single entry the summed Dist is 0 and this divides by
-        // zero.
-        _nomalAverageData.Size /= _nomalAverageData.Dist;
-        _nomalAverageData.Position /= _nomalAverageData.Dist;
-        _nomalAverageData.StartSpeed /= _nomalAverageData.Dist;
-        _nomalAverageData.VelocityOverLifetime /= _nomalAverageData.Dist;
+        // Size slope = 1/2 = 0.5. With a single entry the summed Dist is 0 and every slope is zero.
+        if (_nomalAverageData.Dist > 0)
+        {
+            _nomalAverageData.Size /= _nomalAverageData.Dist;
+            _nomalAverageData.Position /= _nomalAverageData.Dist;
+            _nomalAverageData.StartSpeed /= _nomalAverageData.Dist;
+            _nomalAverageData.VelocityOverLifetime /= _nomalAverageData.Dist;
+        }
+        else
+        {
+            _nomalAverageData.Size = 0f;
+            _nomalAverageData.Position = Vector3.zero;
+            _nomalAverageData.StartSpeed = 0f;
+            _nomalAverageData.VelocityOverLifetime = 0f;
+        }
         
         base.Awake();
     }

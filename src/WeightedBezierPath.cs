@@ -210,7 +210,7 @@ public class WeightedBezierPath
     [SerializeField] public bool IsLoop;
     /// <summary>
     /// This is the sum of segment weights, kept current by RecalculateWeights.
-    /// GetClosestTimeToPosition divides by it.
+    /// GetClosestTimeToPosition measures by arc length, not by this sum.
     /// </summary>
     [SerializeField] public float TotalWeight;
 
@@ -374,7 +374,7 @@ public class WeightedBezierPath
         RebuildSegments();
         
         // 보존된 제어점들을 다시 적용 (경로 시작 부분만, 마지막은 새로 연결되므로 제외)
-        int preservedCount = Math.Min(preservedTangents.Count, Segments.Count - (IsLoop ? 0 : 1));
+        int preservedCount = Math.Min(preservedTangents.Count, Segments.Count - (IsLoop ? 2 : 1));
         for (int i = 0; i < preservedCount; i++)
         {
             var preserved = preservedTangents[i];
@@ -481,6 +481,7 @@ public class WeightedBezierPath
             existingTangents.Add((segment.StartTangent, segment.EndTangent));
         }
         
+        Vector3? oldLastEndPoint = Segments.Count > 0 ? Segments[Segments.Count - 1].EndPoint : (Vector3?)null;
         Segments.Clear();
         if (Points.Count < 2) return;
 
@@ -497,7 +498,9 @@ public class WeightedBezierPath
             BezierPathPoint endPoint = Points[(i + 1) % Points.Count];
             
             // 기존 제어점이 있는지 확인
-            if (i < existingTangents.Count)
+            bool staleClosing = IsLoop && i == existingTangents.Count - 1 && segmentCount > existingTangents.Count
+                && oldLastEndPoint.HasValue && Vector3.Distance(oldLastEndPoint.Value, Points[0].Position) < 0.01f;
+            if (i < existingTangents.Count && !staleClosing)
             {
                 // 기존 제어점을 사용
                 BezierSegment segment = new BezierSegment(startPoint.Position, existingTangents[i].startTangent, existingTangents[i].endTangent, endPoint.Position)
@@ -601,12 +604,16 @@ public class WeightedBezierPath
         float bestDistance = float.MaxValue;
         float bestT = 0f;
         
-        float accumulatedWeight = 0f;
+        float totalLength = 0f;
+        foreach (var s in Segments)
+        {
+            totalLength += s.GetLength();
+        }
+        float accumulatedLength = 0f;
         
         for (int i = 0; i < Segments.Count; i++)
         {
             BezierSegment segment = Segments[i];
-            float segmentWeight = segment.Weight;
             
             // 이 세그먼트 내에서 가장 가까운 매개변수 찾기
             float segmentT = segment.GetClosestPointParameter(worldPosition, iterations);
@@ -621,7 +628,7 @@ public class WeightedBezierPath
                 bestDistance = distance;
                 
                 // 전체 경로 기준 시간으로 변환
-                float globalT = (accumulatedWeight + segmentT * segmentWeight) / TotalWeight;
+                float globalT = totalLength > 0f ? (accumulatedLength + GetLengthToTime(segment, segmentT)) / totalLength : 0f;
                 
                 // 루프인 경우 0~1 범위로 래핑
                 if (IsLoop)
@@ -637,11 +644,31 @@ public class WeightedBezierPath
                 bestT = globalT;
             }
             
-            // 다음 세그먼트를 위해 누적 가중치 업데이트
-            accumulatedWeight += segmentWeight;
+            // 다음 세그먼트를 위해 누적 길이 업데이트
+            accumulatedLength += segment.GetLength();
         }
         
         return bestT;
+    }
+
+    private static float GetLengthToTime(BezierSegment segment, float t)
+    {
+        const int segments = 30;
+        float length = 0f;
+        Vector3 prevPoint = segment.StartPoint;
+        for (int i = 1; i <= segments; i++)
+        {
+            float chordEnd = i / (float)segments;
+            Vector3 currentPoint = segment.GetPointAtTime(chordEnd);
+            float chord = Vector3.Distance(prevPoint, currentPoint);
+            if (chordEnd >= t)
+            {
+                return length + chord * (t - (i - 1) / (float)segments) * segments;
+            }
+            length += chord;
+            prevPoint = currentPoint;
+        }
+        return length;
     }
 
     /// <summary>

@@ -73,22 +73,36 @@ public class Wizard_BarrelExplosion : BossSkillHolder, IWizard_Barrel_Condition
             return;
         }
 
-        foreach (var barrel in _Wizard_Boss.MetalBarrelList)
+        int releasedCount = 0;
+        try
         {
-            await UniTask.WaitForSeconds(_readyDuration / _Wizard_Boss.MetalBarrelList.Count, false,
-                PlayerLoopTiming.Update, cancellationToken);
-            if (cancellationToken.IsCancellationRequested)
+            foreach (var barrel in _Wizard_Boss.MetalBarrelList)
             {
-                return;
-            }
+                await UniTask.WaitForSeconds(_readyDuration / _Wizard_Boss.MetalBarrelList.Count, false,
+                    PlayerLoopTiming.Update, cancellationToken);
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    return;
+                }
 
-            NetworkSingleton<ExplosionManager>.Instance.CreateExplosion(BossBase.CurrentEntity, barrel.position,
-                GetDamage, EntityType.All);
-            // Colour and scale are reset before release so a pooled barrel comes back in its
-            // default look.
-            barrel.GetComponentInChildren<SpriteRenderer>().color = Color.white;
-            barrel.transform.localScale = Vector3.one;
-            NetworkPoolManager.Release(barrel.gameObject);
+                NetworkSingleton<ExplosionManager>.Instance.CreateExplosion(BossBase.CurrentEntity, barrel.position,
+                    GetDamage, EntityType.All);
+                // Colour and scale are reset before release so a pooled barrel comes back in its
+                // default look.
+                barrel.GetComponentInChildren<SpriteRenderer>().color = Color.white;
+                barrel.transform.localScale = Vector3.one;
+                NetworkPoolManager.Release(barrel.gameObject);
+                releasedCount++;
+            }
+        }
+        finally
+        {
+            // An interrupted run drops the barrels already returned to the pool and ends the skill.
+            if (releasedCount < _Wizard_Boss.MetalBarrelList.Count)
+            {
+                _Wizard_Boss.MetalBarrelList.RemoveRange(0, releasedCount);
+                StopSkill();
+            }
         }
 
         // Cleared only after every barrel is released, so CanUseSkill sees zero barrels

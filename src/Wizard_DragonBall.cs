@@ -96,15 +96,12 @@ public class Wizard_DragonBall : BossSkillHolder, IWizard_Barrel_Condition
         }
 
         // Waits the same time as the tweens so the barrels are released after they land; if
-        // cancelled here, the tweens keep flying.
-        await UniTask.WaitForSeconds(_attackScale / _barrelSpeed, false, PlayerLoopTiming.Update, cancellationToken);
-        if (cancellationToken.IsCancellationRequested)
-        {
-            return;
-        }
+        // cancelled here, the tweens are stopped and the barrels released at once.
+        bool cancelled = await UniTask.WaitForSeconds(_attackScale / _barrelSpeed, false, PlayerLoopTiming.Update, cancellationToken).SuppressCancellationThrow();
 
         foreach (var barrel in _Wizard_Boss.MetalBarrelList)
         {
+            barrel.DOKill();
             barrel.localScale = Vector3.one;
             // Looks for SpriteRenderer on the root, unlike BarrelExplosion which searches
             // children.
@@ -113,6 +110,11 @@ public class Wizard_DragonBall : BossSkillHolder, IWizard_Barrel_Condition
         }
 
         _Wizard_Boss.MetalBarrelList.Clear();
+
+        if (cancelled || cancellationToken.IsCancellationRequested)
+        {
+            return;
+        }
 
         StopSkill();
     }

@@ -124,16 +124,15 @@ public static class WorldBound
                     verts.Add(tr.TransformPoint(p + edge.offset));
                 break;
                 
-            // Composite path points are added without a transform, unlike the other branches, so a
-            // moved composite object gives different results here than in GetEdges.
+            // Composite path points pass through offset and transform, as in GetEdges.
             case CompositeCollider2D composite:
-                // CompositeCollider2DのGetPathは既に正しいオフセットが適用されたワールド座標を返す可能性が高い
+                // CompositeCollider2DのGetPathはローカル座標を返すため、オフセットとトランスフォームを適用する
                 for (var i = 0; i < composite.pathCount; i++)
                 {
                     var pathPoints = new List<Vector2>();
                     composite.GetPath(i, pathPoints);
                     foreach (var p in pathPoints)
-                        verts.Add(p); // ベイク済みの頂点をそのまま追加
+                        verts.Add(tr.TransformPoint(p + composite.offset)); // ワールド座標に変換して追加
                 }
                 break;
                 
@@ -276,6 +275,19 @@ public static class WorldBound
             return Mathf.Min(distX, distY) >= padding;
         }
         
+        if (Collider2D is CircleCollider2D circle)
+        {
+            var ctr = circle.transform;
+            var radius = circle.radius * Mathf.Max(Mathf.Abs(ctr.lossyScale.x), Mathf.Abs(ctr.lossyScale.y));
+            var circleCenter = (Vector2)ctr.TransformPoint(circle.offset);
+            return radius - Vector2.Distance(position, circleCenter) >= padding;
+        }
+
+        if (Collider2D is PolygonCollider2D || Collider2D is CompositeCollider2D)
+        {
+            return GetEdges(0f).All(edge => Vector2.Distance(position, edge.Item1.ClosestPoint(position)) >= padding);
+        }
+        
         // For other shapes, ClosestPoint is expected to return the point itself when it lies
         // inside the shape, which makes this distance zero and fails any positive padding.
         var closestPoint = Collider2D.ClosestPoint(position);
@@ -356,13 +368,13 @@ public static class WorldBound
         // For CircleCollider2D, special handling to maintain padding from radius
         if (Collider2D is CircleCollider2D circle)
         {
-            // The centre ignores rotation and scale, while circle.radius is unscaled local size;
-            // this matches the world circle only when the transform scale is 1.
-            var center = Collider2D.offset + (Vector2)Collider2D.transform.position;
+            // The centre and radius follow the transform; the radius scales by the larger of the
+            // x and y scale.
+            var center = (Vector2)circle.transform.TransformPoint(circle.offset);
             var dir = (position - center).normalized;
             // A padding at least as large as the radius makes maxDist zero or negative; every
             // point then fails the check and lands on the centre or on the opposite side.
-            var maxDist = circle.radius - padding;
+            var maxDist = circle.radius * Mathf.Max(Mathf.Abs(circle.transform.lossyScale.x), Mathf.Abs(circle.transform.lossyScale.y)) - padding;
             if (Vector2.Distance(position, center) <= maxDist)
             {
                 return position;
@@ -543,7 +555,7 @@ public static class WorldBound
             // The spread range is entirely outside the allowed boundaries.
             // Instead of returning a potentially wrong fully random position,
             // let's try to see if the original position is valid. If so, return it.
-            if(Vector2.SqrMagnitude(Collider2D.ClosestPoint(position) - position) <= 100f) // Simple dist check
+            if(IsIn(position, padding))
                 return position;
             // Otherwise, fallback to a purely random point within the main bounds.
             return GetRandomPosition(padding);
@@ -738,8 +750,8 @@ public static class WorldBound
                 composite.GetPath(i, pathPoints);
                 for (var j = 0; j < pathPoints.Length; j++)
                 {
-                    // Composite points pass through offset and transform here but not in
-                    // GetAllVertices, so the two methods can disagree for the same collider.
+                    // Composite points pass through offset and transform here, as in
+                    // GetAllVertices.
                     var p1 = (Vector2)tr.TransformPoint(pathPoints[j] + composite.offset);
                     var p2 = (Vector2)tr.TransformPoint(pathPoints[(j + 1) % pathPoints.Length] + composite.offset);
                     yield return new(new(p1, p2), BoundType.None);

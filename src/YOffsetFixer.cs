@@ -13,10 +13,10 @@ public class YOffsetFixer : MonoBehaviour
 
     private void Awake()
     {
-        // Reading .mesh makes a per-renderer copy; _mesh keeps that copy while the filter gets a
-        // new Instantiate clone.
+        // Reading .mesh makes a per-renderer copy; the filter then gets a new Instantiate clone,
+        // which _mesh keeps.
         _mesh = targetMeshFilter.mesh;
-        targetMeshFilter.mesh = Instantiate(_mesh);
+        targetMeshFilter.mesh = _mesh = Instantiate(_mesh);
         _mesh.bounds = new Bounds(_mesh.bounds.center + Vector3.up * yOffset.CurrentValue, _mesh.bounds.size);
         yOffset.Subscribe(OnYOffsetChanged);
     }

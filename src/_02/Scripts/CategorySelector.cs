@@ -24,11 +24,17 @@ namespace _02.Scripts
 
         private void Start()
         {
+            var index = 0u;
             foreach (var data in categoryData)
             {
+                var dataIndex = index++;
                 // Captures the struct copy for this button, so each button selects its own
                 // category.
-                data.categoryButton.OnClick += () => { SetCategory(data); };
+                data.categoryButton.OnClick += () =>
+                {
+                    _currentCategoryIndex = dataIndex;
+                    SetCategory(data);
+                };
             }
 
             // Shows the first category at start, since the index begins at zero. An empty array

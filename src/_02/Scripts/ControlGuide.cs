@@ -24,9 +24,9 @@ namespace _02.Scripts
         {
             base.Awake();
 
-            // This subscription is not tied to the object's lifetime, unlike the InputType one
+            // This subscription is tied to the object's lifetime, like the InputType one
             // below.
-            Setting.Settings.Game.Accessibility.ControlGuide.Value.Subscribe(TriggerGuide);
+            Setting.Settings.Game.Accessibility.ControlGuide.Value.Subscribe(TriggerGuide).AddTo(this);
             // Applies the current value immediately so visibility is correct from the start.
             TriggerGuide(Setting.Settings.Game.Accessibility.ControlGuide.Value.Value);
             InputManager.InputType.Subscribe(_ => UpdateUI()).AddTo(this);

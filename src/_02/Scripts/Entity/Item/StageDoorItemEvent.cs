@@ -61,6 +61,8 @@ namespace _02.Scripts.Entity.Item
             base.OnStartClient();
             _animator = GetComponentInChildren<CustomNetworkAnimator>();
             isConnected = true;
+            _disposables.Dispose();
+            _disposables = new();
             // Locking closes an open door; unlocking restarts the timer when PlayTimerOnUnlock is
             // set.
             isLocked.Subscribe(this, (locked, state) =>
@@ -339,6 +341,7 @@ namespace _02.Scripts.Entity.Item
             _pushCts?.Dispose();
             _pushCts = null;
             _animator?.SetBool(OpenHash, false);
+            _isOpened = false;
             // Clears subscribers so a reused door does not call old handlers.
             OnSpawnChain = null;
             if (NetworkSingleton<WaveManager>.IsExist)

@@ -45,6 +45,8 @@ namespace _02.Scripts.Entity.Item
         
         private void OnTimerExpired()
         {
+            _isTimerActive = false;
+
             // A pickup before expiry cancels the vine.
             if (_isPickedUp)
                 return;

@@ -108,7 +108,8 @@ namespace _02.Scripts.Entity.Item
             }
             await UniTask.Delay(TimeSpan.FromSeconds(1));
             
-            _itemCollector.enabled = true;
+            if (_currentPlayer == null)
+                _itemCollector.enabled = true;
             _vault.UpdateCollectorSession(_vault.ResourceAmount.Value);
         }
         

@@ -110,6 +110,10 @@ namespace _02.Scripts.Lobby
             // The player's id can only be read after initialization, so the row is created after
             // this wait.
             await player.WaitForInitializeAsync(destroyCancellationToken);
+
+            // The player may have left while initializing; no row is created then.
+            if (!player || !PlayerManager.Players.Contains(player))
+                return;
             
             ReadyElementUI readyElement = Instantiate(readyElementPrefab, transform);
             readyElement.gameObject.SetActive(true);
@@ -119,9 +123,11 @@ namespace _02.Scripts.Lobby
 
         private void OnPlayerRemoved(int playerId, int connectionId)
         {
-            // Throws if this player's row was never added, for example if it was removed while
-            // still initializing.
-            Destroy(_readyElements[playerId].gameObject);
+            // Nothing to remove if this player's row was never added, for example if it was
+            // removed while still initializing.
+            if (!_readyElements.TryGetValue(playerId, out var element))
+                return;
+            Destroy(element.gameObject);
             _readyElements.Remove(playerId);
             UpdateUI();
         }

@@ -10,8 +10,12 @@ namespace _02.Scripts
     {
         [SerializeField] private AudioMixer audioMixer;
 
+        // Last screen fullscreen state seen by Update, so only actual screen changes are copied.
+        private bool _lastScreenFullscreen;
+
         private void Start()
         {
+            _lastScreenFullscreen = Screen.fullScreen;
             SubscribeGraphicSettings();
             SubscribeAudioSettings();
         }
@@ -21,8 +25,9 @@ namespace _02.Scripts
             // Copies external fullscreen changes, such as a platform shortcut, back into the
             // setting. This is skipped while the settings screen is open so the user's pending
             // choice is not overwritten.
-            if (Screen.fullScreen != Setting.Settings.Game.Graphic.Fullscreen.Value.Value && !SettingCanvas.IsOpened)
+            if (Screen.fullScreen != _lastScreenFullscreen && !SettingCanvas.IsOpened)
             {
+                _lastScreenFullscreen = Screen.fullScreen;
                 Setting.Settings.Game.Graphic.Fullscreen.Value.Value = Screen.fullScreen;
             }
         }

@@ -29,6 +29,7 @@ namespace _02.Scripts.UI.TabUI
         private readonly Dictionary<Trait, TabTraitElement> _traitUIs = new();
         private readonly Stack<TabTraitElement> _emptyTraitUIs = new();
         private DisposableBag _disposableBag;
+        private global::Player _boundPlayer;
 
         private void Awake()
         {
@@ -44,6 +45,17 @@ namespace _02.Scripts.UI.TabUI
             _disposableBag.Dispose();
             _disposableBag.Clear();
             _disposableBag = new DisposableBag();
+
+            if (_boundPlayer != null)
+            {
+                _boundPlayer.PlayerLevel.OnLevelUp -= OnLevelUp;
+                _boundPlayer.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitAdded -= OnTraitAdded;
+                _boundPlayer.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitRemoved -= OnTraitRemoved;
+                _boundPlayer.TraitHolder.OnMaxTraitCountChanged -= OnMaxTraitCountChanged;
+            }
+            _boundPlayer = player;
+            if (player == null)
+                return;
             
             playerIcon.sprite = player.PlayerObjectController.PlayerFaceSprite;
             playerName.text = player.PlayerObjectController.Username;
@@ -215,6 +227,7 @@ namespace _02.Scripts.UI.TabUI
                 player.TraitHolder.OnMaxTraitCountChanged -= OnMaxTraitCountChanged;
             }
 
+            _disposableBag.Dispose();
             ClearTraitUIs();
         }
     }

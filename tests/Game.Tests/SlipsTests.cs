@@ -300,4 +300,27 @@ public class SlipsTests
         Assert.Equal(1, died);
         Assert.Contains(NetworkServer.spawned.Values, i => i.GetComponent<Item>() is { } item && item.id == "Item_Slip");
     }
+
+    [Fact]
+    public void ASuperKnockbackIntoAWallStopsAtItAndReboundsAlongThePush()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var mate = PlayerHost.Join(network, 1);
+        Field(player.GetComponent<PlayerMove>(), "knockBackLayerMask", (LayerMask)LayerMask.GetMask("Wall")); // as the prefab holds it
+        EngineDriver.Run(2);
+        var start = player.transform.position;
+        var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Wall") }.AddComponent<BoxCollider2D>();
+        wall.size = new Vector2(1f, 10f);
+        wall.transform.position = start + new Vector3(3.5f, 0f, 0f); // its face 3 to the right, within the push
+
+        player.TakeDamage(new AttackEvent(mate, 1f, DamageType.Melee, Vector2.right, strength: 10f)); // a super knockback
+        EngineDriver.Run(120);
+
+        Assert.Equal(0f, player.transform.position.y - start.y, 3); // on the line it was pushed along
+        Assert.Equal(2f, player.transform.position.x - start.x, 3); // one unit back off the wall
+        Object.Destroy(wall.gameObject);
+        PlayerHost.Stop(network, prefab);
+    }
 }

@@ -390,4 +390,44 @@ public class BossesTests
         Object.Destroy(row);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void AFlameRefreshedWhileItFadesKeepsItsCellForItsNewLife()
+    {
+        var network = StartHost();
+        GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.AddComponent<Animator>();
+            return go;
+        }
+        var pillar = Prefab("Pillar").AddComponent<Prototype.Boss.BomberBoss.BomberPillar>();
+        var destructible = Prefab("DestructiblePillar").AddComponent<Prototype.Boss.BomberBoss.DestructibleBomberPillar>();
+        var flame = Prefab("FlameFloor").AddComponent<Prototype.Boss.BomberBoss.BomberFlameFloor>();
+        (pillar.animator, destructible.animator, flame.animator) = (pillar.GetComponent<Animator>(), destructible.GetComponent<Animator>(), flame.GetComponent<Animator>());
+        var mapObject = new GameObject("BomberMap");
+        mapObject.SetActive(false);
+        mapObject.AddComponent<NetworkIdentity>();
+        var map = mapObject.AddComponent<Prototype.Boss.BomberBoss.BomberMap>();
+        Serialized(map, "pillarPrefab", pillar);
+        Serialized(map, "destructiblePillarPrefab", destructible);
+        Serialized(map, "flameFloorPrefab", flame);
+        mapObject.SetActive(true);
+        NetworkServer.Spawn(mapObject);
+        map.RpcGenerateInitialMap(0, 1);
+        EngineDriver.Frame();
+        var cell = new Vector2Int(1, 8); // an empty cell of the first layout
+        map.SpawnOrRefreshFlameAt(cell);
+        var burning = map.GetElementAtPosition(cell);
+        EngineDriver.Run(100); // its 1.5 s life is over and it fades for 0.5 s
+
+        map.SpawnOrRefreshFlameAt(cell); // a new blast reaches it
+        EngineDriver.Run(50);
+
+        Assert.NotNull(burning);
+        Assert.Same(burning, map.GetElementAtPosition(cell));
+        Assert.True(((MonoBehaviour)burning).gameObject.activeSelf);
+        StopHost(network, mapObject, pillar.gameObject, destructible.gameObject, flame.gameObject);
+    }
 }

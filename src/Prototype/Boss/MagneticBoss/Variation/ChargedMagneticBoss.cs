@@ -26,7 +26,7 @@ namespace Prototype.Boss.MagneticBoss.Variation
             bool isCharged = _spawnIronBallCount % (int)(1f / chargedIronBallRatio) == 0;
             var item = Database.Search<Data.Items.Item>(isCharged ? "Item_ChargedIronBall" : "Item_IronBall")
                 .Spawn(position, Quaternion.identity, 0, ItemSpawnType.Drop);
-            item.itemSpriteTransform.position = spriteOffset;
+            item.itemSpriteTransform.position = item.transform.position + (Vector3)spriteOffset;
             // Spawned balls start grounded, unlike those from the base CreateIron.
             item.IsGrounded = true;
 

@@ -135,18 +135,12 @@ namespace Prototype.Boss.LaserBoss.Skill
                             continue;
                         }
 
-                        // Hits that are not living entities are passed over, so they never stop
+                        // Hits that are not living entities, such as walls and reflectors, stop
                         // the beam.
                         var entity = EntityManager.Instance.GetEntityByCollider(hit.collider) as LivingEntity;
-                        if (entity == null)
-                        {
-                            continue;
-                        }
                         
-                        // Only stops at the nearest living entity when living entities block. With
-                        // penetrateLivingEntities true the loop never finds a hit and the beam
-                        // stays full length.
-                        if (!penetrateLivingEntities)
+                        // A living entity stops it only when living entities block.
+                        if (entity == null || !penetrateLivingEntities)
                         {
                             containHit = hit;
                             isContainHit = true;

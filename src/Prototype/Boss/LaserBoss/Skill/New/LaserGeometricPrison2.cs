@@ -68,6 +68,7 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                 var target = Boss.SearchTarget.Search(true);
                 if (target == null)
                 {
+                    RpcSetState(null, 0);
                     if (NetworkServer.active)
                     {
                         StopSkill();

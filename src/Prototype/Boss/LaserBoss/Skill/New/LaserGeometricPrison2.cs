@@ -180,25 +180,38 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                     // 초기 위치 설정
                     UpdatePrison(initialRadius, 0f, dummyTransform, handles, vertices);
 
-                    // Warning 동시 시작
-                    var warningTasks = new UniTask[vertexCount];
-                    for (int i = 0; i < vertexCount; i++)
+                    try
                     {
-                        warningTasks[i] = handles[i].WarningAsync(cancellationToken);
+                        // Warning 동시 시작
+                        var warningTasks = new UniTask[vertexCount];
+                        for (int i = 0; i < vertexCount; i++)
+                        {
+                            warningTasks[i] = handles[i].WarningAsync(cancellationToken);
+                        }
+
+                        // Every edge must finish its warning before any turns on, so the polygon
+                        // becomes dangerous all at once.
+                        await UniTask.WhenAll(warningTasks);
+
+                        // 레이저 활성화
+                        var turnOnTasks = new UniTask[vertexCount];
+                        for (int i = 0; i < vertexCount; i++)
+                        {
+                            turnOnTasks[i] = handles[i].TurnOnAsync(cancellationToken);
+                        }
+
+                        await UniTask.WhenAll(turnOnTasks);
                     }
-
-                    // Every edge must finish its warning before any turns on, so the polygon
-                    // becomes dangerous all at once.
-                    await UniTask.WhenAll(warningTasks);
-
-                    // 레이저 활성화
-                    var turnOnTasks = new UniTask[vertexCount];
-                    for (int i = 0; i < vertexCount; i++)
+                    catch
                     {
-                        turnOnTasks[i] = handles[i].TurnOnAsync(cancellationToken);
-                    }
+                        for (int i = 0; i < vertexCount; i++)
+                        {
+                            handles[i].Dispose();
+                        }
 
-                    await UniTask.WhenAll(turnOnTasks);
+                        UnityEngine.Object.Destroy(dummyObject);
+                        throw;
+                    }
 
                     // 축소하며 회전 (fire-and-forget)
                     var prisonData = new PrisonData

@@ -430,4 +430,46 @@ public class BossesTests
         Assert.True(((MonoBehaviour)burning).gameObject.activeSelf);
         StopHost(network, mapObject, pillar.gameObject, destructible.gameObject, flame.gameObject);
     }
+
+    [Fact]
+    public void AwakenedRafflesiaWaitsOutTheCooldownOfItsAwakenOnlySkill()
+    {
+        LoadRows("Boss_Test", "Skill_Wait", "Skill_Bite");
+        var network = StartHost();
+        var prefab = LivingPrefab("Boss_Test");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(SearchTarget), typeof(CircleCircleHolder), typeof(AnimationActiveControl), typeof(RafflesiaWatch) })
+            prefab.AddComponent(type);
+        T Skill<T>(string id) where T : BossSkillHolder
+        {
+            var skill = new GameObject(id).AddComponent<T>();
+            skill.transform.SetParent(prefab.transform);
+            Serialized(skill, "Id", id);
+            Serialized(skill, "_isNotNeedTarget", true);
+            return skill;
+        }
+        Serialized(Skill<BossSkill_Bite>("Skill_Bite"), "_naedanAbsorbSpriteRenderer", prefab.AddComponent<SpriteRenderer>());
+        var pivot = System.Activator.CreateInstance(typeof(RafflesiaWatch).GetNestedType("AnimationTransform", System.Reflection.BindingFlags.NonPublic));
+        var pivots = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(pivot.GetType()));
+        pivots.Add(pivot);
+        Serialized(prefab.GetComponent<RafflesiaWatch>(), "_pivots", pivots);
+        var awakenSkill = Skill<BossSkillDoNoting>("Skill_Wait");
+        awakenSkill.isAwakenOnlySkill = true;
+        Serialized(awakenSkill, "SkillCoolTimeField", 100f);
+        var rafflesia = prefab.AddComponent<RafflesiaBoss>();
+        var head = new GameObject("head");
+        Serialized(rafflesia, "_headTransform", head.transform);
+        Serialized(rafflesia, "_bodyCollider", prefab.AddComponent<CircleCollider2D>());
+
+        var boss = NetworkPoolManager.Get(rafflesia, Vector3.zero, Quaternion.identity);
+        var used = new List<BossSkillHolder>();
+        boss.OnUseSkillEvent += used.Add;
+        EngineDriver.Frame();
+        boss.ForceAwaken();
+        EngineDriver.Run(300);
+
+        // The 1-second skill runs once; its 100-second cooldown keeps it from running again.
+        Assert.Single(used);
+        Assert.IsType<BossSkillDoNoting>(used[0]);
+        StopHost(network, prefab, head);
+    }
 }

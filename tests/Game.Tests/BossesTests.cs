@@ -472,4 +472,30 @@ public class BossesTests
         Assert.IsType<BossSkillDoNoting>(used[0]);
         StopHost(network, prefab, head);
     }
+
+    [Fact]
+    public void LaserStopsAtAWallInItsWay()
+    {
+        var linePrefab = new GameObject("line");
+        linePrefab.AddComponent<LineRenderer>();
+        var line = linePrefab.AddComponent<Prototype.Boss.LaserBoss.LaserLine>();
+        var origin = new GameObject("laser");
+        origin.SetActive(false);
+        var laser = origin.AddComponent<Prototype.Boss.LaserBoss.LaserOrigin>();
+        Serialized(laser, "laserLinePrefab", line);
+        Serialized(laser, "collisionLayer", (LayerMask)1);
+        origin.SetActive(true);
+        var wall = new GameObject("wall");
+        wall.transform.position = new Vector3(3, 0);
+        wall.AddComponent<BoxCollider2D>().size = new Vector2(1, 4);
+        EngineDriver.Frame();
+
+        // The beam, 100 units long, ends on the wall's near face.
+        var drawn = origin.GetComponentInChildren<LineRenderer>();
+        Assert.Equal(2.5f, drawn.GetPosition(1).x, 3);
+        Object.Destroy(origin);
+        Object.Destroy(wall);
+        Object.Destroy(linePrefab);
+        EngineDriver.Frame();
+    }
 }

@@ -498,4 +498,31 @@ public class BossesTests
         Object.Destroy(linePrefab);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void MagneticBossWithTooFewIronBallsToPairEndsThePairingSkillAndGoesIdle()
+    {
+        LoadRows("Boss_Test", "Skill_Pairing");
+        var network = StartHost();
+        var prefab = LivingPrefab("Boss_Test");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
+            prefab.AddComponent(type);
+        var skill = new GameObject("Pairing").AddComponent<Prototype.Boss.MagneticBoss.Skill.PairingIronBall>();
+        skill.transform.SetParent(prefab.transform);
+        Serialized(skill, "Id", "Skill_Pairing");
+        Serialized(skill, "_isNotNeedTarget", true);
+
+        var boss = NetworkPoolManager.Get(prefab.AddComponent<Prototype.Boss.MagneticBoss.MagneticBoss>(), Vector3.zero, Quaternion.identity);
+        boss.SkillIndex = 5; // the first phase's pairing slot, with no iron ball out
+        var holder = boss.GetComponentInChildren<Prototype.Boss.MagneticBoss.Skill.PairingIronBall>();
+        var used = 0;
+        boss.OnUseSkillEvent += _ => used++;
+        EngineDriver.Run(60);
+
+        Assert.Equal(1, used);
+        Assert.False(holder.UsingSkill);
+        Assert.Equal(BossStatus.Idle, boss.BossStatus);
+        Assert.Equal(0, boss.SkillIndex);
+        StopHost(network, prefab);
+    }
 }

@@ -66,10 +66,10 @@ namespace Stigma.Implementation {
             if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
                 _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
 
-                if (NetworkServer.active)
+                if (NetworkServer.active) {
                     ApplyTimeScale();
-                else
                     RpcApplyTimeScale();
+                }
             }
         }
 
@@ -89,10 +89,10 @@ namespace Stigma.Implementation {
             if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
                 _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
 
-                if (NetworkServer.active)
+                if (NetworkServer.active) {
                     ApplyTimeScale();
-                else
                     RpcApplyTimeScale();
+                }
             }
         }
 
@@ -112,10 +112,10 @@ namespace Stigma.Implementation {
             if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
                 _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
 
-                if (NetworkServer.active)
+                if (NetworkServer.active) {
                     ApplyTimeScale();
-                else
                     RpcApplyTimeScale();
+                }
             }
         }
 

@@ -432,7 +432,7 @@ public class PlayerTests
     }
 
     /// <summary>A melee wave monster's prefab (inactive): it chases its target and swings an arc at it.</summary>
-    internal static GameObject MonsterPrefab(string id)
+    internal static GameObject MonsterPrefab(string id, Type enemy = null)
     {
         var go = new GameObject(id);
         go.SetActive(false);
@@ -446,7 +446,7 @@ public class PlayerTests
         entity.SetId(id);
         entity.AdditiveCollider2Ds = new Collider2D[0];
         PlayerHost.Serialized(entity, "spriteTransform", sprite.transform);
-        foreach (var part in new[] { typeof(Movements.Chase), typeof(SearchTarget), typeof(Attacks.MonsterArcAttack), typeof(EnemyAnimation), typeof(Movements.FlipByAgent), typeof(Enemy) })
+        foreach (var part in new[] { typeof(Movements.Chase), typeof(SearchTarget), typeof(Attacks.MonsterArcAttack), typeof(EnemyAnimation), typeof(Movements.FlipByAgent), enemy ?? typeof(Enemy) })
             go.AddComponent(part);
         PlayerHost.Serialized(go.GetComponent<Attacks.MonsterArcAttack>(), "_targetType", EntityType.Player);
         return go;
@@ -715,6 +715,38 @@ public class PlayerTests
         {
             Controls.Instance.Player.Disable();
             foreach (var o in new Object[] { follow, wiggle }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
+    public void AMonsterOnItsOwnAttackTimingSwingsAtAPlayerInReach()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var monsterPrefab = MonsterPrefab("Entity_MeleeMonster_03", typeof(TimeAttackEnemy));
+        var monster = Object.Instantiate(monsterPrefab);
+        try
+        {
+            var player = NetworkClient.localPlayer.GetComponent<Player>();
+            monster.transform.position = player.transform.position + new Vector3(1, 0, 0);
+            monster.SetActive(true);
+            NetworkServer.Spawn(monster);
+            var attack = monster.GetComponent<Attack>();
+
+            var attacked = false;
+            for (var frame = 0; frame < 300 && !attacked; frame++)
+            {
+                EngineDriver.Frame();
+                attacked = attack.Status == AttackStatus.Attacking;
+            }
+
+            Assert.True(attacked); // its attack is idle and ready, so it swings
+        }
+        finally
+        {
+            Object.Destroy(monster);
+            Object.Destroy(monsterPrefab);
             PlayerHost.Stop(network, prefab);
         }
     }

@@ -525,4 +525,42 @@ public class BossesTests
         Assert.Equal(0, boss.SkillIndex);
         StopHost(network, prefab);
     }
+
+    [Fact]
+    public void ACutsceneTimelinePlayedAgainSoundsItsAudioClipAgain()
+    {
+        var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
+        var clip = timeline.CreateTrack<AudioTrack>().CreateClip<AudioPlayableAsset>();
+        ((AudioPlayableAsset)clip.asset).clip = new AudioClip { length = 0.1f };
+        (clip.start, clip.duration) = (0.2, 0.3);
+        var go = new GameObject("Cutscene");
+        go.SetActive(false);
+        var director = go.AddComponent<PlayableDirector>();
+        (director.playableAsset, director.extrapolationMode) = (timeline, DirectorWrapMode.None);
+        go.AddComponent<TimelineAudioPlayer>(); // as a boss ring adds it to its director
+        go.SetActive(true);
+        var source = go.GetComponent<AudioSource>();
+
+        bool PlayedHeard()
+        {
+            director.Play();
+            var heard = false;
+            for (var frame = 0; frame < 60; frame++) // one second: the timeline ends at 0.5 and stops
+            {
+                EngineDriver.Frame();
+                heard |= source.isPlaying;
+            }
+            return heard;
+        }
+
+        try
+        {
+            Assert.Equal((true, true), (PlayedHeard(), PlayedHeard()));
+        }
+        finally
+        {
+            Object.Destroy(go);
+            EngineDriver.Frame();
+        }
+    }
 }

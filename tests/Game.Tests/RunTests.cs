@@ -242,4 +242,46 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void ATemporaryTraitHeldTwiceStaysHeldTillBothAreRemoved()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var traitPrefab = new GameObject("TraitInitializer");
+        traitPrefab.SetActive(false);
+        var scene = new GameObject("Traits", typeof(NetworkIdentity));
+        scene.SetActive(false);
+        PlayerHost.Serialized(scene.AddComponent<Traits.TraitManager>(), "traitPrefab", traitPrefab.AddComponent<Traits.TraitInitializer>());
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        EngineDriver.Run(2);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        Traits.Trait Pick() // a temporary trait, which the player may hold more than once
+        {
+            var trait = Traits.TraitManager.CreateTrait(CyvaVan.Data.Database.Search<Data.Traits.Trait>("Trait_Acceleration"));
+            trait.TraitType = Traits.TraitType.Temporary;
+            player.TraitHolder.AddTrait(trait);
+            EngineDriver.Frame();
+            return trait;
+        }
+        try
+        {
+            var (first, second) = (Pick(), Pick());
+            var group = player.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary];
+            player.TraitHolder.RemoveTrait(first);
+            EngineDriver.Frame();
+            Assert.Equal(new[] { second }, group.Traits);
+            Assert.True(group.IsExist("Trait_Acceleration"));
+            player.TraitHolder.RemoveTrait(second); // the one left goes too
+            EngineDriver.Frame();
+            Assert.Empty(group.Traits);
+            Assert.False(group.IsExist("Trait_Acceleration"));
+        }
+        finally
+        {
+            foreach (var o in new Object[] { scene, traitPrefab }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

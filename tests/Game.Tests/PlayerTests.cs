@@ -750,4 +750,44 @@ public class PlayerTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void AShoulderCheckRollThrowsAMonsterItRunsIntoAwayFromTheRoller()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        Controls.Instance.Player.Enable();
+        var traitPrefab = new GameObject("TraitInitializer");
+        traitPrefab.SetActive(false);
+        var scene = new GameObject("Traits", typeof(NetworkIdentity));
+        scene.SetActive(false);
+        PlayerHost.Serialized(scene.AddComponent<Traits.TraitManager>(), "traitPrefab", traitPrefab.AddComponent<Traits.TraitInitializer>());
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var monsterPrefab = MonsterPrefab("Entity_MeleeMonster_03");
+        var monster = Object.Instantiate(monsterPrefab, player.CenterPos + new Vector2(0.6f, 0), Quaternion.identity); // just ahead on the right
+        monster.SetActive(true);
+        NetworkServer.Spawn(monster);
+        try
+        {
+            EngineDriver.Frame(); // the host's client starts them
+            var trait = Traits.TraitManager.CreateTrait(Database.Search<Data.Traits.Trait>("Trait_ShoulderCheck"));
+            trait.TraitType = Traits.TraitType.Permanent;
+            player.TraitHolder.AddTrait(trait);
+            EngineDriver.Frame();
+            var start = monster.transform.position.x;
+            var d = (UnityEngine.InputSystem.Controls.KeyControl)Keyboard.current["d"];
+            d.SetValue(1); // rolls to the right, into the monster
+            Press("space", 30);
+            d.SetValue(0);
+            Assert.True(monster.transform.position.x > start + 0.5f); // thrown on ahead, not back past the roller
+        }
+        finally
+        {
+            Controls.Instance.Player.Disable();
+            foreach (var o in new Object[] { monster, monsterPrefab, scene, traitPrefab }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

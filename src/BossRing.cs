@@ -26,6 +26,12 @@ public class BossRingContaner : MonoSingleton<BossRingContaner>
         PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
     }
 
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+    }
+
     private void OnLocalPlayerInitialized()
     {
         OnDayStart((NetworkSingleton<DayCycleManager>.Instance.DayCount));

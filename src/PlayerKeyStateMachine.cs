@@ -40,6 +40,11 @@ public class PlayerKeyStateMachine : MonoBehaviour
         PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
     }
 
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+    }
+
     private void OnLocalPlayerInitialized()
     {
         if (_player != LocalPlayer.Player)

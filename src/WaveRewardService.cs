@@ -7,6 +7,11 @@ public class WaveRewardService : MonoBehaviour
         PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
     }
 
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
+    }
+
     private void OnLocalPlayerInitialized()
     {
         // Subscribes once per local player init; a second init would add the handler again.

@@ -62,16 +62,23 @@ public class EvolutionUI : MonoBehaviour, ISharedUI
         
         ResetUI();
         
-        PlayerManager.OnLocalPlayerInitialized += () =>
-        {
-            _evolutionHolder = NetworkSingleton<EvolutionHolder>.Instance;
-            _evolutionHolder.OnSelectSessionStarted += OnUpgradeSessionStarted;
-            _evolutionHolder.OnSelected += OnUpgradeSelected;
-        };
+        PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
         fadeUI.SetActive(false);
         
         _managedUI = new ManagedUIWithCallback(transform);
         _managedUI.OnHide += Hide;
+    }
+
+    private void OnLocalPlayerInitialized()
+    {
+        _evolutionHolder = NetworkSingleton<EvolutionHolder>.Instance;
+        _evolutionHolder.OnSelectSessionStarted += OnUpgradeSessionStarted;
+        _evolutionHolder.OnSelected += OnUpgradeSelected;
+    }
+
+    private void OnDestroy()
+    {
+        PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
     }
 
     private void ResetUI()

@@ -35,7 +35,14 @@ public class NPCSpawner : NetworkBehaviour, IUnavailable
   {
     base.OnStartClient();
     // Every client subscribes, but only the server instance goes on to spawn.
-    PlayerManager.OnLocalPlayerInitialized += () => { wait_initialize().Forget(); };
+    PlayerManager.OnLocalPlayerInitialized += OnLocalPlayerInitialized;
+  }
+
+  private void OnLocalPlayerInitialized() => wait_initialize().Forget();
+
+  private void OnDestroy()
+  {
+    PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
   }
 
   private async UniTask wait_initialize()

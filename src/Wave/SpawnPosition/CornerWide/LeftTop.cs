@@ -4,7 +4,7 @@ using Wave.SpawnPosition.Grid;
 namespace Wave.SpawnPosition.CornerWide
 {
     /// <summary>
-    /// A coin flip chooses slots 32 to 36 or 0 to 4, because this corner spans the point where the
+    /// A coin flip chooses slots 32 to 35 or 0 to 4, because this corner spans the point where the
     /// numbering wraps. When grouped, the choice is kept from Initialize.
     /// </summary>
     public class LeftTop : SpawnHandler
@@ -14,14 +14,14 @@ namespace Wave.SpawnPosition.CornerWide
         
         public override void Initialize()
         {
-            _positionIndex = Random.Range(0, 2) == 0 ? Random.Range(32, 37) : Random.Range(0, 5);
+            _positionIndex = Random.Range(0, 2) == 0 ? Random.Range(32, 36) : Random.Range(0, 5);
         }
 
         public override void Spawn(SpawnData data)
         {
             if (!isGrouped)
             {
-                _positionIndex = Random.Range(0, 2) == 0 ? Random.Range(32, 37) : Random.Range(0, 5);
+                _positionIndex = Random.Range(0, 2) == 0 ? Random.Range(32, 36) : Random.Range(0, 5);
             }
             var newPos = GridHelper.GetPosition(data, _positionIndex);
             data.Spawner.SpawnObject(data, newPos);

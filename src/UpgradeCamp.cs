@@ -182,7 +182,7 @@ public class UpgradeCamp : NetworkBehaviour
                 _overworldUpgradePrice = OverworldUpgradePriceBase;
                 // If the ore carried over already pays the base price, the upgrade fires at once,
                 // and the availability refresh is left to TraitUpgraded.
-                if (!RestartSessionWithCarryOver(_overworldUpgradePrice))
+                if (!IsCollectActive.CurrentValue || !RestartSessionWithCarryOver(_overworldUpgradePrice))
                 {
                     UpgradeAvailableTraitsUpdated.Execute(Unit.Default);
                 }
@@ -256,7 +256,7 @@ public class UpgradeCamp : NetworkBehaviour
                     ? _underworldUpgradePrice
                     : _overworldUpgradePrice;
 
-                if (!RestartSessionWithCarryOver(price))
+                if (!IsCollectActive.CurrentValue || !RestartSessionWithCarryOver(price))
                 {
                     UpgradeAvailableTraitsUpdated.Execute(Unit.Default);
                 }

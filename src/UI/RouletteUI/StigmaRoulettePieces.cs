@@ -223,6 +223,31 @@ namespace UI.RouletteUI
             _lineAngles = _lineAngles.Reverse().ToArray();
         }
 
+        public override void OnStartClient()
+        {
+            base.OnStartClient();
+            if (!isServer) return;
+            // The ids drawn in Awake went out before the object was spawned, so they are sent
+            // again now, and again for each client that gets ready later.
+            SendStigmaIds(null);
+            CustomNetworkManager.OnServerClientReadyEvent += SendStigmaIds;
+        }
+
+        public override void OnStopClient()
+        {
+            base.OnStopClient();
+            CustomNetworkManager.OnServerClientReadyEvent -= SendStigmaIds;
+        }
+
+        private void SendStigmaIds(NetworkConnectionToClient connection)
+        {
+            for (var i = 0; i < stigmaPieceData.Length; i++)
+            {
+                if (!string.IsNullOrEmpty(stigmaPieceData[i].stigmaId) && stigmaPieceData[i].piece is StigmaRoulettePiece)
+                    RpcSetStigmaId(i, stigmaPieceData[i].stigmaId);
+            }
+        }
+
         [ClientRpc]
         public void RpcSetStigmaId(int index, string id)
         {

@@ -284,4 +284,43 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void TheUnderworldCampOpensNoCollectionWhileNoMatesTraitCanBeRaised()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        PlayerHost.Join(network, 1); // a mate whose traits the camp would upgrade, none of them raisable
+        var spawner = new GameObject("ItemSpawner", typeof(NetworkIdentity), typeof(Floor.UnderworldItemSpawner));
+        spawner.SetActive(false);
+        var world = new GameObject("Underworld", typeof(NetworkIdentity));
+        world.SetActive(false);
+        PlayerHost.Serialized(world.AddComponent<Floor.Underworld>(), "underworldItemSpawnerPrefab", spawner.GetComponent<Floor.UnderworldItemSpawner>());
+        world.SetActive(true);
+        NetworkServer.Spawn(world);
+        var underworld = Floor.Underworld.Instance;
+        underworld.Initialize(Array.Empty<BaseItemSpawner.SpawnData>()); // entered before the camp starts
+        var scene = new GameObject("Camp", typeof(NetworkIdentity)); // the underworld's camp
+        scene.SetActive(false);
+        var detector = scene.AddComponent<CircleDetector>();
+        detector.FilterById.Value = true;
+        var collector = scene.AddComponent<ItemDetector.OreCollector>();
+        PlayerHost.Serialized(collector, "circleDetector", detector);
+        PlayerHost.Serialized(scene.AddComponent<UpgradeCamp>(), "collector", collector);
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        EngineDriver.Run(2);
+        try
+        {
+            Assert.False(collector.IsAvailable);
+            underworld.SetFloor(2); // a floor change
+            EngineDriver.Frame();
+            Assert.False(collector.IsAvailable);
+        }
+        finally
+        {
+            foreach (var o in new Object[] { scene, world, spawner, Object.FindFirstObjectByType<Floor.UnderworldItemSpawner>() }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

@@ -330,9 +330,9 @@ public class BatteryBoss : BossBase
         CurrentEntity.OnServerDeadEvent += (attackEvent) =>
         {
             var force = attackEvent.direction.normalized;
-            // This scales the force so that |x| is always 2. A purely vertical direction makes x
-            // zero and the result infinite, and the clamp on y only limits the vertical part.
-            force *= 2 / Mathf.Abs(force.x);
+            // This scales the force so that |x| is always 2; a purely vertical direction has x = 0
+            // and is left unscaled. The clamp on y only limits the vertical part.
+            if (force.x != 0f) force *= 2 / Mathf.Abs(force.x);
             force.y = Mathf.Clamp(force.y, -1, 1);
             _boxerDeadMoveProgress?.StartDeadMove(force);
             var watchDir = force;

@@ -68,8 +68,9 @@ public class Boxer : BossBase
         {
             var direction = attackEvent.direction.normalized;
             // Scales the vector so that |x| is 2, then clamps y so the launch stays mostly
-            // sideways. Example: (0.6, 0.8) becomes (2, 2.67), which clamps to (2, 1).
-            direction *= (2 / Mathf.Abs(direction.x));
+            // sideways. Example: (0.6, 0.8) becomes (2, 2.67), which clamps to (2, 1). A purely
+            // vertical direction has x = 0 and is left unscaled.
+            if (direction.x != 0f) direction *= (2 / Mathf.Abs(direction.x));
             direction.y = Mathf.Clamp(direction.y, -1, 1);
             _boxerDeadMoveProgress.StartDeadMove(direction);
 

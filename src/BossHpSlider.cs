@@ -44,6 +44,12 @@ public class BossHpSlider : NetworkSingleton<BossHpSlider>
         _defaultHpSliderElement = hpSliderElements.Find(data => data.id == "Default")?.hpSliderElement;
     }
 
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        GlobalEvent.OnSpawnedLivingEntityEvent -= OnSpawnedLivingEntity;
+    }
+
     private void OnSpawnedLivingEntity(LivingEntity livingEntity)
     {
         if (!IsBoss(livingEntity))

@@ -323,4 +323,60 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void GrassTheTreesWereRemovedFromStaysOffWhenTheWaveIsSetAgainOnTheSameStage()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var maps = new GameObject("Maps", typeof(MapContainer)).AddComponent<MapManager>(); // the normal area is current
+        var light = new GameObject("GlobalLight", typeof(UnityEngine.Rendering.Universal.Light2D)).AddComponent<LightController>();
+        var scene = new GameObject("Stages", typeof(NetworkIdentity), typeof(Map));
+        scene.SetActive(false);
+        var day = scene.AddComponent<DayCycleManager>();
+        day.IsPaused = true;
+        PlayerHost.Serialized(day, "globalLight", light);
+        var cycles = (DayCycle[])typeof(DayCycleManager).GetField("dayCycles", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(day);
+        for (var i = 0; i < cycles.Length; i++) // the day's and the night's light, as the scene sets them
+        {
+            object cycle = cycles[i];
+            PlayerHost.Serialized(cycle, "<Color>k__BackingField", new Gradient());
+            PlayerHost.Serialized(cycle, "<Intensity>k__BackingField", AnimationCurve.Constant(0, 1, 1));
+            cycles[i] = (DayCycle)cycle;
+        }
+        GameObject Part(string name)
+        {
+            var part = new GameObject(name);
+            part.SetActive(false);
+            part.transform.SetParent(scene.transform);
+            return part;
+        }
+        StageData Stage(int wave) => new() { stageWave = wave, stagePrefab = Part("Stage" + wave), grassObject = Part("Grass" + wave), nightColor = new Gradient() };
+        var stages = new System.Collections.Generic.List<StageData> { Stage(0), Stage(2) };
+        PlayerHost.Serialized(scene.AddComponent<StageController>(), "_stageDatas", stages);
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        EngineDriver.Run(2);
+        void SetWave(int wave) // as coming back to the normal area does
+        {
+            Cysharp.Threading.Tasks.UniTaskExtensions.Forget(day.SetWave(wave, DayCycleType.Night));
+            EngineDriver.Run(90);
+        }
+        try
+        {
+            SetWave(2);
+            Assert.True(stages[1].stagePrefab.activeSelf);
+            NetworkSingleton<StageController>.Instance.RemoveTrees(); // as a boss clears the stage's trees
+
+            SetWave(3);
+
+            Assert.False(stages[1].grassObject.activeSelf);
+            Assert.Equal(3, day.DayCount);
+        }
+        finally
+        {
+            foreach (var o in new Object[] { scene, maps.gameObject, light.gameObject }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

@@ -563,4 +563,19 @@ public class BossesTests
             EngineDriver.Frame();
         }
     }
+
+    [Fact]
+    public void ASubmitNotifiedToAStartedButtonRunsItsHandlersOnce()
+    {
+        var button = new GameObject("button").AddComponent<SelectableProxy>();
+        EngineDriver.Frame(); // its Start subscribes the submit
+        var submits = 0;
+        button.OnSubmit.AddListener(() => submits++);
+
+        button.NotifySubmit(); // as a mate's submit synced over the network is
+
+        Assert.Equal(1, submits);
+        Object.Destroy(button.gameObject);
+        EngineDriver.Frame();
+    }
 }

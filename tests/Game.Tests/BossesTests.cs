@@ -171,6 +171,29 @@ public class BossesTests
         return prefab;
     }
 
+    // An inactive Rafflesia prefab of the test row with its bite skill, the skills a test adds going under it.
+    private static GameObject RafflesiaPrefab()
+    {
+        var prefab = LivingPrefab("Boss_Test");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(SearchTarget), typeof(CircleCircleHolder), typeof(AnimationActiveControl), typeof(RafflesiaWatch) })
+            prefab.AddComponent(type);
+        Serialized(RafflesiaSkill<BossSkill_Bite>(prefab, "Skill_Bite"), "_naedanAbsorbSpriteRenderer", prefab.AddComponent<SpriteRenderer>());
+        var pivot = System.Activator.CreateInstance(typeof(RafflesiaWatch).GetNestedType("AnimationTransform", System.Reflection.BindingFlags.NonPublic));
+        var pivots = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(pivot.GetType()));
+        pivots.Add(pivot);
+        Serialized(prefab.GetComponent<RafflesiaWatch>(), "_pivots", pivots);
+        return prefab;
+    }
+
+    private static T RafflesiaSkill<T>(GameObject prefab, string id) where T : BossSkillHolder
+    {
+        var skill = new GameObject(id).AddComponent<T>();
+        skill.transform.SetParent(prefab.transform);
+        Serialized(skill, "Id", id);
+        Serialized(skill, "_isNotNeedTarget", true);
+        return skill;
+    }
+
     private static NetworkManager StartHost()
     {
         EngineDriver.Boot(typeof(BossesTests).Assembly); // play mode: the test assembly has nothing to boot
@@ -295,22 +318,8 @@ public class BossesTests
         spikeAnimation.AddComponent<Animator>();
         spikeAnimation.AddComponent<SmartAnimationEvent>();
         Serialized(spikePrefab.AddComponent<Spike>(), "_spikeUpEffect", spikeAnimation.AddComponent<ParticleSystem>());
-        var prefab = LivingPrefab("Boss_Test");
-        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(SearchTarget), typeof(CircleCircleHolder), typeof(AnimationActiveControl), typeof(RafflesiaWatch) })
-            prefab.AddComponent(type);
-        T Skill<T>(string id) where T : BossSkillHolder
-        {
-            var skill = new GameObject(id).AddComponent<T>();
-            skill.transform.SetParent(prefab.transform);
-            Serialized(skill, "Id", id);
-            Serialized(skill, "_isNotNeedTarget", true);
-            return skill;
-        }
-        Serialized(Skill<BossSkill_Bite>("Skill_Bite"), "_naedanAbsorbSpriteRenderer", prefab.AddComponent<SpriteRenderer>());
-        var pivot = System.Activator.CreateInstance(typeof(RafflesiaWatch).GetNestedType("AnimationTransform", System.Reflection.BindingFlags.NonPublic));
-        var pivots = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(pivot.GetType()));
-        pivots.Add(pivot);
-        Serialized(prefab.GetComponent<RafflesiaWatch>(), "_pivots", pivots);
+        var prefab = RafflesiaPrefab();
+        T Skill<T>(string id) where T : BossSkillHolder => RafflesiaSkill<T>(prefab, id);
         var spikeSkill = Skill<BossSkill_Spike>("Skill_Spike");
         Serialized(spikeSkill, "_spikePatternType", BossSkill_Spike.SpikePatternType.Custom);
         var rafflesia = prefab.AddComponent<RafflesiaBoss>();
@@ -436,22 +445,8 @@ public class BossesTests
     {
         LoadRows("Boss_Test", "Skill_Wait", "Skill_Bite");
         var network = StartHost();
-        var prefab = LivingPrefab("Boss_Test");
-        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(SearchTarget), typeof(CircleCircleHolder), typeof(AnimationActiveControl), typeof(RafflesiaWatch) })
-            prefab.AddComponent(type);
-        T Skill<T>(string id) where T : BossSkillHolder
-        {
-            var skill = new GameObject(id).AddComponent<T>();
-            skill.transform.SetParent(prefab.transform);
-            Serialized(skill, "Id", id);
-            Serialized(skill, "_isNotNeedTarget", true);
-            return skill;
-        }
-        Serialized(Skill<BossSkill_Bite>("Skill_Bite"), "_naedanAbsorbSpriteRenderer", prefab.AddComponent<SpriteRenderer>());
-        var pivot = System.Activator.CreateInstance(typeof(RafflesiaWatch).GetNestedType("AnimationTransform", System.Reflection.BindingFlags.NonPublic));
-        var pivots = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(pivot.GetType()));
-        pivots.Add(pivot);
-        Serialized(prefab.GetComponent<RafflesiaWatch>(), "_pivots", pivots);
+        var prefab = RafflesiaPrefab();
+        T Skill<T>(string id) where T : BossSkillHolder => RafflesiaSkill<T>(prefab, id);
         var awakenSkill = Skill<BossSkillDoNoting>("Skill_Wait");
         awakenSkill.isAwakenOnlySkill = true;
         Serialized(awakenSkill, "SkillCoolTimeField", 100f);

@@ -351,6 +351,19 @@ public static class PlayerHost
         return connection.identity.GetComponent<Player>();
     }
 
+    /// <summary>Spawns the scene's TraitManager with its trait prefab; the caller destroys both.</summary>
+    public static (GameObject Scene, GameObject TraitPrefab) TraitScene()
+    {
+        var traitPrefab = new GameObject("TraitInitializer");
+        traitPrefab.SetActive(false);
+        var scene = new GameObject("Traits", typeof(NetworkIdentity));
+        scene.SetActive(false);
+        Serialized(scene.AddComponent<Traits.TraitManager>(), "traitPrefab", traitPrefab.AddComponent<Traits.TraitInitializer>());
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        return (scene, traitPrefab);
+    }
+
     /// <summary>Stops the host and clears the scene Start made.</summary>
     public static void Stop(CustomNetworkManager network, GameObject prefab)
     {
@@ -757,13 +770,7 @@ public class PlayerTests
         var prefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(prefab);
         Controls.Instance.Player.Enable();
-        var traitPrefab = new GameObject("TraitInitializer");
-        traitPrefab.SetActive(false);
-        var scene = new GameObject("Traits", typeof(NetworkIdentity));
-        scene.SetActive(false);
-        PlayerHost.Serialized(scene.AddComponent<Traits.TraitManager>(), "traitPrefab", traitPrefab.AddComponent<Traits.TraitInitializer>());
-        scene.SetActive(true);
-        NetworkServer.Spawn(scene);
+        var (scene, traitPrefab) = PlayerHost.TraitScene();
         var player = NetworkClient.localPlayer.GetComponent<Player>();
         var monsterPrefab = MonsterPrefab("Entity_MeleeMonster_03");
         var monster = Object.Instantiate(monsterPrefab, player.CenterPos + new Vector2(0.6f, 0), Quaternion.identity); // just ahead on the right

@@ -248,13 +248,7 @@ public class RunTests
     {
         var prefab = PlayerHost.Prefab();
         var network = PlayerHost.Start(prefab);
-        var traitPrefab = new GameObject("TraitInitializer");
-        traitPrefab.SetActive(false);
-        var scene = new GameObject("Traits", typeof(NetworkIdentity));
-        scene.SetActive(false);
-        PlayerHost.Serialized(scene.AddComponent<Traits.TraitManager>(), "traitPrefab", traitPrefab.AddComponent<Traits.TraitInitializer>());
-        scene.SetActive(true);
-        NetworkServer.Spawn(scene);
+        var (scene, traitPrefab) = PlayerHost.TraitScene();
         EngineDriver.Run(2);
         var player = NetworkClient.localPlayer.GetComponent<Player>();
         Traits.Trait Pick() // a temporary trait, which the player may hold more than once

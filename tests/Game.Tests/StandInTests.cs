@@ -136,6 +136,7 @@ public class StandInTests
         monster.SetActive(true);
         NetworkServer.Spawn(monster);
         EngineDriver.Run(2); // the monster starts
+        Random.InitState(1); // the texts' lifetimes are rolled, some as short as a frame: these rolls keep both up
 
         entity.TakeDamage(new AttackEvent(player, 4f));
         player.OnTakeHeal(new HealEvent(player, 3f));

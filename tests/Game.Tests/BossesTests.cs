@@ -171,13 +171,13 @@ public class BossesTests
         return prefab;
     }
 
-    // An inactive Rafflesia prefab of the test row with its bite skill, the skills a test adds going under it.
+    // An inactive Rafflesia prefab of the test row with its bite skill.
     private static GameObject RafflesiaPrefab()
     {
         var prefab = LivingPrefab("Boss_Test");
         foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(SearchTarget), typeof(CircleCircleHolder), typeof(AnimationActiveControl), typeof(RafflesiaWatch) })
             prefab.AddComponent(type);
-        Serialized(RafflesiaSkill<BossSkill_Bite>(prefab, "Skill_Bite"), "_naedanAbsorbSpriteRenderer", prefab.AddComponent<SpriteRenderer>());
+        Serialized(Skill<BossSkill_Bite>(prefab, "Skill_Bite"), "_naedanAbsorbSpriteRenderer", prefab.AddComponent<SpriteRenderer>());
         var pivot = System.Activator.CreateInstance(typeof(RafflesiaWatch).GetNestedType("AnimationTransform", System.Reflection.BindingFlags.NonPublic));
         var pivots = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(pivot.GetType()));
         pivots.Add(pivot);
@@ -185,7 +185,8 @@ public class BossesTests
         return prefab;
     }
 
-    private static T RafflesiaSkill<T>(GameObject prefab, string id) where T : BossSkillHolder
+    // A skill holder of the row id under the boss prefab, used without a target.
+    private static T Skill<T>(GameObject prefab, string id) where T : BossSkillHolder
     {
         var skill = new GameObject(id).AddComponent<T>();
         skill.transform.SetParent(prefab.transform);
@@ -289,10 +290,7 @@ public class BossesTests
         prefab.AddComponent<BossMove>();
         prefab.AddComponent<BossWatch>();
         prefab.AddComponent<SearchTarget>();
-        var skill = new GameObject("Wait").AddComponent<BossSkillDoNoting>();
-        skill.transform.SetParent(prefab.transform);
-        Serialized(skill, "Id", "Skill_Wait");
-        Serialized(skill, "_isNotNeedTarget", true);
+        Skill<BossSkillDoNoting>(prefab, "Skill_Wait");
 
         var boss = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), Vector3.zero, Quaternion.identity);
         var holder = boss.GetComponentInChildren<BossSkillDoNoting>();
@@ -319,8 +317,7 @@ public class BossesTests
         spikeAnimation.AddComponent<SmartAnimationEvent>();
         Serialized(spikePrefab.AddComponent<Spike>(), "_spikeUpEffect", spikeAnimation.AddComponent<ParticleSystem>());
         var prefab = RafflesiaPrefab();
-        T Skill<T>(string id) where T : BossSkillHolder => RafflesiaSkill<T>(prefab, id);
-        var spikeSkill = Skill<BossSkill_Spike>("Skill_Spike");
+        var spikeSkill = Skill<BossSkill_Spike>(prefab, "Skill_Spike");
         Serialized(spikeSkill, "_spikePatternType", BossSkill_Spike.SpikePatternType.Custom);
         var rafflesia = prefab.AddComponent<RafflesiaBoss>();
         Serialized(rafflesia, "_spikeSkills", new List<BossSkillHolder> { spikeSkill });
@@ -446,8 +443,7 @@ public class BossesTests
         LoadRows("Boss_Test", "Skill_Wait", "Skill_Bite");
         var network = StartHost();
         var prefab = RafflesiaPrefab();
-        T Skill<T>(string id) where T : BossSkillHolder => RafflesiaSkill<T>(prefab, id);
-        var awakenSkill = Skill<BossSkillDoNoting>("Skill_Wait");
+        var awakenSkill = Skill<BossSkillDoNoting>(prefab, "Skill_Wait");
         awakenSkill.isAwakenOnlySkill = true;
         Serialized(awakenSkill, "SkillCoolTimeField", 100f);
         var rafflesia = prefab.AddComponent<RafflesiaBoss>();
@@ -502,10 +498,7 @@ public class BossesTests
         var prefab = LivingPrefab("Boss_Test");
         foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
             prefab.AddComponent(type);
-        var skill = new GameObject("Pairing").AddComponent<Prototype.Boss.MagneticBoss.Skill.PairingIronBall>();
-        skill.transform.SetParent(prefab.transform);
-        Serialized(skill, "Id", "Skill_Pairing");
-        Serialized(skill, "_isNotNeedTarget", true);
+        Skill<Prototype.Boss.MagneticBoss.Skill.PairingIronBall>(prefab, "Skill_Pairing");
 
         var boss = NetworkPoolManager.Get(prefab.AddComponent<Prototype.Boss.MagneticBoss.MagneticBoss>(), Vector3.zero, Quaternion.identity);
         boss.SkillIndex = 5; // the first phase's pairing slot, with no iron ball out

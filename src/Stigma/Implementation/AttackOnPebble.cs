@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Stigma.Implementation
@@ -6,14 +5,10 @@ namespace Stigma.Implementation
     public class AttackOnPebble : DayFloorStigma
     {
         /// <summary>
-        /// Kept by player order at apply time so removal can take back each player's own effect.
+        /// Each player's effect by its holder, kept at apply time so removal can take back each
+        /// player's own effect.
         /// </summary>
-        private LastingEffects.LastingEffect[] _lastingEffects = Array.Empty<LastingEffects.LastingEffect>();
-
-        /// <summary>
-        /// The player each stored effect was applied to, at the same index as in _lastingEffects.
-        /// </summary>
-        private object[] _effectOwners = Array.Empty<object>();
+        private readonly Dictionary<LastingEffects.LastingEffectHolder, LastingEffects.LastingEffect> _lastingEffects = new();
 
         protected override string UpgradeId => "Stigma_AttackOnPebble";
 
@@ -23,9 +18,7 @@ namespace Stigma.Implementation
 
         protected override void OnCmdApply()
         {
-            _lastingEffects = new LastingEffects.LastingEffect[PlayerManager.Players.Count];
-            _effectOwners = new object[PlayerManager.Players.Count];
-            var index = 0;
+            _lastingEffects.Clear();
 
             foreach (var player in PlayerManager.Players)
             {
@@ -35,9 +28,7 @@ namespace Stigma.Implementation
                 var effect = new LastingEffects.GiantEffect(playerObjectController, float.PositiveInfinity, ScaleMultiplier);
 
                 playerObjectController.LastingEffectHolder.Add(effect);
-                _lastingEffects[index] = effect;
-                _effectOwners[index] = playerObjectController;
-                ++index;
+                _lastingEffects[playerObjectController.LastingEffectHolder] = effect;
             }
         }
 
@@ -47,12 +38,10 @@ namespace Stigma.Implementation
             {
                 var playerObjectController = player.Player;
 
-                var index = Array.IndexOf(_effectOwners, playerObjectController);
-
                 // Players who joined after applying have no stored effect and are skipped.
-                if (index >= 0)
+                if (_lastingEffects.TryGetValue(playerObjectController.LastingEffectHolder, out var effect))
                 {
-                    playerObjectController.LastingEffectHolder.Remove(_lastingEffects[index]);
+                    playerObjectController.LastingEffectHolder.Remove(effect);
                 }
             }
         }

@@ -113,13 +113,7 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                 }
                 catch
                 {
-                    for (var i = 0; i < vertexCount; i++)
-                    {
-                        handles[i].Dispose();
-                    }
-
-                    if (dummyTransform != null)
-                        UnityEngine.Object.Destroy(dummyTransform.gameObject);
+                    ReleasePrison(handles, dummyTransform);
                     throw;
                 }
 
@@ -186,15 +180,20 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                 // Kills the tween before the pivot is destroyed, so the tween does not act on a
                 // destroyed transform.
                 rotateTween?.Kill();
-                for (var i = 0; i < prison.Handles.Length; i++)
-                {
-                    prison.Handles[i].Dispose();
-                }
-
-                // 4) 더미 제거
-                if (prison.DummyTransform != null)
-                    UnityEngine.Object.Destroy(prison.DummyTransform.gameObject);
+                ReleasePrison(prison.Handles, prison.DummyTransform);
             }
+        }
+
+        private static void ReleasePrison(LaserHandle[] handles, Transform pivot)
+        {
+            for (var i = 0; i < handles.Length; i++)
+            {
+                handles[i].Dispose();
+            }
+
+            // 4) 더미 제거
+            if (pivot != null)
+                UnityEngine.Object.Destroy(pivot.gameObject);
         }
 
         private void UpdatePrison(float radius, float rotation, Transform center,

@@ -204,12 +204,7 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                     }
                     catch
                     {
-                        for (int i = 0; i < vertexCount; i++)
-                        {
-                            handles[i].Dispose();
-                        }
-
-                        UnityEngine.Object.Destroy(dummyObject);
+                        ReleasePrison(handles, dummyTransform);
                         throw;
                     }
 
@@ -318,16 +313,20 @@ namespace Prototype.Boss.LaserBoss.Skill.New
                 // Kills the rotation so it stops before the pivot object is destroyed, including
                 // on cancellation.
                 rotateTween?.Kill();
+                ReleasePrison(prison.Handles, prison.DummyTransform);
+            }
+        }
 
-                for (int i = 0; i < prison.Handles.Length; i++)
-                {
-                    prison.Handles[i].Dispose();
-                }
+        private static void ReleasePrison(LaserHandle[] handles, Transform pivot)
+        {
+            for (int i = 0; i < handles.Length; i++)
+            {
+                handles[i].Dispose();
+            }
 
-                if (prison.DummyTransform != null)
-                {
-                    UnityEngine.Object.Destroy(prison.DummyTransform.gameObject);
-                }
+            if (pivot != null)
+            {
+                UnityEngine.Object.Destroy(pivot.gameObject);
             }
         }
 

@@ -47,7 +47,6 @@ namespace Steam
         {
             SteamMatchmaking.OnLobbyCreated += OnLobbyCreatedHandler;
             SteamMatchmaking.OnLobbyEntered += OnLobbyEnteredHandler;
-            SteamMatchmaking.OnLobbyInvite += OnLobbyInviteHandler;
             SteamMatchmaking.OnLobbyDataChanged += OnLobbyDataChangedHandler;
             SteamMatchmaking.OnLobbyMemberBanned += OnLobbyMemberBannedHandler;
             SteamMatchmaking.OnLobbyMemberDisconnected += OnLobbyMemberDisconnectedHandler;
@@ -70,7 +69,6 @@ namespace Steam
             // Unsubscribe from Steam events
             SteamMatchmaking.OnLobbyCreated -= OnLobbyCreatedHandler;
             SteamMatchmaking.OnLobbyEntered -= OnLobbyEnteredHandler;
-            SteamMatchmaking.OnLobbyInvite -= OnLobbyInviteHandler;
             SteamMatchmaking.OnLobbyDataChanged -= OnLobbyDataChangedHandler;
             SteamMatchmaking.OnLobbyMemberBanned -= OnLobbyMemberBannedHandler;
             SteamMatchmaking.OnLobbyMemberDisconnected -= OnLobbyMemberDisconnectedHandler;
@@ -212,11 +210,6 @@ namespace Steam
             LobbyState.Value = Steam.LobbyState.InLobby;
 
             OnLobbyEntered?.Invoke(newLobby);
-        }
-
-        private void OnLobbyInviteHandler(Friend friend, Lobby lobby)
-        {
-            // Receiving an invite joins nothing; accepting it raises OnGameLobbyJoinRequested.
         }
 
         private void OnLobbyDataChangedHandler(Lobby lobby)

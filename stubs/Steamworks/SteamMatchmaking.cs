@@ -32,7 +32,6 @@ namespace Steamworks
 
         public static event Action<Result, Lobby> OnLobbyCreated;
         public static event Action<Lobby> OnLobbyEntered;
-        public static event Action<Friend, Lobby> OnLobbyInvite;
         public static event Action<Lobby> OnLobbyDataChanged;
         public static event Action<Lobby, Friend> OnLobbyMemberDataChanged;
         public static event Action<Lobby, Friend> OnLobbyMemberJoined;

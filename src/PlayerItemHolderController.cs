@@ -318,11 +318,7 @@ public class PlayerItemHolderController : NetworkBehaviour,
 
         if (!item.IsInteractable) return false;
 
-        float dist = ((Vector2)item.itemSpriteTransform.position - _player.CenterPos).sqrMagnitude;
-        var range = pickupRange * PickUpRangeMultiplier + item.Data.Interaction.Range;
-        range *= range;
-
-        return dist < range;
+        return IsInPickupRange(item);
     }
 
     private void OnHold()
@@ -634,9 +630,7 @@ public class PlayerItemHolderController : NetworkBehaviour,
             if (_player.Item.IsHeld) return;
             if (item.Holder != null && item.Holder is not PickupAbleItemHolder) return;
 
-            float dist = ((Vector2)item.itemSpriteTransform.position - _player.CenterPos).sqrMagnitude;
-            var range = pickupRange * PickUpRangeMultiplier + item.Data.Interaction.Range;
-            if (dist >= range * range) return;
+            if (!IsInPickupRange(item)) return;
 
             if (_itemHolder.HoldingItem != null)
             {

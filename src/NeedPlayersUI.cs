@@ -115,18 +115,9 @@ public class NeedPlayersUI : MonoBehaviour
                 if (!player || !player.TraitHolder.IsCanEvolution(trait.Data))
                 {
                     playerList.RemoveAt(i);
-                    if (_playerElementUI.TryGetValue(player, out var data))
+                    if (CountDownPlayerElement(player))
                     {
-                        if (data.count <= 1)
-                        {
-                            PoolManager.Release(data.element.gameObject);
-                            _playerElementUI.Remove(player);
-                            UpdateTitleVisibility();
-                        }
-                        else
-                        {
-                            _playerElementUI[player] = (data.element, data.count - 1);
-                        }
+                        UpdateTitleVisibility();
                     }
                 }
             }
@@ -227,26 +218,35 @@ public class NeedPlayersUI : MonoBehaviour
         // itself are not counted down here.
         foreach (var player in playerList)
         {
-            if (_playerElementUI.TryGetValue(player, out var data))
-            {
-                var newCount = data.count - 1;
-                if (newCount <= 0)
-                {
-                    PoolManager.Release(data.element.gameObject);
-                    _playerElementUI.Remove(player);
-                    hasRemovedEntry = true;
-                }
-                else
-                {
-                    _playerElementUI[player] = (data.element, newCount);
-                }
-            }
+            hasRemovedEntry |= CountDownPlayerElement(player);
         }
 
         if (hasRemovedEntry)
         {
             UpdateTitleVisibility();
         }
+    }
+
+    /// <summary>
+    /// Counts the player's element down by one trait and releases it at zero; true when released.
+    /// </summary>
+    private bool CountDownPlayerElement(Player player)
+    {
+        if (!_playerElementUI.TryGetValue(player, out var data))
+        {
+            return false;
+        }
+
+        var newCount = data.count - 1;
+        if (newCount <= 0)
+        {
+            PoolManager.Release(data.element.gameObject);
+            _playerElementUI.Remove(player);
+            return true;
+        }
+
+        _playerElementUI[player] = (data.element, newCount);
+        return false;
     }
 
     /// <summary>

@@ -99,14 +99,7 @@ public class MonsterPlantTrap : NetworkBehaviour
         // Reset before spawning so a retrigger starts counting from zero; monsters and spawns from an
         // earlier trigger stop being tracked.
         _triggerGeneration++;
-        foreach (var entity in _spawnedMonsters)
-        {
-            if (entity != null)
-            {
-                entity.OnServerDeadEvent -= OnMonsterDead;
-            }
-        }
-        _spawnedMonsters.Clear();
+        UntrackSpawnedMonsters();
         _remainingMonsterCount = 0;
         _pendingSpawnCount = 0;
         _spawnCompleted = false;
@@ -183,6 +176,18 @@ public class MonsterPlantTrap : NetworkBehaviour
         // are zero.
         _spawnCompleted = true;
         CheckDoorUnlock();
+    }
+
+    private void UntrackSpawnedMonsters()
+    {
+        foreach (var entity in _spawnedMonsters)
+        {
+            if (entity != null)
+            {
+                entity.OnServerDeadEvent -= OnMonsterDead;
+            }
+        }
+        _spawnedMonsters.Clear();
     }
 
     private async UniTask TriggerSpawnMonsterPlants(SpawnMonsterPlant spawnMonsterPlant)
@@ -277,14 +282,7 @@ public class MonsterPlantTrap : NetworkBehaviour
             _triggerItem.OnTrigger -= OnTriggered;
         }
 
-        foreach (var entity in _spawnedMonsters)
-        {
-            if (entity != null)
-            {
-                entity.OnServerDeadEvent -= OnMonsterDead;
-            }
-        }
-        _spawnedMonsters.Clear();
+        UntrackSpawnedMonsters();
 
         if (showMonsterCountUI)
         {

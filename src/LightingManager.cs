@@ -56,14 +56,14 @@ public class LightingManager : MonoSingleton<LightingManager>
         float curveValue = intensityCurve.Evaluate(_normalizedTime);
         for (int i = _lights.Count - 1; i >= 0; i--)
         {
-            if (_lights[i] == null)
+            var light = _lights[i];
+            if (light == null)
             {
-                _intensityDict.Remove(_lights[i]);
+                _intensityDict.Remove(light);
                 _lights.RemoveAt(i);
+                continue;
             }
-        }
-        foreach (var light in _lights)
-        {
+
             // Multiplies the stored base value, so repeated updates do not build on each other.
             light.intensity = curveValue * _intensityDict[light];
         }

@@ -116,23 +116,7 @@ public class JellyItemController : NetworkBehaviour
 
     public void ClearJellies()
     {
-        // 清理所有绳子（通过RPC通知所有客户端）
-        if (NetworkServer.active)
-        {
-            RpcClearRopes();
-        }
-
-        foreach (Item jelly in new List<Item>(_jellies))
-        {
-            if (jelly != null && jelly.IsAvailable)
-            {
-                jelly.Remove();
-            }
-        }
-
-        _jellies.Clear();
-        _groupPositions.Clear();
-        _jellyTargetPositions.Clear();
+        RemoveAllJellies();
     }
 
     void Update()

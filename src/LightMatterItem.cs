@@ -20,10 +20,9 @@ public class LightMatterItem : NetworkBehaviour, IPoolDespawn
     private void Awake()
     {
         _item = GetComponent<Item>();
-        // Subscribed in Awake; OnDespawned removes only the pickup handler, which OnEnable adds
-        // back, so the trait handler stays subscribed across pool reuse.
+        // Subscribed once in Awake, so the trait handler stays subscribed across pool reuse;
+        // the pickup handler, which OnDespawned removes, is added in OnEnable.
         _item.OnTraitChanged += OnTraitChanged;
-        _item.OnPickupEvent += OnHold;
     }
 
     private void OnEnable()

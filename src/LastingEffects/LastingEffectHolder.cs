@@ -295,7 +295,6 @@ namespace LastingEffects
 
             foreach (var effect in _dayEffectsToRemove)
             {
-                _combatBasedEffects.Remove(effect);
                 Remove(effect);
             }
 

@@ -109,9 +109,9 @@ namespace AI.PlayerControllerState
                 float currentAttackRange = player.WeaponHandler.CurrentWeapon?.Data.Stat.AttackRange ?? 6f; // 무기 사거리 직접 사용
                 float currentAttackRangeSqr = currentAttackRange * currentAttackRange;
 
+                playerController.PlayerWatching.SetLookPos((Vector2)_combatTarget.transform.position - (Vector2)player.transform.position);
                 if (distToTargetSqr <= currentAttackRangeSqr)
                 {
-                    playerController.PlayerWatching.SetLookPos((Vector2)_combatTarget.transform.position - (Vector2)player.transform.position);
                     if (Time.time - _lastAttackTime >= 1f / MaxClickPerSecond)
                     {
                         _lastAttackTime = Time.time;
@@ -122,7 +122,6 @@ namespace AI.PlayerControllerState
                 else
                 {
                     // Out of range the bot only faces the enemy and keeps walking toward the goal.
-                    playerController.PlayerWatching.SetLookPos((Vector2)_combatTarget.transform.position - (Vector2)player.transform.position);
                     playerController.PlayerAttack.OnAttackButtonUp();
                 }
             }

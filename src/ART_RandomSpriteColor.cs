@@ -84,11 +84,12 @@ public class ART_RandomSpriteColor : MonoBehaviour {
         float h, v, s;
         // The second and third outs are passed back to HSVToRGB in the same order, so saturation
         // and value round-trip unchanged.
-        Color.RGBToHSV(spriteRenderer.color, out h, out v, out s);
+        Color color = spriteRenderer.color;
+        Color.RGBToHSV(color, out h, out v, out s);
         // Hue is re-read from the color every frame, so it exceeds 1 by at most one step.
         h += Time.deltaTime * hueShiftSpeed;
         Color shifted = Color.HSVToRGB(h, v, s);
-        shifted.a = spriteRenderer.color.a;
+        shifted.a = color.a;
         spriteRenderer.color = shifted;
     }
 

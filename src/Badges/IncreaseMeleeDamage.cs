@@ -34,16 +34,12 @@ namespace Badges
             float baseValue = player.Stat.AttackDamage.BaseValue;
             float result = baseValue * Factor - baseValue;
 
-            // Non-melee weapons remove the bonus, so it follows the weapon in hand.
+            // Non-melee weapons remove the bonus, so it follows the weapon in hand; each change to a
+            // melee weapon replaces the old modifier with a new one.
+            player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
             if (newWeapon.Data.Type.HasAnyFlag(WeaponType.Melee))
             {
-                // Each change to a melee weapon replaces the old modifier with a new one.
-                player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
                 player.Stat.AttackDamage.AddStatModifier(new StatModifierAdditive(this, result, StatOrderType.Multiply));
-            }
-            else
-            {
-                player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
             }
         }
 

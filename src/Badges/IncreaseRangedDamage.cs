@@ -34,17 +34,12 @@ namespace Badges
             float baseValue = player.Stat.AttackDamage.BaseValue;
             float result = baseValue * Factor - baseValue;
 
-            // Non-ranged weapons remove the bonus so it follows the held weapon.
+            // Non-ranged weapons remove the bonus so it follows the held weapon; switching between
+            // ranged weapons clears the previous modifier before adding a new one.
+            player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
             if (newWeapon.Data.Type.HasAnyFlag(WeaponType.Ranged))
             {
-                // Switching between ranged weapons clears the previous modifier before adding
-                // a new one.
-                player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
                 player.Stat.AttackDamage.AddStatModifier(new StatModifierAdditive(this, result, StatOrderType.Multiply));
-            }
-            else
-            {
-                player.Stat.AttackDamage.RemoveStatModifierFromSource(this);
             }
         }
 

@@ -125,10 +125,9 @@ public static class BezierPathUtility
         {
             if (arcLengthTable[i] <= uniformT && uniformT <= arcLengthTable[i + 1])
             {
-                // Equal neighbours would give 0/0 here, so they map to the start of the bracket;
+                // Equal neighbours map to the start of the bracket, as InverseLerp gives 0 for them;
                 // the first bracket that matches wins.
-                float span = arcLengthTable[i + 1] - arcLengthTable[i];
-                float t = span > 0 ? (uniformT - arcLengthTable[i]) / span : 0;
+                float t = Mathf.InverseLerp(arcLengthTable[i], arcLengthTable[i + 1], uniformT);
                 return (i + t) / (arcLengthTable.Length - 1);
             }
         }

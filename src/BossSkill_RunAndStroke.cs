@@ -196,8 +196,7 @@ public class BossSkill_RunAndStroke : BossSkillHolder
             // segment boundaries. A zero-length segment uses t = 0.
             while (lastEffectDistance <= totalDistance + segmentLength)
             {
-                float t = segmentLength > 0f ? (lastEffectDistance - totalDistance) / segmentLength : 0f;
-                t = Mathf.Clamp01(t);
+                float t = Mathf.InverseLerp(0f, segmentLength, lastEffectDistance - totalDistance);
 
                 Vector3 effectPosition = Vector3.Lerp(start, end, t);
                 effectPositions.Add(effectPosition);

@@ -169,7 +169,7 @@ public class EntityManager : MonoSingleton<EntityManager>
         else
         {
             // ToList copies the keys first so the dictionary can be changed inside the loop.
-            foreach (var entityKey in _entityTypeDictionary.Keys.Where(key => (key & entityType) != 0).ToList())
+            foreach (var entityKey in _entityTypeDictionary.Keys.Where(key => key.HasAnyFlag(entityType)).ToList())
             {
                 CollectionPool<List<Entity>, Entity>.Release(_entityTypeDictionary[entityKey]);
                 _entityTypeDictionary.Remove(entityKey);

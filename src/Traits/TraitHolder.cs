@@ -736,11 +736,10 @@ namespace Traits
                 return;
             }
 
-            if (_deactivateTokenSources.TryGetValue(trait, out var current) && current == cancelTokenSource)
-            {
-                _deactivateTokenSources.Remove(trait);
-                cancelTokenSource.Dispose();
-            }
+            // A later activation of the trait would have cancelled this wait, so the entry is still
+            // this one.
+            _deactivateTokenSources.Remove(trait);
+            cancelTokenSource.Dispose();
 
             if (!trait)
             {

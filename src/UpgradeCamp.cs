@@ -182,7 +182,7 @@ public class UpgradeCamp : NetworkBehaviour
                 _overworldUpgradePrice = OverworldUpgradePriceBase;
                 // If the ore carried over already pays the base price, the upgrade fires at once,
                 // and the availability refresh is left to TraitUpgraded.
-                if (!IsCollectActive.CurrentValue || !RestartSessionWithCarryOver(_overworldUpgradePrice))
+                if (!RestartSessionWithCarryOver(_overworldUpgradePrice))
                 {
                     UpgradeAvailableTraitsUpdated.Execute(Unit.Default);
                 }
@@ -200,7 +200,7 @@ public class UpgradeCamp : NetworkBehaviour
                 state._underworldUpgradePrice = UnderworldUpgradePriceBase;
 
                 // Reset to base price on floor change
-                if (!state.IsCollectActive.CurrentValue || !state.RestartSessionWithCarryOver(state._underworldUpgradePrice))
+                if (!state.RestartSessionWithCarryOver(state._underworldUpgradePrice))
                 {
                     state.UpgradeAvailableTraitsUpdated.Execute(Unit.Default);
                 }
@@ -256,7 +256,7 @@ public class UpgradeCamp : NetworkBehaviour
                     ? _underworldUpgradePrice
                     : _overworldUpgradePrice;
 
-                if (!IsCollectActive.CurrentValue || !RestartSessionWithCarryOver(price))
+                if (!RestartSessionWithCarryOver(price))
                 {
                     UpgradeAvailableTraitsUpdated.Execute(Unit.Default);
                 }
@@ -324,11 +324,12 @@ public class UpgradeCamp : NetworkBehaviour
     /// Restarts the server-side collection session at a new price while keeping ore already paid
     /// in, clamped to the new price. Example: 7 collected, new price 3, so carry-over is 3. Returns
     /// true only when the carried ore already covers the price, in which case the session is closed
-    /// and an upgrade is marked pending. Clients always get false.
+    /// and an upgrade is marked pending. Clients, and a camp whose collection is off, always get
+    /// false, and no session is started for them.
     /// </summary>
     private bool RestartSessionWithCarryOver(int newPrice)
     {
-        if (!NetworkServer.active)
+        if (!NetworkServer.active || !IsCollectActive.CurrentValue)
             return false;
 
         // Read the amount before EndSession, since ending the session is what the carry-over has

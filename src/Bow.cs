@@ -46,11 +46,7 @@ public class Bow : ProjectileChargeButtonUpWeapon
         Player.Stat.RemoveStatModifiersFromSource(this);
         PlayerAttack.StopAttack();
 
-        foreach (GameObject arrow in _arrows)
-        {
-            PoolManager.Release(arrow);
-        }
-        _arrows.Clear();
+        ReleaseArrows();
     }
 
     public override void UnEquip()
@@ -60,11 +56,7 @@ public class Bow : ProjectileChargeButtonUpWeapon
         Player.ItemHolder.OnStartEatEvent -= StopAttack;
         
         PoolManager.Release(_bowRope);
-        foreach (GameObject arrow in _arrows)
-        {
-            PoolManager.Release(arrow);
-        }
-        _arrows.Clear();
+        ReleaseArrows();
     }
 
     public override void OnChargeAttackStart()
@@ -125,11 +117,7 @@ public class Bow : ProjectileChargeButtonUpWeapon
             return;
         
         _bowRope.MiddleTransform = null;
-        foreach (GameObject arrow in _arrows)
-        {
-            PoolManager.Release(arrow);
-        }
-        _arrows.Clear();
+        ReleaseArrows();
         CurrentAmmo = 0;
     }
 
@@ -224,11 +212,7 @@ public class Bow : ProjectileChargeButtonUpWeapon
             }
         }
         
-        foreach (var arrow in _arrows)
-        {
-            PoolManager.Release(arrow);
-        }
-        _arrows.Clear();
+        ReleaseArrows();
         
         for (int i = 0; i < arrowCount; i++)
         {
@@ -264,11 +248,16 @@ public class Bow : ProjectileChargeButtonUpWeapon
     {
         base.OnChargeCancel();
         _bowRope.MiddleTransform = null;
-        foreach (var item in _arrows)
+        ReleaseArrows();
+        CurrentAmmo = 0;
+    }
+
+    private void ReleaseArrows()
+    {
+        foreach (GameObject arrow in _arrows)
         {
-            PoolManager.Release(item);
+            PoolManager.Release(arrow);
         }
         _arrows.Clear();
-        CurrentAmmo = 0;
     }
 }

@@ -41,6 +41,8 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         warningRange.WarningRangeData.IsFlip = isFlip;
         warningRange.WarningRangeData.AlphaRatio = alphaRatio;
         warningRange.WarningRangeData.ShowBorder = show_border;
+        // Pooled objects can come back while still registered; dropping the old entries keeps the
+        // three collections in step.
         RemoveWarningRange(warningRange);
         // A fresh uuid per use, so a recycled pooled object never matches an older removal
         // message.
@@ -50,14 +52,9 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
             warningRange.InitOwner(owner);
         }
 
-        // Pooled objects can come back while still registered; the check keeps the three
-        // collections in step.
-        if (!_activeWarningRangeHashSet.Contains(warningRange))
-        {
-            _activeWarningRanges.Add(warningRange);
-            _activeWarningRangeHashSet.Add(warningRange);
-            _warningRangeByUuid[warningRange.Uuid] = warningRange;
-        }
+        _activeWarningRanges.Add(warningRange);
+        _activeWarningRangeHashSet.Add(warningRange);
+        _warningRangeByUuid[warningRange.Uuid] = warningRange;
 
         if (spawn)
         {
@@ -88,12 +85,9 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         RemoveWarningRange(warningRange);
         warningRange.Uuid = NetworkUuid.Generate();
         
-        if (!_activeWarningRangeHashSet.Contains(warningRange))
-        {
-            _activeWarningRanges.Add(warningRange);
-            _activeWarningRangeHashSet.Add(warningRange);
-            _warningRangeByUuid[warningRange.Uuid] = warningRange;
-        }
+        _activeWarningRanges.Add(warningRange);
+        _activeWarningRangeHashSet.Add(warningRange);
+        _warningRangeByUuid[warningRange.Uuid] = warningRange;
 
         return warningRange;
     }
@@ -123,14 +117,11 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         RemoveWarningRange(warningRange);
         warningRange.Uuid = uuid;
         
-        if (!_activeWarningRangeHashSet.Contains(warningRange))
-        {
-            _activeWarningRanges.Add(warningRange);
-            _activeWarningRangeHashSet.Add(warningRange);
-            // Keyed by the server's uuid so RpcRemoveWarningByUuid finds the same warning on each
-            // client.
-            _warningRangeByUuid[uuid] = warningRange;
-        }
+        _activeWarningRanges.Add(warningRange);
+        _activeWarningRangeHashSet.Add(warningRange);
+        // Keyed by the server's uuid so RpcRemoveWarningByUuid finds the same warning on each
+        // client.
+        _warningRangeByUuid[uuid] = warningRange;
 
         warningRange.StartWarning();
     }

@@ -11,7 +11,7 @@ namespace Inventory
         [SerializeField] private StatType statType;
 
         private UpdatableText _updatableText;
-        private System.Action _unsubscribe;
+        private UpgradableStat _stat;
 
         private void Awake()
         {
@@ -24,9 +24,8 @@ namespace Inventory
             // is destroyed first.
             CustomNetworkManager.RunOnLoaded(() =>
             {
-                var playerStat = LocalPlayer.Player.Stat.GetStat(statType);
+                var playerStat = _stat = LocalPlayer.Player.Stat.GetStat(statType);
                 playerStat.OnValueChanged += OnStatChanged;
-                _unsubscribe = () => playerStat.OnValueChanged -= OnStatChanged;
 
                 // Draws the current value at once instead of waiting for the first change.
                 OnStatChanged(0, playerStat.Value);
@@ -35,8 +34,10 @@ namespace Inventory
 
         private void OnDestroy()
         {
-            _unsubscribe?.Invoke();
-            _unsubscribe = null;
+            if (_stat != null)
+            {
+                _stat.OnValueChanged -= OnStatChanged;
+            }
         }
 
         private void OnStatChanged(float _, float newValue)

@@ -46,13 +46,7 @@ namespace _02.Scripts.UI.TabUI
             _disposableBag.Clear();
             _disposableBag = new DisposableBag();
 
-            if (_boundPlayer != null)
-            {
-                _boundPlayer.PlayerLevel.OnLevelUp -= OnLevelUp;
-                _boundPlayer.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitAdded -= OnTraitAdded;
-                _boundPlayer.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitRemoved -= OnTraitRemoved;
-                _boundPlayer.TraitHolder.OnMaxTraitCountChanged -= OnMaxTraitCountChanged;
-            }
+            UnbindPlayer();
             _boundPlayer = player;
             if (player == null)
                 return;
@@ -207,25 +201,30 @@ namespace _02.Scripts.UI.TabUI
                 traitTagContainerPrefab.gameObject.SetActive(false);
         }
         
+        private void UnbindPlayer()
+        {
+            if (_boundPlayer == null)
+                return;
+
+            _boundPlayer.PlayerLevel.OnLevelUp -= OnLevelUp;
+            _boundPlayer.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitAdded -= OnTraitAdded;
+            _boundPlayer.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitRemoved -= OnTraitRemoved;
+            _boundPlayer.TraitHolder.OnMaxTraitCountChanged -= OnMaxTraitCountChanged;
+            _boundPlayer = null;
+        }
+
         private void OnLevelUp(int level)
         {
             playerLevel.text = $"Lv. {level}";
         }
         
         /// <summary>
-        /// Only the current player's handlers are detached. Earlier players' handlers are not
-        /// detached here.
+        /// Only the current player's handlers are left to detach here; earlier players' were
+        /// detached when the player changed.
         /// </summary>
         private void OnDestroy()
         {
-            var player = Player.Value;
-            if (player != null)
-            {
-                player.PlayerLevel.OnLevelUp -= OnLevelUp;
-                player.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitAdded -= OnTraitAdded;
-                player.TraitHolder.TraitGroups[(int)TraitGroupType.Permanent].OnTraitRemoved -= OnTraitRemoved;
-                player.TraitHolder.OnMaxTraitCountChanged -= OnMaxTraitCountChanged;
-            }
+            UnbindPlayer();
 
             _disposableBag.Dispose();
             ClearTraitUIs();

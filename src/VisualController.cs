@@ -108,27 +108,26 @@ public class VisualController : NetworkBehaviour
         }
 
         // 어떤 source가 이 상태를 추가했는지 찾아서 제거
-        List<object> sourcesToRemove = new List<object>();
         // This strips the state from one source's list only, matching the single decrement per
-        // call.
+        // call; the loop ends right after an emptied source is dropped.
         foreach (var kvp in _sourceToStates)
         {
             if (kvp.Value.Remove(visualState))
             {
                 if (kvp.Value.Count == 0)
                 {
-                    sourcesToRemove.Add(kvp.Key);
+                    // 빈 source 정리
+                    _sourceToStates.Remove(kvp.Key);
                 }
                 break;
             }
         }
 
-        // 빈 source 정리
-        foreach (var source in sourcesToRemove)
-        {
-            _sourceToStates.Remove(source);
-        }
+        CountDownState(visualState);
+    }
 
+    private void CountDownState(VisualState visualState)
+    {
         // 상태별 카운트 감소
         if (_visualStateCounts.ContainsKey(visualState))
         {
@@ -154,20 +153,9 @@ public class VisualController : NetworkBehaviour
 
         if (_sourceToStates.ContainsKey(source))
         {
-            // Copied to an array so the loop reads a snapshot of this source's states.
-            var statesToRemove = _sourceToStates[source].ToArray();
-            foreach (var state in statesToRemove)
+            foreach (var state in _sourceToStates[source])
             {
-                if (_visualStateCounts.ContainsKey(state))
-                {
-                    _visualStateCounts[state]--;
-                    if (_visualStateCounts[state] <= 0)
-                    {
-                        _visualStateCounts[state] = 0;
-                        _currentVisualState &= ~state;
-                        RpcUpdateState((int)_currentVisualState);
-                    }
-                }
+                CountDownState(state);
             }
             // The source entry is dropped once each of its states has been counted down.
             _sourceToStates.Remove(source);

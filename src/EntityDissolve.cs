@@ -16,7 +16,6 @@ public class EntityDissolve
 
     private LivingEntity _parent;
 
-    private Material _dissolveMat;
     private readonly List<Material> _dissolveMats = new();
     private Shader _dissolveShader;
     private Dictionary<Renderer, Material> _highlightRenderers = new();
@@ -83,41 +82,35 @@ public class EntityDissolve
         {
             var targetMat = renderer.Key.sharedMaterial;
 
-            _dissolveMat = new Material(_dissolveShader);
-            _dissolveMats.Add(_dissolveMat);
-            _dissolveMat.shader = _dissolveShader;
+            var dissolveMat = new Material(_dissolveShader);
+            _dissolveMats.Add(dissolveMat);
+            dissolveMat.shader = _dissolveShader;
             
             // Material Set Option
-            _dissolveMat.SetTexture(MainTex, targetMat.GetTexture(MainTex));
-            _dissolveMat.SetColor(Color, targetMat.GetColor(Color));
-            _dissolveMat.SetFloat(Opacity, targetMat.GetFloat(Opacity));
+            dissolveMat.SetTexture(MainTex, targetMat.GetTexture(MainTex));
+            dissolveMat.SetColor(Color, targetMat.GetColor(Color));
+            dissolveMat.SetFloat(Opacity, targetMat.GetFloat(Opacity));
 
-            _dissolveMat.SetFloat(IsStunned, targetMat.GetFloat(IsStunned));
-            _dissolveMat.SetTexture(MaskTex, targetMat.GetTexture(MaskTex));
-            _dissolveMat.SetFloat(IsNotPlayerFade, targetMat.GetFloat(IsNotPlayerFade));
-            _dissolveMat.SetColor(OverrideColor, targetMat.GetColor(OverrideColor));
+            dissolveMat.SetFloat(IsStunned, targetMat.GetFloat(IsStunned));
+            dissolveMat.SetTexture(MaskTex, targetMat.GetTexture(MaskTex));
+            dissolveMat.SetFloat(IsNotPlayerFade, targetMat.GetFloat(IsNotPlayerFade));
+            dissolveMat.SetColor(OverrideColor, targetMat.GetColor(OverrideColor));
 
-            renderer.Key.material = _dissolveMat;
+            renderer.Key.material = dissolveMat;
         }
     }
 
     /// <summary>
-    /// Destroys the dissolve material and the saved copies; Reset will restore nothing after this.
+    /// Destroys the dissolve materials and the saved copies; Reset will restore nothing after this.
     /// </summary>
     public void Dispose()
     {
         foreach (var mat in _dissolveMats)
         {
-            if (mat && mat != _dissolveMat)
+            if (mat)
                 UnityEngine.Object.Destroy(mat);
         }
         _dissolveMats.Clear();
-
-        if (_dissolveMat)
-        {
-            UnityEngine.Object.Destroy(_dissolveMat);
-            _dissolveMat = null;
-        }
 
         if (_highlightRenderers is not null)
         {

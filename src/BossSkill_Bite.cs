@@ -677,42 +677,34 @@ public class BossSkill_Bite : BossSkill_Spike
         _naedanAbsorbSpriteRenderer.enabled = true;
 
         float startTime = Time.time;
-        while (SkillCancellationTokenSource.IsCancellationRequested == false && Time.time - startTime < _naedanAbsorbReleaseDuration)
+        try
         {
-            float t = Mathf.Clamp01((Time.time - startTime) / _naedanAbsorbReleaseDuration);
-            t = _naedanAbsorbReleaseCurve.Evaluate(t);
-
-            Vector3 endPosition = this.RafflesiaBoss.GetToothSpawnTransform().position;
-            _naedanAbsorbLineRenderer.SetPosition(1, endPosition);
-
-            Vector3 newPosition = Vector3.Lerp(endPosition, removeNaedanPosition, t);
-            _naedanAbsorbLineRenderer.SetPosition(0, newPosition);
-            _naedanAbsorbSpriteRenderer.transform.position = newPosition;
-
-            try
+            while (SkillCancellationTokenSource.IsCancellationRequested == false && Time.time - startTime < _naedanAbsorbReleaseDuration)
             {
+                float t = Mathf.Clamp01((Time.time - startTime) / _naedanAbsorbReleaseDuration);
+                t = _naedanAbsorbReleaseCurve.Evaluate(t);
+
+                Vector3 endPosition = this.RafflesiaBoss.GetToothSpawnTransform().position;
+                _naedanAbsorbLineRenderer.SetPosition(1, endPosition);
+
+                Vector3 newPosition = Vector3.Lerp(endPosition, removeNaedanPosition, t);
+                _naedanAbsorbLineRenderer.SetPosition(0, newPosition);
+                _naedanAbsorbSpriteRenderer.transform.position = newPosition;
+
                 await UniTask.Yield(cancellationToken: SkillCancellationTokenSource.Token);
             }
-            catch (OperationCanceledException)
-            {
-                if (NetworkServer.active)
-                {
-                    this.RafflesiaBoss.WaitForReleaseNaedanItem = false;
-                }
-                _naedanAbsorbLineRenderer.positionCount = 0;
-                _naedanAbsorbLineRenderer.enabled = false;
-                _naedanAbsorbSpriteRenderer.enabled = false;
-                throw;
-            }
         }
-
-        if (NetworkServer.active)
+        finally
         {
-            this.RafflesiaBoss.WaitForReleaseNaedanItem = false;
+            // Also runs when the skill is cancelled mid-release.
+            if (NetworkServer.active)
+            {
+                this.RafflesiaBoss.WaitForReleaseNaedanItem = false;
+            }
+            _naedanAbsorbLineRenderer.positionCount = 0;
+            _naedanAbsorbLineRenderer.enabled = false;
+            _naedanAbsorbSpriteRenderer.enabled = false;
         }
-        _naedanAbsorbLineRenderer.positionCount = 0;
-        _naedanAbsorbLineRenderer.enabled = false;
-        _naedanAbsorbSpriteRenderer.enabled = false;
         RpcPlayGroggyActivePopSound();
     }
 

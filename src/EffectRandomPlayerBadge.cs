@@ -30,14 +30,12 @@ public abstract class EffectRandomPlayerBadge : Badge
         while (!cancellationTokenSource.IsCancellationRequested)
         {
             var player = FindRandomPlayer();
-            if(player == null)
+            if(player != null)
             {
-                await UniTask.Delay((int)(Duration * 1000), cancellationToken: cancellationTokenSource.Token);
-                continue;
+                AddEffect(player);
+                PreviousPlayer = player;
             }
 
-            AddEffect(player);
-            PreviousPlayer = player;
             // Duration is in seconds; for example, 2.5 gives a 2500 ms wait.
             await UniTask.Delay((int)(Duration * 1000), cancellationToken: cancellationTokenSource.Token);
         }
@@ -48,9 +46,7 @@ public abstract class EffectRandomPlayerBadge : Badge
     {
         var players = PlayerManager.Players.AsValueEnumerable().Where(PlayerCondtion).ToArray();
         if (players.Length == 0)
-            players = PlayerManager.Players.AsValueEnumerable().Where(p => !p.Player.IsDead).ToArray();
-        if (players.Length == 0)
-            return null;
+            return PlayerManager.GetAvailablePlayers().RandomPick();
         var index = UnityEngine.Random.Range(0, players.Length);
         return players[index].Player;
     }

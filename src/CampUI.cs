@@ -101,11 +101,7 @@ public class CampUI : MonoBehaviour, ISharedUI
         // is not reached from a selection.
         if (!available)
         {
-            sprites.SetSortingOrder(0);
-            sprites.SetSortingLayer(_defaultSortingLayer);
-            sprites.SetLayer(LayerMask.NameToLayer("Default"));
-            uiFade.SetActive(false);
-            this.DequeueUI();
+            RestoreScene();
             return;
         }
         
@@ -167,6 +163,11 @@ public class CampUI : MonoBehaviour, ISharedUI
             NetworkSingleton<SharedUIHelper>.Instance.Hide();
         }
 
+        RestoreScene();
+    }
+
+    private void RestoreScene()
+    {
         cinemachineCamera.gameObject.SetActive(false);
         sprites.SetSortingOrder(0);
         sprites.SetSortingLayer(_defaultSortingLayer);

@@ -604,10 +604,13 @@ public class WeightedBezierPath
         float bestDistance = float.MaxValue;
         float bestT = 0f;
         
+        // Each segment's length is measured once, for the total and for the running sum below.
+        var lengths = new float[Segments.Count];
         float totalLength = 0f;
-        foreach (var s in Segments)
+        for (int i = 0; i < Segments.Count; i++)
         {
-            totalLength += s.GetLength();
+            lengths[i] = Segments[i].GetLength();
+            totalLength += lengths[i];
         }
         float accumulatedLength = 0f;
         
@@ -645,7 +648,7 @@ public class WeightedBezierPath
             }
             
             // 다음 세그먼트를 위해 누적 길이 업데이트
-            accumulatedLength += segment.GetLength();
+            accumulatedLength += lengths[i];
         }
         
         return bestT;

@@ -97,18 +97,12 @@ public class Wizard_BarrelExplosion : BossSkillHolder, IWizard_Barrel_Condition
         }
         finally
         {
-            // An interrupted run drops the barrels already returned to the pool and ends the skill.
-            if (releasedCount < _Wizard_Boss.MetalBarrelList.Count)
-            {
-                _Wizard_Boss.MetalBarrelList.RemoveRange(0, releasedCount);
-                StopSkill();
-            }
+            // Drops the barrels returned to the pool, all of them once every one is released, so
+            // CanUseSkill sees zero barrels afterwards; an interrupted run keeps the rest. Either
+            // way the skill ends.
+            _Wizard_Boss.MetalBarrelList.RemoveRange(0, releasedCount);
+            StopSkill();
         }
-
-        // Cleared only after every barrel is released, so CanUseSkill sees zero barrels
-        // afterwards.
-        _Wizard_Boss.MetalBarrelList.Clear();
-        StopSkill();
     }
 
     [ClientRpc]

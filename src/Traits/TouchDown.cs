@@ -201,8 +201,9 @@ namespace Traits
             // Damage is applied only on the server; effects and rumble play everywhere.
             if (!NetworkServer.active)
                 return;
+            var scaledRange = attackRange * player.PlayerScaleController.PlayerScaleRatio;
             var entities = EntityManager.GetAttackTargetsInRange(player.AttackTargets,
-                    attackRange * player.PlayerScaleController.PlayerScaleRatio,
+                    scaledRange,
                     player.CenterPos)
                 .Where(entity => player.CanAttack(entity));
 
@@ -225,8 +226,7 @@ namespace Traits
                 // Higher jumps hit harder, 5 damage per unit of height.
                 var damage = (player.Stat.AttackDamage.Value * attackDamageRatio) + (jumpHeight * 5);
                 // Damage falls off linearly to zero at the range edge; at half range, half damage.
-                damage *= 1 - (Vector2.Distance(player.CenterPos, targetLivingEntity.CenterPos) /
-                               (attackRange * player.PlayerScaleController.PlayerScaleRatio));
+                damage *= 1 - (Vector2.Distance(player.CenterPos, targetLivingEntity.CenterPos) / scaledRange);
 
                 var attackEvent = new AttackEventBuilder()
                     .SetAttacker(player)

@@ -83,10 +83,7 @@ namespace Stigma.Implementation
 
             // Stored effects are rebuilt on every pick, so a new devil never keeps entries meant
             // for the previous round.
-            foreach (var kv in _lastingEffects)
-            {
-                kv.Key.Remove(kv.Value);
-            }
+            RemoveStoredEffects();
             _lastingEffects.Clear();
 
             AddEffect(devilPlayer).Forget();
@@ -310,11 +307,16 @@ namespace Stigma.Implementation
                 }
             }
 
+            RemoveStoredEffects();
+            RpcReleaseEffect();
+        }
+
+        private void RemoveStoredEffects()
+        {
             foreach (var kv in _lastingEffects)
             {
                 kv.Key.Remove(kv.Value);
             }
-            RpcReleaseEffect();
         }
 
         private void OnUpdate()

@@ -196,7 +196,7 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
     
     public override void OnAttackEnd()
     {
-        RpcActiveRootCollider(true);   
+        // StopSkill turns the root collider back on.
         StopSkill();
     }
     

@@ -260,6 +260,16 @@ public class LocalTraitAnimator : MonoBehaviour
         if (localTraitUI.nameText != null && _evolutionIconDataPairs[1].data != null)
             localTraitUI.nameText.SetKey(_evolutionIconDataPairs[1].data.NameId);
 
+        // The description and tags come back as they were before the shuffle.
+        void RestoreDetails()
+        {
+            if (localTraitUI.descriptionText != null)
+                localTraitUI.descriptionText.gameObject.SetActive(wasDescriptionActive);
+
+            if (localTraitUI.traitTagContainer != null)
+                localTraitUI.traitTagContainer.gameObject.SetActive(wasTagActive);
+        }
+
         bool iconsCleared = false;
         try
         {
@@ -348,11 +358,7 @@ public class LocalTraitAnimator : MonoBehaviour
                 localTraitUI.iconImage.gameObject.SetActive(true);
             }
 
-            if (localTraitUI.descriptionText != null)
-                localTraitUI.descriptionText.gameObject.SetActive(wasDescriptionActive);
-
-            if (localTraitUI.traitTagContainer != null)
-                localTraitUI.traitTagContainer.gameObject.SetActive(wasTagActive);
+            RestoreDetails();
         }
         catch (OperationCanceledException)
         {
@@ -364,13 +370,7 @@ public class LocalTraitAnimator : MonoBehaviour
             }
 
             if (this != null && localTraitUI != null)
-            {
-                if (localTraitUI.descriptionText != null)
-                    localTraitUI.descriptionText.gameObject.SetActive(wasDescriptionActive);
-
-                if (localTraitUI.traitTagContainer != null)
-                    localTraitUI.traitTagContainer.gameObject.SetActive(wasTagActive);
-            }
+                RestoreDetails();
         }
         finally
         {

@@ -59,6 +59,49 @@ namespace Stigma.Implementation {
             GameEvent.Subscribe<InGameEvent.UnderworldEvent.OnCombatStartEvent>(OnCombatStart);
             PlayerManager.Players.Where(x => x.Player).ToList().ForEach(x => x.Player.OnPlayerInitialized += OnPlayerInitialized);
 
+            RefillAndTryApply();
+        }
+
+        /// <summary>
+        /// Each new day first ends any running slow time, then refills the budget for the day.
+        /// </summary>
+        private void OnDayStart(int day) {
+            EndSlowTime();
+            RefillAndTryApply();
+        }
+
+        /// <summary>
+        /// Combat start follows the same order as a new day: end the effect, then refill the timer.
+        /// </summary>
+        private void OnCombatStart(InGameEvent.UnderworldEvent.OnCombatStartEvent e) {
+            EndSlowTime();
+            RefillAndTryApply();
+        }
+
+        /// <summary>
+        /// A player being initialized or revived means more than one may be alive, so the slow time
+        /// ends.
+        /// </summary>
+        private void OnPlayerInitialized(Player player, bool isRevive) {
+            EndSlowTime();
+        }
+
+        /// <summary>
+        /// The server ends the slow time everywhere; a client only resets its own visuals.
+        /// </summary>
+        private void EndSlowTime() {
+            if (NetworkServer.active) {
+                ReverseTimeScale();
+                RpcReverseTimeScale();
+            }
+            else
+                ResetVisuals();
+        }
+
+        /// <summary>
+        /// Refills the budget and, with one player alive, starts the slow time from the server.
+        /// </summary>
+        private void RefillAndTryApply() {
             _timer = MaxTime;
 
             // _timer was just set to MaxTime, so this branch runs when one player is alive and the
@@ -71,65 +114,6 @@ namespace Stigma.Implementation {
                     RpcApplyTimeScale();
                 }
             }
-        }
-
-        /// <summary>
-        /// Each new day first ends any running slow time, then refills the budget for the day.
-        /// </summary>
-        private void OnDayStart(int day) {
-            if (NetworkServer.active) {
-                ReverseTimeScale();
-                RpcReverseTimeScale();
-            }
-            else
-                ResetVisuals();
-
-            _timer = MaxTime;
-
-            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
-                _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
-
-                if (NetworkServer.active) {
-                    ApplyTimeScale();
-                    RpcApplyTimeScale();
-                }
-            }
-        }
-
-        /// <summary>
-        /// Combat start follows the same order as a new day: end the effect, then refill the timer.
-        /// </summary>
-        private void OnCombatStart(InGameEvent.UnderworldEvent.OnCombatStartEvent e) {
-            if (NetworkServer.active) {
-                ReverseTimeScale();
-                RpcReverseTimeScale();
-            }
-            else
-                ResetVisuals();
-
-            _timer = MaxTime;
-
-            if (PlayerManager.Players.Count(x => !x.Player.IsDead) == 1 && _timer > 0f) {
-                _targetPlayer = PlayerManager.Players.First(x => !x.Player.IsDead).Player;
-
-                if (NetworkServer.active) {
-                    ApplyTimeScale();
-                    RpcApplyTimeScale();
-                }
-            }
-        }
-
-        /// <summary>
-        /// A player being initialized or revived means more than one may be alive, so the slow time
-        /// ends.
-        /// </summary>
-        private void OnPlayerInitialized(Player player, bool isRevive) {
-            if (NetworkServer.active) {
-                ReverseTimeScale();
-                RpcReverseTimeScale();
-            }
-            else
-                ResetVisuals();
         }
 
         private void OnClientKill(AttackEvent attackEvent, int survivorCount) {

@@ -54,12 +54,8 @@ public class TimelineAudioPlayer : MonoBehaviour
         {
             foreach (var track in timeline.GetOutputTracks())
             {
-                if (!(track is AudioTrack)) continue;
-                foreach (var clip in track.GetClips())
-                {
-                    if (clip.asset is AudioPlayableAsset)
-                        _savedAudioClip.Add(clip);
-                }
+                if (track is AudioTrack)
+                    SaveAudioClips(track);
             }
         }
     }
@@ -90,16 +86,21 @@ public class TimelineAudioPlayer : MonoBehaviour
             audioSource.playOnAwake = false;
             _audioSources.Add(audioSource);
             
-            foreach (var clip in track.GetClips())
-            {
-                if (clip.asset is AudioPlayableAsset)
-                {
-                    _savedAudioClip.Add(clip);
-                }
-            }
+            SaveAudioClips(track);
             // Muting the track stops the director playing the clip itself, so each sound is heard
             // only once, from this component.
             track.muted = true;
+        }
+    }
+
+    private void SaveAudioClips(TrackAsset track)
+    {
+        foreach (var clip in track.GetClips())
+        {
+            if (clip.asset is AudioPlayableAsset)
+            {
+                _savedAudioClip.Add(clip);
+            }
         }
     }
 

@@ -277,9 +277,7 @@ public static class WorldBound
         
         if (Collider2D is CircleCollider2D circle)
         {
-            var ctr = circle.transform;
-            var radius = circle.radius * Mathf.Max(Mathf.Abs(ctr.lossyScale.x), Mathf.Abs(ctr.lossyScale.y));
-            var circleCenter = (Vector2)ctr.TransformPoint(circle.offset);
+            var (circleCenter, radius) = WorldCircle(circle);
             return radius - Vector2.Distance(position, circleCenter) >= padding;
         }
 
@@ -357,6 +355,17 @@ public static class WorldBound
     }
 
     /// <summary>
+    /// The circle's world centre and radius: both follow the transform, and the radius scales by
+    /// the larger of the x and y scale.
+    /// </summary>
+    private static (Vector2 center, float radius) WorldCircle(CircleCollider2D circle)
+    {
+        var tr = circle.transform;
+        return ((Vector2)tr.TransformPoint(circle.offset),
+            circle.radius * Mathf.Max(Mathf.Abs(tr.lossyScale.x), Mathf.Abs(tr.lossyScale.y)));
+    }
+
+    /// <summary>
     /// オブジェクトの<see cref="UnityEngine.Collider2D"/>を考慮して指定された位置から<see cref="padding"/>の座標を返します
     /// 大雑把に境界線から<see cref="padding"/>の値出てる(円形なら直線距離padding)座標です。
     /// </summary>
@@ -368,13 +377,11 @@ public static class WorldBound
         // For CircleCollider2D, special handling to maintain padding from radius
         if (Collider2D is CircleCollider2D circle)
         {
-            // The centre and radius follow the transform; the radius scales by the larger of the
-            // x and y scale.
-            var center = (Vector2)circle.transform.TransformPoint(circle.offset);
+            var (center, radius) = WorldCircle(circle);
             var dir = (position - center).normalized;
             // A padding at least as large as the radius makes maxDist zero or negative; every
             // point then fails the check and lands on the centre or on the opposite side.
-            var maxDist = circle.radius * Mathf.Max(Mathf.Abs(circle.transform.lossyScale.x), Mathf.Abs(circle.transform.lossyScale.y)) - padding;
+            var maxDist = radius - padding;
             if (Vector2.Distance(position, center) <= maxDist)
             {
                 return position;

@@ -241,7 +241,7 @@ public class BossSkill_BatteryCharge : BossSkillHolder
             RpcPlayDashSound();
             // Dash duration scales by current over base attack speed, but the loop below still
             // stops after the unscaled _dashTime.
-            BossMove.MoveToTarget((Vector2)BossBase.transform.position + (Vector2)Direction * _dashDistance,
+            BossMove.MoveToTarget((Vector2)BossBase.transform.position + Direction * _dashDistance,
                 _dashTime * (CurrentEntity.Stat.AttackSpeed.Value / CurrentEntity.Stat.AttackSpeed.BaseValue),
                 ease: Ease.OutQuad);
             RpcAttackInRangeUpdate(SkillScale / 2f, inRange: true);

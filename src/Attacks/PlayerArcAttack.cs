@@ -122,7 +122,7 @@ namespace Attacks
                     continue;
                 }
 
-                Vector2 dirTemp = (attackTargetsInRange[i].transform.position - (Vector3)_attackPosition).normalized;
+                Vector2 dirTemp = (attackTargetsInRange[i].transform.position - _attackPosition).normalized;
                 float angle = Mathf.Abs(Vector2.SignedAngle(curDir, dirTemp));
                 if (angle <= arcAngle / 2 == false)
                 {
@@ -293,7 +293,7 @@ namespace Attacks
             LazyAddressable<GameObject> effect = isCritical ? _playerAttack.PlayerWeapon?.Data.CriticalHitEffect : _playerAttack.PlayerWeapon?.Data.HitEffect;
             if (effect?.Value == null) return;
 
-            NetworkSingleton<EffectManager>.Instance.CreateEffect(effect.Value, (Vector2)position, Quaternion.identity
+            NetworkSingleton<EffectManager>.Instance.CreateEffect(effect.Value, position, Quaternion.identity
                 , default, -1f, null, default, Items.ValueModifyType.Fix, -1f, Items.ValueModifyType.Fix, 0f);
         }
 

@@ -34,15 +34,15 @@ public class Boomerang : Bullet
     {
         // Spin grows with log base 5 of the distance. Distance 4 gives 1, which is 5 turns a
         // second.
-        var aaa = Mathf.Log(_distance + 1, 5);
-        transform.Rotate(0, 0, 360 * Time.deltaTime * 5 * aaa * _rotateDir, Space.Self);
+        var distanceScale = Mathf.Log(_distance + 1, 5);
+        transform.Rotate(0, 0, 360 * Time.deltaTime * 5 * distanceScale * _rotateDir, Space.Self);
         // With the time-scale and attack speed factors at 1, _timer goes from 0.2 to 2 in 0.9 s.
         float speed = Time.deltaTime * MonoSingleton<TimeManager>.Instance.InverseTimeScale * Player.Stat.AttackSpeed.Value * 2;
         _timer += speed;
         var trideEase = animationCurve.Evaluate(_timer);
         
         // Rotating up by _dir moves the path off the throw line, which makes the arc.
-        var plus = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * aaa);
+        var plus = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * distanceScale);
         var originPosition = transform.position;
         // The path starts from the player's current centre each frame, so the return leg follows
         // the player.

@@ -387,14 +387,14 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
             // percent row, or 0 if absent. For example, weights 2, 3 and 5 with random = 4 land on
             // the second badge, since the running sums are 2 and then 5.
             var random = Random.Range(0f, total);
-            var count1 = 0f;
+            var cumulativeWeight = 0f;
 
             foreach (var badgeInfo in available.Where(x =>
                          x.UpgradeData.Level == badgeLevel || x.UpgradeData.Level == 0)) {
                 var upgrade = badgeInfo.UpgradeData;
 
-                count1 += upgradeRatioData.Badge.GetValueOrDefault(upgrade.RootUpgrade);
-                if (count1 > random) {
+                cumulativeWeight += upgradeRatioData.Badge.GetValueOrDefault(upgrade.RootUpgrade);
+                if (cumulativeWeight > random) {
                     result[i] = badgeInfo;
                     available.Remove(badgeInfo);
                     break;

@@ -244,9 +244,9 @@ public class BossHpSliderElement : HpSlider
     {
         var moveX = 50f;
         var position = image.rectTransform.anchoredPosition;
-        var position2 = position.y + Random.Range(-100f, 100f);
+        var toY = position.y + Random.Range(-100f, 100f);
 
-        var to = new Vector2(position.x + moveX, position2);
+        var to = new Vector2(position.x + moveX, toY);
         var duration = 1f;
 
         // Reparenting to the grandparent takes the piece out of the bar layout. Scale is reset

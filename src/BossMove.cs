@@ -149,19 +149,19 @@ public class BossMove : Movement, IMovementAnimation
         SetDestination(pos);
         IsTweening = true;
         RigidBodyMove.enabled = false;
-        var vector3 = new Vector3(pos.x, pos.y, transform.position.z);
-        MoveDirection = ( vector3 - transform.position).normalized;
+        var destination = new Vector3(pos.x, pos.y, transform.position.z);
+        MoveDirection = ( destination - transform.position).normalized;
 
         // A zero time teleports the boss at once instead of starting a zero-length tween.
         if (time == 0)
         {
-            transform.position = vector3;
+            transform.position = destination;
             StopMove();
 
             return;
         }
         
-        transform.DOMove(vector3, time)
+        transform.DOMove(destination, time)
             .SetEase(ease)
             .OnComplete(() =>
             {
@@ -179,18 +179,18 @@ public class BossMove : Movement, IMovementAnimation
         SetDestination(pos);
         IsTweening = true;
         RigidBodyMove.enabled = false;
-        var vector3 = new Vector3(pos.x, pos.y, transform.position.z);
-        MoveDirection = ( vector3 - transform.position).normalized;
+        var destination = new Vector3(pos.x, pos.y, transform.position.z);
+        MoveDirection = ( destination - transform.position).normalized;
 
         if (time == 0)
         {
-            transform.position = vector3;
+            transform.position = destination;
             StopMove();
 
             return;
         }
 
-        await transform.DOMove(vector3, time)
+        await transform.DOMove(destination, time)
             .SetEase(ease)
             .OnComplete(() =>
             {

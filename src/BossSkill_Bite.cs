@@ -269,8 +269,7 @@ public class BossSkill_Bite : BossSkill_Spike
     {
         _targetPlayers.Clear();
 
-        var list = PlayerManager.Players.Select(x => x.Player).ToList();
-        _targetPlayers.AddRange(list);
+        _targetPlayers.AddRange(PlayerManager.Players.Select(x => x.Player).ToList());
 
         _currentPlayerIndex = 0;
     }

@@ -268,8 +268,7 @@ namespace Attacks
                         continue;
                     }
 
-                    bool attackTarget = AttackTarget(entity);
-                    if (attackTarget)
+                    if (AttackTarget(entity))
                     {
                         //공격 소리
                         CmdPlayAttackSound();

@@ -165,8 +165,7 @@ namespace Attacks
             // landing.
             _rigidBodyMove.enabled = false;
             
-            var moveTime = JumpAttackTime;
-            await transform.DOMove(_jumpAttackPos, moveTime , false).SetEase(Ease.Linear).WithCancellation(_attackCancellationTokenSource.Token);
+            await transform.DOMove(_jumpAttackPos, JumpAttackTime , false).SetEase(Ease.Linear).WithCancellation(_attackCancellationTokenSource.Token);
             
             // Hits are gathered around the landing point, not around the target.
             var targets = EntityManager.GetAttackTargetsInRange(CurrentEntity.AttackTargets, _chargeAttackSize, _jumpAttackPos, 0.64f);

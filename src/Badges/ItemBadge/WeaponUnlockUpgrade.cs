@@ -28,8 +28,8 @@ namespace Badges.ItemBadge
 
             // The tier key is the day count plus one. On day 2 it looks up "3". Without a day
             // cycle manager it falls back to 1.
-            int ccdTier = (NetworkSingleton<DayCycleManager>.IsExist) ? NetworkSingleton<DayCycleManager>.Instance.DayCount + 1 : 1;
-                Vector2 ratio = ccdTier.ToString().Search<Data.SpawnerRatio>().Spawner[id];
+            int dayTier = (NetworkSingleton<DayCycleManager>.IsExist) ? NetworkSingleton<DayCycleManager>.Instance.DayCount + 1 : 1;
+                Vector2 ratio = dayTier.ToString().Search<Data.SpawnerRatio>().Spawner[id];
                 float minRange = ratio.x;
                 float maxRange = ratio.y;
 

@@ -188,7 +188,7 @@ public class BossSkill_ProjectileStarAttack : BossSkillHolder, ISkrrBossSkill
                 var index = i + j * _divideShotCount;
                 // Stored as an offset from the shot point; the world position is set every frame
                 // in Update.
-                var pos = (Vector2)_directions[index] * _projectileOffset;
+                var pos = _directions[index] * _projectileOffset;
                 var obj = PoolManager.Get(_projectilePrefab, pos, Quaternion.identity);
                 _floatingProjectileDict.Add(index, obj);
                 _additiveAnimatedPositions.Add(index, Vector2.zero);

@@ -172,10 +172,10 @@ public class BossSkill_StoneMaceSmash : BossSkillHolder
     private async UniTask WaitOnAttack(float attackTime)
     {
         _isAttackPlayer = false;
-        float z = _angle * Mathf.Deg2Rad;
+        float angleRad = _angle * Mathf.Deg2Rad;
         // Same squash as the ground plane, so the impact point sits on the ellipse at the aimed
         // angle.
-        Vector2 direction = new(Mathf.Cos(z) * YRatio, Mathf.Sin(z));
+        Vector2 direction = new(Mathf.Cos(angleRad) * YRatio, Mathf.Sin(angleRad));
         float magnitude = direction.magnitude;
 
         Vector3 attackPos = BossBase.CurrentEntity.Center.position + (Vector3)Direction * SkillScale * magnitude;

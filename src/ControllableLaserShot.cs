@@ -50,9 +50,9 @@ public class ControllableLaserShot : ControllableSkillHolder
         // WorldBound.Center so the boss never sits exactly on the corner.
         Vector2 start = WorldBound.FindClosestVertexPoint(BossBase.CurrentEntity.Center.position);
 
-        // Despite the name, this is the corner-to-center vector; only its direction is used.
-        Vector2 bossPos = WorldBound.Center - start;
-        start += bossPos.normalized * _boundDistance;
+        // Only its direction is used.
+        Vector2 cornerToCenter = WorldBound.Center - start;
+        start += cornerToCenter.normalized * _boundDistance;
         return start;
     }
 

@@ -35,8 +35,8 @@ public class ControllableQuickBullet : ControllableSkillHolder
     private Vector2 GetAttackStartPos()
     {
         Vector2 targetPos = WorldBound.FindClosestVertexPoint(BossBase.CurrentEntity.Center.position);
-        Vector2 p = WorldBound.Center - targetPos;
-        targetPos += p.normalized * _boundDistance;
+        Vector2 cornerToCenter = WorldBound.Center - targetPos;
+        targetPos += cornerToCenter.normalized * _boundDistance;
         return targetPos;
     }
 

@@ -131,15 +131,13 @@ public class CursorData
     {
         // The copy must be readable for GetPixel and SetPixel to work.
         var newTexture = Object.Instantiate(texture);
-        // Loop variables are named the other way round, but pixels are still addressed as (column,
-        // row).
-        for (var y = 0; y < newTexture.width; y++)
+        for (var x = 0; x < newTexture.width; x++)
         {
-            for (var x = 0; x < newTexture.height; x++)
+            for (var y = 0; y < newTexture.height; y++)
             {
-                var originalColor = newTexture.GetPixel(y, x);
+                var originalColor = newTexture.GetPixel(x, y);
                 var newColor = color * originalColor;
-                newTexture.SetPixel(y, x, newColor);
+                newTexture.SetPixel(x, y, newColor);
             }
         }
 

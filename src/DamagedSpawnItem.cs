@@ -66,8 +66,7 @@ public class DamagedSpawnItem : DamagedItemEvent, IWithData<Data.Items.Spawn>
                     }
 
                     currentRatio += spawnItem.spawnRatio;
-                    bool isSelected = randomPercent < currentRatio;
-                    return isSelected;
+                    return randomPercent < currentRatio;
                 }).itemId;
                 Item item = Database.GetAll<Data.Items.Item>().FirstOrDefault(x => x.Id == holdItemId).Spawn((Vector2)transform.position, Quaternion.identity);
                 item.IsGrounded = false;

@@ -135,8 +135,7 @@ public class EffectManager : NetworkSingleton<EffectManager>
 
         if (nearEffect == null)
         {
-            var angelEffect = NetworkSingleton<EffectManager>.Instance.CreateEffect(PreloadedAssets.AngelEffect, position, dir);
-            return angelEffect;
+            return NetworkSingleton<EffectManager>.Instance.CreateEffect(PreloadedAssets.AngelEffect, position, dir);
         }
         return nearEffect;
     }

@@ -73,12 +73,9 @@ namespace DisplayTextAnimations
         {
         }
 
-        /// <summary>
-        /// Accepts any Ease, not only Linear.
-        /// </summary>
-        public EnumEasingLinker(Ease linear)
+        public EnumEasingLinker(Ease ease)
         {
-            Ease = linear;
+            Ease = ease;
         }
         public Ease Ease { get; init; }
 

@@ -164,7 +164,7 @@ public class DayCycleManager : NetworkSingleton<DayCycleManager>
         OnDayEnd = null;
         base.OnDestroy();
     }
-    private void OnPauseStateChanged(bool a, bool newState)
+    private void OnPauseStateChanged(bool oldState, bool newState)
     {
         OnPlayStateChange?.Invoke(newState ? PlayState.Pause : PlayState.Play);
     }

@@ -83,8 +83,8 @@ public class BossSkill_ProjectileStarAttack : BossSkillHolder, ISkrrBossSkill
     private void RpcCancelChargeAnimation()
     {
         _animationCancellationTokenSource?.Cancel();
-        foreach (var t in _floatingProjectileDict.Values)
-            PoolManager.Release(t);
+        foreach (var projectile in _floatingProjectileDict.Values)
+            PoolManager.Release(projectile);
 
         _floatingProjectileDict.Clear();
         _additiveAnimatedPositions.Clear();

@@ -223,9 +223,9 @@ public class BossSkill_ProjectileTornadoAttack : BossSkillHolder, ISkrrBossSkill
     {
         _startCommonTime = Time.time;
         
-        foreach (var t in _directions)
+        foreach (var direction in _directions)
         {
-            var pos = (Vector2)_shotTransform.position + t * _projectileOffset;
+            var pos = (Vector2)_shotTransform.position + direction * _projectileOffset;
             var obj = PoolManager.Get(_projectilePrefab, pos, Quaternion.identity);
             _floatingProjectileList.Add(obj);
             _additiveAnimatedPositions.Add(Vector2.zero);

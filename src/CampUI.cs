@@ -112,9 +112,9 @@ public class CampUI : MonoBehaviour, ISharedUI
         cinemachineCamera.transform.localPosition = new Vector3(0, 126 + Mathf.Max(maxCount - 3, 0) * 25, -100);
         cinemachineCamera.Lens.OrthographicSize = 2f + Mathf.Max(maxCount - 3, 0) * 0.5f;
 
-        foreach (var groups in upgradeTraitGroups)
+        foreach (var group in upgradeTraitGroups)
         {
-            groups.Show().Forget();
+            group.Show().Forget();
         }
 
         // Unsubscribed in both AutoSelect and Hide so a timeout cannot fire a second pick.

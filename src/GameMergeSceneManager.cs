@@ -35,7 +35,7 @@ public class GameMergeSceneManager : NetworkSingleton<GameMergeSceneManager>
             NetworkconnectionCount = NetworkServer.connections.Count;
         if (isServer)
         {
-            BaseSeed = (int)DateTime.Now.Millisecond * connectionCount;
+            BaseSeed = DateTime.Now.Millisecond * connectionCount;
             RpcSetBaseSeed(BaseSeed);
             // Clients that get ready later missed the RPC above, so it is sent again for them.
             CustomNetworkManager.OnServerClientReadyEvent += OnServerClientReady;

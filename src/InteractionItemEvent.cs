@@ -11,7 +11,7 @@ public abstract class InteractionItemEvent : ItemEventBehaviour
 	protected override void OnPickup(object sender, ItemEventArgs e)
 	{
 		var item = (Item)sender;
-		var holder = (ItemHolder)e.ItemHolder;
+		var holder = e.ItemHolder;
 
 		if (holder == null)
 		{

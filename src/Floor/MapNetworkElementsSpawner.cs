@@ -208,7 +208,7 @@ namespace Floor
             
             gridSystem.SetGridState(selectedGrid, GridSystem.GridState.Locked);
 
-            var position = (Vector2)selectedGrid.GetRandomPosition();
+            var position = selectedGrid.GetRandomPosition();
 
             var effect = info.overrideEffect != null ? info.overrideEffect : _itemSpawnEffect.Value;
             NetworkSingleton<EffectManager>.Instance.CreateEffect(

@@ -236,7 +236,7 @@ namespace Floor
                 WaveInfo waveInfo = new()
                 {
                     Name = name ?? "Unknown Wave",
-                    Type = wave != null ? (WaveType)wave.Type : default,
+                    Type = wave != null ? wave.Type : default,
                     Data = wave,
                     TotalCount = GetTotalCount(waveData, SummonType.All),
                     TotalManagerTypeCount = GetTotalCount(waveData, SummonType.Manager),

@@ -37,10 +37,9 @@ public class GiantHammer : ChargeButtonUpWeapon
     [Command]
     private void CmdOnAttack(Vector2 pos)
     {
-        var position = (Vector2)pos;
         var attackTargets = Player.AttackTargets;
         var range = Data.Stat.AttackRange;
-        var entities = EntityManager.GetAttackTargetsInRange(attackTargets, range, position, 0.64f);
+        var entities = EntityManager.GetAttackTargetsInRange(attackTargets, range, pos, 0.64f);
         int maxHitMultiplier = Player.PlayerStat.GetMaxHitMultiplier(RankController.RankData.AttackableTarget);
         entities = ZLinqDropInExtensions.OrderBy(entities, target => Vector2.Distance(target.transform.position, Player.transform.position)).ToList();
         if (entities.Count > maxHitMultiplier)

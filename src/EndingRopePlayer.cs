@@ -127,13 +127,13 @@ public class EndingRopePlayer : NetworkBehaviour
 			return;
 		}
 
-		var cd = _moveInput;
-		cd.y = 0;
+		var moveDirection = _moveInput;
+		moveDirection.y = 0;
 		// Only x counts, and after normalising any nonzero x is ±1: input (0.3,0.9) asks for full
 		// speed.
-		cd = cd.normalized;
+		moveDirection = moveDirection.normalized;
 		
-		float desiredSpeed = cd.x * maxMoveSpeed;
+		float desiredSpeed = moveDirection.x * maxMoveSpeed;
 		
 		// Decelerate when there is no input. At 50 with a 0.02 step, speed changes by 1 per step.
 		float targetAcceleration = Mathf.Abs(desiredSpeed) > 0.01f ? acceleration : deceleration;

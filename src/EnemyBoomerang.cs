@@ -44,14 +44,14 @@ public class EnemyBoomerang : Bullet
         
         _timer += dt;
 
-        float a = animationCurve.Evaluate(_timer);
+        float progress = animationCurve.Evaluate(_timer);
         // The arc offset is turned by _dir so the bulge sits sideways to the throw line, and grows
         // with distance like the spin.
-        Vector3 b = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * dirDis , 0);
+        Vector3 arcOffset = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * dirDis , 0);
         Vector3 prevPosition = transform.position;
         // Lerp starts from the attacker's current centre, so the boomerang follows a moving
         // attacker on its way back.
-        transform.position = Vector3.Lerp(attacker.CenterPos, TargetPosition, a) + b;
+        transform.position = Vector3.Lerp(attacker.CenterPos, TargetPosition, progress) + arcOffset;
         //플레이어, 적 감지
         List<Entity> entities =
             EntityManager.GetAttackTargetsInRange(attacker.AttackTargets,

@@ -29,12 +29,12 @@ public class FloorBuff : LivingEntityComponent, IPoolable
     {
         if (_particleEffectPrefab)
         {
-            var transform1 = NetworkSingleton<EffectManager>.Instance.CreateEffect(_particleEffectPrefab, _effectTransform.position, direction).transform;
-            var shape = transform1.GetComponent<ParticleSystem>().shape;
+            var spawnedEffect = NetworkSingleton<EffectManager>.Instance.CreateEffect(_particleEffectPrefab, _effectTransform.position, direction).transform;
+            var shape = spawnedEffect.GetComponent<ParticleSystem>().shape;
             // Particle radius and child scale follow _range, so the visual matches the area that
             // is buffed.
             shape.radius = _range;
-            foreach (Transform child in transform1)
+            foreach (Transform child in spawnedEffect)
             {
                 child.localScale = Vector3.one * _range;
             }

@@ -81,12 +81,12 @@ public class FlashVignette : ART_FitToScreenSize
         // The divisor is the hold plus the longer of the two fade branches, so the latest fade
         // ends at the full time. Example with defaults: 5 + max(30, 20 + 10) = 35; for second = 1,
         // holdTime = 0.9667 * 5/35 ≈ 0.138 s.
-        float durBunch = _holdFrameRatio + Mathf.Max(_innerFadeOutTimeRatio, _vignetteDelayTimeRatio + _vignetteFadeOutTimeRatio);
+        float totalRatio = _holdFrameRatio + Mathf.Max(_innerFadeOutTimeRatio, _vignetteDelayTimeRatio + _vignetteFadeOutTimeRatio);
 
-        var holdTime = newSecond * (_holdFrameRatio / durBunch);
-        var innerFadeTime = newSecond * (_innerFadeOutTimeRatio / durBunch);
-        var vignetteDelayTime = newSecond * (_vignetteDelayTimeRatio / durBunch);
-        var vignetteFadeOutTime = newSecond * (_vignetteFadeOutTimeRatio / durBunch);
+        var holdTime = newSecond * (_holdFrameRatio / totalRatio);
+        var innerFadeTime = newSecond * (_innerFadeOutTimeRatio / totalRatio);
+        var vignetteDelayTime = newSecond * (_vignetteDelayTimeRatio / totalRatio);
+        var vignetteFadeOutTime = newSecond * (_vignetteFadeOutTimeRatio / totalRatio);
 
         var sequence = DOTween.Sequence();
 

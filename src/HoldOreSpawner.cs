@@ -30,8 +30,8 @@ public class HoldOreSpawner : MonoBehaviour
 
         var ranVec = new Vector2(Random.Range(-1f, 1f), Random.Range(-1f, 1f)).normalized;
 
-        var pos1 = resourceSpawnInnerRadius;
+        var innerRadius = resourceSpawnInnerRadius;
 
-        var pos2 = Random.Range(0f, resourceSpawnOuterRadius);
+        var distance = Random.Range(0f, resourceSpawnOuterRadius);
     }
 }

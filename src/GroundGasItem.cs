@@ -73,9 +73,9 @@ public class GroundGasItem : GroundedItemEvent, IWithData<Explosive>, IPoolable,
 	{
 		if (attackEvent.attacker)
 		{
-			if (attackEvent.attacker is LivingEntity livied)
+			if (attackEvent.attacker is LivingEntity livingAttacker)
 			{
-				_attacker = livied;
+				_attacker = livingAttacker;
 			}
 		}
 

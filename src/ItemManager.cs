@@ -415,7 +415,7 @@ public class ItemManager : NetworkSingleton<ItemManager>
 
     private const float ThrowHeight = 1f;
 
-    public void RpcDrop(Item resource, Vector3 position, Vector3 movePosition, float height = 1f, float speed = 8f)
+    public void RpcDrop(Item resource, Vector3 position, Vector3 movePosition, float height = ThrowHeight, float speed = ThrowSpeed)
     {
         if (!resource)
             return;

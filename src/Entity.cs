@@ -249,8 +249,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
             if (IsMyTeam(entity))
             {
                 var attackPos = CenterPos;
-                if (CheckCheckImTheKoreanTopClassHiphop(entity, attackPos, detectionRange) is { } checkCheckImTheKoreanTopClassHiphop)
-                    result.Add(checkCheckImTheKoreanTopClassHiphop);
+                if (EntityIfInRange(entity, attackPos, detectionRange) is { } inRange)
+                    result.Add(inRange);
             }
         }
 
@@ -280,8 +280,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
                     continue;
                 }
 
-                if (CheckCheckImTheKoreanTopClassHiphop(entity, attackPos, detectionRange) is LivingEntity checkCheckImTheKoreanTopClassHiphop)
-                    list.Add(checkCheckImTheKoreanTopClassHiphop);
+                if (EntityIfInRange(entity, attackPos, detectionRange) is LivingEntity inRange)
+                    list.Add(inRange);
             }
         }
 
@@ -297,8 +297,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
             if (entity.CanAttack(this))
             {
                 var attackPos = CenterPos;
-                if (CheckCheckImTheKoreanTopClassHiphop(entity, attackPos, detectionRange) is { } checkCheckImTheKoreanTopClassHiphop)
-                    result.Add(checkCheckImTheKoreanTopClassHiphop);
+                if (EntityIfInRange(entity, attackPos, detectionRange) is { } inRange)
+                    result.Add(inRange);
             }
         }
 
@@ -319,8 +319,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
             if (entity.CanAttack(this) && CanAttack(entity))
             {
                 var attackPos = CenterPos;
-                if (CheckCheckImTheKoreanTopClassHiphop(entity, attackPos, detectionRange) is { } checkCheckImTheKoreanTopClassHiphop)
-                    yield return checkCheckImTheKoreanTopClassHiphop;
+                if (EntityIfInRange(entity, attackPos, detectionRange) is { } inRange)
+                    yield return inRange;
             }
         }
     }
@@ -341,7 +341,7 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
     /// or multi-part entities are caught at their edge rather than their pivot. With no active
     /// collider the distance stays at float.MaxValue and the entity is never in range.
     /// </summary>
-    private static Entity CheckCheckImTheKoreanTopClassHiphop(Entity entity, Vector2 attackPos, float detectionRange)
+    private static Entity EntityIfInRange(Entity entity, Vector2 attackPos, float detectionRange)
     {
         var closestPointDistance = float.MaxValue;
 

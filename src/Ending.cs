@@ -38,12 +38,12 @@ public class Ending : MonoBehaviour
         // The door is a networked spawn, so only the server creates it.
         if (NetworkServer.active)
         {
-            WaitASecond(2f).Forget();
+            SpawnDoorAfterDelay(2f).Forget();
         }
     }
 
 
-    private async UniTask WaitASecond(float time)
+    private async UniTask SpawnDoorAfterDelay(float time)
     {
         await UniTask.Delay(System.TimeSpan.FromSeconds(time), false, PlayerLoopTiming.Update, destroyCancellationToken);
         var stageDoorItemEvent = NetworkPoolManager.Get(endingDoorPrefab, transform.position, Quaternion.identity).GetComponent<_02.Scripts.Entity.Item.StageDoorItemEvent>();

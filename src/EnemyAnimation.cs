@@ -49,7 +49,7 @@ public class EnemyAnimation : LivingEntityAnimation, IAttackAnimation, IMovement
     /// <summary>
     /// Only AttackSpeed changes are applied; the second argument is ignored.
     /// </summary>
-    private void OnStatChanged(StatType type, byte[] arg2)
+    private void OnStatChanged(StatType type, byte[] value)
     {
         if (type == StatType.AttackSpeed)
             SetAttackSpeed(CurrentEntity.Stat.AttackSpeed.Value * _baseAttackAniLength);

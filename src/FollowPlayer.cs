@@ -19,7 +19,7 @@ public class FollowPlayer : MonoBehaviour
         _targetPlayer.OnTombstoneInitialized += OnPlayerDead;
     }
 
-    private void OnPlayerRevive(Player player, bool arg2)
+    private void OnPlayerRevive(Player player, bool isRevive)
     {
         _targetPlayer = player;
         _targetTombstone = null;

@@ -141,7 +141,7 @@ public class BossSkill_Charge : BossSkillHolder
 
                 // Items are thrown one second's worth of charge velocity ahead of their current
                 // position.
-                item.ThrowToPoint((Vector2)item.transform.position + targetVelocity, durationTime: 0.35f, height: 8f, damagable: true);
+                item.ThrowToPoint((Vector2)item.transform.position + targetVelocity, arcHeight: 0.35f, speed: 8f, damagable: true);
                 _attackedItem.Add(item);
             }
 

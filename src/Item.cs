@@ -408,12 +408,12 @@ public class Item : NetworkBehaviour, IWithData<Data.Items.Item>, IPoolSpawn, IP
     /// damagable flight hits the living entities it passes over, and rotateCount spins the sprite
     /// that many turns. The item is grounded on the server when it lands.
     /// </summary>
-    public void ThrowToPoint(Vector3 targetPosition, float durationTime = 1f, float height = 8f,
+    public void ThrowToPoint(Vector3 targetPosition, float arcHeight = 1f, float speed = 8f,
         bool damagable = false, float rotateCount = 0f, float stunRange = 0f)
     {
         if (IsHeld) return;
-        ThrowToPointAsync(targetPosition, durationTime, height, damagable, rotateCount, stunRange).Forget();
-        if (NetworkServer.active && netId != 0) RpcThrowToPoint(targetPosition, durationTime, height, rotateCount);
+        ThrowToPointAsync(targetPosition, arcHeight, speed, damagable, rotateCount, stunRange).Forget();
+        if (NetworkServer.active && netId != 0) RpcThrowToPoint(targetPosition, arcHeight, speed, rotateCount);
     }
 
     [ClientRpc]

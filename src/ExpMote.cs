@@ -177,10 +177,10 @@ public class ExpMote : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
         using var pooledList = ListPool<Player>.Get(out List<Player> availablePlayers);
         foreach (Player player in EntitySearcher.Players)
         {
-            float sqrtDistance = Vector2.SqrMagnitude((Vector2)player.Center.position - (Vector2)transform.position);
+            float sqrDistance = Vector2.SqrMagnitude((Vector2)player.Center.position - (Vector2)transform.position);
             // Ranges are compared as squared distances, which avoids a square root for each
             // player.
-            if (!player.PlayerStat.IsInitialized() || sqrtDistance >= player.PlayerStat.ExpEarnRange.Value * player.PlayerStat.ExpEarnRange.Value)
+            if (!player.PlayerStat.IsInitialized() || sqrDistance >= player.PlayerStat.ExpEarnRange.Value * player.PlayerStat.ExpEarnRange.Value)
             {
                 continue;
             }

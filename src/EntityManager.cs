@@ -127,7 +127,7 @@ public class EntityManager : MonoSingleton<EntityManager>
         var entityList = GetEntitiesByType(entityType);
         var maxDistance = float.MinValue;
         
-        Entity closestEntity = null;
+        Entity furthestEntity = null;
         foreach (var entity in entityList)
         {
             if (entity is LivingEntity { IsDead: true }) continue;
@@ -138,9 +138,9 @@ public class EntityManager : MonoSingleton<EntityManager>
             if (distance <= maxDistance) continue;
             
             maxDistance = distance;
-            closestEntity = entity;
+            furthestEntity = entity;
         }
-        return closestEntity;
+        return furthestEntity;
     }
 
     private readonly Dictionary<EntityType, List<Entity>> _entityTypeDictionary = new();

@@ -90,7 +90,7 @@ public class EntityManager : MonoSingleton<EntityManager>
         var entityList = GetEntitiesByType(entityType);
         // Squared distances are compared, which skips a square root per entity and gives the same
         // order.
-        var maxDistance = float.MaxValue;
+        var nearestDistance = float.MaxValue;
         
         Entity closestEntity = null;
         foreach (var entity in entityList)
@@ -101,9 +101,9 @@ public class EntityManager : MonoSingleton<EntityManager>
             
             var distance = (entity.CenterPos - position).sqrMagnitude;
             // A strict less-than keeps the first entity found on a tie.
-            if (distance >= maxDistance) continue;
+            if (distance >= nearestDistance) continue;
             
-            maxDistance = distance;
+            nearestDistance = distance;
             closestEntity = entity;
         }
         return closestEntity;

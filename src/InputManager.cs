@@ -326,7 +326,7 @@ public static class InputManager
 
             // Unresolved path such as "<Gamepad>/buttonSouth": the slice skips "/" and "{" and
             // drops the final "}", so "<Gamepad>/{Submit}" gives the usage "Submit".
-            var oldDevicePortion = rawPath[..firstSlashIdx];
+            var oldLayout = rawPath[..firstSlashIdx];
 
             var controlName = rawPath[(firstSlashIdx + 2)..^1];
             var fallback = GetPathByUsage("XInputController", controlName);
@@ -337,8 +337,6 @@ public static class InputManager
             }
 
             var legacyPath = inputBinding.path;
-
-            var oldLayout = oldDevicePortion;
 
             var newLayout = oldLayout switch
             {

@@ -17,7 +17,7 @@ namespace Items
             var mousePos = PlayerWatching.MousePos;
             // dist is the gap between the player center and the muzzle, so a cursor inside dist +
             // 0.3 would aim behind or at the muzzle.
-            var dist = ((Vector2)Player.CenterPos - (Vector2)GetAngledShotPos(angle)).magnitude;
+            var dist = (Player.CenterPos - (Vector2)GetAngledShotPos(angle)).magnitude;
             if (mousePos.magnitude <= dist + 0.3f)
             {
                  // Such a cursor is pushed to twice the muzzle distance along its direction; e.g.

@@ -207,7 +207,7 @@ public class Kiting : Movement
                 _curCornerBreakThrowTime = CornerBreakThrowTime;
             }
             else if (Vector2.Distance(border, transform.position) < 2f) {
-                var inner = ((Vector2)border - (Vector2)transform.position).normalized;
+                var inner = (border - (Vector2)transform.position).normalized;
                 // Near an edge, when the flee direction points toward the edge, the axis that runs
                 // into the wall is dropped so it slides along it.
                 if (Vector3.Dot(_direction, inner) > 0) {

@@ -13,7 +13,7 @@ public class OnEatDropItem : ItemEventBehaviour
 		}
 		
 		var item = (Item)sender;
-		var holder = (ItemHolder)e.ItemHolder;
+		var holder = e.ItemHolder;
 
 		// Item 이 null인 경우 처리
 		if (item == null)

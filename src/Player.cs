@@ -544,7 +544,7 @@ public class Player : LivingEntity, IExpTaker
             dynamicSize = Mathf.Lerp(50, 75, t);
         }
 
-        dynamicSize = (int)Mathf.RoundToInt(Mathf.Clamp(dynamicSize, 28f, 100f));
+        dynamicSize = Mathf.RoundToInt(Mathf.Clamp(dynamicSize, 28f, 100f));
 
         var textBuilder = preset.GetBuilder();
         textBuilder = textBuilder.SetFontSize((int)dynamicSize);

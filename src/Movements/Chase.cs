@@ -96,11 +96,11 @@ namespace Movements
                         continue;
 
                     var diff = (Vector2)currentPosition - (Vector2)monsterChase.CachedTransform.position;
-                    var sqrMagnitude = diff.magnitude;
-                    if (sqrMagnitude < 0.1f)
+                    var magnitude = diff.magnitude;
+                    if (magnitude < 0.1f)
                         continue;
                     
-                    avoidanceVector += diff.normalized / sqrMagnitude;
+                    avoidanceVector += diff.normalized / magnitude;
                     hasNearbyMonsters = true;
                 }
             }

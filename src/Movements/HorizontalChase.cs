@@ -67,13 +67,13 @@ public class HorizontalChase : Chase
             foreach (var target in results)
             {
                 var diff = (Vector2)position - (Vector2)target.transform.position;
-                var weight = diff.magnitude;
+                var distance = diff.magnitude;
                 // Colliders closer than 0.1 are skipped so the 1/distance weight does not blow up.
-                if(weight < 0.1f)
+                if(distance < 0.1f)
                     continue;
                 // Strength falls off as 1/distance: a neighbour 0.5 away pushes with 2, one 2 away
                 // with 0.5.
-                separationForce += diff.normalized / weight;
+                separationForce += diff.normalized / distance;
             }
             
             var canMove = distanceToTarget > SearchTarget.ChaseRange && CanMove;

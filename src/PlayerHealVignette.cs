@@ -69,20 +69,20 @@ public class PlayerHealVignette : ART_FitToScreenSize
         var topRight = Camera.ViewportToWorldPoint(Vector3.one);
 
         // 화면 크기 계산
-        float height = topRight.x - bottomLeft.x;
-        float width = topRight.y - bottomLeft.y;
+        float width = topRight.x - bottomLeft.x;
+        float height = topRight.y - bottomLeft.y;
 
         
         
         // 화면 크기에 맞게 스케일 설정
-        transform.localScale = new Vector3(height, width, 1);
+        transform.localScale = new Vector3(width, height, 1);
         
         if (_particleSystem != null)
         {
             ParticleSystem.ShapeModule shape = _particleSystem.shape;
             // Padding is scaled by the aspect ratio on the second axis so both edges are inset
             // proportionally.
-            shape.scale = new Vector3(height - _padding, width - _padding * (width / height), shape.scale.z);
+            shape.scale = new Vector3(width - _padding, height - _padding * (height / width), shape.scale.z);
         }
     }
     

@@ -48,9 +48,9 @@ public class MrFistWatch : BossWatch, IPoolable
     /// </summary>
     public float ConvertAngleToEllipse(float angle)
     {
-        float scale = angle * Mathf.Deg2Rad;
-        float x = Mathf.Cos(scale);
-        return Mathf.Atan2(Mathf.Sin(scale) * YRatio, x) * Mathf.Rad2Deg;
+        float angleRad = angle * Mathf.Deg2Rad;
+        float x = Mathf.Cos(angleRad);
+        return Mathf.Atan2(Mathf.Sin(angleRad) * YRatio, x) * Mathf.Rad2Deg;
     }
     
     /// <summary>
@@ -59,9 +59,9 @@ public class MrFistWatch : BossWatch, IPoolable
     /// </summary>
     public float InverseConvertAngleToEllipse(float angle)
     {
-        float scale = angle * Mathf.Deg2Rad;
-        float x = Mathf.Cos(scale);
-        return Mathf.Atan2(Mathf.Sin(scale) / YRatio, x) * Mathf.Rad2Deg;
+        float angleRad = angle * Mathf.Deg2Rad;
+        float x = Mathf.Cos(angleRad);
+        return Mathf.Atan2(Mathf.Sin(angleRad) / YRatio, x) * Mathf.Rad2Deg;
     }
 
     /// <summary>

@@ -35,11 +35,11 @@ namespace Items
       PlaySound(Data.SoundEffect, 0.2f);
 
       // The effect is built on every client, but only the owner spawns the bullet below.
-      var sort = NetworkSingleton<EffectManager>.Instance.CreateWeaponEffect(GetAngledShotPos(angle), GetShotDir(angle).GetAngle(), Data.EffectPrefab);
-      sort.transform.localScale = PlayerAttack.transform.lossyScale;
+      var effect = NetworkSingleton<EffectManager>.Instance.CreateWeaponEffect(GetAngledShotPos(angle), GetShotDir(angle).GetAngle(), Data.EffectPrefab);
+      effect.transform.localScale = PlayerAttack.transform.lossyScale;
       // Multiplying by the x scale mirrors the effect's rotation when the player is flipped, where
       // x is -1.
-      sort.transform.eulerAngles *= PlayerAttack.transform.lossyScale.x;
+      effect.transform.eulerAngles *= PlayerAttack.transform.lossyScale.x;
 
       if (!Player.isOwned) return;
 

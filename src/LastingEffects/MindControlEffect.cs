@@ -259,16 +259,16 @@ namespace LastingEffects
 				         .Where(x => x.Player.LastingEffectHolder.HasEffect<MindControlEffect>())
 				         .ToArray())
 			{
-				var otherPos = ((Vector2)po.transform.position - position).magnitude;
+				var distanceToOther = ((Vector2)po.transform.position - position).magnitude;
 
 				// 거리가 충분히 멀면 넘어가기
-				if (otherPos > SeparationRadius) continue;
+				if (distanceToOther > SeparationRadius) continue;
 
 				// 너무 뭉쳐있으면 무시
-				if (otherPos < 0.1f) continue;
+				if (distanceToOther < 0.1f) continue;
 
 				// 인접 플레이어가 있으면 반대 방향으로 밀어내 충돌 방지
-				separationVector += ((Vector2)currentPlayer.transform.position - (Vector2)po.transform.position).normalized * (SeparationRadius / otherPos - 1f);
+				separationVector += ((Vector2)currentPlayer.transform.position - (Vector2)po.transform.position).normalized * (SeparationRadius / distanceToOther - 1f);
 			}
 
 			return separationVector.normalized;

@@ -161,9 +161,9 @@ public class NetworkWeapon : NetworkBehaviour, IWithData<Weapon>, IPoolable
     {
         // Held weapons charge CoolTime here, by frame time with the time scale undone and
         // multiplied by the holder's attack speed.
-        var dd = Time.deltaTime * MonoSingleton<TimeManager>.Instance.InverseTimeScale *
+        var charge = Time.deltaTime * MonoSingleton<TimeManager>.Instance.InverseTimeScale *
                  Player.Stat.AttackSpeed.Value;
-        CoolTime += dd;
+        CoolTime += charge;
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ namespace LastingEffects
         {
             // Starting at the threshold makes the first tick land on the first update instead of a
             // second later.
-            _timer = 1f;
+            _timer = Delay;
             UpdateEventHelper.Create(OnUpdate, PlayerLoopTiming.Update, RemoveCancelToken);
         }
 
@@ -41,7 +41,7 @@ namespace LastingEffects
             // Damage is dealt only on the server; clients run the loop but return early.
             if(NetworkServer.active == false) return;
 
-            if (_timer < 1f)
+            if (_timer < Delay)
             {
                 _timer += Time.deltaTime;
                 return;

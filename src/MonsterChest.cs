@@ -136,8 +136,8 @@ public class MonsterChest : BaseRewardChestItemEvent
         // WaveRunner가 활성 상태면 문 해제를 위임 (클리어/실패 시 잠금 해제)
         // StopWaveRunner()는 NetworkServer.Destroy()만 호출하고 SetActive(false)를 건너뛰므로
         // OnDisable을 트리거하지 못하여 문이 영구 잠김되는 버그 방지
-        var wr = FindFirstObjectByType<WaveRunner>();
-        if (wr != null && wr.IsWaveActive)
+        var waveRunner = FindFirstObjectByType<WaveRunner>();
+        if (waveRunner != null && waveRunner.IsWaveActive)
         {
             Debug.Log($"[MonsterChest] WaveRunner 활성 중 — 문 해제를 WaveRunner에 위임");
             return;

@@ -422,9 +422,9 @@ public class PlayerEat : NetworkBehaviour, IPoolable, IPlayerInput
         // The item's eat speed shortens the whole animation, and whatever is left after the start
         // and end phases is filled with bites. At speed 1 this gives 3 → 2.15 → 8 bites. At speed
         // 2 it gives 1.5 → 0.65 → 2 bites. At speed 4 it gives 0.75 → −0.1 → 0 bites.
-        var time1 = AnimationTime / item.Data.Interaction.EatSpeed;
-        var time2 = time1 - EatStartAnimationTime - EatEndAnimationTime;
-        EatCount = time2 <= 0 ? 0 : Mathf.FloorToInt(time2 / EatBiteAnimationTime);
+        var animationDuration = AnimationTime / item.Data.Interaction.EatSpeed;
+        var bitePhaseDuration = animationDuration - EatStartAnimationTime - EatEndAnimationTime;
+        EatCount = bitePhaseDuration <= 0 ? 0 : Mathf.FloorToInt(bitePhaseDuration / EatBiteAnimationTime);
 
         if (_player.isLocalPlayer)
         {

@@ -72,8 +72,8 @@ public class LastingEffectFloor : FloorAttack
                 // Cells outside the circle are skipped. y is then halved to squash the circle into
                 // an ellipse, and each point is pulled 0.5 toward the centre.
                 position.y /= 2f;
-                var position1 = transform.position + position - position.normalized * 0.5f;
-                _effectPrefabs.Add(PoolManager.Get(_effectPrefab, position1));
+                var worldPosition = transform.position + position - position.normalized * 0.5f;
+                _effectPrefabs.Add(PoolManager.Get(_effectPrefab, worldPosition));
             }
         }
     }

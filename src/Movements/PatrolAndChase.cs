@@ -64,16 +64,16 @@ public class PatrolAndChase : Movement {
             var targetPosition = SearchTarget.TargetEntity.transform.position;
             // True only when farther than ChaseRange; within it the creature stops and holds
             // position.
-            var inChaseRange = Vector2.Distance(transform.position, targetPosition) > SearchTarget.ChaseRange &&
+            var canMove = Vector2.Distance(transform.position, targetPosition) > SearchTarget.ChaseRange &&
                                CanMove;
-            if (inChaseRange) {
+            if (canMove) {
                 RigidBodyMove.SetDestination(targetPosition);
             }
             else {
                 RigidBodyMove.SetDestination(transform.position);
             }
 
-            MovementAnimation?.OnMoveStateChanged(inChaseRange);
+            MovementAnimation?.OnMoveStateChanged(canMove);
         }
     }
 

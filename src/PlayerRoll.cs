@@ -38,7 +38,7 @@ public class PlayerRoll : NetworkBehaviour, IPlayerInput
     public  Vector2 RollingVelocity => _currentVelocity;
     private float   _timer;
 
-    private async UniTask kea()
+    private async UniTask InitializeWhenStatsReady()
     {
         await UniTask.WaitUntil(_playerStatStorage.IsInitialized);
         if (NetworkServer.active) OnRollValueChanged();
@@ -117,7 +117,7 @@ public class PlayerRoll : NetworkBehaviour, IPlayerInput
     public override void OnStartAuthority()
     {
         base.OnStartAuthority();
-        kea().Forget();
+        InitializeWhenStatsReady().Forget();
     }
 
     private void OnPickup(object sender, ItemEventArgs e)

@@ -379,7 +379,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
     {
         var startTime = Time.time;
 
-        var curcurcur = _player.Item.itemSpriteTransform.localPosition;
+        var spriteStartLocalPos = _player.Item.itemSpriteTransform.localPosition;
 
         if(_player.isLocalPlayer)
             ShakeCamera.Instance.GoShake(2.0f, 0.5f);
@@ -406,7 +406,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
 
             if (startTime + timeLeft < Time.time) break;
             var t = (Time.time - startTime) / timeLeft;
-            _player.Item.itemSpriteTransform.localPosition = Vector3.Lerp(curcurcur, _player.Item.itemSpriteTransformOffset, t) +
+            _player.Item.itemSpriteTransform.localPosition = Vector3.Lerp(spriteStartLocalPos, _player.Item.itemSpriteTransformOffset, t) +
                                                              Vector3.up * _superKnockBackHightCurve.Evaluate(t);
         }
 
@@ -423,7 +423,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
 
         var startTime = Time.time;
 
-        var curcurcur = _player.Item.itemSpriteTransform.localPosition;
+        var spriteStartLocalPos = _player.Item.itemSpriteTransform.localPosition;
 
         var targetPos = _player.CenterPos + force;
         
@@ -478,7 +478,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
             }
 
             var t = (Time.time - startTime) / timeLeft;
-            _player.Item.itemSpriteTransform.localPosition = Vector3.Lerp(curcurcur, _player.Item.itemSpriteTransformOffset, t) +
+            _player.Item.itemSpriteTransform.localPosition = Vector3.Lerp(spriteStartLocalPos, _player.Item.itemSpriteTransformOffset, t) +
                                                              Vector3.up * _superWallKnockBackHightCurve.Evaluate(t);
 
             await UniTask.Yield();

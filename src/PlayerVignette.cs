@@ -88,7 +88,7 @@ public class PlayerVignette : ART_FitToScreenSize
         // max.
         float newPower = GetHealthRatio() * 3;
         _toAlphaFactor = Mathf.Lerp(0.4f, 0.05f, newPower);
-        float durationTemp = Mathf.Lerp(_minTweenDuration, _maxTweenDuration, newPower);
+        float tweenDuration = Mathf.Lerp(_minTweenDuration, _maxTweenDuration, newPower);
 
         // The tween is rebuilt on each low-health change so its depth and speed follow the current
         // health.
@@ -97,7 +97,7 @@ public class PlayerVignette : ART_FitToScreenSize
             _yoyoTweener?.Kill();
             
             _yoyoTweener = _spriteRenderer
-                .DOFade(_fromAlpha, durationTemp)
+                .DOFade(_fromAlpha, tweenDuration)
                 .SetEase(Ease.InOutQuad)
                 .SetLoops(-1, LoopType.Yoyo)
                 .From(_fromAlpha + _toAlphaFactor)

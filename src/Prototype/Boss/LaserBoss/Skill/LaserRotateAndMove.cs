@@ -56,10 +56,10 @@ namespace Prototype.Boss.LaserBoss.Skill
                         Boss.CurrentEntity);
                     // Each beam runs its own task; the movement below goes on without waiting for
                     // the warnings.
-                    UniTask.Void(Test, cancellationToken);
+                    UniTask.Void(RunSpinningLaser, cancellationToken);
                     continue;
 
-                    async UniTaskVoid Test(CancellationToken token)
+                    async UniTaskVoid RunSpinningLaser(CancellationToken token)
                     {
                         handles[li].Origin.transform.localRotation = Quaternion.Euler(0, 0, 360f / laserCount * li);
                         await handles[li].WarningAsync(token);

@@ -46,15 +46,15 @@ namespace Prototype.Boss.SnowmanBoss.Skill
                 CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, destroyCancellationToken);
             var shotCancellationToken = cancellationTokenSource.Token;
             
-            var players1 = new System.Collections.Generic.List<Player>();
+            var alivePlayers = new System.Collections.Generic.List<Player>();
             foreach (var playerObjectController in PlayerManager.Players)
             {
                 if (!playerObjectController.Player.IsDead)
                 {
-                    players1.Add(playerObjectController.Player);
+                    alivePlayers.Add(playerObjectController.Player);
                 }
             }
-            if(players1.Count == 0)
+            if(alivePlayers.Count == 0)
             {
                 StopSkill();
                 return;
@@ -63,8 +63,8 @@ namespace Prototype.Boss.SnowmanBoss.Skill
             // player is chosen.
             if (Target == null || (Target is LivingEntity l && l.IsDead))
             {
-                var index = Random.Range(0, players1.Count);
-                Target = players1[index];
+                var index = Random.Range(0, alivePlayers.Count);
+                Target = alivePlayers[index];
             }
             if (Target == null)
             {

@@ -235,10 +235,10 @@ namespace Prototype.Boss.MagneticBoss.Skill
                     // and paired with a short, strong knockback.
                     var builder = Boss.GetAttackEvent(default, 1f);
                     var attack = builder.Build();
-                    var event1 = builder.SetDamage(attack.damage * collisionDamageMultiplier)
+                    var collisionEvent = builder.SetDamage(attack.damage * collisionDamageMultiplier)
                         .SetDirection(direction).SetKnockBackTime(0.3f)
                         .SetStrength(2.5f).Build();
-                    player.TakeDamage(event1);
+                    player.TakeDamage(collisionEvent);
                 }
 
                 // Rolling players escape the stun; the client checks rolling again before the

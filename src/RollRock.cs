@@ -313,7 +313,7 @@ public class RollRock : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     }
 
     [ServerAttribute]
-    private void BulletExplosion(Vector2 pos, float arg2)
+    private void BulletExplosion(Vector2 pos, float range)
     {
         if (!(isServer))
             return;

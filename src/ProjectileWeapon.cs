@@ -64,7 +64,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
         {
             _maxAmmo = value;
             // Shrinking the magazine cuts current ammo down to the new effective size.
-            CurrentAmmo = Mathf.Clamp(CurrentAmmo, 0, (int)MaxAmmo);
+            CurrentAmmo = Mathf.Clamp(CurrentAmmo, 0, MaxAmmo);
             OnAmmoUpdated?.Invoke(CurrentAmmo, CurrentAmmo);
         }
     }
@@ -139,7 +139,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
         if (player != null)
         {
             PlayerReload = player.GetComponent<PlayerReload>();
-            CurrentAmmo = Mathf.Min(CurrentAmmo, (int)MaxAmmo);
+            CurrentAmmo = Mathf.Min(CurrentAmmo, MaxAmmo);
             OnAmmoUpdated?.Invoke(CurrentAmmo, CurrentAmmo);
             OnAmmoTypeChanged?.Invoke(AmmoType);
         }
@@ -240,7 +240,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
         // clamped to 0..MaxAmmo.
         if (amount > 0 && AmmoType != global::Data.Weapons.AmmoType.Infinite)
             OnAmmoAdded?.Invoke(amount);
-        CurrentAmmo = Mathf.Clamp(CurrentAmmo + amount, 0, (int)MaxAmmo);
+        CurrentAmmo = Mathf.Clamp(CurrentAmmo + amount, 0, MaxAmmo);
     }
 
     protected virtual void BulletCreated(Bullet bullet)

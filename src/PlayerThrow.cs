@@ -215,7 +215,7 @@ public class PlayerThrow : NetworkBehaviour, IPlayerInput
         if (_isLastWatching)
         {
             var mousePos = Define.MousePos;
-            var playerCenter = (Vector2)_player.CenterPos;
+            var playerCenter = _player.CenterPos;
             localDir = (mousePos - playerCenter).normalized * (itemMaxThrowRange * 0.8f);
         }
         else
@@ -557,7 +557,7 @@ public class PlayerThrow : NetworkBehaviour, IPlayerInput
             }
 
             mousePos = Define.MousePos;
-            var playerCenter = (Vector2)_player.CenterPos;
+            var playerCenter = _player.CenterPos;
             var localCursorDir = mousePos - playerCenter;
             var distance = localCursorDir.magnitude;
 

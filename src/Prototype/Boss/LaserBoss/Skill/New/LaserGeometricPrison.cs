@@ -71,7 +71,7 @@ namespace Prototype.Boss.LaserBoss.Skill.New
             {
                 // Each prison is centred on where the target is at that moment, so later prisons
                 // follow the player's movement.
-                var pos = (Vector2)_target.CenterPos;
+                var pos = _target.CenterPos;
                 var handles = new LaserHandle[vertexCount];
                 var vertices = new Vector2[vertexCount];
 

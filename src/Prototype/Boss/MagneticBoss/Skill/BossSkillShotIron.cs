@@ -222,7 +222,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
             var duration = Vector2.Distance(ironTransform.localPosition, 
                 iron.Item.itemSpriteTransformOffset) / 20f;
             
-            await LMotion.Create((Vector3)ironTransform.localPosition, 
+            await LMotion.Create(ironTransform.localPosition, 
                     iron.Item.itemSpriteTransformOffset,
                     duration)
                 .WithEase(shotHeightCurve)

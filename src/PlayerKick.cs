@@ -291,8 +291,7 @@ public class PlayerKick : NetworkBehaviour, IPlayerInput
         var watchDirection = _localPlayer.Watching.IsWatchingLeft == true ? Vector2.left : Vector2.right;
         var size = kickSize * _localPlayer.PlayerScaleController.PlayerScale;
         var top = (Vector2) transform.position + ((size.x / 2f) * watchDirection) + size.y / 2f * Vector2.up + new Vector2(kickOffset.x * watchDirection.x, kickOffset.y);
-         var itemsCast = ItemManager.BoxCastAll(top, kickSize);
-         return itemsCast;
+         return ItemManager.BoxCastAll(top, kickSize);
     }
     
     public ZLinq.ValueEnumerable<ZLinq.Linq.OfType<ZLinq.Linq.Select<ZLinq.Linq.FromEnumerable<RaycastHit2D>, RaycastHit2D, IDamageTaker>, IDamageTaker, LivingEntity>, LivingEntity> KickLivingEntityCast()

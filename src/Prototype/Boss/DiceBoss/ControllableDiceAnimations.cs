@@ -451,8 +451,7 @@ namespace Prototype.Boss.DiceBoss
             // Snaps to the nearest diagonal. For example, 100 degrees gives round(55/90)=1, so
             // 135. Results can be 45, 135, 225, 315 or 405, and 405 wraps to 45 in
             // GetRotationAxis.
-            var roundedAngle = Mathf.Round((angle - 45f) / 90f) * 90f + 45f;
-            return roundedAngle;
+            return Mathf.Round((angle - 45f) / 90f) * 90f + 45f;
         }
 
         public async UniTask DespawnAsync()

@@ -120,12 +120,12 @@ namespace Prototype.Boss.BomberBoss.Variation
                 {
                     foundPath = true;
                     var stack = new Stack<Vector2Int>();
-                    var temp = currentNode;
+                    var pathNode = currentNode;
                     // The start node has no parent, so the walk stops before pushing it.
-                    while (temp.Parent != null)
+                    while (pathNode.Parent != null)
                     {
-                        stack.Push(temp.Position);
-                        temp = temp.Parent;
+                        stack.Push(pathNode.Position);
+                        pathNode = pathNode.Parent;
                     }
 
                     while (stack.Count > 0)

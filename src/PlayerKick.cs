@@ -219,9 +219,9 @@ public class PlayerKick : NetworkBehaviour, IPlayerInput
                     continue;
                 }
                 
-                if (entity is Player player2)
+                if (entity is Player otherPlayer)
                 {
-                    if(player2 == _localPlayer || _localPlayer.Item.Holder == player2.ItemHolder)
+                    if(otherPlayer == _localPlayer || _localPlayer.Item.Holder == otherPlayer.ItemHolder)
                         continue; //팀원은 고려하지 않는다
                     CmdOnKickDetectPlayer(attackEvent);
                     if (attackCount > 0)
@@ -230,11 +230,11 @@ public class PlayerKick : NetworkBehaviour, IPlayerInput
                     CmdOnKickEntity(attackEvent);
                     _attackedEntity.Add(new KickedTargetInfo()
                     {
-                        LivingEntity = player2,
-                        Item = player2.Item
+                        LivingEntity = otherPlayer,
+                        Item = otherPlayer.Item
                     });
-                    player2.Item.CmdOnKick(_localPlayer, watchDirection * _localPlayer.PlayerStat.KickPower.Value);
-                    player2.CmdOnKick();
+                    otherPlayer.Item.CmdOnKick(_localPlayer, watchDirection * _localPlayer.PlayerStat.KickPower.Value);
+                    otherPlayer.CmdOnKick();
                     continue;
                 }        
             }

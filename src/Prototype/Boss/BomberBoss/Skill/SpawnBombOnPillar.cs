@@ -41,7 +41,7 @@ namespace Prototype.Boss.BomberBoss.Skill
             while (timer > 0f)
             {
                 // Big1x1 블록 타입의 위치들
-                var positions1x1 = Boss.Map.GetPositionsByCellType(BomberMap.C.BigB)
+                var bigBombCellPositions = Boss.Map.GetPositionsByCellType(BomberMap.C.BigB)
                     .Where(position =>
                     {
                         // Skips cells with a pillar, cells that already have a bomb, and cells in
@@ -59,7 +59,7 @@ namespace Prototype.Boss.BomberBoss.Skill
                     .ToList();
 
                 // 1x1 블록 타입 위치들
-                var positions1x1_1 = Boss.Map.GetPositionsByCellType(BomberMap.C.BomP)
+                var bombCellPositions = Boss.Map.GetPositionsByCellType(BomberMap.C.BomP)
                     .Where(position =>
                     {
                         if (Boss.Map.IsPillarAt(position)) return false;
@@ -75,14 +75,14 @@ namespace Prototype.Boss.BomberBoss.Skill
                     .ToList();
 
                 // Big bombs are allowed only on BigB cells; BomP cells always get the normal bomb.
-                var positions = positions1x1.Concat(positions1x1_1).ToList();
+                var positions = bigBombCellPositions.Concat(bombCellPositions).ToList();
 
                 if (positions.Count > 0)
                 {
                     // 설치할 폭탄 position
                     var targetBombPosition = positions[Random.Range(0, positions.Count)];
                     // 설치할 폭탄이 Big 폭탄이려면?
-                    var isBigBomb = positions1x1.Contains(targetBombPosition)
+                    var isBigBomb = bigBombCellPositions.Contains(targetBombPosition)
                                     && Random.value < 0.5f;
 
                     BossWatch.SetWatchDir((Vector2)(targetBombPosition - Boss.CurrentMapPosition));

@@ -32,8 +32,8 @@ public class PlayerWriggle : NetworkBehaviour
 
     public event System.Action<float> OnWriggleGaugeUpdate;
 
-    LocalCalculatedValue.Calculator _calculator;
-    LocalCalculatedValue.Calculator _calculator2;
+    LocalCalculatedValue.Calculator _orthographicSizeCalculator;
+    LocalCalculatedValue.Calculator _targetYOffsetCalculator;
 
     private float _orthographicSizeValue;
     private float _targetYOffsetValue;
@@ -107,10 +107,10 @@ public class PlayerWriggle : NetworkBehaviour
         _isNoNeedHeld = wriggleInfo.IsNoNeedHeld;
         _isSweating = wriggleInfo.IsSweating;
         
-        _calculator = new LocalCalculatedValue.Calculator(this, _orthographicSizeValue, CalculateTypeEnum.Fix, CalculatorOrderType.Default);
-        _calculator2 = new LocalCalculatedValue.Calculator(this, _targetYOffsetValue, CalculateTypeEnum.Fix,  CalculatorOrderType.Default);
-        Define.CinemachineCamera.OrthographicSizeValue.AddCalculator(_calculator, 0.2f);
-        Define.CinemachineCamera.TargetYOffsetValue.AddCalculator(_calculator2, 0.3f);
+        _orthographicSizeCalculator = new LocalCalculatedValue.Calculator(this, _orthographicSizeValue, CalculateTypeEnum.Fix, CalculatorOrderType.Default);
+        _targetYOffsetCalculator = new LocalCalculatedValue.Calculator(this, _targetYOffsetValue, CalculateTypeEnum.Fix,  CalculatorOrderType.Default);
+        Define.CinemachineCamera.OrthographicSizeValue.AddCalculator(_orthographicSizeCalculator, 0.2f);
+        Define.CinemachineCamera.TargetYOffsetValue.AddCalculator(_targetYOffsetCalculator, 0.3f);
         
         Define.CinemachineCamera.SetFollow(_wriggleCameraTransform);
         
@@ -164,8 +164,8 @@ public class PlayerWriggle : NetworkBehaviour
 
     public void CameraOut()
     {
-        Define.CinemachineCamera.OrthographicSizeValue.RemoveCalculator(_calculator, 0.5f);
-        Define.CinemachineCamera.TargetYOffsetValue.RemoveCalculator(_calculator2, 0.5f);
+        Define.CinemachineCamera.OrthographicSizeValue.RemoveCalculator(_orthographicSizeCalculator, 0.5f);
+        Define.CinemachineCamera.TargetYOffsetValue.RemoveCalculator(_targetYOffsetCalculator, 0.5f);
         
         if(_player.isOwned && _player.PlayerController.PlayerType != PlayerType.AI)
             Define.CinemachineCamera.SetFollow(_player.transform);

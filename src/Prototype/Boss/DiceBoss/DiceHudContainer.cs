@@ -82,11 +82,11 @@ namespace Prototype.Boss.DiceBoss
             var itemSize = 100f; // 기본 크기
             // Width of the first die is used for all; 100 is the fallback while the rect has no
             // laid-out size yet.
-            if (Dices[0].DiceHud.TryGetComponent(out RectTransform rtm))
+            if (Dices[0].DiceHud.TryGetComponent(out RectTransform firstDiceRect))
             {
-                if (rtm.rect.width > 1f) // 렌더링 된 경우
+                if (firstDiceRect.rect.width > 1f) // 렌더링 된 경우
                 {
-                    itemSize = rtm.rect.width;
+                    itemSize = firstDiceRect.rect.width;
                 }
             }
 

@@ -42,13 +42,11 @@ public class PlayerStatByLevel : NetworkBehaviour
             // its per-level value unchanged.
             if (stat.Key == StatType.MaxHealth)
             {
-                var levelMultiplier = countStat.HealthMultiplier;
-                value *= levelMultiplier;
+                value *= countStat.HealthMultiplier;
             }
             else if (stat.Key == StatType.AttackDamage)
             {
-                var levelMultiplier = countStat.AttackDamageMultiplier;
-                value *= levelMultiplier;
+                value *= countStat.AttackDamageMultiplier;
             }
                 
             _player.Stat.Stats[stat.Key].BaseValue += value;

@@ -572,8 +572,7 @@ public class PlayerMove : MonoBehaviour, IPlayerInput
         // skipped in that case.
         while (elapsed < duration)
         {
-            var pos = Vector3.Lerp(startPos, target, elapsed / duration);
-            transform.position = pos;
+            transform.position = Vector3.Lerp(startPos, target, elapsed / duration);
 
             await UniTask.Yield(_player.Item.TweenCts);
             elapsed += Time.deltaTime;

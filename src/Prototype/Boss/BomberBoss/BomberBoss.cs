@@ -274,10 +274,10 @@ namespace Prototype.Boss.BomberBoss
 
             // After the rebuild the boss pops out of the pillar under it, or else it is moved onto
             // the nearest pillar; if no pillar is found, it stays where it is.
-            var hasPillar = Map.GetElementAtPosition(CurrentMapPosition) as DestructibleBomberPillar;
-            if (hasPillar != null)
+            var pillarUnderBoss = Map.GetElementAtPosition(CurrentMapPosition) as DestructibleBomberPillar;
+            if (pillarUnderBoss != null)
             {
-                RpcPlayPopAnimation(hasPillar.CurrentMapPosition);
+                RpcPlayPopAnimation(pillarUnderBoss.CurrentMapPosition);
             }
             else
             {

@@ -105,9 +105,9 @@ namespace Prototype.Boss.LaserBoss.Skill
             }
             finally
             {
-                for (int rev2 = handles.Length - 1; rev2 >= 0; rev2--)
+                for (int i = handles.Length - 1; i >= 0; i--)
                 {
-                    handles[rev2].TurnOffAsync().Forget();
+                    handles[i].TurnOffAsync().Forget();
                 }
             }
 

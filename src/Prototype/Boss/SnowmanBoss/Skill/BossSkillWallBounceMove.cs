@@ -100,10 +100,10 @@ namespace Prototype.Boss.SnowmanBoss.Skill
                 if (!WorldBound.IsIn(spawnCenter,outOfBoundsPadding+radius))
                 {
                     Vector2 nearestSpawnPoint = WorldBound.FindClosestEdgePoint(spawnCenter, outOfBoundsPadding + radius);
-                    Vector2 bossPos2 = BossBase.transform.position;
+                    Vector2 bossPos = BossBase.transform.position;
                     // Offset from transform to entity center, kept so the center, not the
                     // transform, lands on the edge point.
-                    Vector2 currentOffset = spawnCenter - bossPos2;
+                    Vector2 currentOffset = spawnCenter - bossPos;
 
                     Vector3 newBossPos = new Vector3(
                         nearestSpawnPoint.x - currentOffset.x,

@@ -261,9 +261,9 @@ public class RafflesiaWatch : BossWatch
         if (_animationAngles.Count == 0) return;
 
         float closestAngle = _animationAngles[0];
-        float closestAngle2 = _animationAngles[0];
+        float tweenClosestAngle = _animationAngles[0];
         // Two nearest poses are tracked. closestAngle is nearest to the target and becomes the
-        // tween end; closestAngle2 is nearest to the angle currently shown and chooses the start
+        // tween end; tweenClosestAngle is nearest to the angle currently shown and chooses the start
         // pivot.
         float closestDifference = Mathf.Abs(Mathf.DeltaAngle(TargetAngle, _animationAngles[0]));
         float tweenClosestDifference = Mathf.Abs(Mathf.DeltaAngle(_animationAngle, _animationAngles[0]));
@@ -283,7 +283,7 @@ public class RafflesiaWatch : BossWatch
             if (tweenDifference < tweenClosestDifference)
             {
                 tweenClosestDifference = tweenDifference;
-                closestAngle2 = angle;
+                tweenClosestAngle = angle;
             }
         }
 
@@ -327,7 +327,7 @@ public class RafflesiaWatch : BossWatch
             // GetLookAngle(start) overwrites _animationAngle with the given pose before converting
             // it. The tween start and end were captured above, and the next unparameterised call
             // recomputes _animationAngle from them.
-            var startLookAngle = GetLookAngle(closestAngle2);
+            var startLookAngle = GetLookAngle(tweenClosestAngle);
             var endLookAngle = GetLookAngle(closestAngle);
             
             _endPivot = null;

@@ -112,7 +112,7 @@ namespace Scripts
                 }
                 else if (!boss.IsMovementStopped)
                 {
-                    var toTargetVector = ((Vector3)target - position).normalized;
+                    var toTargetVector = (target - position).normalized;
                     var toCenterOutVector = (position - zoneCollider.bounds.center).normalized;
                     if (Vector2.Dot(toTargetVector, boss.CurrentVelocity.normalized) < 0)
                         boss.Bounce(toCenterOutVector);

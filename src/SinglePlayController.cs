@@ -35,7 +35,7 @@ public class SinglePlayController : NetworkBehaviour
         }
     }
 
-    private void OnPlayerRemoved(int arg1, int arg2)
+    private void OnPlayerRemoved(int playerId, int connectionId)
     {
         OnPlayerCountChanged();
     }

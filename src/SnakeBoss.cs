@@ -552,10 +552,10 @@ public class SnakeBoss : BossBase
             { SoundEnum = sfx, Position = transform.position, Volume = 1, MinDistance = 3, MaxDistance = 30f });
     }
 
-    private void OnAttackSpeedChanged(float arg1, float arg2)
+    private void OnAttackSpeedChanged(float oldValue, float newValue)
     {
         if(NetworkServer.active)
-            BossAnimator.SetFloat(AttackSpeedHash, arg2);
+            BossAnimator.SetFloat(AttackSpeedHash, newValue);
     }
     
     #endregion

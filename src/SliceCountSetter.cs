@@ -9,7 +9,7 @@ public class SliceCountSetter : MonoBehaviour
     [SerializeField] private float _offset = 0f;
 
     private static readonly int MainTex = Shader.PropertyToID("_MainTex");
-    private static readonly int Progress1 = Shader.PropertyToID("_Progress");
+    private static readonly int Progress = Shader.PropertyToID("_Progress");
     private static readonly int CurrentTextureCount = Shader.PropertyToID("_CurrentTextureCount");
     private static readonly int Rotation = Shader.PropertyToID("_Rotation");
 
@@ -57,7 +57,7 @@ public class SliceCountSetter : MonoBehaviour
                 var currentValue = _groundTransform.position.y - transform.position.y;
                 currentValue = currentValue * _scale + _offset;
                 currentValue = Mathf.Clamp(-currentValue, 0, 1);
-                _propertyBlock.SetFloat(Progress1, currentValue);
+                _propertyBlock.SetFloat(Progress, currentValue);
             }
 
             _propertyBlock.SetFloat(CurrentTextureCount, currentTextureCount);

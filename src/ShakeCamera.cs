@@ -33,28 +33,28 @@ public class ShakeCamera : MonoSingleton<ShakeCamera>
     /// </summary>
     private void GetCinemachineComponents(Unity.Cinemachine.CinemachineCamera vcam, float basicStrength = 0f)
     {
-        CinemachineBasicMultiChannelPerlin temp = vcam.GetComponent<CinemachineBasicMultiChannelPerlin>();
-        if (temp == null)
+        CinemachineBasicMultiChannelPerlin noise = vcam.GetComponent<CinemachineBasicMultiChannelPerlin>();
+        if (noise == null)
         {
             Debug.LogWarning("CinemachineBasicMulti is not found AddCinemachineComponent");
             vcam.gameObject.AddComponent<CinemachineBasicMultiChannelPerlin>();
             return;
         }
 
-        temp.NoiseProfile = Resources.Load<NoiseSettings>("CustomCameraShake");
-        temp.AmplitudeGain = basicStrength;
-        temp.FrequencyGain = 2;
+        noise.NoiseProfile = Resources.Load<NoiseSettings>("CustomCameraShake");
+        noise.AmplitudeGain = basicStrength;
+        noise.FrequencyGain = 2;
 
         // A reusable tween that eases the amplitude back to the camera's base strength; it is
         // restarted on each shake rather than rebuilt.
-        Tweener temp2 = DOTween.To(() => temp.AmplitudeGain, x => temp.AmplitudeGain = x, basicStrength, 1f)
+        Tweener shakeTween = DOTween.To(() => noise.AmplitudeGain, x => noise.AmplitudeGain = x, basicStrength, 1f)
             .SetAutoKill(false)
             .SetEase(Ease.Linear)
             .SetUpdate(true);
-        _basicStrengths[temp2] = basicStrength;
-        _shakes.Add(temp2);
+        _basicStrengths[shakeTween] = basicStrength;
+        _shakes.Add(shakeTween);
 
-        _cinemachineBasicMultis.Add(temp);
+        _cinemachineBasicMultis.Add(noise);
     }
 
     public void GoShake(float power, float time = 0.5f)

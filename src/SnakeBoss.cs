@@ -1011,7 +1011,7 @@ public class SnakeBoss : BossBase
         else
         {
             // 목표 지점이 _leaderPositions 상의 위치에 있는 경우
-            float tempDistance = distanceToGroundLeader;
+            float walkedDistance = distanceToGroundLeader;
             bool pointFound = false;
 
             // The trail is walked from newest to oldest, adding up segment lengths until the
@@ -1021,9 +1021,9 @@ public class SnakeBoss : BossBase
             {
                 float segmentDistance = Vector3.Distance(_leaderPositions[i], _leaderPositions[i - 1]);
 
-                if (tempDistance + segmentDistance >= targetDistanceFromGroundLeader)
+                if (walkedDistance + segmentDistance >= targetDistanceFromGroundLeader)
                 {
-                    var t = (targetDistanceFromGroundLeader - tempDistance) / segmentDistance;
+                    var t = (targetDistanceFromGroundLeader - walkedDistance) / segmentDistance;
                     targetPosition = Vector3.Lerp(_leaderPositions[i], _leaderPositions[i - 1], t);
 
                     Vector3 nextPosition = i == _leaderPositions.Count - 1 ? currentHeadPosition : _leaderPositions[i + 1];
@@ -1041,13 +1041,13 @@ public class SnakeBoss : BossBase
                     break;
                 }
 
-                tempDistance += segmentDistance;
+                walkedDistance += segmentDistance;
             }
 
             // 리더 위치들을 모두 거쳤음에도 목표 지점을 찾지 못한 경우
             if (!pointFound)
             {
-                var distanceMissing = tempDistance;
+                var distanceMissing = walkedDistance;
                 float remainingDistance = targetDistanceFromGroundLeader - distanceMissing;
 
                 Vector3 lastDirection = _leaderPositions.Count > 1

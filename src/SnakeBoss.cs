@@ -1047,8 +1047,7 @@ public class SnakeBoss : BossBase
             // 리더 위치들을 모두 거쳤음에도 목표 지점을 찾지 못한 경우
             if (!pointFound)
             {
-                var distanceMissing = walkedDistance;
-                float remainingDistance = targetDistanceFromGroundLeader - distanceMissing;
+                float remainingDistance = targetDistanceFromGroundLeader - walkedDistance;
 
                 Vector3 lastDirection = _leaderPositions.Count > 1
                     ? (_leaderPositions[0] - _leaderPositions[1]).normalized

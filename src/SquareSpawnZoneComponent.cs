@@ -103,30 +103,30 @@ public class SquareSpawnZoneComponent : SpawnZoneComponent
         var scaleYPos = spawnRange.y * 0.5f + boxSize * 0.5f;
 
         var left = new Bound();
-        var pos = transform.position + Vector3.left * scaleXPos;
-        left.InitializeByCenterSize(pos, sizeY);
+        var leftCenter = transform.position + Vector3.left * scaleXPos;
+        left.InitializeByCenterSize(leftCenter, sizeY);
         _spawnBounds.Add(left);
 
         var right = new Bound();
-        var pos2 = transform.position + Vector3.right * scaleXPos;
-        right.InitializeByCenterSize(pos2, sizeY);
+        var rightCenter = transform.position + Vector3.right * scaleXPos;
+        right.InitializeByCenterSize(rightCenter, sizeY);
         _spawnBounds.Add(right);
 
         // The left strip is added twice, so it is drawn twice as often as the others when bounds
         // are picked uniformly.
         var left2 = new Bound();
-        var pos3 = transform.position + Vector3.left * scaleXPos;
-        left2.InitializeByCenterSize(pos3, sizeY);
+        var secondLeftCenter = transform.position + Vector3.left * scaleXPos;
+        left2.InitializeByCenterSize(secondLeftCenter, sizeY);
         _spawnBounds.Add(left2);
 
         var top = new Bound();
-        var pos4 = transform.position + new Vector3(0, 1f) * scaleYPos;
-        top.InitializeByCenterSize(pos4, sizeX);
+        var topCenter = transform.position + new Vector3(0, 1f) * scaleYPos;
+        top.InitializeByCenterSize(topCenter, sizeX);
         _spawnBounds.Add(top);
 
         var bottom = new Bound();
-        var pos6 = transform.position + Vector3.down * scaleYPos;
-        bottom.InitializeByCenterSize(pos6, sizeX);
+        var bottomCenter = transform.position + Vector3.down * scaleYPos;
+        bottom.InitializeByCenterSize(bottomCenter, sizeX);
         _spawnBounds.Add(bottom);
     }
 

@@ -33,13 +33,13 @@ using UnityEngine;
                 var direction = Quaternion.Euler(0, 0, angle) * Vector3.up;
 
                 // Create new bullet
-                var event_ = new AttackEvent(attackEvent);
+                var fragmentEvent = new AttackEvent(attackEvent);
                 // Each fragment carries half the parent's damage; together the fragments deal
                 // _splitCount/2 of the original damage.
-                event_.damage = (attackEvent.damage / 2f);
+                fragmentEvent.damage = (attackEvent.damage / 2f);
                 
                 NetworkSingleton<BulletManager>.Instance.CreateBullet(transform.position, transform.position + direction
-                    , _bulletType, 2, 1, event_, isNotCreated:false);
+                    , _bulletType, 2, 1, fragmentEvent, isNotCreated:false);
             }
         }
     }

@@ -11,9 +11,9 @@ public class TeleportBossRing : BossProductionSupporter
     [SerializeField] private float _floorAngle = 45;
     private float YRatio => Mathf.Abs(Mathf.Cos(_floorAngle * Mathf.Deg2Rad));
 
-    public void WarningAndDamage(float duration) => Hihi(duration).Forget();
+    public void WarningAndDamage(float duration) => WarningAndDamageAsync(duration).Forget();
 
-    private async UniTask Hihi(float duration)
+    private async UniTask WarningAndDamageAsync(float duration)
     {
         if(BossBase == null || !NetworkServer.active)
         {

@@ -16,7 +16,7 @@ public class SpawnWizardSkill_ForceTeleport : SpawnWizardSkill_MagicJean
         base.Awake();
     }
 
-    protected override async UniTask DoSomething(CancellationToken cancellationToken)
+    protected override async UniTask AttackAsync(CancellationToken cancellationToken)
     {
         Vector3 pos = Target.transform.position;
         float angle = Vector2.SignedAngle(Vector2.up, Vector2.zero - (Vector2)pos);

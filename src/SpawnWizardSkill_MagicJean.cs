@@ -31,10 +31,10 @@ public class SpawnWizardSkill_MagicJean : BossSkillHolder
 
     public override void OnAttack()
     {
-        DoSomething(SkillCancellationTokenSource.Token).Forget();
+        AttackAsync(SkillCancellationTokenSource.Token).Forget();
     }
 
-    protected virtual UniTask DoSomething(CancellationToken cancellationToken)
+    protected virtual UniTask AttackAsync(CancellationToken cancellationToken)
     {
         return UniTask.CompletedTask;
     }

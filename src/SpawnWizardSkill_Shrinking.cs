@@ -19,7 +19,7 @@ public class SpawnWizardSkill_Shrinking : SpawnWizardSkill_MagicJean
         _statusHandle = GetComponent<StatusHandle>();
     }
 
-    protected override async UniTask DoSomething(CancellationToken cancellationToken)
+    protected override async UniTask AttackAsync(CancellationToken cancellationToken)
     {
         Vector3 pos = Target.transform.position;
         SpawnMagicJean(pos, SkillRange*2, _waitTime);

@@ -166,7 +166,7 @@ public class SpawnWeaponEvent : BreakedEvent {
         }
         
         // 회전하면서 멀리 떨어지도록
-        var offset = (Vector2) Random.insideUnitCircle * dropRadius;
+        var offset = Random.insideUnitCircle * dropRadius;
 
         ItemManager.Instance.RpcDrop(
             spawnedItem,

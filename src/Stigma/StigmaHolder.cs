@@ -384,8 +384,7 @@ namespace Stigma
         public static Vector3 GetRoulettePosition()
         {
             var player = PlayerManager.Daddy;
-            var position = NetworkSingleton<Floor.Underworld>.IsExist && Floor.Underworld.Instance.IsUnderworld.CurrentValue ? (player != null && player.ItemHolderController.HoveredItem != null ? player.ItemHolderController.HoveredItem.itemSpriteTransform.position : Vector3.zero) : Instance._overworldRoulettePosition;
-            return position;
+            return NetworkSingleton<Floor.Underworld>.IsExist && Floor.Underworld.Instance.IsUnderworld.CurrentValue ? (player != null && player.ItemHolderController.HoveredItem != null ? player.ItemHolderController.HoveredItem.itemSpriteTransform.position : Vector3.zero) : Instance._overworldRoulettePosition;
         }
 
         private readonly Dictionary<string, Type> _stigmaTypeById = new();

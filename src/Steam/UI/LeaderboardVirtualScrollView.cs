@@ -184,8 +184,7 @@ namespace Steam.UI
 				return _entryPool.Dequeue();
 			}
 			
-			var newEntry = Instantiate(entryPrefab);
-			return newEntry;
+			return Instantiate(entryPrefab);
 		}
 
 		private void ReturnToPool(LeaderboardEntryUI entry)

@@ -69,20 +69,20 @@ namespace Scripts.Util
             _delegates.Clear();
         }
 
-        public void Process(T1 value1, T2 param1, Action<T1, T2> next)
+        public void Process(T1 value1, T2 value2, Action<T1, T2> next)
         {
-            ProcessNext(value1, param1, next, 0);
+            ProcessNext(value1, value2, next, 0);
         }
 
-        private void ProcessNext(T1 value1, T2 param1, Action<T1, T2> next, int index)
+        private void ProcessNext(T1 value1, T2 value2, Action<T1, T2> next, int index)
         {
             if (index >= _delegates.Count)
             {
-                next(value1, param1);
+                next(value1, value2);
                 return;
             }
 
-            _delegates[index](value1, param1,
+            _delegates[index](value1, value2,
                 (nextValue1, nextValue2) => ProcessNext(nextValue1, nextValue2, next, index + 1));
         }
     }

@@ -786,11 +786,11 @@ public class SnakeBoss : BossBase
         // toward the head.
         if (_tailControllers.Count == 0)
         {
-            AttackEvent attackEvent1 = new AttackEvent(attackEvent)
+            AttackEvent deathEvent = new AttackEvent(attackEvent)
             {
                 direction = ((Vector2)(transform.position - (entity.transform.position)))
             };
-            CurrentEntity.DeathProcessing(attackEvent1);
+            CurrentEntity.DeathProcessing(deathEvent);
         }
         MakeRealTailInvincible();
     }
@@ -1385,7 +1385,7 @@ public class SnakeBoss : BossBase
         if(!NetworkServer.active)
             return;
         
-        AttackEvent attackEvent1 = new AttackEvent(attackEvent)
+        AttackEvent headEvent = new AttackEvent(attackEvent)
         {
             target = CurrentEntity
         };
@@ -1394,7 +1394,7 @@ public class SnakeBoss : BossBase
         attackEvent.ignoreText = true;
         attackEvent.isProcessable = false;
         attackEvent.knockBackTime = 0;
-        OnAttacked(attackEvent1);
+        OnAttacked(headEvent);
     }
     
     public void OnAttacked(AttackEvent attackEvent)
@@ -1413,7 +1413,7 @@ public class SnakeBoss : BossBase
             return;
         }
 
-        AttackEvent attackEvent1 = new AttackEvent(attackEvent)
+        AttackEvent tailDamageEvent = new AttackEvent(attackEvent)
         {
             isProcessable = false,
             target = CurrentEntity
@@ -1421,7 +1421,7 @@ public class SnakeBoss : BossBase
         // Only the last tail in the list takes the damage, so tails are worn down from the end of
         // the chain toward the head. The copy is marked not processable so it does not loop back
         // through the preprocessor.
-        lastTailController.CurrentEntity.TakeDamage(attackEvent1);
+        lastTailController.CurrentEntity.TakeDamage(tailDamageEvent);
         
         foreach (var tailController in _tailControllers)
         {

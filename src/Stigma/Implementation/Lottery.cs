@@ -133,14 +133,14 @@ namespace Stigma.Implementation
                 
                 for(int i = 1; i < additionalCount; i++)
                 {
-                    var item2 = new Tutorials.RewordItem
+                    var extraOre = new Tutorials.RewordItem
                     {
                         id = "Item_OreItem",
                         count = 1,
                         traitChance = p.TraitHolder.IsHaveTrait("Trait_Miner", true) ? i % Random.Range(1, 3) : 0
                     };
                     GameStatistic.AddScore(p, StatisticType.Mine, 1f);
-                    NetworkSingleton<ItemManager>.Instance.DropItem(item2, item.transform.position, 
+                    NetworkSingleton<ItemManager>.Instance.DropItem(extraOre, item.transform.position, 
                                                                     0.3f, null, ItemSpawnType.Trait);
                 }
             }

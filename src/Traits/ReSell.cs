@@ -24,7 +24,7 @@ namespace Traits
         /// Drops three ores 0.2s apart. TraitCancellationToken stops the remaining drops if the
         /// trait is removed.
         /// </summary>
-        private async UniTask pal()
+        private async UniTask DropJackpotOresAsync()
         {
             for (int i = 0; i < 3; i++)
             {
@@ -53,7 +53,7 @@ namespace Traits
             {
                 EffectManager.Instance.CreateEffect(_jackPotEffect.Value,Player.CenterPos, Quaternion.identity, followTarget:Player.Center.gameObject);
                 this.TriggerActivateTraitServer();
-                pal().Forget();
+                DropJackpotOresAsync().Forget();
                 return;
             }
             

@@ -374,7 +374,7 @@ public class UISelectable : Selectable, ISubmitHandler, ISelectHandler, IPoolDes
     public async UniTask SelectAnimation(CancellationSource cancellationTokenSource)
     {
         CancellationToken cancellationToken = cancellationTokenSource.Token;
-        NetworkSingleton<UI.SharedPointers.SharedPointerManager>.Instance.UnClickClickClick();
+        NetworkSingleton<UI.SharedPointers.SharedPointerManager>.Instance.HideAll();
         if (Animator != null)
         {
             Animator.SetTrigger(AnimatorHash.Select);

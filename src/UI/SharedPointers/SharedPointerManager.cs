@@ -5,7 +5,7 @@ namespace UI.SharedPointers
     /// <summary>
     /// Shows the players' shared pointers (kept under ResultSharedPointerManager) while one player
     /// chooses for everyone: Show puts up only that player's pointer on every client, and
-    /// UnClickClickClick takes the pointers down once the choice is made.
+    /// HideAll takes the pointers down once the choice is made.
     /// </summary>
     [SingletonLifeTime(LifeTime.Scene)]
     public class SharedPointerManager : NetworkSingleton<SharedPointerManager>
@@ -33,7 +33,7 @@ namespace UI.SharedPointers
             }
         }
 
-        public void UnClickClickClick()
+        public void HideAll()
         {
             foreach (var pointer in ResultSharedPointerManager.Instance.GetComponentsInChildren<ResultSharedPointer>(true))
                 pointer.Hide();

@@ -12,7 +12,7 @@ public class TriggerStat : MonoBehaviour
     /// </summary>
     private bool _isTriggered = true;
     private bool _isAnimation;    
-    private int _i = 20;
+    private int _topPadding = 20;
     
     private void Start()
     {
@@ -36,25 +36,25 @@ public class TriggerStat : MonoBehaviour
     {
         _isAnimation = true;
         var rectTransform = statUI.transform as RectTransform;
-        _i = statUI.padding.top;
+        _topPadding = statUI.padding.top;
         if (_isTriggered)
         {
             // Steps of 5 per frame; the tiny wait effectively yields one frame per step.
-            while (_i > 20)
+            while (_topPadding > 20)
             {
-                _i -= 5;
-                statUI.padding.top = _i;
+                _topPadding -= 5;
+                statUI.padding.top = _topPadding;
                 LayoutRebuilder.ForceRebuildLayoutImmediate(rectTransform);
                 yield return new WaitForSeconds(0.00001f);
             }
         }
         else
         {
-            while (_i < 375)
+            while (_topPadding < 375)
             {
-                _i += 5;
+                _topPadding += 5;
                 // Expanded padding ends at the loop value, e.g. 375 leaves padding 375.
-                statUI.padding.top = _i;
+                statUI.padding.top = _topPadding;
                 LayoutRebuilder.ForceRebuildLayoutImmediate(rectTransform);
                 yield return new WaitForSeconds(0.00001f);
             }

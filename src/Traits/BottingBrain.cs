@@ -168,13 +168,13 @@ namespace Traits
         {
             // Requires an initialized player with a current weapon; called only after
             // RpcInitialize subscribed the handlers.
-            var flag = _player!.WeaponHandler.CurrentWeapon.Data.Type.HasAnyFlag(Data.Weapons.WeaponType.Melee);
+            var isMelee = _player!.WeaponHandler.CurrentWeapon.Data.Type.HasAnyFlag(Data.Weapons.WeaponType.Melee);
             // Rebuilt each call so the afterimage map only lists blades shown for the current
             // weapon.
             _spriteAfterimages.Clear();
             foreach (var sprite in _sprites)
             {
-                if (flag)
+                if (isMelee)
                 {
                     if (!_player.WeaponHandler.IsWeapon)
                     {
@@ -336,20 +336,20 @@ namespace Traits
                 // Spacing uses the child count, so extra children beyond _sprites change the
                 // spacing between blades.
                 var currentAngle = angle + i * (360f / count);
-                var sprite = _sprites[i].transform;
+                var spriteTransform = _sprites[i].transform;
                 // Vertical axis is scaled by sin(floorAngle), flattening the circle into an
                 // ellipse; at 45 degrees height is about 0.71 of the radius.
-                sprite.localPosition = Quaternion.Inverse(transform.rotation) * new Vector2(
+                spriteTransform.localPosition = Quaternion.Inverse(transform.rotation) * new Vector2(
                     Mathf.Cos(currentAngle * Mathf.Deg2Rad) * Radius,
                     Mathf.Sin(currentAngle * Mathf.Deg2Rad) * Radius *
                     Mathf.Sin(floorAngle * Mathf.Deg2Rad));
-                sprite.rotation =
-                    Quaternion.Euler(0, 0, -90 + Mathf.Atan2(sprite.localPosition.y, sprite.localPosition.x) * 57.29578f);
+                spriteTransform.rotation =
+                    Quaternion.Euler(0, 0, -90 + Mathf.Atan2(spriteTransform.localPosition.y, spriteTransform.localPosition.x) * 57.29578f);
 
                 if (_spriteAfterimages.ContainsKey(_sprites[i]))
                 {
-                    _spriteAfterimages[_sprites[i]].CurrentRootOffset = sprite.localPosition;
-                    _spriteAfterimages[_sprites[i]].CurrentRootRotation = sprite.rotation;
+                    _spriteAfterimages[_sprites[i]].CurrentRootOffset = spriteTransform.localPosition;
+                    _spriteAfterimages[_sprites[i]].CurrentRootRotation = spriteTransform.rotation;
                 }
             }
         }

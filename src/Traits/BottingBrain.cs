@@ -318,9 +318,8 @@ namespace Traits
             var hitCount = _player.PlayerStat.GetMaxHitMultiplier(weapon.RankController.RankData.AttackableTarget);
             foreach (var sprite in _sprites)
             {
-                var go = sprite;
-                var direction = ((Vector2)go.transform.position - _player.CenterPos).normalized;
-                var spawnPos = (Vector2)go.transform.position + direction * range;
+                var direction = ((Vector2)sprite.transform.position - _player.CenterPos).normalized;
+                var spawnPos = (Vector2)sprite.transform.position + direction * range;
                 var spawnRot = Quaternion.Euler(0, 0, Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg);
                 var sword = PoolManager.Get(_swordEnergy.Value, spawnPos, spawnRot);
                 sword.GetComponent<SwordEnergy>()

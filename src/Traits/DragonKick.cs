@@ -198,11 +198,11 @@ namespace Traits
                                 entity.Stat is { KnockBackResistance: { Value: < 1 } } &&
                                 !entity.EntityType.HasAnyFlag(EntityType.Item))
                             {
-                                var ss = Player.TraitHolder.IsHaveTrait("Trait_ThisIsSparta");
+                                var isTraitSparta = Player.TraitHolder.IsHaveTrait("Trait_ThisIsSparta");
                                 // ThisIsSparta raises the push from 4 to 6 units and adds a 1.5
                                 // second stun.
-                                var knockBackAdditive = ss ? 3 : 1;
-                                if (ss)
+                                var knockBackAdditive = isTraitSparta ? 3 : 1;
+                                if (isTraitSparta)
                                 {
                                     entity.LastingEffectHolder.Add(new LastingEffects.StunEffect(Player, 1.5f));
                                 }

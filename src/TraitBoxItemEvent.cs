@@ -47,7 +47,7 @@ public class TraitBoxItemEvent : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolD
     
     protected virtual void SpreadItems()
     {
-        foreach (Data.Traits.Trait rewardItems in _rewordTraits)
+        foreach (Data.Traits.Trait rewardTrait in _rewordTraits)
         {
             // Each drop lands at a random point within 5.4 units of the spawn point.
             Vector2 randomPosition =
@@ -55,7 +55,7 @@ public class TraitBoxItemEvent : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolD
             
             var item = Database.Search<Data.Items.Item>("Item_OrangeMatter")
                 .Spawn(randomPosition, Quaternion.identity);
-            item.AddTrait(TraitManager.CreateTrait(rewardItems));
+            item.AddTrait(TraitManager.CreateTrait(rewardTrait));
         }
 
         FadeOutAndRemove().Forget();

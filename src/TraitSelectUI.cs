@@ -114,9 +114,9 @@ public class TraitSelectUI : NetworkSingleton<TraitSelectUI>, ISharedUI
             RpcSetSelectOwner(PlayerManager.Daddy);
         }
         
-        foreach (var cardPanel in cardUIList)
+        foreach (var cardUI in cardUIList)
         {
-            cardPanel.gameObject.SetActive(true);
+            cardUI.gameObject.SetActive(true);
         }
 
         await ShowTitleAsync();

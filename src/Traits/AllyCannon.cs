@@ -94,7 +94,7 @@ public class AllyCannon : Trait
       item.OnRemoveEvent += OnItemRemoveEvent;
     }
 
-    void OnItemPickupEvent(object a, ItemEventArgs args)
+    void OnItemPickupEvent(object sender, ItemEventArgs args)
     {
       this.TriggerDeactivateTraitServer();
       args.Item.OnPickupEvent -= OnItemPickupEvent;
@@ -103,7 +103,7 @@ public class AllyCannon : Trait
       args.Item.OnGroundedEvent -= OnItemGroundedEvent;
     }
 
-    void OnItemAttachEvent(object b, ItemEventArgs args)
+    void OnItemAttachEvent(object sender, ItemEventArgs args)
     {
       this.TriggerDeactivateTraitServer();
       ResetCameraSize();
@@ -113,7 +113,7 @@ public class AllyCannon : Trait
       args.Item.OnGroundedEvent -= OnItemGroundedEvent;
     }
 
-    void OnItemRemoveEvent(object c, ItemEventArgs args)
+    void OnItemRemoveEvent(object sender, ItemEventArgs args)
     {
       this.TriggerDeactivateTraitServer();
       ResetCameraSize();

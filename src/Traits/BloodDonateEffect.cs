@@ -93,8 +93,8 @@ namespace Traits
                 // stays straight.
                 if ((end - start).sqrMagnitude > 0)
                 {
-                    var rotation = Quaternion.LookRotation(end - start) * arcOffset;
-                    point += rotation;
+                    var rotatedArcOffset = Quaternion.LookRotation(end - start) * arcOffset;
+                    point += rotatedArcOffset;
                 }
 
                 _positions[i] = point;

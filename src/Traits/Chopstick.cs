@@ -127,18 +127,18 @@ namespace Traits
             }
             
             // Points from the other player toward this one, so this player is the one thrown away.
-            var vector3 = (Player.transform.position - otherPlayer.transform.position).normalized;
+            var direction = (Player.transform.position - otherPlayer.transform.position).normalized;
 
             // Two players at the same position give a zero direction, so an upward push is used
             // instead.
-            if (vector3 == Vector3.zero)
+            if (direction == Vector3.zero)
             {
-                vector3 = Vector3.up;
+                direction = Vector3.up;
             }
 
             // Throws this player Power units along the direction; with Power 3 the landing point
             // is 3 units from the current position.
-            Player.Item.ThrowToPoint(Player.transform.position + vector3 * Power, 0.5f, 6f, false, 0);
+            Player.Item.ThrowToPoint(Player.transform.position + direction * Power, 0.5f, 6f, false, 0);
             // Only the owning client shows the activation feedback.
             if (Player == PlayerManager.Local?.Player)
             {

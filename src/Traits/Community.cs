@@ -57,14 +57,14 @@ namespace Traits
             // Only players whose nearest collider point is on this client's screen are healed.
             var screenRect = new Rect(0, 0, Screen.width, Screen.height);
 
-            var playerNearestPointInScreens = PlayerManager.Players.AsValueEnumerable()
+            var injuredPlayers = PlayerManager.Players.AsValueEnumerable()
                 .Select(x => x.Player)
                 .Where(x => x != Player)
                 .Where(x => x.IsDead == false)
                 .Where(x => x.Health < x.Stat.MaxHealth.Value);
             
-            using var temp = ListPool<Player>.Get(out var targets);
-            foreach (var player in playerNearestPointInScreens)
+            using var pooled = ListPool<Player>.Get(out var targets);
+            foreach (var player in injuredPlayers)
             {
                 targets.Add(player);
             }

@@ -37,17 +37,17 @@ namespace Traits
             var target = deathEvent.Target;
             if (!EntityType.Enemy.HasFlagNonAlloc(target.Data.EntityType)) return;
 
-            var prefab = NetworkPoolManager.Get(_blackHole.Value, target.CenterPos, Quaternion.identity);
-            activeBlackHole = prefab;
-            prefab.targetEntityType = Player.AttackTargets;
-            prefab.teamType = Player.Team;
+            var blackHole = NetworkPoolManager.Get(_blackHole.Value, target.CenterPos, Quaternion.identity);
+            activeBlackHole = blackHole;
+            blackHole.targetEntityType = Player.AttackTargets;
+            blackHole.teamType = Player.Team;
             
-            prefab.blackHoleForce = BlackHoleForce;
-            prefab.blackHoleRadius = Range / 2f;
-            prefab.caster = Player;
-            prefab.damage = Damage;
-            prefab.ServerSetup(Range / 2f, Duration);
-            prefab.RpcInitialize(Player, Range / 2, BlackHoleForce, Duration);
+            blackHole.blackHoleForce = BlackHoleForce;
+            blackHole.blackHoleRadius = Range / 2f;
+            blackHole.caster = Player;
+            blackHole.damage = Damage;
+            blackHole.ServerSetup(Range / 2f, Duration);
+            blackHole.RpcInitialize(Player, Range / 2, BlackHoleForce, Duration);
             this.TriggerActivateTraitServer();
         }
 

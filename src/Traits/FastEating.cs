@@ -22,10 +22,10 @@ namespace Traits
 
         protected override void OnRpcApply()
         {
-            var traitHolder = Player.ItemHolder;
+            var itemHolder = Player.ItemHolder;
             // Only the activation display depends on the eating event; the speed bonus holds all
             // the time.
-            traitHolder.OnStartEatEvent += OnStartEat;
+            itemHolder.OnStartEatEvent += OnStartEat;
         }
 
         private void OnStartEat(object sender, ItemEventArgs e)
@@ -35,8 +35,8 @@ namespace Traits
 
         protected override void OnRpcRemove()
         {
-            var traitHolder = Player.ItemHolder;
-            traitHolder.OnStartEatEvent -= OnStartEat;
+            var itemHolder = Player.ItemHolder;
+            itemHolder.OnStartEatEvent -= OnStartEat;
 
         }
 

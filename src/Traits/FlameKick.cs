@@ -30,7 +30,7 @@ public class FlameKick : Trait
             effect.GetComponent<GroupFart>(), 0.5f, int.MaxValue, TraitCancellationToken, Player);
     }
 
-    private void OnKickPreProcess(Vector3 obj)
+    private void OnKickPreProcess(Vector3 toePos)
     {
         if (Owner.IsHaveTrait("Trait_DragonKick", true))
         {
@@ -38,15 +38,15 @@ public class FlameKick : Trait
         }
 
         var direction = Player.Watching.direction.normalized.x > 0 ? Vector2.right : Vector2.left;
-        SpawnFlamesAsync(direction, obj).Forget();
+        SpawnFlamesAsync(direction, toePos).Forget();
     }
 
-    private async UniTask SpawnFlamesAsync(Vector2 direction, Vector2 obj)
+    private async UniTask SpawnFlamesAsync(Vector2 direction, Vector2 startPos)
     {
         var effect = Owner.IsBlueFlame ? _blueFlameFloorEffect.Value : _flameFloorEffect.Value;
         _floorEffectHelper.Effect = effect.GetComponent<GroupFart>();
 
-        var previousPos = obj;
+        var previousPos = startPos;
 
         for (var i = 0; i < 3; i++)
         {

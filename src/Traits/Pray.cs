@@ -407,7 +407,7 @@ namespace Traits
             }
 
             // 데이터베이스에서 해당 희귀도의 게임 내 보물급 무기만 추출
-            var weaponIds = Database
+            var weapons = Database
                 .GetAll<global::Data.Weapons.Weapon>()
                 .AsValueEnumerable()
                 .Where(x => x.IsInGame && x.IsTreasure)
@@ -416,11 +416,11 @@ namespace Traits
 
             // If no in-game treasure weapon has the chosen rank, nothing drops and no effect
             // plays, but the trait was already deactivated above.
-            if (weaponIds.Length == 0)
+            if (weapons.Length == 0)
                 return;
 
             // 추출된 무기 중 하나의 ID를 무작위로 선택
-            string weaponId = weaponIds[Random.Range(0, weaponIds.Length)].Id;
+            string weaponId = weapons[Random.Range(0, weapons.Length)].Id;
 
             // 데이터베이스에서 Item을 검색해 실제 Item 데이터 가져오기
             if (!Database.TrySearch(weaponId, out global::Data.Items.Item item))

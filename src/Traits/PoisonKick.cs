@@ -93,7 +93,7 @@ namespace Traits
             _floorEffectHelper?.Dispose();
         }
 
-        private void SpawnFart(Vector3 offset)
+        private void SpawnFart(Vector3 position)
         {
             TriggerActivateTrait();
 
@@ -110,7 +110,7 @@ namespace Traits
                 _floorEffectHelper = floorEffectHelper;
             }
 
-            _floorEffectHelper?.Spawn(offset, 1, FartHoldingTime);
+            _floorEffectHelper?.Spawn(position, 1, FartHoldingTime);
         }
     }
 }

@@ -239,9 +239,9 @@ public class Tombstone : NetworkBehaviour, IPoolable
         CancellationToken ct = _flinchCancellationTokenSource.Token;
         
         Vector3 targetPos = transform.position + (Vector3)velocity;
-        const float duration = 0.1f;
+        const float spreadJumpPower = 0.1f;
         bool isSpread = velocity != Vector2.zero;
-        float jumpPower = isSpread ? duration : 0f;
+        float jumpPower = isSpread ? spreadJumpPower : 0f;
         OnFlinch?.Invoke(velocity, isSpread);
         transform.DOLocalJump(targetPos, jumpPower, 1, 0.5f)
             .SetEase(Ease.OutQuad)

@@ -63,30 +63,30 @@ namespace Traits
 
             void OnFirstBounce(object s, ItemEventArgs a)
             {
-                var i = a.Item;
-                i.OnGroundedEvent -= OnFirstBounce;
-                i.OnGroundedEvent += OnSecondBounce;
+                var groundedItem = a.Item;
+                groundedItem.OnGroundedEvent -= OnFirstBounce;
+                groundedItem.OnGroundedEvent += OnSecondBounce;
             
                 // Hop height and speed grow with bounce length; a 5 unit bounce gives height 0.5
                 // and speed 15.
                 var firstJumpHeight = firstThrowDirection.magnitude * 0.1f;
                 var firstThrowSpeed = firstThrowDirection.magnitude * 3;
-                SubscribeItemEvents(i);
-                ThrowAsync(i, firstThrowDirection + i.transform.position, firstJumpHeight, firstThrowSpeed, false).Forget();
+                SubscribeItemEvents(groundedItem);
+                ThrowAsync(groundedItem, firstThrowDirection + groundedItem.transform.position, firstJumpHeight, firstThrowSpeed, false).Forget();
             }
             
             // 두 번째 튕김
             void OnSecondBounce(object s, ItemEventArgs a)
             {
-                var i = a.Item;
-                i.OnGroundedEvent -= OnSecondBounce;
+                var groundedItem = a.Item;
+                groundedItem.OnGroundedEvent -= OnSecondBounce;
 
                 // The second bounce is proportionally higher (0.15) and faster (5x) than the
                 // first.
                 var secondJumpHeight = secondThrowDirection.magnitude * 0.15f;
                 var secondThrowSpeed = secondThrowDirection.magnitude * 5;
-                SubscribeItemEvents(i);
-                ThrowAsync(i, secondThrowDirection + i.transform.position, secondJumpHeight, secondThrowSpeed, true).Forget();
+                SubscribeItemEvents(groundedItem);
+                ThrowAsync(groundedItem, secondThrowDirection + groundedItem.transform.position, secondJumpHeight, secondThrowSpeed, true).Forget();
             }
         
             // Removing before adding keeps one subscription per event when this runs again for the

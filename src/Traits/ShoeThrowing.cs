@@ -81,8 +81,8 @@ namespace Traits
             if (Owner.IsHaveTrait("Trait_FlickShot", true))
             {
                 // Backward shot starts 0.4 units behind the body, opposite the kick.
-                var reversDir = Player.CenterPos + -inertiaDirection.normalized * 0.4f;
-                _weapon.ChangeShotPos(reversDir, reversDir + -inertiaDirection);
+                var backPosition = Player.CenterPos + -inertiaDirection.normalized * 0.4f;
+                _weapon.ChangeShotPos(backPosition, backPosition + -inertiaDirection);
                 _weapon.Shot();
             }
 

@@ -123,9 +123,9 @@ namespace Traits
                         {
                             _bulletTrails[bullet] = info;
 
-                            var invPro = 1f - recoveryProgress;
-                            info.Trail.time *= invPro;
-                            info.Trail.widthMultiplier = 0.15f * invPro;
+                            var inverseProgress = 1f - recoveryProgress;
+                            info.Trail.time *= inverseProgress;
+                            info.Trail.widthMultiplier = 0.15f * inverseProgress;
 
                             var particleMain = info.Particle.main;
                             particleMain.startLifetime = info.Trail.time;

@@ -9,7 +9,7 @@ namespace Traits
     public class SwordEnergy : MonoBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     {
         [SerializeField] private LineRenderer lineRenderer;
-        private HashSet<IDamageTaker> _hashSet;
+        private HashSet<IDamageTaker> _hitTargets;
 
         private static readonly LazyAddressable<GameObject> CriticalHitEffect = new("CriticalHitEffect");
 
@@ -70,7 +70,7 @@ namespace Traits
 
             foreach (var hit in hits)
             {
-                if (!_hashSet.Contains(hit.collider.GetComponentInParent<IDamageTaker>()))
+                if (!_hitTargets.Contains(hit.collider.GetComponentInParent<IDamageTaker>()))
                 {
                     IDamageTaker damageTaker = hit.collider.GetComponentInParent<IDamageTaker>();
                     if (damageTaker == null) continue;
@@ -92,7 +92,7 @@ namespace Traits
 
                         PoolManager.Get(CriticalHitEffect.Value, entity.CenterPos, Quaternion.identity);
 
-                        _hashSet.Add(damageTaker);
+                        _hitTargets.Add(damageTaker);
                         _life--;
 
                         UpdateLife();
@@ -114,12 +114,12 @@ namespace Traits
 
         public void OnSpawned()
         {
-            _hashSet = CollectionPool<HashSet<IDamageTaker>, IDamageTaker>.Get();
+            _hitTargets = CollectionPool<HashSet<IDamageTaker>, IDamageTaker>.Get();
         }
 
         public void OnDespawned()
         {
-            CollectionPool<HashSet<IDamageTaker>, IDamageTaker>.Release(_hashSet);
+            CollectionPool<HashSet<IDamageTaker>, IDamageTaker>.Release(_hitTargets);
         }
     }
 }

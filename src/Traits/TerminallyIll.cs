@@ -28,13 +28,13 @@ namespace Traits
             }
             
 
-            if (e.LastingEffect is PoisonStackEffect compMonEffect)
+            if (e.LastingEffect is PoisonStackEffect poisonStackEffect)
             {
                 // Setting both the total duration and the remaining time to infinity keeps the
                 // effect from ticking down. UpdateEffect then applies the change.
-                compMonEffect.Duration = float.PositiveInfinity;
-                compMonEffect.TimeLeft = float.PositiveInfinity;
-                compMonEffect.UpdateEffect();
+                poisonStackEffect.Duration = float.PositiveInfinity;
+                poisonStackEffect.TimeLeft = float.PositiveInfinity;
+                poisonStackEffect.UpdateEffect();
                 TriggerActivateTrait();
             }
         }

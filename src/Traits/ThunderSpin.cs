@@ -34,7 +34,7 @@ namespace Traits
             OnRollAsync(direction).Forget();
         }
 
-        private async UniTask OnRollAsync(Vector3 a)
+        private async UniTask OnRollAsync(Vector3 direction)
         {
             // Waits for the roll to finish so the range is measured from where the player ends up;
             // cancelled with the trait.

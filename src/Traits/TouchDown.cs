@@ -131,7 +131,7 @@ namespace Traits
                 Mathf.Abs(dotProduct) * TouchDownParameter.dotProductMultiplier;
 
             // The rise lasts until the final touchdown window, and the fall fills that window.
-            float durationHalf = rollDuration - TouchDownParameter.touchDownDuration;
+            float jumpUpDuration = rollDuration - TouchDownParameter.touchDownDuration;
 
             this.TriggerActivateTrait();
 
@@ -139,8 +139,8 @@ namespace Traits
                 .Append(playerTransform.DOMove(player_DestinationPoint,
                     rollDuration).SetEase(Ease.Linear)).SetUpdate(UpdateType.Fixed, true)
                 .Join(player.Item.itemSpriteTransform.DOLocalMoveY(heightMagnitude,
-                        durationHalf).SetEase(TouchDownParameter.jumpUpCurve))
-                .Insert(durationHalf,
+                        jumpUpDuration).SetEase(TouchDownParameter.jumpUpCurve))
+                .Insert(jumpUpDuration,
                     player.Item.itemSpriteTransform.DOLocalMoveY(player.Item.itemSpriteTransformOffset.y,
                         TouchDownParameter.touchDownDuration).SetEase(TouchDownParameter.jumpDownCurve))
                 .AppendCallback(() => OnRollEnd(heightMagnitude, player, attackDamageRatio, attackRange,

@@ -133,19 +133,19 @@ namespace Traits
         [Command(requiresAuthority = false)]
         private void CmdRequestSync(NetworkConnectionToClient sender = null)
         {
-            var traitInitializers = Traits.ToArray();
-            var traitTypes = new TraitType[traitInitializers.Length];
-            var levels = new int[traitInitializers.Length];
+            var traits = Traits.ToArray();
+            var traitTypes = new TraitType[traits.Length];
+            var levels = new int[traits.Length];
             for (// 트레잇 타입과 레벨 데이터를 트레잇 이니셜라이저와 일치시킵니다.
                 var index = 0;
-                index < traitInitializers.Length;
+                index < traits.Length;
                 index++)
             {
-                traitTypes[index] = traitInitializers[index].TraitType;
-                levels[index] = traitInitializers[index].Level.Value;
+                traitTypes[index] = traits[index].TraitType;
+                levels[index] = traits[index].Level.Value;
             }
 
-            TargetSyncTraits(sender, traitInitializers.Select(x => x.TraitInitializer).ToArray(), traitTypes, levels);
+            TargetSyncTraits(sender, traits.Select(x => x.TraitInitializer).ToArray(), traitTypes, levels);
         }
 
         [TargetRpc]

@@ -186,18 +186,18 @@ namespace UI.RouletteUI
             // The upper bound gets +1 because the integer overload of Random.Range excludes its
             // maximum, so both ends of each serialized range can be drawn, e.g. 8..16 for a strong
             // roll.
-            var rand = isStrong
+            var spinCount = isStrong
                 ? Random.Range((int)strongRollSpinCountRange.x, (int)strongRollSpinCountRange.y + 1)
                 : Random.Range((int)weakRollSpinCountRange.x, (int)weakRollSpinCountRange.y + 1);
             // Only even spin counts reach clients, so the wheel ends on the chosen angle after a
             // whole number of double turns; an odd draw is bumped up by one, e.g. a weak draw of 3
             // becomes 4 and a strong draw of 15 becomes 16.
-            if ((rand & 1) == 1)
+            if ((spinCount & 1) == 1)
             {
-                rand += 1;
+                spinCount += 1;
             }
 
-            RpcRollRoulette(piece.index, angle, rand, piece.angleThresholdWeight, piece.DisplayRatio);
+            RpcRollRoulette(piece.index, angle, spinCount, piece.angleThresholdWeight, piece.DisplayRatio);
         }
         
         [ClientRpc]

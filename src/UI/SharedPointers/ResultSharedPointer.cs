@@ -229,9 +229,9 @@ namespace UI.SharedPointers
         }
 
         [TargetRpc]
-        private void TargetSync(NetworkConnectionToClient target, int playerId, string nicknameTextText)
+        private void TargetSync(NetworkConnectionToClient target, int playerId, string nickname)
         {
-            Initialize(playerId, nicknameTextText);
+            Initialize(playerId, nickname);
         }
     }
 }

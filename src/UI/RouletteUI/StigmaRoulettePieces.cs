@@ -207,9 +207,9 @@ namespace UI.RouletteUI
                             var id = (uniqueRandomIds.Length > i) ? uniqueRandomIds[i] : null;
                             if (!string.IsNullOrEmpty(id))
                             {
-                                var d = stigmaPieceData[arrayIndex];
-                                d.stigmaId = id;
-                                if (d.piece is StigmaRoulettePiece)
+                                var data = stigmaPieceData[arrayIndex];
+                                data.stigmaId = id;
+                                if (data.piece is StigmaRoulettePiece)
                                 {
                                     RpcSetStigmaId(arrayIndex, id);
                                 }

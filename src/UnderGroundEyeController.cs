@@ -22,11 +22,11 @@ public class UnderGroundEyeController : MonoBehaviour
         _animator.SetBool(FocusHash, true);
         // Only the first king found is tracked; with no king the eye focuses but keeps looking at
         // center.
-        foreach (var gameObject in PlayerManager.Players)
+        foreach (var playerObject in PlayerManager.Players)
         {
-            if (gameObject.Player.IsKing)
+            if (playerObject.Player.IsKing)
             {
-                _target = gameObject.Player;
+                _target = playerObject.Player;
                 return;
             }
         }

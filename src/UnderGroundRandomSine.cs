@@ -4,7 +4,7 @@ public class UnderGroundRandomSine : MonoBehaviour
 {
     [SerializeField] private Animator _animator;
     [SerializeField] private float _speed;
-    private float _speedPreview;
+    private float _previousSpeed;
     private static readonly int SpeedHash = Animator.StringToHash("Speed");
 
     void Update()
@@ -14,10 +14,10 @@ public class UnderGroundRandomSine : MonoBehaviour
         
         // Sends the speed only when it changes; the preview starts at 0, so a speed of 0 is never
         // sent.
-        if (_speed != _speedPreview)
+        if (_speed != _previousSpeed)
         {
             _animator.SetFloat(SpeedHash, _speed);
-            _speedPreview = _speed;
+            _previousSpeed = _speed;
         }
     }
 }

@@ -26,11 +26,11 @@ public class TweenLocalCalculateValue
 
         {
 
-            var ov = _tweeningValue;
+            var previousValue = _tweeningValue;
 
             _tweeningValue = value;
 
-            OnValueChanged?.Invoke(ov, value);
+            OnValueChanged?.Invoke(previousValue, value);
 
         }
 

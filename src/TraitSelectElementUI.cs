@@ -122,9 +122,9 @@ public class TraitSelectElementUI : SharedSelectionUI, IHandleUIPositionAnimatio
         _uiPositionAnimation?.gameObject.SetActive(false);
     }
 
-    public async UniTask ShowAsync(Action<int> callback, Trait eventData)
+    public async UniTask ShowAsync(Action<int> callback, Trait trait)
     {
-        ApplyUpgradeData(eventData);
+        ApplyUpgradeData(trait);
         _selectCallback = callback;
 
         // The rotation is not awaited. It has the same 0.3 s length as the scale motion, so both
@@ -137,10 +137,10 @@ public class TraitSelectElementUI : SharedSelectionUI, IHandleUIPositionAnimatio
             .BindToLocalScaleXY(transform);
     }
 
-    private void ApplyUpgradeData(Trait eventData)
+    private void ApplyUpgradeData(Trait trait)
     {
-        Trait = eventData;
-        _roomEvent = eventData;
+        Trait = trait;
+        _roomEvent = trait;
         upgradeIconImage.sprite = Trait.Icon.Value;
         upgradeNameText.SetKey(Trait.NameId);
 

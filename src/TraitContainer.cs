@@ -120,10 +120,10 @@ public class TraitContainer : MonoBehaviour
         }
 
         // 보유한 Trait 리스트보다 뒤에 있어야 함
-        foreach (var VARIABLE in _emptyTraitContainerElements)
+        foreach (var emptyElement in _emptyTraitContainerElements)
         {
             // Empty slots go after all filled ones, and the locked marker goes after them.
-            VARIABLE.transform.SetAsLastSibling();
+            emptyElement.transform.SetAsLastSibling();
         }
         
         if (_lockedTraitUI != null && _lockedTraitUI.gameObject.activeSelf)

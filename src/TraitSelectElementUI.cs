@@ -53,7 +53,6 @@ public class TraitSelectElementUI : SharedSelectionUI, IHandleUIPositionAnimatio
 
     private UIPositionAnimation _uiPositionAnimation;
     private MotionHandle? _selectedMotionHandle;
-    private Trait _roomEvent;
     private Action<int> _selectCallback;
 
     public Trait Trait { get; private set; }
@@ -140,13 +139,12 @@ public class TraitSelectElementUI : SharedSelectionUI, IHandleUIPositionAnimatio
     private void ApplyUpgradeData(Trait trait)
     {
         Trait = trait;
-        _roomEvent = trait;
         upgradeIconImage.sprite = Trait.Icon.Value;
         upgradeNameText.SetKey(Trait.NameId);
 
         // Dark rank gets its own font and name colour. Every other rank resets them to the
         // defaults, because cards are reused.
-        if (_roomEvent.Rank == Rank.Dark)
+        if (Trait.Rank == Rank.Dark)
         {
             upgradeNameText.TextFont = darkFont;
             upgradeNameText.TextColor = darkNameColor;

@@ -28,15 +28,15 @@ public class TraitContainer : MonoBehaviour
         var player = await PlayerManager.WaitForLocalPlayerAsync();
 
         _player = player;
-        player.TraitHolder.TraitGroups[1].OnTraitAdded += OnTraitAdded;
-        player.TraitHolder.TraitGroups[1].OnTraitRemoved += OnTraitRemoved;
+        player.TraitHolder.TraitGroups[(int)TraitType.Permanent].OnTraitAdded += OnTraitAdded;
+        player.TraitHolder.TraitGroups[(int)TraitType.Permanent].OnTraitRemoved += OnTraitRemoved;
         player.TraitHolder.OnMaxTraitCountChanged += OnMaxTraitCountChanged;
 
         // Builds the initial empty slots, since no count-change event has fired yet.
         OnMaxTraitCountChanged(player.TraitHolder.MaxTraitCount);
 
         // Fills slots for traits the player already holds.
-        foreach (var trait in player.TraitHolder.TraitGroups[1].Traits)
+        foreach (var trait in player.TraitHolder.TraitGroups[(int)TraitType.Permanent].Traits)
         {
             OnTraitAdded(trait);
         }
@@ -108,7 +108,7 @@ public class TraitContainer : MonoBehaviour
         {
             // Filled slots follow the holder's own trait order, so a removal moves later traits
             // forward.
-            var addOrder = _player.TraitHolder.TraitGroups[1].Traits;
+            var addOrder = _player.TraitHolder.TraitGroups[(int)TraitType.Permanent].Traits;
             for (var i = 0; i < addOrder.Count; i++)
             {
                 var trait = addOrder[i];
@@ -139,8 +139,8 @@ public class TraitContainer : MonoBehaviour
         var player = PlayerManager.LocalPlayer;
         if (player != null)
         {
-            player.TraitHolder.TraitGroups[1].OnTraitAdded -= OnTraitAdded;
-            player.TraitHolder.TraitGroups[1].OnTraitRemoved -= OnTraitRemoved;
+            player.TraitHolder.TraitGroups[(int)TraitType.Permanent].OnTraitAdded -= OnTraitAdded;
+            player.TraitHolder.TraitGroups[(int)TraitType.Permanent].OnTraitRemoved -= OnTraitRemoved;
             player.TraitHolder.OnMaxTraitCountChanged -= OnMaxTraitCountChanged;
         }
     }

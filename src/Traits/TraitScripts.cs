@@ -190,7 +190,7 @@ namespace Traits
                 // FartHoldingTime seconds. The helper created in OnRpcApply then applies
                 // OnFlameTick to targets inside it every 0.5 s.
                 _floorEffectHelper.Spawn(Player.Center.position, 0.6f, FartHoldingTime);
-                await UniTask.Delay(TimeSpan.FromSeconds(0.2f));
+                await UniTask.Delay(TimeSpan.FromSeconds(interval));
             }
 
             // Deactivation and the flag reset run only after the loop exits, so no other path

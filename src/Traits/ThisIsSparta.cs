@@ -89,9 +89,7 @@ namespace Traits
                 return;
             }
 
-            var kickAttackEvent = attackEvent;
-
-            var direction = kickAttackEvent.direction;
+            var direction = attackEvent.direction;
             // A fixed horizontal push of 4 is added along the kick's x sign. For a direction of
             // (0.5, 0.2) with 0.5 resistance, this gives (4.5, 0.2) × 0.5 = (2.25, 0.1).
             // Mathf.Sign returns 1 for x = 0, so a straight-up kick throws to the right.

@@ -126,12 +126,12 @@ public class UpgradeCampSprites : MonoBehaviour
 			if (!player.IsKing &&
 			    state._upgradeCamp.UpgradeAvailableTraits.TryGetValue(player.TraitHolder, out HashSet<Traits.Trait>? hashSet))
 			{
-				bool v = 0 < hashSet.Count;
+				bool hasUpgradableTrait = 0 < hashSet.Count;
 				// Chairs are toggled per player at once, without the stagger, and only for players
 				// that got a chair in Initialize.
 				if (state._dollChairsWithPlayer.TryGetValue(player, out Element element))
 				{
-					if (v && state._upgradeCamp.IsCollectActive.Value)
+					if (hasUpgradableTrait && state._upgradeCamp.IsCollectActive.Value)
 					{
 						element.EnableAsync().Forget();
 					}

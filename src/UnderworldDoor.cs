@@ -422,10 +422,10 @@ public class UnderworldDoor : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDesp
         {
             if (entity is not Player player) continue;
 
-            var throwDirector = (player.transform.position - transform.position).normalized;
+            var throwDirection = (player.transform.position - transform.position).normalized;
             // Throws each player to 3 units out from the door along the line from the door to
             // them.
-            player.Item.ThrowToPoint(transform.position + throwDirector * 3, 0.5f, 8, false, 0);
+            player.Item.ThrowToPoint(transform.position + throwDirection * 3, 0.5f, 8, false, 0);
         }
     }
 

@@ -46,7 +46,7 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
     private List<Player> _bindedPlayers = new();
     private Data.Underworld.Room _nextMap;
 
-    private UnderworldDoor _currentStageDoorItemEvent;
+    private UnderworldDoor _currentDoor;
     private UnderworldMap _currentMap;
     private readonly List<PlayableDirector> _waitingDirectors = new();
     private List<PlayerObjectController> _players = new();
@@ -72,22 +72,22 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
 
     public void ProductionFunc(int index)
     {
-        if(_currentStageDoorItemEvent != null)
-            _currentStageDoorItemEvent.ProductionFunc(index);
+        if(_currentDoor != null)
+            _currentDoor.ProductionFunc(index);
         else if(_currentMap != null) _currentMap.ProductionFunc(index);
     }
 
     public void ProductionFunc2()
     {
-        if(_currentStageDoorItemEvent != null)
-            _currentStageDoorItemEvent.ProductionFunc2();
+        if(_currentDoor != null)
+            _currentDoor.ProductionFunc2();
         else if(_currentMap != null) _currentMap.ProductionFunc2();
     }
 
     [ClientRpc]
     public void PlayDoorDirect(UnderworldDoor stageDoor, bool isChangeParent)
     {
-        _currentStageDoorItemEvent = stageDoor;
+        _currentDoor = stageDoor;
         var daddy = PlayerManager.Daddy;
         if(NetworkServer.active)
         {
@@ -135,10 +135,10 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
 
     protected virtual void ReadyBind()
     {
-        if(_currentStageDoorItemEvent == null)
+        if(_currentDoor == null)
             return;
 
-        if(_currentStageDoorItemEvent is not AutoStartUnderWorldDoor autoStartUnderWorldDoor)
+        if(_currentDoor is not AutoStartUnderWorldDoor autoStartUnderWorldDoor)
         {
             // Doors that do not start on their own keep the unsorted order and turn sorting groups
             // off; only auto-start doors reorder players by distance.
@@ -243,7 +243,7 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
 
     public void HideCinematicUI()
     {
-        if(_currentStageDoorItemEvent is AutoStartUnderWorldDoor)
+        if(_currentDoor is AutoStartUnderWorldDoor)
             CinematicCanvas.Instance.HideCinematicAndOInGameUI();
         else
             CinematicCanvas.Instance.HideCinematicCanvas();
@@ -259,7 +259,7 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
     private void UnBindPlayers(bool isDoor)
     {
         isPlaying = false;
-        _currentStageDoorItemEvent = null;
+        _currentDoor = null;
         _currentMap = null;
 
         // Stops the HoldPlayer loops so players can move again.
@@ -729,9 +729,9 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
             }
         }
 
-        if(_currentStageDoorItemEvent != null)
+        if(_currentDoor != null)
         {
-            PlayTrackHolder(_currentStageDoorItemEvent.gameObject);
+            PlayTrackHolder(_currentDoor.gameObject);
         }
 
         if(_currentMap != null)

@@ -18,10 +18,10 @@ public class WillOWispSpellBookItem : OnEatItemEvent
         fab.RpcInitialize(player);
         _fireAroundBrainInstance = fab;
         _fireAroundBrainInstance.RpcIncreaseFlame(_duration);
-        dis(_duration).Forget();
+        ReleaseAfterDelay(_duration).Forget();
     }
     
-    private async UniTask dis(float duration)
+    private async UniTask ReleaseAfterDelay(float duration)
     {
         await UniTask.Delay((int)(duration * 1000));
         NetworkPoolManager.Release(_fireAroundBrainInstance);

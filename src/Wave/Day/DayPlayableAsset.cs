@@ -17,8 +17,7 @@ namespace Wave.Day
 
         public override Playable CreatePlayable(PlayableGraph graph, GameObject owner)
         {
-            var playable = ScriptPlayable<DayPlayableBehaviour>.Create(graph, data);
-            return playable;
+            return ScriptPlayable<DayPlayableBehaviour>.Create(graph, data);
         }
     }
 }

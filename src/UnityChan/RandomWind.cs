@@ -76,9 +76,9 @@ namespace UnityChan
 			}
 		}
 
-		public void Burstwind (float a)
+		public void Burstwind (float windpower)
 		{
-			StartCoroutine (WindBurst (a));
+			StartCoroutine (WindBurst (windpower));
 		}
 
 		IEnumerator WindBurst (float windpower)

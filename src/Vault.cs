@@ -198,8 +198,7 @@ public class Vault : NetworkBehaviour, IPoolable
     
     private async UniTask SetChangeSkinAsync(string path, float shadowSize)
     {
-        var spriteRender = vaultSprite;
-        spriteRender.sprite = await Addressables.LoadAssetAsync<Sprite>(path);
+        vaultSprite.sprite = await Addressables.LoadAssetAsync<Sprite>(path);
         
         shadowSprite.transform.localScale = new Vector3(shadowSize, shadowSize, shadowSize);
     }

@@ -48,13 +48,12 @@ public class ViewTargetSearcher : TargetSearcher
             if (toEntity.magnitude > viewDistance)
                 continue;
 
-            // Despite its name this holds an angle in degrees from 0 to 180, measured from
-            // transform.right.
-            var dotProduct = Vector3.Angle(viewDir, toEntity);
+            // An angle in degrees from 0 to 180, measured from transform.right.
+            var angleToEntity = Vector3.Angle(viewDir, toEntity);
 
             // Half of viewAngle on each side; with 90 an entity up to 45 degrees off the facing
             // direction counts as seen.
-            if (dotProduct > viewAngle * 0.5f)
+            if (angleToEntity > viewAngle * 0.5f)
                 continue;
 
             visibleEntities.Add(entity);

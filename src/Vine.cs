@@ -133,8 +133,7 @@ public class Vine : NetworkBehaviour, IPoolable
             if (normalize > 1)
                 break;
 
-            var pos = Vector2.Lerp(RopePhysics.HandTransform.position, targetTransform.position, normalize);
-            RopePhysics.HandTransform.position = pos;
+            RopePhysics.HandTransform.position = Vector2.Lerp(RopePhysics.HandTransform.position, targetTransform.position, normalize);
 
             // Once something is held the loop stops, so at most one pickup happens per shot.
             if (!getIsHolding() && TryPickupTarget(targetTransform))

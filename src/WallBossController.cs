@@ -190,8 +190,7 @@ public class WallBossController : NetworkBehaviour, IPoolable, IPoolSpawn, IPool
 			return 0;
 		});
 
-		foreach (PressurePlateInfoBehaviour.PressurePlateInfo infoBehaviour in pressurePlateInfos) {
-			PressurePlateInfoBehaviour.PressurePlateInfo info = infoBehaviour;
+		foreach (PressurePlateInfoBehaviour.PressurePlateInfo info in pressurePlateInfos) {
 			Vector3 basePosition = pressurePlateInfo.transform.position + (Vector3)info.Offset;
 			Vector3 spawnPosition = basePosition;
 

@@ -24,7 +24,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
     /// Server only; clients get null. Pass spawn true to start the warning and send it to clients
     /// at once, otherwise call SpawnWarningRange later.
     /// </summary>
-    public WarningRange GetWarningRange(WarningType warningType, Vector2 startPos, Vector2 endPos, float duration, float range1, bool spawn = false, float yRatio = 0.5f, bool isFlip = false, float alphaRatio = 0f, LivingEntity owner = null, bool show_border = false, float posY_Offset = 0f)
+    public WarningRange GetWarningRange(WarningType warningType, Vector2 startPos, Vector2 endPos, float duration, float range, bool spawn = false, float yRatio = 0.5f, bool isFlip = false, float alphaRatio = 0f, LivingEntity owner = null, bool show_border = false, float posY_Offset = 0f)
     {
         if(!isServer) return null;
         // posY_Offset lifts the whole warning, e.g. 0.5 draws it half a unit above the given points.
@@ -35,7 +35,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         warningRange.WarningRangeData.StartPosition = startPos;
         warningRange.WarningRangeData.EndPosition = endPos;
         warningRange.WarningRangeData.Duration = duration;
-        warningRange.WarningRangeData.Range = range1;
+        warningRange.WarningRangeData.Range = range;
         warningRange.WarningRangeData.WarningType = warningType;
         warningRange.WarningRangeData.YRatio = yRatio;
         warningRange.WarningRangeData.IsFlip = isFlip;
@@ -69,7 +69,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
     /// SpawnWarningRange itself.
     /// </summary>
     public WarningRange GetWarningRange(WarningType warningType, Vector2 startPos, Vector2 endPos, float duration, Transform parentTransform, 
-        float range1, float yRatio = 0.5f, bool isFlip = false, float alphaRatio = 0f)
+        float range, float yRatio = 0.5f, bool isFlip = false, float alphaRatio = 0f)
     {
         if(!isServer) return null;
         
@@ -77,7 +77,7 @@ public class WarningRangeManager : NetworkSingleton<WarningRangeManager>
         warningRange.WarningRangeData.StartPosition = startPos;
         warningRange.WarningRangeData.EndPosition = endPos;
         warningRange.WarningRangeData.Duration = duration;
-        warningRange.WarningRangeData.Range = range1;
+        warningRange.WarningRangeData.Range = range;
         warningRange.WarningRangeData.WarningType = warningType;
         warningRange.WarningRangeData.YRatio = yRatio;
         warningRange.WarningRangeData.IsFlip = isFlip;

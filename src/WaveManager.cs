@@ -162,9 +162,9 @@ public class WaveManager : NetworkSingleton<WaveManager>, ISpawner
         // Uses DayCycleManager's day rather than the dayCount argument; the two are assumed to
         // match.
         var day = _dayCycleManager.DayCount;
-        var waveInfo = waveData[day];
+        var waveTimeline = waveData[day];
         CurrentWaveInfo = _waveInfos[day];
-        PlayableDirector.playableAsset = waveInfo;
+        PlayableDirector.playableAsset = waveTimeline;
         OnWaveInfoChanged.Execute(CurrentWaveInfo);
         PlayableDirector.Play();
     }

@@ -81,10 +81,10 @@ public class WeaponHandler : MonoBehaviour
         SetWeaponShader(renderer);
     }
 
-    public void SetWeaponShaderRank(ParticleSystem renderer)
+    public void SetWeaponShaderRank(ParticleSystem particleSystem)
     {
-        ResetKeywords(renderer);
-        SetWeaponShader(renderer);
+        ResetKeywords(particleSystem);
+        SetWeaponShader(particleSystem);
     }
 
     public void ChangeWeaponShader(bool isHaveTrait)
@@ -180,7 +180,7 @@ public class WeaponHandler : MonoBehaviour
         }
     }
 
-    private void ResetKeywords(ParticleSystem renderer)
+    private void ResetKeywords(ParticleSystem particleSystem)
     {
         string[] keywords = {
             CurrentWeapon?.RankController?.GetRankKeyword(WeaponRank.Legendary) ?? "", 
@@ -188,7 +188,7 @@ public class WeaponHandler : MonoBehaviour
             CurrentWeapon?.RankController?.GetRankKeyword(WeaponRank.DarkLegend) ?? ""
         };
 
-        var particleSystemRenderer = renderer.GetComponent<ParticleSystemRenderer>();
+        var particleSystemRenderer = particleSystem.GetComponent<ParticleSystemRenderer>();
         foreach (var keyword in keywords)
         {
             if (string.IsNullOrEmpty(keyword))

@@ -30,8 +30,8 @@ public class WiggleUI : MonoSingleton<WiggleUI>
         // プレイヤーのTraitHolderを監視
         var localPlayer = await PlayerManager.WaitForLocalPlayerAsync();
         // Only trait group 0 is counted; additions and removals there move the counter by one.
-        localPlayer.TraitHolder.TraitGroups[0].OnTraitAdded += OnTraitAdded;
-        localPlayer.TraitHolder.TraitGroups[0].OnTraitRemoved += OnTraitRemoved;
+        localPlayer.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitAdded += OnTraitAdded;
+        localPlayer.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitRemoved += OnTraitRemoved;
         
         // The position changes only when the count crosses between zero and nonzero. Going from 1
         // to 2 fires nothing.

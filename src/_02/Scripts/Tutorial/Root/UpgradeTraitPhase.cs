@@ -18,7 +18,7 @@ namespace _02.Scripts.Tutorial.Root
         {
             _player = LocalPlayer.Player;
             // Assumes TraitGroups has at least two entries.
-            _player.TraitHolder.TraitGroups[1].OnTraitAdded += OnTraitAdded;
+            _player.TraitHolder.TraitGroups[(int)TraitType.Permanent].OnTraitAdded += OnTraitAdded;
         }
 
         private void OnTraitAdded(Trait trait)
@@ -33,7 +33,7 @@ namespace _02.Scripts.Tutorial.Root
         {
             if (_player != null)
             {
-                _player.TraitHolder.TraitGroups[1].OnTraitAdded -= OnTraitAdded;
+                _player.TraitHolder.TraitGroups[(int)TraitType.Permanent].OnTraitAdded -= OnTraitAdded;
             }
         }
     }

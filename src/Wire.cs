@@ -138,10 +138,10 @@ public class Wire : MonoBehaviour, IPoolable
     /// Vertical offsets added to each end when building the line that caps the sag. The pinned ends
     /// themselves are not raised.
     /// </summary>
-    public void SetTransformHeights(float f, float s)
+    public void SetTransformHeights(float firstHeight, float secondHeight)
     {
-        _firstTransformHeight = f;
-        _secondTransformHeight = s;
+        _firstTransformHeight = firstHeight;
+        _secondTransformHeight = secondHeight;
     }
 
     protected virtual void UpdateRopePhysics()

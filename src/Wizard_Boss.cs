@@ -58,9 +58,9 @@ public class Wizard_Boss : BossBase
         }
     }
 
-    public override void OnDead(AttackEvent a)
+    public override void OnDead(AttackEvent attackEvent)
     {
-        base.OnDead(a);
+        base.OnDead(attackEvent);
         SpawnDeadParticles();
         // Each barrel explodes through an RPC; the server does the pool release inside it.
         MetalBarrelList.ForEach(barrel => RpcExplodeBarrel(barrel) );

@@ -15,13 +15,13 @@ public partial struct WriggleInfo
 
 public static class WriggleInfoNetworkWriter
 {
-    public static void WriteUpgradeCollectSession(this NetworkWriter writer, WriggleInfo info)
+    public static void WriteWriggleInfo(this NetworkWriter writer, WriggleInfo info)
     {
         var result = MemoryPackSerializer.Serialize(info);
         writer.WriteBytesAndSize(result);
     }
 
-    public static WriggleInfo ReadUpgradeCollectSession(this NetworkReader reader)
+    public static WriggleInfo ReadWriggleInfo(this NetworkReader reader)
     {
         return MemoryPackSerializer.Deserialize<WriggleInfo>(reader.ReadBytesAndSize());
     }

@@ -158,12 +158,10 @@ namespace _02.Scripts
                         continue;
                     }
 
-                    var actionToUse = gamepadAction;
-
                     // New instances are parented beside the prefab, which is the same parent
                     // ClearKeyGuides scans.
                     var instance = PoolManager.Get(actionGuidePrefab, actionGuidePrefab.transform.parent);
-                    instance.SetKeyGuide(actionToUse, guide);
+                    instance.SetKeyGuide(gamepadAction, guide);
                     instance.gameObject.SetActive(true);
                 }
             }

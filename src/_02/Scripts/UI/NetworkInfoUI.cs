@@ -24,7 +24,7 @@ namespace _02.Scripts.UI
         /// <summary>
         /// Hides the warning on scene unload so it does not carry over before the next check.
         /// </summary>
-        private void OnSceneUnloaded(Scene a)
+        private void OnSceneUnloaded(Scene scene)
         {
             pingIssueUI.SetActive(false);
         }

@@ -111,7 +111,7 @@ namespace _02.Scripts.UI
             }
         }
 
-        private void ChangeRemainAmmoText(int currentAmmo, int previousAmmo)
+        private void ChangeRemainAmmoText(int currentAmmo, int maxAmmo)
         {
             // The colour is reset before the early return, so infinite ammo never stays red.
             bulletCount.color = Color.white;

@@ -51,12 +51,12 @@ namespace _02.Scripts.UI.TraitContainer
                 traitAnimator.IsInstantTrait = trait != null && trait.Data.Rank == Rank.Instant;
         }
 
-        private void OnLanguageChanged(LanguageCode a)
+        private void OnLanguageChanged(LanguageCode language)
         {
             UpdateNameText();
         }
 
-        private void OnCurrentWeaponChanged(NetworkWeapon a)
+        private void OnCurrentWeaponChanged(NetworkWeapon weapon)
         {
             UpdateNameText();
         }

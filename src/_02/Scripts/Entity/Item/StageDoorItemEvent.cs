@@ -241,12 +241,12 @@ namespace _02.Scripts.Entity.Item
             var dir = transform.position - Daddy.ScaleController.transform.position;
             // The closeness test uses the raw offset; the y scaling below only affects the open
             // radius.
-            var offset = IsCloseEnough(dir);
+            var isCloseEnough = IsCloseEnough(dir);
             // Dividing y by 0.6 stretches the vertical distance: dy 3 counts as 5, reaching the
             // open limit.
             dir.y /= 0.6f;
 
-            if (offset)
+            if (isCloseEnough)
             {
                 if (!Daddy.IsDead)
                 {

@@ -88,8 +88,8 @@ namespace _02.Scripts.Lobby
         {
             // The panel stays active while fewer players are ready than are present. For example,
             // with 3 players and 2 ready it shows, and with 3 ready it hides.
-            var isAllReady = PlayerManager.PlayerCount > _readyElements.Count(x => x.Value.IsChecked.Value);
-            gameObject.SetActive(isAllReady);
+            var isAnyNotReady = PlayerManager.PlayerCount > _readyElements.Count(x => x.Value.IsChecked.Value);
+            gameObject.SetActive(isAnyNotReady);
 
             // A stable sort, then each row is moved to the end. Ready rows end up first, in their
             // original order.

@@ -1186,14 +1186,14 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
         }
         
         // New non-instant traits that cannot upgrade and are not already permanent must fit in
-        // TraitGroups[1]. Example: 3 such traits with 2 slots remaining are refused; 2 are
+        // the permanent group. Example: 3 such traits with 2 slots remaining are refused; 2 are
         // allowed.
         if (player.TraitHolder.TemporaryTraits.Count(x =>
             {
                 if (x.Data.Rank == Rank.Instant) return false;
                 if (player.TraitHolder.CanUpdateCheck(x.Data)) return false;
                 return !player.TraitHolder.PermanentTraits.Any(y => x.Data == y.Data);
-            }) > player.TraitHolder.TraitGroups[1].RemainingCount)
+            }) > player.TraitHolder.TraitGroups[(int)TraitType.Permanent].RemainingCount)
         {
             throw new OperationCanceledException("Script_TraitMaxCountExceeded");
         }
@@ -1253,7 +1253,7 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
                     if (x.Data.Rank == Rank.Instant) return false;
                     if (player.TraitHolder.CanUpdateCheck(x.Data)) return false;
                     return !player.TraitHolder.PermanentTraits.Any(y => x.Data == y.Data);
-                }) > player.TraitHolder.TraitGroups[1].RemainingCount)
+                }) > player.TraitHolder.TraitGroups[(int)TraitType.Permanent].RemainingCount)
             {
                 return false;
             }

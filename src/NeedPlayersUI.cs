@@ -123,7 +123,7 @@ public class NeedPlayersUI : MonoBehaviour
             }
         }
 
-        foreach (var trait in _localPlayer.TraitHolder.TraitGroups[0].Traits)
+        foreach (var trait in _localPlayer.TraitHolder.TraitGroups[(int)TraitType.Temporary].Traits)
         {
             OnTraitAdded(trait);
         }

@@ -24,8 +24,8 @@ public class TempTraitContainer : MonoBehaviour
 
         var player = await PlayerManager.WaitForLocalPlayerAsync();
 
-        player.TraitHolder.TraitGroups[0].OnTraitAdded += OnTraitAdded;
-        player.TraitHolder.TraitGroups[0].OnTraitRemoved += OnTraitRemoved;
+        player.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitAdded += OnTraitAdded;
+        player.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitRemoved += OnTraitRemoved;
     }
 
     private void OnTraitAdded(Traits.Trait trait)
@@ -72,8 +72,8 @@ public class TempTraitContainer : MonoBehaviour
         var player = PlayerManager.LocalPlayer;
         if (player != null)
         {
-            player.TraitHolder.TraitGroups[0].OnTraitAdded -= OnTraitAdded;
-            player.TraitHolder.TraitGroups[0].OnTraitRemoved -= OnTraitRemoved;
+            player.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitAdded -= OnTraitAdded;
+            player.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitRemoved -= OnTraitRemoved;
             foreach (var element in _traitContainerElements.Values)
             {
                 PoolManager.Release(element.gameObject);

@@ -176,7 +176,7 @@ namespace Traits
         public void SetMaxTraitCount(int count)
         {
             MaxTraitCount = count;
-            TraitGroups[1].SetMaxTraitCount(MaxTraitCount);
+            TraitGroups[(int) TraitType.Permanent].SetMaxTraitCount(MaxTraitCount);
             OnMaxTraitCountChanged?.Invoke(MaxTraitCount);
         }
 

@@ -180,13 +180,13 @@ public class BoxerBossRing : BossProductionSupporter
 
     public void WarningAndDamage(float duration)
     {
-        Hihi(duration).Forget();
+        WarningAndDamageAsync(duration).Forget();
     }
 
     /// <summary>
     /// Runs on the server only; clients just receive the effect through the RPC.
     /// </summary>
-    private async UniTask Hihi(float duration)
+    private async UniTask WarningAndDamageAsync(float duration)
     {
         if (BossBase == null || !NetworkServer.active)
         {

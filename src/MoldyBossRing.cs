@@ -20,10 +20,10 @@ public class MoldyBossRing : BossProductionSupporter
     
     public void WarningAndDamage(float duration)
     {
-        Hihi(duration).Forget();
+        WarningAndDamageAsync(duration).Forget();
     }
 
-    private async UniTask Hihi(float duration)
+    private async UniTask WarningAndDamageAsync(float duration)
     {
         if (BossBase == null || !NetworkServer.active)
         {

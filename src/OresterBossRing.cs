@@ -23,9 +23,9 @@ public class OresterBossRing : BossProductionSupporter
         }
     }
 
-    public void WarningAndDamage(float duration) => Hihi(duration).Forget();
+    public void WarningAndDamage(float duration) => WarningAndDamageAsync(duration).Forget();
 
-    private async UniTask Hihi(float duration)
+    private async UniTask WarningAndDamageAsync(float duration)
     {
         if(BossBase == null || !NetworkServer.active)
         {

@@ -136,9 +136,9 @@ namespace AI.PlayerControllerState
         private void UpdateToClosestTarget(PlayerController playerController)
         {
             var player = playerController.Player;
-            const int allCombatLayer = (int)(0 | EntityType.Enemy);
+            const int enemyLayer = (int)(0 | EntityType.Enemy);
             using var pool = player.GetAttackTargetsInRange(
-                (EntityType)allCombatLayer,
+                (EntityType)enemyLayer,
                 15f,
                 out var entities);
 

@@ -366,7 +366,7 @@ namespace AI.PlayerControllerState
         private static Item? FindNearestTraitItem(Vector3 center, float radius, HashSet<TraitTag> allowedTags, bool isPlanned, int currentTraitCount, Player player, bool isFull, HashSet<Item> rejectedItems)
         {
             Item? bestTarget = null;
-            float minScore = -1f;
+            float bestScore = -1f;
 
             foreach (var item in ItemManager.Items)
             {
@@ -457,10 +457,10 @@ namespace AI.PlayerControllerState
                             score += ((int)rank) * 1000f;
                         }
 
-                        if (score > minScore)
+                        if (score > bestScore)
                         {
                             bestTarget = item;
-                            minScore = score;
+                            bestScore = score;
                         }
                     }
                 }

@@ -354,10 +354,8 @@ namespace AI.PlayerControllerState
             // 만약 카메라 크기가 2f보다 작아 계산이 0 이하가 된다면, 무조건 시야 내에 있다고 판정
             if (camHalfHeight <= 0f || camHalfWidth <= 0f) return true;
 
-            bool isInRange = Mathf.Abs(playerPos.x - camPos.x) <= camHalfWidth
+            return Mathf.Abs(playerPos.x - camPos.x) <= camHalfWidth
                 && Mathf.Abs(playerPos.y - camPos.y) <= camHalfHeight;
-
-            return isInRange;
         }
 
         /// <summary>

@@ -306,7 +306,7 @@ namespace AI.PlayerControllerState
             Item nearestTomb = null;
             float minDistanceSqr = float.IsPositiveInfinity(radius) ? float.MaxValue : radius * radius;
 
-            bool foundValidTomb = false;
+            bool foundPlayerTomb = false;
             // While anyone is pinging, AI tombstones are allowed at night too.
             bool hasPingers = NetworkSingleton<PingManager>.IsExist && NetworkSingleton<PingManager>.Instance.PingingPlayers.Count > 0;
 
@@ -336,15 +336,15 @@ namespace AI.PlayerControllerState
                 }
 
                 // 우선순위 판별: 플레이어 > 일반 AI
-                if (foundValidTomb && !isPlayerTomb) continue;
+                if (foundPlayerTomb && !isPlayerTomb) continue;
 
                 float distSqr = (item.transform.position - center).sqrMagnitude;
 
                 // 처음 찾은 플레이어 묘비는 거리와 관계없이 우선 선택하고,
                 // 그 외에는 가장 가까운 묘비를 선택
-                if (!foundValidTomb && isPlayerTomb)
+                if (!foundPlayerTomb && isPlayerTomb)
                 {
-                    foundValidTomb = true;
+                    foundPlayerTomb = true;
                     nearestTomb = item;
                     minDistanceSqr = distSqr;
                 }

@@ -117,8 +117,8 @@ namespace AI.PlayerControllerState
                         Item held = itemHolder.HoldingItem;
                         if (held != null)
                         {
-                            var item = held.Data;
-                            if (item != null && item.Id == "Item_Tomb")
+                            var heldData = held.Data;
+                            if (heldData != null && heldData.Id == "Item_Tomb")
                             {
                                 _eatFailedUntil = Time.time + EatRetryCooldown;
                             }
@@ -148,8 +148,8 @@ namespace AI.PlayerControllerState
                 Item held = itemHolder.HoldingItem;
                 if (held != null)
                 {
-                    var item = held.Data;
-                    if (item != null && item.Id == "Item_Tomb")
+                    var heldData = held.Data;
+                    if (heldData != null && heldData.Id == "Item_Tomb")
                     {
                         // 쿨다운 중이면 먹는 액션 생략 (묘비를 든 상태로 대기)
                         if (Time.time < _eatFailedUntil)
@@ -261,8 +261,8 @@ namespace AI.PlayerControllerState
                 Item held = itemHolder.HoldingItem;
                 if (held != null)
                 {
-                    var item = held.Data;
-                    if (item != null && item.Id == "Item_Tomb")
+                    var heldData = held.Data;
+                    if (heldData != null && heldData.Id == "Item_Tomb")
                         return true;
                 }
             }

@@ -449,10 +449,10 @@ public class AIPlayerController : BasePlayerController, IAIPlayerController
         if (bullet.attackEvent?.attacker != null && !bullet.attackEvent.attacker.CanAttack(player)) return false;
 
         var bulletPos = (Vector2)bullet.transform.position;
-        var distToPlayer = (playerPos - bulletPos).sqrMagnitude;
+        var sqrDistToPlayer = (playerPos - bulletPos).sqrMagnitude;
 
         // 距離が範囲外なら無視
-        if (distToPlayer > 10f * 10f) return false;
+        if (sqrDistToPlayer > 10f * 10f) return false;
 
         // 弾の方向
         var bulletDir = (Vector2)bullet.transform.right * bullet.Speed;
@@ -470,7 +470,7 @@ public class AIPlayerController : BasePlayerController, IAIPlayerController
 
         // Bullets not aimed at the player only count when they are HomingMissile or ScrewBullet
         // types within 7 units, since these can curve toward the player.
-        return (bullet is HomingMissile or ScrewBullet) && Mathf.Sqrt(distToPlayer) < 7f;
+        return (bullet is HomingMissile or ScrewBullet) && Mathf.Sqrt(sqrDistToPlayer) < 7f;
     }
 
     /// <summary>

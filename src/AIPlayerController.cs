@@ -1417,12 +1417,12 @@ public class AIPlayerController : BasePlayerController, IAIPlayerController
             }
             else
             {
-                float distSq = Vector2.Distance(
+                float distToPingTarget = Vector2.Distance(
                     (Vector2)PlayerController.Player.transform.position,
                     (Vector2)_pingTarget.transform.position
                 );
 
-                if (distSq < PING_ARRIVE_DISTANCE)
+                if (distToPingTarget < PING_ARRIVE_DISTANCE)
                 {
                     _pingTarget = null;
                 }

@@ -81,14 +81,14 @@ public class ART_RandomSpriteColor : MonoBehaviour {
     }
 
     void HueShift() {
-        float h, v, s;
+        float h, s, v;
         // The second and third outs are passed back to HSVToRGB in the same order, so saturation
         // and value round-trip unchanged.
         Color color = spriteRenderer.color;
-        Color.RGBToHSV(color, out h, out v, out s);
+        Color.RGBToHSV(color, out h, out s, out v);
         // Hue is re-read from the color every frame, so it exceeds 1 by at most one step.
         h += Time.deltaTime * hueShiftSpeed;
-        Color shifted = Color.HSVToRGB(h, v, s);
+        Color shifted = Color.HSVToRGB(h, s, v);
         shifted.a = color.a;
         spriteRenderer.color = shifted;
     }

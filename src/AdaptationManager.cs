@@ -81,7 +81,7 @@ public static class AdaptationManager
     {
         // Level1 is the starting point and any Level2 replaces it, so the most advanced player
         // sets the level. One Normal player turns adaptation off for the room.
-        var min = AdaptationLevel.Level1;
+        var highestLevel = AdaptationLevel.Level1;
         foreach (var level in PlayerLevels.Values)
         {
             if (level == AdaptationLevel.Normal)
@@ -90,11 +90,11 @@ public static class AdaptationManager
                 return;
             }
 
-            if (level > min)
-                min = level;
+            if (level > highestLevel)
+                highestLevel = level;
         }
 
-        CurrentLevel = min;
+        CurrentLevel = highestLevel;
     }
 
     private static void DetermineLevel()

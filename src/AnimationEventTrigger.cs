@@ -19,8 +19,8 @@ public class AnimationEventTrigger : MonoBehaviour, IPoolable
         OnAction?.Invoke();
     }
 
-    public void Init(Action onExplode)
+    public void Init(Action onAction)
     {
-        OnAction = onExplode;
+        OnAction = onAction;
     }
 }

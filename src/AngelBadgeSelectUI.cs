@@ -252,13 +252,13 @@ public class AngelBadgeSelectUI : NetworkSingleton<AngelBadgeSelectUI>, ISharedU
 
         // Read from the clicked card's UI rather than the index. On a timeout both refer to the
         // same card.
-        var all = data.ui.stigmaDataUI.Stigma;
-        if (all == null)
+        var stigma = data.ui.stigmaDataUI.Stigma;
+        if (stigma == null)
         {
             Debug.LogError($"Badge data not found for index {data.index}. Cannot apply badge.");
             return;
         }
-        NetworkSingleton<Stigma.StigmaHolder>.Instance.ApplyNewStigma(all.Id);
+        NetworkSingleton<Stigma.StigmaHolder>.Instance.ApplyNewStigma(stigma.Id);
     }
 
     [ClientRpc]

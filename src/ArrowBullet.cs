@@ -134,10 +134,10 @@ public class ArrowBullet : Bullet
         // One manual step so shadow, tilt and stretch are set before the first frame is drawn.
         Update();
 
-        Func().Forget();
+        EndWhenLandedAsync().Forget();
     }
 
-    private async UniTask Func()
+    private async UniTask EndWhenLandedAsync()
     {
         // If _height is zero or less, this ends the flight at once.
         await UniTask.WaitUntil(() => _currentHeight <= 0);

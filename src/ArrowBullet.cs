@@ -25,7 +25,7 @@ public class ArrowBullet : Bullet
 
     [SerializeField] private float _hihi;
 
-    private static readonly int Progress1 = Shader.PropertyToID("_Progress");
+    private static readonly int Progress = Shader.PropertyToID("_Progress");
     private const float MaxProgress = 0.886f;
     private const float MinProgress = 0.93f;
 
@@ -109,8 +109,8 @@ public class ArrowBullet : Bullet
 
     public override void Fire(Vector2 target)
     {
-        _bulletSpriteRenderer.material.SetFloat(Progress1, 1);
-        _shadowSpriteRenderer.material.SetFloat(Progress1, 1);
+        _bulletSpriteRenderer.material.SetFloat(Progress, 1);
+        _shadowSpriteRenderer.material.SetFloat(Progress, 1);
         _isEnd = false;
         
         base.Fire(target);
@@ -172,13 +172,13 @@ public class ArrowBullet : Bullet
         {
             elapsedTime += Time.deltaTime;
             var progress = Mathf.Lerp(1, maxP, elapsedTime / delay);
-            _bulletSpriteRenderer.material.SetFloat(Progress1, progress);
-            _shadowSpriteRenderer.material.SetFloat(Progress1, progress);
+            _bulletSpriteRenderer.material.SetFloat(Progress, progress);
+            _shadowSpriteRenderer.material.SetFloat(Progress, progress);
             await UniTask.Yield();
         }
         // Writes the exact end value, since the last loop step can stop short of it.
-        _bulletSpriteRenderer.material.SetFloat(Progress1, maxP);
-        _shadowSpriteRenderer.material.SetFloat(Progress1, maxP);
+        _bulletSpriteRenderer.material.SetFloat(Progress, maxP);
+        _shadowSpriteRenderer.material.SetFloat(Progress, maxP);
         
         await UniTask.WaitForSeconds(0.5f);
         _bulletSpriteRenderer.DOFade(0, 0.5f);

@@ -71,16 +71,16 @@ public class ArrowBullet : Bullet
 
     protected override void MoveAndCheck()
     {
-        var position = transform;
+        var arrowTransform = transform;
         // Looks ahead twice this frame's step so fast arrows hit before passing through. Example:
         // Speed 1, maxDistance 10, dt 0.02 moves 0.2 and casts 0.4.
-        var moveTarget = position.position + position.right * (Speed * maxDistance * 2 * Time.deltaTime); // 원하는 시간임
-        var hit = Physics2D.Linecast(position.position, moveTarget, LayerMask);
-        position.position += position.right * (Speed * maxDistance * Time.deltaTime);
+        var moveTarget = arrowTransform.position + arrowTransform.right * (Speed * maxDistance * 2 * Time.deltaTime); // 원하는 시간임
+        var hit = Physics2D.Linecast(arrowTransform.position, moveTarget, LayerMask);
+        arrowTransform.position += arrowTransform.right * (Speed * maxDistance * Time.deltaTime);
 
         #region 디버그 선
 
-        Debug.DrawLine(position.position, moveTarget, Color.grey);
+        Debug.DrawLine(arrowTransform.position, moveTarget, Color.grey);
 
         #endregion
 
@@ -101,7 +101,7 @@ public class ArrowBullet : Bullet
                 }
 
                 attackEvent.position = hit.point;
-                Debug.DrawLine(position.position, hit.point, Color.red, 1f);
+                Debug.DrawLine(arrowTransform.position, hit.point, Color.red, 1f);
                 OnCollision(damageTakenEntity);
             }
         }

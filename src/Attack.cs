@@ -194,15 +194,13 @@ public abstract class Attack : LivingEntityComponent, IPoolable, IPoolSpawn, IPo
 
     protected virtual AttackEvent GetAttackEvent()
     {
-        var attackEvent =
+        return
             new AttackEventBuilder(CurrentEntity, CurrentEntity.Stat.AttackDamage.Value)
                 .SetStrength(CurrentEntity.Stat.KnockBackPower.Value)
                 .SetDirection(Direction.normalized * CurrentEntity.Stat.KnockBackPower.Value)
                 .SetKnockBackTime(CurrentEntity.Stat.KnockBackTime.Value)
                 .CalculateCritical(CurrentEntity)
                 .Build(); // 공격 정보 계산
-
-        return attackEvent;
     }
 
     protected void CreateEffectByLayer(Entity target)

@@ -116,16 +116,14 @@ public class AttackEventBuilder
 
     public AttackEventBuilder CalculateCritical(LivingEntity livingEntity)
     {
-        var roll = UnityEngine.Random.Range(0, 100) < livingEntity.Stat.CriticalPercent.Value;
-        _isCritical = roll;
+        _isCritical = UnityEngine.Random.Range(0, 100) < livingEntity.Stat.CriticalPercent.Value;
 
         return this;
     }
 
     public static void CalculateCritical(ref AttackEvent attackEvent, LivingEntity livingEntity, int modifier = 0)
     {
-        var roll = UnityEngine.Random.Range(0, 100) < livingEntity.Stat.CriticalPercent.Value + modifier;
-        attackEvent.isCritical = roll;
+        attackEvent.isCritical = UnityEngine.Random.Range(0, 100) < livingEntity.Stat.CriticalPercent.Value + modifier;
     }
 
     public AttackEvent Build()

@@ -57,11 +57,11 @@ namespace Attacks
 
         protected override bool AttackTarget(Entity target)
         {
-            if(target is LivingEntity tempLTarget)
+            if(target is LivingEntity livingTarget)
             {
                 // None means no filter; otherwise the target's type must share a flag with the
                 // filter.
-                if (_targetType != EntityType.None && ((_targetType & tempLTarget.EntityType) == 0)) return false;
+                if (_targetType != EntityType.None && ((_targetType & livingTarget.EntityType) == 0)) return false;
             }
             if (target is Player p)
             {

@@ -17,10 +17,10 @@ namespace Attacks
             {
                 // Targets with resistance 1 or more are not thrown; resistance 0.5 halves the
                 // throw distance.
-                if (target is LivingEntity tempLTarget && tempLTarget.Stat.KnockBackResistance.Value < 1)
+                if (target is LivingEntity livingTarget && livingTarget.Stat.KnockBackResistance.Value < 1)
                 {
-                    tempLTarget.ThrowToPoint(tempLTarget.transform.position + (Vector3)Direction.normalized *
-                        CurrentEntity.Stat.KnockBackPower.Value  * (1 - tempLTarget.Stat.KnockBackResistance.Value),
+                    livingTarget.ThrowToPoint(livingTarget.transform.position + (Vector3)Direction.normalized *
+                        CurrentEntity.Stat.KnockBackPower.Value  * (1 - livingTarget.Stat.KnockBackResistance.Value),
                          0.3f,10f);
                 }
             }

@@ -19,14 +19,14 @@ namespace Attacks
             if (SearchTarget.TargetEntity != null && EntityType.Player.HasFlagNonAlloc(SearchTarget.TargetEntity.EntityType))
                 return base.AttackTarget(target);
             
-            if (target is LivingEntity tempLTarget)
+            if (target is LivingEntity livingTarget)
             {
-                var enemy=tempLTarget.GetComponent<Enemy>();
+                var enemy=livingTarget.GetComponent<Enemy>();
                 // Flying and airborne entities cannot be kicked.
                 if (enemy != null && enemy.monsterType==global::Data.MonsterType.Flying) return false;
-                if (!tempLTarget.IsGroundedEntity)
+                if (!livingTarget.IsGroundedEntity)
                     return false;
-                if (_targetType != EntityType.None && ((_targetType & tempLTarget.EntityType) == 0))
+                if (_targetType != EntityType.None && ((_targetType & livingTarget.EntityType) == 0))
                     return false;
                 
                 var searchedTarget = SearchTarget.Search(EntityType.Player, false, global::TargetType.CloseTarget, false);
@@ -35,10 +35,10 @@ namespace Attacks
                 Vector3 dir = searchedTarget.transform.position - transform.position;
                 // Kick distance shrinks with resistance and never passes the player's distance;
                 // resistance 0.5 gives 3.5 units.
-                Vector3 calcPos = tempLTarget.transform.position + dir.normalized * 
-                    Mathf.Clamp(_kickForce * (1 - tempLTarget.Stat.KnockBackResistance.Value),0, dir.magnitude);
+                Vector3 calcPos = livingTarget.transform.position + dir.normalized * 
+                    Mathf.Clamp(_kickForce * (1 - livingTarget.Stat.KnockBackResistance.Value),0, dir.magnitude);
                 
-                tempLTarget.ThrowToPoint(calcPos, 0.5f, 6f);
+                livingTarget.ThrowToPoint(calcPos, 0.5f, 6f);
                 return base.AttackTarget(target);
             }
 

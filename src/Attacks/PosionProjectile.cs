@@ -11,7 +11,7 @@ namespace Attacks
             OnServerBulletHit += OnServerHit;
         }
 
-        private void OnServerHit(Bullet arg1, AttackEvent arg2)
+        private void OnServerHit(Bullet bullet, AttackEvent hitEvent)
         {
             var explosion = NetworkPoolManager.Get(posionExplosion, transform.position, Quaternion.identity);
             explosion.ExplodePosion(effectDuration,duration,damage);

@@ -122,8 +122,8 @@ namespace Attacks
                     continue;
                 }
 
-                Vector2 dirTemp = (attackTargetsInRange[i].transform.position - _attackPosition).normalized;
-                float angle = Mathf.Abs(Vector2.SignedAngle(curDir, dirTemp));
+                Vector2 dirToTarget = (attackTargetsInRange[i].transform.position - _attackPosition).normalized;
+                float angle = Mathf.Abs(Vector2.SignedAngle(curDir, dirToTarget));
                 if (angle <= arcAngle / 2 == false)
                 {
                     attackTargetsInRange.RemoveAt(i);

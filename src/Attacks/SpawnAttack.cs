@@ -111,10 +111,10 @@ namespace Attacks
             // A fresh source per attack linked to destruction, so the previous run is cancelled
             // and the task ends with the object.
             _attackCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
-            ChargeCorutine().Forget();
+            SpawnOrTeleportAsync().Forget();
         }
 
-        private async UniTask ChargeCorutine()
+        private async UniTask SpawnOrTeleportAsync()
         {
             if (!_isTeleport)
             {

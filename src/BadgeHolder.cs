@@ -346,14 +346,12 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
 
     public virtual BadgeInfo[] GetNextBadges() {
         // Sorting by Id gives a stable order that does not depend on dictionary enumeration.
-        var available = _upgrades
+        return _upgrades
             .Values.Where(x => x.IsEnabled)
             .Where(x => !_upgradedBadges.Contains(x.Data))
             .OrderBy(x => x.Data.Id)
             .Select(BadgeInfo.From)
             .ToArray();
-
-        return available;
     }
 
     public BadgeInfo[] GetRandomBadges(int count) {

@@ -439,7 +439,7 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
             .Sum(level => level.Value);
 
         var random = Random.Range(0f, total);
-        var count = 0f;
+        var cumulativeWeight = 0f;
 
         // This loop must use the same filter and key order as the total above. Otherwise the
         // cumulative sum may never reach the random value.
@@ -450,8 +450,8 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
                     && excludeBadges.All(b => b.UpgradeId != x.Data.Id)
                     && !_upgradedBadges.Contains(x.Data))
                ) {
-                count += level.Value;
-                if (count >= random) {
+                cumulativeWeight += level.Value;
+                if (cumulativeWeight >= random) {
                     return int.Parse(level.Key);
                 }
             }

@@ -428,9 +428,9 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
     /// GetRandomBadges.
     /// </summary>
     int GetBadgeLevel(int upgraderLevel, BadgeInfo[] excludeBadges) {
-        var upgradeLevel = Database.Search<BadgeLevelPercent>(upgraderLevel.ToString());
+        var levelPercent = Database.Search<BadgeLevelPercent>(upgraderLevel.ToString());
 
-        var total = upgradeLevel.BadgeLevel.Where(level => _upgrades.Values.Any(x =>
+        var total = levelPercent.BadgeLevel.Where(level => _upgrades.Values.Any(x =>
                 x.IsEnabled
                 && x.Data.Level == int.Parse(level.Key)
                 && excludeBadges.All(b => b.UpgradeId != x.Data.Id)
@@ -443,7 +443,7 @@ public class BadgeHolder : NetworkSingleton<BadgeHolder> {
 
         // This loop must use the same filter and key order as the total above. Otherwise the
         // cumulative sum may never reach the random value.
-        foreach (var level in upgradeLevel.BadgeLevel) {
+        foreach (var level in levelPercent.BadgeLevel) {
             if (_upgrades.Values.Any(x =>
                     x.IsEnabled
                     && x.Data.Level == int.Parse(level.Key)

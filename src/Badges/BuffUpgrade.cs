@@ -15,9 +15,9 @@ namespace Badges
         protected override void OnCmdApply()
         {
             // The stats are gathered into an array before any modifier is added.
-            foreach (var player in PlayerManager.Players.Select(x => x.Player.Stat[StatType]).ToArray())
+            foreach (var stat in PlayerManager.Players.Select(x => x.Player.Stat[StatType]).ToArray())
             {
-                player.AddStatModifier(new StatModifierAdditive(this, Factor, StatOrderType.Multiply));
+                stat.AddStatModifier(new StatModifierAdditive(this, Factor, StatOrderType.Multiply));
             }
         }
 
@@ -34,11 +34,11 @@ namespace Badges
 
         protected override void OnCmdRemove()
         {
-            foreach (var player in PlayerManager.Players.Select(x => x.Player.Stat[StatType]).ToArray())
+            foreach (var stat in PlayerManager.Players.Select(x => x.Player.Stat[StatType]).ToArray())
             {
                 // Removes every modifier this badge added as its source, so applying twice leaves
                 // nothing behind.
-                player.RemoveStatModifierFromSource(this);
+                stat.RemoveStatModifierFromSource(this);
             }
         }
 

@@ -19,7 +19,7 @@ namespace Badges.Trial.OvercomeConditions
 		{
 			LivingEntityManager.OnClientKill += OnLivingEntityKill;
 		}
-		private void OnLivingEntityKill(AttackEvent e, int a)
+		private void OnLivingEntityKill(AttackEvent e, int survivorCount)
 		{
 			if (e.target == null)
 				return;

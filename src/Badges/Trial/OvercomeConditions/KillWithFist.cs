@@ -10,7 +10,7 @@ public class KillWithFist : OvercomeConditionBase<int>
         LivingEntityManager.OnClientKill += OnPlayerKillWithFist;
     }
 
-    void OnPlayerKillWithFist(AttackEvent e, int value)
+    void OnPlayerKillWithFist(AttackEvent e, int survivorCount)
     {
         // Kills whose attacker is not a Player never count.
         if (e.attacker is Player player)

@@ -15,9 +15,9 @@ namespace Badges.Trial.OvercomeConditions
 	{
 		public EatMeleeWeapon(TrialBadge trialBadge, float[] conditionParams) : base(trialBadge, 0, conditionParams)
 		{
-			foreach (var success in PlayerManager.Players.Select(x=>x.Player))
+			foreach (var player in PlayerManager.Players.Select(x=>x.Player))
 			{
-				success.ItemHolder.OnEatEvent+=OnEat;
+				player.ItemHolder.OnEatEvent+=OnEat;
 			}
 		}
 

@@ -21,23 +21,23 @@ namespace Badges.Trial.OvercomeConditions
 
 		public Reload(TrialBadge trialBadge, float[] conditionParams) : base(trialBadge, 0, conditionParams)
 		{
-			foreach (var playerObjectController in PlayerManager.Players.Select(x=>x.Player))
+			foreach (var player in PlayerManager.Players.Select(x=>x.Player))
 			{
 				// Pairwise gives old and new weapons, so the reload handler moves to whichever
 				// weapon is held.
-				OnWeaponChanged((null, playerObjectController.WeaponHandler.ReactiveCurrentWeapon.Value));
-				playerObjectController.WeaponHandler.ReactiveCurrentWeapon.Pairwise().Subscribe(OnWeaponChanged).AddTo(ref DisposableBag);
+				OnWeaponChanged((null, player.WeaponHandler.ReactiveCurrentWeapon.Value));
+				player.WeaponHandler.ReactiveCurrentWeapon.Pairwise().Subscribe(OnWeaponChanged).AddTo(ref DisposableBag);
 			}
 		}
 
 		public override void Dispose()
 		{
 			base.Dispose();
-			foreach (var playerObjectController in PlayerManager.Players.Select(x=>x.Player))
+			foreach (var player in PlayerManager.Players.Select(x=>x.Player))
 			{
 				// Only the reload handler of the weapon held now is removed; the weapon-change
 				// subscriptions go with the disposable bag.
-				if (playerObjectController.WeaponHandler.ReactiveCurrentWeapon.Value is ProjectileWeapon projectileWeapon)
+				if (player.WeaponHandler.ReactiveCurrentWeapon.Value is ProjectileWeapon projectileWeapon)
 				{
 					projectileWeapon.OnReloadEvent -= OnReload;
 				}

@@ -36,8 +36,8 @@ namespace Badges.Trial.OvercomeConditions
 	        {
 		        // Bare hands means the current weapon id is Item_Hand; no weapon counts as not
 		        // bare.
-		        var hand = player.WeaponHandler.CurrentWeapon?.Data.Id=="Item_Hand";
-		        if (hand && attackEvent.damageType.HasFlag(DamageType.Melee))
+		        var isHand = player.WeaponHandler.CurrentWeapon?.Data.Id=="Item_Hand";
+		        if (isHand && attackEvent.damageType.HasFlag(DamageType.Melee))
 			        MissionState += attackEvent.damage;
 	        }
         }

@@ -135,7 +135,7 @@ public class Boomerang : Bullet
         _distance = Vector3.Distance(Player.CenterPos, TargetPosition);
         _triggeredEntity.Clear();
         ClearTarget().Forget();
-        Func().Forget();
+        WaitAndEnd().Forget();
     }
 
     private async UniTask ClearTarget()
@@ -145,7 +145,7 @@ public class Boomerang : Bullet
         _triggeredEntity.Clear();
     }
 
-    private async UniTask Func()
+    private async UniTask WaitAndEnd()
     {
         await UniTask.WaitUntil(() => _timer >= 2);
         End();

@@ -39,14 +39,14 @@ public class Boomerang : Bullet
         // With the time-scale and attack speed factors at 1, _timer goes from 0.2 to 2 in 0.9 s.
         float speed = Time.deltaTime * MonoSingleton<TimeManager>.Instance.InverseTimeScale * Player.Stat.AttackSpeed.Value * 2;
         _timer += speed;
-        var trideEase = animationCurve.Evaluate(_timer);
+        var progress = animationCurve.Evaluate(_timer);
         
         // Rotating up by _dir moves the path off the throw line, which makes the arc.
-        var plus = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * distanceScale);
+        var arcOffset = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * distanceScale);
         var originPosition = transform.position;
         // The path starts from the player's current centre each frame, so the return leg follows
         // the player.
-        transform.position = Vector3.Lerp(Player.CenterPos, TargetPosition, trideEase) + plus;
+        transform.position = Vector3.Lerp(Player.CenterPos, TargetPosition, progress) + arcOffset;
         var entities = EntityManager.GetAttackTargetsInRange(Player.AttackTargets,
             attackRadius * transform.lossyScale.x,
             transform.position, 0.64f, false, false, false);

@@ -132,9 +132,9 @@ public class Bomber : BossBase
     /// <summary>
     /// Toggled from outside. While true, every incoming hit is marked not processable.
     /// </summary>
-    public void InvincibleMode(bool v)
+    public void InvincibleMode(bool isInvincible)
     {
-        _isInvincible = v;
+        _isInvincible = isInvincible;
     }
 
     public override bool Weaved()

@@ -25,8 +25,8 @@ public class BossSkill_JumpEscape : BossSkillHolder
         // Flies to 10 units above the arena centre; moveTime grows with distance, e.g. 20 units
         // gives 3.4 s.
         var escapePoint = (Vector3)(WorldBound.Center + Vector2.up * 10);
-        var d = Vector2.Distance(CurrentEntity.transform.position, escapePoint);
-        var moveTime = d * 0.17f;
+        var distance = Vector2.Distance(CurrentEntity.transform.position, escapePoint);
+        var moveTime = distance * 0.17f;
         // Runs without being awaited; the wait below lasts the same moveTime so both end together.
         BossMove.MoveToTargetTimeAsync(escapePoint, moveTime, cancellationToken).Forget();
 

@@ -184,13 +184,13 @@ public class BossSkill_Psychic : BossSkillHolder
 
         // The warning circle lasts exactly throwTime with radius SkillScale / 2, matching the
         // damage area applied on landing.
-        var target = NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.Circle, thrownPos,
+        var warningRange = NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.Circle, thrownPos,
             thrownPos,
             throwTime,
             SkillScale / 2f
             , false, 0.5f, false, 0f);
 
-        NetworkSingleton<WarningRangeManager>.Instance.SpawnWarningRange(target);
+        NetworkSingleton<WarningRangeManager>.Instance.SpawnWarningRange(warningRange);
 
 
         // Released before Throw so the holder no longer pins the item in place while it flies.

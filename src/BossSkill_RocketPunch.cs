@@ -237,8 +237,8 @@ public class BossSkill_RocketPunch : BossSkill_RotatePunch
         await UniTask.WaitForSeconds(attackTime, false, PlayerLoopTiming.Update, this.SkillCancellationTokenSource.Token);
         
         // 주먹 효과음 출력 (왼손은 true, 오른손은 false)
-        bool punchAngle = _angle < 90.0f; 
-        this.RpcPlayPunchSound(punchAngle);
+        bool isLeft = _angle < 90.0f; 
+        this.RpcPlayPunchSound(isLeft);
         
         // The leftover time after the wind-up goes to the hit window; if attackTime is longer than
         // the end time, the value is negative.

@@ -90,12 +90,11 @@ public class BossSkill_RunAndStroke : BossSkillHolder
         Vector3 startPosition = _currentRunPath.GetPositionAtSpeedAndTime(_runSpeed, 0f);
 
         BossAnimator.SetBool(BossMove.IsMove, true);
-        Vector3 startPos = startPosition;
         // Travel time uses 2D distance, so a Z difference does not lengthen the approach; e.g. 10
         // units at speed 5 gives 2 seconds.
-        float moveTime = Vector2.Distance(CurrentEntity.transform.position, startPos) / _runSpeed;
-        BossMove.MoveToTarget(startPos, moveTime);
-        Vector3 dir = (startPos - CurrentEntity.transform.position).normalized;
+        float moveTime = Vector2.Distance(CurrentEntity.transform.position, startPosition) / _runSpeed;
+        BossMove.MoveToTarget(startPosition, moveTime);
+        Vector3 dir = (startPosition - CurrentEntity.transform.position).normalized;
         BossWatch.SetWatchDir(dir);
 
         await UniTask.WaitForSeconds(moveTime, false, PlayerLoopTiming.Update, cancellationToken);

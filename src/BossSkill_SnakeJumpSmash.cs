@@ -135,10 +135,10 @@ public class BossSkill_SnakeJumpSmash : BossSkillHolder
             return;
         }
 
-        float aSpd = 1 / CurrentEntity.Stat.AttackSpeed.Value;
+        float attackTimeScale = 1 / CurrentEntity.Stat.AttackSpeed.Value;
 
-        float warningTime = _warningTime * aSpd;
-        float jumpTime = _jumpTime * aSpd;
+        float warningTime = _warningTime * attackTimeScale;
+        float jumpTime = _jumpTime * attackTimeScale;
 
         var player = Target as Player;
         _targetPosition = Target.transform.position;

@@ -178,10 +178,10 @@ public class BossSkill_SnakeJumpSmash : BossSkillHolder
         _playerWaitList.Clear();
         _attackedPlayers.Clear();
 
-        foreach (var player2 in PlayerManager.Players)
+        foreach (var playerController in PlayerManager.Players)
         {
-            if (!player2.Player.IsAI)
-                _playerWaitList.Add(player2.PlayerId);
+            if (!playerController.Player.IsAI)
+                _playerWaitList.Add(playerController.PlayerId);
         }
 
         RpcAttackInRangePosition(SkillScale / 2, _targetPosition, YRatio);

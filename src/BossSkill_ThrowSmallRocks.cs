@@ -57,7 +57,7 @@ public class BossSkill_ThrowSmallRocks : BossSkill_MoleDigUp
     private IEnumerable<Vector2> GetTargetPositions()
     {
         var target = BossBase.SearchTarget.TargetEntity;
-        var xPositions = new List<Vector2>();
+        var targetPositions = new List<Vector2>();
 
         // Each rock gets its own angular sector of this width. With more rocks than MaxDigCount,
         // the sectors wrap past 360 degrees and overlap earlier ones.
@@ -71,11 +71,11 @@ public class BossSkill_ThrowSmallRocks : BossSkill_MoleDigUp
             // Distance lies between 2 and half the skill scale; Random.Range returns the lower
             // bound reversed behaviour if SkillScale / 2 is below 2.
             var distance = Random.Range(2f, SkillScale / 2);
-            xPositions.Add(target.CenterPos + GetPosition(distance, sectorStart, sep));
+            targetPositions.Add(target.CenterPos + GetPosition(distance, sectorStart, sep));
         }
 
 
-        return xPositions;
+        return targetPositions;
     }
 
     private Vector2 GetPosition(float distance, float startRot, float endRot)

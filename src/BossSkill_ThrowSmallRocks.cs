@@ -78,21 +78,21 @@ public class BossSkill_ThrowSmallRocks : BossSkill_MoleDigUp
         return targetPositions;
     }
 
-    private Vector2 GetPosition(float distance, float startRot, float endRot)
+    private Vector2 GetPosition(float distance, float startRot, float angleStep)
     {
-        return distance * GetRandomPositionInSector(startRot, endRot);
+        return distance * GetRandomPositionInSector(startRot, angleStep);
     }
 
     private Vector2 GetRandomPositionInSector(float startAngle, float angleStep)
     {
-        var t = Random.Range(startAngle, startAngle + angleStep);
+        var angle = Random.Range(startAngle, startAngle + angleStep);
 
         // The square root spreads points evenly over the area, then scales them by distance, so
         // the actual radius falls between 0 and distance.
         var randomRad = Mathf.Pow(Random.Range(0f, 1f), 0.5f);
 
-        var x = randomRad * Mathf.Cos(t * Mathf.Deg2Rad);
-        var y = randomRad * Mathf.Sin(t * Mathf.Deg2Rad);
+        var x = randomRad * Mathf.Cos(angle * Mathf.Deg2Rad);
+        var y = randomRad * Mathf.Sin(angle * Mathf.Deg2Rad);
 
         return new Vector2(x, y);
     }

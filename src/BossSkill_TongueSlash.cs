@@ -40,7 +40,7 @@ public class BossSkill_TongueSlash : BossSkillHolder
     [SerializeField] private float _attackWaitTime = 0.3f;
 
     // data
-    private float _currentElapsed;
+    private float _currentProgress;
     private List<Vector3> _currentPositions = new();
 
     private float _liquidStartAngle;
@@ -138,7 +138,7 @@ public class BossSkill_TongueSlash : BossSkillHolder
 
             float elapsedTime = Time.time - startTime;
             float t = Mathf.Clamp01(elapsedTime / _attackDuration);
-            _currentElapsed = t;
+            _currentProgress = t;
 
             float length = Mathf.Clamp01(_lengthCurve.Evaluate(t));
             UpdateTongueVisual(length * _maxTongueLength, _amplitudeCurve.Evaluate(length),
@@ -189,7 +189,7 @@ public class BossSkill_TongueSlash : BossSkillHolder
         // Clearing points before UpdatePositions makes it hide the line renderer and end sprite on
         // every client.
         _currentPositions.Clear();
-        _currentElapsed = 0f;
+        _currentProgress = 0f;
         UpdatePositions(false);
     }
 
@@ -233,7 +233,7 @@ public class BossSkill_TongueSlash : BossSkillHolder
         var t = (float)index / posCount;
         // Points near the tip can read the angle curve ahead of or behind the base, bending the
         // tongue as it sweeps instead of turning rigidly.
-        var angleCurveApplied = _currentElapsed + (_angleSmoothCurve.Evaluate(t) / _attackDuration);
+        var angleCurveApplied = _currentProgress + (_angleSmoothCurve.Evaluate(t) / _attackDuration);
         pos = Quaternion.Euler(0, 0,
                 _liquidStartAngle + (_liquidAngle * _liquidAngleCurve.Evaluate(angleCurveApplied))) *
               pos;

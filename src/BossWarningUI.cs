@@ -66,9 +66,9 @@ public class BossWarningUI : WarningUI
             return;
         
         var currentDay = NetworkSingleton<DayCycleManager>.Instance.DayCount;
-        var bwave = NetworkSingleton<WaveManager>.Instance.GetWaveInfo(currentDay).IsBossWave;
+        var isBossWave = NetworkSingleton<WaveManager>.Instance.GetWaveInfo(currentDay).IsBossWave;
         // Warns when the status changes to Night on a day whose wave is a boss wave.
-        if(!bwave || dayCycleType != DayCycleType.Night)
+        if(!isBossWave || dayCycleType != DayCycleType.Night)
             return;
         IsBossWarning = true;
         RpcWarning();

@@ -42,12 +42,12 @@ public class BossWaterGun : IPlugBehaviour
         {
             // Only the entity with this exact data id counts as the boss room; if none exists,
             // nothing happens.
-            Entity isBossRoomEntity = MonoSingleton<EntityManager>.Instance.Entities.FirstOrDefault(entity => entity.Data.Id == "Entity_BatteryMan_181");
-            if (isBossRoomEntity == null)
+            Entity bossEntity = MonoSingleton<EntityManager>.Instance.Entities.FirstOrDefault(entity => entity.Data.Id == "Entity_BatteryMan_181");
+            if (bossEntity == null)
             {
                 return;
             }
-            BossBase bossBase = isBossRoomEntity.GetComponent<BossBase>();
+            BossBase bossBase = bossEntity.GetComponent<BossBase>();
             UseBatteryAsync(bossBase).Forget();
         }
         else

@@ -113,7 +113,7 @@ public class BoxerBossRing : BossProductionSupporter
     /// The second argument is not used; any initialization of a player counts as a revive for the
     /// applause.
     /// </summary>
-    private void OnPlayerRevive(Player player, bool arg2)
+    private void OnPlayerRevive(Player player, bool isRevive)
     {
         SoundManager.Instance.PlaySound(new SoundData
         {

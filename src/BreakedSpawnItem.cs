@@ -69,7 +69,7 @@ public class BreakedSpawnItem : DamagedItemEvent, IWithData<Data.Items.Spawn>
                 // the second, whose running sum is 100.
                 var randomPercent = UnityEngine.Random.Range(0f, totalRatio);
                 var currentRatio = 0f;
-                var dataItem =
+                var itemId =
                     _spawnItems.FirstOrDefault(spawnItem =>
                     {
                         if (spawnItem.itemId is null)
@@ -78,7 +78,7 @@ public class BreakedSpawnItem : DamagedItemEvent, IWithData<Data.Items.Spawn>
                         return randomPercent < currentRatio;
                     })
                         .itemId;
-                var item = Database.Search<Data.Items.Item>(dataItem);
+                var item = Database.Search<Data.Items.Item>(itemId);
                 float traitChance = _isSpawnNonTraitItem ? 0f : item.TraitChance;
                 var itembase = item.Spawn((Vector2)transform.position, Quaternion.identity, traitChance, ItemSpawnType.Drop);
                 itembase.IsGrounded = false;

@@ -80,17 +80,17 @@ public class BreakedSpawnItem : DamagedItemEvent, IWithData<Data.Items.Spawn>
                         .itemId;
                 var item = Database.Search<Data.Items.Item>(itemId);
                 float traitChance = _isSpawnNonTraitItem ? 0f : item.TraitChance;
-                var itembase = item.Spawn((Vector2)transform.position, Quaternion.identity, traitChance, ItemSpawnType.Drop);
-                itembase.IsGrounded = false;
+                var spawnedItem = item.Spawn((Vector2)transform.position, Quaternion.identity, traitChance, ItemSpawnType.Drop);
+                spawnedItem.IsGrounded = false;
                 // The stored trait goes onto the first dropped item only, because the flag is
                 // cleared right after.
                 if (_isHaveTrait)
                 {
-                    var data = Database.Search<Data.Traits.Trait>(_traitId);
-                    itembase.AddTrait(Traits.TraitManager.CreateTrait(data));
+                    var trait = Database.Search<Data.Traits.Trait>(_traitId);
+                    spawnedItem.AddTrait(Traits.TraitManager.CreateTrait(trait));
                     _isHaveTrait = false;
                 }
-                NetworkSingleton<ItemManager>.Instance.RpcDrop(itembase, itembase.itemSpriteTransform.position, (UnityEngine.Vector3)(UnityEngine.Random.insideUnitCircle * this.Data.Radius), 1f, 8f);
+                NetworkSingleton<ItemManager>.Instance.RpcDrop(spawnedItem, spawnedItem.itemSpriteTransform.position, (UnityEngine.Vector3)(UnityEngine.Random.insideUnitCircle * this.Data.Radius), 1f, 8f);
             }
         }
         base.OnDestroyed(attackEvent);

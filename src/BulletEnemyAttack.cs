@@ -276,8 +276,8 @@ public class BulletEnemyAttack : Attack, IWithData<Data.MonsterEntity>, IMonster
         // until cancelled.
         while (_explodeCancellationSource.Token.IsCancellationRequested == false)
         {
-            var time = Mathf.Clamp01((Time.time - starTtime) / _explodeTime);
-            _spriteTransform.localScale = _scaleAnimationSpeedCurve.Evaluate(time) * Vector2.one;
+            var progress = Mathf.Clamp01((Time.time - starTtime) / _explodeTime);
+            _spriteTransform.localScale = _scaleAnimationSpeedCurve.Evaluate(progress) * Vector2.one;
             await UniTask.Yield(_explodeCancellationSource.Token);
         }
     }

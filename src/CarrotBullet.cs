@@ -10,13 +10,13 @@ public class CarrotBullet : Bullet
             return;
         }
 
-        Entity that = other as Entity;
-        if (attackEvent.attacker == that)
+        Entity target = other as Entity;
+        if (attackEvent.attacker == target)
         {
             return;
         }
 
-        if (that == null)
+        if (target == null)
         {
             return;
         }
@@ -26,12 +26,12 @@ public class CarrotBullet : Bullet
             return;
         }
 
-        if (!attackEvent.attacker.CanAttack(that))
+        if (!attackEvent.attacker.CanAttack(target))
         {
             return;
         }
 
-        if (that is not LivingEntity livingEntity)
+        if (target is not LivingEntity livingEntity)
         {
             return;
         }

@@ -84,18 +84,18 @@ public class CircleAttackBullet : Bullet
             return;
         }
 
-        Entity that = other as Entity;
-        if (attackEvent.attacker == that)
+        Entity target = other as Entity;
+        if (attackEvent.attacker == target)
         {
             return;
         }
 
-        if (that == null)
+        if (target == null)
         {
             return;
         }
 
-        if (!attackEvent.attacker.CanAttack(that))
+        if (!attackEvent.attacker.CanAttack(target))
         {
             return;
         }

@@ -19,7 +19,7 @@ public class ClockBackground : MonoBehaviour
         PlayerManager.OnLocalPlayerInitialized -= OnLocalPlayerInitialized;
         if (_dayCycleManager != null)
         {
-            _dayCycleManager.OnStatusChanging -= OnDayStart;
+            _dayCycleManager.OnStatusChanging -= OnStatusChanging;
         }
     }
     
@@ -31,10 +31,10 @@ public class ClockBackground : MonoBehaviour
     {
         if (_dayCycleManager != null)
         {
-            _dayCycleManager.OnStatusChanging -= OnDayStart;
+            _dayCycleManager.OnStatusChanging -= OnStatusChanging;
         }
         _dayCycleManager = NetworkSingleton<DayCycleManager>.Instance;
-        _dayCycleManager.OnStatusChanging += OnDayStart;
+        _dayCycleManager.OnStatusChanging += OnStatusChanging;
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ public class ClockBackground : MonoBehaviour
     /// and drops in from 180 with a bounce. Reparenting each time keeps the incoming image drawn on
     /// top.
     /// </summary>
-    private void OnDayStart(DayCycleType daycycletype)
+    private void OnStatusChanging(DayCycleType daycycletype)
     {
        
         switch (daycycletype)

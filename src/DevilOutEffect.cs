@@ -82,18 +82,18 @@ public class DevilOutEffect : MonoBehaviour, IPoolable
         var distance = Vector3.Distance(_player.transform.position, transform.position);
         if (distance <= ReleaseDistance)
         {
-            var direction2 = Vector2.zero;
+            var averageDirection = Vector2.zero;
             foreach (var dir in _directionQueue)
             {
-                direction2 += dir;
+                averageDirection += dir;
             }
 
-            direction2.Normalize();
+            averageDirection.Normalize();
             
             _directionQueue.Clear();
             
             // The callback is cleared before release so it runs at most once per trip.
-            _onComplete?.Invoke(direction2);
+            _onComplete?.Invoke(averageDirection);
             _onComplete = null;
             PoolManager.Release(gameObject);   
         }

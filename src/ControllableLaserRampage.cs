@@ -129,10 +129,10 @@ public class ControllableLaserRampage : ControllableSkillHolder
         }
         BossAnimator.SetTrigger(IdleHash);
         _mrFistWatch.SetCurFistType(MrFistWatch.FistType.Rock);
-        Vector2 randomPos = GetTargetMovePos();
-        var moveTime = Vector2.Distance(randomPos, BossBase.transform.position) * 0.2f;
-        Direction = randomPos - (Vector2)BossBase.transform.position;
-        BossMove.MoveToTarget(randomPos, moveTime, Ease.Linear);
+        Vector2 targetMovePos = GetTargetMovePos();
+        var moveTime = Vector2.Distance(targetMovePos, BossBase.transform.position) * 0.2f;
+        Direction = targetMovePos - (Vector2)BossBase.transform.position;
+        BossMove.MoveToTarget(targetMovePos, moveTime, Ease.Linear);
         _mrFistWatch.SetWatchDir(Direction, moveTime / 2f, Ease.Linear);
         // The clamp applies only to the waits below; the tweens above already got the raw time.
         // Example: 3 units give 0.6 s, waited as 0.1 + 0.4 + 0.1.

@@ -167,13 +167,13 @@ public class ControllableLaserRampage : ControllableSkillHolder
             {
                 await UniTask.WaitUntil(IsAnyShotTransformActive, cancellationToken:cancellationToken);
                 LaserFollowAsync(followTokenSource, handle.Origin.transform).Forget();
-                var tempTargetPos = Target.Center.position;
+                var targetPos = Target.Center.position;
                 if (Target is Player player)
                 {
                     // Aims where the player is expected to be once the warning ends.
-                    tempTargetPos = player.GetFuturePosition(warningTime);
+                    targetPos = player.GetFuturePosition(warningTime);
                 }
-                Direction = (Vector2)(tempTargetPos - Vector3.up * _height - transform.position).normalized;
+                Direction = (Vector2)(targetPos - Vector3.up * _height - transform.position).normalized;
                 var angle = _mrFistWatch.GetMinMaxAngle(Direction);
                 var min = angle.min;
                 var max = angle.max;

@@ -58,15 +58,15 @@ public class CraneVisual : MonoBehaviour
         // dragged, so it cannot stretch.
         if (Vector2.Distance(_craneRigidbody.transform.position, _targetTransform.position) > 20f)
         {
-            foreach (var rb in _rigidbodyPositionInfos)
+            foreach (var info in _rigidbodyPositionInfos)
             {
-                rb.Rigidbody.transform.position = _targetTransform.position - rb.Diff;
-                if (_craneRigidbody.transform != rb.Rigidbody.transform)
+                info.Rigidbody.transform.position = _targetTransform.position - info.Diff;
+                if (_craneRigidbody.transform != info.Rigidbody.transform)
                 {
                     // Only child bodies are stopped; the crane body is placed directly on the next
                     // line.
-                    rb.Rigidbody.linearVelocity = Vector2.zero;
-                    rb.Rigidbody.angularVelocity = 0f;
+                    info.Rigidbody.linearVelocity = Vector2.zero;
+                    info.Rigidbody.angularVelocity = 0f;
                 }
             }
         }

@@ -295,11 +295,11 @@ public class CustomNetworkAnimator : NetworkBehaviour, IPoolable, IPoolSpawn, IP
     }
 
     [ClientRpc]
-    void RpcSetParameterValue(List<ChangeValueInfo> data, int connectionId)
+    void RpcSetParameterValue(List<ChangeValueInfo> data, int playerId)
     {
         if (!_isInitialized)
             return;
-        if (connectionId == PlayerManager.Local.PlayerId) return;
+        if (playerId == PlayerManager.Local.PlayerId) return;
 
         if (changeSyncDirection == SyncDirection.ServerToClient && isServer)
             return;
@@ -408,13 +408,13 @@ public class CustomNetworkAnimator : NetworkBehaviour, IPoolable, IPoolSpawn, IP
     }
 
     [Command(requiresAuthority = false)]
-    public void Rebind(int connectionId) =>
-        RpcRebind(connectionId);
+    public void Rebind(int playerId) =>
+        RpcRebind(playerId);
 
     [ClientRpc]
-    public void RpcRebind(int connectionId)
+    public void RpcRebind(int playerId)
     {
-        if (connectionId == PlayerManager.Local.PlayerId) return;
+        if (playerId == PlayerManager.Local.PlayerId) return;
         Animator.Rebind();
         GetDefaultParameters();
     }
@@ -438,17 +438,17 @@ public class CustomNetworkAnimator : NetworkBehaviour, IPoolable, IPoolSpawn, IP
     }
 
     [Command(requiresAuthority = false)]
-    public void CmdResetTrigger(int id, int connectionId) =>
-        RpcResetTrigger(id, connectionId);
+    public void CmdResetTrigger(int id, int playerId) =>
+        RpcResetTrigger(id, playerId);
 
     [ClientRpc]
-    public void RpcResetTrigger(int id, int connectionId)
+    public void RpcResetTrigger(int id, int playerId)
     {
         if (!_isInitialized)
         {
             return;
         }
-        if (connectionId == PlayerManager.Local.PlayerId) return;
+        if (playerId == PlayerManager.Local.PlayerId) return;
         Animator.ResetTrigger(id);
     }
 

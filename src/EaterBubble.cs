@@ -146,13 +146,13 @@ public class EaterBubble : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
         
         _startAngle = Mathf.Atan2(_direction.y, _direction.x) * Mathf.Rad2Deg;
         
-        var tempVec = closestPoint - selfPosition;
+        var toClosestPoint = closestPoint - selfPosition;
         
         // Stretches the vertical gap by the same ratio as the detection ellipse, so edge distance
         // matches the squashed view.
-        tempVec.y /= YRatio;
+        toClosestPoint.y /= YRatio;
         
-        if (tempVec.magnitude <= _boundDistance)
+        if (toClosestPoint.magnitude <= _boundDistance)
         {
             Vector2 normal = (selfPosition - closestPoint).normalized;
             var boundType = GetBoundType(normal);

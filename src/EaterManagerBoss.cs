@@ -575,7 +575,7 @@ public class EaterManagerBoss : BossBase
     }
 
     // 체력바
-    private void OnClientHealthChanged(float obj)
+    private void OnClientHealthChanged(float health)
     {
         float totalHealth = CalculateCurrentTotalHealth();
 

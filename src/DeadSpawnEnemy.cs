@@ -14,14 +14,14 @@ public class DeadSpawnEnemy : LivingEntityComponent
     {
         _flipByAgent = GetComponent<FlipByAgent>();
         CurrentEntity.TakeDamagePreProcessor.AddPreProcessor(TakeDamagePreProcessor);
-        CurrentEntity.OnServerDeadEvent += SpawnItem;
+        CurrentEntity.OnServerDeadEvent += SpawnSplitEnemy;
     }
 
     /// <summary>
     /// On server death, one split monster is spawned at this position facing the same way, and this
     /// object goes back to the pool.
     /// </summary>
-    private void SpawnItem(AttackEvent attackEvent)
+    private void SpawnSplitEnemy(AttackEvent attackEvent)
     {
         WaveManager.SpawnMonster(splitPrefab.Data.Id, transform.position, SummonType.Monster, PingType.None).GetComponent<FlipByAgent>().SetIsWatchingLeft(_flipByAgent.IsWatchingLeft);
         NetworkPoolManager.Release(gameObject);

@@ -103,8 +103,8 @@ public class DevilStigmaSelectUI : NetworkSingleton<DevilStigmaSelectUI>, IShare
         if (NetworkServer.active)
         {
             // Upper bound of the int overload is exclusive, so with 3 cards this gives 0, 1 or 2.
-            var random = Random.Range(0, stigmaUIList.Count);
-            OnSelected((random, stigmaUIList[random]));
+            var randomIndex = Random.Range(0, stigmaUIList.Count);
+            OnSelected((randomIndex, stigmaUIList[randomIndex]));
         }
     }
 

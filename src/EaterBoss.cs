@@ -124,7 +124,7 @@ public class EaterBoss : BossBase
         CurrentEntity.Stat.AttackSpeed.AddStatModifier(new StatModifierMultiplicative(this, 3f));
     }
 
-    private void StopAsync(Player player)
+    private void StopDrain(Player player)
     {
         if (!_drainTasks.TryGetValue(player, out CancellationTokenSource cancellationTokenSource))
             return;
@@ -307,7 +307,7 @@ public class EaterBoss : BossBase
             Player component = item.GetComponent<Player>();
             component.Stat.AttackSpeed.RemoveStatModifierFromSource(this);
             if (NetworkServer.active)
-                StopAsync(component);
+                StopDrain(component);
 
             ClientSetPlayerUnEaten(component);
         }
@@ -336,7 +336,7 @@ public class EaterBoss : BossBase
 
     public void SetPlayerUnEaten(Player player)
     {
-        StopAsync(player);
+        StopDrain(player);
         RpcSetPlayerUnEaten(player);
     }
 

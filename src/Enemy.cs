@@ -381,7 +381,7 @@ public class Enemy :
         SearchTarget.SetTarget(attacker);
     }
 
-    private void OnStartAttack(Vector2 a)
+    private void OnStartAttack(Vector2 direction)
     {
         if (NetworkServer.active)
         {
@@ -389,7 +389,7 @@ public class Enemy :
         }
     }
 
-    private void OnEndAttack(Vector2 a)
+    private void OnEndAttack(Vector2 direction)
     {
         if (NetworkServer.active)
         {

@@ -31,7 +31,7 @@ namespace Friends
             AttackLoop(_attackCancellationTokenSource.Token).Forget();
         }
 
-        private void OnStartAttack(Vector2 a)
+        private void OnStartAttack(Vector2 direction)
         {
             if (NetworkServer.active)
             {
@@ -41,7 +41,7 @@ namespace Friends
             }
         }
 
-        private void OnEndAttack(Vector2 a)
+        private void OnEndAttack(Vector2 direction)
         {
             if (NetworkServer.active)
             {

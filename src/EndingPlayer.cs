@@ -86,13 +86,13 @@ public class EndingPlayer : NetworkBehaviour
         if (ropePlayers.Count == 0) return;
 
         // Get velocity of the first living player
-        float avgVelocity = 0f;
+        float leadVelocity = 0f;
 
         for (int i = 0; i < ropePlayers.Count; i++)
         {
             if (!ropePlayers[i].IsDead)
             {
-                avgVelocity = ropePlayers[i].Velocity;
+                leadVelocity = ropePlayers[i].Velocity;
                 break;
             }
         }
@@ -101,7 +101,7 @@ public class EndingPlayer : NetworkBehaviour
         _lastPosition = _currentPosition;
         // Only the first living player's velocity moves the whole rope; if everyone is dead the
         // velocity stays 0 and the position holds still.
-        _currentPosition += avgVelocity * Time.fixedDeltaTime;
+        _currentPosition += leadVelocity * Time.fixedDeltaTime;
         // Keeps the shared position inside plus or minus maxDistance before it is stored as the
         // next interpolation target.
         _currentPosition = Mathf.Clamp(_currentPosition, -maxDistance, maxDistance);

@@ -52,9 +52,9 @@ public class EndingRopePhysics : MonoBehaviour, IPoolable
                 return Vector2.zero;
             }
             // Unit vector from the free end toward the anchor; z is dropped.
-            var lastPos = _nowPositions[0];
+            var anchor = _nowPositions[0];
             var end = _nowPositions[_nowPositions.Count - 1];
-            return (lastPos - end).normalized;
+            return (anchor - end).normalized;
         }
     }
 

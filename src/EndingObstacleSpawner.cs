@@ -96,9 +96,9 @@ public class EndingObstacleSpawner : NetworkBehaviour
         // Bonus grows by 0.1 per second, capped at 7 from 70 seconds on; a fall speed of 5 becomes
         // 12.
         float speedBonus = Mathf.Min(maxFallSpeedBonus, elapsed * fallSpeedIncreaseRate);
-        float bonusSpeed = fallSpeed + speedBonus;
+        float boostedFallSpeed = fallSpeed + speedBonus;
 
-        obstacle.Initialize(pos, dataIndex, bonusSpeed);
+        obstacle.Initialize(pos, dataIndex, boostedFallSpeed);
     }
 
     private void OnDestroy() => StopSpawning();

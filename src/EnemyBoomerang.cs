@@ -30,8 +30,8 @@ public class EnemyBoomerang : Bullet
     {
         // Spin rate grows with the log of the throw distance; a 2 unit throw gives log5(2.5) ≈
         // 0.57, and distances under 0.5 make it negative, reversing the spin.
-        float dirDis = MathF.Log(_distance + 0.5f, 5);
-        transform.Rotate(0, 0, 360 * Time.deltaTime * 5 * dirDis * _rotateDir,Space.World);
+        float distanceScale = MathF.Log(_distance + 0.5f, 5);
+        transform.Rotate(0, 0, 360 * Time.deltaTime * 5 * distanceScale * _rotateDir,Space.World);
         
         LivingEntity attacker = attackEvent.attacker as LivingEntity;
         if (attacker == null)
@@ -47,7 +47,7 @@ public class EnemyBoomerang : Bullet
         float progress = animationCurve.Evaluate(_timer);
         // The arc offset is turned by _dir so the bulge sits sideways to the throw line, and grows
         // with distance like the spin.
-        Vector3 arcOffset = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * dirDis , 0);
+        Vector3 arcOffset = _dir * new Vector3(0, heightCurve.Evaluate(_timer) * _height * distanceScale , 0);
         Vector3 prevPosition = transform.position;
         // Lerp starts from the attacker's current centre, so the boomerang follows a moving
         // attacker on its way back.

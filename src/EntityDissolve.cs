@@ -34,9 +34,9 @@ public class EntityDissolve
                 if (renderer == null)
                     continue;
 
-                Material originalColor = new Material(renderer.sharedMaterial);
+                Material originalMaterial = new Material(renderer.sharedMaterial);
 
-                _highlightRenderers.Add(renderer, originalColor);
+                _highlightRenderers.Add(renderer, originalMaterial);
             }
         }
 

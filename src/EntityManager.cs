@@ -495,7 +495,7 @@ public class EntityManager : MonoSingleton<EntityManager>
     public Entity GetLowHpTarget(EntityType entityType)
     {
         var entityList = GetEntitiesByType(entityType);
-        var maxHp = float.MaxValue;
+        var lowestHp = float.MaxValue;
         
         Entity target = null;
         foreach (var entity in entityList)
@@ -506,9 +506,9 @@ public class EntityManager : MonoSingleton<EntityManager>
             
             // A non-living entity counts as 0 HP, so it wins a low-HP search.
             var hp = entity is LivingEntity livingEntity ? livingEntity.Health : 0f; 
-            if (hp >= maxHp) continue;
+            if (hp >= lowestHp) continue;
             
-            maxHp = hp;
+            lowestHp = hp;
             target = entity;
         }
         return target;
@@ -517,7 +517,7 @@ public class EntityManager : MonoSingleton<EntityManager>
     public Entity GetHighHpTarget(EntityType entityType)
     {
         var entityList = GetEntitiesByType(entityType);
-        var minHp = float.MinValue;
+        var highestHp = float.MinValue;
         
         Entity target = null;
         foreach (var entity in entityList)
@@ -527,9 +527,9 @@ public class EntityManager : MonoSingleton<EntityManager>
             if (IsHeld(entity)) continue;
             
             var hp = entity is LivingEntity livingEntity ? livingEntity.Health : 0f; 
-            if (hp <= minHp) continue;
+            if (hp <= highestHp) continue;
             
-            minHp = hp;
+            highestHp = hp;
             target = entity;
         }
         return target;

@@ -6,13 +6,13 @@ using Mirror;
 /// </summary>
 public static class EvolutionSessionNetworkWriter
 {
-    public static void WriteUpgradeSession(this NetworkWriter writer, EvolutionSession session)
+    public static void WriteEvolutionSession(this NetworkWriter writer, EvolutionSession session)
     {
         var data = MemoryPack.MemoryPackSerializer.Serialize(ref session);
         writer.WriteBytesAndSize(data);
     }
 
-    public static EvolutionSession ReadUpgradeSession(this NetworkReader reader)
+    public static EvolutionSession ReadEvolutionSession(this NetworkReader reader)
     {
         var data = reader.ReadBytesAndSize();
         return MemoryPack.MemoryPackSerializer.Deserialize<EvolutionSession>(data);
@@ -21,12 +21,12 @@ public static class EvolutionSessionNetworkWriter
     /// <summary>
     /// Only TraitId goes over the wire; other TraitInfo fields are left at default on read.
     /// </summary>
-    public static void WriteUpgradeInfo(this NetworkWriter writer, TraitInfo info)
+    public static void WriteTraitInfo(this NetworkWriter writer, TraitInfo info)
     {
         writer.WriteString(info.TraitId);
     }
 
-    public static TraitInfo ReadUpgradeInfo(this NetworkReader reader)
+    public static TraitInfo ReadTraitInfo(this NetworkReader reader)
     {
         return new TraitInfo
         {

@@ -45,8 +45,8 @@ public class EvolutionUI : MonoBehaviour, ISharedUI
     
     private CancellationTokenSource? _cancellationTokenSource;
     
-    private readonly List<Transform> _selections = new();
-    private readonly List<Transform> _itemSelections = new();
+    private readonly List<Transform> _maskedPlayerParts = new();
+    private readonly List<Transform> _maskedItemParts = new();
 
     private bool _hasSelected;
     private bool _isHiding;
@@ -244,12 +244,12 @@ public class EvolutionUI : MonoBehaviour, ISharedUI
             // matches the Item check.
             if (child.gameObject.layer == LayerMask.NameToLayer("Player"))
             {
-                _selections.Add(child);
+                _maskedPlayerParts.Add(child);
                 child.gameObject.layer = LayerMask.NameToLayer("MaskPlayer");
             }
             if (child.gameObject.layer == LayerMask.NameToLayer("Item"))
             {
-                _itemSelections.Add(child);
+                _maskedItemParts.Add(child);
                 child.gameObject.layer = LayerMask.NameToLayer("MaskPlayer");
             }
         }
@@ -334,17 +334,17 @@ public class EvolutionUI : MonoBehaviour, ISharedUI
         await canvasGroup.DOFade(0, 0.25f).SetUpdate(true).WithCancellation(_uiCancellationTokenSource.Token);
 
         // Restores the layers saved by AddObjectToMask, then forgets them for the next session.
-        foreach (var transform in _selections)
+        foreach (var transform in _maskedPlayerParts)
         {
             transform.gameObject.layer = LayerMask.NameToLayer("Player");
         }
-        _selections.Clear();
+        _maskedPlayerParts.Clear();
         
-        foreach (var transform in _itemSelections)
+        foreach (var transform in _maskedItemParts)
         {
             transform.gameObject.layer = LayerMask.NameToLayer("Item");
         }
-        _itemSelections.Clear();
+        _maskedItemParts.Clear();
         
         // Only the server ends the session. Clients just tear down their view.
         if (NetworkServer.active)

@@ -220,8 +220,8 @@ public class EvolutionUI : MonoBehaviour, ISharedUI
         
         if (_hasSelected) return;
         
-        foreach (var i in selections)
-            i.UISelectable.SetInteractable(false);
+        foreach (var selection in selections)
+            selection.UISelectable.SetInteractable(false);
         
         // Locks the options, then waits 0.9s. A real pick that arrives meanwhile still wins.
         await UniTask.WaitForSeconds(0.9f);

@@ -296,11 +296,11 @@ public class Exit : LocalDirect
     {
         if (player.connectionToClient != sender)
             return;
-        var toCenter = player.transform.position - transform.position;
-        toCenter.Normalize();
+        var awayFromExit = player.transform.position - transform.position;
+        awayFromExit.Normalize();
         player.Item.IsGrounded = false;
-        player.ItemHolder.OnThrow(player.Item, toCenter * 2);
-        player.Item.ThrowTo(toCenter * 2);
+        player.ItemHolder.OnThrow(player.Item, awayFromExit * 2);
+        player.Item.ThrowTo(awayFromExit * 2);
         if (_checkingPlayers.Contains(player))
         {
             _checkingPlayers.Remove(player);

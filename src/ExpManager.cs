@@ -123,24 +123,24 @@ public class ExpManager : NetworkSingleton<ExpManager>
     {
         if (_isDestroyed || this == null)
             return;
-        var (rank2, rank1, exp) = dropData;
+        var (minRank, maxRank, exp) = dropData;
 
-        var remainingRank1 = Mathf.Max(0, GetFlagPosition(rank2));
-        var remainingRank2 = Mathf.Max(0, GetFlagPosition(rank1));
+        var minRankIndex = Mathf.Max(0, GetFlagPosition(minRank));
+        var rankIndex = Mathf.Max(0, GetFlagPosition(maxRank));
 
-        while (exp >= _expPerRank[remainingRank1])
+        while (exp >= _expPerRank[minRankIndex])
         {
-            var maxExpPerRank = _expPerRank[remainingRank2];
+            var maxExpPerRank = _expPerRank[rankIndex];
             var count = Mathf.Min(exp, maxExpPerRank);
 
-            if (remainingRank2 > remainingRank1 && exp < maxExpPerRank)
+            if (rankIndex > minRankIndex && exp < maxExpPerRank)
             {
-                remainingRank2--;
+                rankIndex--;
                 continue;
             }
 
             exp -= count;
-            SpawnExp(position, remainingRank2.GetRank(), droppedBy, spreadRange, false);
+            SpawnExp(position, rankIndex.GetRank(), droppedBy, spreadRange, false);
         }
     }
 

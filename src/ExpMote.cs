@@ -358,11 +358,10 @@ public class ExpMote : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     }
 
     [ClientRpc]
-    public void RpcPopExp(Vector3 position, Vector2 insideUnitCircle)
+    public void RpcPopExp(Vector3 position, Vector2 landingPosition)
     {
         transform.position = position;
-        // Despite its name, insideUnitCircle is used directly as the landing position.
-        PopTo(insideUnitCircle);
+        PopTo(landingPosition);
     }
 
     /// <summary>

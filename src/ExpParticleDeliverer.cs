@@ -139,7 +139,7 @@ public class ExpParticleDeliverer : MonoBehaviour, IPoolable, IPoolSpawn, IPoolD
 
         Vector2 pos = transform.position;
         Vector2 diff = targetPos - pos;
-        float distance = diff.sqrMagnitude;
+        float sqrDistance = diff.sqrMagnitude;
 
         if (isSpreading)
         {
@@ -154,7 +154,7 @@ public class ExpParticleDeliverer : MonoBehaviour, IPoolable, IPoolSpawn, IPoolD
 
         // This counts as a hit once the particle is within one physics step of the target. Both
         // sides are squared distances.
-        if (distance <= _velocity.sqrMagnitude * Time.fixedDeltaTime * Time.fixedDeltaTime)
+        if (sqrDistance <= _velocity.sqrMagnitude * Time.fixedDeltaTime * Time.fixedDeltaTime)
         {
             PlayerHit();
         }

@@ -200,11 +200,11 @@ public class ExplosionManager : NetworkSingleton<ExplosionManager>
             // Apply vertical multiplier to directly affect the displacement on the Y axis
             direction.y /= VerticalMultiplier;
 
-            var distance = Vector2.SqrMagnitude(direction);
+            var sqrDistance = Vector2.SqrMagnitude(direction);
             var sqrRange = Range * Range;
 
 
-            if (distance <= sqrRange)
+            if (sqrDistance <= sqrRange)
             {
                 Damages[index] = Damage;
                 return;

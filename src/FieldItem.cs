@@ -65,15 +65,15 @@ public class FieldItem : ItemEventBehaviour, IWithData<BuffHandle>, IPoolDespawn
 		_fieldInstance = field.gameObject;
 
 		// Owner is the current holder, else the previous holder, else this item's own entity.
-		var currentTarget = Item.PrevHolder == null ? _entity : Item.PrevHolder.CurrentEntity;
+		var attacker = Item.PrevHolder == null ? _entity : Item.PrevHolder.CurrentEntity;
 
 		if (Item.Holder != null)
 		{
-			currentTarget = Item.Holder.CurrentEntity;
+			attacker = Item.Holder.CurrentEntity;
 		}
 
 		// The buff's area apply time, heal amount, radius and duration configure the field.
-		field.Initialize(_entity.AttackTargets, currentTarget, Data.AreaApplyTime, Data.AreaHealAmount,
+		field.Initialize(_entity.AttackTargets, attacker, Data.AreaApplyTime, Data.AreaHealAmount,
 			Data.AreaApplyRadius, Data.ApplyTime, false);
 
 		if (target != null)

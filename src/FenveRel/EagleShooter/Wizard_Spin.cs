@@ -93,13 +93,13 @@ namespace FenveRel.EagleShooter
       else
       {
         int closestIndex = 0;
-        float closestRot = 1000;
+        float closestDistance = 1000;
         foreach (var item in _barrelList)
         {
           float dist = Vector2.Distance(barrelInfo.Barrel.position, item.position);
-          if (dist < closestRot)
+          if (dist < closestDistance)
           {
-            closestRot = dist;
+            closestDistance = dist;
             closestIndex = _barrelList.IndexOf(item);
           }
         }

@@ -327,12 +327,12 @@ namespace FenveRel.EagleShooter
           Vector2 diff = (Vector2)item.transform.position - BossBase.CurrentEntity.CenterPos;
           // Doubling y undoes the half-height ellipse so the distance check uses a circle.
           diff.y *= 2f;
-          float rotationSqr = Vector2.SqrMagnitude(diff);
+          float sqrDistance = Vector2.SqrMagnitude(diff);
 
           
-          // Despite the name, this is a plain radius that gets squared below: 1.5 + 1.4 = 2.9.
-          float scaleSqr = _attackScale + _barrelScale * 2;
-          if (rotationSqr > scaleSqr * scaleSqr)
+          // A plain radius that gets squared below: 1.5 + 1.4 = 2.9.
+          float outerScale = _attackScale + _barrelScale * 2;
+          if (sqrDistance > outerScale * outerScale)
             continue;
 
           item.Destroy();
@@ -352,12 +352,12 @@ namespace FenveRel.EagleShooter
         {
           Vector2 diff = (Vector2)item.transform.position - BossBase.CurrentEntity.CenterPos;
           diff.y *= 2f;
-          float rotationSqr = Vector2.SqrMagnitude(diff);
+          float sqrDistance = Vector2.SqrMagnitude(diff);
 
           float innerScale = _attackScale - _barrelScale * 2;
           float outerScale = _attackScale + _barrelScale * 2;
 
-          if (rotationSqr < innerScale * innerScale || rotationSqr > outerScale * outerScale)
+          if (sqrDistance < innerScale * innerScale || sqrDistance > outerScale * outerScale)
             continue;
 
           item.Destroy();

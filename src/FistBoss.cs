@@ -153,28 +153,28 @@ public class BothHandSkillHolder : BossSkillHolder
     public Entity GetLeftestTarget()
     {
         var players = PlayerManager.GetAvailablePlayers();
-        var farthestTarget = Target;
+        var leftmostTarget = Target;
         foreach (var player in players)
         {
-            if (player.transform.position.x < farthestTarget.transform.position.x)
+            if (player.transform.position.x < leftmostTarget.transform.position.x)
             {
-                farthestTarget = player;
+                leftmostTarget = player;
             }
         }
-        return farthestTarget;
+        return leftmostTarget;
     }
     public Entity GetRightestTarget()
     {
         var players = PlayerManager.GetAvailablePlayers();
-        var farthestTarget = Target;
+        var rightmostTarget = Target;
         foreach (var player in players)
         {
-            if (player.transform.position.x > farthestTarget.transform.position.x)
+            if (player.transform.position.x > rightmostTarget.transform.position.x)
             {
-                farthestTarget = player;
+                rightmostTarget = player;
             }
         }
-        return farthestTarget;
+        return rightmostTarget;
     }
     
     void StopThisSkill(ControllableSkillHolder controllableSkillHolder)

@@ -21,10 +21,10 @@ public class FistCoupleBossRing : BossRing
         }
     }
 
-    private void OnStartFistBossSpawned(ControllableMrFist fistBoss, ControllableMrFist laserFistBoss)
+    private void OnStartFistBossSpawned(ControllableMrFist gunFistBoss, ControllableMrFist laserFistBoss)
     {
         // Both hands must be of the expected concrete types, otherwise nothing is set up.
-        _gunFistBoss = fistBoss as GunFistBoss;
+        _gunFistBoss = gunFistBoss as GunFistBoss;
         _laserFistBoss = laserFistBoss as LaserFistBoss;
         if (_gunFistBoss == null || _laserFistBoss == null) { return; }
         

@@ -41,9 +41,9 @@ public class FistCenterDeadMove : MonoBehaviour
             return;
 
         var targetPosition = (Vector3)WorldBound.Center + (Vector3)WorldOffset;
-        var prev = targetPosition - _startPosition;
+        var startToTarget = targetPosition - _startPosition;
         // Linear interpolation: progress 0.5 places the boss halfway, and 1 reaches the target.
-        var position = _startPosition + prev * _moveProgress;
+        var position = _startPosition + startToTarget * _moveProgress;
         _bossBase.transform.position = position;
         // Sets the movement destination to the forced position as well, so BossMove does not pull
         // the boss elsewhere.

@@ -392,11 +392,11 @@ public class GridPathfinder : MonoBehaviour
             
             // 如果方向变化显著，保留这个点
             var dotProduct = Vector2.Dot(dir1, dir2);
-            // This is the cosine of the turn, not an angle. The two segments are never zero length
-            // because the path has no repeated cells, so the division is safe.
-            var angle = dotProduct / (dir1.magnitude * dir2.magnitude);
+            // The two segments are never zero length because the path has no repeated cells, so
+            // the division is safe.
+            var turnCosine = dotProduct / (dir1.magnitude * dir2.magnitude);
             
-            if (angle < 0.95f) // 大约18度的变化阈值
+            if (turnCosine < 0.95f) // 大约18度的变化阈值
             {
                 smoothed.Add(curr);
             }

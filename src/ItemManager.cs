@@ -235,8 +235,8 @@ public class ItemManager : NetworkSingleton<ItemManager>
     public void CmdDropQuestReword(RewordItem[] getRewordItems, Vector2 point)
     {
         Item item = Database.Search<Data.Items.Item>("Item_RewardBox").Spawn(point);
-        var qri = item.GetComponent<QuestRewardChestItemEvent>();
-        qri.SetRewordItems(getRewordItems);
+        var questRewardChest = item.GetComponent<QuestRewardChestItemEvent>();
+        questRewardChest.SetRewordItems(getRewordItems);
     }
 
     [Command(requiresAuthority = false)]
@@ -244,8 +244,8 @@ public class ItemManager : NetworkSingleton<ItemManager>
     {
         Item item = Database.Search<Data.Items.Item>("Item_BossRewardBox").Spawn(point);
         item.ThrowToPoint(item.transform.position + (Vector3)Random.insideUnitCircle * 0.3f, 2f, 1.5f);
-        var qri = item.GetComponent<RewardChestItemEvent>();
-        qri.SetRewordItems(getRewordItems, expDropData);
+        var rewardChest = item.GetComponent<RewardChestItemEvent>();
+        rewardChest.SetRewordItems(getRewordItems, expDropData);
     }
 
     [Server]

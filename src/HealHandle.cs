@@ -17,7 +17,7 @@ public class HealHandle : NetworkBehaviour
             Healer = healer
         });
         healEffectPrefab = potionItem.AreaApplyEffectPrefab;
-        HealEffectPrefab(targetLivingEntity);
+        CreateHealEffect(targetLivingEntity);
     }
 
     public void Heal(BuffHandle potionItem, Transform healStartPos, Entity healer)
@@ -37,7 +37,7 @@ public class HealHandle : NetworkBehaviour
                 Healer = healer
             });
             healEffectPrefab = potionItem.AreaApplyEffectPrefab;
-            HealEffectPrefab(livingEntity);
+            CreateHealEffect(livingEntity);
         }
     }
     
@@ -58,11 +58,11 @@ public class HealHandle : NetworkBehaviour
                 HealAmount = healAmount,
                 Healer = null
             });
-            HealEffectPrefab(livingEntity, healStartPos);
+            CreateHealEffect(livingEntity, healStartPos);
         }
     }
     
-    private void HealEffectPrefab(LivingEntity livingEntity)
+    private void CreateHealEffect(LivingEntity livingEntity)
     {
         if(healEffectPrefab == null)
             return;
@@ -75,7 +75,7 @@ public class HealHandle : NetworkBehaviour
             livingEntity.gameObject);
     }
     
-    private void HealEffectPrefab(LivingEntity livingEntity, Transform effectPos)
+    private void CreateHealEffect(LivingEntity livingEntity, Transform effectPos)
     {
         EffectManager.Instance.CreateEffect(
             healEffectPrefab,

@@ -37,10 +37,10 @@ public class HealPotionItemEvent : ItemEventBehaviour
 
 		player.TakeHeal(new HealEvent(player, effectData.ApplyHealAmount));
 
-		HealEffectPrefab(item,player.transform.position);
+		CreateHealEffect(item,player.transform.position);
 	}
 
-	private void HealEffectPrefab(Item item, Vector3 position)
+	private void CreateHealEffect(Item item, Vector3 position)
 	{
 		NetworkSingleton<EffectManager>.Instance.CreateEffect(
 			healEffectPrefab,

@@ -132,16 +132,16 @@ namespace Floor
             var entityCountText = entityCount.ToString();
 
             // Colour moves from the remaining colour toward the clear colour as the count falls to
-            // 10. With a maximum of 30, a count of 20 gives t = 1 - 10/20 = 0.5.
-            var t = 1f - (entityCount - 10f) / (_maxMonsterCount - 10);
+            // 10. With a maximum of 30, a count of 20 gives colorRatio = 1 - 10/20 = 0.5.
+            var colorRatio = 1f - (entityCount - 10f) / (_maxMonsterCount - 10);
             // At 10 or fewer the clear colour is used; this also avoids the division when the
             // maximum is 10.
             if (entityCount <= 10)
             {
-                t = 1f;
+                colorRatio = 1f;
             }
 
-            var lerpColor = Color.Lerp(monsterRemainingCountColor, monsterClearCountColor, t);
+            var lerpColor = Color.Lerp(monsterRemainingCountColor, monsterClearCountColor, colorRatio);
 
             // Each new count at 10 or below pulses the goal text, but only if no pulse is already
             // running.

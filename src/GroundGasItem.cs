@@ -90,15 +90,15 @@ public class GroundGasItem : GroundedItemEvent, IWithData<Explosive>, IPoolable,
 	{
 		Item.IsInteractable = false;
 		// Owner order: previous holder, else the recorded attacker, else this item's own entity.
-		var currentTarget = Item.PrevHolder == null ? _attacker : Item.PrevHolder.CurrentEntity;
-		if (currentTarget == null)
+		var attacker = Item.PrevHolder == null ? _attacker : Item.PrevHolder.CurrentEntity;
+		if (attacker == null)
 		{
-			currentTarget = _currentEntity;
+			attacker = _currentEntity;
 		}
 
 		var fart = _fartAttack;
 
-		if (currentTarget is Player player)
+		if (attacker is Player player)
 		{
 			// An owner with the toxic poison trait gets the toxic cloud instead.
 			if (player.TraitHolder.IsToxicPoison)
@@ -113,10 +113,10 @@ public class GroundGasItem : GroundedItemEvent, IWithData<Explosive>, IPoolable,
 		// picked.
 		if (Item.Holder != null)
 		{
-			currentTarget = Item.Holder.CurrentEntity;
+			attacker = Item.Holder.CurrentEntity;
 		}
 
-		field.Initialize(_currentEntity.AttackTargets, currentTarget, Data.Damage, 1, Data.Radius, _fartTime, true);
+		field.Initialize(_currentEntity.AttackTargets, attacker, Data.Damage, 1, Data.Radius, _fartTime, true);
 
 		await UniTask.Delay(TimeSpan.FromSeconds(0.8f), DelayType.DeltaTime, PlayerLoopTiming.Update,
 			this.GetCancellationTokenOnDestroy());

@@ -58,14 +58,14 @@ public class GravityBullet : Bullet
         // The root also shifts up by the vertical velocity, so the hit line follows the drawn arc
         // rather than the shadow.
         transform.position += new Vector3(0, _yVelocity * Time.deltaTime, 0);
-        float parity = (_isRight ? 1 : -1) * _rotateOffset + (_isRight ? 0 : 180);
+        float facingAngleOffset = (_isRight ? 1 : -1) * _rotateOffset + (_isRight ? 0 : 180);
         _currentHeight += _yVelocity * Time.deltaTime;
         Quaternion targetRotationBullet = Quaternion.Euler(0f, 0f,
-             Mathf.Atan2(_yVelocity + xMove.y, xMove.x) * Mathf.Rad2Deg + parity);
+             Mathf.Atan2(_yVelocity + xMove.y, xMove.x) * Mathf.Rad2Deg + facingAngleOffset);
         _bulletSpriteRenderer.transform.rotation = targetRotationBullet;
         Quaternion targetRotationShadow = Quaternion.Euler(0f, 0f,
             Mathf.Atan2(_originDir.y, _originDir.x)
-            * Mathf.Rad2Deg + parity);
+            * Mathf.Rad2Deg + facingAngleOffset);
         _shadowSpriteRenderer.transform.rotation = targetRotationShadow;
         // A bounce happens when height falls to zero while moving down, restarting with the
         // current bounce speed.

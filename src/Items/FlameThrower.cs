@@ -28,7 +28,7 @@ namespace Items
         /// Set to Time.time - 100 on Equip so any check against it reads as long elapsed.
         /// </summary>
         private float _lastRangedAttackTime;
-        private const float AttackDelay = 0.2f;
+        private const float SoundMinDistance = 0.2f;
 
         protected override void Initialize()
         {
@@ -112,7 +112,7 @@ namespace Items
                 SoundEnum = soundEnum,
                 Position = Player.CenterPos,
                 Volume = volume,
-                MinDistance = AttackDelay,
+                MinDistance = SoundMinDistance,
                 MaxDistance = 6,
                 Loop = true,
                 IsFollowTarget = true,

@@ -33,11 +33,11 @@ namespace Items
 				return;
 			}
 			
-			var clips = targetClip.events.Where(
+			var attackEvents = targetClip.events.Where(
 				evt => evt.functionName == "DoAttack").ToArray();
 			
 			// Requires at least two DoAttack events in the clip.
-			_spearAnimationGap = clips[1].time - clips[0].time;
+			_spearAnimationGap = attackEvents[1].time - attackEvents[0].time;
 		}
 		public override void OnEnterAttackAnimation()
 		{

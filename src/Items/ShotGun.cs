@@ -21,17 +21,17 @@ namespace Items
       // The base call gets the default angle, while the pellets below use the given angle.
       base.Shot();
 
-      var tempPos = new Vector3[ProjectileWeaponData.ShotCount];
+      var targetPositions = new Vector3[ProjectileWeaponData.ShotCount];
       for (int i = 0; i < ProjectileWeaponData.ShotCount; i++)
       {
         // Each pellet aims at a random direction within AttackArc centred on the look angle, 10
         // units out; an arc of 30 gives -15 to +15 degrees.
-        tempPos[i] = Quaternion.Euler(0, 0, -Data.Stat.AttackArc / 2 + UnityEngine.Random.Range(0, Data.Stat.AttackArc) + PlayerWatching.LookAngle + angle) * Vector2.right * 10 + GetAngledShotPos(angle);
+        targetPositions[i] = Quaternion.Euler(0, 0, -Data.Stat.AttackArc / 2 + UnityEngine.Random.Range(0, Data.Stat.AttackArc) + PlayerWatching.LookAngle + angle) * Vector2.right * 10 + GetAngledShotPos(angle);
       }
 
       if (Player.isOwned)
       {
-        var bullets = NetworkSingleton<BulletManager>.Instance.CreateMultipleBullets(GetAngledShotPos(angle), tempPos, ProjectileWeaponData.BulletType,
+        var bullets = NetworkSingleton<BulletManager>.Instance.CreateMultipleBullets(GetAngledShotPos(angle), targetPositions, ProjectileWeaponData.BulletType,
           ProjectileWeaponData.BulletMaxDistance, ProjectileWeaponData.BulletSpeed, GetAttackEvent().Build());
 
         foreach (var bullet in bullets)
@@ -55,9 +55,9 @@ namespace Items
       if (MaxAmmo <= CurrentAmmo) return;
 
       // A fifth of MaxAmmo, rounded up: a capacity of 8 loads 2 rounds per reload step.
-      var reloadingTime = Mathf.Ceil(MaxAmmo / 5f);
+      var reloadAmount = Mathf.Ceil(MaxAmmo / 5f);
 
-      CurrentAmmo = Mathf.Min(CurrentAmmo + (int)reloadingTime, MaxAmmo);
+      CurrentAmmo = Mathf.Min(CurrentAmmo + (int)reloadAmount, MaxAmmo);
 
       // Retriggers the reload animation until the gun is full, so each animation loop adds one
       // batch.

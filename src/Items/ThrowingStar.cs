@@ -26,27 +26,27 @@ namespace Items
     {
       for (int i = 0; i < ProjectileWeaponData.ShotCount; i++)
       {
-        var tempPos = PlayerWatching.MousePos;
+        var mousePos = PlayerWatching.MousePos;
 
         var distance = (Player.CenterPos - (Vector2)GetAngledShotPos(angle)).magnitude;
 
         // When the cursor is inside the muzzle distance plus 0.3, the target is pushed out to
         // twice that distance along the same direction, so the star does not aim behind the
         // muzzle.
-        if (tempPos.magnitude <= distance + 0.3f)
+        if (mousePos.magnitude <= distance + 0.3f)
         {
-          tempPos = PlayerWatching.MousePos.normalized * distance * 2;
+          mousePos = PlayerWatching.MousePos.normalized * distance * 2;
         }
 
 
-        tempPos = Quaternion.Euler(0, 0, angle) * tempPos;
+        mousePos = Quaternion.Euler(0, 0, angle) * mousePos;
 
 
         if (Player.isOwned)
         {
           CmdPlaySound(SoundEnum.Branch_Swing, 1);
 
-          var bullet = NetworkSingleton<BulletManager>.Instance.CreateBullet(GetAngledShotPos(angle), tempPos + Player.CenterPos, BulletType, ProjectileWeaponData.BulletLifeTime,
+          var bullet = NetworkSingleton<BulletManager>.Instance.CreateBullet(GetAngledShotPos(angle), mousePos + Player.CenterPos, BulletType, ProjectileWeaponData.BulletLifeTime,
             ProjectileWeaponData.BulletSpeed, GetAttackEvent().Build());
           
           BulletCreated(bullet);

@@ -288,7 +288,7 @@ public class JellyItemController : NetworkBehaviour
         var jeliesToRemove = new List<Item>();
 
         // 收集需要同步的位置数据
-        var updatedPositions = new List<Item>();
+        var movedJellies = new List<Item>();
 
         foreach (var kvp in _jellyTargetPositions)
         {
@@ -319,7 +319,7 @@ public class JellyItemController : NetworkBehaviour
                 // must stay above one frame's step (_moveSpeed × deltaTime), or the jelly
                 // overshoots and jitters around the target.
                 jeliesToRemove.Add(jelly);
-                updatedPositions.Add(jelly);
+                movedJellies.Add(jelly);
             }
             else
             {
@@ -327,14 +327,14 @@ public class JellyItemController : NetworkBehaviour
                 var moveAmount = direction * _moveSpeed * Time.deltaTime;
                 var newPosition = currentPosition + moveAmount;
                 jelly.transform.position = newPosition;
-                updatedPositions.Add(jelly);
+                movedJellies.Add(jelly);
             }
         }
 
         // 批量同步移动后的位置
-        if (updatedPositions.Count > 0)
+        if (movedJellies.Count > 0)
         {
-            SyncJellyPositions(updatedPositions);
+            SyncJellyPositions(movedJellies);
         }
 
         // 移除已到达目标位置的果冻
@@ -810,15 +810,15 @@ public class JellyItemController : NetworkBehaviour
         }
 
         // 使用圆形分布排列多个果冻
-        var angleStep = (2 * Mathf.PI * jellyIndex) / totalJellies;
+        var angle = (2 * Mathf.PI * jellyIndex) / totalJellies;
         // The ring radius grows with the square root of the member count. For example, 4 jellies
         // at a radius of 0.5 sit 0.5 × √3 × 0.5 ≈ 0.43 from the centre, 90° apart.
         var offsetRadius = _groupRadius * Mathf.Sqrt(totalJellies - 1) * 0.5f;
         
         var offset = new Vector3(
-            Mathf.Cos(angleStep) * offsetRadius,
+            Mathf.Cos(angle) * offsetRadius,
             0.0f,
-            Mathf.Sin(angleStep) * offsetRadius
+            Mathf.Sin(angle) * offsetRadius
         );
         
         return groupCenter + offset;

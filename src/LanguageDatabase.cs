@@ -70,14 +70,14 @@ public static class LanguageDatabase
     /// </summary>
     public static void Load(LanguageCode language)
     {
-        var Path = System.IO.Path.Combine(Application.dataPath, "Languages");
+        var directoryPath = System.IO.Path.Combine(Application.dataPath, "Languages");
 
         var data = new Dictionary<string, string>();
 
         // The file name uses the enum name, for example "en_US.json", not the dashed form.
         var fileName = $"{language}.json";
 
-        var filePath = System.IO.Path.Combine(Path, fileName);
+        var filePath = System.IO.Path.Combine(directoryPath, fileName);
 
         if (File.Exists(filePath))
         {

@@ -16,15 +16,15 @@ namespace LastingEffects
         
         public BleedingEffect() { }
         
-        public BleedingEffect(Entity attacker, float duration, float firstDamage, float damageIncrease, int maxStack)
+        public BleedingEffect(Entity attacker, float duration, float firstDamage, float damageIncrease, int maxDamage)
         {
-            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_BleedingEffect_04"), attacker, duration, new []{ firstDamage, damageIncrease, maxStack });
+            SetParameters(Database.Search<Data.StatusEffect>("StatusEffect_BleedingEffect_04"), attacker, duration, new []{ firstDamage, damageIncrease, maxDamage });
         }
         
         private float FirstDamage => Parameters[0];
         private float DamageIncrease => Parameters[1];
         /// <summary>
-        /// Caps the per-tick damage, not the stack count, despite the constructor argument name.
+        /// Caps the per-tick damage.
         /// </summary>
         private int MaxDamage => (int)Parameters[2];
         

@@ -141,8 +141,8 @@ namespace LastingEffects
             }
 
             Vector2 position = Holder.Entity.CenterPos;
-            if (EffectObject is Scripts.Effect.SeperatedEffect E) 
-                position =E.GetRandomEffectTransformPosition();
+            if (EffectObject is Scripts.Effect.SeperatedEffect seperatedEffect) 
+                position =seperatedEffect.GetRandomEffectTransformPosition();
             
             if (NetworkServer.active)
             {

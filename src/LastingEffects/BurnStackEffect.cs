@@ -31,8 +31,8 @@ namespace LastingEffects
             Vector2 position = Holder.Entity.CenterPos;
             // Hit position is picked from the split effect's points when it has them, otherwise
             // the entity's center.
-            if (EffectObject is Scripts.Effect.SeperatedEffect E) 
-                position =E.GetRandomEffectTransformPosition();
+            if (EffectObject is Scripts.Effect.SeperatedEffect seperatedEffect) 
+                position =seperatedEffect.GetRandomEffectTransformPosition();
 
             var burnEffect = Holder.GetEffect<BurnEffect>();
             if (burnEffect != null)

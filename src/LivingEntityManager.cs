@@ -142,8 +142,8 @@ public class LivingEntityManager : NetworkSingleton<LivingEntityManager>
     {
         if (healEvent.Healer == null)
             return;
-        if (healEvent.Healer is LivingEntity LE)
-            LE.OnHealTarget(healEvent);
+        if (healEvent.Healer is LivingEntity livingEntity)
+            livingEntity.OnHealTarget(healEvent);
     }
 
     [Command(requiresAuthority = false)]

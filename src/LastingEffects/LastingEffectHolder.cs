@@ -281,15 +281,15 @@ namespace LastingEffects
 
             foreach (var kvp in new List<KeyValuePair<LastingEffect, int>>(_combatBasedEffects))
             {
-                var remainingDays = kvp.Value - 1;
+                var remainingFloors = kvp.Value - 1;
 
-                if (remainingDays <= 0)
+                if (remainingFloors <= 0)
                 {
                     _dayEffectsToRemove.Add(kvp.Key);
                 }
                 else
                 {
-                    _combatBasedEffects[kvp.Key] = remainingDays;
+                    _combatBasedEffects[kvp.Key] = remainingFloors;
                 }
             }
 
@@ -372,33 +372,33 @@ namespace LastingEffects
             // 0 gives 0.1 so it is not removed on the next frame.
             if (effectList.Count >= effect.Data.MaxStack)
             {
-                var item = effectList.First();
+                var existingEffect = effectList.First();
 
                 // Parameters are indexed by the incoming effect's length, so the existing array
                 // must be at least as long.
-                if (effect.Parameters.Length != 0 && item.Parameters.Length != 0)
+                if (effect.Parameters.Length != 0 && existingEffect.Parameters.Length != 0)
                 {
                     for (int i = 0; i < effect.Parameters.Length; i++)
                     {
-                        item.Parameters[i] = Mathf.Max(item.Parameters[i], effect.Parameters[i]);
+                        existingEffect.Parameters[i] = Mathf.Max(existingEffect.Parameters[i], effect.Parameters[i]);
                     }
                 }
 
-                item.Duration = Mathf.Max(item.Duration, effect.Duration);
-                item.TimeLeft = Mathf.Max(Mathf.Max(item.TimeLeft, effect.TimeLeft), 0.1f);
+                existingEffect.Duration = Mathf.Max(existingEffect.Duration, effect.Duration);
+                existingEffect.TimeLeft = Mathf.Max(Mathf.Max(existingEffect.TimeLeft, effect.TimeLeft), 0.1f);
 
-                item.UpdateEffect();
+                existingEffect.UpdateEffect();
                 // Added events fire for a refreshed stack too, carrying the existing instance
                 // rather than the incoming one.
-                OnClientLastingEffectAdded?.Invoke(item);
+                OnClientLastingEffectAdded?.Invoke(existingEffect);
                 GameEvent.Invoke(new LastingEffectAddedEvent()
                 {
                     Caster = effect.Caster as LivingEntity,
                     Target = Entity,
-                    LastingEffect = item,
+                    LastingEffect = existingEffect,
                 });
 
-                GlobalEvent.ApplyLastingEffectEvent(Entity, item);
+                GlobalEvent.ApplyLastingEffectEvent(Entity, existingEffect);
             }
             else
             {

@@ -154,7 +154,7 @@ namespace LastingEffects
 			#region 타겟 설정 로직
 
 			// 자신이 아니고, 살아있고, 마인드컨트롤 당하지 않은 플레이어 탐색
-			var otherPlayersPos = PlayerManager.Players
+			var nearestPlayerPos = PlayerManager.Players
 				.Where(x => x.Player != player)
 				.Where(x => !x.Player.IsDead)
 				.Where(x => !x.Player.LastingEffectHolder.HasEffect<MindControlEffect>())
@@ -162,7 +162,7 @@ namespace LastingEffects
 				.OrderBy(position => (position - entityTransform.position).sqrMagnitude).FirstOrDefault(); // 탐색한 후보들의 좌표를 본인과 거리를 계산하여 가장 가까운 플레이어 순서대로 정렬 / 없다면 Vector3.zero 리턴
 
 			// 타겟이 없을 시 리턴
-			if (otherPlayersPos == Vector3.zero)
+			if (nearestPlayerPos == Vector3.zero)
 			{
 				player.Move.SetInputDirection(Vector2.zero);
 				player.SetRealMove(Vector2.zero);
@@ -176,7 +176,7 @@ namespace LastingEffects
 
 			// dir keeps the Vector3 z component; its sqrMagnitude is used below for the arrival
 			// check.
-			var dir = otherPlayersPos - entityTransform.position;
+			var dir = nearestPlayerPos - entityTransform.position;
 			var moveDir = dir.normalized;
 
 			#region 군집 분리

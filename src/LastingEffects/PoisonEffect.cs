@@ -88,7 +88,7 @@ namespace LastingEffects
 			_effectCancelTokenSource?.Dispose();
 			_effectCancelTokenSource = CancellationTokenSource.CreateLinkedTokenSource(RemoveCancelToken);
 
-			_ = FollowTargetX(effect.transform, Holder.Entity, _effectCancelTokenSource.Token);
+			_ = UpdateScalePoisonEffect(effect.transform, Holder.Entity, _effectCancelTokenSource.Token);
 			EffectObject.SetDuration(Duration);
 		}
 
@@ -141,7 +141,7 @@ namespace LastingEffects
 			_timer -= delay;
 		}
 
-		private static async UniTaskVoid FollowTargetX(Transform target, Entity holder, CancellationToken cancellationToken)
+		private static async UniTaskVoid UpdateScalePoisonEffect(Transform target, Entity holder, CancellationToken cancellationToken)
 		{
 			var playerHolder = holder as Player;
 			var footTransform = playerHolder?.PlayerFootTransform;
@@ -150,9 +150,9 @@ namespace LastingEffects
 			{
 				// Scales the effect with the holder's height, measured against a reference height
 				// of 0.545.
-				float distance = playerHolder != null ? (playerHolder.CenterPos.y - footTransform.position.y) / 0.545f : holder.CenterOffset.y / 0.545f;
+				float scaleRatio = playerHolder != null ? (playerHolder.CenterPos.y - footTransform.position.y) / 0.545f : holder.CenterOffset.y / 0.545f;
 				if (target != null)
-					target.localScale = new Vector3(distance, distance, distance);
+					target.localScale = new Vector3(scaleRatio, scaleRatio, scaleRatio);
 
 				await UniTask.Delay(100, false, PlayerLoopTiming.Update, cancellationToken);
 			}

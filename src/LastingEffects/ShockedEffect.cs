@@ -28,11 +28,11 @@ namespace LastingEffects
 			if (Holder == null) return;
 
 			// 감전당한 플레이어 눈 다 보여주기
-			if (Holder.Entity is Player caster)
+			if (Holder.Entity is Player player)
 			{
-				caster.PlayerObjectController.VisualController.AddVisualState(VisualState.Shocked, this);
+				player.PlayerObjectController.VisualController.AddVisualState(VisualState.Shocked, this);
 				// 아이템 없애기
-				if (caster.ItemHolder.HoldingItem != null) caster.ItemHolder.HoldingItem.Drop();
+				if (player.ItemHolder.HoldingItem != null) player.ItemHolder.HoldingItem.Drop();
 			}
 		}
 

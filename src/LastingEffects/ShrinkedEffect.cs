@@ -34,7 +34,7 @@ namespace LastingEffects
 			foreach (var e in Holder.Effects.ToArray())
 			{
 				if (e is GiantEffect)
-					Holder.Remove((GiantEffect)e);
+					Holder.Remove(e);
 			}
 
 			Holder.Entity.Stat.AttackDamage.AddStatModifier(new StatModifierMultiplicative(this, damageCorrectionFactor, StatOrderType.SecondLayer));

@@ -14,7 +14,7 @@ public class LightningField : NetworkBehaviour
     private static readonly int RateHash = Shader.PropertyToID("Rate");
 
     private LivingEntity _currentEntity;
-    private CancellationTokenSource _cancellationToken;
+    private CancellationTokenSource _cancellationTokenSource;
 
     [SerializeField] private VisualEffect _visualEffect;
 
@@ -22,9 +22,9 @@ public class LightningField : NetworkBehaviour
     {
         // Stops the loop when the object is pooled or disabled; it is cleared so a later
         // Initialize makes a fresh source.
-        _cancellationToken?.Cancel();
-        _cancellationToken?.Dispose();
-        _cancellationToken = null;
+        _cancellationTokenSource?.Cancel();
+        _cancellationTokenSource?.Dispose();
+        _cancellationTokenSource = null;
 
         // Resets the effect so a reused field starts from its initial look.
         _visualEffect.Reinit();
@@ -34,18 +34,18 @@ public class LightningField : NetworkBehaviour
     {
         _currentEntity = entity;
         // Linked to destroy, so the loop also ends if the object is destroyed.
-        _cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
-        LoopAsync(holdingTime, _cancellationToken).Forget();
+        _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
+        LoopAsync(holdingTime, _cancellationTokenSource).Forget();
     }
 
 
-    private  async   UniTask LoopAsync(float holdingTime, CancellationTokenSource cancellationToken)
+    private  async   UniTask LoopAsync(float holdingTime, CancellationTokenSource cancellationTokenSource)
     {
         if (_visualEffect.HasInt(RateHash))
             _visualEffect.SetInt(RateHash, 40);
 
         var startTime = Time.time;
-        while (!cancellationToken.IsCancellationRequested)
+        while (!cancellationTokenSource.IsCancellationRequested)
         {
             // Normalized lifetime; reaching 1 ends the field.
             float t = (Time.time - startTime) / holdingTime;
@@ -90,7 +90,7 @@ public class LightningField : NetworkBehaviour
             }
 
             // Cancellation throws out of the delay, ending the loop without a release.
-            await UniTask.Delay(300, cancellationToken: cancellationToken.Token);
+            await UniTask.Delay(300, cancellationToken: cancellationTokenSource.Token);
         }
     }
 }

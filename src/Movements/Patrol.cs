@@ -9,7 +9,7 @@ public class Patrol : Movement
     /// <summary>
     /// Cancelled on destroy to stop the patrol loop.
     /// </summary>
-    private CancellationTokenSource _cancellationToken;
+    private CancellationTokenSource _cancellationTokenSource;
 
     private float _idleTime;
     private float _patrolRange;
@@ -17,7 +17,7 @@ public class Patrol : Movement
     protected override void OnDestroy() {
         base.OnDestroy();
         
-        _cancellationToken?.Cancel();
+        _cancellationTokenSource?.Cancel();
     }
 
     private async UniTask PatrolAsync(CancellationToken cancellationToken) {

@@ -117,7 +117,7 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
         _healthReactive.Value = value;
         OnClientHealthChangedWithoutEffect?.Invoke(value);
         
-        if (isServer) RpcChangeHealthWithoutEffect(_lastHealth, value);
+        if (isServer) RpcChangeHealthWithoutEffect(_pendingHealthRatio, value);
     }
     
     [ClientRpc]
@@ -564,7 +564,7 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
     {
         if (!IsInitialized)
         {
-            _lastHealth = healthRatio;
+            _pendingHealthRatio = healthRatio;
             return;
         }
 
@@ -594,7 +594,7 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
 
         Stat.Refresh();
 
-        _lastHealth = 0f;
+        _pendingHealthRatio = 0f;
 
         InitializeHealth();
 
@@ -650,9 +650,9 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
 
     private void InitializeHealth()
     {
-        if (_lastHealth != 0f)
+        if (_pendingHealthRatio != 0f)
         {
-            InternalSetHealth(Stat.MaxHealth.Value * _lastHealth);
+            InternalSetHealth(Stat.MaxHealth.Value * _pendingHealthRatio);
         }
         else
         {
@@ -1156,7 +1156,7 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
 
     private readonly ReactiveProperty<float> _healthReactive = new(0f);
     private float _health;
-    private float _lastHealth;
+    private float _pendingHealthRatio;
     
     [FormerlySerializedAs("_yGapRatio")] [SerializeField]
     private float yGapRatio = 1f;

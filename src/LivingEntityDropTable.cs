@@ -91,7 +91,7 @@ public class LivingEntityDropTable : LivingEntityDrop, IWithData<EntityDropTable
         }
 
         // Built once so DropExp does not allocate a new callback per orb.
-        _dropExpProcessorCallback = (_) => DropExpProcessorCallback(_);
+        _dropExpProcessorCallback = args => DropExpProcessorCallback(args);
     }
 
     protected override void OnServerDeadEventHandler(AttackEvent attackEvent)

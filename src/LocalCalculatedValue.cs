@@ -31,13 +31,13 @@ public class LocalCalculatedValue
             // Changes smaller than 0.0001 are ignored, with no recalculation and no event.
             if (Math.Abs(_baseValue - value) < 0.0001f) return;
 
-            var ov = Value;
+            var previousValue = Value;
 
             _baseValue = value;
 
             CalculateValue();
 
-            OnValueChanged?.Invoke(ov, Value);
+            OnValueChanged?.Invoke(previousValue, Value);
 
         }
 
@@ -79,7 +79,7 @@ public class LocalCalculatedValue
 
     {
 
-        var ov = Value;
+        var previousValue = Value;
 
         _baseValue = baseValue;
 
@@ -91,7 +91,7 @@ public class LocalCalculatedValue
 
 
 
-        OnValueChanged?.Invoke(ov, Value);
+        OnValueChanged?.Invoke(previousValue, Value);
 
     }
 
@@ -101,7 +101,7 @@ public class LocalCalculatedValue
 
     {
 
-        var ov = Value;
+        var previousValue = Value;
 
 
 
@@ -111,7 +111,7 @@ public class LocalCalculatedValue
 
         CalculateValue();
 
-        OnValueChanged?.Invoke(ov, Value);
+        OnValueChanged?.Invoke(previousValue, Value);
 
     }
 
@@ -121,7 +121,7 @@ public class LocalCalculatedValue
 
     {
 
-        var ov = Value;
+        var previousValue = Value;
 
 
 
@@ -133,7 +133,7 @@ public class LocalCalculatedValue
 
 
 
-        OnValueChanged?.Invoke(ov, Value);
+        OnValueChanged?.Invoke(previousValue, Value);
 
     }
 
@@ -143,7 +143,7 @@ public class LocalCalculatedValue
 
     {
 
-        var ov = Value;
+        var previousValue = Value;
 
 
 
@@ -154,7 +154,7 @@ public class LocalCalculatedValue
 
 
 
-        OnValueChanged?.Invoke(ov, Value);
+        OnValueChanged?.Invoke(previousValue, Value);
 
     }
 

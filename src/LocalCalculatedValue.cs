@@ -290,20 +290,20 @@ public class LocalCalculatedValue
 
                 case CalculateTypeEnum.Add:
 
-                    Calculate = (owner, calculateValue) => owner.Value + calculateValue;
+                    Calculate = (calculator, current) => calculator.Value + current;
 
                     break;
 
                 case CalculateTypeEnum.Multiply:
 
-                    Calculate = (owner, calculateValue) => owner.Value * calculateValue;
+                    Calculate = (calculator, current) => calculator.Value * current;
 
                     break;
 
                 case CalculateTypeEnum.Fix:
 
                     // Fix discards the incoming result, but later calculators still apply to it.
-                    Calculate = (owner, calculateValue) => owner.Value;
+                    Calculate = (calculator, current) => calculator.Value;
 
                     break;
 

@@ -329,7 +329,7 @@ public class LocalCalculatedValue
             _owner = owner;
 
             // Once owned, a change to Value recalculates the owner.
-            OnValueChanged = value => value.CalculateValue();
+            OnValueChanged = calculatedValue => calculatedValue.CalculateValue();
 
         }
 

@@ -87,7 +87,7 @@ public class LocalTraitUI : MonoBehaviour
             if (Data.Value == null)
                 return UIColors[Rank.Common].BackgroundColor;
             
-            Rank x = Data.Value.Data.Rank switch
+            Rank nextRank = Data.Value.Data.Rank switch
             {
                 Rank.Common => Rank.Epic,
                 Rank.Epic => Rank.Legendary,
@@ -95,7 +95,7 @@ public class LocalTraitUI : MonoBehaviour
                 Rank.Legendary => Rank.Legendary,
                 _ => Data.Value.Data.Rank
             };
-            return UIColors[x].BackgroundColor;
+            return UIColors[nextRank].BackgroundColor;
         }
     }
 
@@ -109,7 +109,7 @@ public class LocalTraitUI : MonoBehaviour
             if (Data.Value == null)
                 return UIColors[Rank.Common].OutlineColor;
             
-            Rank x = Data.Value.Data.Rank switch
+            Rank nextRank = Data.Value.Data.Rank switch
             {
                 Rank.Common => Rank.Epic,
                 Rank.Epic => Rank.Legendary,
@@ -117,7 +117,7 @@ public class LocalTraitUI : MonoBehaviour
                 Rank.Legendary => Rank.Legendary,
                 _ => Data.Value.Data.Rank
             };
-            return UIColors[x].OutlineColor;
+            return UIColors[nextRank].OutlineColor;
         }
     }
 

@@ -264,9 +264,9 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
         _currentMap = null;
         _holdCancellationTokenSource?.Cancel();
 
-        foreach (var Player in PlayerManager.Players)
+        foreach (var playerObject in PlayerManager.Players)
         {
-            UnFixPlayer(Player.Player, isDoor);
+            UnFixPlayer(playerObject.Player, isDoor);
         }
         _bindedPlayers.Clear();
     }

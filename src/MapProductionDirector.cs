@@ -376,7 +376,7 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
         GetComponentsInChildren<BindPlayerToCamera>().ForEach(x => { x.BindPlayer(daddy); });
 
         var playerList = PlayerManager.Players;
-        var lists = playerList.OrderBy(x => x.PlayerId).ToList();
+        var sortedPlayers = playerList.OrderBy(x => x.PlayerId).ToList();
         var timelineAsset = PlayableDirector.playableAsset as TimelineAsset;
         var binded = new List<Player>();
         foreach (var track in timelineAsset.GetOutputTracks())
@@ -387,12 +387,12 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
                 if (name == "Player" || name == "PlayerItem")
                 {
                     var number = int.Parse(animationTrack.name.Last().ToString()) - 1;
-                    if (number >= lists.Count || number >= playerControllers.Count)
+                    if (number >= sortedPlayers.Count || number >= playerControllers.Count)
                     {
                         continue;
                     }
 
-                    var player = lists[number].Player;
+                    var player = sortedPlayers[number].Player;
                     if (!binded.Contains(player))
                     {
                         await FixPlayer(player, playerControllers[number], bindType, cameraTeleport);
@@ -403,12 +403,12 @@ public class MapProductionDirector : NetworkSingleton<MapProductionDirector>
                     if (name == "Player")
                     {
                         PlayableDirector.SetGenericBinding(track,
-                            lists[number].Player.Attack.playerAnimation.playerAnimator);
+                            sortedPlayers[number].Player.Attack.playerAnimation.playerAnimator);
                     }
 
                     if (name == "PlayerItem")
                     {
-                        PlayableDirector.SetGenericBinding(track, lists[number].Player.productionAnimator);
+                        PlayableDirector.SetGenericBinding(track, sortedPlayers[number].Player.productionAnimator);
                     }
                 }
             }

@@ -199,11 +199,11 @@ public class MoldyBoss : BossBase
 
     #region Animation Callback
     
-    private void OnAttackSpeedChanged(float arg1, float arg2)
+    private void OnAttackSpeedChanged(float oldValue, float newValue)
     {
         if (NetworkServer.active)
         {
-            BossAnimator.SetFloat(AttackSpeedHash, arg2);
+            BossAnimator.SetFloat(AttackSpeedHash, newValue);
         }
     }
 

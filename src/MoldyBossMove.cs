@@ -118,8 +118,8 @@ public class MoldyBossMove : BossChase
     /// <summary>
     /// 设置旋转阶段的移动速度
     /// </summary>
-    public void SetSpinMoveSpeed(float v)
+    public void SetSpinMoveSpeed(float speed)
     {
-        _spinMoveSpeed = v;
+        _spinMoveSpeed = speed;
     }
 }

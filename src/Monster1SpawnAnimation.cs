@@ -95,15 +95,15 @@ public class Monster1SpawnAnimation : MonsterSpawnAnimationBase
             upDuration);
         // The squash and stretch scales are absolute sizes, not multiples of the original scale,
         // and monsterOriginScale is restored in the last third.
-        var sx = new Vector3(.2f, .6f);
-        var sy = new Vector3(.5f, .3f);
+        var stretchScale = new Vector3(.2f, .6f);
+        var squashScale = new Vector3(.5f, .3f);
         var jumpUpDuration = 0.2f;
-        // The three scale tweens start at 0, q and 2q, so the whole squash fits inside the 0.2 s
-        // rise.
-        var q = jumpUpDuration / 3;
-        transform.DOScale(sx, q).SetEase(Ease.OutSine);
-        transform.DOScale(sy, q).SetEase(Ease.InQuad).SetDelay(q);
-        transform.DOScale(monsterOriginScale, q).SetEase(Ease.Linear).SetDelay(q * 2);
+        // The three scale tweens start at 0, thirdDuration and 2 × thirdDuration, so the whole
+        // squash fits inside the 0.2 s rise.
+        var thirdDuration = jumpUpDuration / 3;
+        transform.DOScale(stretchScale, thirdDuration).SetEase(Ease.OutSine);
+        transform.DOScale(squashScale, thirdDuration).SetEase(Ease.InQuad).SetDelay(thirdDuration);
+        transform.DOScale(monsterOriginScale, thirdDuration).SetEase(Ease.Linear).SetDelay(thirdDuration * 2);
         transform.DOMoveY(originPos.y + 0.5f, jumpUpDuration).SetEase(Ease.OutQuad);
         if (isServer)
         {

@@ -220,15 +220,15 @@ public class MonsterPlantTrap : NetworkBehaviour
     [Server]
     private void OnMonsterDead(AttackEvent attackEvent)
     {
-        var lv = attackEvent.target as LivingEntity;
+        var monster = attackEvent.target as LivingEntity;
         // Ignores deaths of entities this trap did not spawn or has already removed.
-        if (lv == null || !_spawnedMonsters.Contains(lv))
+        if (monster == null || !_spawnedMonsters.Contains(monster))
         {
             return;
         }
 
-        lv.OnServerDeadEvent -= OnMonsterDead;
-        _spawnedMonsters.Remove(lv);
+        monster.OnServerDeadEvent -= OnMonsterDead;
+        _spawnedMonsters.Remove(monster);
         _remainingMonsterCount--;
         
         var total = _remainingMonsterCount + _pendingSpawnCount;

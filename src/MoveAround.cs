@@ -27,7 +27,7 @@ public class MoveAround : NpcMovement
     protected override void OnStart()
     {
         _startPosition = transform.position;
-        Task().Forget();
+        MoveAroundAsync().Forget();
     }
 
     protected override void OnStop()
@@ -39,7 +39,7 @@ public class MoveAround : NpcMovement
     {
     }
 
-    private async UniTask Task()
+    private async UniTask MoveAroundAsync()
     {
         // Cancels any earlier loop before starting again, so only one loop drives the NPC.
         if (_moveAroundCancellationTokenSource is not null)

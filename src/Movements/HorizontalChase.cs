@@ -13,15 +13,14 @@ public class HorizontalChase : Chase
     /// </summary>
     protected override void ChaseUpdate()
     {
-        var transform1 = transform;
         if (SearchTarget.TargetEntity == null) {
-            RigidBodyMove.SetDestination(transform1.position);
+            RigidBodyMove.SetDestination(transform.position);
             MovementAnimation?.OnMoveStateChanged(false);
             return;
         }
         var targetPosition = SearchTarget.TargetEntity.transform.position;
         
-        var position = transform1.position;
+        var position = transform.position;
         var distanceToTarget = Vector2.Distance(position, targetPosition);
 
         var separationForce = Vector2.zero;
@@ -109,7 +108,7 @@ public class HorizontalChase : Chase
             }
             else
             {
-                var destination = transform1.position;
+                var destination = transform.position;
                 // 그냥 가만히 있기. 여러 이동이 동시에 적용되어서 덜덜떨림.
                 RigidBodyMove.SetDestination(destination);
             }

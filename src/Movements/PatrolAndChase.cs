@@ -123,11 +123,11 @@ public class PatrolAndChase : Movement {
             var nearestDist = float.MaxValue;
             Entity target = null;
             
-            foreach (var r in results) {
-                var d = Vector2.Distance(transform.position, r.transform.position);
-                if (d < nearestDist) {
-                    nearestDist = d;
-                    target = r;
+            foreach (var candidate in results) {
+                var distance = Vector2.Distance(transform.position, candidate.transform.position);
+                if (distance < nearestDist) {
+                    nearestDist = distance;
+                    target = candidate;
                 }
             }
 

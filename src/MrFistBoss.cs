@@ -52,12 +52,12 @@ public class MrFistBoss : BossBase
         
         foreach (var skill in BossSkills)
         {
-            if (skill is MrFist_Slap ms)
+            if (skill is MrFist_Slap slap)
             {
                 // Removing before adding keeps one subscription per skill when ResetBoss runs more
                 // than once.
-                ms.OnGroundedChange -= OnGroundedChange;
-                ms.OnGroundedChange += OnGroundedChange;
+                slap.OnGroundedChange -= OnGroundedChange;
+                slap.OnGroundedChange += OnGroundedChange;
             }
 
             if (skill is BossSkill_Smash slam)

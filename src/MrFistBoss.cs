@@ -129,9 +129,9 @@ public class MrFistBoss : BossBase
         });
     }
 
-    public override void OnDead(AttackEvent a)
+    public override void OnDead(AttackEvent attackEvent)
     {
-        base.OnDead(a);
+        base.OnDead(attackEvent);
         SpawnDeadParticles();
     }
 

@@ -208,12 +208,12 @@ public class MrFistWatch : BossWatch, IPoolable
         // Midpoints toward each neighbouring pose bound this pose's sector. lerpValue runs from 0
         // at the left midpoint to 1 at the right one and picks between the Min and Max connect
         // values. InverseLerp clamps, so any angle outside the sector sticks to an end.
-        float half = (adjacentFistInfo.Item1.Rotate + fistInfo.Rotate) / 2;
+        float leftMidRotate = (adjacentFistInfo.Item1.Rotate + fistInfo.Rotate) / 2;
 
-        float half1 = ConvertAngleToEllipse((adjacentFistInfo.Item2.Rotate + fistInfo.Rotate) / 2);
-        float half2 = ConvertAngleToEllipse(half);
+        float rightMidpoint = ConvertAngleToEllipse((adjacentFistInfo.Item2.Rotate + fistInfo.Rotate) / 2);
+        float leftMidpoint = ConvertAngleToEllipse(leftMidRotate);
 
-        float lerpValue = Mathf.InverseLerp(half2, half1, rotate);
+        float lerpValue = Mathf.InverseLerp(leftMidpoint, rightMidpoint, rotate);
 
         float targetAngle = Mathf.Lerp(fistInfo.MinConnectAngle, fistInfo.MaxConnectAngle, lerpValue);
         Vector3 pos = Vector3.Lerp(fistInfo.MinConnectPos, fistInfo.MaxConnectPos, lerpValue);
@@ -233,12 +233,12 @@ public class MrFistWatch : BossWatch, IPoolable
     /// </summary>
     private (FistInfo, FistInfo) GetAdjacentAngle(FistInfo fistInfo)
     {
-        FistInfo closest = new FistInfo();
+        FistInfo right = new FistInfo();
         FistInfo left = new FistInfo();
         float minPositiveDelta = Mathf.Infinity;
         float maxNegativeDelta = Mathf.NegativeInfinity;
         left.Rotate = -90f;
-        closest.Rotate = 90f;
+        right.Rotate = 90f;
 
         foreach (var info in _fistInfos)
         {
@@ -254,7 +254,7 @@ public class MrFistWatch : BossWatch, IPoolable
             {
                 if (delta < minPositiveDelta)
                 {
-                    closest = info;
+                    right = info;
                     minPositiveDelta = delta;
                 }
             }
@@ -268,7 +268,7 @@ public class MrFistWatch : BossWatch, IPoolable
             }
         }
 
-        return (left, closest);
+        return (left, right);
     }
 
     /// <summary>

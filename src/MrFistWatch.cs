@@ -303,21 +303,21 @@ public class MrFistWatch : BossWatch, IPoolable
 
         var adjacentFistInfo = GetAdjacentAngle(fistInfo);
         
-        float half = ConvertAngleToEllipse((adjacentFistInfo.Item1.Rotate + fistInfo.Rotate) / 2);
-        float half2 = ConvertAngleToEllipse((adjacentFistInfo.Item2.Rotate + fistInfo.Rotate) / 2);
+        float leftMidpoint = ConvertAngleToEllipse((adjacentFistInfo.Item1.Rotate + fistInfo.Rotate) / 2);
+        float rightMidpoint = ConvertAngleToEllipse((adjacentFistInfo.Item2.Rotate + fistInfo.Rotate) / 2);
         
         // Pulls each bound 1% inward, so a direction exactly on a bound still selects this pose
         // and not its neighbour.
-        float offset = (half2 - half);
-        half2 -= offset * 0.01f;
-        half += offset * 0.01f;
+        float offset = (rightMidpoint - leftMidpoint);
+        rightMidpoint -= offset * 0.01f;
+        leftMidpoint += offset * 0.01f;
         
-        Vector2 firstVec = new Vector2(Mathf.Cos(half * Mathf.Deg2Rad), Mathf.Sin(half * Mathf.Deg2Rad));
+        Vector2 firstVec = new Vector2(Mathf.Cos(leftMidpoint * Mathf.Deg2Rad), Mathf.Sin(leftMidpoint * Mathf.Deg2Rad));
         firstVec = isLeft
             ? -firstVec
             : new Vector2(firstVec.x, -firstVec.y);
         
-        Vector2 secondVec = new Vector2(Mathf.Cos(half2 * Mathf.Deg2Rad), Mathf.Sin(half2 * Mathf.Deg2Rad));
+        Vector2 secondVec = new Vector2(Mathf.Cos(rightMidpoint * Mathf.Deg2Rad), Mathf.Sin(rightMidpoint * Mathf.Deg2Rad));
                 
         secondVec = isLeft
             ? -secondVec

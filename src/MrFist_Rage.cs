@@ -143,11 +143,11 @@ public class MrFist_Rage : BossSkill_Rage
     /// </summary>
     private async UniTask Smmmmaaaaaasssssshhhhh(float move, float wait, System.Threading.CancellationToken cancellationToken)
     {
-        Vector2 dir = (Vector2)BossBase.transform.position + Random.insideUnitCircle;
-        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.CircleMiddle, BossBase.transform.position, dir, move + wait, attackRange, true, YRatio, false, owner: CurrentEntity);
+        Vector2 pos = (Vector2)BossBase.transform.position + Random.insideUnitCircle;
+        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.CircleMiddle, BossBase.transform.position, pos, move + wait, attackRange, true, YRatio, false, owner: CurrentEntity);
 
 
-        BossMove.MoveToTarget(dir, move, Ease.Linear);
+        BossMove.MoveToTarget(pos, move, Ease.Linear);
 
         await UniTask.WaitForSeconds(move + wait, cancellationToken: cancellationToken);
 

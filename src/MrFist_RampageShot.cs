@@ -147,11 +147,11 @@ public class MrFist_RampageShot : BossSkillHolder
 
     }
 
-    private void Swap(ref Vector2 attackStartPos, ref Vector2 attackEndPos)
+    private void Swap(ref Vector2 first, ref Vector2 second)
     {
-        var tempPos = attackStartPos;
-        attackStartPos = attackEndPos;
-        attackEndPos = tempPos;
+        var tempPos = first;
+        first = second;
+        second = tempPos;
     }
 
     private async UniTask Shot(Vector2 min, Vector2 max, float duration, int bulletCount)

@@ -137,10 +137,10 @@ public class MrFist_RampageShot2 : BossSkillHolder
     }
 
 
-    private void Swap(ref Vector2 attackStartPos, ref Vector2 attackEndPos)
+    private void Swap(ref Vector2 first, ref Vector2 second)
     {
-        var tempPos = attackStartPos;
-        attackStartPos = attackEndPos;
-        attackEndPos = tempPos;
+        var tempPos = first;
+        first = second;
+        second = tempPos;
     }
 }

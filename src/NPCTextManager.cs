@@ -14,11 +14,11 @@ public class NPCTextManager : NetworkSingleton<NPCTextManager>
     {
         base.Awake();
 
-        var tempTextPrefab = Addressables.LoadAssetAsync<GameObject>("NPCText_Prefab").WaitForCompletion();
-        _textGameObject = tempTextPrefab.GetComponent<NPCText>();
+        var textPrefab = Addressables.LoadAssetAsync<GameObject>("NPCText_Prefab").WaitForCompletion();
+        _textGameObject = textPrefab.GetComponent<NPCText>();
 
-        var tempTextShoutPrefab = Addressables.LoadAssetAsync<GameObject>("NPCTextShout_Prefab").WaitForCompletion();
-        _shoutTextGameObject = tempTextShoutPrefab.GetComponent<NPCText>();
+        var shoutTextPrefab = Addressables.LoadAssetAsync<GameObject>("NPCTextShout_Prefab").WaitForCompletion();
+        _shoutTextGameObject = shoutTextPrefab.GetComponent<NPCText>();
     }
 
     private NPCText GetNPCText()

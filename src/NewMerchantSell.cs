@@ -123,7 +123,7 @@ public class NewMerchantSell : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDes
         _npc.onMovementStopped.RemoveAllListeners();
     }
 
-    private void OnMovementStopped(Type arg0)
+    private void OnMovementStopped(Type movementType)
     {
         if (!isServer)
         {
@@ -132,7 +132,7 @@ public class NewMerchantSell : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDes
 
         // Only reaching the centre spot starts the sale; other movement types stopping are
         // ignored.
-        if (arg0 != typeof(MoveToCenterAround))
+        if (movementType != typeof(MoveToCenterAround))
         {
             return;
         }

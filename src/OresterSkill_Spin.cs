@@ -92,15 +92,15 @@ public class OresterSkill_Spin : BossSkillHolder
         while (_moveTokenSource?.Token.IsCancellationRequested == false)
         {
             if (target == null) break;
-            var targetPosition = target.transform.position - BossBase.transform.position;
+            var toTarget = target.transform.position - BossBase.transform.position;
             // Accelerates at 6 units/s² toward the target. The speed is capped at 8 here and at 3
             // for minion charges, then multiplied by _speedMultiplier when applied.
-            _realVelocity += targetPosition.normalized * Time.deltaTime * 6f;
+            _realVelocity += toTarget.normalized * Time.deltaTime * 6f;
             _realVelocity = Vector3.ClampMagnitude(_realVelocity, 8f);
             _speedMultiplier = isAwakenOnlySkill ? 15 : 3f;
             // The charge ends once the boss has passed the target, meaning the target now lies
             // behind the starting direction.
-            if (Vector2.Dot(startDirection.normalized, targetPosition.normalized) < 0) break;
+            if (Vector2.Dot(startDirection.normalized, toTarget.normalized) < 0) break;
 
             await UniTask.Yield(_moveTokenSource.Token);
         }
@@ -125,11 +125,11 @@ public class OresterSkill_Spin : BossSkillHolder
         while (_moveTokenSource?.Token.IsCancellationRequested == false)
         {
             if (closetTarget == null) break;
-            var targetPosition = closetTarget.transform.position - BossBase.transform.position;
-            _realVelocity += targetPosition.normalized * Time.deltaTime * 6f;
+            var toTarget = closetTarget.transform.position - BossBase.transform.position;
+            _realVelocity += toTarget.normalized * Time.deltaTime * 6f;
             _realVelocity = Vector3.ClampMagnitude(_realVelocity, 3f);
             _speedMultiplier = 5;
-            if (Vector2.Dot(startDirection.normalized, targetPosition.normalized) < 0) break;
+            if (Vector2.Dot(startDirection.normalized, toTarget.normalized) < 0) break;
 
             await UniTask.Yield(_moveTokenSource.Token);
         }

@@ -765,9 +765,9 @@ public class PlayerAnimation : NetworkBehaviour, ILivingEntityAnimation, IAnimat
         _playerAttack.OnWeaponTriggerEvent1();
     }
 
-    public void SetDragonKick(bool v)
+    public void SetDragonKick(bool isDragonKick)
     {
-        _playerNetworkAnimator.SetBool(IsHacktopascalKickHash, v);
+        _playerNetworkAnimator.SetBool(IsHacktopascalKickHash, isDragonKick);
     }
 
     public void SetDefaultAttackMultiplier()

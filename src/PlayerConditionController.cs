@@ -43,7 +43,7 @@ public class PlayerConditionController : NetworkBehaviour
         _player.OnPlayerInitialized += OnInitialize;
     }
 
-    private void OnInitialize(Player obj, bool isRevive)
+    private void OnInitialize(Player player, bool isRevive)
     {
         PlayerState = PlayerState.None;
     }

@@ -289,9 +289,7 @@ public class Mole : BossBase
         // ì¤‘ì‹¬ì—ì„œ ëœë¤ ì˜¤í”„ì…‹ (ìŠ¬ë¼ì´ìŠ¤ ê²½ê³„ë¥¼ ë²—ì–´ë‚  ìˆ˜ ìˆë„ë¡)
         Vector2 randomOffset = Random.insideUnitCircle * maxOffsetDistance;
         
-        Vector2 resultPos = centerPos + randomOffset;
-
-        return resultPos;
+        return centerPos + randomOffset;
     }
 
     /// <summary>

@@ -16,16 +16,16 @@ public class OreSpriteController : NetworkBehaviour
     }
 
     [ClientRpc]
-    public void OreSpawnAnimation(Vector3 _oreSpawnScale, float _oreSpawnDuration)
+    public void OreSpawnAnimation(Vector3 oreSpawnScale, float oreSpawnDuration)
     {
         transform.localScale = Vector3.zero;
-        transform.DOScale(_oreSpawnScale, _oreSpawnDuration).SetEase(Ease.InOutElastic);
+        transform.DOScale(oreSpawnScale, oreSpawnDuration).SetEase(Ease.InOutElastic);
     }
 
     [ClientRpc]
-    public void OreDespawnAnimation(float _oreSpawnDuration)
+    public void OreDespawnAnimation(float oreDespawnDuration)
     {
-        transform.DOScale(Vector3.zero, _oreSpawnDuration).OnComplete(() =>
+        transform.DOScale(Vector3.zero, oreDespawnDuration).OnComplete(() =>
             {
                 // Every client runs this tween, but only the server returns the parent object to
                 // the pool.

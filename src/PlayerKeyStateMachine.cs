@@ -61,9 +61,9 @@ public class PlayerKeyStateMachine : MonoBehaviour
         UpdateUI();
     }
 
-    private void EatState(bool obj)
+    private void EatState(bool isEating)
     {
-        if (obj)
+        if (isEating)
         {
             _playerKeyState |= PlayerKeyState.Eat;
             _playerKeyState &= ~PlayerKeyState.NotEat;
@@ -77,9 +77,9 @@ public class PlayerKeyStateMachine : MonoBehaviour
         UpdateUI();
     }
 
-    private void OnFreezeChanged(bool obj)
+    private void OnFreezeChanged(bool isFreeze)
     {
-        if (obj)
+        if (isFreeze)
         {
             _playerKeyState &= ~PlayerKeyState.IsNotFreeze;
         }
@@ -106,9 +106,9 @@ public class PlayerKeyStateMachine : MonoBehaviour
         UpdateUI();
     }
 
-    private void OnStartThrow(bool obj)
+    private void OnStartThrow(bool isCharging)
     {
-        if (obj)
+        if (isCharging)
         {
             _playerKeyState |= PlayerKeyState.Charging;
             _playerKeyState &= ~PlayerKeyState.NotCharging;

@@ -354,9 +354,9 @@ public class PlayerItemHolderController : NetworkBehaviour,
 
     private bool IsInPickupRange(Item item)
     {
-        float dist = ((Vector2)item.itemSpriteTransform.position - _player.CenterPos).sqrMagnitude;
+        float sqrDistance = ((Vector2)item.itemSpriteTransform.position - _player.CenterPos).sqrMagnitude;
         var range = pickupRange * PickUpRangeMultiplier + item.Data.Interaction.Range;
-        return dist < range * range;
+        return sqrDistance < range * range;
     }
 
     [Command]
@@ -491,8 +491,8 @@ public class PlayerItemHolderController : NetworkBehaviour,
                 break;
         }
 
-        var tag = DisplayTextUtility.GetPreset(TextType.WeaponDiff);
-        var builder = tag.GetBuilder();
+        var preset = DisplayTextUtility.GetPreset(TextType.WeaponDiff);
+        var builder = preset.GetBuilder();
         builder = builder.SetText(LanguageManager.Text("Script_WeaponAttackDamage").Format(diff, color, arrow));
         builder = builder.SetPosition(_player.CenterPos);
         builder.Build();
@@ -655,7 +655,7 @@ public class PlayerItemHolderController : NetworkBehaviour,
         _throwedItems.Remove(item);
     }
 
-    private void JustDrop(AttackEvent a)
+    private void JustDrop(AttackEvent attackEvent)
     {
         if (_player.isOwned)
         {

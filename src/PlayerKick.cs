@@ -137,13 +137,13 @@ public class PlayerKick : NetworkBehaviour, IPlayerInput
         _localPlayer.Watching.UpdateFlipOnce();
         var watchDirection = _localPlayer.Watching.IsWatchingLeft == true ? Vector2.left : Vector2.right;
         var size = kickSize * _localPlayer.PlayerScaleController.PlayerScale;
-        var top = (Vector2) transform.position + ((size.x / 2f) * watchDirection) + size.y / 2f * Vector2.up + new Vector2(kickOffset.x * watchDirection.x, kickOffset.y);
-        var end = top + new Vector2((size.x / 2f) * watchDirection.x, 0);
+        var boxCenter = (Vector2) transform.position + ((size.x / 2f) * watchDirection) + size.y / 2f * Vector2.up + new Vector2(kickOffset.x * watchDirection.x, kickOffset.y);
+        var end = boxCenter + new Vector2((size.x / 2f) * watchDirection.x, 0);
         OnKickToeEvent?.Invoke(end);
         if (_localPlayer.isOwned)
         {
-            var hits = Physics2D.BoxCastAll(top, size, 0, watchDirection, 0, ~0);
-            var itemsCast = ItemManager.BoxCastAll(top, size);
+            var hits = Physics2D.BoxCastAll(boxCenter, size, 0, watchDirection, 0, ~0);
+            var itemsCast = ItemManager.BoxCastAll(boxCenter, size);
 
             hits.AsValueEnumerable().OrderBy(x => x.distance).ToList();
             _attackedEntity.Clear();
@@ -290,8 +290,8 @@ public class PlayerKick : NetworkBehaviour, IPlayerInput
     {
         var watchDirection = _localPlayer.Watching.IsWatchingLeft == true ? Vector2.left : Vector2.right;
         var size = kickSize * _localPlayer.PlayerScaleController.PlayerScale;
-        var top = (Vector2) transform.position + ((size.x / 2f) * watchDirection) + size.y / 2f * Vector2.up + new Vector2(kickOffset.x * watchDirection.x, kickOffset.y);
-         return ItemManager.BoxCastAll(top, kickSize);
+        var boxCenter = (Vector2) transform.position + ((size.x / 2f) * watchDirection) + size.y / 2f * Vector2.up + new Vector2(kickOffset.x * watchDirection.x, kickOffset.y);
+         return ItemManager.BoxCastAll(boxCenter, kickSize);
     }
     
     public ZLinq.ValueEnumerable<ZLinq.Linq.OfType<ZLinq.Linq.Select<ZLinq.Linq.FromEnumerable<RaycastHit2D>, RaycastHit2D, IDamageTaker>, IDamageTaker, LivingEntity>, LivingEntity> KickLivingEntityCast()

@@ -70,12 +70,12 @@ public class PlayerRoll : NetworkBehaviour, IPlayerInput
         _player.TakeDamagePreProcessor.AddPreProcessor(TakeDamagePreProcessor);
     }
 
-    private void TakeDamagePreProcessor(AttackEvent obj)
+    private void TakeDamagePreProcessor(AttackEvent attackEvent)
     {
         if(!IsRolling) return;
-        if(obj.damageType.HasAnyFlag(DamageType.NormalFlame | DamageType.Trait | DamageType.BackBreak | DamageType.BlueFlame | DamageType.Starvation | DamageType.Toxic | DamageType.NormalPoison | DamageType.IgnoreRolling)) return;
-            obj.damage            = 0;
-            obj.isProcessable    = false;
+        if(attackEvent.damageType.HasAnyFlag(DamageType.NormalFlame | DamageType.Trait | DamageType.BackBreak | DamageType.BlueFlame | DamageType.Starvation | DamageType.Toxic | DamageType.NormalPoison | DamageType.IgnoreRolling)) return;
+            attackEvent.damage            = 0;
+            attackEvent.isProcessable    = false;
     }
 
     private void Start()
@@ -109,8 +109,8 @@ public class PlayerRoll : NetworkBehaviour, IPlayerInput
     {
         if(!_playerStatStorage.RollDuration.IsInitialized)    return;
         if(!_playerStatStorage.RollAnimationMultiplier.IsInitialized)    return;
-        float roll                          = _playerStatStorage.RollDuration.Value * _playerStatStorage.RollAnimationMultiplier.Value;
-        _playerAnimation.SetRollSpeed(roll);
+        float rollDuration                          = _playerStatStorage.RollDuration.Value * _playerStatStorage.RollAnimationMultiplier.Value;
+        _playerAnimation.SetRollSpeed(rollDuration);
     }
 
     #endregion

@@ -365,7 +365,7 @@ public class PlayerThrow : NetworkBehaviour, IPlayerInput
         item.OnGroundedEvent -= OnItemOnGroundedEvent;
     }
 
-    private void OnItemOnGroundedEvent(object a, ItemEventArgs e)
+    private void OnItemOnGroundedEvent(object sender, ItemEventArgs e)
     {
         _playerItemHolderController.RemoveThrowedItems(e.Item);
     }

@@ -107,11 +107,11 @@ public class PressurePlateInfoBehaviour : MonoBehaviour
                 {
                     case MovementType.Linear:
                         Vector2 endPoint = position + info.MoveOffset;
-                        Vector2 points = Vector2.Lerp(position, endPoint, info.StartRatio);
+                        Vector2 startPoint = Vector2.Lerp(position, endPoint, info.StartRatio);
 
                         Gizmos.DrawLine(position, endPoint);
 
-                        Gizmos.color = Color.blue; DrawX(points);
+                        Gizmos.color = Color.blue; DrawX(startPoint);
                         Gizmos.color = Color.yellow; DrawX(endPoint);
                         break;
                     case MovementType.Circle:

@@ -492,7 +492,7 @@ namespace Prototype.Boss.BomberBoss
             var directionDistances = new List<(Vector2Int dir, int distance)>();
             foreach (Vector2Int dir in directions)
             {
-                Vector2Int currentMapPos = CurrentMapPosition;
+                Vector2Int lastPos = CurrentMapPosition;
                 // Range starts at 1 and stops below explosionRange, so with explosionRange 3 the
                 // cross reaches at most 2 cells past the centre. The damage pass uses the same
                 // bound, so warnings and damage cover the same cells.
@@ -506,14 +506,14 @@ namespace Prototype.Boss.BomberBoss
                     var element = this.Map.GetElementAtPosition(targetMapPos);
                     if (element == null || element is BomberFlameFloor)
                     {
-                        currentMapPos = targetMapPos;
+                        lastPos = targetMapPos;
                         continue;
                     }
                     // A breakable pillar takes the blast and stops it, so its cell is included but
                     // nothing beyond it. Any other element stops the blast before its own cell.
                     if (element is DestructibleBomberPillar)
                     {
-                        currentMapPos = targetMapPos;
+                        lastPos = targetMapPos;
                         break;
                     }
                     break;
@@ -521,7 +521,7 @@ namespace Prototype.Boss.BomberBoss
                 // Reach per direction is the cell count to the last open or breakable cell. With
                 // explosionRange 3 and two empty cells ahead it is 2. A blocked first cell gives
                 // 0, so that direction is dropped and gets no warning.
-                int dist = (int)Vector2Int.Distance(CurrentMapPosition, currentMapPos);
+                int dist = (int)Vector2Int.Distance(CurrentMapPosition, lastPos);
                 if (dist > 0)
                 {
                     directionDistances.Add((dir, dist));

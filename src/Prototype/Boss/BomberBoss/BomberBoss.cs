@@ -294,9 +294,9 @@ namespace Prototype.Boss.BomberBoss
         }
 
         [ClientRpc]
-        private void RpcPlayPopAnimation(Vector2Int pillar)
+        private void RpcPlayPopAnimation(Vector2Int pillarPosition)
         {
-            var element = Map.GetElementAtPosition(pillar);
+            var element = Map.GetElementAtPosition(pillarPosition);
             if (element is DestructibleBomberPillar destructibleBomberPillar)
             {
                 destructibleBomberPillar.animator.SetBool(AnimatorHash.IsPopped, true);
@@ -347,13 +347,13 @@ namespace Prototype.Boss.BomberBoss
             var damagePosition = Map.GetDamagingPositions().ToArray();
             // Targets are the boss's own attack targets plus every bomb entity, so bombs on
             // flaming cells are hit as well.
-            var bombs = CurrentEntity.GetAttackTargets().Concat(
+            var targets = CurrentEntity.GetAttackTargets().Concat(
                 MonoSingleton<EntityManager>.Instance.Entities
                     .OfType<LivingEntity>()
                     .Where(x => x.Data.Id == "Entity_Bomb_20"));
             using var pool = CollectionPool<HashSet<uint>, uint>.Get(out var hits);
 
-            foreach (var target in bombs.ToArray())
+            foreach (var target in targets.ToArray())
             {
                 foreach (var (pos, damage) in damagePosition)
                 {

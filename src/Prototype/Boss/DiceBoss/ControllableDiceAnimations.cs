@@ -47,8 +47,8 @@ namespace Prototype.Boss.DiceBoss
 
             for (int i = 0; i < faceDirections.Length; i++)
             {
-                Vector3 worldDirection = faceDirections[i];
-                Vector3 rotatedDirection = diceTransform.rotation * worldDirection;
+                Vector3 localDirection = faceDirections[i];
+                Vector3 rotatedDirection = diceTransform.rotation * localDirection;
                 // Both vectors are normalized so entries of unequal length still compare by angle
                 // alone.
                 float dot = Vector3.Dot(rotatedDirection.normalized, initialUp.normalized);
@@ -125,11 +125,11 @@ namespace Prototype.Boss.DiceBoss
             Gizmos.color = Color.yellow;
             for (int i = 0; i < faceDirections.Length; i++)
             {
-                Vector3 worldDirection = faceDirections[i];
-                if (worldDirection == Vector3.zero)
+                Vector3 localDirection = faceDirections[i];
+                if (localDirection == Vector3.zero)
                     continue;
                 
-                Vector3 rotatedDirection = diceTransform.rotation * worldDirection;
+                Vector3 rotatedDirection = diceTransform.rotation * localDirection;
                 Vector3 position = diceTransform.position;
                 Gizmos.DrawLine(position, position + rotatedDirection * 0.5f);
             }

@@ -87,11 +87,11 @@ namespace Prototype.Boss.DiceBoss.Controller
         {
           var item = Database.Search<Data.Items.Item>(diceItemId);
 
-          var lastPos = new Vector2(-WorldBound.Collider2D.bounds.extents.x, 0f);
-          var firstPos = new Vector2(WorldBound.Collider2D.bounds.extents.x, 0f);
+          var leftPos = new Vector2(-WorldBound.Collider2D.bounds.extents.x, 0f);
+          var rightPos = new Vector2(WorldBound.Collider2D.bounds.extents.x, 0f);
           // Evenly spaced across the arena width, excluding both edges: with 3 dice the fractions
           // are 0.25, 0.5 and 0.75.
-          var spawnPos = Vector2.Lerp(lastPos, firstPos, (i + 1) / (diceCount + 1f));
+          var spawnPos = Vector2.Lerp(leftPos, rightPos, (i + 1) / (diceCount + 1f));
           var spawnedObject = item.Spawn(spawnPos, Quaternion.identity, float.NaN, ItemSpawnType.Drop);
           var spawnedItem = spawnedObject.GetComponent<DiceItemEvent>();
           // A skipped slot stays null in Dices, and every loop over Dices must tolerate that.

@@ -177,7 +177,7 @@ namespace Prototype.Boss.DiceBoss.Controller
         .ToList();
 
       // 1. 기존 확정된 매칭 검증: Face가 바뀐 다이스는 해제
-      var validatedConfirmations = new List<int>();
+      var invalidConfirmations = new List<int>();
       var updatedDiceMatches = new Dictionary<int, int>();
 
       // A confirmation is tied to the face, not to one die. It survives if any settled die still
@@ -206,7 +206,7 @@ namespace Prototype.Boss.DiceBoss.Controller
 
         if (currentMatchingDiceIndex == null)
         {
-          validatedConfirmations.Add(hudIndex);
+          invalidConfirmations.Add(hudIndex);
         }
         // 매칭 유지됨
         else if (diceIndex != currentMatchingDiceIndex.Value)
@@ -216,7 +216,7 @@ namespace Prototype.Boss.DiceBoss.Controller
       }
 
       // 매칭 해제
-      foreach (var hudIndex in validatedConfirmations.ToArray())
+      foreach (var hudIndex in invalidConfirmations.ToArray())
       {
         _confirmedHudIndices.Remove(hudIndex);
         _confirmedHudToDiceMap.Remove(hudIndex);
@@ -319,8 +319,8 @@ namespace Prototype.Boss.DiceBoss.Controller
         // 진행도 초기화 (새로운 매칭이 생성됨)
         _hudProgressMap.Remove(hudIndex);
 
-        var currentFace = hudTargetFaces[hudIndex];
-        StartConfirmationForHud(hudIndex, diceIndex, currentFace, hudTargetFaces).Forget();
+        var targetFace = hudTargetFaces[hudIndex];
+        StartConfirmationForHud(hudIndex, diceIndex, targetFace, hudTargetFaces).Forget();
       }
 
       // 매칭에서 제거된 진행도 정리

@@ -370,20 +370,20 @@ namespace Prototype.Boss.DiceBoss
             // 10° snaps to 45°, and 350° snaps to 315°.
             angle = Mathf.Round((angle - 45f) / 90f) * 90f + 45f;
             
-            Vector3 jumpDirection;
+            Vector3 rotationAxis;
             
             var roundedAngle = angle % 360;
             // Each diagonal maps to the tilt axis that leans the dice away from the kicker.
             if (Mathf.Approximately(roundedAngle, 45f))
-                jumpDirection = -Vector3.right;
+                rotationAxis = -Vector3.right;
             else if (Mathf.Approximately(roundedAngle, 135f))
-                jumpDirection = -Vector3.up;
+                rotationAxis = -Vector3.up;
             else if (Mathf.Approximately(roundedAngle, 225f))
-                jumpDirection = Vector3.right;
+                rotationAxis = Vector3.right;
             else if (Mathf.Approximately(roundedAngle, 315f))
-                jumpDirection = Vector3.up;
+                rotationAxis = Vector3.up;
             else
-                jumpDirection = Vector3.zero;
+                rotationAxis = Vector3.zero;
             
             try
             {
@@ -400,7 +400,6 @@ namespace Prototype.Boss.DiceBoss
                 .ToUniTask(TweenCancelBehaviour.Complete, diceItemEvent.Item.TweenCts)
                 .Forget();
 
-                var rotationAxis = jumpDirection;
                 var flinchRotation = Quaternion.AngleAxis(rotationAngle, rotationAxis) * originalRotation;
                 _currentFlinchTween = diceTransform
                     .DOLocalRotateQuaternion(flinchRotation, 0.1f)

@@ -256,12 +256,12 @@ namespace Prototype.Boss.DiceBoss
             var rotationDir = Random.value > 0.5f ? 1 : -1;
             // Spins 360 to 720 degrees in a random direction while it disappears.
             var rotationAmount = Random.Range(360f, 720f) * rotationDir;
-            var endRotation = LMotion.Create(0f, rotationAmount, 0.3f)
+            var rotateTask = LMotion.Create(0f, rotationAmount, 0.3f)
                 .WithEase(Ease.OutQuad)
                 .Bind(z => rectTransform.localRotation = Quaternion.Euler(0, 0, z))
                 .ToUniTask();
 
-            await UniTask.WhenAll(scaleTask, fadeTask, endRotation);
+            await UniTask.WhenAll(scaleTask, fadeTask, rotateTask);
         }
     }
 }

@@ -177,8 +177,8 @@ namespace Prototype.Boss.DiceBoss.Skill
                 // On timeout, pending confirmations are revoked so no die can still register as
                 // set.
                 if (isTimeout && _bossDiceHudController.Container != null)
-                    foreach (var p in _bossDiceHudController.Container.Dices)
-                        p.DiceHud.CancelConfirmation(true);
+                    foreach (var dice in _bossDiceHudController.Container.Dices)
+                        dice.DiceHud.CancelConfirmation(true);
 
                 // Server executes failure logic when timeout occurs
                 if (NetworkServer.active && isTimeout)

@@ -319,8 +319,8 @@ namespace Prototype.Boss.LaserBoss
             // 필요한 선분 업데이트
             for (var i = 0; i < requiredSegments; i++)
             {
-                var length = _laserPathPoints[i + 1] - _laserPathPoints[i];
-                if (length.sqrMagnitude < float.Epsilon)
+                var segment = _laserPathPoints[i + 1] - _laserPathPoints[i];
+                if (segment.sqrMagnitude < float.Epsilon)
                 {
                     _laserLines[i].gameObject.SetActive(false);
                     continue;

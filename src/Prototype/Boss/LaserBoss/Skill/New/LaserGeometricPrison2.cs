@@ -39,7 +39,7 @@ namespace Prototype.Boss.LaserBoss.Skill.New
 
         // 선택된 모서리 (RPC로 동기화)
         private Entity _target;
-        private int _random;
+        private int _cornerIndex;
 
         private void Awake()
         {
@@ -50,10 +50,10 @@ namespace Prototype.Boss.LaserBoss.Skill.New
         /// also receives it.
         /// </summary>
         [ClientRpc]
-        private void RpcSetState(Entity target, int random)
+        private void RpcSetState(Entity target, int cornerIndex)
         {
             this._target = target;
-            this._random = random;
+            this._cornerIndex = cornerIndex;
         }
 
         /// <summary>
@@ -79,8 +79,8 @@ namespace Prototype.Boss.LaserBoss.Skill.New
 
                 // Integer Range excludes the upper bound, so the result is 0 to 3 and always
                 // indexes into the four corners.
-                int random = UnityEngine.Random.Range(0, 4);
-                RpcSetState(target, random);
+                int cornerIndex = UnityEngine.Random.Range(0, 4);
+                RpcSetState(target, cornerIndex);
             }
 
 
@@ -106,7 +106,7 @@ namespace Prototype.Boss.LaserBoss.Skill.New
             }
 
             // 선택된 모서리에서 풍차 발사
-            var selectedCorner = corners[_random];
+            var selectedCorner = corners[_cornerIndex];
 
             var bossPos = selectedCorner;
             // The boss stands at the clamped point while the emitter stays on the unclamped

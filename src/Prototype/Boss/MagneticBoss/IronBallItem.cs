@@ -147,9 +147,9 @@ namespace Prototype.Boss.MagneticBoss
             if (!livingEntity.isOwned) return;
             if (_boss != null && !_boss.CurrentEntity.CanAttack(livingEntity)) return;
 
-            var attackEvent = _boss?.GetAttackEvent(Vector3.zero);
+            var attackEventBuilder = _boss?.GetAttackEvent(Vector3.zero);
 
-            if (attackEvent == null)
+            if (attackEventBuilder == null)
             {
                 return;
             }
@@ -157,8 +157,8 @@ namespace Prototype.Boss.MagneticBoss
             // Moving balls deal the full attack damage and resting balls deal a tenth, so a base
             // of 40 becomes 4 at rest. IsMoving becomes true at the start of MoveAsync and false
             // only after ResetItemDangerState finishes.
-            var baseDamage = attackEvent.Build().damage * (IsMoving ? 1f : 0.1f);
-            var attackData = attackEvent.SetDamage(baseDamage)
+            var baseDamage = attackEventBuilder.Build().damage * (IsMoving ? 1f : 0.1f);
+            var attackData = attackEventBuilder.SetDamage(baseDamage)
                 .SetDirection((livingEntity.CenterPos - (Vector2)Item.itemSpriteTransform.position).normalized)
                 .SetKnockBackTime(0.2f)
                 .SetStrength(2f)

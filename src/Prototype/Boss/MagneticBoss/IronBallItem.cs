@@ -220,12 +220,12 @@ namespace Prototype.Boss.MagneticBoss
             // This captures the whole local position, despite the name, and tweens it back to
             // zero. That lowers the ball below HoverAttackHeight and ends damage before IsMoving
             // is cleared.
-            var originalY = Item.itemSpriteTransform.localPosition;
+            var originalPosition = Item.itemSpriteTransform.localPosition;
             animator.SetBool(AnimatorHash.IsHovered, false);
             animator.SetBool(AnimatorHash.IsDangerous, false);
             await UniTask.Delay(TimeSpan.FromSeconds(0.2f), false, PlayerLoopTiming.Update, token);
             await LMotion
-                .Create(originalY, Vector3.zero, 0.7f)
+                .Create(originalPosition, Vector3.zero, 0.7f)
                 .WithEase(Ease.OutCubic)
                 .BindToLocalPosition(Item.itemSpriteTransform)
                 .ToUniTask(token);

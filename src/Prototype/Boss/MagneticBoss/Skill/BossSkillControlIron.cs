@@ -202,7 +202,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
         /// <summary>外→内に回っていく順番のターゲットリストを返す</summary>
         private List<(IronBallItem, Vector2)> GetOutsideInOrder(List<(IronBallItem, Vector2)> targets)
         {
-            var insideOutTargets = new List<(IronBallItem, Vector2)>();
+            var outsideInTargets = new List<(IronBallItem, Vector2)>();
 
             int left = 0;
             // Takes the ends alternately, left first: for 0..4 the order is 0, 4, 1, 3, 2. An
@@ -214,24 +214,24 @@ namespace Prototype.Boss.MagneticBoss.Skill
             {
                 if (isLeft)
                 {
-                    insideOutTargets.Add(targets[left]);   // 左端要素追加
+                    outsideInTargets.Add(targets[left]);   // 左端要素追加
                     left++;
                 }
                 else
                 {
-                    insideOutTargets.Add(targets[right]);  // 右端要素追加
+                    outsideInTargets.Add(targets[right]);  // 右端要素追加
                     right--;
                 }
                 isLeft = !isLeft; // 左右交互
             }
 
-            return insideOutTargets;
+            return outsideInTargets;
         }
 
         /// <summary>内側→外側に回っていく順番のターゲットリストを返す</summary>
         private List<(IronBallItem, Vector2)> GetInsideOutOrder(List<(IronBallItem, Vector2)> targets)
         {
-            var outsideInIrons = new List<(IronBallItem, Vector2)>();
+            var insideOutTargets = new List<(IronBallItem, Vector2)>();
             // For an even count the centre pair is center and center+1, so for 0..3 the order is
             // 2, 1, 3, 0; for odd 0..4 it is 2, 1, 3, 0, 4.
             int center = targets.Count / 2;
@@ -240,7 +240,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
             // 要素数が奇数の場合、中央要素を先に追加
             if (targets.Count % 2 == 1)
             {
-                outsideInIrons.Add(targets[center]);
+                insideOutTargets.Add(targets[center]);
                 left--;
             }
 
@@ -249,18 +249,18 @@ namespace Prototype.Boss.MagneticBoss.Skill
             {
                 if (left >= 0)
                 {
-                    outsideInIrons.Add(targets[left]);  // 左端要素追加
+                    insideOutTargets.Add(targets[left]);  // 左端要素追加
                     left--;
                 }
 
                 if (right < targets.Count)
                 {
-                    outsideInIrons.Add(targets[right]); // 右端要素追加
+                    insideOutTargets.Add(targets[right]); // 右端要素追加
                     right++;
                 }
             }
 
-            return outsideInIrons;
+            return insideOutTargets;
         }
 
         /// <summary>ターゲットリストをシャッフルして返す</summary>

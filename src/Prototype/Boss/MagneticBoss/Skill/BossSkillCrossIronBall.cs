@@ -177,16 +177,16 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 {
                     // Keeps each ball's row height and changes only its side, so it sweeps
                     // straight across.
-                    var x = destsA[i].y;
+                    var y = destsA[i].y;
                     // The left group crosses to the right wall on even loops and comes back on odd
                     // loops; the right group does the opposite, so the rows always cross.
-                    destsAEx.Add(new Vector2(loop % 2 == 0 ? moveX2 : moveX1, x));
+                    destsAEx.Add(new Vector2(loop % 2 == 0 ? moveX2 : moveX1, y));
                 }
 
                 for (var i = 0; i < even.Count; i++)
                 {
-                    var x = destsB[i].y;
-                    destsBEx.Add(new Vector2(loop % 2 == 0 ? moveX1 : moveX2, x));
+                    var y = destsB[i].y;
+                    destsBEx.Add(new Vector2(loop % 2 == 0 ? moveX1 : moveX2, y));
                 }
 
                 List<UniTask> tasks = new();

@@ -42,9 +42,9 @@ namespace Prototype.Boss.MagneticBoss.Skill
             {
                 // Picked only on the host and sent to clients, so every peer lines the balls up on
                 // the same wall; 0 selects the left wall, 1 the right.
-                int random = UnityEngine.Random.Range(0, 2);
-                RpcSkill(random);
-                await DoSkillAsync(random, cancellationToken);
+                int sideIndex = UnityEngine.Random.Range(0, 2);
+                RpcSkill(sideIndex);
+                await DoSkillAsync(sideIndex, cancellationToken);
             }
             finally
             {
@@ -57,7 +57,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
         }
 
         [ClientRpc]
-        private void RpcSkill(int random)
+        private void RpcSkill(int sideIndex)
         {
             // Runs on every peer, host included, so SkillIndex advances once per cast everywhere.
             Boss.SkillIndex++;
@@ -68,15 +68,15 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 return;
             }
 
-            InternalRpcSkill(random, SkillCancellationTokenSource!.Token).Forget();
+            InternalRpcSkill(sideIndex, SkillCancellationTokenSource!.Token).Forget();
         }
 
-        private async UniTask InternalRpcSkill(int random, System.Threading.CancellationToken cancellationToken)
+        private async UniTask InternalRpcSkill(int sideIndex, System.Threading.CancellationToken cancellationToken)
         {
             Boss.SetAttackState(true);
             try
             {
-                await DoSkillAsync(random, cancellationToken);
+                await DoSkillAsync(sideIndex, cancellationToken);
             }
             finally
             {
@@ -84,14 +84,14 @@ namespace Prototype.Boss.MagneticBoss.Skill
             }
         }
 
-        private async UniTask DoSkillAsync(int random, System.Threading.CancellationToken cancellationToken)
+        private async UniTask DoSkillAsync(int sideIndex, System.Threading.CancellationToken cancellationToken)
         {
             if (SkillCancellationTokenSource == null)
             {
                 return;
             }
 
-            // Indexes below take random as 0 or 1; any other value from the RPC would throw.
+            // Indexes below take sideIndex as 0 or 1; any other value from the RPC would throw.
             var bounds = WorldBound.Collider2D.bounds;
 
             Vector2[] startSidePositions =
@@ -100,7 +100,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 new(bounds.max.x, bounds.center.y)
             };
 
-            var startCandidates = new List<(Vector2 startPosition, Vector2 direction, int random)>();
+            var startCandidates = new List<(Vector2 startPosition, Vector2 direction, int sideIndex)>();
             var launchDirections = new[]
             {
                 Vector2.left,
@@ -108,7 +108,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
             };
 
             // Only one candidate is ever added, so the random pick below always returns it.
-            startCandidates.Add((startSidePositions[random], launchDirections[random], random));
+            startCandidates.Add((startSidePositions[sideIndex], launchDirections[sideIndex], sideIndex));
 
             var selected = startCandidates[UnityEngine.Random.Range(0, startCandidates.Count)];
             var direction = selected.direction;

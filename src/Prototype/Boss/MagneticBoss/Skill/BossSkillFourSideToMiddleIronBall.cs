@@ -44,9 +44,9 @@ namespace Prototype.Boss.MagneticBoss.Skill
             {
                 // Picked only on the host and sent to clients so every peer uses the same starting
                 // wall; 0 selects the left wall, 1 the right.
-                int random = UnityEngine.Random.Range(0, 2);
-                RpcSkill(random);
-                await DoSkillAsync(random, cancellationToken);
+                int sideIndex = UnityEngine.Random.Range(0, 2);
+                RpcSkill(sideIndex);
+                await DoSkillAsync(sideIndex, cancellationToken);
             }
             finally
             {
@@ -59,7 +59,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
         }
 
         [ClientRpc]
-        private void RpcSkill(int random)
+        private void RpcSkill(int sideIndex)
         {
             // Increments on host and clients alike, once per cast.
             Boss.SkillIndex++;
@@ -70,15 +70,15 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 return;
             }
 
-            InternalRpcSkill(random, SkillCancellationTokenSource!.Token).Forget();
+            InternalRpcSkill(sideIndex, SkillCancellationTokenSource!.Token).Forget();
         }
 
-        private async UniTask InternalRpcSkill(int random, System.Threading.CancellationToken cancellationToken)
+        private async UniTask InternalRpcSkill(int sideIndex, System.Threading.CancellationToken cancellationToken)
         {
             Boss.SetAttackState(true);
             try
             {
-                await DoSkillAsync(random, cancellationToken);
+                await DoSkillAsync(sideIndex, cancellationToken);
             }
             finally
             {
@@ -86,14 +86,14 @@ namespace Prototype.Boss.MagneticBoss.Skill
             }
         }
 
-        private async UniTask DoSkillAsync(int random, System.Threading.CancellationToken cancellationToken)
+        private async UniTask DoSkillAsync(int sideIndex, System.Threading.CancellationToken cancellationToken)
         {
             if (SkillCancellationTokenSource == null)
             {
                 return;
             }
 
-            // The indexes below require random to be 0 or 1.
+            // The indexes below require sideIndex to be 0 or 1.
             var bounds = WorldBound.Collider2D.bounds;
 
             Vector2[] startSidePositions =
@@ -102,7 +102,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 new(bounds.max.x, bounds.center.y)
             };
 
-            var startCandidates = new List<(Vector2 startPosition, Vector2 direction, int random)>();
+            var startCandidates = new List<(Vector2 startPosition, Vector2 direction, int sideIndex)>();
             var launchDirections = new[]
             {
                 Vector2.left,
@@ -110,7 +110,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
             };
 
             // The single candidate makes the random pick that follows always return this entry.
-            startCandidates.Add((startSidePositions[random], launchDirections[random], random));
+            startCandidates.Add((startSidePositions[sideIndex], launchDirections[sideIndex], sideIndex));
 
             var selected = startCandidates[UnityEngine.Random.Range(0, startCandidates.Count)];
             var direction = selected.direction;

@@ -205,7 +205,7 @@ namespace Prototype.Boss.MagneticBoss.Skill
         private async UniTask DropAllIronsAsync(CancellationToken cancellationToken)
         {
             // Pooled list goes back to the pool when the method exits, after all drops finish.
-            using var spinTasks = ListPool<UniTask>.Get(out var tasks);
+            using var pooled = ListPool<UniTask>.Get(out var tasks);
             foreach (var iron in Boss.IronBalls)
                 tasks.Add(DropIronAsync(iron, cancellationToken));
             await UniTask.WhenAll(tasks);

@@ -189,15 +189,15 @@ namespace Prototype.Boss.StumbleBoss
                 ResetSpringCollectors();
 
                 //apply force to spring collectors
-                var firstOrDefault = eyeForcePoints.FirstOrDefault(x => x.gameObject.activeInHierarchy);
-                if (firstOrDefault != null)
+                var activeEyePoint = eyeForcePoints.FirstOrDefault(x => x.gameObject.activeInHierarchy);
+                if (activeEyePoint != null)
                 {
                     foreach (var springCollector in _springCollectors)
                     {
-                        var direction = (StumbleMap.transform.position - firstOrDefault.position);
+                        var direction = (StumbleMap.transform.position - activeEyePoint.position);
                         // Every collector is pushed from the first active eye point toward the map
                         // centre, at twice that offset.
-                        springCollector.AddForceAll(direction * 2, firstOrDefault.position);
+                        springCollector.AddForceAll(direction * 2, activeEyePoint.position);
                     }
                 }
             }
@@ -438,11 +438,11 @@ namespace Prototype.Boss.StumbleBoss
             {
                 _standOffset = currentVector;
                 if (CurrentEntity.IsDead) _standOffset = Vector3.zero;
-                var vector3 = StumbleMap.transform.position + _standOffset;
+                var standPosition = StumbleMap.transform.position + _standOffset;
                 if (!BossAnimator.Animator.GetBool(IsStumbledAnimatorHash))
                 {
-                    transform.position = vector3;
-                    BossMove.MoveToTarget(vector3, 0f, Ease.Linear);
+                    transform.position = standPosition;
+                    BossMove.MoveToTarget(standPosition, 0f, Ease.Linear);
                 }
             }
         }

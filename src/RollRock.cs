@@ -174,12 +174,12 @@ public class RollRock : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
         _direction = Quaternion.Euler(0 ,0,_startAngle) * Vector2.right;
         float speed = _rollSpeed;
         
-        var dis = closestPos - center;
+        var toEdge = closestPos - center;
         // Dividing by YRatio turns screen offset into floor distance, matching the elliptical
         // range.
-        dis.y /= YRatio;
+        toEdge.y /= YRatio;
         
-        if (dis.magnitude <= _boundDistance)
+        if (toEdge.magnitude <= _boundDistance)
         {
             Vector2 normal = (center - closestPos).normalized;
             var boundType = GetBoundType(normal);
@@ -437,13 +437,13 @@ public class RollRock : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
             return location.End;
         }
 
-        var close = hits.OrderBy(x => Vector2.Distance(x.Hit, location.Start)).First();
+        var closestHit = hits.OrderBy(x => Vector2.Distance(x.Hit, location.Start)).First();
 
         // The leftover is the full travel minus the part used to reach the hit point. It is then
         // mirrored on that wall's axis.
-        var future = GetReflectedDirection(location.End - location.Start - (close.Hit - location.Start), close.Type);
-        UnityEngine.Debug.DrawLine(location.Start, close.Hit, Color.red ,_jumpTime);
-        return RecursiveGetLastPosition(new LineSegment2D(close.Hit, close.Hit + future), depth + 1, close.Type);
+        var reflectedLeftover = GetReflectedDirection(location.End - location.Start - (closestHit.Hit - location.Start), closestHit.Type);
+        UnityEngine.Debug.DrawLine(location.Start, closestHit.Hit, Color.red ,_jumpTime);
+        return RecursiveGetLastPosition(new LineSegment2D(closestHit.Hit, closestHit.Hit + reflectedLeftover), depth + 1, closestHit.Type);
     }
     
     private Vector2? GetIntersection(LineSegment2D wallEdge, LineSegment2D myEdge)

@@ -127,7 +127,7 @@ public class BossSkill_SnakeJumpSmash : BossSkillHolder
 
     protected override async UniTask Skill(CancellationToken cancellationToken)
     {
-        Target = _snakeBoss.GetTargetPosition();
+        Target = _snakeBoss.GetTarget();
 
         if (Target == null)
         {

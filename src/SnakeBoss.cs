@@ -1292,7 +1292,7 @@ public class SnakeBoss : BossBase
         }
     }
     
-    public Entity GetTargetPosition()
+    public Entity GetTarget()
     {
         if (_naedanItem == null)
         {

@@ -1313,9 +1313,9 @@ public class SnakeBoss : BossBase
         if (_naedanItem == null || _naedanItem.IsHeld || !_naedanItem.IsGrounded)
             return;
 
-        var toPlayerVector = _naedanItem.transform.position - position;
-        toPlayerVector.y *= yRatio;
-        if (toPlayerVector.magnitude <= detectRange)
+        var toItemVector = _naedanItem.transform.position - position;
+        toItemVector.y *= yRatio;
+        if (toItemVector.magnitude <= detectRange)
         {
             OnEatNaedanItem();
         }

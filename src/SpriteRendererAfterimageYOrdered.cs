@@ -18,8 +18,8 @@ public class SpriteRendererAfterimageYOrdered : SpriteRendererAfterimage
         sg.sortAtRoot = true;
         // Takes the highest sortingOrder among enabled groups; disabled groups count as 0, and an
         // empty list throws.
-        var minY = _sortingGroups.AsValueEnumerable().Max(x => x.enabled ? x.sortingOrder : 0);
-        sg.sortingOrder = minY;
+        var maxSortingOrder = _sortingGroups.AsValueEnumerable().Max(x => x.enabled ? x.sortingOrder : 0);
+        sg.sortingOrder = maxSortingOrder;
         // When the order is 0, the group is disabled and the sprite sorts by its own order.
         sg.enabled = sg.sortingOrder != 0;
 

@@ -43,7 +43,7 @@ public abstract class SpawnObjectBadge : Badge
             // waiting.
             if (GetSpawnCondition())
             {
-                NetworkPoolManager.Get(SpawnObjectPrefab.Value, GetSpawnTransform(), Quaternion.identity, parent: null);
+                NetworkPoolManager.Get(SpawnObjectPrefab.Value, GetSpawnPosition(), Quaternion.identity, parent: null);
             }
         }
     }
@@ -64,7 +64,7 @@ public abstract class SpawnObjectBadge : Badge
         return !DayCycleManager.Instance.IsPaused;
     }
 
-    protected virtual Vector2 GetSpawnTransform()
+    protected virtual Vector2 GetSpawnPosition()
     {
         // The 5f passed here goes to WorldBound.GetRandomPosition.
         return WorldBound.GetRandomPosition(5f);

@@ -24,7 +24,7 @@ namespace Badges
         protected override float ModifiedMinDelay => MaxDelay;
         protected override float ModifiedMaxDelay => MaxDelay * 2.0f;
 
-        protected override Vector2 GetSpawnTransform()
+        protected override Vector2 GetSpawnPosition()
         {
             var position = Vector3.zero;
             List<Entity> targets = null;

@@ -21,7 +21,7 @@ namespace Badges
         /// </summary>
         protected override float ModifiedMaxDelay => MaxDelay * 2.0f;
 
-        protected override Vector2 GetSpawnTransform()
+        protected override Vector2 GetSpawnPosition()
         {
             return WorldBound.GetRandomPosition(0.0f);
         }

@@ -50,12 +50,12 @@ namespace Stigma.Implementation
                 if (!hasBoss)
                 {
                     NetworkPoolManager.Get(SpawnObjectPrefab.Value,
-                        GetSpawnTransform(), Quaternion.identity);
+                        GetSpawnPosition(), Quaternion.identity);
                 }
             }
         }
 
-        private static Vector2 GetSpawnTransform()
+        private static Vector2 GetSpawnPosition()
         {
             var triedEntities = new System.Collections.Generic.HashSet<Entity>();
             // The tried set is always empty here, so the filter only keeps entities within the

@@ -71,7 +71,7 @@ namespace Stigma.Implementation
                 
                 if (GetSpawnCondition())
                 {
-                    var playerPos = GetSpawnTransform();
+                    var playerPos = GetSpawnPosition();
                     Meteor(playerPos);
                 }
             }
@@ -104,7 +104,7 @@ namespace Stigma.Implementation
             return !MonoSingleton<EntityManager>.Instance.LivingEntities.Any(x => x && x.EntityType.HasFlagNonAlloc(EntityType.Boss));
         }
         
-        private static Vector2 GetSpawnTransform()
+        private static Vector2 GetSpawnPosition()
         {
             return WorldBound.GetRandomPosition();
         }

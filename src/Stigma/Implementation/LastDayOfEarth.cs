@@ -71,8 +71,8 @@ namespace Stigma.Implementation
                 
                 if (GetSpawnCondition())
                 {
-                    var playerPos = GetSpawnPosition();
-                    Meteor(playerPos);
+                    var spawnPosition = GetSpawnPosition();
+                    Meteor(spawnPosition);
                 }
             }
         }

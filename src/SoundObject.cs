@@ -88,14 +88,14 @@ public class SoundObject : MonoBehaviour
         audioSource.pitch = speed;
     }
 
-    public void PauseSound(bool isMusicPlaying)
+    public void PauseSound(bool isPause)
     {
         if (audioSource == null)
         {
             return;
         }
 
-        if (isMusicPlaying)
+        if (isPause)
         {
             if (isPaused == false)
             {
@@ -119,9 +119,9 @@ public class SoundObject : MonoBehaviour
         }
     }
 
-    public void ForcePauseSound(bool isMusicPlaying)
+    public void ForcePauseSound(bool isPause)
     {
-        if (isMusicPlaying)
+        if (isPause)
         {
             if (isPaused == false)
             {

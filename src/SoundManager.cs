@@ -384,10 +384,10 @@ public class SoundManager : MonoSingleton<SoundManager>
         return source;
     }
 
-    private async UniTask RemoveFromSoundCountDictAsync(SoundEnum soundDataSoundEnum, AudioSource soundObjGameObject)
+    private async UniTask RemoveFromSoundCountDictAsync(SoundEnum soundEnum, AudioSource audioSource)
     {
         await UniTask.WaitForSeconds(0.15f, true);
-        _soundCountDict[soundDataSoundEnum].Remove(soundObjGameObject);
+        _soundCountDict[soundEnum].Remove(audioSource);
     }
 
     private async UniTaskVoid DelayPlayBGM(AudioClip audioClip, SoundData soundData, AudioMixerGroup audioMixerGroup)

@@ -201,9 +201,9 @@ public class SoundManager : MonoSingleton<SoundManager>
 
             // The getter reads a captured copy, so the tween starts from the lowpass value at call
             // time and ignores later outside changes.
-            DOTween.To(()=>currentLowpassSimple, (volume)=>
+            DOTween.To(()=>currentLowpassSimple, (lowpass)=>
             {
-                MasterGroup.audioMixer.SetFloat("LowpassSimple", volume);
+                MasterGroup.audioMixer.SetFloat("LowpassSimple", lowpass);
             }, blurRate, transitionTime).SetUpdate(true);
         }
     }

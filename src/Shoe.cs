@@ -24,9 +24,9 @@ public class Shoe : ProjectileWeapon
     }
 
     private float _multiplyDamage = 1;
-    public void SetDamageMultiplier(float damage)
+    public void SetDamageMultiplier(float multiplier)
     {
-        _multiplyDamage = damage;
+        _multiplyDamage = multiplier;
     }
 
     public override void Shot(float angle = 0)

@@ -133,11 +133,11 @@ namespace Setting
 
         public static void Save()
         {
-            foreach (var element in SectionElements.Values)
+            foreach (var sectionElements in SectionElements.Values)
             {
-                foreach (var e in element)
+                foreach (var element in sectionElements)
                 {
-                    e.Save();
+                    element.Save();
                 }
             }
 
@@ -150,11 +150,11 @@ namespace Setting
 
         static void Load()
         {
-            foreach (var element in SectionElements.Values)
+            foreach (var sectionElements in SectionElements.Values)
             {
-                foreach (var e in element)
+                foreach (var element in sectionElements)
                 {
-                    e.Load();
+                    element.Load();
                 }
             }
 
@@ -168,9 +168,9 @@ namespace Setting
 
         public static void Reset()
         {
-            foreach (var tuple in SectionElements.Values)
+            foreach (var sectionElements in SectionElements.Values)
             {
-                foreach (var element in tuple)
+                foreach (var element in sectionElements)
                 {
                     element.Reset();
                 }

@@ -72,9 +72,9 @@ public class StageDoorItemEventDemoMoleHole : StageDoorItemEvent
         if (Daddy.Item.IsHeld) return;
         if (!Daddy.State.CanDoorIn) return;
 
-        var distance = _center.position - Daddy.ScaleController.transform.position;
+        var offset = _center.position - Daddy.ScaleController.transform.position;
 
-        if (IsCloseEnough(distance) && !Daddy.IsDead)
+        if (IsCloseEnough(offset) && !Daddy.IsDead)
         {
             OnGotCloser();
         }

@@ -126,9 +126,9 @@ public class StatSlotMachine : SlotMachinePresenter
 
             if (NetworkServer.active)
             {
-                var ranks = GetRandomRank(player);
+                var rank = GetRandomRank(player);
                 var statType = GetTargetStatType();
-                RpcShuffle(ranks, statType);
+                RpcShuffle(rank, statType);
             }
         }
     }

@@ -136,9 +136,9 @@ public class StatHandle : NetworkBehaviour
     {
         // Removes every modifier still applied, then drops all timers and ends the running
         // countdown tasks.
-        foreach (var (livingEntity, statModifierDictionary) in BuffTimerDict)
-        foreach (var (statModifier, time) in BuffTimerDict[livingEntity])
-            RemoveStat(livingEntity, statModifier);
+        foreach (var (livingEntity, buffTimers) in BuffTimerDict)
+        foreach (var (statDictionary, time) in BuffTimerDict[livingEntity])
+            RemoveStat(livingEntity, statDictionary);
         BuffTimerDict.Clear();
         _clearGeneration++;
     }

@@ -98,12 +98,12 @@ namespace Stigma.Implementation
         /// Heals 5% of max health every 0.5 s, i.e. 10% per second. With max 200 each tick heals
         /// 10. Cancelling the token during the wait ends the loop.
         /// </summary>
-        private async UniTask HealPlayer(Player player, CancellationToken cts)
+        private async UniTask HealPlayer(Player player, CancellationToken cancellationToken)
         {
-            while (!cts.IsCancellationRequested)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 // 0.5초 대기
-                await UniTask.WaitForSeconds(0.5f, cancellationToken: cts);
+                await UniTask.WaitForSeconds(0.5f, cancellationToken: cancellationToken);
                 
                 // Unity null check. Stops once the player object is destroyed.
                 if (player == null) return;

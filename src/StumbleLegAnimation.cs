@@ -87,7 +87,7 @@ public class StumbleLegAnimation : MonoBehaviour, IPoolable
         {
             WalkAsync().Forget();
             // Starts the paired leg after _pairedLegMoveDelay, so the two legs step in turn.
-            WaitAsync().Forget();
+            WalkPairedLegAfterDelayAsync().Forget();
         }
     }
 
@@ -96,7 +96,7 @@ public class StumbleLegAnimation : MonoBehaviour, IPoolable
         WalkAsync().Forget();
     }
 
-    private async UniTask WaitAsync()
+    private async UniTask WalkPairedLegAfterDelayAsync()
     {
         await UniTask.Delay(TimeSpan.FromSeconds(_pairedLegMoveDelay), delayTiming: PlayerLoopTiming.Update);
         _pairedLeg?.Walk();

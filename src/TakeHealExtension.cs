@@ -4,7 +4,7 @@ public static class TakeHealExtension
 {
     public static void TakeHeal(this IHealTaker healTaker, HealEvent healEvent)
     {
-        healEvent.BeforeHealth = healTaker is LivingEntity LE ? LE.Health : 0.0f;
+        healEvent.BeforeHealth = healTaker is LivingEntity livingEntity ? livingEntity.Health : 0.0f;
         if (healTaker is Entity entity)
             healEvent.Target = entity;
         if (healTaker is Player player)

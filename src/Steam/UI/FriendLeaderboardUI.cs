@@ -34,8 +34,8 @@ namespace Steam.UI
             }
             
             // Copies into a plain list so the view does not hold the live observable collection.
-            var floorEntries = new System.Collections.Generic.List<LeaderboardEntry>(list);
-            virtualScrollView.SetEntries(floorEntries);
+            var entries = new System.Collections.Generic.List<LeaderboardEntry>(list);
+            virtualScrollView.SetEntries(entries);
         }
     }
 }

@@ -41,8 +41,8 @@ namespace Steam.UI
             }
             
             // Any change event triggers a full rebuild from a snapshot copy of the whole list.
-            var floorEntries = new System.Collections.Generic.List<LeaderboardEntry>(list);
-            virtualScrollView.SetEntries(floorEntries);
+            var entries = new System.Collections.Generic.List<LeaderboardEntry>(list);
+            virtualScrollView.SetEntries(entries);
         }
         
         /// <summary>

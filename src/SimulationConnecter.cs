@@ -296,22 +296,22 @@ public class SimulationConnecter : MonoBehaviour, IPoolable
             // The target's ground point is its position minus the target height, matching the
             // layout used for the object itself.
             Vector2 heightUpMoveDistance = ((Vector2)(targetTransform.position - new Vector3(0, targetHeight, 0)) - initialPosition).normalized * HeightUpDistance;
-            Vector2 currentMoveDistance = Vector2.Lerp(initialPosition, initialPosition + heightUpMoveDistance, height);
+            Vector2 groundPosition = Vector2.Lerp(initialPosition, initialPosition + heightUpMoveDistance, height);
             
             if (_parentObject != null)
             {
-                _parentObject.transform.position = currentMoveDistance;
+                _parentObject.transform.position = groundPosition;
                 _parentObject.transform.rotation = Quaternion.identity;
             }
             
-            transform.position = currentMoveDistance + new Vector2(0, currentHeight);
+            transform.position = groundPosition + new Vector2(0, currentHeight);
             // Adds a full spin scaled by RotationCurve; the default curve ends at 0, so the spin
             // returns to its starting angle.
             transform.rotation = initialRotation * Quaternion.Euler(0, 0, rotationProgress * 360f);
             
             if (_shadowRenderer != null)
             {
-                _shadowRenderer.transform.position = currentMoveDistance;
+                _shadowRenderer.transform.position = groundPosition;
                 _shadowRenderer.transform.rotation = Quaternion.identity;
             }
 
@@ -340,20 +340,20 @@ public class SimulationConnecter : MonoBehaviour, IPoolable
             // Height blends from the lifted height to the target height, so the object lands
             // exactly on the target point.
             float currentHeight = Mathf.Lerp(_lastHeight, targetHeight, moveDistance);
-            Vector2 currentMoveDistance = Vector2.Lerp(initialPosition, (Vector2)(targetTransform.position - new Vector3(0, targetHeight, 0)), moveDistance);
+            Vector2 groundPosition = Vector2.Lerp(initialPosition, (Vector2)(targetTransform.position - new Vector3(0, targetHeight, 0)), moveDistance);
 
             if (_parentObject != null)
             {
-                _parentObject.transform.position = currentMoveDistance;
+                _parentObject.transform.position = groundPosition;
                 _parentObject.transform.rotation = Quaternion.identity;
             }
             
-            transform.position = new Vector2(currentMoveDistance.x, currentMoveDistance.y + currentHeight);
+            transform.position = new Vector2(groundPosition.x, groundPosition.y + currentHeight);
             transform.rotation = Quaternion.Slerp(initialRotation, targetTransform.rotation, moveDistance);
 
             if (_shadowRenderer != null)
             {
-                _shadowRenderer.transform.position = currentMoveDistance;
+                _shadowRenderer.transform.position = groundPosition;
                 _shadowRenderer.transform.rotation = Quaternion.identity;
             }
 

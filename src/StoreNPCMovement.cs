@@ -162,8 +162,8 @@ public class StoreNPCMovement : Movement, IMovementAnimation
     // Example: at (3,0) with nearest edge (10,0), the direction is (1,0) and the target is (11,0),
     // one unit past the edge.
     var minDestination = WorldBound.FindClosestEdgePoint(transform.position, 0f);
-    var backwardDestination = (minDestination - (Vector2)transform.position).normalized;
-    minDestination += backwardDestination;
+    var outwardDirection = (minDestination - (Vector2)transform.position).normalized;
+    minDestination += outwardDirection;
     RigidBodyMove.SetDestination(minDestination);
     AsyncReturnToForest().Forget();
   }

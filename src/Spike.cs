@@ -192,10 +192,10 @@ public class Spike : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
         _spikeUpEffect.Stop();
         _spikeUpEffect.Clear();
 
-        Wait().Forget();
+        AttackAfterWaitAsync().Forget();
     }
 
-    private async UniTask Wait()
+    private async UniTask AttackAfterWaitAsync()
     {
         // This waits 0.0833 seconds, which is 83 ms, after the rise begins before the single hit
         // check.

@@ -22,10 +22,10 @@ public class StageDoorItemEventEnding : StageDoorItemEvent
             playerController.DOMoveY(_targetTransform.position.y, MoveTime).SetEase(Ease.OutQuad);
         }
 
-        WaitASecond(MoveTime).Forget();
+        EndDemoAsync(MoveTime).Forget();
     }
 
-    private async UniTask WaitASecond(float time)
+    private async UniTask EndDemoAsync(float time)
     {
         // Splitting MoveTime in half shows the demo text midway; with MoveTime 1 the text appears
         // at 0.5 seconds and the ending finishes at 1 second.

@@ -85,7 +85,7 @@ public class StatRaiseEnemy : LivingEntityComponent, IPoolable, IPoolSpawn, IPoo
         _effect.Play();
         if (_effectPrefab != null)
         {
-            var instantParticle = NetworkSingleton<EffectManager>.Instance.CreateEffect(_effectPrefab, CurrentEntity.CenterPos, Quaternion.identity, default, -1f, CurrentEntity.Center.gameObject);
+            NetworkSingleton<EffectManager>.Instance.CreateEffect(_effectPrefab, CurrentEntity.CenterPos, Quaternion.identity, default, -1f, CurrentEntity.Center.gameObject);
         }
     }
 

@@ -24,12 +24,12 @@ public class StatPotionItemEvent : ItemEventBehaviour
     {
         var sender_item = sender as Item;
         // Only holders with a Player component produce the effect.
-        var localPlayer = e.ItemHolder.GetComponent<Player>();
-        if (localPlayer == null)
+        var player = e.ItemHolder.GetComponent<Player>();
+        if (player == null)
         {
             return;
         }
-        RpcBuffEffectPrefab(sender_item , localPlayer.transform.position);
+        RpcBuffEffectPrefab(sender_item , player.transform.position);
         
         
     }

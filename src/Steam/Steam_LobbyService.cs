@@ -104,8 +104,7 @@ namespace Steam
             try
             {
                 ModalManager.ShowLoadingModal("UI_ModalLoadingLobbies");
-                var result = await GetLobbiesAsync(true);
-                Lobbies = result;
+                Lobbies = await GetLobbiesAsync(true);
                 OnLobbyListRefreshed?.Invoke(Lobbies);
             }
             finally

@@ -8,11 +8,11 @@ public class ArmorShield : Trait
 {
     private Helpers.ShieldTraitHelper _shieldTraitHelper;
 
-    private float Param0 => Data.Params[0];
+    private float DamageReductionPercent => Data.Params[0];
     
     protected override void OnRpcApply()
     {
-        // Reduces incoming damage by Param0 percent while any shield remains, never below 1.
+        // Reduces incoming damage by DamageReductionPercent percent while any shield remains, never below 1.
         Player.TakeDamagePreProcessor.AddPreProcessor(OnTakeDamage);
         
         _shieldTraitHelper = Helpers.ShieldTraitHelper.Create(this, Player);
@@ -39,8 +39,8 @@ public class ArmorShield : Trait
             return;
         }
         
-            // Cast truncates: Param0 30 on 15 damage gives 10.5, stored as 10.
-            attackEvent.damage = (int)(attackEvent.damage * (1f - (Param0 / 100)));
+            // Cast truncates: DamageReductionPercent 30 on 15 damage gives 10.5, stored as 10.
+            attackEvent.damage = (int)(attackEvent.damage * (1f - (DamageReductionPercent / 100)));
             if (attackEvent.damage < 1f)
             {
                 attackEvent.damage = 1f;

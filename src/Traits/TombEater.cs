@@ -12,7 +12,7 @@ namespace Traits
     /// </summary>
     public class TombEater : Trait
     {
-        private float Param0 => Data.Params[0];
+        private float DropCount => Data.Params[0];
 
         protected override void OnRpcApply()
         {
@@ -38,9 +38,9 @@ namespace Traits
             NetworkSingleton<NPCTextManager>.Instance.CreateNPCText(Player.CenterPos,
                 new LanguageNetworkString($"Script_Welcome{r}"), 2f);
 
-            // Param0 sets the total drop count: Param0 - 1 items scatter widely, then one lands
-            // close. With Param0 of 3, two wide drops and one close.
-            for (int i = 0; i < Param0 - 1f; i++)
+            // DropCount sets the total drop count: DropCount - 1 items scatter widely, then one lands
+            // close. With DropCount of 3, two wide drops and one close.
+            for (int i = 0; i < DropCount - 1f; i++)
             {
                 SpawnItem(2.2f, Player.CenterPos);
             }

@@ -18,7 +18,7 @@ namespace Traits
     /// </summary>
     public class Bullying : Trait
     {
-        private readonly LazyAddressable<GameObject> _praySuccessEffect = new("ReinforceSuccessEffect");
+        private readonly LazyAddressable<GameObject> _reinforceSuccessEffect = new("ReinforceSuccessEffect");
         private readonly LazyAddressable<GameObject> _reinforceEffect = new("ReinforceEffect");
         private float Chance => Data.Params[0];
         
@@ -186,7 +186,7 @@ namespace Traits
         private void RpcPlayEffects(Vector3 pos)
         {
             NetworkSingleton<EffectManager>.Instance.CreateEffect(_reinforceEffect, pos);
-            NetworkSingleton<EffectManager>.Instance.CreateEffect(_praySuccessEffect, pos);
+            NetworkSingleton<EffectManager>.Instance.CreateEffect(_reinforceSuccessEffect, pos);
         }
 
         /// <summary>

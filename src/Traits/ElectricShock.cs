@@ -9,10 +9,10 @@ namespace Traits
         protected override void OnRpcApply()
         {
             // Handles server damage events, so the crit check runs only where damage is applied.
-            LivingEntityManager.OnServerDamageTaken += OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken += OnServerDamageTaken;
         }
 
-        private void OnClientProcessed(IDamageTaker taker, AttackEvent attackEvent)
+        private void OnServerDamageTaken(IDamageTaker taker, AttackEvent attackEvent)
         {
             if(attackEvent.isCritical is false)
                 return;
@@ -39,7 +39,7 @@ namespace Traits
 
         protected override void OnRpcRemove()
         {
-            LivingEntityManager.OnServerDamageTaken -= OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken -= OnServerDamageTaken;
         }
     }
 }

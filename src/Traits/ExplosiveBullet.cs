@@ -11,10 +11,10 @@ namespace Traits
         private float Damage => Data.Params[0];
         protected override void OnRpcApply()
         {
-            LivingEntityManager.OnServerDamageTaken += OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken += OnServerDamageTaken;
         }
 
-        private void OnClientProcessed(IDamageTaker taker, AttackEvent attackEvent)
+        private void OnServerDamageTaken(IDamageTaker taker, AttackEvent attackEvent)
         {
             if(attackEvent.attacker != Player)
                 return;
@@ -30,7 +30,7 @@ namespace Traits
         }
         protected override void OnRpcRemove()
         {
-            LivingEntityManager.OnServerDamageTaken -= OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken -= OnServerDamageTaken;
         }
     }
 }

@@ -15,10 +15,10 @@ public class GasBomb : Trait
 
     protected override void OnRpcApply()
     {
-        LivingEntityManager.OnServerDamageTaken += OnClientProcessed;
+        LivingEntityManager.OnServerDamageTaken += OnServerDamageTaken;
     }
 
-    private void OnClientProcessed(IDamageTaker taker, AttackEvent attackEvent)
+    private void OnServerDamageTaken(IDamageTaker taker, AttackEvent attackEvent)
     {
         if (attackEvent.attacker != Player)
         {
@@ -83,6 +83,6 @@ public class GasBomb : Trait
 
     protected override void OnRpcRemove()
     {
-        LivingEntityManager.OnServerDamageTaken -= OnClientProcessed;
+        LivingEntityManager.OnServerDamageTaken -= OnServerDamageTaken;
     }
 }

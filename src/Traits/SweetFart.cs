@@ -34,7 +34,7 @@ namespace Traits
         {
             // This hooks server damage, so critical hits are detected only on the server and then
             // broadcast through RpcSpawnFartBomb.
-            LivingEntityManager.OnServerDamageTaken += OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken += OnServerDamageTaken;
             
             var fartBombPrefab = FartBombPrefab.Value;
             var toxicFartBombPrefab = ToxicFartBombPrefab.Value;
@@ -56,7 +56,7 @@ namespace Traits
 
         }
 
-        private void OnClientProcessed(IDamageTaker taker, AttackEvent attackEvent)
+        private void OnServerDamageTaken(IDamageTaker taker, AttackEvent attackEvent)
         {
             if (!attackEvent.isCritical)
             {
@@ -113,7 +113,7 @@ namespace Traits
         protected override void OnRpcRemove()
         {
             _floorEffectHelper.Dispose();
-            LivingEntityManager.OnServerDamageTaken -= OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken -= OnServerDamageTaken;
         }
     }
 }

@@ -30,14 +30,14 @@ namespace Traits
         {
             // Subscribed in the Rpc apply path, so every instance holding this trait gets the
             // callback; OnRpcRemove must unsubscribe to avoid a leaked static handler.
-            LivingEntityManager.OnServerDamageTaken += OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken += OnServerDamageTaken;
         }
 
         /// <summary>
         /// Runs on every damage event reported by LivingEntityManager. It burns only when the hit
         /// is critical, comes from this trait's own player, and lands on a LivingEntity.
         /// </summary>
-        private void OnClientProcessed(IDamageTaker taker, AttackEvent attackEvent)
+        private void OnServerDamageTaken(IDamageTaker taker, AttackEvent attackEvent)
         {
             if (!attackEvent.isCritical)
                 return;
@@ -57,7 +57,7 @@ namespace Traits
 
         protected override void OnRpcRemove()
         {
-            LivingEntityManager.OnServerDamageTaken -= OnClientProcessed;
+            LivingEntityManager.OnServerDamageTaken -= OnServerDamageTaken;
         }
     }
 

@@ -16,30 +16,30 @@ namespace Traits
             if (!Player.ItemHolder.IsHoldingItem)
                 OnEquipHand();
 
-            Player.ItemHolder.OnPickupEvent += ItemHolderOnOnHoldEvent;
+            Player.ItemHolder.OnPickupEvent += OnItemPickedUp;
             // Dropping, throwing and eating all empty the hand, so all three share the empty-hand
             // handler.
-            Player.ItemHolder.OnClientDropEvent += ItemHolderOnClientOnClientUnHoldEvent;
-            Player.ItemHolder.OnThrowEvent += ItemHolderOnClientOnClientUnHoldEvent;
-            Player.ItemHolder.OnEatEvent += ItemHolderOnClientOnClientUnHoldEvent;
+            Player.ItemHolder.OnClientDropEvent += OnHandEmptied;
+            Player.ItemHolder.OnThrowEvent += OnHandEmptied;
+            Player.ItemHolder.OnEatEvent += OnHandEmptied;
         }
 
         protected override void OnRpcRemove()
         {
             base.OnRpcRemove();
 
-            Player.ItemHolder.OnThrowEvent -= ItemHolderOnClientOnClientUnHoldEvent;
-            Player.ItemHolder.OnPickupEvent -= ItemHolderOnOnHoldEvent;
-            Player.ItemHolder.OnClientDropEvent -= ItemHolderOnClientOnClientUnHoldEvent;
-            Player.ItemHolder.OnEatEvent -= ItemHolderOnClientOnClientUnHoldEvent;
+            Player.ItemHolder.OnThrowEvent -= OnHandEmptied;
+            Player.ItemHolder.OnPickupEvent -= OnItemPickedUp;
+            Player.ItemHolder.OnClientDropEvent -= OnHandEmptied;
+            Player.ItemHolder.OnEatEvent -= OnHandEmptied;
         }
 
-        private void ItemHolderOnClientOnClientUnHoldEvent(object o, ItemEventArgs itemEventArgs)
+        private void OnHandEmptied(object o, ItemEventArgs itemEventArgs)
         {
             OnEquipHand();
         }
 
-        private void ItemHolderOnOnHoldEvent(object o, ItemEventArgs itemEventArgs)
+        private void OnItemPickedUp(object o, ItemEventArgs itemEventArgs)
         {
             OnUnequipHand();
         }

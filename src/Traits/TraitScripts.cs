@@ -119,7 +119,7 @@ namespace Traits
         /// </summary>
         private float Time => Data.Params[0];
         private float Duration => Data.Params[1];
-        private float FartHoldingTime => Data.Params[2];
+        private float FlameHoldingTime => Data.Params[2];
 
         protected override void OnRpcApply()
         {
@@ -187,9 +187,9 @@ namespace Traits
 
                 _floorEffectHelper.Effect = group;
                 // Each tick drops one floor flame at the player's centre, radius 0.6, lasting
-                // FartHoldingTime seconds. The helper created in OnRpcApply then applies
+                // FlameHoldingTime seconds. The helper created in OnRpcApply then applies
                 // OnFlameTick to targets inside it every 0.5 s.
-                _floorEffectHelper.Spawn(Player.Center.position, 0.6f, FartHoldingTime);
+                _floorEffectHelper.Spawn(Player.Center.position, 0.6f, FlameHoldingTime);
                 await UniTask.Delay(TimeSpan.FromSeconds(interval));
             }
 

@@ -59,7 +59,7 @@ namespace Traits
         private ReadOnlyReactiveProperty<bool> _isCanRoll;
         public event Action<TraitType> OnTraitTypeChanged;
 
-        private void GetDescription()
+        private void UpdateDescription()
         {
             if (Data == null) return;
             string description;
@@ -134,7 +134,7 @@ namespace Traits
             {
                 _traitType = value;
 
-                GetDescription();
+                UpdateDescription();
 
                 OnTraitTypeChanged?.Invoke(value);
             }
@@ -151,7 +151,7 @@ namespace Traits
                 .ToReadOnlyReactiveProperty();
             _isCanRoll = Level.Select(this, (x, _) => x > 1).ToReadOnlyReactiveProperty();
 
-            LanguageManager.ObservableLanguage.Subscribe(this, (_, state) => state.GetDescription()).AddTo(this);
+            LanguageManager.ObservableLanguage.Subscribe(this, (_, state) => state.UpdateDescription()).AddTo(this);
 
             IsDisabled
                 .ToReactiveState()
@@ -377,12 +377,12 @@ namespace Traits
             if (data.Icon != null) Icon = data.Icon.Path;
             TraitInitializer = traitInitializer;
 
-            LanguageManager.ObservableLanguage.Subscribe(this, (_, state) => state.GetDescription()).AddTo(this);
-            Level.Subscribe(this, (_, state) => state.GetDescription()).AddTo(this);
+            LanguageManager.ObservableLanguage.Subscribe(this, (_, state) => state.UpdateDescription()).AddTo(this);
+            Level.Subscribe(this, (_, state) => state.UpdateDescription()).AddTo(this);
             if (this is DarkTrait ddt)
-                ddt.MissionProgress.Subscribe(this, (_, state) => state.GetDescription()).AddTo(this);
+                ddt.MissionProgress.Subscribe(this, (_, state) => state.UpdateDescription()).AddTo(this);
 
-            GetDescription();
+            UpdateDescription();
         }
 
         public Color GetTraitColor() => Data.MainColor;

@@ -68,9 +68,9 @@ namespace Traits
         {
             Player = GetComponent<Player>();
 
-            TraitGroups[0] = new TraitGroup(this, TraitType.Temporary, 20, true);
-            TraitGroups[1] = new TraitGroup(this, TraitType.Permanent, MaxTraitCount, false);
-            TraitGroups[2] = new TraitGroup(this, TraitType.Cursed, 1, true);
+            TraitGroups[(int)TraitType.Temporary] = new TraitGroup(this, TraitType.Temporary, 20, true);
+            TraitGroups[(int)TraitType.Permanent] = new TraitGroup(this, TraitType.Permanent, MaxTraitCount, false);
+            TraitGroups[(int)TraitType.Cursed] = new TraitGroup(this, TraitType.Cursed, 1, true);
 
             foreach (var traitGroup in TraitGroups)
             {

@@ -42,10 +42,10 @@ public class TraitFeedback : MonoBehaviour
     private void Update()
     {
         // Polled every frame so a queued item starts on the next Update after it arrives.
-        ProcessQueueAsync();
+        ProcessQueue();
     }
 
-    private void ProcessQueueAsync()
+    private void ProcessQueue()
     {
         if (_isRunning) return;
         if (_feedbackQueue.Count == 0) return;

@@ -196,7 +196,7 @@ namespace Traits
                 var bulletTransform = bullet.transform;
                 if (bulletData.Target)
                 {
-                    Vector2 distance = bulletData.Target.transform.position - bulletTransform.position;
+                    Vector2 toTarget = bulletData.Target.transform.position - bulletTransform.position;
                     if (bulletData.Target is LivingEntity livingEntity)
                     {
                         // A dead or airborne target is dropped, and a new one is searched at
@@ -209,7 +209,7 @@ namespace Traits
 
                         // Living targets are aimed at their Center rather than their pivot, so
                         // bullets head for the body and not the feet.
-                        distance = livingEntity.Center.position - bulletTransform.position;
+                        toTarget = livingEntity.Center.position - bulletTransform.position;
                     }
 
                     //이미 맞은 적이라면 타겟팅 변경
@@ -219,7 +219,7 @@ namespace Traits
                         continue;
                     }
 
-                    var destQuaternion = GetQuaternionRotation(bulletTransform, distance);
+                    var destQuaternion = GetQuaternionRotation(bulletTransform, toTarget);
                     //회전 보정
                     if (bulletData.Time + LerpTime > Time.time && bulletTransform.gameObject.activeInHierarchy)
                     {

@@ -42,14 +42,14 @@ namespace UI.PlayerInfo
             _previousExp = 0;
         }
 
-        private void OnExpChanged(int amount)
+        private void OnExpChanged(int exp)
         {
             // Exp is a running total, so the gain is the difference from the last seen total; a
             // drop in total is ignored here and the baseline is left unchanged.
-            int deltaExp = amount - _previousExp;
+            int deltaExp = exp - _previousExp;
             if (deltaExp < 0)
                 return;
-            _previousExp = amount;
+            _previousExp = exp;
 
             if (_expAmountText == null)
             {

@@ -20,9 +20,9 @@ public class Acceleration : Trait
     private int _count;
     private StatModifierAdditive _statModifierAdditive;
     private CancellationTokenSource _cancellationSource;
-    private readonly LazyAddressable<GameObject> _trainingEffect1 = new("AccelerationEffectLv1");
-    private readonly LazyAddressable<GameObject> _trainingEffect2 = new("AccelerationEffectLv2");
-    private readonly LazyAddressable<GameObject> _trainingEffect3 = new("AccelerationEffectLv3");
+    private readonly LazyAddressable<GameObject> _accelerationEffect1 = new("AccelerationEffectLv1");
+    private readonly LazyAddressable<GameObject> _accelerationEffect2 = new("AccelerationEffectLv2");
+    private readonly LazyAddressable<GameObject> _accelerationEffect3 = new("AccelerationEffectLv3");
     private LazyAddressable<GameObject> _effectPath;
     private Effect _effect;
 
@@ -125,15 +125,15 @@ public class Acceleration : Trait
         // 6-9 Lv3.
         if (_count < MaxValue / 3)
         {
-            _effectPath = _trainingEffect1;
+            _effectPath = _accelerationEffect1;
         }
         else if (_count < (MaxValue / 3) * 2)
         {
-            _effectPath = _trainingEffect2;
+            _effectPath = _accelerationEffect2;
         }
         else
         {
-            _effectPath = _trainingEffect3;
+            _effectPath = _accelerationEffect3;
         }
 
         // Effect is rebuilt only when the tier changes, avoiding a respawn on every hit.

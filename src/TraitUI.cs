@@ -63,9 +63,9 @@ public class TraitUI : MonoBehaviour
                 // Description re-renders whenever the language changes, until the next trait or
                 // destruction disposes it.
                 state._disposable = GetDescription(x)
-                    .Subscribe(state, (a, b) =>
+                    .Subscribe(state, (description, ui) =>
                     {
-                        b.descriptionText.text = a;
+                        ui.descriptionText.text = description;
                     });
             }
         }).AddTo(this);
@@ -80,14 +80,14 @@ public class TraitUI : MonoBehaviour
     private static ReadOnlyReactiveProperty<string> GetDescription(Trait trait)
     {
         return LanguageManager.ObservableLanguage
-            .Select(trait, (_, b) =>
+            .Select(trait, (_, state) =>
             {
                 try
                 {
                     // Params are formatted with invariant culture so decimals do not change with
                     // the system locale.
-                    return " " + StringFormatterUtility.FormatString(LanguageManager.Text(b.DescriptionId),
-                        b.Params.Select(x => x.ToString(CultureInfo.InvariantCulture)).ToArray(),
+                    return " " + StringFormatterUtility.FormatString(LanguageManager.Text(state.DescriptionId),
+                        state.Params.Select(x => x.ToString(CultureInfo.InvariantCulture)).ToArray(),
                         Color.yellow);
                 }
                 catch

@@ -19,7 +19,7 @@ public class VisualController : NetworkBehaviour
     }
 
     /// <summary>
-    /// List order sets priority: ClientUpdateMouthState walks from the end, so later entries win
+    /// List order sets priority: ClientUpdateVisualState walks from the end, so later entries win
     /// among the non-duplicable ones.
     /// </summary>
     [Header("아래쪽에있는게 우선순위 높음")]
@@ -182,20 +182,20 @@ public class VisualController : NetworkBehaviour
     private void TargetRpcSyncVisualState(NetworkConnection _, int state)
     {
         _currentVisualState = (VisualState)state;
-        ClientUpdateMouthState(_currentVisualState);
+        ClientUpdateVisualState(_currentVisualState);
     }
 
     [ClientRpc]
     void RpcUpdateState(int state)
     {
         _currentVisualState = (VisualState)state;
-        ClientUpdateMouthState(_currentVisualState);
+        ClientUpdateVisualState(_currentVisualState);
     }
     /// <summary>
     /// Rebuilds every visual from the mask: all objects go off first, then the matching ones come
     /// back on.
     /// </summary>
-    void ClientUpdateMouthState(VisualState currentVisualState)
+    void ClientUpdateVisualState(VisualState currentVisualState)
     {
         // 모든 오브젝트 비활성화
         foreach (var data in _visualObjects)
@@ -237,14 +237,14 @@ public class VisualController : NetworkBehaviour
         
         // Find returns a default struct when there is no Normal entry, so VisualObjects is null
         // and the method returns. Otherwise Normal is shown alongside any other state.
-        var normalMouth = _visualObjects.Find(x => x.VisualState == VisualState.Normal);
+        var normalVisual = _visualObjects.Find(x => x.VisualState == VisualState.Normal);
 
-        if (normalMouth.VisualObjects == null || normalMouth.VisualObjects.Length == 0)
+        if (normalVisual.VisualObjects == null || normalVisual.VisualObjects.Length == 0)
         {
             return;
         }
 
-        ActivateVisualObjects(normalMouth.VisualObjects);
+        ActivateVisualObjects(normalVisual.VisualObjects);
     }
 
     void ActivateVisualObjects(GameObject[] objects)

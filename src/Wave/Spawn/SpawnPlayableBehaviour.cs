@@ -148,16 +148,16 @@ namespace Wave.Spawn
         
         public bool IsSpawnFrame(double currentTime, double interval)
         {
-            var minSpawned = Math.Max(_monstersSpawned, _spawnedUpToIndex);
+            var maxSpawned = Math.Max(_monstersSpawned, _spawnedUpToIndex);
 
             // The first spawn is due as soon as the clip starts.
-            if (minSpawned == 0 && currentTime >= 0)
+            if (maxSpawned == 0 && currentTime >= 0)
             {
                 return true;
             }
 
             // Spawn i is due at interval * i, so the last one is due at (count - 1) * interval.
-            return minSpawned < count && currentTime >= interval * minSpawned;   
+            return maxSpawned < count && currentTime >= interval * maxSpawned;   
         }
 
         private void ResetState()

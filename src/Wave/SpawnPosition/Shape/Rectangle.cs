@@ -69,15 +69,15 @@ namespace Wave.SpawnPosition.Shape
         private Vector2 GetFilledPosition(SpawnData data)
         {
             // This picks a near-square grid big enough for every spawn. For example, 10 spawns
-            // give cols = 4 and rows = 3.
-            int cols = Mathf.CeilToInt(Mathf.Sqrt(data.TotalCount));
-            int rows = Mathf.CeilToInt(data.TotalCount / (float)cols);
+            // give rows = 4 and cols = 3.
+            int rows = Mathf.CeilToInt(Mathf.Sqrt(data.TotalCount));
+            int cols = Mathf.CeilToInt(data.TotalCount / (float)rows);
 
-            int row = data.CurrentCount / rows;
-            int col = data.CurrentCount % rows;
+            int row = data.CurrentCount / cols;
+            int col = data.CurrentCount % cols;
 
-            float x = Mathf.Lerp(-size.x / 2, size.x / 2, (col + 0.5f) / rows);
-            float y = Mathf.Lerp(-size.y / 2, size.y / 2, (row + 0.5f) / cols);
+            float x = Mathf.Lerp(-size.x / 2, size.x / 2, (col + 0.5f) / cols);
+            float y = Mathf.Lerp(-size.y / 2, size.y / 2, (row + 0.5f) / rows);
 
             return new Vector2(x, y);
         }

@@ -71,7 +71,7 @@ namespace Wave.SpawnPosition.Shape
             float area = CalculatePolygonArea();
             // Spacing is the side of a square with area / count. An area of 16 with 4 spawns gives
             // a spacing of 2.
-            float densityFactor = Mathf.Sqrt(area / count);
+            float spacing = Mathf.Sqrt(area / count);
 
             Vector2 min = points[0], max = points[0];
             for (int i = 1; i < points.Length; i++)
@@ -82,9 +82,9 @@ namespace Wave.SpawnPosition.Shape
 
             // Scanning starts at the bounding box's minimum corner. Once count points are kept,
             // the rest are dropped, so lower rows fill first.
-            for (float y = min.y; y <= max.y; y += densityFactor)
+            for (float y = min.y; y <= max.y; y += spacing)
             {
-                for (float x = min.x; x <= max.x; x += densityFactor)
+                for (float x = min.x; x <= max.x; x += spacing)
                 {
                     Vector2 point = new Vector2(x, y);
                     if (IsPointInPolygon(point) && internalPoints.Count < count)

@@ -75,17 +75,17 @@ public class WarningUI : NetworkBehaviour
         
         // Text timing is derived from the whole sequence length. With the defaults, 0.75 s per
         // loop times 4 loops gives 3 s, divided by a multiplier of 1 gives 3 s.
-        var halfDuration = _sequence.Duration() / textHoldDurationMultiplier;
+        var textDuration = _sequence.Duration() / textHoldDurationMultiplier;
 
         _sequence.Insert(0, bossText
-            .DOColor(Color.white, halfDuration).From(new Color(Color.red.r, Color.red.b, Color.red.g, 0f))
+            .DOColor(Color.white, textDuration).From(new Color(Color.red.r, Color.red.b, Color.red.g, 0f))
             .SetEase(Ease.OutQuint));
         // The text slides from -160 to 160 and runs half a second longer than the colour fade.
-        _sequence.Insert(0, bossText.rectTransform.DOAnchorPosX(160, halfDuration + 0.5f).From(new Vector2(-160, 0))
+        _sequence.Insert(0, bossText.rectTransform.DOAnchorPosX(160, textDuration + 0.5f).From(new Vector2(-160, 0))
             .SetEase(bossTextAnimationCurve));
         // The whole panel fades out once the text timing has elapsed, so a larger multiplier hides
         // it sooner.
-        _sequence.Insert(halfDuration, _canvasGroup.DOFade(0f, 0.5f).From(1f));
+        _sequence.Insert(textDuration, _canvasGroup.DOFade(0f, 0.5f).From(1f));
     }
 
     /// <summary>

@@ -88,11 +88,11 @@ public class VaultFollowOwner : NetworkBehaviour
 
         // Speed is 80% of the owner's current move speed, not followSpeed. For example, a move
         // speed of 5 gives 4 units per second.
-        Vector3 direction = ((targetPosition - currentPosition).normalized * (target.Stat.MoveSpeed.Value * 0.8f));
-        Vector3 nextPosition = currentPosition + (direction * Time.deltaTime);
+        Vector3 velocity = ((targetPosition - currentPosition).normalized * (target.Stat.MoveSpeed.Value * 0.8f));
+        Vector3 nextPosition = currentPosition + (velocity * Time.deltaTime);
         transform.position = nextPosition;
         
-        SetWalkAnimation(direction.magnitude);
+        SetWalkAnimation(velocity.magnitude);
         
         return true;
     }

@@ -46,12 +46,12 @@ public class VaultCollectOre : NetworkBehaviour
         var currentPosition = transform.position;
         var orePosition = ore.transform.position;
         var direction = (orePosition - currentPosition).normalized;
-        var displacement = direction * followSpeed;
+        var velocity = direction * followSpeed;
         // Scaled by frame time, so the vault moves followSpeed units per second toward the ore.
-        var targetPosition = currentPosition + displacement * Time.deltaTime;
+        var targetPosition = currentPosition + velocity * Time.deltaTime;
         transform.position = targetPosition;
         
-        _vaultFollowOwner.SetWalkAnimation(displacement.magnitude);
+        _vaultFollowOwner.SetWalkAnimation(velocity.magnitude);
     }
 
     private bool IsItemInRange(Item item)

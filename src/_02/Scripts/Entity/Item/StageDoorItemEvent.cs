@@ -238,13 +238,13 @@ namespace _02.Scripts.Entity.Item
 			if (!Daddy.Item.IsGrounded) return; // 공중에 떠있으면 패스
             if(!Daddy.State.CanDoorIn) return;
             
-            var dir = transform.position - Daddy.ScaleController.transform.position;
+            var offset = transform.position - Daddy.ScaleController.transform.position;
             // The closeness test uses the raw offset; the y scaling below only affects the open
             // radius.
-            var isCloseEnough = IsCloseEnough(dir);
+            var isCloseEnough = IsCloseEnough(offset);
             // Dividing y by 0.6 stretches the vertical distance: dy 3 counts as 5, reaching the
             // open limit.
-            dir.y /= 0.6f;
+            offset.y /= 0.6f;
 
             if (isCloseEnough)
             {
@@ -255,7 +255,7 @@ namespace _02.Scripts.Entity.Item
             }
             else if(!isLocked.CurrentValue)
             {
-                ApplyDoorOpen(dir.magnitude < 5f);
+                ApplyDoorOpen(offset.magnitude < 5f);
             }
         }
 

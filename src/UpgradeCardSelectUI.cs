@@ -35,7 +35,7 @@ public class UpgradeCardSelectUI : SharedSelectionUI
     [SerializeField] private Sprite debuffSprite;
 
     private MotionHandle? _selectedMotionHandle;
-    private Data.Badges.Badge _roomEvent;
+    private Data.Badges.Badge _badge;
     private Action<int> _selectCallback;
 
     public Data.Badges.Badge Event { get; private set; }
@@ -114,9 +114,9 @@ public class UpgradeCardSelectUI : SharedSelectionUI
         ResetUI();
     }
 
-    public async UniTask ShowAsync(Action<int> callback, string eventData)
+    public async UniTask ShowAsync(Action<int> callback, string badgeId)
     {
-        var data = Database.Search<Data.Badges.Badge>(eventData);
+        var data = Database.Search<Data.Badges.Badge>(badgeId);
         // Data is applied before the card scales up from zero, so it never appears with the
         // previous badge's content.
         ApplyUpgradeData(data);
@@ -138,11 +138,11 @@ public class UpgradeCardSelectUI : SharedSelectionUI
     }
 
 
-    private void ApplyUpgradeData(Data.Badges.Badge eventData)
+    private void ApplyUpgradeData(Data.Badges.Badge badge)
     {
-        Event = eventData;
+        Event = badge;
 
-        _roomEvent = eventData;
+        _badge = badge;
 
 
         // Event is assigned above, so UpgradeData resolves to the new badge here.
@@ -170,7 +170,7 @@ public class UpgradeCardSelectUI : SharedSelectionUI
         }
 
 
-        switch (_roomEvent.Category)
+        switch (_badge.Category)
         {
             case BadgeCategory.Blessing:
                 gradeImage.sprite = angelSprite;

@@ -275,10 +275,10 @@ public class UpgradeCamp : NetworkBehaviour
     /// </summary>
     void TraitAdded(Trait trait, Player player)
     {
-        void CheckTrait((Trait state, bool x) x)
+        void CheckTrait((Trait state, bool canEvolve) x)
         {
             // While IsCanRoll is true the trait is taken out of the upgradable set.
-            var isUpgradable = x.x && !x.state.IsCanRoll.CurrentValue;
+            var isUpgradable = x.canEvolve && !x.state.IsCanRoll.CurrentValue;
 
             if (isUpgradable && !UpgradeAvailableTraits[player.TraitHolder].Contains(trait))
             {

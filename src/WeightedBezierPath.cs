@@ -342,7 +342,7 @@ public class WeightedBezierPath
         }
 
         // 기존 세그먼트들의 제어점 위치 정보를 저장 (절대 위치로)
-        List<(int index, Vector3 relStartTangent, Vector3 relEndTangent)> preservedTangents = new List<(int, Vector3, Vector3)>();
+        List<(int index, Vector3 startTangent, Vector3 endTangent)> preservedTangents = new List<(int, Vector3, Vector3)>();
         
         // 각 세그먼트의 기존 제어점 위치를 저장
         for (int i = 0; i < Segments.Count; i++)
@@ -382,8 +382,8 @@ public class WeightedBezierPath
             {
                 BezierSegment segment = Segments[preserved.index];
                 // 보존된 제어점을 그대로 사용
-                segment.StartTangent = preserved.relStartTangent;
-                segment.EndTangent = preserved.relEndTangent;
+                segment.StartTangent = preserved.startTangent;
+                segment.EndTangent = preserved.endTangent;
                 Segments[preserved.index] = segment;
             }
         }

@@ -86,9 +86,7 @@ namespace _02.Scripts.Entity.Item
                 if (!oreCollector.Detector.CheckItemPosition(Item.transform.position) ||
                     oreCollector == _vault.Collector) continue;
 
-                var needAmount = oreCollector.NeededAmount;
-
-                TakeResourceAsync(needAmount, oreCollector).Forget();
+                TakeResourceAsync(oreCollector.NeededAmount, oreCollector).Forget();
                 break;
             }
         }

@@ -384,7 +384,6 @@ public class UnderworldMapProductionDirector : NetworkSingleton<UnderworldMapPro
 
         NetworkSingleton<Underworld>.Instance.ClearObjects();
 
-        var players = PlayerManager.Players;
         if(PlayerManager.Daddy.ItemHolder.IsHoldingItem && PlayerManager.Daddy.ItemHolder.HoldingItem.Type == Data.ItemType.Player)
         {
             PlayerManager.Daddy.ItemHolder.HoldingItem.Drop();

@@ -128,7 +128,7 @@ public class WallBossController : NetworkBehaviour, IPoolable, IPoolSpawn, IPool
 		livingEntity.ThrowToPoint(new Vector3(livingEntity.transform.position.x, throwPoint.y), 0.3f, 6f, false);
 	}
 
-	public float GetWallWide(float damp) {
+	public float GetWallWide(float margin) {
 		if (_wallInfoBehaviours.Count == 0) {
 			Debug.LogError("WallInfoBehaviours is empty!");
 			return 0f;
@@ -140,7 +140,7 @@ public class WallBossController : NetworkBehaviour, IPoolable, IPoolSpawn, IPool
 			return 0f;
 		}
 
-		return wallInfoBehaviour.WallWidth - damp * 2;
+		return wallInfoBehaviour.WallWidth - margin * 2;
 	}
 
 	public Vector2 GetWallCenterPosition(float yRatio = 0.5f) {

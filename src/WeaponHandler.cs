@@ -124,12 +124,12 @@ public class WeaponHandler : MonoBehaviour
     
     public void SetWeaponShader(SpriteRenderer spriteRenderer)
     {
-        var rank = CurrentWeapon?.RankController?.RankKeyword;
+        var rankKeyword = CurrentWeapon?.RankController?.RankKeyword;
         // With no rank keyword the material is left as the reset left it.
-        if (string.IsNullOrEmpty(rank)) return;
+        if (string.IsNullOrEmpty(rankKeyword)) return;
         if (spriteRenderer == null) return;
 
-        var keyword = spriteRenderer.material.shader.keywordSpace.FindKeyword(rank);
+        var keyword = spriteRenderer.material.shader.keywordSpace.FindKeyword(rankKeyword);
 
         if (!keyword.isValid) return;
         if (spriteRenderer.material.IsKeywordEnabled(in keyword)) return;
@@ -139,13 +139,13 @@ public class WeaponHandler : MonoBehaviour
 
     public void SetWeaponShader(ParticleSystem particleSystem)
     {
-        var rank = CurrentWeapon?.RankController?.RankKeyword;
-        if (string.IsNullOrEmpty(rank)) return;
+        var rankKeyword = CurrentWeapon?.RankController?.RankKeyword;
+        if (string.IsNullOrEmpty(rankKeyword)) return;
         if (particleSystem == null) return;
         var particleSystemRenderer = particleSystem.GetComponent<ParticleSystemRenderer>();
         var material = particleSystemRenderer.material;
 
-        var keyword = material.shader.keywordSpace.FindKeyword(rank);
+        var keyword = material.shader.keywordSpace.FindKeyword(rankKeyword);
 
         if (!keyword.isValid) return;
         if (material.IsKeywordEnabled(in keyword)) return;

@@ -381,7 +381,7 @@ public class BossHpSliderElement : HpSlider
         PoolManager.Release(particle);
     }
 
-    protected override void OnMaxHpChanged(float a, float value)
+    protected override void OnMaxHpChanged(float oldValue, float value)
     {
         // The tile shader's health value includes the current shield. Both segment modes are
         // turned off.
@@ -499,7 +499,7 @@ public class BossHpSliderElement : HpSlider
             .SetUpdate(isIndependentUpdate: true);
     }
 
-    public override void RemoveHpBar(AttackEvent a)
+    public override void RemoveHpBar(AttackEvent attackEvent)
     {
         HideTimerText();
         
@@ -520,7 +520,7 @@ public class BossHpSliderElement : HpSlider
         
         // Effects are released first. The container is notified before this element goes back to
         // the pool.
-        base.RemoveHpBar(a);
+        base.RemoveHpBar(attackEvent);
         NetworkSingleton<BossHpSlider>.Instance.OnElementRemoved(this); 
         PoolManager.Release(this);
     }

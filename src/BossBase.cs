@@ -606,9 +606,9 @@ public class BossBase : LivingEntityComponent, IPoolable, IPingable, ISummonable
         return (multiplier, attackMultiplier);
     }
 
-    private void OnFreezeChanged(bool obj)
+    private void OnFreezeChanged(bool isFreeze)
     {
-        if (obj) 
+        if (isFreeze) 
             StopAllSkills();
     }
     

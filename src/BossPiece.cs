@@ -438,22 +438,22 @@ public class BossPiece : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     {
         transform.position = startPos;
 
-        // Despite the names, these are speeds: force divided by _mass, e.g. 3 / 0.43 ≈ 6.98.
-        float mass = horizontalForce / _mass;
+        // Force divided by _mass gives the launch speeds, e.g. 3 / 0.43 ≈ 6.98.
+        float horizontalSpeed = horizontalForce / _mass;
 
-        float heightMass = heightForce / _mass;
+        float heightSpeed = heightForce / _mass;
 
         Vector2 randomOffset = new Vector2(
             Random.Range(-_randomOffsetRange, _randomOffsetRange),
             Random.Range(-_randomOffsetRange, _randomOffsetRange)
         );
 
-        _currentVelocity = (direction.normalized + randomOffset) * mass;
+        _currentVelocity = (direction.normalized + randomOffset) * horizontalSpeed;
 
         if (_heightTransform != null)
         {
             // Without a height transform the piece never gets vertical speed and just slides.
-            _heightVelocity = heightMass;
+            _heightVelocity = heightSpeed;
         }
 
         _bounceCount = 0;

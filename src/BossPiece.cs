@@ -485,13 +485,13 @@ public class BossPiece : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
         {
             _currentHeight = 0f;
 
-            float horizontalSpeed = Mathf.Abs(_heightVelocity);
+            float verticalSpeed = Mathf.Abs(_heightVelocity);
 
             // Each bounce removes another 8%. For example, bounce 3 keeps 1 - 3*0.08 = 0.76 of its
             // speed, before elasticity and the curve are applied.
             float energyLoss = 1f - (_bounceCount * _energyLossPerBounce);
 
-            float newVelocity = horizontalSpeed * _elasticity * energyLoss;
+            float newVelocity = verticalSpeed * _elasticity * energyLoss;
 
             newVelocity *= _bounceCurve.Evaluate(_bounceCount / _maxBounceCount);
 

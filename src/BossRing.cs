@@ -83,7 +83,7 @@ public class BossRing : NetworkBehaviour, IPoolable, IFloorReady
         }
     }
 
-    private void OnPlayerRemoved(int arg1, int arg2)
+    private void OnPlayerRemoved(int playerId, int connectionId)
     {
         Check();
     }

@@ -525,9 +525,9 @@ public class BossRing : NetworkBehaviour, IPoolable, IFloorReady
     }
 
     [ClientRpc]
-    private void RpcActivePillar(int pillarWaveCount)
+    private void RpcActivePillar(int pillarIndex)
     {
-        _pillars[pillarWaveCount].Active();
+        _pillars[pillarIndex].Active();
     }
 
     [ClientRpc]

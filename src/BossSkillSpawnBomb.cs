@@ -9,7 +9,7 @@ using UnityEngine.AI;
 public class BossSkillSpawnBomb : BossSkillHolder
 {
     [SerializeField] private List<Item> _bombs = new();
-    private static readonly int RifleHash = Animator.StringToHash("Throw");
+    private static readonly int ThrowHash = Animator.StringToHash("Throw");
 
     private MonsterItemHolder _monsterItemHolder;
     private bool _isAttack = false;
@@ -94,7 +94,7 @@ public class BossSkillSpawnBomb : BossSkillHolder
 
     protected override async UniTask Skill(CancellationToken cancellationToken)
     {
-        BossAnimator.SetTrigger(RifleHash);
+        BossAnimator.SetTrigger(ThrowHash);
         
         // The upper bound drops by one once a bomb has been chosen, because the loop skips the
         // previous index; with 4 bombs and a previous pick, random is 0..2 and maps onto the three

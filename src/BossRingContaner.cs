@@ -130,7 +130,7 @@ public class BossRingContaner : MonoSingleton<BossRingContaner>
         _currentBossRing = bossRing;
     }
 
-    private void OnMapChanged(MapContainer.MapEnum obj)
+    private void OnMapChanged(MapContainer.MapEnum map)
     {
         if (_currentBossRing != null)
         {

@@ -41,18 +41,18 @@ public class BossSkillSpawnBomb : BossSkillHolder
         
         if (Target != null && !(Target is LivingEntity entity && entity.IsDead))
         {
-            Vector2 botPos = BossBase.transform.position;
+            Vector2 bossPos = BossBase.transform.position;
             Vector2 targetPos = Target.transform.position;
             // Flight time is distance over throw speed; at 10 units and speed 5 the bomb needs 2
             // seconds, so the target is led by 2 seconds of its velocity.
-            float sec = (targetPos - botPos).magnitude / _monsterItemHolder.ItemHolder.ThrowSpeed;
+            float sec = (targetPos - bossPos).magnitude / _monsterItemHolder.ItemHolder.ThrowSpeed;
 
             Vector2 velocity = GetTargetVelocity(Target);
             // The lead is capped at the attack range so a fast target cannot pull the aim far away
             // from where it stands.
             targetPos += Vector2.ClampMagnitude(velocity * sec, Data.AttackRange);
             
-            Direction = (targetPos - botPos).normalized;
+            Direction = (targetPos - bossPos).normalized;
         
             BossWatch.SetWatchDir(Direction);
             _monsterItemHolder.Throw(targetPos);

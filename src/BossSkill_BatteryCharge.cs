@@ -158,16 +158,16 @@ public class BossSkill_BatteryCharge : BossSkillHolder
     {
         Rect attackAbleRect = GetAttackAbleRect();
 
-        Vector3 backgroundTrans = BossBase.transform.position;
+        Vector3 bossPosition = BossBase.transform.position;
         // The start spot lies on the top or bottom edge of the box around the target, whichever is
         // nearer the boss vertically, at the boss's x clamped into the box. Target at (0,0) and
         // boss at (5,1) gives (2,4).
-        float atA = Mathf.Clamp(backgroundTrans.x, attackAbleRect.xMin, attackAbleRect.xMax);
-        float atB = Mathf.Abs(backgroundTrans.y - attackAbleRect.yMin) < Mathf.Abs(backgroundTrans.y - attackAbleRect.yMax)
+        float startX = Mathf.Clamp(bossPosition.x, attackAbleRect.xMin, attackAbleRect.xMax);
+        float startY = Mathf.Abs(bossPosition.y - attackAbleRect.yMin) < Mathf.Abs(bossPosition.y - attackAbleRect.yMax)
             ? attackAbleRect.yMin
             : attackAbleRect.yMax;
 
-        return WorldBound.Clamp(new Vector2(atA, atB));
+        return WorldBound.Clamp(new Vector2(startX, startY));
     }
 
     private Vector3? GetTargetPosition()

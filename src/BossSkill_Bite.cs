@@ -890,9 +890,9 @@ public class BossSkill_Bite : BossSkill_Spike
         
         // 보스 이동 좌표 설정
         Vector3 targetLocalPos = direction - _moveOffset;
-        Vector3 localScale = this.RafflesiaBoss.HeadTransform.lossyScale;
-        targetLocalPos.x /= localScale.y;
-        targetLocalPos.y /= localScale.y;
+        Vector3 headScale = this.RafflesiaBoss.HeadTransform.lossyScale;
+        targetLocalPos.x /= headScale.y;
+        targetLocalPos.y /= headScale.y;
         
         // 시간 설정
         float startTime = Time.time;

@@ -15,7 +15,7 @@ public class BossSkill_CannonExit : BossSkillHolder
         public Transform ShotTransform;
     }
 
-    private static readonly int RifleHash = Animator.StringToHash("CannonExit");
+    private static readonly int CannonExitHash = Animator.StringToHash("CannonExit");
     private static readonly int RifleCountHash = Animator.StringToHash("RifleCount");
 
     [SerializeField] private List<BossBulletInfo> bulletInfos;
@@ -102,7 +102,7 @@ public class BossSkill_CannonExit : BossSkillHolder
     {
         for (int i = 0; i < Data.AttackCount; i++)
         {
-            BossAnimator.SetTrigger(RifleHash);
+            BossAnimator.SetTrigger(CannonExitHash);
             // Each trigger starts an animation whose event calls OnAttack. The 1.7 s wait sets the
             // spacing between volleys.
             await UniTask.WaitForSeconds(1.7f, cancellationToken: SkillCancellationTokenSource.Token);

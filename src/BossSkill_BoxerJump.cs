@@ -40,14 +40,14 @@ public class BossSkill_BoxerJump : BossSkillHolder
         
         // Converts the animation frame to seconds at 60 frames per second, scaled by the speed
         // multiplier. Example: frame 30 at 1x gives 0.5 s, and at 2x gives 0.25 s.
-        float jumpStartFrame = 0.01666666666666666666666666666667f * _jumpStartFrame / speedMultiplier;
+        float jumpStartTime = 0.01666666666666666666666666666667f * _jumpStartFrame / speedMultiplier;
         
-        await UniTask.WaitForSeconds(jumpStartFrame, cancellationToken:SkillCancellationTokenSource.Token);
+        await UniTask.WaitForSeconds(jumpStartTime, cancellationToken:SkillCancellationTokenSource.Token);
         
         RpcPlayJumpSound();
         // The flight fills the rest of the attack time, so the landing happens at attackTime. If
         // the jump frame comes after attackTime this becomes negative.
-        float moveTime = attackTime - jumpStartFrame;
+        float moveTime = attackTime - jumpStartTime;
         BossMove.MoveToTarget(_targetPosition, moveTime);
         await UniTask.WaitForSeconds(moveTime, cancellationToken:SkillCancellationTokenSource.Token);
         

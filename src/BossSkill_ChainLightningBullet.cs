@@ -160,10 +160,10 @@ public class BossSkill_ChainLightningBullet : BossSkillHolder
         await UniTask.Yield(cancellationToken);
         
         BossAnimator.SetBool(BossMove.IsMove, true);
-        Vector3 currentPos = BossBase.transform.position;
+        Vector3 movePosition = BossBase.transform.position;
         if (_positionType == PositionType.Center)
         {
-            currentPos = WorldBound.Center; //맵의 가운데로 추적
+            movePosition = WorldBound.Center; //맵의 가운데로 추적
         }
         else if (_positionType == PositionType.ChasePlayer)
         {
@@ -176,24 +176,24 @@ public class BossSkill_ChainLightningBullet : BossSkillHolder
             // same line. The plug is checked only if the consent is not that close.
             if (distanceToConsent < 3f)
             {
-                currentPos = consent.transform.position -
+                movePosition = consent.transform.position -
                              (consent.transform.position - BossBase.transform.position).normalized *
                              3f;
             }
             else if (distanceToPlug < 3f)
             {
-                currentPos = plug.transform.position -
+                movePosition = plug.transform.position -
                              (plug.transform.position - BossBase.transform.position).normalized * 3f;
             }
         }
 
         // The move time follows from the distance. For example, 8 units at _runSpeed 4 takes 2
         // seconds, and a zero distance takes 0 seconds.
-        float moveTime = Vector2.Distance(BossBase.transform.position, currentPos) / _runSpeed;
-        BossMove.MoveToTarget(currentPos, moveTime, Ease.Linear);
+        float moveTime = Vector2.Distance(BossBase.transform.position, movePosition) / _runSpeed;
+        BossMove.MoveToTarget(movePosition, moveTime, Ease.Linear);
 
-        var directionToPlayer = (currentPos - BossBase.transform.position).normalized;
-        BossWatch.SetWatchDir(directionToPlayer);
+        var moveDirection = (movePosition - BossBase.transform.position).normalized;
+        BossWatch.SetWatchDir(moveDirection);
         
         // The wait matches the tween length, so the boss is in place before firing.
         await UniTask.WaitForSeconds(moveTime, cancellationToken: cancellationToken);

@@ -324,7 +324,6 @@ public class BossSkill_ChainLightningBullet : BossSkillHolder
 
     private async UniTask ShotBullet(GameObject bullet, GameObject targetBullet = null)
     {
-        var cancelToken = BossBase.LifetimeCancellationToken;
         // Once the boss lifetime is cancelled, the bullet is not fired at all.
         if (BossBase.LifetimeCancellationToken.IsCancellationRequested)
         {

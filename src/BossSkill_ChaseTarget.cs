@@ -8,7 +8,7 @@ public class BossSkill_ChaseTarget : BossSkillHolder
 {
     [SerializeField] private float _floorAngle = 45f;
     [SerializeField] private float _chaseRange = 3f;
-    private float _moveTime;
+    private float _chaseStartTime;
     
     /// <summary>
     /// The chase cannot be picked while movement is locked.
@@ -53,7 +53,7 @@ public class BossSkill_ChaseTarget : BossSkillHolder
         BossMove.ChaseTarget(BossBase.SearchTarget.TargetEntity.Center, CurrentEntity.Stat.MoveSpeed.Value).Forget();
 
 
-        _moveTime = Time.time;
+        _chaseStartTime = Time.time;
         
         while (!cancellationToken.IsCancellationRequested)
         {
@@ -67,7 +67,7 @@ public class BossSkill_ChaseTarget : BossSkillHolder
             }
 
             // Elapsed time since the chase started, given to subclasses for time limits.
-            OnMoveUpdate(Time.time - _moveTime);
+            OnMoveUpdate(Time.time - _chaseStartTime);
 
             if (Vector2.Distance(BossBase.SearchTarget.TargetEntity.Center.position,
                     BossBase.CurrentEntity.Center.position) < ChaseRange)

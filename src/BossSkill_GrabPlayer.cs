@@ -149,7 +149,7 @@ public class BossSkill_GrabPlayer : BossSkillHolder
         BossMove.MoveToTarget(_mole.CurrentHole.transform.position, 0f);
         _attackCount = 0;
         RpcEffectOnOff(true);
-        await MoveMove(1.5f);
+        await MoveNearTarget(1.5f);
         await Attack();
     }
 
@@ -163,7 +163,7 @@ public class BossSkill_GrabPlayer : BossSkillHolder
         }
     }
 
-    private async UniTask MoveMove(float time)
+    private async UniTask MoveNearTarget(float time)
     {
         // Puts the boss two units from the target on the side facing its current hole before the
         // first grab.

@@ -79,9 +79,9 @@ public class BossSkill_HomingMissile : BossSkillHolder
         return UniTask.CompletedTask;
     }
     
-    private Vector2 GetPosition(float distance, float startRot, float endRot)
+    private Vector2 GetPosition(float distance, float startRot, float angleStep)
     {
-        Vector2 randomPos = GetRandomPositionInSector(startRot, endRot);
+        Vector2 randomPos = GetRandomPositionInSector(startRot, angleStep);
         return distance * randomPos;
     }
 

@@ -113,15 +113,15 @@ public class BossSkill_IncreaseMap : BossSkillHolder
 
         Vector3 pos = (Vector3)WorldBound.Center;
         float distance = Vector2.Distance(CurrentEntity.transform.position, pos);
-        // The divisor gives speed for a 6 second walk. For 12 units it is 2, and the wait below is
-        // also 2 seconds.
-        float moveSpeed = distance / 6f; // 6m / s
-        BossMove.MoveToTarget(pos, moveSpeed);
+        // At 6 units a second the walk takes distance / 6 seconds. For 12 units it is 2, and the
+        // wait below is also 2 seconds.
+        float moveTime = distance / 6f; // 6m / s
+        BossMove.MoveToTarget(pos, moveTime);
         Vector3 dir = pos - CurrentEntity.transform.position;
         dir = dir.normalized;
         BossWatch.SetWatchDir(dir);
 
-        await UniTask.WaitForSeconds(moveSpeed, cancellationToken: cancellationToken);
+        await UniTask.WaitForSeconds(moveTime, cancellationToken: cancellationToken);
 
         BossAnimator.SetBool(BossMove.IsMove, false);
 

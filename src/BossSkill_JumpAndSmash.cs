@@ -167,10 +167,10 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
         
         EaterBoss.RandomDestruct();
         EaterBoss.IsGrounded = true;
-        float ratio = _attackRange * EaterBoss.BossScale;
+        float range = _attackRange * EaterBoss.BossScale;
         float yRatio = YRatio;
         // The hit radius here is not multiplied by 1.5, unlike the warning and eat radius.
-        RpcAttackInRange(ratio, default, yRatio, true);
+        RpcAttackInRange(range, default, yRatio, true);
         SpawnSkillEffect1();
         
         MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData()
@@ -212,8 +212,8 @@ public class BossSkill_JumpAndSmash : BossSkillHolder
         }
         
         Gizmos.color = Color.red;
-        float ratio = _attackRange * EaterBoss.BossScale * 1.5f;
-        GizmosExtensions.DrawWireArc2(transform.position, Vector3.forward, 360, ratio, 20, YRatio);
+        float range = _attackRange * EaterBoss.BossScale * 1.5f;
+        GizmosExtensions.DrawWireArc2(transform.position, Vector3.forward, 360, range, 20, YRatio);
     }
     
     /// <summary>

@@ -53,10 +53,10 @@ public class BossSkill_JumpAndSmashSmash : BossSkill_JumpAndSmash
         }
         
         EaterBoss.IsGrounded = true;
-        float ratio = AttackRange * EaterBoss.BossScale * 1.5f;
+        float range = AttackRange * EaterBoss.BossScale * 1.5f;
         float yRatio = YRatio;
         // Unlike the first landing, this hit radius includes the 1.5 factor.
-        RpcAttackInRange(ratio, default, yRatio, true);
+        RpcAttackInRange(range, default, yRatio, true);
         SpawnSkillEffect1();
         MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData()
         {

@@ -168,11 +168,11 @@ public class BossSkill_MaceSmash : BossSkillHolder
         // The list is rebuilt every smash with every non-AI player, and each client removes itself
         // through WaitRpc.
         _playerWaitList.Clear();
-        foreach (var VARIABLE in PlayerManager.Players)
+        foreach (var player in PlayerManager.Players)
         {
-            if (VARIABLE.Player.IsAI)
+            if (player.Player.IsAI)
                 continue;
-            _playerWaitList.Add(VARIABLE.PlayerId);
+            _playerWaitList.Add(player.PlayerId);
         }
         WaitRpc();
     }

@@ -229,7 +229,7 @@ public class BossSkill_MaceSmash : BossSkillHolder
         // Cycles through three sounds by smash number, taking every third one first, then even
         // ones.
         int n = _tryEscapeCount + 1;
-        SoundEnum soundEnum = (SoundEnum)(n % 3 == 0 ? 195 : n % 2 == 0 ? 194 : 193);
+        SoundEnum soundEnum = n % 3 == 0 ? SoundEnum.MaceSmash3 : n % 2 == 0 ? SoundEnum.MaceSmash2 : SoundEnum.MaceSmash1;
         MonoSingleton<SoundManager>.Instance.PlaySound(new SoundData
         {
             SoundEnum = soundEnum, Volume = 3, MinDistance = 6, MaxDistance = 16, Position = pos,

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class BossSkill_MeleeCannon : BossSkillHolder
 {
-    private static readonly int RifleHash = Animator.StringToHash("MeleeCannon");
+    private static readonly int MeleeCannonHash = Animator.StringToHash("MeleeCannon");
 
     [SerializeField] private List<BossBulletInfo> bulletInfos;
 
@@ -49,7 +49,7 @@ public class BossSkill_MeleeCannon : BossSkillHolder
     protected override UniTask Skill(CancellationToken cancellationToken)
     {
         BossWatch.SetWatchDir(new Vector2(Direction.x, 0), 0f, Ease.Linear);
-        BossAnimator.SetTrigger(RifleHash);
+        BossAnimator.SetTrigger(MeleeCannonHash);
         return UniTask.CompletedTask;
     }
 

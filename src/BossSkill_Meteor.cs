@@ -12,7 +12,7 @@ public class BossSkill_Meteor : BossSkillHolder
     [SerializeField] private float _attackDelay = 0.5f;
     private readonly float _explodeDelay = 0.75f;
     
-    private static readonly int MeteorHash = Animator.StringToHash("Attack");
+    private static readonly int AttackHash = Animator.StringToHash("Attack");
 
     public override bool Weaved()
     {
@@ -21,7 +21,7 @@ public class BossSkill_Meteor : BossSkillHolder
 
     protected override async UniTask Skill(System.Threading.CancellationToken cancellationToken)
     {
-        BossAnimator.SetTrigger(MeteorHash);
+        BossAnimator.SetTrigger(AttackHash);
         
         for (int i = 0; i < _meteorCount; i++)
         {

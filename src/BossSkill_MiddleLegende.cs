@@ -109,11 +109,11 @@ public class BossSkill_MiddleLegende : BossSkillHolder, ISkrrBossSkill
         Vector2 centerPosition = Vector2.zero;
         // This value is used both as the tween speed and as the wait in seconds. For example, a
         // distance of 6 with MoveSpeed 1 gives 1.
-        float moveSpeed = Vector2.Distance(transform.position, centerPosition) * CurrentEntity.Stat.MoveSpeed.Value / 6;
-        BossMove.MoveToTarget(centerPosition, moveSpeed);
+        float moveDuration = Vector2.Distance(transform.position, centerPosition) * CurrentEntity.Stat.MoveSpeed.Value / 6;
+        BossMove.MoveToTarget(centerPosition, moveDuration);
         BossWatch.SetWatchDir(centerPosition - (Vector2)BossBase.transform.position);
         
-        await UniTask.WaitForSeconds(moveSpeed, cancellationToken: cancellationToken);
+        await UniTask.WaitForSeconds(moveDuration, cancellationToken: cancellationToken);
         
         BossAnimator.SetBool(BossMove.IsMove, false);
                

@@ -420,23 +420,23 @@ public class BossSkill_MiddleLegende2 : BossSkillHolder, ISkrrBossSkill
     private void ShotBullet(Vector2 direction)
     {
         Vector2 shotPos = (Vector2)_shotTransform.position + direction.normalized;
-        var build = new AttackEventBuilder(CurrentEntity, Data.AttackDamage * CurrentEntity.Stat.AttackDamage.Value)
+        var attackEvent = new AttackEventBuilder(CurrentEntity, Data.AttackDamage * CurrentEntity.Stat.AttackDamage.Value)
             .SetKnockBackTime(0)
             .CalculateCritical(CurrentEntity)
             .Build();
-        NetworkSingleton<BulletManager>.Instance.CreateBullet(shotPos, (shotPos) + direction.normalized, _bulletType, SkillScale, _bulletSpeed, build);
+        NetworkSingleton<BulletManager>.Instance.CreateBullet(shotPos, (shotPos) + direction.normalized, _bulletType, SkillScale, _bulletSpeed, attackEvent);
     }
 
     [Server]
     private void ShotScrewBullet(Vector2 direction)
     {
-        var build = new AttackEventBuilder(CurrentEntity, GetDamage)
+        var attackEvent = new AttackEventBuilder(CurrentEntity, GetDamage)
             .SetKnockBackTime(0)
             .CalculateCritical(CurrentEntity)
             .Build();
         // The second point is the direction turned 90 degrees, which sets the screw's start.
         // MinRadius keeps the bullet out at the ring radius.
-        ScrewBullet screw = NetworkSingleton<BulletManager>.Instance.CreateBullet(_shotTransform.position, _shotTransform.position + Quaternion.Euler(0, 0, 90) * direction.normalized, BulletType.ScrewBullet, SkillScale, 10f, build) as ScrewBullet;
+        ScrewBullet screw = NetworkSingleton<BulletManager>.Instance.CreateBullet(_shotTransform.position, _shotTransform.position + Quaternion.Euler(0, 0, 90) * direction.normalized, BulletType.ScrewBullet, SkillScale, 10f, attackEvent) as ScrewBullet;
         if (screw != null)
         {
             screw.MinRadius = _screwProjectileOffset;

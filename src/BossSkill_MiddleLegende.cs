@@ -107,7 +107,7 @@ public class BossSkill_MiddleLegende : BossSkillHolder, ISkrrBossSkill
         BossAnimator.SetBool(BossMove.IsMove, true);
         // 화면 중앙으로 이동
         Vector2 centerPosition = Vector2.zero;
-        // This value is used both as the tween speed and as the wait in seconds. For example, a
+        // This value is both the tween's duration and the wait, in seconds. For example, a
         // distance of 6 with MoveSpeed 1 gives 1.
         float moveDuration = Vector2.Distance(transform.position, centerPosition) * CurrentEntity.Stat.MoveSpeed.Value / 6;
         BossMove.MoveToTarget(centerPosition, moveDuration);

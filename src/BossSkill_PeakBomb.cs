@@ -79,9 +79,9 @@ public class BossSkill_PeakBomb : OresterSkill_DigAttack
 
     public override void OnCreateEffect()
     {
-        foreach (var VARIABLE in _downParticleSystems)
+        foreach (var downParticleSystem in _downParticleSystems)
         {
-            VARIABLE.Play();
+            downParticleSystem.Play();
         }
         base.OnCreateEffect();
     }

@@ -87,7 +87,7 @@ public static class Define
         SceneManager.sceneLoaded += OnSceneLoaded;
     }
 
-    private static void OnSceneLoaded(Scene arg0, LoadSceneMode arg1)
+    private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
         _mainCam = null;
         _uiCam = null;

@@ -169,10 +169,9 @@ public class DevilStigmaSelectUI : NetworkSingleton<DevilStigmaSelectUI>, IShare
 
     private Data.Stigma.Stigma[] GetDevilStigmaDataList()
     {
-        Data.Stigma.Stigma[] stigmaDataArray = NetworkSingleton<Stigma.StigmaHolder>.Instance
+        return NetworkSingleton<Stigma.StigmaHolder>.Instance
             .GetRandomStigmasByType(stigmaUIList.Count, StigmaType.Devil)
             .Select(Database.Search<Data.Stigma.Stigma>).ToArray();
-        return stigmaDataArray;
     }
 
     /// <summary>

@@ -277,11 +277,11 @@ public class DevilStigmaSelectUI : NetworkSingleton<DevilStigmaSelectUI>, IShare
         stigmaUIList[index].OnSelectedAsync().Forget();
         for (var i = 0; i < stigmaUIList.Count; i++)
         {
-            var stigma = stigmaUIList[i];
-            stigma.SetInteractable(false);
+            var stigmaUI = stigmaUIList[i];
+            stigmaUI.SetInteractable(false);
             if (i != index)
             {
-                stigma.HideAsync().Forget();
+                stigmaUI.HideAsync().Forget();
             }
         }
 

@@ -18,10 +18,10 @@ public class DevilWeaponSpawner : NetworkBehaviour
         // OnStartClient also runs on the host, and this check keeps pure clients from spawning a
         // second weapon.
         if (!NetworkServer.active) return;
-        var legendWeaponId = Database.GetAll<DarkLegendWeaponStat>();
+        var legendWeaponStats = Database.GetAll<DarkLegendWeaponStat>();
         Data.Items.Item target = Database.GetAll<Data.Items.Item>()
             .Where(x => x.Type.HasFlagNonAlloc(ItemType.Weapon))
-            .Where(x => legendWeaponId.Any(y => y.Id == x.Id))
+            .Where(x => legendWeaponStats.Any(y => y.Id == x.Id))
             .RandomPick();
         // Null when no item matches both filters; then nothing spawns.
         if(target == null)  return;

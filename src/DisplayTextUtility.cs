@@ -44,7 +44,7 @@ public static class DisplayTextUtility
         }
     }
 
-    private static void OnSceneLoaded(Scene arg0, LoadSceneMode arg1)
+    private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
         _displayTextCanvas = null;
         _activeDisplayTexts.Clear();

@@ -20,9 +20,9 @@ namespace DisplayTextAnimations.TransformAnimation
             bool isLeft = Random.Range(0,2) == 0;
             // The angle is measured from straight up (90°). For example, 20° to the left gives
             // 110°, which has a negative x.
-            var rad = Random.Range(AngleMin, AngleMax) * (isLeft ? -1 : 1) + 90;
+            var angle = Random.Range(AngleMin, AngleMax) * (isLeft ? -1 : 1) + 90;
             
-            var randomPos = new Vector2(Mathf.Cos(rad * Mathf.Deg2Rad), Mathf.Sin(rad * Mathf.Deg2Rad));
+            var randomPos = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad));
             
             randomPos.Normalize();
             // Random.Range with floats picks a distance between RadiusMin and RadiusMax.
@@ -51,9 +51,9 @@ namespace DisplayTextAnimations.TransformAnimation
         protected override Tween Tween(DisplayText target)
         {
             // Same as the random jump, but the side is fixed by IsLeft.
-            var rad = Random.Range(AngleMin, AngleMax) * (IsLeft ? 1 : -1) + 90;
+            var angle = Random.Range(AngleMin, AngleMax) * (IsLeft ? 1 : -1) + 90;
             
-            var randomPos = new Vector2(Mathf.Cos(rad * Mathf.Deg2Rad), Mathf.Sin(rad * Mathf.Deg2Rad));
+            var randomPos = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad));
             
             randomPos.Normalize();
             randomPos *= Random.Range(RadiusMin, RadiusMax);

@@ -304,12 +304,12 @@ public class EaterBoss : BossBase
         Item item = e.Item;
         if (item != null && item.isPlayerItem)
         {
-            Player component = item.GetComponent<Player>();
-            component.Stat.AttackSpeed.RemoveStatModifierFromSource(this);
+            Player player = item.GetComponent<Player>();
+            player.Stat.AttackSpeed.RemoveStatModifierFromSource(this);
             if (NetworkServer.active)
-                StopDrain(component);
+                StopDrain(player);
 
-            ClientSetPlayerUnEaten(component);
+            ClientSetPlayerUnEaten(player);
         }
 
         if (e.ItemHolder == null)

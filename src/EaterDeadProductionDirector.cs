@@ -157,8 +157,7 @@ public class EaterDeadProductionDirector : DeadProductionDirector
             Vector3 direction = targetPosition - playerTransform.position;
             // Horizontal part is reduced to its sign, so the boss faces only left or right, with
             // the vertical offset kept.
-            float directionX = Mathf.Sign(direction.x);
-            direction.x = directionX;
+            direction.x = Mathf.Sign(direction.x);
 
             BossBase.BossWatch.SetWatchDir(direction.normalized);
             

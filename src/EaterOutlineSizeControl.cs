@@ -30,10 +30,10 @@ public class EaterOutlineSizeControl : MonoBehaviour
 
         // lossyScale에서 절댓값을 취하는 방식은 유지하되, 최대한 성긴 계산을 위해 max 사용
         Vector3 targetScale = (_targetTransform != null ? _targetTransform : transform).lossyScale;
-        float sizeX = Mathf.Max(Mathf.Abs(targetScale.x), Mathf.Abs(targetScale.y));
+        float size = Mathf.Max(Mathf.Abs(targetScale.x), Mathf.Abs(targetScale.y));
         
         // InverseLerp clamps to 0..1. With base 1 and max 1.5, a scale of 1.25 gives 0.5.
-        float progress = Mathf.InverseLerp(_baseSize, _maxSize, sizeX);
+        float progress = Mathf.InverseLerp(_baseSize, _maxSize, size);
 
         _materialCopy.SetFloat(ProgressHash, progress);
     }

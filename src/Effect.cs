@@ -341,9 +341,9 @@ public class Effect : MonoBehaviour, IDisposable
         // This looks only at active children, while _particleSystems also holds inactive ones, so
         // an effect made only of inactive particle systems counts as empty.
         var particleSystem = GetComponentInChildren<ParticleSystem>();
-        var visualEffects = _visualEffects.Any(vfx => vfx);
+        var anyVisualEffect = _visualEffects.Any(vfx => vfx);
 
-        return particleSystem || visualEffects;
+        return particleSystem || anyVisualEffect;
     }
 
     #endregion

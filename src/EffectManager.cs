@@ -149,12 +149,12 @@ public class EffectManager : NetworkSingleton<EffectManager>
         // Rotation turns +x onto dir; z was cleared first so the rotation stays in the 2D plane.
         go.transform.SetPositionAndRotation(position, Quaternion.FromToRotation(Vector3.right, dir));
 
-        if (!go.TryGetComponent<Effect>(out var animator))
+        if (!go.TryGetComponent<Effect>(out var effect))
         {
-            animator = go.AddComponent<Effect>();
+            effect = go.AddComponent<Effect>();
         }
 
-        return animator;
+        return effect;
     }
 
     public Effect CreateEffect(GameObject handEffect, Vector2 targetPos)
@@ -162,12 +162,12 @@ public class EffectManager : NetworkSingleton<EffectManager>
         var go = PoolManager.Get(handEffect);
         go.transform.position = targetPos;
 
-        if (!go.TryGetComponent<Effect>(out var animator))
+        if (!go.TryGetComponent<Effect>(out var effect))
         {
-            animator = go.AddComponent<Effect>();
+            effect = go.AddComponent<Effect>();
         }
 
-        return animator;
+        return effect;
     }
 
     /// <summary>
@@ -242,10 +242,10 @@ public class EffectManager : NetworkSingleton<EffectManager>
         var go = PoolManager.Get(effectPrefab);
         go.transform.position = position;
 
-        if (!go.TryGetComponent<WeaponEffect>(out var animator))
-            animator = go.AddComponent<WeaponEffect>();
+        if (!go.TryGetComponent<WeaponEffect>(out var weaponEffect))
+            weaponEffect = go.AddComponent<WeaponEffect>();
 
-        animator.SetWeaponDist(range);
+        weaponEffect.SetWeaponDist(range);
         // Mirrors the swing when the angle points left (beyond ±90 degrees), unless upperAttack,
         // which inverts that choice.
         if (Mathf.Abs(angle) > 90 ? !upperAttack : upperAttack) // xor
@@ -259,7 +259,7 @@ public class EffectManager : NetworkSingleton<EffectManager>
             go.transform.rotation = Quaternion.Euler(0, 0, angle);
         }
 
-        return animator;
+        return weaponEffect;
     }
 
     /// <summary>
@@ -277,13 +277,13 @@ public class EffectManager : NetworkSingleton<EffectManager>
         var go = PoolManager.Get(effectPrefab);
         go.transform.position = position;
 
-        if (!go.TryGetComponent<WeaponEffect>(out var animator))
-            animator = go.AddComponent<WeaponEffect>();
+        if (!go.TryGetComponent<WeaponEffect>(out var weaponEffect))
+            weaponEffect = go.AddComponent<WeaponEffect>();
 
-        animator.SetWeaponDist(range);
+        weaponEffect.SetWeaponDist(range);
         go.transform.rotation = Quaternion.Euler(0, 0, angle);
 
-        return animator;
+        return weaponEffect;
     }
 
     private void CreateExplosionEffect(Vector3 position, float radius)

@@ -110,8 +110,8 @@ public class EffectManager : NetworkSingleton<EffectManager>
         dir.x = Mathf.Abs(dir.x);
 
         var devilEffect = CreateEffect(PreloadedAssets.DevilEffect, position + Vector3.up * 0.1f, dir);
-        var dirEffectScale = devilEffect.transform.localScale;
-        devilEffect.transform.localScale = new Vector3(dirEffectScale.x * (flipped ? -1 : 1), dirEffectScale.y, dirEffectScale.z);
+        var devilEffectScale = devilEffect.transform.localScale;
+        devilEffect.transform.localScale = new Vector3(devilEffectScale.x * (flipped ? -1 : 1), devilEffectScale.y, devilEffectScale.z);
         return devilEffect;
     }
 

@@ -157,9 +157,9 @@ public class EffectManager : NetworkSingleton<EffectManager>
         return effect;
     }
 
-    public Effect CreateEffect(GameObject handEffect, Vector2 targetPos)
+    public Effect CreateEffect(GameObject effectPrefab, Vector2 targetPos)
     {
-        var go = PoolManager.Get(handEffect);
+        var go = PoolManager.Get(effectPrefab);
         go.transform.position = targetPos;
 
         if (!go.TryGetComponent<Effect>(out var effect))

@@ -93,9 +93,9 @@ public class EmptyTrail : MonoBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
         PoolManager.Release(this);
     }
 
-    public void SetDuration(float attackSpeedValue)
+    public void SetDuration(float duration)
     {
-        ReduceAlphaOverTime(attackSpeedValue).Forget();
+        ReduceAlphaOverTime(duration).Forget();
     }
 
     /// <summary>

@@ -22,13 +22,13 @@ namespace Floor
             foreach (var element in _elements)
                 ratioSum += element.Ratio;
             var randomValue = Random.Range(0, ratioSum);
-            var chosenRatio = 0;
+            var ratioAccumulator = 0;
 
             foreach (var element in _elements)
             {
-                chosenRatio += element.Ratio;
+                ratioAccumulator += element.Ratio;
                 
-                if(randomValue < chosenRatio)
+                if(randomValue < ratioAccumulator)
                     return element.Element;
             }
             return null;

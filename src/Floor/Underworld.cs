@@ -130,7 +130,7 @@ namespace Floor
         protected override void Awake()
         {
             base.Awake();
-            InitializeWaveInfos();
+            InitializeFloorInfos();
             UnderworldRatioController.Initialize();
         }
 
@@ -157,7 +157,7 @@ namespace Floor
             _isUnderworld.Value = true;
         }
 
-        private void InitializeWaveInfos()
+        private void InitializeFloorInfos()
         {
             // Sorted by the numeric value of FloorNumber so "10" comes after "9"; one non-numeric
             // entry stops the whole load.

@@ -138,14 +138,14 @@ namespace Floor
         {
             if (NetworkServer.active)
             {
-                var item = NetworkPoolManager.Get(
+                var itemSpawner = NetworkPoolManager.Get(
                     underworldItemSpawnerPrefab,
                     Vector3.zero,
                     Quaternion.identity
                 );
 
-                item.SpawnDataArray = spawnerData;
-                item.Initialize(this);
+                itemSpawner.SpawnDataArray = spawnerData;
+                itemSpawner.Initialize(this);
             }
 
             if (Define.CinemachineCamera)

@@ -195,17 +195,17 @@ namespace Floor
                 // doorSlots[2] and its slots 0 to 2.
                 var pos = doorSlots.doorSlots[doorPresetsCount - 1].slots[i].transform.position;
 
-                var item = SummonDoorInternal(door, pos);
+                var spawnedDoor = SummonDoorInternal(door, pos);
 
                 // Only the timed door listens for OnSpawnChain; the others never lock the rest.
                 if (timerDoor == i)
                 {
-                    item.PlayTimerOnUnlock = true;
-                    item.OnSpawnChain += OnSpawnChain;
+                    spawnedDoor.PlayTimerOnUnlock = true;
+                    spawnedDoor.OnSpawnChain += OnSpawnChain;
                 }
                 else
                 {
-                    item.PlayTimerOnUnlock = false;
+                    spawnedDoor.PlayTimerOnUnlock = false;
                 }
 
                 doors.Add(door);
@@ -226,8 +226,8 @@ namespace Floor
 
         private UnderworldDoor SummonDoorInternal(Data.Underworld.Door doorData, Vector3 doorPosition)
         {
-            var itemObject = NetworkPoolManager.Get(doorData.Prefab.Value, doorPosition, Quaternion.identity);
-            var doorEvent = itemObject.GetComponent<UnderworldDoor>();
+            var doorObject = NetworkPoolManager.Get(doorData.Prefab.Value, doorPosition, Quaternion.identity);
+            var doorEvent = doorObject.GetComponent<UnderworldDoor>();
             var room = Database.Search<Data.Underworld.Room>(mapId);
             // Each door's time limit comes from the current room's data, not from the door's own
             // data.

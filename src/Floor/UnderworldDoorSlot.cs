@@ -39,7 +39,7 @@ namespace Floor
                 .Subscribe(OnFloorChanged);
 
             // The float Range result is truncated, so with (2, 5) the count is 2 to 4.
-            _remainingFloorCount = (uint)Random.Range(_remainingDoorRatios.x, _remainingDoorRatios.y);
+            _remainingFloorCount = (uint)Random.Range(_remainingFloorCountRange.x, _remainingFloorCountRange.y);
         }
         
         private void OnBadgeChanged(Badge badge)
@@ -80,7 +80,7 @@ namespace Floor
             {
                 // Each completion restarts the countdown of floors before the special door may
                 // appear.
-                _remainingFloorCount = (uint)Random.Range(_remainingDoorRatios.x, _remainingDoorRatios.y);
+                _remainingFloorCount = (uint)Random.Range(_remainingFloorCountRange.x, _remainingFloorCountRange.y);
             }
         }
         
@@ -110,7 +110,7 @@ namespace Floor
 
 
         
-        private Vector2 _remainingDoorRatios = new(2, 5);
+        private Vector2 _remainingFloorCountRange = new(2, 5);
         private uint _remainingFloorCount;
         public void Dispose()
         {

@@ -519,7 +519,7 @@ namespace Floor
                 return;
             }
 
-            string monsterCount = entityCount.ToString();
+            string entityCountText = entityCount.ToString();
             // Above 10 the colour moves from the remaining colour toward the clear colour as the
             // count drops, for example max 50 and count 30 gives 1 - 20/40 = 0.5. At 10 or below
             // it is fully the clear colour.
@@ -549,7 +549,7 @@ namespace Floor
                 }
             }
 
-            string coloredText = $"<color=#{ToHex(targetColor)}>{monsterCount}</color>";
+            string coloredText = $"<color=#{ToHex(targetColor)}>{entityCountText}</color>";
             GoalUI.Instance.ShowGoalText("UI_GoalKillAll", coloredText);
         }
 
@@ -559,8 +559,8 @@ namespace Floor
 
             if (count > 0)
             {
-                string hexGoalCountColor = $"<color=#{ToHex(goalCountColor)}>{count}</color>";
-                GoalUI.Instance.ShowGoalText(text, hexGoalCountColor);
+                string coloredCount = $"<color=#{ToHex(goalCountColor)}>{count}</color>";
+                GoalUI.Instance.ShowGoalText(text, coloredCount);
             }
             else
             {

@@ -233,7 +233,7 @@ namespace Floor
                 // or the database has no match.
                 Data.Waves.Wave wave = name != null && Database.TrySearch(name, out Data.Waves.Wave result) ? result : null;
 
-                WaveInfo waveInfo = new()
+                return new WaveInfo
                 {
                     Name = name ?? "Unknown Wave",
                     Type = wave != null ? wave.Type : default,
@@ -242,7 +242,6 @@ namespace Floor
                     TotalManagerTypeCount = GetTotalCount(waveData, SummonType.Manager),
                     AdditionalRewordItems = new System.Collections.Generic.List<Tutorials.RewordItem>()
                 };
-                return waveInfo;
             }
             catch (System.Exception e)
             {

@@ -112,7 +112,7 @@ public class FloorAttack : MonoBehaviour, IPoolable
                 .SetTarget(target)
                 .SetDirection(direction.normalized)
                 .SetStrength(_data.KnockBackPower)
-                .SetKnockBackTime(((LivingEntity)Attacker).Stat.KnockBackTime.Value)
+                .SetKnockBackTime(livingEntity.Stat.KnockBackTime.Value)
                 .CalculateCritical(livingEntity)
                 .SetKnockBackTime(0).Build();
             damageTaker.TakeDamage(attackEvent);

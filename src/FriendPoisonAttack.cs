@@ -15,10 +15,10 @@ public class FriendPoisonAttack : BangSnapAttack
     {
         base.Awake();
         _attackFriend = GetComponent<AttackFriend>();
-        OnStartAttackEvent += OnOnStartAttackEvent;
+        OnStartAttackEvent += OnAttackStarted;
     }
 
-    private void OnOnStartAttackEvent(Vector2 direction)
+    private void OnAttackStarted(Vector2 direction)
     {
         // Runs alongside the attack; it picks a target and keeps this object on top of it.
         FindTargetTask().Forget();

@@ -44,8 +44,8 @@ public class FriendPoisonAttack : BangSnapAttack
     protected override bool AttackTarget(Entity target)
     {
         
-        var takeDamage = target.GetComponentInParent<IDamageTaker>();
-        if (takeDamage == null || !CurrentEntity.CanDamage(target))
+        var damageTaker = target.GetComponentInParent<IDamageTaker>();
+        if (damageTaker == null || !CurrentEntity.CanDamage(target))
             return false;
 
         Vector2 dir = (target.CenterPos - CurrentEntity.CenterPos).normalized;
@@ -63,7 +63,7 @@ public class FriendPoisonAttack : BangSnapAttack
 
         CreateEffectByLayer(target);
 
-        takeDamage.TakeDamage(attackEvent);
+        damageTaker.TakeDamage(attackEvent);
         
         return true;
     }

@@ -33,15 +33,15 @@ public class GameStateManager : MonoSingleton<GameStateManager>
         // emits false once and never updates.
         IsNightTime = Observable.Create<bool>(observer =>
         {
-            DayCycleManager nightCheck = NetworkSingleton<DayCycleManager>.Instance;
-            if (nightCheck != null)
+            DayCycleManager dayCycleManager = NetworkSingleton<DayCycleManager>.Instance;
+            if (dayCycleManager != null)
             {
-                observer.OnNext(nightCheck.DayCycleType == DayCycleType.Night);
+                observer.OnNext(dayCycleManager.DayCycleType == DayCycleType.Night);
                 DayCycleManager.OnDayStatusChangeDelegate onStatusChanged = type => observer.OnNext(type == DayCycleType.Night);
-                nightCheck.OnStatusChanged += onStatusChanged;
+                dayCycleManager.OnStatusChanged += onStatusChanged;
                 // Unsubscribing on dispose keeps the manager from holding this observer after the
                 // property is disposed.
-                return Disposable.Create(()=>nightCheck.OnStatusChanged -= onStatusChanged);
+                return Disposable.Create(()=>dayCycleManager.OnStatusChanged -= onStatusChanged);
             }
             observer.OnNext(false);
             return Disposable.Empty;

@@ -82,22 +82,22 @@ public static class GameStatistic
     }
 
     // Syncs statistics data from the server to the clients
-    private static void OnSyncStatisticMessage(SyncStatisticMessage obj)
+    private static void OnSyncStatisticMessage(SyncStatisticMessage message)
     {
         // Key detection
-        if (!Statistics.ContainsKey(obj.Type))
+        if (!Statistics.ContainsKey(message.Type))
         {
             // Guards against a type the client does not know yet, even though Init creates every
             // enum value.
-            Statistics.Add(obj.Type, new Dictionary<int, float>());
+            Statistics.Add(message.Type, new Dictionary<int, float>());
         }
-        if (!Statistics[obj.Type].ContainsKey(obj.Id))
+        if (!Statistics[message.Type].ContainsKey(message.Id))
         {
-            Statistics[obj.Type].Add(obj.Id, 0);
+            Statistics[message.Type].Add(message.Id, 0);
         }
 
         // Score handling
-        Statistics[obj.Type][obj.Id] = obj.Score;
+        Statistics[message.Type][message.Id] = message.Score;
 
         // Raised only on clients after a sync; score changes on the server do not raise it.
         OnUpdated?.Invoke();

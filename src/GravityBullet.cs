@@ -134,11 +134,11 @@ public class GravityBullet : Bullet
         {
             // Part of the player's movement or roll velocity is added to the shot; the larger of
             // the plain and combined speeds is kept, so moving backward never slows it.
-            Vector2 targetVelocity =
+            Vector2 inheritedVelocity =
                 0.8f * (Player.State.HasState(PlayerState.Roll)
                         ? Player.PlayerRoll.RollingVelocity : Player.Move.Rigidbody2D.linearVelocity);
             Vector2 originVelocity = Speed * _originDir;
-            Speed = Mathf.Max(originVelocity.magnitude, (targetVelocity + originVelocity).magnitude);
+            Speed = Mathf.Max(originVelocity.magnitude, (inheritedVelocity + originVelocity).magnitude);
         }
 
         _currentYBound = _yBound;

@@ -90,17 +90,17 @@ namespace InGameEvent.Item
         {
             if (NetworkServer.active)
             {
-                var valueBefore = attackEvent.damage;
+                var hitDamage = attackEvent.damage;
                 if (attackEvent.damageType.HasAnyFlag(DamageType.Explosion))
                 {
                     // Explosions deal four times damage, and the local copy is scaled too so the
                     // stage math sees the same amount.
-                    valueBefore *= 4;
+                    hitDamage *= 4;
                     attackEvent.damage *= 4;
                 }
                 
                 // Total damage after this hit, e.g. max 100, health 60 and hit 30 give 70.
-                var damageTaken = ItemLivingEntity.Stat.MaxHealth.Value - (ItemLivingEntity.Health - valueBefore);
+                var damageTaken = ItemLivingEntity.Stat.MaxHealth.Value - (ItemLivingEntity.Health - hitDamage);
                 // One hit can cross several stages at once; each crossing gives its own drop,
                 // score point and tutorial mark.
                 while (damageTaken >= (_spriteIndex + 1) * _dividedHealth && _spriteIndex < oreSprites.Length)

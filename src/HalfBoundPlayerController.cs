@@ -37,11 +37,11 @@ public class HalfBoundPlayerController : MonoBehaviour
         if (customConfiner.BoundingShape2D is BoxCollider2D boxCollider)
         {
             // Half extents in world units, taking the collider's scale into account.
-            Vector3 boxSize = boxCollider.size * boxCollider.transform.lossyScale / 2;
+            Vector3 halfBoxSize = boxCollider.size * boxCollider.transform.lossyScale / 2;
 
             var center = boxCollider.transform.TransformPoint(boxCollider.offset);
-            var min = center - boxSize;
-            var max = center + boxSize;
+            var min = center - halfBoxSize;
+            var max = center + halfBoxSize;
 
             var activeCamera = Camera.main;
             if (activeCamera != null)

@@ -23,11 +23,11 @@ public class HomingMissile : Bullet
         List<Entity> entities =
             MonoSingleton<EntityManager>.Instance.GetEntitiesByType(attackEvent.attacker.Data.AttackTargets);
         float minTriangleAngle = float.MaxValue;
-        foreach (Entity value in entities)
+        foreach (Entity entity in entities)
         {
-            if (value is LivingEntity entity && !entity.IsDead)
+            if (entity is LivingEntity livingEntity && !livingEntity.IsDead)
             {
-                Vector3 dif = entity.transform.position - transform.position;
+                Vector3 dif = livingEntity.transform.position - transform.position;
                 // triangleAngle is how far the missile can turn before covering the straight-line
                 // distance to that entity.
                 float triangleAngle = dif.magnitude / Speed * _homingRotateSpeed;
@@ -37,7 +37,7 @@ public class HomingMissile : Bullet
                     && minTriangleAngle > triangleAngle)
                 {
                     minTriangleAngle = triangleAngle;
-                    _target = entity;
+                    _target = livingEntity;
                 }
             }
         }

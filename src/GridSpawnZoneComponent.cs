@@ -149,7 +149,7 @@ public class GridSpawnZoneComponent : SpawnZoneComponent
 
     private void AddBound(int x, int y, Vector2 cellSize)
     {
-        if (!PickBoxIndex(x, y)) return;
+        if (!IsBorderCell(x, y)) return;
 
         var bound = new Bound();
         // Y is negated so rows go downward from the origin; centers are relative to the zone and
@@ -159,7 +159,7 @@ public class GridSpawnZoneComponent : SpawnZoneComponent
         gridBounds.Add(bound);
     }
 
-    private bool PickBoxIndex(int x, int y)
+    private bool IsBorderCell(int x, int y)
     {
         return x == 0 || x == gridCount.x - 1 || y == 0 || y == gridCount.y - 1;
     }

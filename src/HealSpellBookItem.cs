@@ -35,42 +35,42 @@ public class HealSpellBookItem : OnEatItemEvent, IWithData<BuffHandle>
 		RpcHealAroundEffect(player.PlayerFootTransform.position);
 
 		// Includes players within the buff radius of the eater's feet, possibly the eater too.
-		var otherPlayerEntities = MonoSingleton<EntityManager>.Instance
+		var nearbyPlayerEntities = MonoSingleton<EntityManager>.Instance
 			.GetEntitiesByType(EntityType.Player, true)
 			.Where(entity => Vector3.Distance(player.PlayerFootTransform.position, entity.transform.position) <= Data.AreaApplyRadius);
 
-		foreach (var entity in otherPlayerEntities)
+		foreach (var entity in nearbyPlayerEntities)
 		{
-			if (entity is not Player otherPlayer)
+			if (entity is not Player nearbyPlayer)
 			{
 				continue;
 			}
 
-			if (otherPlayer == null)
+			if (nearbyPlayer == null)
 			{
 				continue;
 			}
 
 			// Players at full health or dead get neither a heal nor its effect.
-			if (otherPlayer.Health >= otherPlayer.Stat.MaxHealth.Value)
+			if (nearbyPlayer.Health >= nearbyPlayer.Stat.MaxHealth.Value)
 			{
 				continue;
 			}
 			
-			if (otherPlayer.IsDead)
+			if (nearbyPlayer.IsDead)
 			{
 				continue;
 			}
 
 			// Heal is a percentage of max health, e.g. 200 max health at 25 heals 50.
-			var healAmount = otherPlayer.Stat.MaxHealth.Value * Data.AreaHealAmount / 100f;
-			otherPlayer.TakeHeal(new HealEvent
+			var healAmount = nearbyPlayer.Stat.MaxHealth.Value * Data.AreaHealAmount / 100f;
+			nearbyPlayer.TakeHeal(new HealEvent
 			{
 				HealAmount = healAmount,
 				Healer = player,
 			});
 
-			RpcHealEffect(otherPlayer);
+			RpcHealEffect(nearbyPlayer);
 		}
 	}
 

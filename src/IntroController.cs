@@ -24,7 +24,7 @@ public class IntroController : MonoBehaviour
 
         // Sprites are read as a sheet with 10 per row: rows 0 and 1 hold spare frames, the 10x10
         // grid starts at row 2.
-        var sprite = Resources.LoadAll<Sprite>("Sprite/LorbeRoLogo");
+        var sprites = Resources.LoadAll<Sprite>("Sprite/LorbeRoLogo");
 
         //인트로 시작
         for (var y = 0; y < DotCount.y; y++)
@@ -37,13 +37,13 @@ public class IntroController : MonoBehaviour
                 var spriteIndex =
                     y == DotCount.y ? x :
                     (2 + y) * DotCount.x + x;
-                var dot = CreateDot(index, sprite[spriteIndex]);
+                var dot = CreateDot(index, sprites[spriteIndex]);
                 IntroDots[dot.Index.x, dot.Index.y] = dot;
             }
         }
         // This dot is swapped to frames 23 and then 24 from the spare rows.
         var lastDot = IntroDots[4, 0];
-        lastDot.SetSprite(sprite[2 * DotCount.x + 3]);
+        lastDot.SetSprite(sprites[2 * DotCount.x + 3]);
 
         // Coroutine steps run in order: fade in, hold, breathing sound with the text, fade out,
         // remove the dots, then show the flash warning.
@@ -54,7 +54,7 @@ public class IntroController : MonoBehaviour
         audioSource.volume = Settings.Game.Audio.Effects.Value.CurrentValue / 100f;
         audioSource.Play();
 
-        lastDot.SetSprite(sprite[2 * DotCount.x + 4]);
+        lastDot.SetSprite(sprites[2 * DotCount.x + 4]);
         text.enabled = true;
         yield return new WaitForSeconds(1);
 

@@ -287,9 +287,9 @@ public class ItemEventBehaviour : NetworkBehaviour
 
     public void SetOutline(bool isOutline)
     {
-        foreach (Outline spriteRenderer in _outlineSpriteRenderers)
+        foreach (Outline outline in _outlineSpriteRenderers)
         {
-            spriteRenderer.SetOutline(isOutline);
+            outline.SetOutline(isOutline);
         }
     }
 

@@ -1210,9 +1210,9 @@ public class ItemHolder : LivingEntityComponent, IPoolDespawn
     /// </summary>
     private static void ApplyTraits(Player player, Item item)
     {
-        foreach (var trait in item.TraitInitializers.ToList())
+        foreach (var initializer in item.TraitInitializers.ToList())
         {
-            var traitInstance = trait.Trait;
+            var traitInstance = initializer.Trait;
             if (traitInstance == null) continue;
             
             if (traitInstance.Data.Rank == Rank.Instant)

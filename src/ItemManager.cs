@@ -249,7 +249,7 @@ public class ItemManager : NetworkSingleton<ItemManager>
     }
 
     [Server]
-    public void SpreadItem(Vector3 spawnPos, List<Data.Items.Item> itemIDs, float range = 1f)
+    public void SpreadItem(Vector3 spawnPos, List<Data.Items.Item> itemDatas, float range = 1f)
     {
         if (!NetworkServer.active)
         {
@@ -257,11 +257,11 @@ public class ItemManager : NetworkSingleton<ItemManager>
             return;
         }
 
-        itemIDs.Shuffle();
-        SpreadAsync(spawnPos, itemIDs, range).Forget();
+        itemDatas.Shuffle();
+        SpreadAsync(spawnPos, itemDatas, range).Forget();
     }
     [Server]
-    public void SpreadItem(Vector3 spawnPos, List<RewordItem> itemIDs, float range = 1f)
+    public void SpreadItem(Vector3 spawnPos, List<RewordItem> rewordItems, float range = 1f)
     {
         if (!NetworkServer.active)
         {
@@ -269,12 +269,12 @@ public class ItemManager : NetworkSingleton<ItemManager>
             return;
         }
 
-        itemIDs.Shuffle();
-        SpreadAsync(spawnPos, itemIDs, range).Forget();
+        rewordItems.Shuffle();
+        SpreadAsync(spawnPos, rewordItems, range).Forget();
     }
 
     [Server]
-    public void SpreadItem(Vector3 spawnPos, List<RewordItem> itemIDs, Data.Rank traitRank, float range = 1f, bool isOwnedTrait = false)
+    public void SpreadItem(Vector3 spawnPos, List<RewordItem> rewordItems, Data.Rank traitRank, float range = 1f, bool isOwnedTrait = false)
     {
         if (!NetworkServer.active)
         {
@@ -282,32 +282,32 @@ public class ItemManager : NetworkSingleton<ItemManager>
             return;
         }
 
-        itemIDs.Shuffle();
-        SpreadAsync(spawnPos, itemIDs, range, traitRank, isOwnedTrait).Forget();
+        rewordItems.Shuffle();
+        SpreadAsync(spawnPos, rewordItems, range, traitRank, isOwnedTrait).Forget();
     }
 
-    private static async UniTask SpreadAsync(Vector3 spawnPos, List<Data.Items.Item> itemIDs, float range)
+    private static async UniTask SpreadAsync(Vector3 spawnPos, List<Data.Items.Item> itemDatas, float range)
     {
-        foreach (var id in itemIDs.ToArray())
+        foreach (var itemData in itemDatas.ToArray())
         {
-            var spreadItem = id.Spawn(spawnPos);
+            var spreadItem = itemData.Spawn(spawnPos);
             Vector2 offset = range * Random.Range(0.75f, 1.5f) * Random.insideUnitCircle.normalized;
             spreadItem.ThrowToPoint(spreadItem.transform.position + (Vector3)offset, 0.4f, ThrowSpeed);
             await UniTask.Delay(100);
         }
     }
 
-    private static async UniTask SpreadAsync(Vector3 spawnPos, List<RewordItem> itemIDs, float range)
+    private static async UniTask SpreadAsync(Vector3 spawnPos, List<RewordItem> rewordItems, float range)
     {
-        foreach (var id in itemIDs.ToArray())
+        foreach (var rewordItem in rewordItems.ToArray())
         {
-            var spreadItem = id.ItemData.Spawn(spawnPos);
+            var spreadItem = rewordItem.ItemData.Spawn(spawnPos);
             Vector2 offset = range * Random.Range(0.75f, 1.5f) * Random.insideUnitCircle.normalized;
             var traitSelector = spreadItem.GetComponent<TraitSelector>();
             if (traitSelector)
             {
                 traitSelector.IsAvailable = false;
-                if (id.traitChance > Random.value && spreadItem.Data.TraitChance > 0f)
+                if (rewordItem.traitChance > Random.value && spreadItem.Data.TraitChance > 0f)
                 {
                     traitSelector.AddTrait();
                 }
@@ -318,7 +318,7 @@ public class ItemManager : NetworkSingleton<ItemManager>
         }
     }
 
-    private static async UniTask SpreadAsync(Vector3 spawnPos, List<RewordItem> itemIDs, float range, Rank traitRank, bool isOwnedTrait)
+    private static async UniTask SpreadAsync(Vector3 spawnPos, List<RewordItem> rewordItems, float range, Rank traitRank, bool isOwnedTrait)
     {
         if (isOwnedTrait)
         {
@@ -334,15 +334,15 @@ public class ItemManager : NetworkSingleton<ItemManager>
             }
         }
 
-        foreach (var id in itemIDs.ToArray())
+        foreach (var rewordItem in rewordItems.ToArray())
         {
-            var spreadItem = id.ItemData.Spawn(spawnPos);
+            var spreadItem = rewordItem.ItemData.Spawn(spawnPos);
             Vector2 offset = range * Random.Range(0.75f, 1.5f) * Random.insideUnitCircle.normalized;
             var traitSelector = spreadItem.GetComponent<TraitSelector>();
             if (traitSelector)
             {
                 traitSelector.IsAvailable = false;
-                if (id.traitChance > Random.value && spreadItem.Data.TraitChance > 0f)
+                if (rewordItem.traitChance > Random.value && spreadItem.Data.TraitChance > 0f)
                 {
                     traitSelector.AddTrait();
                 }

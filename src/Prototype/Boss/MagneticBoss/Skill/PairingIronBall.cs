@@ -68,11 +68,11 @@ namespace Prototype.Boss.MagneticBoss.Skill
 
                 int pairCount = 0;
 
-                int ballCount = irons.Count / 2;
-                // Picks which pair (1-based) drops the silver ball. With 8 balls, ballCount is 4
+                int totalPairCount = irons.Count / 2;
+                // Picks which pair (1-based) drops the silver ball. With 8 balls, totalPairCount is 4
                 // and the pick is 3 or 4; with 4 balls it is always 2. The upper bound is
-                // exclusive, hence ballCount + 1.
-                int silverBallSpawnIndex = random.Next(System.Math.Min(3, ballCount), System.Math.Min(6, ballCount + 1));
+                // exclusive, hence totalPairCount + 1.
+                int silverBallSpawnIndex = random.Next(System.Math.Min(3, totalPairCount), System.Math.Min(6, totalPairCount + 1));
 
                 while (irons.Count >= 2)
                 {

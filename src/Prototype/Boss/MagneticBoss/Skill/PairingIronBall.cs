@@ -258,11 +258,11 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 ClearScaleAsync(player.ScaleController.ApplyScaleAsync(new Vector2(0.5f, 1f), isFlip:true)).Forget();
         }
 
-        private async UniTask ClearScaleAsync(ScaleController.ScaleTweenHandle applyScaleAsync)
+        private async UniTask ClearScaleAsync(ScaleController.ScaleTweenHandle scaleHandle)
         {
             // The squash lasts as long as the stun and is cut short if this object is destroyed.
             await UniTask.WaitForSeconds(stunDuration, cancellationToken:destroyCancellationToken);
-            applyScaleAsync.Dispose();
+            scaleHandle.Dispose();
         }
     }
 }

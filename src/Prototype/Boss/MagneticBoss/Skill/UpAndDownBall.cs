@@ -80,13 +80,13 @@ namespace Prototype.Boss.MagneticBoss.Skill
             SetIgnorePush();
             await UniTask.WaitForSeconds(additionalDelay, cancellationToken: cancellationToken);
 
-            using var _ = CollectionPool<List<Vector2>, Vector2>.Get(out var downPositions);
+            using var _ = CollectionPool<List<Vector2>, Vector2>.Get(out var targetPositions);
 
             // With a blank slot the line extends half a unit past each bound, and one extra slot
             // is laid out so every ball still gets a position.
-            float leftOffset = hasBlank ? 0.5f : 0f;
-            float leftStart = WorldBound.GetBounds(1).min.x - leftOffset;
-            float rightEnd = WorldBound.GetBounds(1).max.x + leftOffset;
+            float edgeOffset = hasBlank ? 0.5f : 0f;
+            float leftStart = WorldBound.GetBounds(1).min.x - edgeOffset;
+            float rightEnd = WorldBound.GetBounds(1).max.x + edgeOffset;
 
             int count = hasBlank ? Boss.IronBalls.Count + 1 : Boss.IronBalls.Count;
             for (int i = 0; i < count; i++)
@@ -99,10 +99,10 @@ namespace Prototype.Boss.MagneticBoss.Skill
                 // 0.75, 1 and slot _blank is left empty.
                 float normalized = (float)i / (count - 1);
                 float x = Mathf.Lerp(leftStart, rightEnd, normalized);
-                downPositions.Add(new Vector2(x, 0));
+                targetPositions.Add(new Vector2(x, 0));
             }
 
-            await MoveIronToPosition(Boss.IronBalls, downPositions, cancellationToken,
+            await MoveIronToPosition(Boss.IronBalls, targetPositions, cancellationToken,
                 true, curve,
                 speedOverride, isMoveToUp: true, delay: 0f);
 
@@ -115,15 +115,15 @@ namespace Prototype.Boss.MagneticBoss.Skill
                     IronBallItem ironBall = Boss.IronBalls.ElementAt(j);
                     // Even values send balls one unit above the top bound, odd ones one unit below
                     // the bottom; the increment after each pass flips the side.
-                    float upPos = _initialRandom % 2 == 0 ? yTop + 1f : yBottom - 1f;
-                    downPositions[j] = new Vector2(ironBall.transform.position.x, upPos);
+                    float targetY = _initialRandom % 2 == 0 ? yTop + 1f : yBottom - 1f;
+                    targetPositions[j] = new Vector2(ironBall.transform.position.x, targetY);
                 }
 
                 // The extra delay goes to the second-to-last pass, so it holds before the final
                 // sweep starts.
                 float delay = lastLoopDelay > 0 && loopIndex == loopCount - 2 ? lastLoopDelay : 0f;
 
-                await MoveIronToPosition(Boss.IronBalls, downPositions, cancellationToken,
+                await MoveIronToPosition(Boss.IronBalls, targetPositions, cancellationToken,
                     false, curve,
                     speedOverride, isMoveToUp: false, delay: delay);
                 _initialRandom += 1;

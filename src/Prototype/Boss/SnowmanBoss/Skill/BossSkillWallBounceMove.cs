@@ -64,8 +64,8 @@ namespace Prototype.Boss.SnowmanBoss.Skill
                 // random one instead.
                 if (normalized == Vector2.zero)
                 {
-                    float random = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                    normalized = new Vector2(Mathf.Cos(random), Mathf.Sin(random));
+                    float randomAngle = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                    normalized = new Vector2(Mathf.Cos(randomAngle), Mathf.Sin(randomAngle));
                 }
 
                 // Rotates the edge direction by startAngleOffsetDeg (15 by default) so the first
@@ -84,8 +84,8 @@ namespace Prototype.Boss.SnowmanBoss.Skill
                 startDir = Direction;
                 if (startDir == Vector2.zero)
                 {
-                    float random = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-                    startDir = new Vector2(Mathf.Cos(random), Mathf.Sin(random));
+                    float randomAngle = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
+                    startDir = new Vector2(Mathf.Cos(randomAngle), Mathf.Sin(randomAngle));
                 }
 
                 startDir = startDir.normalized;

@@ -119,8 +119,7 @@ namespace Prototype.Boss.SnowmanBoss.Skill
                     Vector2 reflectedDir = Vector2.Reflect(startDir, normal).normalized;
 
 
-                    Vector2 newStartDir = (reflectedDir == Vector2.zero) ? -startDir : reflectedDir;
-                    startDir = newStartDir;
+                    startDir = (reflectedDir == Vector2.zero) ? -startDir : reflectedDir;
                 }
             }
             catch (System.Exception)
@@ -205,8 +204,7 @@ namespace Prototype.Boss.SnowmanBoss.Skill
 
                             if (directionChanged)
                             {
-                                Vector2 newStartDir = (reflectedDir == Vector2.zero) ? -startDir : reflectedDir;
-                                startDir = newStartDir;
+                                startDir = (reflectedDir == Vector2.zero) ? -startDir : reflectedDir;
 
                                 Boss.BossAnimator.SetTrigger(AnimatorHash.TriggerWallBounce);
                                 RpcPlayWallBounceSound();
@@ -230,8 +228,7 @@ namespace Prototype.Boss.SnowmanBoss.Skill
 
                                 if (directionChanged)
                                 {
-                                    Vector2 newStartDir = (reflectedDir == Vector2.zero) ? -startDir : reflectedDir;
-                                    startDir = newStartDir;
+                                    startDir = (reflectedDir == Vector2.zero) ? -startDir : reflectedDir;
 
                                     Boss.BossAnimator.SetTrigger(AnimatorHash.TriggerWallBounce);
 

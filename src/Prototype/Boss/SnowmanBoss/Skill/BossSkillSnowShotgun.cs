@@ -82,7 +82,7 @@ namespace Prototype.Boss.SnowmanBoss.Skill
             BossMove.ChaseTarget(Target.transform, speed).Forget();
             
             // The first trigger-1 event ends the firing loop.
-            var subscribe = Boss.animationTrigger.onTriggers[1].events
+            var subscription = Boss.animationTrigger.onTriggers[1].events
                 .AsObservable()
                 .Take(1)
                 .Subscribe(_ =>
@@ -125,7 +125,7 @@ namespace Prototype.Boss.SnowmanBoss.Skill
                 Boss.BossAnimator.ResetTrigger(AnimatorHash.TriggerShot);
                 // The subscription is disposed before the linked source is disposed at the end of
                 // the scope.
-                subscribe.Dispose();
+                subscription.Dispose();
                 StopSkill();
             }
         }

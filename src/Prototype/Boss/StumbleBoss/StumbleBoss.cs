@@ -74,7 +74,7 @@ namespace Prototype.Boss.StumbleBoss
         public float DecreasedStandDelay { get; set; }
         public int SkillCount { get; set; }
         private StumbleBossWatch _stumbleBossWatch;
-        private int _randomCount;
+        private int _randomAreaIndex;
 
         public void ResetSpringCollectors()
         {
@@ -269,7 +269,7 @@ namespace Prototype.Boss.StumbleBoss
             // Once awakened the boss ignores player counts and faces the area index rolled when
             // the last skill started.
             if (IsAwakened)
-                maxPlayerCountArea = StumbleMap.groundAreas[_randomCount];
+                maxPlayerCountArea = StumbleMap.groundAreas[_randomAreaIndex];
             // Check if TargetArea is the same as maxPlayerCountArea
             if (maxPlayerCountArea == null || TargetArea == maxPlayerCountArea)
             {
@@ -359,7 +359,7 @@ namespace Prototype.Boss.StumbleBoss
             skill.OnSkillEnd += OnStopSkill;
             // The area index is rolled again for each skill, from 0 to count-1, and used while
             // awakened.
-            _randomCount = UnityEngine.Random.Range(0, StumbleMap.groundAreas.Count());
+            _randomAreaIndex = UnityEngine.Random.Range(0, StumbleMap.groundAreas.Count());
         }
 
         private void OnStopSkill(BossSkillHolder skill)

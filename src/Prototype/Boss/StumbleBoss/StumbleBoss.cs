@@ -217,8 +217,8 @@ namespace Prototype.Boss.StumbleBoss
         [ClientRpc]
         void RpcAddForceAll(Vector3 force, Vector3 position)
         {
-            foreach (var eyeForcePoint in _springCollectors)
-                eyeForcePoint?.AddForceAll(force, position);
+            foreach (var springCollector in _springCollectors)
+                springCollector?.AddForceAll(force, position);
             foreach (var eyeAnimator in eyeAnimators)
                 eyeAnimator.SetTrigger(OnHitAnimatorHash);
         }

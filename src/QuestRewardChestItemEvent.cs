@@ -39,9 +39,9 @@ public class QuestRewardChestItemEvent : ItemEventBehaviour
     
     private void SpreadItems()
     {
-        foreach (RewordItem rewardItems in RewordItems)
+        foreach (RewordItem rewardItem in RewordItems)
         {
-            NetworkSingleton<ItemManager>.Instance.DropItem(rewardItems, _itemSpawnPoint.position, 1f);
+            NetworkSingleton<ItemManager>.Instance.DropItem(rewardItem, _itemSpawnPoint.position, 1f);
         }
 
         FadeOutAndRemove().Forget();

@@ -168,17 +168,17 @@ public class RafflesiaWatch : BossWatch
         if (count <= 0) return null;
         if (current == null) return null;
 
-        AnimationTransform findPivots = null;
-        foreach (var pivots in _pivots)
+        AnimationTransform foundPivot = null;
+        foreach (var pivot in _pivots)
         {
-            if (pivots.Transform == current)
+            if (pivot.Transform == current)
             {
-                findPivots = pivots;
+                foundPivot = pivot;
                 break;
             }
         }
 
-        if (findPivots != null) return findPivots;
+        if (foundPivot != null) return foundPivot;
         return FindParentPivots(current.parent, count - 1);
     }
 

@@ -351,11 +351,8 @@ public class RafflesiaWatch : BossWatch
 
             // The outgoing pivot swings toward the turn direction while the incoming one starts
             // rotated the other way and settles to 0, so the pose swap is hidden by the motion.
-            float startTargetAngle = isLeftDirection ? -RotationAmount : RotationAmount;
-            float endTargetAngle = isLeftDirection ? RotationAmount : -RotationAmount;
-
-            _startTargetAngle = startTargetAngle;
-            _endTargetAngle = endTargetAngle;
+            _startTargetAngle = isLeftDirection ? -RotationAmount : RotationAmount;
+            _endTargetAngle = isLeftDirection ? RotationAmount : -RotationAmount;
         }
 
         // Normalises to 0..1 for the LookAngle parameter; 0 is straight down and 1 is straight up

@@ -37,10 +37,10 @@ public class RafflesiaWatch : BossWatch
     /// <summary>target angle for the animation</summary>
     private float _targetAngle;
 
-    /// <summary>animation angle (float value)</summary>
+    /// <summary>animation angle the current tween starts from</summary>
     private float _tweenStartAngle;
 
-    /// <summary>animation angle (float value)</summary>
+    /// <summary>animation angle the current tween ends at</summary>
     private float _tweenEndAngle;
 
     /// <summary>dotween progress</summary>

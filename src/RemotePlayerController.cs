@@ -14,8 +14,6 @@ public class RemotePlayerController : BasePlayerController
     void WatchingUpdate()
     {
         // Takes the aim point stored in PlayerWatching as it is and applies it again each frame.
-        Vector2 mousePos =  PlayerController.PlayerWatching.MousePos;
-        
-        PlayerController.PlayerWatching.SetLookPos(mousePos);
+        PlayerController.PlayerWatching.SetLookPos(PlayerController.PlayerWatching.MousePos);
     }
 }

@@ -103,12 +103,12 @@ public class ReadyButtonSpawner : NetworkSingleton<ReadyButtonSpawner>
 
                 // Distance from this button to one remaining player; the leaving player is
                 // excluded from players above.
-                float MaxDistanceSelector(PlayerObjectController x)
+                float DistanceToPlayer(PlayerObjectController x)
                     => Vector3.Distance(readyButton.transform.position, x.transform.position);
 
                 // Any remaining player farther than the best so far marks this free button, so the
                 // kept button ends up being the one farthest from some player.
-                foreach (float distance in players.Where(x => x != null && x.Player != null).Select(MaxDistanceSelector).Where(distance => distance > maxDistance2))
+                foreach (float distance in players.Where(x => x != null && x.Player != null).Select(DistanceToPlayer).Where(distance => distance > maxDistance2))
                 {
                     maxDistance = distance;
                     targetIndex = i;

@@ -26,8 +26,7 @@ public class ResultTraitSelector : NetworkBehaviour
         // Skips the trait when the roll is at or above TraitChance, so a TraitChance of 30 adds an
         // Epic trait about 30% of the time.
         if (Random.Range(0f, 100f) >= _item.TraitChance) return;
-        var results = GetRewardTraitData(Rank.Epic);
-        _trait = TraitManager.CreateTrait(results);
+        _trait = TraitManager.CreateTrait(GetRewardTraitData(Rank.Epic));
         _item.AddTrait(_trait);
     }
 

@@ -395,9 +395,9 @@ public class RollRock : NetworkBehaviour, IPoolable, IPoolSpawn, IPoolDespawn
     private Vector2 GetFuturePosition(float time)
     {
         // This predicts straight travel over the given time, then folds it at the walls.
-        LineSegment2D futurePos = new LineSegment2D(_groundTransform.position, (Vector2)(_groundTransform.position + _direction * _rollSpeed * time));
+        LineSegment2D straightTravel = new LineSegment2D(_groundTransform.position, (Vector2)(_groundTransform.position + _direction * _rollSpeed * time));
 
-        return RecursiveGetLastPosition(futurePos);
+        return RecursiveGetLastPosition(straightTravel);
     }
 
     struct HitEdge

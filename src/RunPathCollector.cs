@@ -12,8 +12,7 @@ public class RunPathCollector : MonoBehaviour
 
     private void Awake()
     {
-        WeightedBezierPathBehaviour[] pathBehaviours = GetComponentsInChildren<WeightedBezierPathBehaviour>();
-        _pathBehaviours.AddRange(pathBehaviours);
+        _pathBehaviours.AddRange(GetComponentsInChildren<WeightedBezierPathBehaviour>());
     }
 
     public WeightedBezierPathBehaviour GetRandomPathBehaviour()

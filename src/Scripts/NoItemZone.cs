@@ -93,11 +93,11 @@ namespace Scripts
             }
 
             // ✅ 보스 조각이 no item 영역에 들어가면 밀어낸다.
-            foreach (var boss in BossPieceManager.Pieces)
+            foreach (var bossPiece in BossPieceManager.Pieces)
             {
                 // Fixed boss pieces are never moved.
-                if (!boss || boss is FixedBossPiece) continue;
-                var position = boss.transform.position;
+                if (!bossPiece || bossPiece is FixedBossPiece) continue;
+                var position = bossPiece.transform.position;
 
 
                 if (!zoneCollider.OverlapPoint(position)) continue;
@@ -105,17 +105,17 @@ namespace Scripts
                 var target = GetCalculatedPushOutPosition(position);
                 // Grounded pieces are thrown out; moving pieces are only bounced when heading away
                 // from the exit point.
-                if (boss.IsGrounded)
+                if (bossPiece.IsGrounded)
                 {
                     Debug.DrawLine(position, target, UnityEngine.Random.ColorHSV(), 1f);
-                    boss.ThrowToPoint(target);
+                    bossPiece.ThrowToPoint(target);
                 }
-                else if (!boss.IsMovementStopped)
+                else if (!bossPiece.IsMovementStopped)
                 {
                     var toTargetVector = (target - position).normalized;
                     var toCenterOutVector = (position - zoneCollider.bounds.center).normalized;
-                    if (Vector2.Dot(toTargetVector, boss.CurrentVelocity.normalized) < 0)
-                        boss.Bounce(toCenterOutVector);
+                    if (Vector2.Dot(toTargetVector, bossPiece.CurrentVelocity.normalized) < 0)
+                        bossPiece.Bounce(toCenterOutVector);
                 }
             }
         }

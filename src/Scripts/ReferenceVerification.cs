@@ -51,13 +51,13 @@ namespace Scripts
             /// <summary>
             /// A tuple of booleans taken from the nullable annotation flags:
             /// - IsNullable: true if the field is nullable (so it can be null without error).
-            /// - AreValuesNullable: the second flag; true if a collection’s elements are nullable.
-            /// - AreKeysNullable: the flag after the key's; for a dictionary it governs the values.
+            /// - AreElementsNullable: the second flag; true if a collection’s elements are nullable.
+            /// - AreDictionaryValuesNullable: the flag after the key's; for a dictionary it governs the values.
             /// </summary>
-            public readonly (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable) Nullability;
+            public readonly (bool IsNullable, bool AreElementsNullable, bool AreDictionaryValuesNullable) Nullability;
 
             public FieldValidator(FieldInfo field,
-                (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable) nullability)
+                (bool IsNullable, bool AreElementsNullable, bool AreDictionaryValuesNullable) nullability)
             {
                 Field = field;
                 Nullability = nullability;
@@ -230,10 +230,8 @@ namespace Scripts
         /// Logs an error message if an invalid state is encountered.
         /// </summary>
         private static bool ValidateReferenceField(object obj, FieldInfo field, object value,
-            (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable) nullability)
+            (bool IsNullable, bool AreElementsNullable, bool AreDictionaryValuesNullable) nullability)
         {
-            // Tuple names differ from the declared ones: the second flag is treated as element
-            // nullability and the one after the key's flags as dictionary value nullability.
             var (isFieldNullable, areElementsNullable, areDictionaryValuesNullable) = nullability;
 
             switch (value)
@@ -320,10 +318,10 @@ namespace Scripts
         /// then falling back on the NullableContext attribute from its declaring type if needed.
         /// Returns a tuple with:
         /// - IsNullable: whether the field is annotated as nullable.
-        /// - AreValuesNullable: whether the second annotation flag is nullable.
-        /// - AreKeysNullable: whether the flag after the key's flags is nullable.
+        /// - AreElementsNullable: whether the second annotation flag is nullable.
+        /// - AreDictionaryValuesNullable: whether the flag after the key's flags is nullable.
         /// </summary>
-        private static (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable)
+        private static (bool IsNullable, bool AreElementsNullable, bool AreDictionaryValuesNullable)
             GetNullability(MemberInfo member)
         {
             // The field's own attribute takes priority; the type-level context applies only when
@@ -355,7 +353,7 @@ namespace Scripts
             if (firstArg.ArgumentType == typeof(byte) && firstArg.Value is byte singleFlag)
             {
                 // For a single flag, 2 means nullable.
-                return (IsNullable: singleFlag == 2, AreValuesNullable: false, AreKeysNullable: false);
+                return (IsNullable: singleFlag == 2, AreElementsNullable: false, AreDictionaryValuesNullable: false);
             }
 
             // Otherwise, we assume the attribute was applied to a composite type, and its value is an array of bytes.
@@ -368,15 +366,15 @@ namespace Scripts
             var typeNullable = flagsArray.Count > 0 && flagsArray[0].Value is byte b0 && b0 == (byte)2;
             // Array flags follow the type's generic arguments in order, so the meaning of indices
             // 1 and 2 depends on the field's type.
-            var valuesNullable = flagsArray.Count > 1 && flagsArray[1].Value is byte b1 && b1 == (byte)2;
+            var elementsNullable = flagsArray.Count > 1 && flagsArray[1].Value is byte b1 && b1 == (byte)2;
             var valueFlagIndex = member is FieldInfo { FieldType: { IsGenericType: true } fieldType }
                 && fieldType.GetGenericArguments() is { Length: 2 } typeArgs
                 ? 1 + CountNullableFlags(typeArgs[0])
                 : 2;
-            var keysNullable = flagsArray.Count > valueFlagIndex
+            var dictionaryValuesNullable = flagsArray.Count > valueFlagIndex
                 && flagsArray[valueFlagIndex].Value is byte b2 && b2 == (byte)2;
 
-            return (typeNullable, valuesNullable, keysNullable);
+            return (typeNullable, elementsNullable, dictionaryValuesNullable);
         }
 
         /// <summary>
@@ -435,11 +433,11 @@ namespace Scripts
         /// Determines whether a field’s type is nullable based on the provided context flag.
         /// Returns a tuple indicating:
         /// - IsNullable: if the field itself is nullable,
-        /// - AreValuesNullable and AreKeysNullable: always false here.
+        /// - AreElementsNullable and AreDictionaryValuesNullable: always false here.
         /// </summary>
         /// <param name="fieldType">The type of the field.</param>
         /// <param name="contextFlag">1 (non-nullable by default) or 2 (nullable by default) if specified; otherwise null.</param>
-        private static (bool IsNullable, bool AreValuesNullable, bool AreKeysNullable)
+        private static (bool IsNullable, bool AreElementsNullable, bool AreDictionaryValuesNullable)
             CheckFieldTypeNullability(Type fieldType, byte? contextFlag)
         {
             // Reference types default to nullable if no context flag is provided.

@@ -163,7 +163,7 @@ using System;
                      countText);
          }
  
-         private void OnEntityCountChanged(int a, int entityCount)
+         private void OnEntityCountChanged(int oldCount, int entityCount)
          {
              if (entityCount <= 5)
              {

@@ -24,7 +24,7 @@ namespace Scripts.UI
                 ? "Script_AddStigmaLog"
                 : "Script_RemoveStigmaLog";
 
-            var stigmaToPlayer = Type switch
+            var typeName = Type switch
             {
                 StigmaType.Angel => LanguageManager.Text("Script_AngelStigma"),
                 StigmaType.Devil => LanguageManager.Text("Script_DevilStigma"),
@@ -44,7 +44,7 @@ namespace Scripts.UI
             text = LanguageManager.Text(text).Replace("{0}", LanguageManager.Text(NameId));
 
             text = text.Replace("{color}", underColor);
-            text = text.Replace("{type}", stigmaToPlayer);
+            text = text.Replace("{type}", typeName);
 
             return text;
         }

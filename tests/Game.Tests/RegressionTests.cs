@@ -9,7 +9,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public class SlipsTests
+public class RegressionTests
 {
     private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
@@ -25,7 +25,7 @@ public class SlipsTests
     /// <summary>Loads data rows (table full name, JSON rows) until disposed, then empties them and reloads the shipped sheets.</summary>
     private sealed class Rows : IDisposable
     {
-        private readonly string _directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slips-" + Guid.NewGuid())).FullName;
+        private readonly string _directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "regression-rows-" + Guid.NewGuid())).FullName;
         private readonly string[] _tables;
 
         public Rows(params (string table, string rows)[] tables)

@@ -186,9 +186,9 @@ public class ControllableRampage : ControllableSkillHolder
         _mrFistBoss.OnShotBullet();
     }
 
-    private void Swap(ref Vector2 attackStartPos, ref Vector2 attackEndPos)
+    private void Swap(ref Vector2 first, ref Vector2 second)
     {
-        (attackStartPos, attackEndPos) = (attackEndPos, attackStartPos);
+        (first, second) = (second, first);
     }
     
     public override bool Weaved() => true;

@@ -249,8 +249,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
             if (IsMyTeam(entity))
             {
                 var attackPos = CenterPos;
-                if (EntityIfInRange(entity, attackPos, detectionRange) is { } inRange)
-                    result.Add(inRange);
+                if (EntityIfInRange(entity, attackPos, detectionRange) is { } entityInRange)
+                    result.Add(entityInRange);
             }
         }
 
@@ -280,8 +280,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
                     continue;
                 }
 
-                if (EntityIfInRange(entity, attackPos, detectionRange) is LivingEntity inRange)
-                    list.Add(inRange);
+                if (EntityIfInRange(entity, attackPos, detectionRange) is LivingEntity entityInRange)
+                    list.Add(entityInRange);
             }
         }
 
@@ -297,8 +297,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
             if (entity.CanAttack(this))
             {
                 var attackPos = CenterPos;
-                if (EntityIfInRange(entity, attackPos, detectionRange) is { } inRange)
-                    result.Add(inRange);
+                if (EntityIfInRange(entity, attackPos, detectionRange) is { } entityInRange)
+                    result.Add(entityInRange);
             }
         }
 
@@ -319,8 +319,8 @@ public class Entity : NetworkBehaviour, IWithData<Data.Entity>, IPoolable
             if (entity.CanAttack(this) && CanAttack(entity))
             {
                 var attackPos = CenterPos;
-                if (EntityIfInRange(entity, attackPos, detectionRange) is { } inRange)
-                    yield return inRange;
+                if (EntityIfInRange(entity, attackPos, detectionRange) is { } entityInRange)
+                    yield return entityInRange;
             }
         }
     }

@@ -12,7 +12,7 @@ public class UnderGroundRandomSine : MonoBehaviour
         if (_animator == null)
             return;
         
-        // Sends the speed only when it changes; the preview starts at 0, so a speed of 0 is never
+        // Sends the speed only when it changes; the previous speed starts at 0, so a speed of 0 is never
         // sent.
         if (_speed != _previousSpeed)
         {

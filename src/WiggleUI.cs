@@ -29,7 +29,8 @@ public class WiggleUI : MonoSingleton<WiggleUI>
         
         // プレイヤーのTraitHolderを監視
         var localPlayer = await PlayerManager.WaitForLocalPlayerAsync();
-        // Only trait group 0 is counted; additions and removals there move the counter by one.
+        // Only the temporary trait group is counted; additions and removals there move the counter
+        // by one.
         localPlayer.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitAdded += OnTraitAdded;
         localPlayer.TraitHolder.TraitGroups[(int)Traits.TraitType.Temporary].OnTraitRemoved += OnTraitRemoved;
         

@@ -8,7 +8,8 @@ using Trait = Traits.Trait;
 namespace _02.Scripts.Tutorial.Root
 {
     /// <summary>
-    /// Ends when an Epic or King trait is added to trait group 1. Other ranks are ignored.
+    /// Ends when an Epic or King trait is added to the permanent trait group. Other ranks are
+    /// ignored.
     /// </summary>
     public class UpgradeTraitPhase : StringPhase
     {

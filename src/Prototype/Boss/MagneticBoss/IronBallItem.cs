@@ -217,9 +217,8 @@ namespace Prototype.Boss.MagneticBoss
 
         public async UniTask ResetItemDangerState(CancellationToken token)
         {
-            // This captures the whole local position, despite the name, and tweens it back to
-            // zero. That lowers the ball below HoverAttackHeight and ends damage before IsMoving
-            // is cleared.
+            // This captures the whole local position and tweens it back to zero. That lowers the
+            // ball below HoverAttackHeight and ends damage before IsMoving is cleared.
             var originalPosition = Item.itemSpriteTransform.localPosition;
             animator.SetBool(AnimatorHash.IsHovered, false);
             animator.SetBool(AnimatorHash.IsDangerous, false);

@@ -58,10 +58,10 @@ namespace DisplayTextPresets {
             // A jump count below one is raised to one.
             if (jumpNum < 1) jumpNum = 1;
 
-            var isLeft = UnityEngine.Random.Range(0, 2) == 0;
+            var isRight = UnityEngine.Random.Range(0, 2) == 0;
             // Adding 90 degrees points straight up, and the random sign tilts left or right; with
             // angles 10 to 30 the result lies in 60 to 80 or 100 to 120 degrees.
-            var angle = UnityEngine.Random.Range(angleMin, angleMax) * (isLeft ? -1 : 1) + 90;
+            var angle = UnityEngine.Random.Range(angleMin, angleMax) * (isRight ? -1 : 1) + 90;
             var dirVector = (Vector3)new Vector2(
                 Mathf.Cos(angle * Mathf.Deg2Rad),
                 Mathf.Sin(angle * Mathf.Deg2Rad)

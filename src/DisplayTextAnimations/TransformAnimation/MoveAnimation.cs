@@ -17,10 +17,10 @@ namespace DisplayTextAnimations.TransformAnimation
         protected override Tween Tween(DisplayText target)
         {
             // The int overload of Random.Range excludes 2, so left and right are equally likely.
-            bool isLeft = Random.Range(0,2) == 0;
+            bool isRight = Random.Range(0,2) == 0;
             // The angle is measured from straight up (90°). For example, 20° to the left gives
             // 110°, which has a negative x.
-            var angle = Random.Range(AngleMin, AngleMax) * (isLeft ? -1 : 1) + 90;
+            var angle = Random.Range(AngleMin, AngleMax) * (isRight ? -1 : 1) + 90;
             
             var randomPos = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad));
             

@@ -20,10 +20,10 @@ public class ItemAnimationTrigger : MonoBehaviour, IPoolable, IPoolSpawn, IPoolD
         OnAction?.Invoke();
     }
     
-    public void Init(Action onExplode)
+    public void Init(Action onAction)
     {
         // Assignment, not +=, so each Init replaces any earlier callback.
-        OnAction = onExplode;
+        OnAction = onAction;
     }
 
     public void OnDespawned()

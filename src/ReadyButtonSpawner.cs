@@ -70,7 +70,7 @@ public class ReadyButtonSpawner : NetworkSingleton<ReadyButtonSpawner>
             return;
         }
 
-        if (traitGroups[1].IsExist("Trait_Ready"))
+        if (traitGroups[(int)TraitType.Permanent].IsExist("Trait_Ready"))
         {
             return;
         }

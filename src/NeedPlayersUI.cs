@@ -94,7 +94,7 @@ public class NeedPlayersUI : MonoBehaviour
 
     /// <summary>
     /// Any remote trait change drops players who can no longer evolve each trait, then rechecks
-    /// every local trait in group 0 to add new ones.
+    /// every local trait in the temporary group to add new ones.
     /// </summary>
     private void OnRemoteTraitChanged(Trait changedTrait)
     {

@@ -4,7 +4,7 @@ using R3;
 using UnityEngine;
 
 /// <summary>
-/// Grows and shrinks one card per temporary trait in group 0 and publishes the count for layout.
+/// Grows and shrinks one card per trait in the temporary group and publishes the count for layout.
 /// </summary>
 public class TempTraitContainer : MonoBehaviour
 {

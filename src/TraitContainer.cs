@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.Serialization;
 
 /// <summary>
-/// Fixed slots for the local player's permanent traits in group 1. The slot count follows
+/// Fixed slots for the local player's traits in the permanent group. The slot count follows
 /// MaxTraitCount, and filled slots sit before empty ones.
 /// </summary>
 public class TraitContainer : MonoBehaviour

@@ -218,14 +218,7 @@ public class RunTests
         scene.SetActive(true);
         NetworkServer.Spawn(scene);
         EngineDriver.Run(2);
-        Traits.Trait Pick() // the mate picks the trait, as the trait selection gives it
-        {
-            var trait = Traits.TraitManager.CreateTrait(CyvaVan.Data.Database.Search<Data.Traits.Trait>("Trait_Acceleration"));
-            trait.TraitType = Traits.TraitType.Permanent;
-            mate.TraitHolder.AddTrait(trait);
-            EngineDriver.Frame();
-            return trait;
-        }
+        Traits.Trait Pick() => PickAcceleration(mate, Traits.TraitType.Permanent); // the mate picks the trait, as the trait selection gives it
         try
         {
             var trait = Pick();
@@ -243,6 +236,16 @@ public class RunTests
         }
     }
 
+    /// <summary>Gives the player an Acceleration trait of the type, as the trait selection does, and lets a frame pass.</summary>
+    private static Traits.Trait PickAcceleration(Player player, Traits.TraitType type)
+    {
+        var trait = Traits.TraitManager.CreateTrait(CyvaVan.Data.Database.Search<Data.Traits.Trait>("Trait_Acceleration"));
+        trait.TraitType = type;
+        player.TraitHolder.AddTrait(trait);
+        EngineDriver.Frame();
+        return trait;
+    }
+
     [Fact]
     public void ATemporaryTraitHeldTwiceStaysHeldTillBothAreRemoved()
     {
@@ -251,14 +254,7 @@ public class RunTests
         var (scene, traitPrefab) = PlayerHost.TraitScene();
         EngineDriver.Run(2);
         var player = NetworkClient.localPlayer.GetComponent<Player>();
-        Traits.Trait Pick() // a temporary trait, which the player may hold more than once
-        {
-            var trait = Traits.TraitManager.CreateTrait(CyvaVan.Data.Database.Search<Data.Traits.Trait>("Trait_Acceleration"));
-            trait.TraitType = Traits.TraitType.Temporary;
-            player.TraitHolder.AddTrait(trait);
-            EngineDriver.Frame();
-            return trait;
-        }
+        Traits.Trait Pick() => PickAcceleration(player, Traits.TraitType.Temporary); // a temporary trait, which the player may hold more than once
         try
         {
             var (first, second) = (Pick(), Pick());

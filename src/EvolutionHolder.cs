@@ -209,8 +209,11 @@ public class EvolutionHolder : NetworkSingleton<EvolutionHolder>
   /// </summary>
   /// <param name="index"></param>
   [Command(requiresAuthority = false)]
-  private void CmdSelectUpgrade(int index)
+  private void CmdSelectUpgrade(int index, NetworkConnectionToClient sender = null)
   {
+    // Any client can call this; only the session's player may choose.
+    if (PlayerManager.GetPlayer(CurrentSession.PlayerId)?.connectionToClient != sender)
+      return;
     ServerSelectUpgrade(index);
   }
 

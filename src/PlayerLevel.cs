@@ -129,6 +129,8 @@ public class PlayerLevel : NetworkBehaviour, IWithData<PlayerStatPerLevel>
     [Command]
     public void CmdAddExp(int point)
     {
+        // The owner's TombstoneExpHolder sends the exp the player is missing, a positive amount.
+        if (point <= 0) return;
         AddExp(point);
     }
 

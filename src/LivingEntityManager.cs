@@ -27,7 +27,14 @@ public class LivingEntityManager : NetworkSingleton<LivingEntityManager>
     public static event Action<AttackEvent, int> OnClientKill;
 
     [Command(requiresAuthority = false)]
-    public void CmdTakeDamage(AttackEvent attackEvent) => TakeDamage(attackEvent);
+    public void CmdTakeDamage(AttackEvent attackEvent, NetworkConnectionToClient sender = null)
+    {
+        // A client deals damage only for what it owns: its own attacker, or its own entity hit.
+        // A forced kill skips the target's defences, so it is taken only for the client's own entity.
+        if (attackEvent.target?.connectionToClient != sender
+            && (attackEvent.isForceKill || attackEvent.attacker?.connectionToClient != sender)) return;
+        TakeDamage(attackEvent);
+    }
 
     [Server]
     public void TakeDamage(AttackEvent attackEvent)

@@ -154,7 +154,12 @@ public class LivingEntityManager : NetworkSingleton<LivingEntityManager>
     }
 
     [Command(requiresAuthority = false)]
-    public void TakeHeal(HealEvent healEvent) => NotCmdTakeHeal(healEvent);
+    public void TakeHeal(HealEvent healEvent, NetworkConnectionToClient sender = null)
+    {
+        // A client heals only for what it owns: its own healer, or its own entity healed.
+        if (healEvent.Healer?.connectionToClient != sender && healEvent.Target?.connectionToClient != sender) return;
+        NotCmdTakeHeal(healEvent);
+    }
 
     private static void ApplyHeal(HealEvent healEvent, IHealTaker healTaker) => healTaker.OnTakeHeal(healEvent);
 

@@ -80,7 +80,7 @@ public class StructureEntity : Entity, IDamageTaker, IHealTaker
         EntityHighLight?.Hit(attackEvent);
     }
 
-    [Command(requiresAuthority = false)]
+    [Server]
     public void OnTakeHeal(HealEvent healEvent)
     {
         if (IsDead) return;

@@ -159,6 +159,8 @@ public class LivingEntity : Entity, IDamageTaker, IHealTaker, CyvaVan.Data.IWith
     [Command(requiresAuthority = false)]
     private void CmdSetIsInvincible(bool value, NetworkConnectionToClient sender = null)
     {
+        // A client sets it only for an entity it owns; the server sets the others itself.
+        if (connectionToClient != sender) return;
         if (sender != NetworkServer.localConnection) _isInvincible = value;
         RpcSetIsInvincible(value);
     }

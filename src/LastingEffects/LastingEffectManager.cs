@@ -201,8 +201,11 @@ namespace LastingEffects
         }
 
         [Command(requiresAuthority = false)]
-        public void AddBurnLastingEffect(LivingEntity livingEntity, Entity attacker, float duration, float damage)
+        public void AddBurnLastingEffect(LivingEntity livingEntity, Entity attacker, float duration, float damage, NetworkConnectionToClient sender = null)
         {
+            // Any client may call this; a client may only burn its own player.
+            if (sender != NetworkServer.localConnection && (livingEntity == null || livingEntity.connectionToClient != sender))
+                return;
             var burnEffect = new BurnStackEffect(attacker, duration: duration);
             if (livingEntity != null)
             {

@@ -214,8 +214,11 @@ namespace LastingEffects
         }
 
         [Command(requiresAuthority = false)]
-        public void AddSlowLastingEffect(LivingEntity livingEntity, Entity attacker, float duration, float slowRate)
+        public void AddSlowLastingEffect(LivingEntity livingEntity, Entity attacker, float duration, float slowRate, NetworkConnectionToClient sender = null)
         {
+            // Any client may call this; a client may only slow its own player.
+            if (sender != NetworkServer.localConnection && (livingEntity == null || livingEntity.connectionToClient != sender))
+                return;
             var slowEffect = new SlowEffect(attacker, duration, slowRate);
             if (livingEntity != null)
             {

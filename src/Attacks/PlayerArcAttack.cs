@@ -254,8 +254,12 @@ namespace Attacks
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdInvokeOnAttack(Entity[] targets)
+        private void CmdInvokeOnAttack(Entity[] targets, NetworkConnectionToClient sender = null)
         {
+            // Any client may call this; only the client that owns this player reports its hits.
+            if (connectionToClient != sender)
+                return;
+
             OnAttackHit?.Invoke(new HitInfo
             {
                 Targets = targets,

@@ -232,16 +232,22 @@ public class ItemManager : NetworkSingleton<ItemManager>
     }
 
     [Command(requiresAuthority = false)]
-    public void CmdDropQuestReword(RewordItem[] getRewordItems, Vector2 point)
+    public void CmdDropQuestReword(RewordItem[] getRewordItems, Vector2 point, NetworkConnectionToClient sender = null)
     {
+        // Rewards are the server's to give; a remote client's call is refused.
+        if (sender != NetworkServer.localConnection)
+            return;
         Item item = Database.Search<Data.Items.Item>("Item_RewardBox").Spawn(point);
         var questRewardChest = item.GetComponent<QuestRewardChestItemEvent>();
         questRewardChest.SetRewordItems(getRewordItems);
     }
 
     [Command(requiresAuthority = false)]
-    public void CmdDropBossReword(RewordItem[] getRewordItems, Vector2 point, ExpDropData expDropData)
+    public void CmdDropBossReword(RewordItem[] getRewordItems, Vector2 point, ExpDropData expDropData, NetworkConnectionToClient sender = null)
     {
+        // Rewards are the server's to give; a remote client's call is refused.
+        if (sender != NetworkServer.localConnection)
+            return;
         Item item = Database.Search<Data.Items.Item>("Item_BossRewardBox").Spawn(point);
         item.ThrowToPoint(item.transform.position + (Vector3)Random.insideUnitCircle * 0.3f, 2f, 1.5f);
         var rewardChest = item.GetComponent<RewardChestItemEvent>();
@@ -388,8 +394,11 @@ public class ItemManager : NetworkSingleton<ItemManager>
     private const float ThrowSpeed = 8f;
 
     [Command(requiresAuthority = false)]
-    public void DropItem(RewordItem rewordItem, Vector3 point, float spreadRange = 1f, Player previousHolder = null, ItemSpawnType itemSpawnType = ItemSpawnType.Drop)
+    public void DropItem(RewordItem rewordItem, Vector3 point, float spreadRange = 1f, Player previousHolder = null, ItemSpawnType itemSpawnType = ItemSpawnType.Drop, NetworkConnectionToClient sender = null)
     {
+        // Every drop comes from the server's own game flow; a remote client's call is refused.
+        if (sender != NetworkServer.localConnection)
+            return;
         for (int i = 0; i < rewordItem.count; i++)
         {
             Item item = rewordItem.ItemData.Spawn(point, Quaternion.identity, float.NaN, itemSpawnType);

@@ -43,17 +43,17 @@ public class BatteryCollector : ItemDetector.ItemCollector
     {
         if (!Session.IsAvailable)
             return;
-        // The item is removed before the session counts it, so the effect branch below sees
-        // IsWillRemove set.
-        if (isDestroyItem)
-            item.RemoveImmediately();
-
         if (item.PrevHolder != null)
             GroundAddResourceItem.OnGroundAddResourceItem?.Invoke(item, (Entity)item.PrevHolder.CurrentEntity);
 
         // A rejected item still fires the ground resource event above.
         if (!Session.TryCollectItem(item))
             return;
+
+        // The item is removed only once the session counts it, so the effect branch below sees
+        // IsWillRemove set.
+        if (isDestroyItem)
+            item.RemoveImmediately();
 
         OnItemCollect?.Invoke(item);
 

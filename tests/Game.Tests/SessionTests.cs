@@ -251,6 +251,43 @@ public class SessionTests
         Object.Destroy(manager.gameObject);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void ABatteryTheFilledMachineRefusesStaysOnTheGround()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var energy = Resources.Load<GameObject>("Item_LightningEnergy"); // the prefab its row names
+        energy.SetActive(false);
+        var item = energy.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = ("Item_LightningEnergy", energy.transform);
+        energy.AddComponent<NetworkIdentity>();
+        var machine = new GameObject("BatteryMachine", typeof(NetworkIdentity));
+        machine.SetActive(false);
+        machine.transform.position = new Vector3(5, 0, 0);
+        var detector = machine.AddComponent<CircleDetector>();
+        detector.FilterById.Value = true;
+        var collector = machine.AddComponent<BatteryCollector>();
+        PlayerHost.Serialized(collector, "circleDetector", detector);
+        machine.SetActive(true);
+        NetworkServer.Spawn(machine);
+        EngineDriver.Frame();
+        try
+        {
+            collector.StartSession(2);
+            collector.SetAmount(2); // carried over in full
+            var battery = Database.Search<Data.Items.Item>("Item_LightningEnergy").Spawn(new Vector2(5, 0));
+            EngineDriver.Run(2);
+
+            Assert.True(battery);
+            Assert.Equal(2, collector.GetAmount());
+        }
+        finally
+        {
+            foreach (var o in new Object[] { energy, machine }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }
 
 public class BroadcastTests

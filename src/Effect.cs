@@ -228,13 +228,13 @@ public class Effect : MonoBehaviour, IDisposable
 
     private void UpdatePosition()
     {
-        if (!Target) return;
+        if (Target is null) return;
 
-        transform.position = Target.transform.position + (Vector3)_offset;
-        if (_setRotation) transform.rotation = Target.transform.rotation;
+        if (Target) transform.position = Target.transform.position + (Vector3)_offset;
+        if (Target && _setRotation) transform.rotation = Target.transform.rotation;
 
-        // Checked after the position copy, so the effect moves to the target one last time before
-        // it stops following a target that was destroyed or deactivated.
+        // Checked after the position copy, so the effect moves to a deactivated target one last
+        // time before it stops following it; a destroyed target is let go at once.
         if (!Target || !Target.gameObject.activeInHierarchy)
         {
             Target = null;

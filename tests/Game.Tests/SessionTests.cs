@@ -288,6 +288,25 @@ public class SessionTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void AnEffectFollowingATargetThatIsDestroyedGoesBackToThePool()
+    {
+        var manager = new GameObject("Managers").AddComponent<EffectManager>();
+        var prefab = new GameObject("AuraEffect", typeof(ParticleSystem)); // a looping effect, which no timer ends
+        prefab.SetActive(false);
+        prefab.AddComponent<Effect>();
+        var target = new GameObject("Target");
+        var effect = manager.CreateEffect(prefab, Vector3.zero, Quaternion.identity, followTarget: target);
+        EngineDriver.Frame();
+
+        Object.Destroy(target);
+        EngineDriver.Run(2);
+
+        Assert.True(PoolManager.IsPooled(effect));
+        foreach (var o in new Object[] { manager.gameObject, prefab, effect.gameObject }) Object.Destroy(o);
+        EngineDriver.Frame();
+    }
 }
 
 public class BroadcastTests

@@ -34,7 +34,7 @@ public class GridPathfinder : MonoBehaviour
     private readonly HashSet<Vector2Int> _closedSet = new HashSet<Vector2Int>();
     private readonly Dictionary<Vector2Int, float> _gScores = new Dictionary<Vector2Int, float>();
     private readonly List<Vector2> _pathCache = new List<Vector2>();
-    private readonly Queue<GridNode> _openQueue = new Queue<GridNode>();
+    private readonly List<GridNode> _openQueue = new List<GridNode>();
     private bool _isSearching;
 
     /// <summary>
@@ -207,10 +207,9 @@ public class GridPathfinder : MonoBehaviour
         startNode.HCost = CalculateDistanceFast(startGrid, targetGrid);
         startNode.Parent = null;
         
-        // The open set is a FIFO queue, not ordered by FCost, so HCost and CompareTo are never
-        // used to pick the next node. The first time the target is dequeued ends the search, even
-        // if a cheaper route is still queued.
-        _openQueue.Enqueue(startNode);
+        // The open set is taken lowest FCost first (CompareTo), so the first time the target is
+        // taken, the cheapest route to it has been found.
+        _openQueue.Add(startNode);
         _gScores[startGrid] = 0f;
 
         int iterations = 0;
@@ -225,8 +224,11 @@ public class GridPathfinder : MonoBehaviour
                 iterations = 0;
             }
 
-            // 取出队首节点
-            GridNode currentNode = _openQueue.Dequeue();
+            // Takes the open node with the lowest FCost, ties going to the lower HCost.
+            GridNode currentNode = _openQueue[0];
+            foreach (var node in _openQueue)
+                if (node.CompareTo(currentNode) < 0) currentNode = node;
+            _openQueue.Remove(currentNode);
             
             // 避免重复处理同一节点
             if (_closedSet.Contains(currentNode.GridPosition))
@@ -264,7 +266,7 @@ public class GridPathfinder : MonoBehaviour
                     neighbor.HCost = CalculateDistanceFast(neighbor.GridPosition, targetGrid);
                     _gScores[neighbor.GridPosition] = newGScore;
                     
-                    _openQueue.Enqueue(neighbor);
+                    _openQueue.Add(neighbor);
                 }
             }
         }

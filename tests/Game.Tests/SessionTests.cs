@@ -307,6 +307,30 @@ public class SessionTests
         foreach (var o in new Object[] { manager.gameObject, prefab, effect.gameObject }) Object.Destroy(o);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void TheBossPathfinderGoesRoundAnObstaclesCostlyRimRatherThanThroughIt()
+    {
+        var rim = new GameObject[5]; // a column of small obstacles, whose inflated rims make a costly wall from y -2.25 to 2.25
+        for (var i = 0; i < rim.Length; i++)
+        {
+            rim[i] = new GameObject("Obstacle" + i);
+            rim[i].transform.position = new Vector3(0, i - 2, 0);
+            rim[i].AddComponent<Obstacle>().Radius = 0.1f;
+        }
+        var pathfinder = new GameObject("GridPathfinder").AddComponent<GridPathfinder>(); // as BossAStarChase makes it
+        EngineDriver.Frame();
+
+        var search = pathfinder.FindPathAsync(new Vector2(-1.75f, 0.25f), new Vector2(1.75f, 0.25f));
+        for (var i = 0; i < 100 && search.Status == Cysharp.Threading.Tasks.UniTaskStatus.Pending; i++) EngineDriver.Frame();
+
+        var path = search.GetAwaiter().GetResult();
+        Assert.Contains(path, p => p.y > 2.5f); // over the wall's end
+        Assert.DoesNotContain(path, p => Mathf.Abs(p.x) < 0.5f && Mathf.Abs(p.y) < 2.5f);
+        foreach (var o in rim) Object.Destroy(o);
+        Object.Destroy(pathfinder.gameObject);
+        EngineDriver.Frame();
+    }
 }
 
 public class BroadcastTests

@@ -227,16 +227,13 @@ public class DayCycleManager : NetworkSingleton<DayCycleManager>
 
         OnStatusChanging?.Invoke(nextCycleType);
         globalLight.SetColor(_wholeDayCycles[NextCycle].Color.Evaluate(0f), changeDuration);
-        if (nextCycleType == DayCycleType.Day)
-        {
-            // Only in the night-to-day transition does this tween the progress value that
-            // NightNormalizedTime reports toward 0 while IsChangingState is set.
-            DOTween.To(
-                () => _changeStateTimer,
-                v => _changeStateTimer = v,
-                0f,
-                changeDuration);
-        }
+        // Tweens toward 0 the progress that NightNormalizedTime (day to night) or
+        // DayNormalizedTime (night to day) reports while IsChangingState is set.
+        DOTween.To(
+            () => _changeStateTimer,
+            v => _changeStateTimer = v,
+            0f,
+            changeDuration);
         // The phase type, index and timers are switched only after the intensity tween finishes,
         // so DayCycleType still reports the old phase during the transition.
         await globalLight.SetIntensity(_wholeDayCycles[NextCycle].Intensity.Evaluate(0f), changeDuration);

@@ -331,6 +331,41 @@ public class SessionTests
         Object.Destroy(pathfinder.gameObject);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void TheNightsProgressRunsDownWhileTheNightClipTurnsTheDayToNight()
+    {
+        var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.StartHost();
+        var light = new GameObject("GlobalLight", typeof(UnityEngine.Rendering.Universal.Light2D)).AddComponent<LightController>();
+        var scene = new GameObject("DayCycle", typeof(NetworkIdentity));
+        scene.SetActive(false);
+        var day = scene.AddComponent<DayCycleManager>();
+        day.IsPaused = true; // the day holds still until the clip ends it
+        PlayerHost.Serialized(day, "globalLight", light);
+        var cycles = (DayCycle[])typeof(DayCycleManager).GetField("dayCycles", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(day);
+        for (var i = 0; i < cycles.Length; i++) // the day's and the night's light, as the scene sets them
+        {
+            object cycle = cycles[i];
+            PlayerHost.Serialized(cycle, "<Color>k__BackingField", new Gradient());
+            PlayerHost.Serialized(cycle, "<Intensity>k__BackingField", AnimationCurve.Constant(0, 1, 1));
+            cycles[i] = (DayCycle)cycle;
+        }
+        scene.SetActive(true);
+        NetworkServer.Spawn(scene);
+        EngineDriver.Frame();
+
+        Cysharp.Threading.Tasks.UniTaskExtensions.Forget(day.SkipCycle()); // as the night clip does
+        EngineDriver.Run(30); // half the change
+
+        Assert.True(day.IsChangingState);
+        Assert.InRange(day.NightNormalizedTime, 0.2f, 0.8f);
+        EngineDriver.Run(60);
+        Assert.Equal(DayCycleType.Night, day.DayCycleType);
+        network.StopHost();
+        foreach (var o in new Object[] { scene, light.gameObject, network.gameObject }) Object.Destroy(o);
+        EngineDriver.Frame();
+    }
 }
 
 public class BroadcastTests

@@ -38,10 +38,8 @@ namespace LastingEffects
         public override void OnCmdRemove()
         {
             base.OnCmdRemove();
-            // Skips removal when speed reads zero, so a modifier added earlier stays on the stat
-            // in that case.
-            if (Holder.Entity.Stat.MoveSpeed.Value == 0) return;
-
+            // Removed whatever speed reads now: another effect (a freeze) may hold it at zero
+            // over the slow's modifier.
             Holder.Entity?.Stat?.RemoveStatModifiersFromSource(this);
         }
     }

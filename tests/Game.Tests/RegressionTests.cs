@@ -67,6 +67,18 @@ public class RegressionTests
         }
     }
 
+    /// <summary>A shipped monster row spawned from its prefab on the host.</summary>
+    private static LivingEntity Monster(string id)
+    {
+        var prefab = new GameObject(id);
+        prefab.SetActive(false);
+        var entity = prefab.AddComponent<LivingEntity>();
+        entity.SetId(id);
+        entity.AdditiveCollider2Ds = new Collider2D[0];
+        Field(entity, "spriteTransform", prefab.transform);
+        return NetworkPoolManager.Get(entity, Vector3.zero, Quaternion.identity);
+    }
+
     [Fact]
     public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmountThatFlyToThePlayerAndLevelItUpWithItsStats()
     {
@@ -322,5 +334,27 @@ public class RegressionTests
         Assert.Equal(2f, player.transform.position.x - start.x, 3); // one unit back off the wall
         Object.Destroy(wall.gameObject);
         PlayerHost.Stop(network, prefab);
+    }
+
+    [Fact]
+    public void AMonsterSlowedThenFrozenMovesAtFullSpeedOnceBothEnd()
+    {
+        var managers = new GameObject("Managers");
+        using var host = new Host(managers);
+        foreach (var manager in new[] { typeof(LivingEntityManager), typeof(LastingEffects.LastingEffectManager), typeof(EffectManager) })
+            managers.AddComponent(manager);
+        NetworkServer.Spawn(managers);
+        var monster = Monster("Entity_MeleeMonster_03");
+        EngineDriver.Run(2); // the host's client starts it; its stats take effect in the next frame
+        var speed = monster.Stat.MoveSpeed.Value;
+        var freeze = new LastingEffects.FreezeEffect(null);
+        monster.LastingEffectHolder.Add(new LastingEffects.SlowEffect(null, 0.25f, 2f));
+        monster.LastingEffectHolder.Add(freeze);
+
+        EngineDriver.Run(20); // the slow runs out under the freeze
+        monster.LastingEffectHolder.Remove(freeze);
+
+        Assert.Equal(speed, monster.Stat.MoveSpeed.Value);
+        Object.Destroy(monster.gameObject);
     }
 }

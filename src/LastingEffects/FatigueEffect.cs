@@ -19,7 +19,7 @@ namespace LastingEffects
             // Attack speed is divided by the factor; with factor 2, attack speed halves.
             float factor = 1 / FatigueFactor;
             
-            // Holders with zero move speed get no change; the same check on removal skips cleanup.
+            // Holders with zero move speed get no change.
             if(Holder.Entity.Stat.MoveSpeed.Value == 0) return;
             
             Holder.Entity.Stat.AttackSpeed.AddStatModifier(new StatModifierMultiplicative(this, factor, StatOrderType.Percentage));
@@ -29,8 +29,7 @@ namespace LastingEffects
         {
             base.OnCmdRemove();
             
-            if(Holder.Entity.Stat.MoveSpeed.Value == 0) return;
-            
+            // Removed whatever move speed reads now: a freeze may have brought it to zero since.
             Holder.Entity.Stat.RemoveStatModifiersFromSource(this);
         }
     }

@@ -51,16 +51,16 @@ public class OresterBossRing : BossProductionSupporter
                     {
                         continue;
                     }
-
-                    if(livingEntity.IsInvincible)
-                    {
-                        continue;
-                    }
-
-                    var dir = (livingEntity.CenterPos - (Vector2)_damageArea.position).normalized;
-
-                    livingEntity.TakeDamage(BossBase.GetAttackEvent(dir, 1).SetStrength(_knockBackStrength).Build());
                 }
+
+                if(livingEntity.IsInvincible)
+                {
+                    continue;
+                }
+
+                var dir = (livingEntity.CenterPos - (Vector2)_damageArea.position).normalized;
+
+                livingEntity.TakeDamage(BossBase.GetAttackEvent(dir, 1).SetStrength(_knockBackStrength).Build());
             }
         }
     }

@@ -364,6 +364,49 @@ public class BossesTests
     }
 
     [Fact]
+    public void BossRingStrikesHurtAVisiblePlayerStandingInTheirRange()
+    {
+        var playerPrefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(playerPrefab);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var warnings = new GameObject("warnings").AddComponent<WarningRangeManager>();
+        var prefab = LivingPrefab("Entity_RafflesiaBoss_175");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
+            prefab.AddComponent(type);
+        var boss = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), player.transform.position + Vector3.right * 20, Quaternion.identity);
+        var fall = new GameObject("fall");
+        fall.SetActive(false);
+        var rings = new List<GameObject>();
+        void Strike<T>(System.Action<T, float> warningAndDamage) where T : BossProductionSupporter
+        {
+            var ringPrefab = new GameObject(typeof(T).Name);
+            ringPrefab.SetActive(false);
+            ringPrefab.AddComponent<NetworkIdentity>();
+            var ring = ringPrefab.AddComponent<T>();
+            Serialized(ring, "_range", 2f);
+            Serialized(ring, "_damageArea", ringPrefab.transform);
+            Serialized(ring, "_fallEffectPrefab", fall);
+            ring = NetworkPoolManager.Get(ring, player.transform.position, Quaternion.identity);
+            rings.Add(ringPrefab);
+            rings.Add(ring.gameObject);
+            ring.SetBossBase(boss);
+            var health = player.Health;
+            warningAndDamage(ring, 0.5f);
+            EngineDriver.Run(60);
+            Assert.True(player.Health < health, $"{typeof(T).Name} left the player at {player.Health} of {health}");
+        }
+
+        Strike<OresterBossRing>((ring, duration) => ring.WarningAndDamage(duration));
+
+        foreach (var ring in rings) Object.Destroy(ring);
+        Object.Destroy(boss.gameObject);
+        Object.Destroy(prefab);
+        Object.Destroy(fall);
+        Object.Destroy(warnings.gameObject);
+        PlayerHost.Stop(network, playerPrefab);
+    }
+
+    [Fact]
     public void BoolSettingRowShowsItsSettingAndEitherArrowFlipsIt()
     {
         var vSync = Settings.Game.Graphic.VSync;

@@ -39,16 +39,16 @@ public class TeleportBossRing : BossProductionSupporter
                     {
                         continue;
                     }
-
-                    if(livingEntity.IsInvincible)
-                    {
-                        continue;
-                    }
-
-                    var dir = (livingEntity.CenterPos - (Vector2)_damageArea.position).normalized;
-
-                    livingEntity.TakeDamage(BossBase.GetAttackEvent(dir, 1).Build());
                 }
+
+                if(livingEntity.IsInvincible)
+                {
+                    continue;
+                }
+
+                var dir = (livingEntity.CenterPos - (Vector2)_damageArea.position).normalized;
+
+                livingEntity.TakeDamage(BossBase.GetAttackEvent(dir, 1).Build());
             }
         }
     }

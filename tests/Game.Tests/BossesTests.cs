@@ -397,6 +397,7 @@ public class BossesTests
         }
 
         Strike<OresterBossRing>((ring, duration) => ring.WarningAndDamage(duration));
+        Strike<TeleportBossRing>((ring, duration) => ring.WarningAndDamage(duration));
 
         foreach (var ring in rings) Object.Destroy(ring);
         Object.Destroy(boss.gameObject);

@@ -198,8 +198,8 @@ public class BoxerBossRing : BossProductionSupporter
         await UniTask.WaitForSeconds(duration, cancellationToken: destroyCancellationToken); // 피해 텀 동안 대기
         
         RpcSpawnEffect();
-        // Only players who are hidden by a DeadProductionDirector or BossRing requester take
-        // damage; all other players in range are skipped.
+        // Players hidden by anything but a DeadProductionDirector or BossRing requester are
+        // skipped; all other players in range take damage.
         foreach (Entity j in EntityManager.GetAttackTargetsInRange(EntityType.Player, _range,
                      _damageArea.position, YRatio, false))
         {
@@ -209,13 +209,8 @@ public class BoxerBossRing : BossProductionSupporter
                 continue;
             }
             Dictionary<object, State.Requester> requesters = target.IsHide.GetRequesters();
-            if (requesters.Count == 0)
-            {
-                continue;
-            }
-            
-            // BossRing타입 or DeadProductionDirector타입 요청자가 있고
-            if (!requesters.AsValueEnumerable().All(requester => requester.Key is not (DeadProductionDirector or BossRing)))
+            // Not hidden, or hidden by a BossRing or DeadProductionDirector requester
+            if (requesters.Count == 0 || !requesters.AsValueEnumerable().All(requester => requester.Key is not (DeadProductionDirector or BossRing)))
             {
                 // Invincible targets are skipped entirely rather than being hit for zero.
                 if (target.IsInvincible)

@@ -46,13 +46,8 @@ public class MoldyBossRing : BossProductionSupporter
                 continue;
             }
             Dictionary<object, State.Requester> requesters = target.IsHide.GetRequesters();
-            if (requesters.Count == 0)
-            {
-                continue;
-            }
-            
-            // BossRing타입 or DeadProductionDirector타입 요청자가 있고
-            if (!requesters.AsValueEnumerable().All(requester => requester.Key is not (DeadProductionDirector or BossRing)))
+            // Not hidden, or hidden by a BossRing or DeadProductionDirector requester
+            if (requesters.Count == 0 || !requesters.AsValueEnumerable().All(requester => requester.Key is not (DeadProductionDirector or BossRing)))
             {
                 // Rolling players dodge the strike; invincibility is not checked here.
                 if (target is Player targetPlayer && targetPlayer.IsRolling)

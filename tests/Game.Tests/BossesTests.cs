@@ -373,7 +373,11 @@ public class BossesTests
         var prefab = LivingPrefab("Entity_RafflesiaBoss_175");
         foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
             prefab.AddComponent(type);
-        var boss = NetworkPoolManager.Get(prefab.AddComponent<BossBase>(), player.transform.position + Vector3.right * 20, Quaternion.identity);
+        new GameObject("deadMove", typeof(BoxerDeadMoveProgress)).transform.SetParent(prefab.transform);
+        var boxer = prefab.AddComponent<Boxer>(); // the Boxer ring takes no other boss
+        foreach (var sweat in new[] { "_sweatEffect", "_sweatEffect2", "_sweatEffect3", "_sweatEffect4", "_sweatEffect5" })
+            Serialized(boxer, sweat, new GameObject(sweat).AddComponent<ParticleSystem>());
+        var boss = NetworkPoolManager.Get(boxer, player.transform.position + Vector3.right * 20, Quaternion.identity);
         var fall = new GameObject("fall");
         fall.SetActive(false);
         var rings = new List<GameObject>();
@@ -398,6 +402,8 @@ public class BossesTests
 
         Strike<OresterBossRing>((ring, duration) => ring.WarningAndDamage(duration));
         Strike<TeleportBossRing>((ring, duration) => ring.WarningAndDamage(duration));
+        Strike<MoldyBossRing>((ring, duration) => ring.WarningAndDamage(duration));
+        Strike<BoxerBossRing>((ring, duration) => ring.WarningAndDamage(duration));
 
         foreach (var ring in rings) Object.Destroy(ring);
         Object.Destroy(boss.gameObject);

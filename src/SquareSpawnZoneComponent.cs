@@ -112,13 +112,6 @@ public class SquareSpawnZoneComponent : SpawnZoneComponent
         right.InitializeByCenterSize(rightCenter, sizeY);
         _spawnBounds.Add(right);
 
-        // The left strip is added twice, so it is drawn twice as often as the others when bounds
-        // are picked uniformly.
-        var left2 = new Bound();
-        var secondLeftCenter = transform.position + Vector3.left * scaleXPos;
-        left2.InitializeByCenterSize(secondLeftCenter, sizeY);
-        _spawnBounds.Add(left2);
-
         var top = new Bound();
         var topCenter = transform.position + new Vector3(0, 1f) * scaleYPos;
         top.InitializeByCenterSize(topCenter, sizeX);

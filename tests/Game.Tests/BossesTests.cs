@@ -414,6 +414,23 @@ public class BossesTests
     }
 
     [Fact]
+    public void SquareSpawnZoneSpawnsOnItsFourSidesEquallyOften()
+    {
+        var zone = new GameObject("square").AddComponent<SquareSpawnZoneComponent>();
+        Random.InitState(7);
+        var sides = new int[4]; // left, right, bottom, top
+        for (var i = 0; i < 4000; i++)
+        {
+            var at = zone.GetSpawnPos(null);
+            sides[Mathf.Abs(at.x) > 17.5f ? (at.x < 0 ? 0 : 1) : (at.y < 0 ? 2 : 3)]++;
+        }
+
+        Assert.All(sides, count => Assert.InRange(count, 850, 1150));
+        Object.Destroy(zone.gameObject);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
     public void BoolSettingRowShowsItsSettingAndEitherArrowFlipsIt()
     {
         var vSync = Settings.Game.Graphic.VSync;

@@ -29,8 +29,8 @@ public class StatHandle : NetworkBehaviour
         AddBuff(potionItem.AreaApplyStats, potionItem.AreaApplyTime, livingEntity);
         if (potionItem.AreaApplyEffectPrefab.Value == null) return;
 
-        // The prefab is stored in a field because the RPC only sends the entity and colour; the
-        // client reads its own copy of this field.
+        // The prefab is stored in a field because the RPC only sends the entity and colour; a
+        // remote client, whose copy is never set here, reads it from the buff row in the RPC.
         _buffEffectPrefab = potionItem.AreaApplyEffectPrefab.Value;
         RpcBuffEffectPrefab(livingEntity, potionItem.AreaApplyEffectColor);
     }
@@ -125,6 +125,12 @@ public class StatHandle : NetworkBehaviour
     [ClientRpc]
     private void RpcBuffEffectPrefab(LivingEntity livingEntity, Color effectColor)
     {
+        // A remote client never ran the server's AddStat, so it takes the prefab from the buff row
+        // of the handle beside this one that made the call.
+        if (_buffEffectPrefab == null)
+            foreach (var holder in GetComponents<IWithData<BuffHandle>>())
+                _buffEffectPrefab ??= holder.Data?.AreaApplyEffectPrefab.Value;
+
         // Duration -1 is passed for the effect, unlike the status path, which passes the buff
         // time.
         NetworkSingleton<EffectManager>.Instance.CreateEffect(_buffEffectPrefab, livingEntity.transform.position,

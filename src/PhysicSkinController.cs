@@ -34,7 +34,7 @@ public class PhysicSkinController : MonoBehaviour, IPoolable, IPoolSpawn, IPoolD
         // Detaching with world positions kept lets the rigidbodies move freely, independent of
         // this object's own motion.
         _simulateObject.transform.SetParent(null, true);
-        foreach (Rigidbody2D rb in GetComponentsInChildren<Rigidbody2D>())
+        foreach (Rigidbody2D rb in _simulateObject.GetComponentsInChildren<Rigidbody2D>())
         {
             _rigidbodyPositionInfos.Add(new RigidbodyPositionInfo
             {

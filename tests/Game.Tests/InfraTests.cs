@@ -297,4 +297,34 @@ public class InfraTests
             EngineDriver.Frame();
         }
     }
+
+    [Fact]
+    public void APhysicSkinFarBehindItsFollowPointBringsTheWholeRigThere()
+    {
+        // The skin prefab: the rig (anchor and limb bodies) under it, built inactive as a prefab is.
+        var prefab = new GameObject("Skin");
+        prefab.SetActive(false);
+        var rig = new GameObject("Rig");
+        rig.transform.SetParent(prefab.transform);
+        var anchor = new GameObject("Anchor").AddComponent<Rigidbody2D>();
+        anchor.transform.SetParent(rig.transform);
+        var limb = new GameObject("Limb").AddComponent<Rigidbody2D>();
+        limb.transform.SetParent(rig.transform);
+        limb.transform.position = new Vector3(0, -1, 0);
+        anchor.gravityScale = limb.gravityScale = 0;
+        var follow = new GameObject("Follow").transform;
+        var controller = prefab.AddComponent<PhysicSkinController>();
+        SetField(controller, "_FollowTransform", follow);
+        SetField(controller, "_AnchorRigidbody", anchor);
+        SetField(controller, "_simulateObject", rig);
+
+        var skin = PoolManager.Get(controller);
+        var skinRig = (GameObject)typeof(PhysicSkinController).GetField("_simulateObject", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(skin);
+        Assert.Null(skinRig.transform.parent); // detached on spawn
+        var skinLimb = skinRig.GetComponentsInChildren<Rigidbody2D>()[1];
+        follow.position = new Vector3(30, 0, 0);
+        EngineDriver.Run(3); // at least one physics step
+
+        Assert.Equal(new Vector3(30, -1, 0), skinLimb.transform.position);
+    }
 }

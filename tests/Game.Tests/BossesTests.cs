@@ -375,12 +375,15 @@ public class BossesTests
             prefab.AddComponent(type);
         new GameObject("deadMove", typeof(BoxerDeadMoveProgress)).transform.SetParent(prefab.transform);
         var boxer = prefab.AddComponent<Boxer>(); // the Boxer ring takes no other boss
+        var rings = new List<GameObject>(); // and what else the test made
         foreach (var sweat in new[] { "_sweatEffect", "_sweatEffect2", "_sweatEffect3", "_sweatEffect4", "_sweatEffect5" })
-            Serialized(boxer, sweat, new GameObject(sweat).AddComponent<ParticleSystem>());
+        {
+            rings.Add(new GameObject(sweat));
+            Serialized(boxer, sweat, rings[^1].AddComponent<ParticleSystem>());
+        }
         var boss = NetworkPoolManager.Get(boxer, player.transform.position + Vector3.right * 20, Quaternion.identity);
         var fall = new GameObject("fall");
         fall.SetActive(false);
-        var rings = new List<GameObject>();
         void Strike<T>(System.Action<T, float> warningAndDamage) where T : BossProductionSupporter
         {
             var ringPrefab = new GameObject(typeof(T).Name);

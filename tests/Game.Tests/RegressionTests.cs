@@ -337,7 +337,7 @@ public class RegressionTests
     }
 
     [Fact]
-    public void AMonsterSlowedThenFrozenMovesAtFullSpeedOnceBothEnd()
+    public void AMonsterSlowedAndFatiguedThenFrozenMovesAndAttacksAtFullSpeedOnceAllEnd()
     {
         var managers = new GameObject("Managers");
         using var host = new Host(managers);
@@ -346,36 +346,16 @@ public class RegressionTests
         NetworkServer.Spawn(managers);
         var monster = Monster("Entity_MeleeMonster_03");
         EngineDriver.Run(2); // the host's client starts it; its stats take effect in the next frame
-        var speed = monster.Stat.MoveSpeed.Value;
+        var (speed, attackSpeed) = (monster.Stat.MoveSpeed.Value, monster.Stat.AttackSpeed.Value);
         var freeze = new LastingEffects.FreezeEffect(null);
         monster.LastingEffectHolder.Add(new LastingEffects.SlowEffect(null, 0.25f, 2f));
-        monster.LastingEffectHolder.Add(freeze);
-
-        EngineDriver.Run(20); // the slow runs out under the freeze
-        monster.LastingEffectHolder.Remove(freeze);
-
-        Assert.Equal(speed, monster.Stat.MoveSpeed.Value);
-        Object.Destroy(monster.gameObject);
-    }
-
-    [Fact]
-    public void AMonsterFatiguedThenFrozenAttacksAtFullSpeedOnceBothEnd()
-    {
-        var managers = new GameObject("Managers");
-        using var host = new Host(managers);
-        foreach (var manager in new[] { typeof(LivingEntityManager), typeof(LastingEffects.LastingEffectManager), typeof(EffectManager) })
-            managers.AddComponent(manager);
-        NetworkServer.Spawn(managers);
-        var monster = Monster("Entity_MeleeMonster_03");
-        EngineDriver.Run(2); // the host's client starts it; its stats take effect in the next frame
-        var attackSpeed = monster.Stat.AttackSpeed.Value;
-        var freeze = new LastingEffects.FreezeEffect(null);
         monster.LastingEffectHolder.Add(new LastingEffects.FatigueEffect(null, 0.25f, 2f));
         monster.LastingEffectHolder.Add(freeze);
 
-        EngineDriver.Run(20); // the fatigue runs out under the freeze
+        EngineDriver.Run(20); // the slow and the fatigue run out under the freeze
         monster.LastingEffectHolder.Remove(freeze);
 
+        Assert.Equal(speed, monster.Stat.MoveSpeed.Value);
         Assert.Equal(attackSpeed, monster.Stat.AttackSpeed.Value);
         Object.Destroy(monster.gameObject);
     }

@@ -159,7 +159,7 @@ public class BossesTests
     }
 
     // An inactive prefab of a networked living entity, its data found by its id.
-    private static GameObject LivingPrefab(string entityId)
+    internal static GameObject LivingPrefab(string entityId)
     {
         var prefab = new GameObject(entityId);
         prefab.SetActive(false);

@@ -67,18 +67,6 @@ public class RegressionTests
         }
     }
 
-    /// <summary>A shipped monster row spawned from its prefab on the host.</summary>
-    private static LivingEntity Monster(string id)
-    {
-        var prefab = new GameObject(id);
-        prefab.SetActive(false);
-        var entity = prefab.AddComponent<LivingEntity>();
-        entity.SetId(id);
-        entity.AdditiveCollider2Ds = new Collider2D[0];
-        Field(entity, "spriteTransform", prefab.transform);
-        return NetworkPoolManager.Get(entity, Vector3.zero, Quaternion.identity);
-    }
-
     [Fact]
     public void ExpBetweenTwoRanksSpawnsMotesWorthTheWholeAmountThatFlyToThePlayerAndLevelItUpWithItsStats()
     {
@@ -344,7 +332,8 @@ public class RegressionTests
         foreach (var manager in new[] { typeof(LivingEntityManager), typeof(LastingEffects.LastingEffectManager), typeof(EffectManager) })
             managers.AddComponent(manager);
         NetworkServer.Spawn(managers);
-        var monster = Monster("Entity_MeleeMonster_03");
+        var prefab = BossesTests.LivingPrefab("Entity_MeleeMonster_03"); // a shipped monster row
+        var monster = NetworkPoolManager.Get(prefab.GetComponent<LivingEntity>(), Vector3.zero, Quaternion.identity);
         EngineDriver.Run(2); // the host's client starts it; its stats take effect in the next frame
         var (speed, attackSpeed) = (monster.Stat.MoveSpeed.Value, monster.Stat.AttackSpeed.Value);
         var freeze = new LastingEffects.FreezeEffect(null);
@@ -358,5 +347,6 @@ public class RegressionTests
         Assert.Equal(speed, monster.Stat.MoveSpeed.Value);
         Assert.Equal(attackSpeed, monster.Stat.AttackSpeed.Value);
         Object.Destroy(monster.gameObject);
+        Object.Destroy(prefab);
     }
 }

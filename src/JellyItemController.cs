@@ -867,15 +867,12 @@ public class JellyItemController : NetworkBehaviour
             var count = Math.Min(pageSize, totalCount - startIndex);
 
             var items = new Item[count];
-            var positions = new Vector2[count];
+            var positions = new Vector3[count];
 
             for (var i = 0; i < count; i++)
             {
                 var syncItem = itemsToSync[startIndex + i];
                 items[i] = syncItem;
-                // Only x and y are sent, because the array holds Vector2 and assigning a Vector3
-                // drops z. On clients the jelly's z becomes 0 when the Vector2 is written back,
-                // whatever the server's z is.
                 positions[i] = syncItem.transform.position;
             }
 
@@ -890,7 +887,7 @@ public class JellyItemController : NetworkBehaviour
     /// 同步果冻位置（服务器调用客户端）
     /// </summary>
     [ClientRpc]
-    private void RpcSyncPosition(Item[] item, Vector2[] position)
+    private void RpcSyncPosition(Item[] item, Vector3[] position)
     {
         for (var i = 0; i < item.Length; i++)
         {

@@ -234,6 +234,24 @@ public class CoreGameplayTests
     }
 
     [Fact]
+    public void LooseJelliesGatherOnARingAroundTheirCentre()
+    {
+        using var host = new Host();
+        var eater = new GameObject("Eater");
+        var controller = eater.AddComponent<JellyItemController>();
+        Mirror.NetworkServer.Spawn(eater);
+        var jellies = new[] { SpawnItem("Item_Bread", Vector3.zero), SpawnItem("Item_Bread", new Vector3(1f, 0f, 0f)), SpawnItem("Item_Bread", new Vector3(0f, 1f, 0f)) };
+        foreach (var jelly in jellies) controller.AddJelly(jelly);
+
+        EngineDriver.Run(150); // regrouped each second; half a second on, each jelly has walked to its slot and the host has taken the synced positions
+        var centre = (jellies[0].transform.position + jellies[1].transform.position + jellies[2].transform.position) / 3f;
+
+        // three in a group sit 0.5 x sqrt(2) x 0.5 from the centre, 120 degrees apart
+        Assert.All(jellies, jelly => Assert.Equal(0.354f, Vector3.Distance(centre, jelly.transform.position), 2));
+        Object.Destroy(eater);
+    }
+
+    [Fact]
     public void StatModifiersRunByOrderTypeAddBeforeMultiplyAndFixReplaces()
     {
         using var host = new Host();

@@ -45,11 +45,9 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
         set
         {
             if (PlayerAttack != PlayerManager.Local.PlayerAttack) return;
-            var previous = _currentAmmo;
             _currentAmmo = value;
-            // The second argument here is the previous count, not the maximum, and only Single
-            // ammo raises it.
-            if (AmmoType == AmmoType.Normal)  OnAmmoUpdated?.Invoke(_currentAmmo, previous);
+            // Only Normal ammo raises it.
+            if (AmmoType == AmmoType.Normal)  OnAmmoUpdated?.Invoke(_currentAmmo, MaxAmmo);
         }
     }
 
@@ -65,7 +63,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
             _maxAmmo = value;
             // Shrinking the magazine cuts current ammo down to the new effective size.
             CurrentAmmo = Mathf.Clamp(CurrentAmmo, 0, MaxAmmo);
-            OnAmmoUpdated?.Invoke(CurrentAmmo, CurrentAmmo);
+            OnAmmoUpdated?.Invoke(CurrentAmmo, MaxAmmo);
         }
     }
 
@@ -140,7 +138,7 @@ public abstract class ProjectileWeapon : NetworkWeapon, IAmmoWeapon, IDisposable
         {
             PlayerReload = player.GetComponent<PlayerReload>();
             CurrentAmmo = Mathf.Min(CurrentAmmo, MaxAmmo);
-            OnAmmoUpdated?.Invoke(CurrentAmmo, CurrentAmmo);
+            OnAmmoUpdated?.Invoke(CurrentAmmo, MaxAmmo);
             OnAmmoTypeChanged?.Invoke(AmmoType);
         }
     }

@@ -666,6 +666,8 @@ public class PlayerTests
         {
             EngineDriver.Frame(); // the host's client starts them
             gun.SetPlayer(player);
+            var told = new List<(int, int)>();
+            gun.OnAmmoUpdated += (current, max) => told.Add((current, max)); // the count and the magazine size
             var (hand, health) = (player.Attack.playerAnimation.handAnimator, entity.Health);
             Mouse.current.position.SetValue(Camera.main.WorldToScreenPoint(monster.transform.position));
             Mouse.current.leftButton.SetValue(1);
@@ -681,6 +683,7 @@ public class PlayerTests
             Assert.True(hand.GetBool("Reload"));
             player.GetComponent<PlayerReload>().Reload(); // the reload clip's event
             Assert.Equal(gun.MaxAmmo, gun.CurrentAmmo);
+            Assert.Equal(new[] { (gun.MaxAmmo - 1, gun.MaxAmmo), (gun.MaxAmmo, gun.MaxAmmo) }, told);
         }
         finally
         {

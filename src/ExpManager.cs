@@ -385,7 +385,7 @@ public class ExpManager : NetworkSingleton<ExpManager>
         void OnHealTarget(HealEvent e)
         {
             // Self-heals earn nothing; only healing another player counts.
-            if (e.Healer == player)
+            if (e.Target == player)
                 return;
 
             healAmount += e.HealAmount;

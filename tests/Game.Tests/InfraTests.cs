@@ -327,4 +327,29 @@ public class InfraTests
 
         Assert.Equal(new Vector3(30, -1, 0), skinLimb.transform.position);
     }
+    /// <summary>The host's player heals its mate as a trait or an item does, through the heal command; the exp motes the server pays it.</summary>
+    private static int HealMate(float amount)
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        try
+        {
+            var player = NetworkClient.localPlayer.GetComponent<Player>();
+            var mate = PlayerHost.Join(network, 1);
+            EngineDriver.Frame();
+            LivingEntityManager.Instance.TakeHeal(new HealEvent(player, amount) { Target = mate });
+            EngineDriver.Frame(); // the heal's RPC reaches the healer
+            return System.Linq.Enumerable.Count(NetworkServer.spawned.Values, i => i.GetComponent<ExpMote>());
+        }
+        finally
+        {
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
+    public void HealingAMatePaysTheHealerItsHealExp()
+    {
+        Assert.Equal(1, HealMate(Database.Search<Data.PlayerStats.XpAmount>("HealOther").Factor)); // a heal worth one Factor pays one mote of 2
+    }
 }

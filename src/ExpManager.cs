@@ -178,27 +178,23 @@ public class ExpManager : NetworkSingleton<ExpManager>
         {
             if (exp < expPerRank)
             {
-                // The index is decremented before the bounds check below, so this lookup always
-                // happens with the new index.
                 rank--;
-                expPerRank = _expPerRank[rank];
 
+                // Past rank 0 the rest is below the smallest mote's worth and pays nothing.
                 if (rank < 0)
-                {
-                    rank = 0;
-                    expPerRank = _expPerRank[rank];
-                }
+                    yield break;
 
+                expPerRank = _expPerRank[rank];
                 continue;
             }
 
-            // Rank index 4, reached first when exp >= 32, has no case here and throws.
             var result = rank switch
             {
                 0 => ABCRank.C,
                 1 => ABCRank.B,
                 2 => ABCRank.A,
                 3 => ABCRank.S,
+                4 => ABCRank.O,
                 _ => throw new ArgumentOutOfRangeException()
             };
 

@@ -327,6 +327,7 @@ public class InfraTests
 
         Assert.Equal(new Vector3(30, -1, 0), skinLimb.transform.position);
     }
+
     /// <summary>The host's player heals its mate as a trait or an item does, through the heal command; the exp motes the server pays it.</summary>
     private static int HealMate(float amount)
     {
@@ -351,5 +352,21 @@ public class InfraTests
     public void HealingAMatePaysTheHealerItsHealExp()
     {
         Assert.Equal(1, HealMate(Database.Search<Data.PlayerStats.XpAmount>("HealOther").Factor)); // a heal worth one Factor pays one mote of 2
+    }
+
+    [Fact]
+    public void AHealExpOfThirtyFiveIsPaidAsMotesOf32And2ForEachFactorHealed()
+    {
+        var heal = Database.Search<Data.PlayerStats.XpAmount>("HealOther");
+        var amount = heal.Amount;
+        heal.Amount = 35; // a rest of 1 pays nothing
+        try
+        {
+            Assert.Equal(4, HealMate(2 * heal.Factor));
+        }
+        finally
+        {
+            heal.Amount = amount;
+        }
     }
 }

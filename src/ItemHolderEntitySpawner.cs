@@ -217,11 +217,23 @@ public class ItemHolderEntitySpawner : NetworkBehaviour, IPoolable, IPoolSpawn, 
     public async UniTask<ItemHolderEntity> AddNewItemHolderEntity([NotNull] Transform holdParent)
     {
         _itemHolderEntitySpawnDatas.Add(new ItemHolderEntitySpawnData(holdParent));
+        RpcAddSpawnData(holdParent);
         var index = _itemHolderEntitySpawnDatas.Count - 1;
 
         var itemHolderEntityObject = NetworkPoolManager.Get(_holderEntityPrefab.Value);
         await InitEntity(itemHolderEntityObject, index);
         return itemHolderEntityObject;
+    }
+
+    /// <summary>
+    /// 서버에서 추가된 스폰 데이터를 클라이언트의 목록에도 추가 (호스트의 클라이언트는 서버와 같은 목록을 씀)
+    /// </summary>
+    [ClientRpc]
+    private void RpcAddSpawnData(Transform holdParent)
+    {
+        if (NetworkServer.active)
+            return;
+        _itemHolderEntitySpawnDatas.Add(new ItemHolderEntitySpawnData(holdParent));
     }
 
     /// <summary>

@@ -145,16 +145,16 @@ namespace Traits
                 levels[index] = traits[index].Level.Value;
             }
 
-            TargetSyncTraits(sender, traits.Select(x => x.TraitInitializer).ToArray(), traitTypes, levels);
+            TargetSyncTraits(sender, traits.Select(x => x.TraitInitializer.netId).ToArray(), traitTypes, levels);
         }
 
         [TargetRpc]
-        private async void TargetSyncTraits(NetworkConnectionToClient _, TraitInitializer[] traitInitializers, TraitType[] traitTypes, int[] levels)
+        private async void TargetSyncTraits(NetworkConnectionToClient _, uint[] traitInitializerIds, TraitType[] traitTypes, int[] levels)
         {
             // 트레이트 이니셜라이저가 모두 준비될 때까지 기다립니다.
-            await UniTask.WaitUntil(() => traitInitializers.All(x => x != null));
+            await UniTask.WaitUntil(() => traitInitializerIds.All(x => NetworkClient.spawned.ContainsKey(x)));
             
-            var traitArray = traitInitializers.Select(x => x.Trait).ToArray();
+            var traitArray = traitInitializerIds.Select(x => NetworkClient.spawned[x].GetComponent<TraitInitializer>().Trait).ToArray();
             for (var index = 0; index < traitArray.Length; index++)
             {
                 var trait = traitArray[index];

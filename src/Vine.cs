@@ -369,22 +369,22 @@ public class Vine : NetworkBehaviour, IPoolable
     }
     private Vector3 _startPos;
 
-    [ClientRpc]
-    void SyncData(Vector3 position, Color color)
+    [TargetRpc]
+    void SyncData(NetworkConnectionToClient _, Vector3 position, Color color)
     {
         _startPos = position;
         RopePhysics.StartPos = position;
         bodyEndColor = color;
     }
 
+    [Command(requiresAuthority = false)]
+    void CmdRequestSyncData(NetworkConnectionToClient sender = null) => SyncData(sender, _startPos, bodyEndColor);
+
     public override void OnStartClient()
     {
         base.OnStartClient();
-        // The server pushes the start position and end color to clients when the object starts on
-        // them, since these fields are not synced otherwise.
-        if (NetworkServer.active)
-        {
-            SyncData(_startPos, bodyEndColor);
-        }
+        // Each client asks the server for the start position and end color when the object starts
+        // on it, since these fields are not synced otherwise.
+        CmdRequestSyncData();
     }
 }

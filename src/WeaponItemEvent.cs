@@ -122,6 +122,8 @@ public class WeaponItemEvent : ItemEventBehaviour, IPoolable
         {
             // Include 필터 클라이언트 예측 검증: 서버도 같은 결과(이미 홀드 중) → 예측 유효 확인
             _weaponHoldPredicted = false;
+            if (NetworkServer.active)
+                CmdHoldAnimation(player);
             return;
         }
 
@@ -336,11 +338,12 @@ public class WeaponItemEvent : ItemEventBehaviour, IPoolable
         Weapon.SetPlayer(player);
         player.WeaponHandler.ChangeWeaponShader(item.IsHaveTrait);
 
-        CmdHoldAnimation(player);
+        if (NetworkServer.active)
+            CmdHoldAnimation(player);
         SetItemVisible(false);
     }
 
-    // 클라이언트에서 UpDateWeapon()을 실행해서 홀딩 예상 모션을 실행하고 서버로 요청해서 홀딩에 의한 전투관련 기능을 실행
+    // 클라이언트에서 UpDateWeapon()을 실행해서 홀딩 예상 모션을 실행하고, 호스트의 클라이언트만 서버로 요청해서 홀딩에 의한 전투관련 기능을 한 번 실행
     [Command(requiresAuthority = false)]
     private void CmdHoldAnimation(Player player)
     {

@@ -9,17 +9,25 @@ public class EliteWarningUI : BossWarningUI
 
     /// <summary>
     /// Does not call the base Start, so combat and night warnings are never subscribed here; only
-    /// the day-start reset is.
+    /// spawned entities and the day-start reset are.
     /// </summary>
     protected override void Start()
     {
         if (!NetworkServer.active)
             return;
         
+        GlobalEvent.OnSpawnedLivingEntityEvent += OnSpawnedLivingEntity;
+
         PlayerManager.OnLocalPlayerInitialized += () =>
         {
             NetworkSingleton<DayCycleManager>.Instance.OnDayStart += OnDayStart;
         };
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        GlobalEvent.OnSpawnedLivingEntityEvent -= OnSpawnedLivingEntity;
     }
 
     protected override bool IsWarningCondition(LivingEntity livingEntity)

@@ -92,7 +92,7 @@ public class WarningUI : NetworkBehaviour
     /// Kills running tweens and destroys the per-instance materials made in Awake so they do not
     /// outlive this object.
     /// </summary>
-    void OnDestroy()
+    protected virtual void OnDestroy()
     {
         _sequence?.Kill();
         if (_canvasGroup != null) _canvasGroup.DOKill();

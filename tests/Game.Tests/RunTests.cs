@@ -369,4 +369,48 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void AnEliteThatSpawnsShowsItsWarningWithItsTitle()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var hud = new GameObject("HUD", typeof(NetworkIdentity), typeof(PlayableDirector), typeof(CanvasGroup)); // the day and the elite warning banner
+        hud.SetActive(false);
+        hud.AddComponent<DayCycleManager>().IsPaused = true;
+        var banner = new GameObject("Banner", typeof(RectTransform), typeof(CanvasGroup));
+        banner.transform.SetParent(hud.transform);
+        var warning = hud.AddComponent<EliteWarningUI>();
+        PlayerHost.Serialized(warning, "backgroundObjectRectTransform", banner.GetComponent<RectTransform>());
+        PlayerHost.Serialized(warning, "backgroundObjectCanvasGroup", banner.GetComponent<CanvasGroup>());
+        foreach (var text in new[] { "bossText", "descText" })
+            PlayerHost.Serialized(warning, text, new GameObject(text, typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>());
+        foreach (var icon in new[] { "warningIcon1", "warningIcon2" })
+        {
+            var image = new GameObject(icon).AddComponent<UnityEngine.UI.Image>();
+            image.material = new Material((Shader)null);
+            PlayerHost.Serialized(warning, icon, image);
+        }
+        hud.SetActive(true);
+        NetworkServer.Spawn(hud);
+        EngineDriver.Frame();
+        var monster = BossesTests.LivingPrefab("Entity_HordeLeader_91");
+        var row = CyvaVan.Data.Database.Search<Data.LivingEntity>("Entity_HordeLeader_91");
+        var elite = NetworkPoolManager.Get(monster.GetComponent<LivingEntity>(), Vector3.zero, Quaternion.identity);
+        elite.Data = new Data.LivingEntity { Id = row.Id, Name = row.Name, EntityType = row.EntityType, TeamType = row.TeamType, Stats = row.Stats, WarningTitle = "Elite_Title", WarningDesc = "Elite_Desc" }; // an elite's row
+        try
+        {
+            EngineDriver.Run(30); // the host's client starts it, and the banner fades in
+
+            Assert.Equal(LanguageManager.Text("Elite_Title"), ((TMPro.TextMeshProUGUI)typeof(WarningUI).GetField("bossText", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(warning)).text);
+            Assert.Equal(1f, banner.GetComponent<CanvasGroup>().alpha);
+        }
+        finally
+        {
+            var started = (Action)typeof(PlayerManager).GetField("_onLocalPlayerInitialized", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            foreach (var handler in started.GetInvocationList().Where(h => h.Target == (object)warning)) PlayerManager.OnLocalPlayerInitialized -= (Action)handler;
+            foreach (var o in new Object[] { elite.gameObject, monster, hud }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

@@ -413,4 +413,33 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void AUniqueBadgesWingKeepsItsWidthAtStartAndNarrowsBackToItWhenThePointerLeaves()
+    {
+        var view = new GameObject("DetailView", typeof(CanvasGroup)).AddComponent<_02.Scripts.UI.DetailViewUI>(); // the scene's detail view, closed
+        var badge = new GameObject("UniqueBadge");
+        badge.SetActive(false);
+        var wing = new GameObject("Wing", typeof(RectTransform)).GetComponent<RectTransform>();
+        wing.transform.SetParent(badge.transform);
+        wing.sizeDelta = new Vector2(300, 100);
+        var ui = badge.AddComponent<_02.Scripts.UI.BadgeContainer.UniqueBadgeUI>();
+        PlayerHost.Serialized(ui, "wing", wing);
+        try
+        {
+            badge.SetActive(true);
+            EngineDriver.Run(30);
+            Assert.Equal(300f, wing.sizeDelta.x, 3);
+            ui.OnPointerEnter(null); // hovered, it widens
+            EngineDriver.Run(30);
+            ui.OnPointerExit(null);
+            EngineDriver.Run(30);
+            Assert.Equal(300f, wing.sizeDelta.x, 3);
+        }
+        finally
+        {
+            foreach (var o in new Object[] { badge, view.gameObject }) Object.Destroy(o);
+            EngineDriver.Frame();
+        }
+    }
 }

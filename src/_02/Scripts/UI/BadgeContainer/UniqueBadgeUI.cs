@@ -31,10 +31,10 @@ namespace _02.Scripts.UI.BadgeContainer
 
         private void Awake()
         {
-            // This subscription may call UpdateUI at once, before the original width is read. Any
+            // The original width is read first, as this subscription calls UpdateUI at once. Any
             // motion started there begins from the current width.
-            MonoSingleton<DetailViewUI>.Instance.IsOpen.Subscribe(_ => UpdateUI()).AddTo(this);
             _originalWingWidth = wing.sizeDelta.x;
+            MonoSingleton<DetailViewUI>.Instance.IsOpen.Subscribe(_ => UpdateUI()).AddTo(this);
         }
 
         public void OnPointerEnter(PointerEventData eventData)

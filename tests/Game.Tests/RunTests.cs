@@ -442,4 +442,33 @@ public class RunTests
             EngineDriver.Frame();
         }
     }
+
+    [Fact]
+    public void AnExpPopupIsRemovedOnceItHidesAndTheNextGainShowsANewOne()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var info = new GameObject("ExpAmount"); // the player info's exp popup and its original text
+        info.SetActive(false);
+        var text = new GameObject("ExpAmountText", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI));
+        text.SetActive(false);
+        text.transform.SetParent(info.transform);
+        PlayerHost.Serialized(info.AddComponent<UI.PlayerInfo.ExpAmount>(), "originalExpAmountText", text.AddComponent<UI.PlayerInfo.ExpAmountText>());
+        info.SetActive(true);
+        try
+        {
+            for (var i = 0; i < 3; i++) // gains farther apart than the popup's display time
+            {
+                PlayerManager.LocalPlayer.PlayerLevel.AddExp(1);
+                EngineDriver.Run(240);
+            }
+
+            Assert.Single(info.GetComponentsInChildren<UI.PlayerInfo.ExpAmountText>(true)); // the original only
+        }
+        finally
+        {
+            Object.Destroy(info);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
 }

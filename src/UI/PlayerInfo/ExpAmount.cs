@@ -73,7 +73,8 @@ namespace UI.PlayerInfo
                 return;
 
             _expAmountText.Hide();
-            // The hidden popup is only released, not destroyed; the next gain creates a new one.
+            // The hidden popup is destroyed once its 0.3 s fade ends; the next gain creates a new one.
+            Destroy(_expAmountText.gameObject, 0.3f);
             _expAmountText = null;
         }
     }

@@ -131,8 +131,10 @@ public class NumberTextController : CinematicUI
 
             if (digitCountIncreased || prevDigit != currentDigit)
             {
-                var number = int.Parse(currentDigit.ToString());
-                _numberTextHolders[i].SetNumberText(number);
+                if (currentDigit == '-')
+                    _numberTextHolders[i].SetNumberText(currentDigit);
+                else
+                    _numberTextHolders[i].SetNumberText(int.Parse(currentDigit.ToString()));
 
                 // 한 자리씩 텍스트를 바꾸는 연출 딜레이 (연출을 선택적으로 넣을 수 있게 bool 사용)
                 if (!isImmediate)

@@ -471,4 +471,37 @@ public class RunTests
             PlayerHost.Stop(network, prefab);
         }
     }
+
+    [Fact]
+    public void ANegativeNumberShowsItsMinusSignBeforeItsDigits()
+    {
+        var ui = new GameObject("NumberText", typeof(CanvasGroup)); // the cinematic number text and its digit template
+        ui.SetActive(false);
+        var template = new GameObject("NumberTextHolder", typeof(Animator));
+        template.transform.SetParent(ui.transform);
+        var holder = template.AddComponent<NumberTextHolder>();
+        PlayerHost.Serialized(holder, "_numberAnimator", template.GetComponent<Animator>());
+        foreach (var field in new[] { "_prevNumberText", "_prevNumberText2", "_numberText", "_numberText2" })
+        {
+            var text = new GameObject(field, typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            text.transform.SetParent(template.transform);
+            PlayerHost.Serialized(holder, field, text);
+        }
+        template.SetActive(false);
+        var controller = ui.AddComponent<NumberTextController>();
+        PlayerHost.Serialized(controller, "_numberTextHolderPrefab", holder);
+        ui.SetActive(true);
+        try
+        {
+            controller.SetNumber(-9);
+            EngineDriver.Run(30);
+
+            Assert.Equal("-9F", string.Concat(ui.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Where(t => t.name == "_numberText").Select(t => t.text)));
+        }
+        finally
+        {
+            Object.Destroy(ui);
+            EngineDriver.Frame();
+        }
+    }
 }

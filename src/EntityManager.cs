@@ -74,13 +74,13 @@ public class EntityManager : MonoSingleton<EntityManager>
     }
     
     /// <summary>
-    /// Sorted nearest first by squared distance. The pattern needs a living, non-dead entity that
-    /// is also a non-ignored Player, so every other kind is left out.
+    /// Sorted nearest first by squared distance. Only living, non-dead entities are kept, and a
+    /// Player only while it is not ignored.
     /// </summary>
     public Entity[] GetCloseTargets(Entity livingEntity, EntityType entityType)
     {
         return GetEntitiesByType(entityType)
-            .Where(entity => !entity.IsHide && entity != livingEntity && entity is LivingEntity { IsDead: false } and Player { IsIgnore: false })
+            .Where(entity => !entity.IsHide && entity != livingEntity && entity is LivingEntity { IsDead: false } and not Player { IsIgnore: true })
             .OrderBy(entity => (entity.CenterPos - livingEntity.CenterPos).sqrMagnitude)
             .ToArray();
     }

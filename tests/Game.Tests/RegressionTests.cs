@@ -349,4 +349,28 @@ public class RegressionTests
         Object.Destroy(monster.gameObject);
         Object.Destroy(prefab);
     }
+    [Fact]
+    public void ATeamKickMonsterSetOnMonstersTargetsAMonsterAwayFromThePlayer()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var player = NetworkClient.localPlayer.GetComponent<Player>();
+        var prefabs = new[] { PlayerTests.MonsterPrefab("Entity_MeleeMonster_03", typeof(TeamKickEnemy)), PlayerTests.MonsterPrefab("Entity_MeleeMonster_03") };
+        var (kicker, other) = (Object.Instantiate(prefabs[0]), Object.Instantiate(prefabs[1]));
+        kicker.transform.position = player.transform.position + new Vector3(1, 0, 0);
+        other.transform.position = player.transform.position + new Vector3(6, 0, 0); // 3 to 16 from the player
+        foreach (var monster in new[] { kicker, other })
+        {
+            monster.SetActive(true);
+            NetworkServer.Spawn(monster);
+        }
+        EngineDriver.Run(2);
+        kicker.GetComponent<LivingEntity>().AttackTargets |= EntityType.Monster; // turned on monsters, as necromancy turns a monster
+
+        EngineDriver.Run(40); // its target search runs every half second
+
+        Assert.Equal(other.GetComponent<LivingEntity>(), kicker.GetComponent<SearchTarget>().TargetEntity);
+        foreach (var o in prefabs.Append(kicker).Append(other)) Object.Destroy(o);
+        PlayerHost.Stop(network, prefab);
+    }
 }

@@ -307,10 +307,13 @@ public class Effect : MonoBehaviour, IDisposable
         if (!AnyEffectsExist()) return;
 
         // A zero or negative duration means waiting until the particles die out, limited by
-        // maxCompletionWaitTime, instead of waiting for a fixed time.
+        // maxCompletionWaitTime, instead of waiting for a fixed time. The wait ends quietly when
+        // cancelled, so a cancelled timer must not release the effect afterwards.
         if (_duration <= 0)
         {
+            var token = _cancellationTokenSource.Token;
             await WaitForEffectsToComplete();
+            if (token.IsCancellationRequested) return;
             await LazyRelease(ParticleSystemStopBehavior.StopEmitting);
             return;
         }

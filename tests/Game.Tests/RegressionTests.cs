@@ -373,4 +373,25 @@ public class RegressionTests
         foreach (var o in prefabs.Append(kicker).Append(other)) Object.Destroy(o);
         PlayerHost.Stop(network, prefab);
     }
+    [Fact]
+    public void AnEffectToldToLastUntilItsParticlesDieAndThenGivenADurationPlaysForThatDuration()
+    {
+        var manager = new GameObject("Managers").AddComponent<EffectManager>();
+        var prefab = new GameObject("AuraEffect", typeof(ParticleSystem)); // a looping effect, which no timer ends
+        prefab.SetActive(false);
+        prefab.AddComponent<Effect>();
+        var effect = manager.CreateEffect(prefab, Vector3.zero, Quaternion.identity);
+        var particles = effect.GetComponent<ParticleSystem>();
+
+        effect.SetDuration(0f); // until its particles die out
+        EngineDriver.Frame();
+        effect.SetDuration(3f);
+        EngineDriver.Run(120); // 2 s
+
+        Assert.True(particles.isEmitting);
+        EngineDriver.Run(90); // past its 3 s
+        Assert.False(particles.isEmitting);
+        foreach (var o in new Object[] { manager.gameObject, prefab, effect.gameObject }) Object.Destroy(o);
+        EngineDriver.Frame();
+    }
 }

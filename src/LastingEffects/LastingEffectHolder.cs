@@ -16,18 +16,20 @@ namespace LastingEffects
         public List<LastingEffect> Effects { get; } = new();
         public EventPreProcessor<LastingEffect> OnClientLastingEffectAddedEvent { get; } = new();
         /// <summary>
-        /// Each holder registers a per-frame update and a scene-unload handler for its own
-        /// lifetime; the lambda captures this holder, so it stays reachable from the static scene
-        /// event and runs ClearLocal on every unloaded scene.
+        /// Each holder registers a per-frame update and a scene-unload handler for its entity's
+        /// lifetime: it runs ClearLocal on every unloaded scene, and both end when the entity is
+        /// destroyed.
         /// </summary>
         public LastingEffectHolder(LivingEntity entity)
         {
             Entity = entity;
-            Helpers.UpdateEventHelper.Create(OnUpdate);
-            SceneManager.sceneUnloaded += (_) =>
+            Helpers.UpdateEventHelper.Create(OnUpdate, PlayerLoopTiming.Update, entity.destroyCancellationToken);
+            UnityEngine.Events.UnityAction<Scene> onSceneUnloaded = (_) =>
             {
                 ClearLocal();
             };
+            SceneManager.sceneUnloaded += onSceneUnloaded;
+            entity.destroyCancellationToken.Register(() => SceneManager.sceneUnloaded -= onSceneUnloaded);
         }
 
         public LivingEntity Entity { get; private set; }

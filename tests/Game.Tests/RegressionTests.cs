@@ -349,6 +349,7 @@ public class RegressionTests
         Object.Destroy(monster.gameObject);
         Object.Destroy(prefab);
     }
+
     [Fact]
     public void ATeamKickMonsterSetOnMonstersTargetsAMonsterAwayFromThePlayer()
     {
@@ -373,6 +374,7 @@ public class RegressionTests
         foreach (var o in prefabs.Append(kicker).Append(other)) Object.Destroy(o);
         PlayerHost.Stop(network, prefab);
     }
+
     [Fact]
     public void AnEffectToldToLastUntilItsParticlesDieAndThenGivenADurationPlaysForThatDuration()
     {
@@ -393,5 +395,25 @@ public class RegressionTests
         Assert.False(particles.isEmitting);
         foreach (var o in new Object[] { manager.gameObject, prefab, effect.gameObject }) Object.Destroy(o);
         EngineDriver.Frame();
+    }
+
+    [Fact]
+    public void ADestroyedMonstersLastingEffectsNoLongerListenForSceneUnloads()
+    {
+        var managers = new GameObject("Managers");
+        using var host = new Host(managers);
+        managers.AddComponent<LivingEntityManager>();
+        NetworkServer.Spawn(managers);
+        var prefab = BossesTests.LivingPrefab("Entity_MeleeMonster_03"); // a shipped monster row
+        var monster = NetworkPoolManager.Get(prefab.GetComponent<LivingEntity>(), Vector3.zero, Quaternion.identity);
+        EngineDriver.Run(2);
+        var holder = monster.LastingEffectHolder;
+
+        Object.Destroy(monster.gameObject);
+        EngineDriver.Frame();
+
+        var unloaded = (Delegate)typeof(UnityEngine.SceneManagement.SceneManager).GetField("sceneUnloaded", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        Assert.DoesNotContain(holder, unloaded?.GetInvocationList().Select(d => d.Target) ?? Array.Empty<object>());
+        Object.Destroy(prefab);
     }
 }

@@ -27,9 +27,9 @@ public class VaultCollectOre : NetworkBehaviour
         if(!NetworkServer.active) return;
 
         var targetOre = GetClosestOre();
-        // Ore is chased only while it is within collectDistance of the owner and the vault still
-        // has space; otherwise following the owner resumes.
-        if (targetOre != null && IsItemInRange(targetOre) && !_vault.IsFull)
+        // Ore is chased only while it is within collectDistance of the owner, the vault still has
+        // space and it rests unheld on the ground; otherwise following the owner resumes.
+        if (targetOre != null && IsItemInRange(targetOre) && !_vault.IsFull && _vault.Item.IsGrounded && !_vault.Item.IsHeld)
         {
             GetComponent<VaultFollowOwner>().enabled = false;
             

@@ -290,6 +290,57 @@ public class SessionTests
     }
 
     [Fact]
+    public void AVaultThePlayerCarriesDoesNotWalkTowardOreLyingNearby()
+    {
+        var prefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(prefab);
+        var ore = Resources.Load<GameObject>("Item_OreItem"); // the prefabs their rows name
+        ore.SetActive(false);
+        var item = ore.AddComponent<Item>();
+        (item.id, item.itemSpriteTransform) = ("Item_OreItem", ore.transform);
+        ore.AddComponent<NetworkIdentity>();
+        var piggy = Resources.Load<GameObject>("Item_PiggyBank");
+        piggy.SetActive(false);
+        piggy.AddComponent<NetworkIdentity>();
+        var sprite = new GameObject("Sprite", typeof(SpriteRenderer));
+        sprite.transform.SetParent(piggy.transform, false);
+        (item = piggy.AddComponent<Item>()).id = "Item_PiggyBank";
+        item.itemSpriteTransform = sprite.transform;
+        var detector = piggy.AddComponent<CircleDetector>();
+        detector.FilterById.Value = true;
+        PlayerHost.Serialized(piggy.AddComponent<ItemDetector.OreCollector>(), "circleDetector", detector);
+        var vault = piggy.AddComponent<Vault>();
+        PlayerHost.Serialized(vault, "<ResourceAmount>k__BackingField", new Scripts.Util.Observable<int>(0));
+        PlayerHost.Serialized(vault, "<MaxResourceAmount>k__BackingField", new Scripts.Util.Observable<int>(10));
+        PlayerHost.Serialized(vault, "highlightSprite", sprite.GetComponent<SpriteRenderer>());
+        vault.ribonSprite = sprite.GetComponent<SpriteRenderer>();
+        PlayerHost.Serialized(piggy.AddComponent<VaultFollowOwner>(), "animator", piggy.AddComponent<Animator>());
+        piggy.AddComponent<VaultCollectOre>();
+        piggy.AddComponent<_02.Scripts.Entity.Item.VaultItem>();
+        Controls.Instance.Player.Enable();
+        var player = PlayerManager.LocalPlayer;
+        var spawned = Database.Search<Data.Items.Item>("Item_PiggyBank").Spawn(player.CenterPos + new Vector2(0.3f, 0)).GetComponent<Vault>();
+        try
+        {
+            EngineDriver.Frame();
+            spawned.SetOwner(player);
+            PlayerTests.Press("e", 30); // takes it up
+            Assert.True(spawned.Item.IsHeld);
+            Database.Search<Data.Items.Item>("Item_OreItem").Spawn(player.CenterPos + new Vector2(0.5f, 0));
+            EngineDriver.Run(30);
+
+            Assert.True(spawned.Item.IsHeld);
+            Assert.Equal(0f, spawned.GetComponent<Animator>().GetFloat("Velocity")); // it does not step toward the ore in the hands
+        }
+        finally
+        {
+            Controls.Instance.Player.Disable();
+            foreach (var o in new Object[] { ore, piggy, spawned.gameObject }) Object.Destroy(o);
+            PlayerHost.Stop(network, prefab);
+        }
+    }
+
+    [Fact]
     public void AnEffectFollowingATargetThatIsDestroyedGoesBackToThePool()
     {
         var manager = new GameObject("Managers").AddComponent<EffectManager>();

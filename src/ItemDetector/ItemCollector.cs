@@ -65,7 +65,7 @@ namespace ItemDetector
         public static readonly List<ItemCollector> ItemCollectors = new();
         /// <summary>
         /// Keyed by sharedId so every collector with the same id adopts one session when enabled;
-        /// an entry is removed only by EndSession.
+        /// an entry is removed only by EndSession or CancelSession.
         /// </summary>
         private static readonly Dictionary<string, ItemCollectSession> SharedSessions = new();
         public bool                                                    isGainExp      = true;
@@ -342,6 +342,11 @@ namespace ItemDetector
             }
 
             Session = ItemCollectSession.Empty;
+
+            if (HasSharedId)
+            {
+                SharedSessions.Remove(sharedId);
+            }
 
             circleDetector.IsDetectable.Value = false;
         }

@@ -341,6 +341,34 @@ public class SessionTests
     }
 
     [Fact]
+    public void ACancelledSharedSessionIsNotTakenUpByTheNextCollectorOfItsId()
+    {
+        var network = new GameObject("network").AddComponent<NetworkManager>();
+        network.StartHost();
+        var slots = new ItemDetector.ItemCollector[2]; // two slots of one altar, sharing a session
+        for (var i = 0; i < slots.Length; i++)
+        {
+            var go = new GameObject("Slot" + i, typeof(NetworkIdentity));
+            go.SetActive(false);
+            slots[i] = go.AddComponent<ItemDetector.ItemCollector>();
+            PlayerHost.Serialized(slots[i], "circleDetector", go.AddComponent<CircleDetector>());
+            PlayerHost.Serialized(slots[i], "sharedId", "CancelledAltar");
+        }
+        slots[0].gameObject.SetActive(true);
+        NetworkServer.Spawn(slots[0].gameObject);
+        slots[0].StartSession(new[] { new ItemStack { Id = "Item_OreItem", Amount = 3 } });
+
+        slots[0].CancelSession();
+        slots[1].gameObject.SetActive(true);
+
+        Assert.False(slots[1].IsAvailable);
+        Assert.Empty(slots[1].Detector.Id.Value);
+        network.StopHost();
+        foreach (var o in new Object[] { slots[0].gameObject, slots[1].gameObject, network.gameObject }) Object.Destroy(o);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
     public void AnEffectFollowingATargetThatIsDestroyedGoesBackToThePool()
     {
         var manager = new GameObject("Managers").AddComponent<EffectManager>();

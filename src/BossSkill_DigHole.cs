@@ -101,7 +101,7 @@ public class BossSkill_DigHole : BossSkillHolder
 
     private async UniTask DigGo(Vector2 pos, System.Threading.CancellationToken cancellationToken)
     {
-        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.Circle, pos, pos, _digDelay, SkillScale / 2);
+        NetworkSingleton<WarningRangeManager>.Instance.GetWarningRange(WarningType.Circle, pos, pos, _digDelay, SkillScale / 2, true);
         await UniTask.WaitForSeconds(_digDelay, cancellationToken: cancellationToken);
 
         BossMove.MoveToTarget(pos);

@@ -636,4 +636,47 @@ public class BossesTests
         Object.Destroy(button.gameObject);
         EngineDriver.Frame();
     }
+
+    [Fact]
+    public void MoleDiggingAHoleWarnsWhereItDigsBeforeTheHoleOpens()
+    {
+        var playerPrefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(playerPrefab);
+        var warnings = new GameObject("warnings").AddComponent<WarningRangeManager>();
+        NetworkServer.Spawn(warnings.gameObject); // the scene's network object, spawned with the server
+        var circle = new GameObject("WarningCircle");
+        circle.SetActive(false);
+        Serialized(circle.AddComponent<WarningRange>(), "warningType", WarningType.Circle);
+        var presets = (Dictionary<WarningType, WarningRange>)typeof(WarningUtility).GetField("_presetDict", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        presets[WarningType.Circle] = circle.GetComponent<WarningRange>(); // as the addressable preset loads
+        var holePrefab = new GameObject("Hole");
+        holePrefab.SetActive(false);
+        foreach (var type in new[] { typeof(NetworkIdentity), typeof(Animator), typeof(CustomNetworkAnimator), typeof(AnimationEventTrigger), typeof(ItemDetector.RockCollector) })
+            holePrefab.AddComponent(type);
+        var hole = holePrefab.AddComponent<Hole>();
+        Serialized(hole, "_rockObject", new GameObject("rock"));
+        var prefab = LivingPrefab("Entity_RafflesiaBoss_175");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
+            prefab.AddComponent(type);
+        var dig = Skill<BossSkill_DigHole>(prefab, "BossSkill_ChaseTarget_118"); // a skill row of the game's sheets
+        Serialized(dig, "SkillScaleField", 4f);
+        var mole = prefab.AddComponent<Mole>();
+        Serialized(mole, "_phaseInfos", new List<Mole.PhaseInfo> { new() { MaxDigCount = 1 } });
+        Serialized(mole, "_holePrefab", hole);
+
+        var boss = NetworkPoolManager.Get(mole, Vector3.zero, Quaternion.identity);
+        var used = 0;
+        boss.OnUseSkillEvent += _ => used++;
+        for (var frame = 0; used == 0 && frame < 300; frame++) EngineDriver.Frame();
+        EngineDriver.Run(15); // within the half second before the hole opens
+        var shown = Object.FindObjectsByType<WarningRange>(FindObjectsSortMode.None);
+
+        // A circle of the hole's size stands where the dig lands.
+        Assert.Single(shown);
+        Assert.Equal(new Vector3(4, 2, 1), shown[0].transform.localScale);
+        presets.Remove(WarningType.Circle);
+        Object.Destroy(boss.gameObject);
+        foreach (var o in new Object[] { prefab, holePrefab, circle, warnings.gameObject }) Object.Destroy(o);
+        PlayerHost.Stop(network, playerPrefab);
+    }
 }

@@ -679,4 +679,62 @@ public class BossesTests
         foreach (var o in new Object[] { prefab, holePrefab, circle, warnings.gameObject }) Object.Destroy(o);
         PlayerHost.Stop(network, playerPrefab);
     }
+
+    // A laser boss of the test row at the centre with the skill of the row id, its beams made from a laser
+    // prefab; gives back what was made, to destroy after.
+    private static (Prototype.Boss.LaserBoss.LaserBoss Boss, Object[] Made) LaserBossWith<T>(string id, System.Action<T> setUp) where T : Prototype.Boss.LaserBoss.LaserBossSkill
+    {
+        var linePrefab = new GameObject("line");
+        linePrefab.AddComponent<LineRenderer>();
+        var warningPrefab = new GameObject("warning");
+        warningPrefab.SetActive(false);
+        var warning = warningPrefab.AddComponent<Prototype.Boss.LaserBoss.Skill.LaserWarning>();
+        Serialized(warning, "spriteRenderer", warningPrefab.AddComponent<SpriteRenderer>());
+        Serialized(warning, "curve", AnimationCurve.Linear(0, 0, 1, 1));
+        var originPrefab = new GameObject("laser");
+        originPrefab.SetActive(false);
+        var laser = originPrefab.AddComponent<Prototype.Boss.LaserBoss.LaserOrigin>();
+        Serialized(laser, "laserLinePrefab", linePrefab.AddComponent<Prototype.Boss.LaserBoss.LaserLine>());
+        laser.warningPrefab = warning;
+        var prefab = LivingPrefab("Boss_Test");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget), typeof(_02.Scripts.UI.StateEventProxy) })
+            prefab.AddComponent(type);
+        var skill = Skill<T>(prefab, id);
+        Serialized(skill, "laserOriginPrefab", laser);
+        setUp(skill);
+        var laserBoss = prefab.AddComponent<Prototype.Boss.LaserBoss.LaserBoss>();
+        Serialized(laserBoss, "animator", prefab.GetComponent<CustomNetworkAnimator>());
+        Serialized(laserBoss, "stateEventProxy", prefab.GetComponent<_02.Scripts.UI.StateEventProxy>());
+        var boss = NetworkPoolManager.Get(laserBoss, Vector3.zero, Quaternion.identity);
+        return (boss, new Object[] { boss.gameObject, prefab, originPrefab, warningPrefab, linePrefab });
+    }
+
+    // The laser boss's animator enters a state of the tag, as its state events tell the boss.
+    private static void EnterState(Prototype.Boss.LaserBoss.LaserBoss boss, int tag)
+    {
+        var collector = ScriptableObject.CreateInstance<_02.Scripts.UI.StateEventCollector>();
+        object state = new AnimatorStateInfo();
+        typeof(AnimatorStateInfo).GetProperty(nameof(AnimatorStateInfo.tagHash)).SetValue(state, tag);
+        collector.OnStateEnter(boss.GetComponent<Animator>(), (AnimatorStateInfo)state, 0);
+        Object.Destroy(collector);
+    }
+
+    [Fact]
+    public void LaserFanBurstGivesItsBeamsBackToThePoolOnceTheyFade()
+    {
+        LoadRows("Boss_Test", "Skill_FanBurst");
+        var network = StartHost();
+        var (boss, made) = LaserBossWith<Prototype.Boss.LaserBoss.Skill.LaserFanBurst>("Skill_FanBurst", fan =>
+        {
+            Serialized(fan, "burstTimes", 1);
+            Serialized(fan, "<PositionType>k__BackingField", Prototype.Boss.LaserBoss.PositionType.Corner); // away from the centre it starts at
+        });
+        EnterState(boss, AnimatorHash.Idle);
+        for (var frame = 0; !boss.GetComponent<Animator>().GetBool(AnimatorHash.IsAttacking) && frame < 600; frame++) EngineDriver.Frame();
+        EnterState(boss, AnimatorHash.Attack);
+        EngineDriver.Run(240); // a 2.1-second burst, then the beams' 1-second fade
+
+        Assert.Empty(boss.GetComponentsInChildren<Prototype.Boss.LaserBoss.LaserOrigin>());
+        StopHost(network, made);
+    }
 }

@@ -39,7 +39,8 @@ namespace Prototype.Boss.LaserBoss.Skill
             //레이저 핸들을 만든다.
             LaserHandle[] handles = new LaserHandle[laserCount];
             // The handles are reused across every burst and are turned off in reverse order in
-            // finally, even on cancellation, so no beam stays lit.
+            // finally, even on cancellation, so no beam stays lit; each goes back to the pool once
+            // it has faded.
             try
             {
                 //꺼놓은 상태로 레이저들을 생성한다.
@@ -107,7 +108,7 @@ namespace Prototype.Boss.LaserBoss.Skill
             {
                 for (int i = handles.Length - 1; i >= 0; i--)
                 {
-                    handles[i].TurnOffAsync().Forget();
+                    handles[i].TurnOffAsync().ContinueWith(handles[i].Dispose).Forget();
                 }
             }
 

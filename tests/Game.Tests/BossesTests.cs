@@ -737,4 +737,26 @@ public class BossesTests
         Assert.Empty(boss.GetComponentsInChildren<Prototype.Boss.LaserBoss.LaserOrigin>());
         StopHost(network, made);
     }
+
+    [Fact]
+    public void LaserPopShotsOpenTheirBeamsToTheWidthOfTheirRange()
+    {
+        LoadRows("Boss_Test", "Skill_PopShots");
+        var network = StartHost();
+        var (boss, made) = LaserBossWith<Prototype.Boss.LaserBoss.Skill.LaserRandomPopShots>("Skill_PopShots", pop =>
+        {
+            Serialized(pop, "shotTransform", pop.transform);
+            pop.isAwakenOnlySkill = true;
+        });
+        boss.ForceAwaken(); // an awakened boss may fire them at any time
+        EnterState(boss, AnimatorHash.Idle);
+        for (var frame = 0; !boss.GetComponent<Animator>().GetBool(AnimatorHash.IsUltimateAttacking) && frame < 600; frame++) EngineDriver.Frame();
+        EnterState(boss, AnimatorHash.Attack);
+        EngineDriver.Run(70); // the first shots' 1-second warning, then the beams open
+
+        var beams = boss.GetComponentsInChildren<Prototype.Boss.LaserBoss.LaserOrigin>().Where(beam => beam.isCanDamage).ToArray();
+        Assert.NotEmpty(beams);
+        Assert.All(beams, beam => Assert.InRange(beam.width, 0.5f, 1f)); // the default width range
+        StopHost(network, made);
+    }
 }

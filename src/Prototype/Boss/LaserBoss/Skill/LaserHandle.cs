@@ -18,7 +18,7 @@ namespace Prototype.Boss.LaserBoss.Skill
         public LaserOrigin Origin;
         public readonly float Width;
 
-        public LaserHandle(LaserOrigin laserOrigin, LivingEntity owner, float damageMultiplier = 1, float width = 1)
+        public LaserHandle(LaserOrigin laserOrigin, LivingEntity owner, float width = 1, float damageMultiplier = 1)
         {
             Origin = laserOrigin;
             // The tick damage comes from the owner's attack stat times damageMultiplier, and

@@ -108,10 +108,10 @@ public class LastingEffectFloor : FloorAttack
     /// </summary>
     void OnDisable()
     {
+        ImmuneTargets.Clear();
         if (_effectPrefab == null)
             return;
         _effectPrefabs.ForEach(PoolManager.Release);
         _effectPrefabs.Clear();
-        ImmuneTargets.Clear();
     }
 }

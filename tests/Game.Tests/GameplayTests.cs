@@ -389,4 +389,34 @@ public class CoreGameplayTests
         Assert.Null(effect.Holder);
         Object.Destroy(managers);
     }
+
+    [Fact]
+    public void AHoneyFloorTakenAgainFromThePoolSlowsAMonsterThatWasSlowImmuneOnItsLastUse()
+    {
+        using var host = new Host();
+        var managers = new GameObject("Managers");
+        managers.AddComponent<LivingEntityManager>();
+        managers.AddComponent<LastingEffects.LastingEffectManager>();
+        Mirror.NetworkServer.Spawn(managers);
+        var monster = Spawn<LivingEntity>("Slime", Vector3.zero, EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f));
+        var prefab = new GameObject("HoneyFloor");
+        prefab.SetActive(false);
+        var honey = prefab.AddComponent<HoneyFloorAttack>();
+        EngineDriver.Run(2); // the host's client starts the monster
+        monster.ImmuneStatusEffect = StatusEffect.Slow;
+        var floor = PoolManager.Get(honey, Vector3.zero, Quaternion.identity); // as MonsterSlowPoop spawns it
+        floor.Init(null, 2f, 2f);
+        EngineDriver.Frame(); // the immune monster is listed
+        PoolManager.Release(floor.gameObject);
+
+        monster.ImmuneStatusEffect = StatusEffect.None;
+        floor = PoolManager.Get(honey, Vector3.zero, Quaternion.identity);
+        floor.Init(null, 2f, 2f);
+        EngineDriver.Frame();
+
+        Assert.Contains(monster.LastingEffectHolder.Effects, e => e is LastingEffects.SlowEffect);
+        PoolManager.Release(floor.gameObject);
+        Object.Destroy(prefab);
+        Object.Destroy(managers);
+    }
 }

@@ -580,9 +580,8 @@ public static class WorldBound
                 return candidate;
         }
 
-        // 6. Final fallback: if no point is found, return a random point within the intersection range.
-        //    This guarantees a result that respects both constraints.
-        return new Vector2(UnityEngine.Random.Range(finalMinX, finalMaxX), UnityEngine.Random.Range(finalMinY, finalMaxY));
+        // 6. Final fallback: if no point is found, clamp a random point of the intersection range into the padded shape.
+        return Clamp(new Vector2(UnityEngine.Random.Range(finalMinX, finalMaxX), UnityEngine.Random.Range(finalMinY, finalMaxY)), padding);
     }
     
     /// <summary>

@@ -328,6 +328,24 @@ public class InfraTests
         Assert.Equal(new Vector3(30, -1, 0), skinLimb.transform.position);
     }
 
+    [Fact]
+    public void ARandomPositionNearACornerOfACircleBoundStaysInTheCircleWithItsPadding()
+    {
+        var bound = new GameObject("WorldBound") { tag = "WorldBound" }.AddComponent<CircleCollider2D>();
+        bound.radius = 10;
+        try
+        {
+            // Every candidate near the bounding box's corner lies outside the circle, so the final fallback answers.
+            var position = WorldBound.GetRandomPosition(new Vector2(9, 9), 0.5f, 1f);
+            // The fallback lands on the padded circle itself, which float rounding may miss by an ulp.
+            Assert.True(WorldBound.IsIn(position, 1f - 1e-5f), $"{position} is not 1 inside the circle");
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(bound.gameObject); // the cached bound reads as null and is looked up again
+        }
+    }
+
     /// <summary>The host's player heals its mate as a trait or an item does, through the heal command; the exp motes the server pays it.</summary>
     private static int HealMate(float amount)
     {

@@ -278,6 +278,9 @@ public class BossSkill_ChainLightningBullet : BossSkillHolder
             bulletList.Add(bullet);
         }
 
+        // Bullets are tracked from their spawn, so a reset during the shake releases them too.
+        _lightningBullets.AddRange(bulletList);
+
         float startTime = Time.time;
 
         //진동
@@ -295,9 +298,6 @@ public class BossSkill_ChainLightningBullet : BossSkillHolder
             await UniTask.Yield(_bulletCancellationTokenSource.Token);
         }
 
-        // Bullets are tracked only after the shake finishes, once they are about to be shot.
-        _lightningBullets.AddRange(bulletList);
-        
         //다음 탄 정보
         var targets = new Dictionary<GameObject, GameObject>();
         for (int i = 0; i < bulletList.Count; i++)

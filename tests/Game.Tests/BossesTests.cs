@@ -680,6 +680,57 @@ public class BossesTests
         PlayerHost.Stop(network, playerPrefab);
     }
 
+    [Fact]
+    public void BatteryBossDyingWhileItsChainLightningVolleyShakesTakesTheBulletsBack()
+    {
+        var playerPrefab = PlayerHost.Prefab();
+        var network = PlayerHost.Start(playerPrefab);
+        var spots = new GameObject("spots"); // the generator and pump spots, never reached here
+        spots.SetActive(false);
+        var generators = new GameObject("generators"); // the scene's generator holder a battery boss looks for
+        generators.SetActive(false);
+        var generatorHolder = generators.AddComponent<GeneratorHoler>();
+        Serialized(generatorHolder, "_generator", spots.AddComponent<MapNetworkElement>());
+        Serialized(generatorHolder, "_waterPump", spots.AddComponent<MapNetworkElement>());
+        generators.SetActive(true);
+        var paths = new GameObject("paths", typeof(RunPathCollector));
+        var bulletPrefab = new GameObject("LightningBullet");
+        bulletPrefab.SetActive(false);
+        var prefab = LivingPrefab("Entity_BatteryMan_181");
+        foreach (var type in new[] { typeof(UnityEngine.Rendering.SortingGroup), typeof(Animator), typeof(Rigidbody2D), typeof(CustomNetworkAnimator), typeof(BossMove), typeof(BossWatch), typeof(SearchTarget) })
+            prefab.AddComponent(type);
+        var chain = Skill<BossSkill_ChainLightningBullet>(prefab, "BossSkill_ChaseTarget_118"); // a skill row of the game's sheets
+        Serialized(chain, "SkillRangeField", 100f);
+        Serialized(chain, "_positionType", System.Enum.ToObject(typeof(BossSkill_ChainLightningBullet).GetNestedType("PositionType", System.Reflection.BindingFlags.NonPublic), 1)); // the arena's centre, where it stands
+        Serialized(chain, "_lightningBulletPrefab", bulletPrefab);
+        Serialized(chain, "_firePoint", chain.transform);
+        var info = System.Activator.CreateInstance(typeof(BossSkill_ChainLightningBullet).GetNestedType("BulletInfo", System.Reflection.BindingFlags.NonPublic));
+        Serialized(info, "Count", 3);
+        var infos = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(info.GetType()));
+        infos.Add(info);
+        Serialized(chain, "_bulletInfo", infos);
+        var battery = prefab.AddComponent<BatteryBoss>();
+        Serialized(battery, "_lightningEffect", prefab.AddComponent<UnityEngine.VFX.VisualEffect>());
+        int Active() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "LightningBullet");
+
+        var boss = NetworkPoolManager.Get(battery, Vector3.zero, Quaternion.identity);
+        try
+        {
+            for (var frame = 0; Active() == 0 && frame < 300; frame++) EngineDriver.Frame();
+            EngineDriver.Run(5); // within the volley's 0.4-second shake
+            Assert.Equal(3, Active());
+            boss.CurrentEntity.TakeDamage(new AttackEvent(null, 99999, DamageType.IgnoreInvincible) { isForceKill = true }); // a killing blow its barrier does not stop
+            EngineDriver.Run(2);
+
+            Assert.Equal(0, Active());
+        }
+        finally
+        {
+            foreach (var o in new Object[] { boss.gameObject, prefab, bulletPrefab, generators, spots, paths }) Object.Destroy(o);
+            PlayerHost.Stop(network, playerPrefab);
+        }
+    }
+
     // A laser boss of the test row at the centre with the skill of the row id, its beams made from a laser
     // prefab; gives back what was made, to destroy after.
     private static (Prototype.Boss.LaserBoss.LaserBoss Boss, Object[] Made) LaserBossWith<T>(string id, System.Action<T> setUp) where T : Prototype.Boss.LaserBoss.LaserBossSkill

@@ -27,6 +27,7 @@ public class Effect : MonoBehaviour, IDisposable
     private bool _setRotation;
 
     private float _duration;
+    private float _defaultDuration;
 
     private ParticleSystem[] _particleSystems = Array.Empty<ParticleSystem>();
 
@@ -93,6 +94,7 @@ public class Effect : MonoBehaviour, IDisposable
         // longest VFX lifetime.
         InitializeParticleSystems();
         InitializeVFX();
+        _defaultDuration = _duration;
     }
 
     private void LateUpdate()
@@ -197,6 +199,7 @@ public class Effect : MonoBehaviour, IDisposable
     private void ResetState()
     {
         Target = null;
+        _duration = _defaultDuration;
 
         if (_cancellationTokenSource != null)
         {

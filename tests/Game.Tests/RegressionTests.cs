@@ -398,6 +398,25 @@ public class RegressionTests
     }
 
     [Fact]
+    public void AnEffectMadeEndlessOnceEndsAgainWhenTakenFromThePoolOnceMore()
+    {
+        var manager = new GameObject("Managers").AddComponent<EffectManager>();
+        var prefab = new GameObject("ReadyEffect", typeof(UnityEngine.VFX.VisualEffect)); // a non-looping effect, which lasts 1 s
+        prefab.SetActive(false);
+        prefab.AddComponent<Effect>();
+        var effect = manager.CreateEffect(prefab, Vector3.zero, Quaternion.identity);
+        effect.SetDuration(float.PositiveInfinity); // as Ready does, until disposed
+        effect.Dispose();
+
+        Assert.Same(effect, manager.CreateEffect(prefab, Vector3.zero, Quaternion.identity));
+        EngineDriver.Run(90); // 1.5 s
+
+        Assert.True(PoolManager.IsPooled(effect));
+        foreach (var o in new Object[] { manager.gameObject, prefab, effect.gameObject }) Object.Destroy(o);
+        EngineDriver.Frame();
+    }
+
+    [Fact]
     public void ADestroyedMonstersLastingEffectsNoLongerListenForSceneUnloads()
     {
         var managers = new GameObject("Managers");

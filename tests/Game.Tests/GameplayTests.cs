@@ -369,14 +369,21 @@ public class CoreGameplayTests
         Assert.Same(near, search.TargetEntity);
     }
 
-    [Fact]
-    public void AnAdrenalineFieldOnAMonsterIsRemovedLikeAnyEffect()
+    /// <summary>The scene's managers that lasting effects go through, spawned on the running host.</summary>
+    private static GameObject SpawnEffectManagers()
     {
-        using var host = new Host();
         var managers = new GameObject("Managers");
         managers.AddComponent<LivingEntityManager>();
         managers.AddComponent<LastingEffects.LastingEffectManager>();
         Mirror.NetworkServer.Spawn(managers);
+        return managers;
+    }
+
+    [Fact]
+    public void AnAdrenalineFieldOnAMonsterIsRemovedLikeAnyEffect()
+    {
+        using var host = new Host();
+        var managers = SpawnEffectManagers();
         var monster = Spawn<LivingEntity>("Slime", Vector3.zero, EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f));
         EngineDriver.Run(2); // the host's client starts the monster
         var effect = new LastingEffects.AdrenalineFieldEffect(monster, 5f);
@@ -394,10 +401,7 @@ public class CoreGameplayTests
     public void AHoneyFloorTakenAgainFromThePoolSlowsAMonsterThatWasSlowImmuneOnItsLastUse()
     {
         using var host = new Host();
-        var managers = new GameObject("Managers");
-        managers.AddComponent<LivingEntityManager>();
-        managers.AddComponent<LastingEffects.LastingEffectManager>();
-        Mirror.NetworkServer.Spawn(managers);
+        var managers = SpawnEffectManagers();
         var monster = Spawn<LivingEntity>("Slime", Vector3.zero, EntityType.Monster, EntityType.Player, (StatType.MaxHealth, 10f));
         var prefab = new GameObject("HoneyFloor");
         prefab.SetActive(false);
